@@ -1,0 +1,17 @@
+namespace ZalteRio {
+    public enum LicenseMode {
+        Trial,
+        Licensed,
+        Expired
+    }
+
+    public enum LicenseTier {
+        /// <summary>
+        /// Bronze is -1, below Base at 0, so default(LicenseTier) is Base.
+        /// </summary>
+        Bronze = -1,
+        Base = 0,
+        Advanced = 1,
+        Full = 2
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZalteRio.TableQr {
+    /// <summary>
+    /// Round is 0, so an unset QrShape field holds Round.
+    /// </summary>
+    public enum QrShape {
+        Round,
+        Square,
+        Card
+    }
+}
