@@ -89,13 +89,6 @@ namespace ZalteRio
         void SaveProducts();
     }
 
-    public interface IEInvoiceScheme
-    {
-        string Id { get; }
-        string TitleKey { get; }
-        string EnabledKey { get; }
-    }
-
     public interface IFeatureGate
     {
         bool Feature(string key);

@@ -100,7 +100,6 @@ namespace ZalteRio.TableQr
         }
     }
 
-    public enum ArtOpKind { Fill, Stroke, Clip, EndClip, Image }
 
     public sealed class ArtOp
     {
