@@ -116,7 +116,7 @@ namespace ZalteRio
             s.CardAccount = JsonText.Str(o, "card_account", "");
             s.BankAccount = JsonText.Str(o, "bank_account", "");
             var zones = JsonText.Arr(o, "per_diem");
-            if (zones != null)
+            if (JsonText.Has(o, "per_diem"))
             {
                 // A "per_diem" array in the JSON replaces the default zones completely; an empty
                 // array leaves no zones at all.

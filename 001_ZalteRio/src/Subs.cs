@@ -51,13 +51,13 @@ namespace ZalteRio
             List<object> steps = JsonText.Arr(o, "steps");
             // An absent "steps" key gives the default calendar, while an empty array gives no
             // steps at all. The same holds for "retries".
-            if (steps == null) s.Steps.AddRange(Default().Steps);
+            if (!JsonText.Has(o, "steps")) s.Steps.AddRange(Default().Steps);
             else foreach (object e in steps)
                 s.Steps.Add(new SubDunningStep {
                     Day = JsonText.Int(e, "day", 0),
                     Action = JsonText.Str(e, "action", "remind") });
             List<object> retries = JsonText.Arr(o, "retries");
-            if (retries == null) s.Retries.AddRange(Default().Retries);
+            if (!JsonText.Has(o, "retries")) s.Retries.AddRange(Default().Retries);
             else foreach (object r in retries)
             {
                 int n;
