@@ -57,7 +57,7 @@ namespace ZalteRio
                 .Set("receipt", Receipt).Set("note", Note).Set("offline", Offline)
                 .Set("attempts", Attempts).Set("cashier", Cashier ?? "")
                 .Set("cashier_name", CashierName ?? "")
-                .Set("never_sent", NeverSent);
+                .Set("never_sent", NeverSent).Set("server_errors", ServerErrors);
         }
 
         public static OfflineCommand FromJson(object o)
@@ -79,6 +79,7 @@ namespace ZalteRio
                 Cashier = JsonText.Str(o, "cashier"),
                 CashierName = JsonText.Str(o, "cashier_name"),
                 NeverSent = JsonText.Bool(o, "never_sent", false),
+                ServerErrors = JsonText.Int(o, "server_errors", 0),
             };
         }
 
