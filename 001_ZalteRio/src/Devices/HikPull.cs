@@ -249,13 +249,8 @@ namespace ZalteRio.Devices
         /// </summary>
         public static string VerifyOf(int minor, string mode)
         {
-            // The verify-mode text wins over the minor code, and is checked in this order, so
-            // "cardOrFaceOrFp" resolves to "face".
-            string m = (mode ?? "").ToLowerInvariant();
-            if (m.Contains("face")) return "face";
-            if (m.Contains("finger") || m.Contains("fp")) return "fingerprint";
-            if (m.Contains("card")) return "card";
-            if (m.Contains("pass")) return "password";
+            // The minor code tells what was used; the verify-mode text (the reader's setting,
+            // e.g. "cardOrFaceOrFp") is only the fallback for a code not listed here.
             switch (minor)
             {
                 case 1: case 9: case 25: return "card";            // card read (+ offline)
@@ -263,8 +258,13 @@ namespace ZalteRio.Devices
                 case 42: case 43: case 44: case 45: return "fingerprint";
                 case 75: case 76: case 77: case 78:                // face pass/fail
                 case 79: case 80: case 81: return "face";
-                default: return "";
             }
+            string m = (mode ?? "").ToLowerInvariant();
+            if (m.Contains("face")) return "face";
+            if (m.Contains("finger") || m.Contains("fp")) return "fingerprint";
+            if (m.Contains("card")) return "card";
+            if (m.Contains("pass")) return "password";
+            return "";
         }
 
         /// <summary>Whether a successful access event proves a person (true) rather than a door event.</summary>
