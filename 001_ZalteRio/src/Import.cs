@@ -30,11 +30,13 @@ namespace ZalteRio {
   }
 
   public enum ImpDecimal {
+    Auto,
     Point,
     Comma
   }
 
   public enum ImpDateOrder {
+    Auto,
     DayFirst,
     MonthFirst
   }

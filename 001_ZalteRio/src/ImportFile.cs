@@ -21,7 +21,7 @@ namespace ZalteRio
         public object[] Args = new object[0];
         public string WhatKey = "";
 
-        public bool CanImport { get { return Kind == ImportFileKind.Product || Kind == ImportFileKind.Backup || Kind == ImportFileKind.ProductsTxt; } }
+        public bool CanImport { get { return Kind == ImportFileKind.Table || Kind == ImportFileKind.Backup || Kind == ImportFileKind.ProductsTxt; } }
         /// <summary>
         /// Every kind that asks first can also be imported; a product file is the one importable
         /// kind that does not ask.
