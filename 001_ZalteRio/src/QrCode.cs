@@ -5,22 +5,24 @@ using System.Text;
 namespace ZalteRio
 {
     /// <summary>
-    /// Small QR encoder: byte mode, versions 1 to 6, error correction level L or M,
+    /// Small QR encoder: byte mode, versions 1 to 15, error correction level L, M or H,
     /// rendered as SVG.
     /// </summary>
     public sealed class QrCode
     {
         /// <summary>
-        /// Tables are indexed by [level, version-1], where level 0 is L and level 1 is M.
+        /// Tables are indexed by [level, version-1], where level 0 is L, level 1 is M and level 2 is H.
         /// </summary>
-        private static readonly int[] TotalCodewords = new int[] { 26, 44, 70, 100, 134, 172 };
-        private static readonly int[,] EccPerBlock = new int[,] { { 7, 10, 15, 20, 26, 18 }, { 10, 16, 26, 18, 24, 16 } };
-        private static readonly int[,] Blocks = new int[,] { { 1, 1, 1, 1, 1, 2 }, { 1, 1, 1, 2, 2, 4 } };
+        private static readonly int[] TotalCodewords = new int[] { 26, 44, 70, 100, 134, 172, 196, 242, 292, 346, 404, 466, 532, 581, 655 };
+        private static readonly int[,] EccPerBlock = new int[,] { { 7, 10, 15, 20, 26, 18, 20, 24, 30, 18, 20, 24, 26, 30, 22 },
+            { 10, 16, 26, 18, 24, 16, 18, 22, 22, 26, 30, 22, 22, 24, 24 }, { 17, 28, 22, 16, 22, 28, 26, 26, 24, 28, 24, 28, 22, 24, 24 } };
+        private static readonly int[,] Blocks = new int[,] { { 1, 1, 1, 1, 1, 2, 2, 2, 2, 4, 4, 4, 4, 4, 6 },
+            { 1, 1, 1, 2, 2, 4, 4, 4, 5, 5, 5, 8, 9, 9, 10 }, { 1, 1, 2, 4, 4, 4, 5, 6, 8, 8, 11, 11, 16, 16, 18 } };
 
         public readonly int Size;
         public int Version;
         public int Mask;
-        public bool Medium;
+        public int Level;
 
         private readonly bool[,] _m;       // [y, x]
         private readonly bool[,] _fixed;   // function modules, never masked or overwritten
@@ -31,38 +33,37 @@ namespace ZalteRio
         }
 
         /// <summary>Data bytes that fit, after the mode and length header.</summary>
-        public static int Capacity(int version, bool medium)
+        public static int Capacity(int version, int level)
         {
-            int level = medium ? 1 : 0;
             // The 2 bytes are the 4-bit mode, the 8-bit length and the 4-bit terminator, rounded
-            // up. Version 1-L gives 26 - 7 - 2 = 17 bytes.
-            return TotalCodewords[version - 1] - EccPerBlock[level, version - 1] * Blocks[level, version - 1] - 2;
+            // up; from version 10 the length takes 16 bits, so 3 bytes. Version 1-L gives 26 - 7 - 2 = 17 bytes.
+            return TotalCodewords[version - 1] - EccPerBlock[level, version - 1] * Blocks[level, version - 1] - (version < 10 ? 2 : 3);
         }
 
         /// <summary>Smallest version that holds the text; null when it is too long.</summary>
-        public static QrCode Encode(string text, bool medium = false)
+        public static QrCode Encode(string text, int level = 0)
         {
             // Capacity is counted in UTF-8 bytes, not characters, so accented text fits fewer
             // letters.
             byte[] data = Encoding.UTF8.GetBytes(text ?? "");
-            for (int version = 1; version <= 6; version++)
-                if (data.Length <= Capacity(version, medium))
-                    return new QrCode(version, medium, data);
+            for (int version = 1; version <= 15; version++)
+                if (data.Length <= Capacity(version, level))
+                    return new QrCode(version, level, data);
             return null;
         }
 
-        private QrCode(int version, bool medium, byte[] data)
+        private QrCode(int version, int level, byte[] data)
         {
             Version = version;
-            Medium = medium;
-            // Version 1 is 21 modules wide and version 6 is 41.
+            Level = level;
+            // Version 1 is 21 modules wide and version 15 is 77.
             Size = version * 4 + 17;
             _m = new bool[Size, Size];
             _fixed = new bool[Size, Size];
             // Patterns are drawn first so _fixed is complete before the codewords skip those
             // modules.
             DrawPatterns();
-            DrawCodewords(Codewords(version, medium, data));
+            DrawCodewords(Codewords(version, level, data));
             // BestMask leaves the matrix unmasked, so the chosen mask is applied once more here
             // and the format written to match.
             Mask = BestMask();
@@ -70,9 +71,8 @@ namespace ZalteRio
             DrawFormat(Mask);
         }
 
-        private static byte[] Codewords(int version, bool medium, byte[] data)
+        private static byte[] Codewords(int version, int level, byte[] data)
         {
-            int level = medium ? 1 : 0;
             int total = TotalCodewords[version - 1];
             int ecc = EccPerBlock[level, version - 1];
             int blocks = Blocks[level, version - 1];
@@ -80,8 +80,8 @@ namespace ZalteRio
 
             List<bool> bits = new List<bool>();
             AppendBits(bits, 4, 4);                 // byte mode
-            // An 8-bit length field, which is why Capacity caps well under 256 bytes.
-            AppendBits(bits, data.Length, 8);
+            // The length field is 8 bits up to version 9 and 16 bits from version 10.
+            AppendBits(bits, data.Length, version < 10 ? 8 : 16);
             foreach (byte b in data) AppendBits(bits, b, 8);
             int capacity = dataLen * 8;
             // The terminator is shortened when fewer than 4 bits remain.
@@ -186,8 +186,8 @@ namespace ZalteRio
             Finder(Size - 4, 3);
             Finder(3, Size - 4);
 
-            // For versions 2-6 there is a single alignment centre at (v*4+10, v*4+10); the three
-            // other corner combinations are skipped because they fall on finders.
+            // Alignment centres sit on every pair of positions; the three corner combinations that
+            // fall on finders are skipped.
             int[] pos = Alignment(Version);
             int last = pos.Length - 1;
             for (int i = 0; i < pos.Length; i++)
@@ -202,13 +202,28 @@ namespace ZalteRio
             // Reserves the format areas as fixed before the codewords are placed; the real bits
             // are written after masking.
             DrawFormat(0);
+            // From version 7 the version number and its BCH(18,6) remainder sit beside two finders.
+            int ver = Version;
+            for (int i = 0; i < 12; i++) ver = (ver << 1) ^ ((ver >> 11) * 0x1F25);
+            for (int i = 0; Version >= 7 && i < 18; i++)
+            {
+                bool on = (((Version << 12 | ver) >> i) & 1) != 0;
+                Set(Size - 11 + i % 3, i / 3, on, true);
+                Set(i / 3, Size - 11 + i % 3, on, true);
+            }
             // The dark module, always on, next to the lower-left finder.
             Set(8, Size - 8, true, true);
         }
 
         private static int[] Alignment(int version)
         {
-            return version == 1 ? new int[0] : new int[] { 6, version * 4 + 10 };
+            if (version == 1) return new int[0];
+            // Spacing is even and equal from the last centre (v*4+10) back; the first is always 6.
+            int n = version / 7 + 2, step = (version * 8 + n * 3 + 5) / (n * 4 - 4) * 2;
+            int[] pos = new int[n];
+            pos[0] = 6;
+            for (int i = n - 1; i >= 1; i--) pos[i] = version * 4 + 10 - (n - 1 - i) * step;
+            return pos;
         }
 
         private void Finder(int cx, int cy)
@@ -228,8 +243,8 @@ namespace ZalteRio
 
         private void DrawFormat(int mask)
         {
-            // Level bits are 01 for L and 00 for M, which is why Medium maps to 0.
-            int data = ((Medium ? 0 : 1) << 3) | mask;
+            // Level bits are 01 for L, 00 for M and 10 for H.
+            int data = (new[] { 1, 0, 2 }[Level] << 3) | mask;
             int rem = data;
             // BCH(15,5) remainder with generator 0x537, then XORed with the fixed format mask
             // 0x5412.
@@ -388,6 +403,20 @@ namespace ZalteRio
                         sb.Append('M').Append(x + border).Append(',').Append(y + border).Append("h1v1h-1z");
             sb.Append("\"/></svg>");
             return sb.ToString();
+        }
+    }
+
+    /// <summary>QrCode's modules as a [y, x] grid without the quiet zone, at level M or H.</summary>
+    public static class QrEncoder
+    {
+        public static bool[,] Encode(string text, QrLevel level = QrLevel.M)
+        {
+            QrCode q = QrCode.Encode(text, level == QrLevel.H ? 2 : 1);
+            if (q == null) throw new ArgumentException("text too long for a QR code");
+            bool[,] grid = new bool[q.Size, q.Size];
+            for (int y = 0; y < q.Size; y++)
+                for (int x = 0; x < q.Size; x++) grid[y, x] = q[x, y];
+            return grid;
         }
     }
 }

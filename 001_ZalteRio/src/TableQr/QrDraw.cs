@@ -35,7 +35,7 @@ namespace ZalteRio.TableQr {
    ArtPath clip = new ArtPath();
    // A circle clips to the width only, so a round piece expects w and h to be equal; the bleed
    // grows the radius rather than the box.
-   if (shape == QrShape.Circle) clip.Circle(x + w / 2, y + h / 2, w / 2 + bleed);
+   if (shape == QrShape.Round) clip.Circle(x + w / 2, y + h / 2, w / 2 + bleed);
    else clip.Rect(x - bleed, y - bleed, w + 2 * bleed, h + 2 * bleed);
    p.Clip(clip);
    // The fill overshoots the clip by one unit on every side so no hairline of page shows at the
@@ -58,7 +58,7 @@ namespace ZalteRio.TableQr {
 
    // The plate and the headings are laid out from the shape's actual width at
    // each height, so no text runs off a round chip.
-   double plateSide = d * (shape == QrShape.Circle ? 0.54 : 0.6);
+   double plateSide = d * (shape == QrShape.Round ? 0.54 : 0.6);
    // The plate sits slightly above centre, leaving room below it for the table pill.
    double plateMid = cy - d * 0.03;
    double plateTop = plateMid - plateSide / 2;
@@ -160,7 +160,7 @@ namespace ZalteRio.TableQr {
       double b = i * 2 * Math.PI / 22;
       // Seams are drawn over the same angles as the beans and skip the bottom of a circle the same
       // way. On a square they are drawn not at all, while the beans are.
-      if (shape == QrShape.Circle && Math.Sin(b) >= -0.8)
+      if (shape == QrShape.Round && Math.Sin(b) >= -0.8)
        p.Stroke(Seam(d * 0.022).Placed(cx + Math.Cos(b) * r * 0.93, cy + Math.Sin(b) * r * 0.93, b + 1.2, 1), look.Bg, d * 0.004, null, true);
      }
      break;
@@ -183,7 +183,7 @@ namespace ZalteRio.TableQr {
 
   private static ArtPath Outline(double cx, double cy, double r, QrShape shape) {
    // On a square the corner radius is 9% of the half side.
-   return shape == QrShape.Circle ? new ArtPath().Circle(cx, cy, r) : new ArtPath().Round(cx - r, cy - r, 2 * r, 2 * r, r * 0.09);
+   return shape == QrShape.Round ? new ArtPath().Circle(cx, cy, r) : new ArtPath().Round(cx - r, cy - r, 2 * r, 2 * r, r * 0.09);
   }
   /// <summary>
   /// outer is accepted but not used in the drawing.
@@ -198,7 +198,7 @@ namespace ZalteRio.TableQr {
    for (int i = 0; i < n; i++) {
     double a = i * 2 * Math.PI / n;
     // Skipping sin(a) < -0.8 leaves free the arc within about 37° of straight down on a circle.
-    if (shape == QrShape.Circle && Math.Sin(a) < -0.8) continue;
+    if (shape == QrShape.Round && Math.Sin(a) < -0.8) continue;
     ArtPath s = make(a);
     if (shape == QrShape.Square) {
      double cos = Math.Cos(a), sin = Math.Sin(a);
@@ -320,7 +320,7 @@ namespace ZalteRio.TableQr {
   private static void Code(ArtPage p, double cx, double cy, double plate, QrCard c) {
    // With a logo the code is encoded at the higher level, so the modules cleared for the logo can
    // still be read.
-   QrLevel level = c.Logo == null ? QrLevel.Normal : QrLevel.High;
+   QrLevel level = c.Logo == null ? QrLevel.M : QrLevel.H;
    bool[,] grid = QrEncoder.Encode(c.Url, level);
    // box counts the modules plus the quiet zone on both sides. For a 25-module code, box = 33 and
    // each cell is plate/33.
