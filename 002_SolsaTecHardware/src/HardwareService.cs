@@ -57,7 +57,7 @@ public sealed class HardwareService : IHardware
         for (int i = 0; i < copies; i++) Printer.Send(target, b);
         // Serial and net drawers open once, after all copies; printer-mode kicks are already
         // inside the print bytes.
-        if (job.Drawer && Config.Drawer.Mode != "printer" && Config.Drawer.Mode != "none")
+        if ((job.Drawer || job.Type == "receipt" && job.Receipt.Drawer) && Config.Drawer.Mode != "printer" && Config.Drawer.Mode != "none")
             Drawer.Open(Config.Drawer, Printer, target);
         return b.Length;
     }

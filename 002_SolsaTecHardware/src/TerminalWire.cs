@@ -10,7 +10,7 @@ namespace SolsaTec.Hardware
     //
     //   tcp:<host>:<port>    a terminal listening on the network
     //   serial:<port>:<baud> a terminal cabled to a serial port on this computer
-    public sealed class TerminalWire : IDisposable
+    public sealed class TerminalWire : ZalteRio.ITerminalTransport
     {
         public readonly string Target;
         private TcpClient _tcp;
