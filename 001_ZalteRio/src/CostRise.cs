@@ -119,6 +119,15 @@ namespace ZalteRio
         }
     }
 
+    // What CostRiseMath.Check found: the cost change, the margin before and after, and the price to keep it.
+    public sealed class CostRise
+    {
+        public decimal PrevCost, NewCost, Price, RisePct, PrevMarginPct, MarginPct, SuggestedPrice;
+        public int FloorPct;
+        public bool Squeezed;
+        public bool NoPrice { get { return Price <= 0m; } }
+    }
+
     // A buy that pushed the margin below the floor — a decision to price up, taken when the goods arrive.
     public sealed class SqueezedLine
     {

@@ -62,7 +62,7 @@ namespace ZalteRio
             PaymentJournalEntry e = _journal.Find(key);
             // The request must match an open journal entry field for field; otherwise nothing is
             // sent.
-            if (!Matches(e, request) || e.State != JournalState.Open) { return PaymentResult.Unknown(Id, key, "journal_required"); }
+            if (!Matches(e, request) || !e.Open) { return PaymentResult.Unknown(Id, key, "journal_required"); }
             // A copy is sent so the gateway cannot change the caller's request; any exception
             // leaves the outcome UNKNOWN, not declined.
             try { return Normalize(_gateway.SendOnce(_terminal, request.Copy()), e); }

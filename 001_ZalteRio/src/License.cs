@@ -2,7 +2,8 @@ namespace ZalteRio {
     public enum LicenseMode {
         Trial,
         Licensed,
-        Expired
+        Expired,
+        Reseller
     }
 
     public enum LicenseTier {

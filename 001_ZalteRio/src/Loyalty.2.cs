@@ -44,7 +44,7 @@ namespace ZalteRio
         /// delivery fee and a tip are not the seller's product, so they do not count).</summary>
         public static decimal EarnBase(LoyaltyRules r, Sale s)
         {
-            if (r == null || s == null || s.Kind != Sale.SALE) return 0;
+            if (r == null || s == null || s.Kind != Sale.KindSale) return 0;
             decimal subtotal = s.Subtotal;
             if (subtotal <= 0) return 0;
             decimal eligible = 0m;
@@ -118,7 +118,7 @@ namespace ZalteRio
             if (points <= 0) return res;
             if (r == null || !r.On) { res.Error = ErrOff; return res; }
             if (!hasCustomer) { res.Error = ErrNoCustomer; return res; }
-            if (String.Equals(tender, Sale.CREDIT, StringComparison.OrdinalIgnoreCase)) { res.Error = ErrCredit; return res; }
+            if (String.Equals(tender, "CREDIT", StringComparison.OrdinalIgnoreCase)) { res.Error = ErrCredit; return res; }
             if (points < r.MinRedeem) { res.Error = ErrMin; return res; }
             if (points > balance) { res.Error = ErrBalance; return res; }
             decimal cap = Math.Floor(total * r.MaxPercent) / 100m;
@@ -213,7 +213,7 @@ namespace ZalteRio
             ret.PointsPaid = -heldBack;
             // The refund is the due (what was taken), so it settles this return.
             ret.Paid = ret.Due;
-            if (ret.Tender == Sale.CASH) ret.PaidCash = ret.Due;
+            if (ret.Tender == "CASH") ret.PaidCash = ret.Due;
         }
 
         /// <summary>What a partial return holds back of a sale's points money: share of the
@@ -250,17 +250,17 @@ namespace ZalteRio
             List<PointsEntry> list = new List<PointsEntry>();
             if (s == null || Fmt.IsBlank(s.CustomerId)) return list;
             long bal = balanceBefore;
-            if (s.Kind == Sale.SALE)
+            if (s.Kind == Sale.KindSale)
             {
                 // The redemption comes before the earn, so the running balance passed to Guard
                 // matches ledger order.
-                if (s.PointsRedeemed > 0) Add(list, ref bal, Make(PointsEntry.REDEEM, s, -s.PointsRedeemed, time, by, ""));
-                if (s.PointsEarned > 0) Add(list, ref bal, Make(PointsEntry.EARN, s, s.PointsEarned, time, by, ""));
+                if (s.PointsRedeemed > 0) Add(list, ref bal, Make(PointsEntry.Redeem, s, -s.PointsRedeemed, time, by, ""));
+                if (s.PointsEarned > 0) Add(list, ref bal, Make(PointsEntry.Earn, s, s.PointsEarned, time, by, ""));
             }
             else
             {
-                string type = s.Kind == Sale.VOID ? PointsEntry.VOID : PointsEntry.RETURN;
-                string note = s.Kind == Sale.RETURN && s.RefNo > 0 ? NoteRef + s.RefNo.ToString(CultureInfo.InvariantCulture) : "";
+                string type = s.Kind == Sale.KindVoid ? PointsEntry.Void : PointsEntry.Return;
+                string note = s.Kind == Sale.KindReturn && s.RefNo > 0 ? NoteRef + s.RefNo.ToString(CultureInfo.InvariantCulture) : "";
                 // Reversal fields are signed negative on the receipt. Abs sets the direction of
                 // the book entry: the clawed-back earn is a debit and the returned redemption is a
                 // credit.
@@ -295,7 +295,7 @@ namespace ZalteRio
             // debit of 600, this adds an ADJUST of +300 with the note floor:300:600.
             if (e.Points < 0 && after < 0)
             {
-                PointsEntry a = new PointsEntry { Type = PointsEntry.ADJUST, Time = e.Time,
+                PointsEntry a = new PointsEntry { Type = PointsEntry.Adjust, Time = e.Time,
                     CustomerId = e.CustomerId, CustomerName = e.CustomerName, Points = -after,
                     ReceiptNo = e.ReceiptNo, By = e.By,
                     Note = NoteFloor + (balance < 0 ? 0 : balance).ToString(CultureInfo.InvariantCulture) + ":" + (-e.Points).ToString(CultureInfo.InvariantCulture) };
@@ -308,7 +308,7 @@ namespace ZalteRio
         /// Validated by CheckAdjust: balance must cover a debit, zero is invalid.</summary>
         public static PointsEntry AdjustEntry(string cid, string name, long points, string reason, string by, DateTime time)
         {
-            return new PointsEntry { Type = PointsEntry.ADJUST, Time = time, CustomerId = cid ?? "",
+            return new PointsEntry { Type = PointsEntry.Adjust, Time = time, CustomerId = cid ?? "",
                 CustomerName = name ?? "", Points = points, Note = (reason ?? "").Trim(), By = by ?? "" };
         }
 
@@ -328,7 +328,7 @@ namespace ZalteRio
         public static PointsEntry WelcomeEntry(LoyaltyRules r, string cid, string name, string by, DateTime time)
         {
             if (r == null || !r.On || r.WelcomePoints <= 0) return null;
-            return new PointsEntry { Type = PointsEntry.WELCOME, Time = time,
+            return new PointsEntry { Type = PointsEntry.Welcome, Time = time,
                 CustomerId = cid ?? "", CustomerName = name ?? "", Points = r.WelcomePoints, By = by ?? "" };
         }
 
@@ -406,7 +406,7 @@ namespace ZalteRio
                 // Stopping at the first lot that is not yet due relies on lots being in time
                 // order.
                 if (l.At.AddMonths(months) > now) break;   // oldest-first: the rest have not expired
-                due.Add(new PointsEntry { Type = PointsEntry.EXPIRE, Time = now, CustomerId = cid,
+                due.Add(new PointsEntry { Type = PointsEntry.Expire, Time = now, CustomerId = cid,
                     CustomerName = name, Points = -l.Left, Note = NoteEarned + Fmt.Date(l.At) });
             }
             return due;
@@ -455,7 +455,7 @@ namespace ZalteRio
             if (s == null || c == null) return;
             // A redemption that has no server view yet enters whole (c6.6 offline rule):
             // never zero, never refused - the book shows the balance going negative.
-            if (s.Kind == Sale.SALE) s.PointsEarned = r != null && r.On ? Earned(r, s) : 0;
+            if (s.Kind == Sale.KindSale) s.PointsEarned = r != null && r.On ? Earned(r, s) : 0;
             List<PointsEntry> draft = EntriesOf(s, c.Points, s.Time, "");
             c.Points += Balance(draft);
             s.PointsBalance = c.Points;
@@ -470,7 +470,7 @@ namespace ZalteRio
             if (original == null || rev == null || !original.HasPoints) return;
             // Both reversals are passed 0 as the amount returned before, so earlier partial
             // returns are not taken into account here.
-            if (rev.Kind == Sale.VOID) ApplyVoid(original, rev, 0);
+            if (rev.Kind == Sale.KindVoid) ApplyVoid(original, rev, 0);
             else ApplyReturn(original, rev, 0);
             if (c == null) return;
             List<PointsEntry> draft = EntriesOf(rev, c.Points, rev.Time, "");
@@ -495,7 +495,7 @@ namespace ZalteRio
         public static PointsEntry FromJson(object o, string cid)
         {
             PointsEntry e = new PointsEntry();
-            e.Type = JsonText.Str(o, "kind", PointsEntry.EARN);
+            e.Type = JsonText.Str(o, "kind", PointsEntry.Earn);
             e.Points = JsonText.Long(o, "points"); e.ReceiptNo = JsonText.Int(o, "receipt_no", 0);
             e.Note = JsonText.Str(o, "note"); e.By = JsonText.Str(o, "by");
             // A non-null cid overrides the id in the entry, even when the cid is empty.
@@ -553,9 +553,9 @@ namespace ZalteRio
             {
                 Member m; if (!map.TryGetValue(e.CustomerId, out m)) { m = new Member { Id = e.CustomerId, Name = e.CustomerName ?? "" }; map[e.CustomerId] = m; }
                 m.Balance += e.Points;
-                if (e.Type == PointsEntry.EARN || e.Type == PointsEntry.WELCOME) m.Earned += e.Points;
-                else if (e.Type == PointsEntry.REDEEM) m.Redeemed += -e.Points;
-                else if (e.Type == PointsEntry.EXPIRE) m.Expired += -e.Points;
+                if (e.Type == PointsEntry.Earn || e.Type == PointsEntry.Welcome) m.Earned += e.Points;
+                else if (e.Type == PointsEntry.Redeem) m.Redeemed += -e.Points;
+                else if (e.Type == PointsEntry.Expire) m.Expired += -e.Points;
                 if (e.Time > m.LastVisit) m.LastVisit = e.Time;
             }
             List<Member> list = new List<Member>();
@@ -586,7 +586,7 @@ namespace ZalteRio
                 m.Spent += s.Total;
                 // Each SALE adds a receipt and each VOID takes one away; a RETURN leaves the count
                 // unchanged. Spent adds the signed totals.
-                if (s.Kind == Sale.SALE) m.Receipts++; else if (s.Kind == Sale.VOID) m.Receipts--;
+                if (s.Kind == Sale.KindSale) m.Receipts++; else if (s.Kind == Sale.KindVoid) m.Receipts--;
                 m.Earned += s.PointsEarned;
                 m.Redeemed += s.PointsRedeemed;
                 if (s.Time > m.LastVisit) m.LastVisit = s.Time;
@@ -677,13 +677,13 @@ namespace ZalteRio
             string note = NoteText(e.Note, ar);
             switch (e.Type)
             {
-                case PointsEntry.EARN: return S(ar, "pts_h_earn", e.ReceiptNo);
-                case PointsEntry.REDEEM: return S(ar, "pts_h_redeem", e.ReceiptNo);
-                case PointsEntry.WELCOME: return S(ar, "pts_h_welcome");
-                case PointsEntry.EXPIRE: return S(ar, "pts_h_expire") + (note.Length == 0 ? "" : " — " + note);
-                case PointsEntry.RETURN: return S(ar, "pts_h_return", e.ReceiptNo) + (note.Length == 0 ? "" : " — " + note);
-                case PointsEntry.VOID: return S(ar, "pts_h_void", e.ReceiptNo);
-                case PointsEntry.ADJUST: return S(ar, "pts_h_adjust") + (note.Length == 0 ? "" : ": " + note);
+                case PointsEntry.Earn: return S(ar, "pts_h_earn", e.ReceiptNo);
+                case PointsEntry.Redeem: return S(ar, "pts_h_redeem", e.ReceiptNo);
+                case PointsEntry.Welcome: return S(ar, "pts_h_welcome");
+                case PointsEntry.Expire: return S(ar, "pts_h_expire") + (note.Length == 0 ? "" : " — " + note);
+                case PointsEntry.Return: return S(ar, "pts_h_return", e.ReceiptNo) + (note.Length == 0 ? "" : " — " + note);
+                case PointsEntry.Void: return S(ar, "pts_h_void", e.ReceiptNo);
+                case PointsEntry.Adjust: return S(ar, "pts_h_adjust") + (note.Length == 0 ? "" : ": " + note);
                 default: return e.Type;
             }
         }
@@ -715,13 +715,13 @@ namespace ZalteRio
         {
             switch (type)
             {
-                case PointsEntry.EARN: return S(ar, "pts_k_earn");
-                case PointsEntry.REDEEM: return S(ar, "pts_k_redeem");
-                case PointsEntry.WELCOME: return S(ar, "pts_k_welcome");
-                case PointsEntry.EXPIRE: return S(ar, "pts_k_expire");
-                case PointsEntry.RETURN: return S(ar, "pts_k_return");
-                case PointsEntry.VOID: return S(ar, "pts_k_void");
-                case PointsEntry.ADJUST: return S(ar, "pts_k_adjust");
+                case PointsEntry.Earn: return S(ar, "pts_k_earn");
+                case PointsEntry.Redeem: return S(ar, "pts_k_redeem");
+                case PointsEntry.Welcome: return S(ar, "pts_k_welcome");
+                case PointsEntry.Expire: return S(ar, "pts_k_expire");
+                case PointsEntry.Return: return S(ar, "pts_k_return");
+                case PointsEntry.Void: return S(ar, "pts_k_void");
+                case PointsEntry.Adjust: return S(ar, "pts_k_adjust");
                 default: return type ?? "";
             }
         }

@@ -289,7 +289,7 @@ namespace ZalteRio
             {
                 sec.Rows.Add(new object[]
                 {
-                    r.Name, r.Category, RstText.Num(r.Stock), r.Cost, r.Value,
+                    r.Name, r.Category, StockMoveText.Num(r.Stock), r.Cost, r.Value,
                     Since(r, days, locale, day), ActionList(r.Actions, locale)
                 });
                 value += r.Value;
@@ -316,7 +316,7 @@ namespace ZalteRio
             {
                 var r = rows[i];
                 sb.Append("• ").Append(r.Name).Append(" — ")
-                  .Append(T(locale, "sta_slow_line", RstText.Num(r.Stock), money(r.Value), Since(r, days, locale, day)))
+                  .Append(T(locale, "sta_slow_line", StockMoveText.Num(r.Stock), money(r.Value), Since(r, days, locale, day)))
                   .Append(" · ").Append(ActionList(r.Actions, locale)).Append('\n');
             }
             // Rows beyond `top` are counted in a "more" line, not dropped without a word.

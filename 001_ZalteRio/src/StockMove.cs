@@ -361,10 +361,10 @@ namespace ZalteRio
                 return "";
             }
             // The rate is rounded to one place for display only; the sums use the full rate.
-            return t.BranchName + ": " + T(locale, "stm_rate", RstText.Num(Math.Round(t.Rate, 1, MidpointRounding.AwayFromZero)))
-                + " · " + T(locale, "stm_on_hand", RstText.Num(t.OnHand))
-                + " · " + T(locale, "stm_cover", RstText.Num(t.CoverDays))
-                + " → " + T(locale, "stm_move", RstText.Num(t.Qty));
+            return t.BranchName + ": " + T(locale, "stm_rate", Num(Math.Round(t.Rate, 1, MidpointRounding.AwayFromZero)))
+                + " · " + T(locale, "stm_on_hand", Num(t.OnHand))
+                + " · " + T(locale, "stm_cover", Num(t.CoverDays))
+                + " → " + T(locale, "stm_move", Num(t.Qty));
         }
 
         public static string CouldMove(int items, string branch, string locale)
@@ -388,8 +388,8 @@ namespace ZalteRio
 
         public static string AskLine(MoveRow r, MoveTarget t, string locale)
         {
-            return T(locale, "stm_ask_line", r.Row.Name, r.FromName, RstText.Num(t.Qty),
-                RstText.Num(Math.Round(t.Rate, 1, MidpointRounding.AwayFromZero)), RstText.Num(t.OnHand));
+            return T(locale, "stm_ask_line", r.Row.Name, r.FromName, Num(t.Qty),
+                Num(Math.Round(t.Rate, 1, MidpointRounding.AwayFromZero)), Num(t.OnHand));
         }
 
         // Same whole-number rule as the alert wording — "5", not "5.000".

@@ -105,20 +105,20 @@ namespace ZalteRio.Restaurant {
                 if (last != DateTime.MinValue && at < last) { t.Anomaly = true; at = last; }
                 last = at;
                 Remember(t, e);
-                if (e.Action == ServiceAction.Submitted || e.Action == ServiceAction.Added)
+                if (e.Action == ServiceActions.Submitted || e.Action == ServiceActions.Added)
                     foreach (ServiceItem i in e.Items) { if (i.Pid.Length > 0) t.Products.Add(i.Pid); if (i.Cat.Length > 0) t.Categories.Add(i.Cat); }
                 switch (e.Action) {
-                    case ServiceAction.Submitted:
+                    case ServiceActions.Submitted:
                         // Only the first submission sets the start, submitter and targets; a
                         // repeat only resets state to NEW.
                         if (t.Submitted == DateTime.MinValue) { t.Submitted = at; t.SubmittedBy = e.Actor; t.Source = e.Source; t.Targets = e.Targets; current = Open(t, TimingSegment.Queue, at, e); }
                         state = "NEW";
                         break;
-                    case ServiceAction.Start:
-                    case ServiceAction.Resume:
+                    case ServiceActions.Start:
+                    case ServiceActions.Resume:
                         // Resume is ignored unless paused; a repeated start by the cook already
                         // working is ignored, while a start by another cook hands the work over.
-                        if ((e.Action == ServiceAction.Resume && state != "PAUSED") || (state == "PREP" && current != null && current.Actor == e.Actor)) break;
+                        if ((e.Action == ServiceActions.Resume && state != "PAUSED") || (state == "PREP" && current != null && current.Actor == e.Actor)) break;
                         // Queue time is measured only up to the first start, never later ones.
                         if (t.FirstStart == DateTime.MinValue) { t.FirstStart = at; if (t.Submitted != DateTime.MinValue) t.QueueSec = Math.Max(0, (long)(at - t.Submitted).TotalSeconds); }
                         Close(t, current, at);
@@ -126,20 +126,20 @@ namespace ZalteRio.Restaurant {
                         current = Open(t, everReady ? TimingSegment.Rework : TimingSegment.Prep, at, e);
                         state = "PREP";
                         break;
-                    case ServiceAction.Pause:
+                    case ServiceActions.Pause:
                         if (state != "PREP") break;
                         Close(t, current, at);
                         current = Open(t, TimingSegment.Pause, at, e);
                         t.PauseCount++;
                         state = "PAUSED";
                         break;
-                    case ServiceAction.Ready:
+                    case ServiceActions.Ready:
                         // Line readiness records the first time only, even when the batch status
                         // does not change.
                         foreach (ServiceItem i in e.Items) if (!t.LineReady.ContainsKey(i.Id)) t.LineReady[i.Id] = at;
                         // Only a move to DONE from PREP or PAUSED ends preparation; other ready
                         // events just mark lines.
-                        if (e.To != ServiceStatus.DONE || (state != "PREP" && state != "PAUSED")) break;
+                        if (e.To != BatchStates.Done || (state != "PREP" && state != "PAUSED")) break;
                         Close(t, current, at);
                         // Ready is overwritten by a later ready after rework, so handover time
                         // runs from the last cover.
@@ -147,7 +147,7 @@ namespace ZalteRio.Restaurant {
                         current = Open(t, TimingSegment.ReadyWait, at, e);
                         state = "DONE";
                         break;
-                    case ServiceAction.Rework:
+                    case ServiceActions.Rework:
                         Close(t, current, at);
                         t.ReworkCount++;
                         // Rework from DONE marks the batch as once ready even without a prior
@@ -156,17 +156,17 @@ namespace ZalteRio.Restaurant {
                         current = Open(t, TimingSegment.Rework, at, e);
                         state = "PREP";
                         break;
-                    case ServiceAction.Served:
+                    case ServiceActions.Served:
                         foreach (ServiceItem i in e.Items) if (!t.LineServed.ContainsKey(i.Id)) t.LineServed[i.Id] = at;
-                        if (e.To != ServiceStatus.SERVED) break;
+                        if (e.To != BatchStates.Served) break;
                         // Clearing current stops later events from closing the wait segment again.
                         Close(t, current, at); current = null;
                         t.Served = at; t.ServedBy = e.Actor; t.ServedByName = e.ActorName; state = "SERVED";
                         break;
-                    case ServiceAction.Cleared:
+                    case ServiceActions.Cleared:
                         Close(t, current, at); current = null; state = "CLEARED";
                         break;
-                    case ServiceAction.Cancel:
+                    case ServiceActions.Cancel:
                         Close(t, current, at); current = null; state = "CANCELLED";
                         break;
                 }

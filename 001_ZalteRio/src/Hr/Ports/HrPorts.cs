@@ -47,7 +47,18 @@ namespace ZalteRio.Hr.Ports {
     /// </summary>
     Task<List<HrSalesHour>> ByHour(string branch, DateTime from, DateTime to);
     Task<Dictionary<DateTime, HrSalesHour>> ByDay(string branch, DateTime from, DateTime to);
-    Task<Dictionary<string, HrSalesCashier>> ByCashier(string branch, DateTime from, DateTime to);
+    Task<Dictionary<string, CashierHours>> ByCashier(string branch, DateTime from, DateTime to);
     Task<HashSet<string>> SellingToday(string branch, DateTime day);
+  }
+
+  // A person's sign-in to the till, keyed by the login in Logins().
+  public sealed class HrLogin {
+  }
+
+  // What one hour of one day took.
+  public sealed class HrSalesHour {
+    public DateTime Day;
+    public int Hour;
+    public long Sales;
   }
 }
