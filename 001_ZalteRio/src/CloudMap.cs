@@ -490,6 +490,8 @@ namespace ZalteRio
              .Set("tax_no", c.TaxNo ?? "").Set("wholesale", c.Wholesale).Set("balance", Money.ToPiastres(c.Balance));
             // Zero points are left out, so this push never resets the Cloud points to zero.
             if (c.Points != 0) o.Set("points", c.Points);
+            // The limit goes back out as CustomerFromJson read it; -1 (none) stays absent.
+            if (c.CreditLimit >= 0) o.Set("credit_limit", c.CreditLimit);
             if (c.LastActivity > System.DateTime.MinValue)
                 o.Set("last_activity", Stamps.IsoAt(c.LastActivity, System.TimeZoneInfo.Local));
             return o;
