@@ -258,7 +258,7 @@ namespace SolsaTec.Tests
                     Assert.Equal(ch.Head, api.ChangesHead(0));
                     Assert.True(Math.Abs(ServerClock.OffsetSeconds - 600) < 5);
                 }
-                finally { Host.Reset(); Host.Clock = new SystemClock(); ServerClock.Reset(); }
+                finally { Host.Reset(); ServerClock.Reset(); }
 
                 var stranger = new CloudClient(new LoopTransport(), new CloudIdentity { ApiBase = cloud.BaseUrl, Device = "devX", Secret = new byte[16] }, () => 1);
                 Assert.Equal(CloudClient.HealthRevoked, stranger.HealthState());
@@ -406,6 +406,63 @@ namespace SolsaTec.Tests
                 Assert.Equal("1", third.Get("removed"));
             }
             finally { cloud.Stop(); }
+        }
+        // CLOUD-14: a pause the group reports holds the member (first sync included); a desktop that
+        // leaves and joins another group brings none of the old group's own-sale counts along.
+        [Fact]
+        public void APausedGroupHoldsAndARejoinStartsClean()
+        {
+            var cloud = StartCloud();
+            try
+            {
+                var a = new MemStore();
+                a.Products.Add(new Product { Id = "1", Name = "Tea", Barcode = "111", Stock = 10m });
+                var master = Desk(cloud, a);
+                master.Start("G1", "");
+                master.Run();
+                var m = new MemStore();
+                m.Products.Add(new Product { Id = "L1", Name = "Tea", Barcode = "111" });
+                m.Products.Add(new Product { Id = "L2", Name = "Mint" });
+                var member = Desk(cloud, m);
+                member.Join(JsonText.Str(master.NewCode(), "code"), "M");
+                var g1 = cloud.Sync.Groups[master.Group];
+                member.OnProgress = p => { if (p.Stage == "push") g1.Paused = "not_licensed"; };
+                member.Run();
+                Assert.Equal("not_licensed", member.Paused);
+                Assert.False(member.Init);
+                member.OnProgress = null;
+                g1.Paused = "";
+                Assert.True(member.Run(), member.LastError);
+                Assert.True(member.Init);
+                g1.Paused = "not_licensed";
+                Assert.False(member.Run());
+                Assert.Equal("not_licensed", member.Paused);
+                g1.Paused = "";
+
+                // The member sells 2 teas; the master counts 20 before it hears of that sale.
+                m.Sales.Add(new Sale { Kind = "SALE", ReceiptNo = 1, Time = DateTime.Now, Lines = { new SaleLine { ProductId = "L1", Name = "Tea", Qty = 2m, Price = 15m } } });
+                Assert.True(member.Run(), member.LastError);
+                a.Products[0].Stock = 20m;
+                Assert.True(master.Run());
+                Assert.True(member.Run(), member.LastError);
+                Assert.Equal(18m, m.Products.Find(p => p.Id == "L1").Stock);
+
+                // Three days on, off to another group whose master holds product "1" as well.
+                member.Leave();
+                Host.Clock = new ShiftedClock(TimeSpan.FromDays(3));
+                var b = new MemStore();
+                b.Products.Add(new Product { Id = "1", Name = "Tea", Barcode = "111", Stock = 50m });
+                var master2 = Desk(cloud, b);
+                master2.Start("G2", "");
+                master2.Run();
+                member.Join(JsonText.Str(master2.NewCode(), "code"), "M");
+                Assert.True(member.Run(), member.LastError);
+                b.Products[0].Stock = 60m;
+                Assert.True(master2.Run());
+                Assert.True(member.Run(), member.LastError);
+                Assert.Equal(60m, m.Products.Find(p => p.Id == "L1").Stock);
+            }
+            finally { cloud.Stop(); Host.Reset(); ServerClock.Reset(); }
         }
     }
 }

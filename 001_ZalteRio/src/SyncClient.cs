@@ -335,6 +335,7 @@ namespace ZalteRio
 			Files.Write("own.tsv", "");
 			Files.Write("sent.txt", "");
 			_map = null; _byLocal = null; _outbox = null; _sent = null;
+			_ownSeq = null; _ownGid = null; _maxThrough = 0;
 		}
 
 		// ====================================================================
@@ -351,6 +352,7 @@ namespace ZalteRio
 			if (Restored) { Set("paused", PausedRestored); Set("last_error", PausedRestored); LastError = L.T("ds_restored_wait"); SaveState(); return false; }
 			try
 			{
+				Set("paused", "");
 				if (!Init) { if (IsMaster) MasterFirst(); else MemberFirst(); }
 				else
 				{
@@ -360,10 +362,12 @@ namespace ZalteRio
 					Pull(0);
 					// The master pushes again so the stock counts changed by members' sales during
 					// the pull go out in the same pass.
-					if (IsMaster) { Build(); Push(); }
+					if (IsMaster && Paused.Length == 0) { Build(); Push(); }
 				}
+				// A pause the group reported during this pass stands: the pass did not sync.
+				if (Paused.Length > 0) return false;
 				Set("last_sync", DateTime.UtcNow.ToString("o", Inv));
-				Set("paused", ""); Set("last_error", ""); LastError = "";
+				Set("last_error", ""); LastError = "";
 				return true;
 			}
 			catch (CloudException e)
@@ -1178,6 +1182,8 @@ namespace ZalteRio
 				// Product entries already covered by the catalogue (at or below the join snapshot)
 				// are skipped; history still applies.
 				Pull(GetLong("snapshot"));
+				// A paused group leaves the first sync at this stage for the next pass.
+				if (Paused.Length > 0) return;
 				Call("POST", "/v1/sync/d/init", "{}", true);
 				Set("init", "1");
 				Set("first_stage", "done");
