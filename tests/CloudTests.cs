@@ -464,5 +464,45 @@ namespace SolsaTec.Tests
             }
             finally { cloud.Stop(); Host.Reset(); ServerClock.Reset(); }
         }
+        // CLOUD-15: after a restore the member waits; taking the group puts back the group's values
+        // and products; keeping the restore sends it on.
+        [Fact]
+        public void ARestoredDesktopWaitsThenTakesOrKeeps()
+        {
+            var cloud = StartCloud();
+            try
+            {
+                var a = new MemStore();
+                a.Products.Add(new Product { Id = "A1", Name = "Tea", Price = 15m, Barcode = "111" });
+                a.Products.Add(new Product { Id = "A2", Name = "Cake", Price = 40m });
+                var master = Desk(cloud, a);
+                master.Start("Main", "");
+                master.Run();
+                var m = new MemStore();
+                var member = Desk(cloud, m);
+                member.Join(JsonText.Str(master.NewCode(), "code"), "M");
+                Assert.True(member.Run(), member.LastError);
+
+                // An old backup comes back: Tea at 9, no Cake.
+                m.Products.RemoveAll(p => p.Name == "Cake");
+                m.Products[0].Price = 9m;
+                member.MarkRestored("backup of Monday");
+                Assert.False(member.Run());
+                Assert.Equal(SyncClient.PausedRestored, member.Paused);
+                Assert.Equal(2, member.TakeGroupAfterRestore());
+                Assert.Equal(15m, m.Products.Find(p => p.Name == "Tea").Price);
+                Assert.Equal(40m, m.Products.Find(p => p.Name == "Cake").Price);
+                Assert.True(member.Run(), member.LastError);
+
+                m.Products.Find(p => p.Name == "Tea").Price = 11m;
+                member.MarkRestored("");
+                member.KeepRestored();
+                Assert.Equal("", member.Paused);
+                Assert.True(member.Run(), member.LastError);
+                Assert.True(master.Run());
+                Assert.Equal(11m, a.Products[0].Price);
+            }
+            finally { cloud.Stop(); }
+        }
     }
 }
