@@ -255,7 +255,7 @@ namespace ZalteRio
             if (sub != null)
                 subj.Set("status", sub.Status).Set("plan", sub.Plan).Set("reason", sub.Reason)
                     .Set("trial_until", sub.TrialUntil).Set("paid_until", sub.PaidUntil)
-                    .Set("name", sub.ShopName).Set("currency", sub.Currency).Set("tz", sub.Tz)
+                    .Set("name", sub.ShopName).Set("currency", sub.Currency).Set("tz", sub.Tz).Set("country", sub.Country)
                     .Set("readonly", sub.ReadOnly)
                     .Set("features", new List<object>(sub.Features.ToArray()));
 

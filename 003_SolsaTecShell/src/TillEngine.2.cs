@@ -279,7 +279,7 @@ namespace SolsaTec.Shell
 
         public bool ShiftsOn { get { return Feature("feat_shifts"); } }
 
-        public bool Arabic { get { return Setting("language", "ar") == "ar"; } }
+        public bool Arabic { get { return ShellText.IsArabic(ShellText.Normalize(Setting("language", "ar"))); } }
 
         // === life cycle ====================================================
 

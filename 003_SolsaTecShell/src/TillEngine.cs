@@ -253,7 +253,7 @@ namespace SolsaTec.Shell
                     // is sold and old; other carts of the same appointment that are still open
                     // stay.
                     _aptCarts.RemoveAll(c => settled.Contains(c.Apt) && c.State == "sold" && old(c.At));
-                    _aptWalkIns.RemoveAll(w => w.State == "sold" && old(w.At));
+                    _aptWalkIns.RemoveAll(w => w.State == AptWalkIn.Done && old(w.At));
                     List<object> carts = new List<object>();
                     List<object> calls = new List<object>();
                     List<object> walks = new List<object>();
@@ -481,7 +481,7 @@ namespace SolsaTec.Shell
             DateTimeOffset d = default;
             // The shop's own ISO parser is tried first, then the general invariant parse; an
             // unreadable stamp gives an empty time rather than an error.
-            if (!Stamps.TryParseIso(iso, ref d)
+            if (!Stamps.TryParseIso(iso, out d)
                 && !DateTimeOffset.TryParse(iso ?? "", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out d))
             {
                 return "";
