@@ -276,6 +276,25 @@ namespace SolsaTec.Shell
 
         private bool JobsOn => Feature(JobKeys.Switch);
 
+        // === printing ======================================================
+
+        /// A slip as a receipt job for the till's printer, with the sale's print settings when given.
+        public SolsaTec.Hardware.PrintJob InsSlipJob(InsSlip doc, TillPrint print)
+        {
+            var m = doc.ToModel("", "", ShellText.IsArabic(ShellText.Locale), Subscription.Currency);
+            // The slip carries its own number and date rows.
+            m.Meta.RemoveAll(r => r.Key == "number" || r.Key == "time");
+            var job = new SolsaTec.Hardware.PrintJob { Receipt = new SolsaTec.Hardware.ReceiptDoc { Model = m } };
+            if (print != null)
+            {
+                job.Copies = Math.Max(1, print.Copies);
+                job.Receipt.Width = print.Width > 0 ? print.Width : job.Receipt.Width;
+                job.Receipt.CodePage = print.CodePage;
+                job.Receipt.CodePageTable = print.CodePageTable;
+            }
+            return job;
+        }
+
         // === session =======================================================
 
         private void RequireSession()
@@ -293,7 +312,7 @@ namespace SolsaTec.Shell
             var l = Call(() => Api.Login(user, password, card));
             lock (_lock)
             {
-                User = FindUser(l.UserId) ?? new User { Id = l.UserId, Name = l.Name, Role = l.Role == "admin" ? "admin" : "cashier", Perms = l.Perms };
+                User = FindUser(l.UserId) ?? new User { Id = l.UserId, Name = l.Name, Role = l.Role == "owner" || l.Role == "manager" ? "admin" : "cashier", Perms = l.Perms };
             }
             SaveCacheNow();
             Log("till: " + User.Name + " signed in");
