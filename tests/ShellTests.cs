@@ -207,8 +207,10 @@ namespace SolsaTec.Tests
             e.Poll();
             Assert.Equal(12.50m, e.Bundle.Products.First(p => p.Id == "p1").Price);
             _cloud.EditProduct("p1", 1375);
+            var bundles = _cloud.Seen.Count(p => p == "/v1/till/bundle");
             e.Poll();
             Assert.Equal(13.75m, e.Bundle.Products.First(p => p.Id == "p1").Price);
+            Assert.Equal(bundles, _cloud.Seen.Count(p => p == "/v1/till/bundle")); // applied from the feed, not reloaded
             Assert.Equal(_cloud.ChangeId, e.FeedCursor);
             e.Stop();
             _cloud.Up = false;
@@ -352,7 +354,7 @@ namespace SolsaTec.Tests
                 {
                     var p = Product(id, "Tea", price).Set("v", 2);
                     ((List<object>)Bundle["products"])[0] = p;
-                    _changes.Add(JsonText.Obj().Set("id", ++ChangeId).Set("kind", "product").Set("data", p));
+                    _changes.Add(JsonText.Obj().Set("change_id", ++ChangeId).Set("kind", "product").Set("id", id).Set("item", p));
                 }
             }
 
@@ -377,7 +379,7 @@ namespace SolsaTec.Tests
                     if (path == "/v1/till/bundle") { Bundle["change_id"] = ChangeId; return Ok(Bundle); }
                     if (path == "/v1/changes/peek") return Ok(JsonText.Obj().Set("change_id", ChangeId));
                     if (path == "/v1/changes")
-                        return Ok(JsonText.Obj().Set("change_id", ChangeId).Set("changes", _changes.Where(c => JsonText.Long(c, "id") > After(r.Path)).ToList()));
+                        return Ok(JsonText.Obj().Set("change_id", ChangeId).Set("changes", _changes.Where(c => JsonText.Long(c, "change_id") > After(r.Path)).ToList()));
                     if (path == "/v1/sales")
                     {
                         Sales.Add(Encoding.UTF8.GetString(r.Body));

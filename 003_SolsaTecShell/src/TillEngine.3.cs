@@ -168,23 +168,33 @@ namespace SolsaTec.Shell
             }
         }
 
-        /// A product change carrying its row: {"kind":"product","data":{…}}.
+        /// A change carries its kind and the record as it now stands: {"kind":"product","item":{…}}. Products
+        /// and customers are put in place; sales, shifts and appointments are not kept in the bundle;
+        /// anything else asks for the whole bundle.
         private bool ApplyChange(Dictionary<string, object> c)
         {
-            var data = JsonText.Get(c, "data");
-            var p = JsonText.Str(c, "kind") == "product" ? CloudMap.ProductFromJson(data) : null;
-            if (p == null || p.Id.Length == 0)
+            var kind = JsonText.Str(c, "kind");
+            var item = JsonText.Get(c, "item");
+            if (kind == "product" && JsonText.Str(item, "id").Length > 0)
             {
-                return false;
+                var p = CloudMap.ProductFromJson(item);
+                Bundle.Products.RemoveAll(x => x.Id == p.Id);
+                Bundle.Versions.Remove(p.Id);
+                if (!JsonText.Bool(item, "deleted"))
+                {
+                    Bundle.Products.Add(p);
+                    Bundle.Versions[p.Id] = CloudMap.ProductVersion(item);
+                }
+                return true;
             }
-            Bundle.Products.RemoveAll(x => x.Id == p.Id);
-            Bundle.Versions.Remove(p.Id);
-            if (!JsonText.Bool(data, "deleted"))
+            if (kind == "customer" && JsonText.Str(item, "id").Length > 0)
             {
-                Bundle.Products.Add(p);
-                Bundle.Versions[p.Id] = CloudMap.ProductVersion(data);
+                var cu = CloudMap.CustomerFromJson(item);
+                Bundle.Customers.RemoveAll(x => x.Id == cu.Id);
+                Bundle.Customers.Add(cu);
+                return true;
             }
-            return true;
+            return kind == "sale" || kind == "shift" || kind == "appointment";
         }
 
         // === offline cache =================================================
