@@ -22,7 +22,7 @@ try
 }
 catch (Exception ex) when (ex is CloudException || ex is InvalidOperationException)
 {
-    Console.Error.WriteLine("till: " + ex.Message);
+    Console.Error.WriteLine("till: " + ex.Message + (ex is CloudException c ? " (" + c.Code + ")" : ""));
     return 1;
 }
 Console.WriteLine("till: " + (!engine.Paired ? "not paired" : (engine.Online ? "online" : "offline")
