@@ -152,7 +152,7 @@ namespace SolsaTec.Tests
                 before.Start = a.Start;
                 Assert.DoesNotContain(BookingMessages.Plan(a, before, s, Dubai), m => m.Kind != "reminder");
                 a.Start = At(13, 14);                                  // too close for either reminder
-                Assert.Empty(BookingMessages.Plan(a, before, s, Dubai).Where(m => m.Kind == "reminder"));
+                Assert.DoesNotContain(BookingMessages.Plan(a, before, s, Dubai), m => m.Kind == "reminder");
 
                 s.Templates["en:reminder"] = "Hi {customer}, {services} at {time}";
                 var values = new Dictionary<string, string> { { "customer", "Mona" }, { "services", "Cut" }, { "time", "10:00" } };
