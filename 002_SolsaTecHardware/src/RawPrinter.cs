@@ -94,7 +94,7 @@ public sealed class RawPrinter
     private static void SendSpool(string queue, byte[] data)
     {
         if (!Platform.IsWindows) throw new PlatformNotSupportedException("spool: targets need Windows");
-        if (!OpenPrinter(queue, out IntPtr h, IntPtr.Zero)) throw new IOException("cannot open printer " + queue + " (" + Marshal.GetLastWin32Error() + ")");
+        if (!OpenPrinter(queue, out IntPtr h, IntPtr.Zero)) throw new IOException("OpenPrinter failed (" + Marshal.GetLastWin32Error() + ")");
         try
         {
             if (StartDocPrinter(h, 1, new DOC_INFO_1 { pDocName = "SolsaTec", pDataType = "RAW" }) == 0) throw new IOException("StartDocPrinter failed (" + Marshal.GetLastWin32Error() + ")");
