@@ -161,6 +161,34 @@ public sealed class HardwareTests : IDisposable
     }
 
     [Fact]
+    public void Drawer_commands_port_order_and_no_printer()
+    {
+        var c = new DeviceConfig();
+        var hw = new HardwareService(c);
+        c.Drawer.Cmd = "custom";
+        c.Drawer.CustomHex = "0x1B,0x70 00 zz 19 FA";      // tokens that are not hex bytes drop out
+        hw.KickDrawer();
+        c.Drawer.Cmd = "bel";
+        hw.KickDrawer();
+        c.Drawer = new DrawerConfig { Cmd = "dle_dc4", Pin = "pin5", OnMs = 50 };
+        hw.KickDrawer();
+        Assert.Equal(new[] { new byte[] { 0x1B, 0x70, 0, 0x19, 0xFA }, new byte[] { 7 }, new byte[] { 0x10, 0x14, 1, 1, 1 } }, Jobs("receipt"));
+
+        var ports = WindowsDevices.Sorted(new[] { "COM10", "COM2", "/dev/ttyUSB", "COM1" }.ToDictionary(p => p, p => p));
+        Assert.Equal(new[] { "/dev/ttyUSB", "COM1", "COM2", "COM10" }, ports.Select(p => p.Name));
+
+        var bare = new HardwareService(new DeviceConfig(), new RawPrinter(), new NoDevices());
+        Assert.Throws<InvalidOperationException>(() => bare.TestPrint(null));
+        Assert.Throws<InvalidOperationException>(() => bare.KickDrawer());
+    }
+
+    sealed class NoDevices : IDeviceEnumerator
+    {
+        public List<PrinterInfo> Printers() => new();
+        public List<PortInfo> SerialPorts() => new();
+    }
+
+    [Fact]
     public void Scale_reads_weight_over_serial()
     {
         var c = new DeviceConfig();
