@@ -56,7 +56,7 @@ public static class ImpEngine
             // Nothing scored — probably a sheet of numbers with no heading at all. Say what was asked.
             Best = new ImpSession { Kind = string.IsNullOrEmpty(kind) ? "products" : kind };
         }
-        AutoMap(book, Best, ctx, null);
+        AutoMap(book, Best, ctx, ctx.Branches);
         return Best;
     }
 
@@ -75,7 +75,7 @@ public static class ImpEngine
             S.HeaderRow = h; S.HeaderRows = rows;
         }
         else { S.HeaderRow = Math.Min(headerRow, Math.Max(0, Sheet.Rows.Count - 1)); S.HeaderRows = 1; }
-        AutoMap(book, S, ctx ?? new ImpContext(), null);
+        AutoMap(book, S, ctx ?? new ImpContext(), ctx == null ? null : ctx.Branches);
         return S;
     }
 

@@ -232,10 +232,10 @@ namespace ZalteRio
             }
             else if (comma >= 0)
             {
-                // Under Auto a clean thousands grouping like "1,234" is grouping; a lone
-                // comma, or any comma under a comma mark, is the decimal point; several
-                // commas under a point mark are grouping.
-                if (style == ImpDecimal.Auto && System.Text.RegularExpressions.Regex.IsMatch(t, "^\\d{1,3}(,\\d{3})+$"))
+                // Unless the mark is a comma, a clean thousands grouping like "1,234" is
+                // grouping; a lone comma, or any comma under a comma mark, is the decimal
+                // point; several commas under a point mark are grouping.
+                if (style != ImpDecimal.Comma && System.Text.RegularExpressions.Regex.IsMatch(t, "^\\d{1,3}(,\\d{3})+$"))
                     t = t.Replace(",", "");
                 else if (style == ImpDecimal.Comma || t.IndexOf(',') == comma)
                     t = t.Replace(',', '.');

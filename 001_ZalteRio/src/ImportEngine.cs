@@ -112,9 +112,9 @@ namespace ZalteRio
                 var r = new ImpProductRef { Id = p.Id, Name = p.Name ?? "", Barcode = p.Barcode ?? "", PackBarcode = p.PackBarcode ?? "", Category = p.Category ?? "",
                     Unit = p.Unit ?? "", AltName = p.AltName ?? "", Description = p.Description ?? "", Parent = p.Parent ?? "", Variant = p.Variant ?? "",
                     Price = p.Price, Cost = p.Cost, Price2 = p.Price2, Par = p.Par, ByWeight = p.ByWeight, Active = p.Active };
-                // Only the single-stock quantity is filled, under the empty key; no per-branch
-                // entries are created here.
-                r.Stock[""] = p.Stock;
+                // Only the single-stock quantity is filled, under the main branch's key, where a
+                // plain stock column lands (ImpOptions.Branch); no per-branch entries are created here.
+                r.Stock["main"] = p.Stock;
                 e.Products.Add(r);
                 // Categories are kept in first-seen order. Contains is case-sensitive, so "Drinks"
                 // and "drinks" are both added.
@@ -149,6 +149,7 @@ namespace ZalteRio
         public int MaxProducts = -1;                        // -1: not checked
         public string Locale = "en";
         public string DuplicateOf = "";
+        public Dictionary<string, string> Branches = null;  // branch key → name, for per-branch stock columns; null: one store
     }
 
     public sealed class ImpResult

@@ -753,7 +753,7 @@ namespace ZalteRio
             // The decoder is strict, so invalid UTF-8 throws. That exception is what selects code
             // page 1256.
             try { return new UTF8Encoding(false, true).GetString(b); }
-            catch { return Encoding.GetEncoding(1256).GetString(b); }
+            catch { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); return Encoding.GetEncoding(1256).GetString(b); }
         }
 
         public static List<string[]> ParseCsv(string text)
