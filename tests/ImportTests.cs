@@ -185,5 +185,177 @@ namespace SolsaTec.Tests
             // Undone once is undone.
             Assert.False(ImpApply.Undo(batch, store, "amr", "en"));
         }
+
+        // ------------------------------------------------------------ 4. templates
+
+        [Fact]
+        public void Templates_come_as_a_two_sheet_workbook_and_as_a_utf8_csv()
+        {
+            byte[] x = ImpTemplates.Build("products", "en", "xlsx", null);
+            ImpBook b = ImpReader.Read(x, ImpTemplates.FileName("products", "xlsx"), null);
+            Assert.Equal(2, b.Sheets.Count);
+            Assert.Equal(ImpTemplates.Columns("products").Length, b.Sheets[0].Rows[0].Length);
+            Assert.Equal(new[] { "Mineral water 600 ml", "6223000000014", "6", "48" },
+                new[] { b.Sheets[0].Rows[1][0], b.Sheets[0].Rows[1][2], b.Sheets[0].Rows[1][4], b.Sheets[0].Rows[1][7] });
+            Assert.Equal(5, b.Sheets[1].Rows.Count);
+            Assert.Equal("template-customers.csv", ImpTemplates.FileName("customers", "csv"));
+
+            byte[] c = ImpTemplates.Build("customers", "ar", "csv", null);
+            ImpBook cb = ImpReader.Read(c, "t.csv", null);
+            Assert.Equal("utf-8-bom", cb.Encoding);
+            Assert.Equal(3, cb.Sheets[0].Rows.Count);
+            Assert.Equal("أحمد علي", cb.Sheets[0].Rows[1][0]);
+            Assert.Equal("250", cb.Sheets[0].Rows[1][3]);
+        }
+
+        // ------------------------------------------------------------ 5. dropped product files
+
+        [Fact]
+        public void A_dropped_csv_or_xlsx_is_inspected_planned_and_applied_to_the_shop()
+        {
+            byte[] csv = Utf8("Name,Barcode,Price,Stock\nTea,6221234567891,\"1,250\",10\nMilk,,7,3\n");
+            ImportFile f = ImportFiles.Inspect(csv, "p.csv");
+            Assert.Equal(ImportFileKind.Table, f.Kind);
+            Assert.True(f.CanImport);
+            Assert.False(f.AskFirst);
+            Assert.Equal(2, f.Count);
+            Assert.Equal("1250", f.Table[1][2]);
+
+            var x = new XlsxSheet("P");
+            x.Add(true, "Name", "Price");
+            x.Add(false, "Tea", 5m);
+            string problem;
+            Assert.Equal(2, ImportFiles.ReadRows(Xlsx.Write(new[] { x }, false), out problem).Count);
+            Assert.Null(ImportFiles.ReadRows(new byte[0], out problem));
+            Assert.Equal("import_empty", problem);
+            Assert.Equal("xlsx", ImportFiles.Inspect(Xlsx.Write(new[] { x }, false), "p.xlsx").Wrapper);
+            // An old Arabic program's file, neither UTF-8 nor marked: read as Windows-1256.
+            ImportFile ar = ImportFiles.Inspect(ImpText.EncodeCp1256("الاسم,السعر\nشاي,5\n"), "ar.csv");
+            Assert.Equal(new[] { "شاي", "5" }, ar.Table[1]);
+            Assert.Equal(ImportFileKind.Empty, ImportFiles.Inspect(new byte[0], "e.csv").Kind);
+
+            Host.Reset();
+            try
+            {
+                Host.Data.Products.Add(new Product { Id = "p1", Name = "Tea", Barcode = "6221234567891", Price = 10m, Stock = 2 });
+                ProductIO.Plan plan = ProductIO.Read(csv, "p.csv");
+                Assert.Empty(plan.Errors);
+                Assert.Equal(new[] { 1, 1 }, new[] { plan.ToAdd, plan.ToUpdate });
+                Assert.Equal("csv:p.csv", plan.Source);
+                ProductIO.Apply(plan);
+                Product tea = Host.Data.Products.Single(p => p.Id == "p1");
+                Assert.Equal(new[] { 1250m, 10m }, new[] { tea.Price, tea.Stock });
+                Assert.Equal(7m, Host.Data.Products.Single(p => p.Name == "Milk").Price);
+                Assert.Contains("import_no_name_col", ProductIO.Build(new List<string[]> { new[] { "Price" }, new[] { "1" } }, null).Errors);
+            }
+            finally { Host.Reset(); }
+        }
+
+        // ------------------------------------------------------------ 6. clock export files
+
+        [Fact]
+        public void Clock_exports_read_from_a_titled_csv_and_from_a_zk_attlog()
+        {
+            byte[] csv = Utf8("Company X attendance\nEmployee ID,First Name,Punch Time,Punch State,Verify Type,Terminal SN\n"
+                + "7,Ali,2026-10-05 08:58:00,Check In,Fingerprint,ABC123\n7,Ali,2026-10-05 17:03:10,Check Out,Fingerprint,ABC123\n"
+                + ",Nobody,2026-10-05 09:00,Check In,Face,ABC123\n8,Mona,yesterday,Check In,Face,ABC123\n"
+                + "7,Ali,2026-10-05 08:58:00,Check In,Fingerprint,ABC123\n");
+            ImpBook b = AttFiles.Read(csv, "t.csv");
+            Assert.Equal("zk_biotime", AttFileProfiles.Detect(b.Sheets[0].Rows[1]).Id);
+            AttFileSession s = AttFiles.Start(b);
+            Assert.Equal(1, s.HeaderRow);
+            Assert.Equal(new[] { "code", "name", "when", "status", "verify", "device" }, s.Roles.ToArray());
+            AttFileResult r = AttFiles.Parse(b, s, new AttDevice { Id = "d1" }, TimeZoneInfo.Utc, "2026-10-06T00:00:00Z");
+            Assert.Equal(new[] { "2026-10-05 08:58:00", "2026-10-05 17:03:10" }, r.Punches.Select(p => p.DeviceTime).ToArray());
+            Assert.Equal(new[] { RawPunch.CheckIn, RawPunch.CheckOut }, r.Punches.Select(p => p.Status).ToArray());
+            Assert.Equal("ABC123", r.Punches[0].Serial);
+            Assert.Equal(new[] { "att_fe_code", "att_fe_time" }, r.Issues.Select(i => i.Reason).ToArray());
+            Assert.Equal(1, r.Duplicates);
+
+            byte[] log = Encoding.ASCII.GetBytes("        1\t2026-10-05 08:01:02\t0\t1\t0\t0\n        2\t2026-10-05 08:03:00\t0\t15\t0\t0\n        1\t2026-10-05 17:00:59\t1\t1\t0\t0\n");
+            ImpBook lb = AttFiles.Read(log, "1_attlog.dat");
+            Assert.Equal('\t', lb.Separator);
+            AttFileSession ls = AttFiles.Start(lb);
+            Assert.Equal("zk_attlog", ls.ProfileId);
+            Assert.Equal(-1, ls.HeaderRow);
+            AttFileResult lr = AttFiles.Parse(lb, ls, null, TimeZoneInfo.Utc, "");
+            Assert.Equal(new[] { "1", "2", "1" }, lr.Punches.Select(p => p.Code).ToArray());
+            Assert.Equal(2, lr.Codes["1"]);
+        }
+
+        // ------------------------------------------------------------ 7. supplier price lists
+
+        [Fact]
+        public void A_supplier_price_list_reads_from_csv_or_xlsx_and_marks_bad_rows()
+        {
+            PriceListResult r = SupplierPriceList.Read(Utf8("Nile Foods price list\nBarcode,Description,Price,Pack\n"
+                + "6221234567891,Tea 100g,12.50,12\n6221234567891,Tea again,13,12\n1234,Bad code,5,1\n,No price,abc,1\n"));
+            Assert.True(r.Ok);
+            Assert.Equal("Barcode", r.Columns["gtin"]);
+            Assert.Equal(new[] { 1250L, 12000L }, new[] { r.Rows[0].Price, r.Rows[0].PackQty });
+            Assert.Equal(new[] { "", "smi_err_dup", "smi_err_gtin", "smi_err_price" }, r.Rows.Select(x => x.Error).ToArray());
+
+            var x = new XlsxSheet("L");
+            x.Add(true, "EAN", "Item", "Cost");
+            x.Add(false, "6221234567891", "Tea", 12.5m);
+            PriceListResult rx = SupplierPriceList.Read(Xlsx.Write(new[] { x }, false));
+            Assert.Equal(1250L, rx.Rows.Single().Price);
+            Assert.Equal("smi_no_header", SupplierPriceList.Read(Utf8("a,b\n1,2\n")).Problem);
+        }
+
+        // ------------------------------------------------------------ 8. spreadsheet exports
+
+        [Fact]
+        public void Exports_write_workbooks_that_read_back_with_numbers_bold_rows_and_direction()
+        {
+            var sec = new TaxSection { Key = "sales", Title = "Sales by rate: 14% / 0%", Columns = new[] { "Rate", "Net", "VAT" } };
+            sec.Rows.Add(new object[] { "14%", 100m, 14m });
+            sec.TotalRow = new object[] { "Total", 100m, 14m };
+            var pairs = new TaxSection { Key = "k", Title = "Sales by rate: 14% / 0%", Pairs = true };
+            pairs.Rows.Add(new object[] { "Receipts", 12L });
+            byte[] tax = TaxExport.Excel(new List<TaxSection> { sec, pairs }, "ضريبة يونيو", true);
+            ImpBook t = ImpReader.Read(tax, "tax.xlsx", null);
+            // Names Excel would refuse (":" "/", twice the same) are made legal and kept apart.
+            Assert.Equal(2, t.Sheets.Select(x => x.Name).Distinct().Count());
+            Assert.All(t.Sheets, x => Assert.True(x.Name.Length <= 31 && x.Name.IndexOfAny(":/".ToCharArray()) < 0));
+            Assert.Equal(new[] { "Total", "100", "14" }, t.Sheets[0].Rows[4]);
+            string sheet1 = Part(tax, "xl/worksheets/sheet1.xml");
+            Assert.Contains("rightToLeft=\"1\"", sheet1);
+            Assert.Contains("<c r=\"B5\" s=\"1\"><v>100</v></c>", sheet1);      // a bold row, the number a number
+            Assert.Contains("<col min=\"1\" max=\"1\" width=\"60\"", Part(tax, "xl/worksheets/sheet2.xml"));
+
+            byte[] books = ZalteRio.Books.BooksExport.Excel("Trial balance", new List<object[]> { new object[] { "Account", "Debit" }, new object[] { "Sales <&>", 1200.75m } }, false);
+            Assert.Equal(new[] { "Sales <&>", "1200.75" }, ImpReader.Read(books, "b.xlsx", null).Sheets[0].Rows[1]);
+            Assert.DoesNotContain("rightToLeft", Part(books, "xl/worksheets/sheet1.xml"));
+
+            byte[] shown = DisplayReportExport.Write(new List<object[]> { new object[] { "Hour", "Sales" }, new object[] { "=SUM(A1)", -3 } },
+                "xlsx", true, new DateTime(2026, 6, 1), new DateTime(2026, 6, 2));
+            Assert.Equal(new[] { "=SUM(A1)", "-3" }, ImpReader.Read(shown, "d.xlsx", null).Sheets[0].Rows[1]);
+            Assert.DoesNotContain("<f>", Part(shown, "xl/worksheets/sheet1.xml"));   // text, never a formula
+
+            byte[] conv = CsvFormatExport.Convert(Utf8("\uFEFFa,b\r\n\"x,1\",2\r\n"), "e.csv", "xlsx", false);
+            Assert.Equal(new[] { "x,1", "2" }, ImpReader.Read(conv, "c.xlsx", null).Sheets[0].Rows[1]);
+
+            var j = new AccJournal { From = new DateTime(2026, 6, 1), To = new DateTime(2026, 6, 30), Receipts = 3 };
+            var v = new AccVoucher { Day = new DateTime(2026, 6, 2), Number = "S-1" };
+            v.Lines.Add(new AccLine { Bucket = AccBucket.Cash, Debit = 11400 });
+            v.Lines.Add(new AccLine { Bucket = AccBucket.Sales, Credit = 11400 });
+            j.Vouchers.Add(v);
+            foreach (string format in AccExport.Formats)
+            {
+                AccFile f = AccExport.File(format, j, new AccMap(), new AccShop { Name = "Shop", Currency = "EGP" }, "en");
+                Assert.NotEmpty(f.Bytes);
+                if (format != AccExport.Xlsx) continue;
+                ImpBook a = ImpReader.Read(f.Bytes, f.Name, null);
+                Assert.Equal(3, a.Sheets.Count);
+                Assert.Contains(a.Sheets[0].Rows, row => row.Length > 8 && row[5] == "Cash" && row[8] == "114");
+            }
+        }
+
+        static string Part(byte[] xlsx, string name)
+        {
+            using (var z = new ZipArchive(new MemoryStream(xlsx)))
+            using (var r = new StreamReader(z.GetEntry(name).Open())) return r.ReadToEnd();
+        }
     }
 }
