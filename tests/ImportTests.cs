@@ -357,5 +357,195 @@ namespace SolsaTec.Tests
             using (var z = new ZipArchive(new MemoryStream(xlsx)))
             using (var r = new StreamReader(z.GetEntry(name).Open())) return r.ReadToEnd();
         }
+
+        // ------------------------------------------------------------ IMP-05 cells
+
+        [Fact]
+        public void ImpText_reads_encodings_arabic_digits_number_shapes_and_dates()
+        {
+            string enc;
+            Assert.Equal("name\tprice\nTea\t5\n", ImpText.Decode(Encoding.Unicode.GetBytes("name\tprice\nTea\t5\n"), out enc));
+            Assert.Equal("utf-16le", enc);
+            Assert.Equal("شاي\t٥\n", ImpText.Decode(Encoding.BigEndianUnicode.GetBytes("شاي\t٥\n"), out enc));
+            Assert.Equal("Café;Crème", ImpText.Decode(ImpText.EncodeCp1252("Café;Crème"), out enc));
+            Assert.Equal("windows-1252", enc);
+            decimal d;
+            Assert.True(ImpText.TryNumber("١٢٫٥٠ ج.م", ImpDecimal.Auto, out d) && d == 12.5m);
+            Assert.True(ImpText.TryNumber("(1,234.50)", ImpDecimal.Auto, out d) && d == -1234.5m);
+            Assert.True(ImpText.TryNumber("EGP 1.234,56", ImpDecimal.Auto, out d) && d == 1234.56m);
+            // A lone grouping comma is grouping unless the file's mark is a comma.
+            Assert.True(ImpText.TryNumber("1,250", ImpDecimal.Point, out d) && d == 1250m);
+            Assert.True(ImpText.TryNumber("1,250", ImpDecimal.Comma, out d) && d == 1.25m);
+            Assert.Equal(ImpDecimal.Comma, ImpText.DetectDecimal(new[] { "1,5", "2,25", "1,250" }));
+            Assert.Equal(ImpDateOrder.DayFirst, ImpText.DetectDateOrder(new[] { "05/06/2026", "17/01/2026" }, ImpDateOrder.Auto));
+            Assert.Equal(ImpDateOrder.Auto, ImpText.DetectDateOrder(new[] { "05/06/2026" }, ImpDateOrder.Auto));
+            Assert.Equal(new DateTime(2026, 6, 5), ImpText.ParseDate("05/06/2026", ImpDateOrder.Auto));
+            Assert.Equal(new DateTime(2026, 1, 17), ImpText.ParseDate("01/17/2026", ImpDateOrder.MonthFirst));
+            Assert.Equal(new DateTime(2026, 1, 17), ImpText.ParseDate("٢٠٢٦-٠١-١٧", ImpDateOrder.Auto));
+            Assert.Equal(new DateTime(2025, 12, 9), ImpText.ParseDate("46000", ImpDateOrder.Auto));
+            Assert.Equal(DateTime.MinValue, ImpText.ParseDate("31/02/2026", ImpDateOrder.Auto));
+            string f = "=1+2", n = "-5";
+            Assert.True(ImpText.Defuse(ref f));
+            Assert.Equal("1+2", f);
+            Assert.False(ImpText.Defuse(ref n));
+        }
+
+        // ------------------------------------------------------------ IMP-11 / IMP-12 backups and the cloud move
+
+        [Fact]
+        public void A_cloud_move_file_checks_unpacks_with_its_own_info_and_inspects_as_a_backup()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "impmove" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string data = Path.Combine(root, "data"), sales = Path.Combine(root, "sales"), imgs = Path.Combine(root, "images");
+                Directory.CreateDirectory(data); Directory.CreateDirectory(Path.Combine(sales, "2026-06")); Directory.CreateDirectory(imgs);
+                File.WriteAllText(Path.Combine(data, "products.txt"), Tsv.ProductsText(new List<Product> {
+                    new Product { Id = "p1", Name = "Tea", Price = 5, Image = "tea.jpg" }, new Product { Id = "p2", Name = "Milk", Price = 7, Image = "none.jpg" } }));
+                File.WriteAllText(Path.Combine(data, "settings.txt"), "smtp_pass=secret\n");
+                File.WriteAllText(Path.Combine(sales, "2026-06", "2026-06-10.tsv"), "1\t2026-06-10 10:00:00\n");
+                File.WriteAllText(Path.Combine(sales, "2026-06", "2025-01-01.tsv"), "too old\n");
+                File.WriteAllBytes(Path.Combine(imgs, "tea.jpg"), new byte[] { 1, 2, 3, 4 });
+                var ms = new MemoryStream();
+                MoveResult m = CloudMove.Write(ms, new MoveHeader { Time = new DateTime(2026, 6, 11, 9, 0, 0), Code = "C1", Shop = "Corner\tShop", Version = "desk 5" },
+                    data, sales, null, imgs, "smtp_pass=***\n", "BRAND\tX\r\nTIME\t2026-06-11\r\n", new DateTime(2026, 6, 11), (b, side, q) => b, null);
+                Assert.Equal(new[] { 2, 1, 1 }, new[] { m.Products, m.Pictures, m.PicturesMissing });
+                byte[] raw = ms.ToArray();
+                Assert.Equal(m.Bytes, raw.Length);
+                Assert.EndsWith(".pmbak", CloudMove.FileName(" My/Shop. ", new DateTime(2026, 6, 11)));
+
+                BackupFileInfo info = BackupFile.Check(new MemoryStream(raw));
+                Assert.Equal(new object[] { "Corner Shop", 5, 1, 1, true }, new object[] { info.Shop, info.Files, info.SalesDays, info.Pictures, info.HasProducts });
+                string un = Path.Combine(root, "un");
+                BackupFile.Unpack(raw, un);
+                // The listing the move carried is the one the unpacked folder keeps.
+                Assert.Equal("BRAND\tX\r\nTIME\t2026-06-11\r\n", File.ReadAllText(Path.Combine(un, BackupFile.InfoName)));
+                Assert.Equal("smtp_pass=***\n", File.ReadAllText(Path.Combine(un, "settings.txt")));
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(un, "images", "tea.jpg")));
+
+                ImportFile f = ImportFiles.Inspect(raw, "x.pmbak");
+                Assert.Equal(new object[] { ImportFileKind.Backup, 2, 1, true }, new object[] { f.Kind, f.Count, f.Pictures.Count, f.AskFirst });
+
+                Assert.Equal("rf_bad_name", Assert.Throws<BackupFileException>(() =>
+                    BackupFile.Unpack(Utf8("SolsaTec backup 1\n--- FILE ../evil 3\nabc\n"), Path.Combine(root, "bad"))).Key);
+                Assert.Equal("rf_no_data", Assert.Throws<BackupFileException>(() =>
+                    BackupFile.Unpack(Utf8("SolsaTec backup 1\n--- FILE images/a.png 3\nabc\n"), Path.Combine(root, "bad2"))).Key);
+                Assert.False(Directory.Exists(Path.Combine(root, "bad2")));
+            }
+            finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
+        }
+
+        // ------------------------------------------------------------ IMP-13 settings pack
+
+        [Fact]
+        public void A_settings_pack_round_trips_and_its_plan_keeps_secrets_hardware_and_licence_out()
+        {
+            var pk = new SettingsMove.Package { Id = "x1", Target = "PM-ABCD-EFGH-JKMN", SourceShop = "Shop A",
+                Groups = { SettingsMove.Shop, SettingsMove.Receipt, SettingsMove.Products, SettingsMove.Features } };
+            foreach (var kv in new[] { "shop_name=Corner", "printer=EPSON", "license_key=AAA", "vat_percent=14", "kitchen_enabled=1", "receipt_footer=***" })
+                pk.Settings.Add(new KeyValuePair<string, string>(kv.Split('=')[0], kv.Split('=')[1]));
+            pk.ProductsText = Tsv.ProductsText(new List<Product> { new Product { Id = "a", Name = "Tea", Price = 5, Barcode = "6221234567891" }, new Product { Id = "b", Name = "New", Price = 3 } });
+            SettingsMove.Package back = SettingsMove.Parse(SettingsMove.Build(pk));
+            Assert.Equal(6, back.Settings.Count);
+            SettingsMove.Plan plan = SettingsMove.MakePlan(back, LicenseTier.Base);
+            Assert.Equal(new[] { "shop_name" }, plan.Set.Select(k => k.Key).ToArray());
+            Assert.Equal(new[] { "hardware", "never", "group", "tier", "masked" },
+                new[] { "printer", "license_key", "vat_percent", "kitchen_enabled", "receipt_footer" }.Select(plan.SkipReason).ToArray());
+            List<string> added, updated;
+            List<Product> merged = SettingsMove.MergeProducts(new List<Product> { new Product { Id = "z", Name = "Tea", Price = 4, Barcode = "6221234567891" } },
+                plan.Products, out added, out updated);
+            Assert.Equal(new[] { "z:5", "b:3" }, merged.Select(p => p.Id + ":" + p.Price.ToString("0")).ToArray());
+            Assert.Throws<FormatException>(() => SettingsMove.Parse(Utf8("{\"format\":\"x\"}")));
+            Assert.Equal("smtp_pass=s3\r\nshop_name=A\r\n", RestoreRules.SettingsText(new[] { "\uFEFFsmtp_pass=***", "shop_name=A" },
+                new Dictionary<string, string> { { "smtp_pass", "s3" } }));
+        }
+
+        // ------------------------------------------------------------ IMP-14..16 catalogue
+
+        [Fact]
+        public void A_catalogue_pack_opens_with_its_key_only()
+        {
+            byte[] key = CatalogPack.NewKey();
+            var ms = new MemoryStream();
+            CatalogPack.Write(ms, new List<CatalogPack.Entry> {
+                new CatalogPack.Entry { Barcode = "6221234567891", Name = "Tea", Category = "Beverages", Jpeg = new byte[] { 0xFF, 0xD8, 1, 2 } },
+                new CatalogPack.Entry { Barcode = "6221234567884", Name = "Sugar" } }, "v7", new DateTime(2026, 6, 1, 0, 0, 0, DateTimeKind.Utc), key, 256);
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, ms.ToArray());
+                Assert.Equal("v7", CatalogPack.PeekVersion(path));
+                CatalogPack pack = CatalogPack.Open(path, key);
+                Assert.Equal(new[] { 2, 1 }, new[] { pack.Items.Count, pack.PictureCount });
+                Assert.Equal(new byte[] { 0xFF, 0xD8, 1, 2 }, pack.Picture(pack.ByBarcode["6221234567891"]));
+                Assert.Equal("key", Assert.Throws<CatalogPack.Refused>(() => CatalogPack.Open(path, CatalogPack.NewKey())).Reason);
+                string wrapped = CatalogKeys.Wrap(key, "MACHINE1", "v7");
+                Assert.Equal(key, CatalogKeys.Unwrap(wrapped, "MACHINE1", "v7"));
+                // Another machine unwraps another key, which the pack refuses.
+                Assert.Throws<CatalogPack.Refused>(() => CatalogPack.Open(path, CatalogKeys.Unwrap(wrapped, "MACHINE2", "v7")));
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void Catalogue_answers_name_their_state_and_a_refused_upload_is_retried_once()
+        {
+            Assert.True(CatalogReach.FromHttp(200, "", 0).Ok);
+            Assert.Equal(CatalogState.NoUpload, CatalogReach.FromHttp(403, "{\"reason\":\"share\"}", 0).State);
+            Assert.Equal(CatalogState.Busy, CatalogReach.FromHttp(429, "{\"error\":\"rate limited\"}", 30).State);
+            Assert.Equal(CatalogState.NotReady, CatalogReach.FromHttp(503, "{\"error\":\"pack\"}", 0).State);
+            Assert.Equal("HTTP 500", CatalogReach.FromHttp(500, "", 0).Code);
+            Assert.False(CatalogReach.FromHttp(403, "{\"reason\":\"trial_ended\"}", 0).CanRetry);
+            int calls = 0;
+            CatalogAnswer a = CatalogReach.GetWithRetry(() => ++calls == 1 ? CatalogReach.FromHttp(403, "{\"reason\":\"share\"}", 0) : CatalogReach.FromHttp(200, "", 0),
+                true, (out string err) => { err = ""; return true; }, null, null);
+            Assert.True(a.Ok);
+            Assert.Equal(2, calls);
+        }
+
+        [Fact]
+        public void Catalogue_suggestions_offer_what_the_catalogue_knows_better()
+        {
+            var idx = new CatalogUpdates.Index(new[] {
+                new CatalogItem { Barcode = "6221234567891", Name = "Tea Lipton 100g", Category = "Beverages", Picture = 0 },
+                new CatalogItem { Barcode = "6221234567884", Name = "Sugar 1kg" } });
+            var mine = new List<CatalogUpdates.Mine> { new CatalogUpdates.Mine { Id = "p1", Name = "tea", Barcode = "6221234567891" }, new CatalogUpdates.Mine { Id = "p2", Name = "Sugar 1kg" } };
+            List<CatalogUpdates.Suggestion> s = CatalogUpdates.Compute(mine, idx, new CatalogUpdates.Options { Language = "en" });
+            Assert.Equal(new[] { "name", "picture", "category" }, s[0].Changes.Select(c => c.Field).ToArray());
+            Assert.False(s[0].Get("category").On);
+            Assert.Equal("6221234567884", s[1].Get("barcode").New);
+            CatalogUpdates.Result r = CatalogUpdates.Resolve(mine[0], s[0], CatalogUpdates.SelectAll(s[0]));
+            Assert.Equal("Tea Lipton 100g", r.Name);
+            // A dismissed offer is not made again.
+            var again = CatalogUpdates.Compute(mine, idx, new CatalogUpdates.Options { Language = "en", Dismissed = CatalogUpdates.DismissKeys(mine[0], s[0], new[] { "name" }) });
+            Assert.Null(again[0].Get("name"));
+        }
+
+        // ------------------------------------------------------------ IMP-17 / IMP-18 report tables and data files
+
+        [Fact]
+        public void Report_tables_parse_and_convert_and_the_shops_data_files_round_trip()
+        {
+            Assert.Equal(new[] { new[] { "a", "b\"c", "d\ne" }, new[] { "x", "", "" } }, ExportCsvRows.Parse("\uFEFFa,\"b\"\"c\",\"d\ne\"\r\nx,,\r\n"));
+            Assert.Equal("'=HYPERLINK()", CsvSafe.Cell("=HYPERLINK()"));
+            Assert.Equal("-12.5", CsvSafe.Cell("-12.5"));
+            Assert.Equal("=x", CsvSafe.Restore("'=x"));
+            Assert.Contains("\"rows\":[[\"a\",\"1\"]]", Encoding.UTF8.GetString(CsvFormatExport.Convert(Utf8("a,1\r\n"), "e.csv", "json", false)));
+            Assert.Throws<ArgumentException>(() => DisplayReportExport.Write(new List<object[]>(), "XLSX", false, new DateTime(2026, 1, 1), new DateTime(2026, 1, 2)));
+
+            string users = Tsv.UsersText(new List<User> { new User { Id = "u1", Name = "Amr", Role = "admin", Active = true, Perms = "refund" } });
+            User u = users.Split('\n').Select(Tsv.ParseUserLine).Single(x => x != null);
+            Assert.Equal(new[] { "u1", "Amr", "admin", "refund" }, new[] { u.Id, u.Name, u.Role, u.Perms });
+            string customers = Tsv.CustomersText(new List<Customer> { new Customer { Id = "c1", Name = "Mona\tX", Phone = "0100", TaxNo = "T9" } });
+            Customer c = customers.Split('\n').Select(Tsv.ParseCustomerLine).Single(x => x != null);
+            Assert.Equal(new[] { "c1", "Mona X", "0100", "T9" }, new[] { c.Id, c.Name, c.Phone, c.TaxNo });
+            Supplier s = Tsv.SuppliersText(new List<Supplier> { new Supplier { Id = "s1", Name = "Nile", Phone = "02" } }).Split('\n').Select(Tsv.ParseSupplierLine).Single(x => x != null);
+            Assert.Equal("Nile", s.Name);
+            List<Product> p = Tsv.ParseProducts(Tsv.ProductsText(new List<Product> {
+                new Product { Id = "a", Name = "Tea", Price = 5.5m, Stock = 3, Category = "Beverages" },
+                new Product { Id = "v", Name = "Tea Big", Parent = "a", Variant = "Big", Price = 9 } }).Split('\n'));
+            Assert.Equal(new[] { "a:Tea:5.50:3", "v:Tea Big:9.00:0" }, p.Select(x => x.Id + ":" + x.Name + ":" + x.Price.ToString("0.00") + ":" + x.Stock.ToString("0")).ToArray());
+            Assert.Equal(new[] { "", "a" }, p.Select(x => x.Parent).ToArray());
+        }
     }
 }

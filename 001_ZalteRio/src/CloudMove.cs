@@ -118,7 +118,7 @@ namespace ZalteRio
             if (backupInfo != null)
             {
                 var e = new Entry();
-                e.Name = "backup.info";
+                e.Name = BackupFile.InfoName;
                 e.Data = new UTF8Encoding(false).GetBytes(backupInfo);
                 entries.Add(e);
             }
@@ -288,7 +288,7 @@ namespace ZalteRio
                     if (e.Name == "products.txt")
                         e.Data = RewriteImages(productsRaw, rename);
 
-            // Ordinal sorting makes the order stable across cultures, and backup.info sorts ahead
+            // Ordinal sorting makes the order stable across cultures, and bundle.info sorts ahead
             // of the data files.
             entries.Sort(delegate(Entry a, Entry b)
             {
