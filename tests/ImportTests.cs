@@ -59,6 +59,16 @@ namespace SolsaTec.Tests
             ImpSession s2 = ImpEngine.Start(c, "products", new ImpContext { Locale = "ar" });
             Assert.Equal(new[] { "name", "barcode", "price" }, s2.Mapping());
             Assert.Equal("شاي", s2.Columns[0].Samples[0]);
+
+            // A Loyverse export with a stock column per store: each goes to the branch it names
+            // when the shop's branches are handed in, else the first feeds the one stock.
+            ImpBook l = ImpReader.Read(Utf8("Handle,SKU,Name,Price,Sold by weight,In stock [Downtown],In stock [Mall]\ntea,T1,Tea,5,N,4,7\n"), "l.csv", null);
+            var branches = new Dictionary<string, string> { { "b1", "Downtown" }, { "b2", "Mall" } };
+            Assert.Equal(new[] { "stock@b1", "stock@b2" }, ImpEngine.Start(l, "", new ImpContext { Branches = branches }).Mapping().Skip(5).ToArray());
+            Assert.Equal(new[] { "stock@b1", "stock@b2" }, ImpEngine.Restart(l, 0, 0, "products", new ImpContext { Branches = branches }).Mapping().Skip(5).ToArray());
+            ImpSession one = ImpEngine.Start(l, "", null);
+            Assert.Equal("loyverse", one.ProfileId);
+            Assert.Equal(new[] { "stock", "" }, one.Mapping().Skip(5).ToArray());
         }
 
         [Fact]
