@@ -554,7 +554,7 @@ namespace SolsaTec.Tests
             List<Product> p = Tsv.ParseProducts(Tsv.ProductsText(new List<Product> {
                 new Product { Id = "a", Name = "Tea", Price = 5.5m, Stock = 3, Category = "Beverages" },
                 new Product { Id = "v", Name = "Tea Big", Parent = "a", Variant = "Big", Price = 9 } }).Split('\n'));
-            Assert.Equal(new[] { "a:Tea:5.50:3", "v:Tea Big:9.00:0" }, p.Select(x => x.Id + ":" + x.Name + ":" + x.Price.ToString("0.00") + ":" + x.Stock.ToString("0")).ToArray());
+            Assert.Equal(new[] { "a:Tea:5.50:3", "v:Tea Big:9.00:0" }, p.Select(x => x.Id + ":" + x.Name + ":" + x.Price.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + ":" + x.Stock.ToString("0")).ToArray());
             Assert.Equal(new[] { "", "a" }, p.Select(x => x.Parent).ToArray());
         }
     }
