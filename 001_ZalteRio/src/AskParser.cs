@@ -169,7 +169,7 @@ namespace ZalteRio
                 if (c >= '\u0980' && c <= '\u09FF') return "bn";
                 if (c >= '\u0D00' && c <= '\u0D7F') return "ml";
                 if (c >= '\u0600' && c <= '\u06FF')
-                    return norm.IndexOfAny(new[] { 'ے', 'ہ', 'ں', 'ٹ', 'ڈ', 'ڑ', 'ھ', 'ۓ' }) >= 0 ? "ur" : "ar";
+                    return norm.IndexOfAny(new[] { 'ے', 'ہ', 'ں', 'ٹ', 'ڈ', 'ڑ', 'ھ', 'ۓ', 'ک', 'ی', 'گ' }) >= 0 ? "ur" : "ar";
             }
             latin = true;
             var padded = " " + norm + " ";

@@ -264,8 +264,8 @@ namespace ZalteRio
                 // Reversal fields are signed negative on the receipt. Abs sets the direction of
                 // the book entry: the clawed-back earn is a debit and the returned redemption is a
                 // credit.
-                if (s.PointsEarned != 0) Add(list, ref bal, Make(type, s, -Math.Abs(s.PointsEarned), time, by, note));
                 if (s.PointsRedeemed != 0) Add(list, ref bal, Make(type, s, Math.Abs(s.PointsRedeemed), time, by, note));
+                if (s.PointsEarned != 0) Add(list, ref bal, Make(type, s, -Math.Abs(s.PointsEarned), time, by, note));
             }
             return list;
         }

@@ -326,7 +326,7 @@ namespace ZalteRio
             s.Close = OwnKeys.Minutes(get(KClose));
             s.BurstN = (int)Long(get(KBurstN), s.BurstN, 2, 100);
             s.BurstMinutes = (int)Long(get(KBurstMin), s.BurstMinutes, 1, 1440);
-            s.LoginN = (int)Long(get(KLoginN), s.LoginN, 1, 100);
+            s.LoginN = (int)Long(get(KLoginN), s.LoginN, 1, 200);
             s.OfflineMinutes = (int)Long(get(KOfflineMin), s.OfflineMinutes, 5, 1440);
             s.QuietFrom = OwnKeys.Minutes(get(KQuietFrom));
             s.QuietTo = OwnKeys.Minutes(get(KQuietTo));

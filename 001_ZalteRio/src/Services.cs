@@ -52,8 +52,8 @@ namespace ZalteRio
                 // Piece workers cost nothing per minute here, so their time adds no labour cost.
                 if (classified == "piece") return 0; // paid on output, not on time
                 long monthly = f.Basic + f.Housing + f.Transport + f.Other;
-                // Weekly pay is turned into a yearly sum and spread over 52 seven-day weeks.
-                if (classified == "weekly") return monthly * 12m / 52m / (7m * dayHours * 60m);
+                // Weekly pay is the file's amount per seven-day week, as the pay run reads it.
+                if (classified == "weekly") return monthly / (7m * dayHours * 60m);
                 // monthly / basis is integer division in long, so the daily amount drops its
                 // remainder before the per-minute step, e.g. 10 000 / 30 gives 333.
                 if (monthly > 0) return (monthly / basis) / (dayHours * 60m);
