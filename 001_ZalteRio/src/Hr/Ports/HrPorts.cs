@@ -51,7 +51,7 @@ namespace ZalteRio.Hr.Ports {
     Task<HashSet<string>> SellingToday(string branch, DateTime day);
   }
 
-  // A person's sign-in to the till, keyed by the login in Logins().
+  // One sign-in the host keeps for a person, as IHrPeople.Logins hands them over.
   public sealed class HrLogin {
   }
 
