@@ -1,0 +1,200 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using SolsaTec.Shell;
+using ZalteRio;
+using ZalteRio.Devices;
+using Xunit;
+
+namespace SolsaTec.Tests;
+
+public class ClockTests
+{
+    static readonly DateTimeOffset T0 = new DateTimeOffset(2026, 10, 5, 8, 0, 0, TimeSpan.FromHours(4));
+
+    // CLOCK-03, CLOCK-05 (Hik), SHELL-10: HikPull over TcpHttpLink to the simulator on a socket.
+    [Fact]
+    public void HikPull_reads_info_time_and_events_with_digest_login_over_tcp()
+    {
+        var sim = new HikSimulator();
+        sim.Pass("7", "Mona", T0, 1, "checkIn");                  // card
+        sim.Pass("7", "Mona", T0.AddHours(8), 38, "checkOut");    // fingerprint
+        for (int i = 0; i < 35; i++) sim.Pass("9", "Omar", T0.AddMinutes(i), 75, "");   // face, two pages
+        using var clock = SimListener.Hik(sim);
+        using var link = new TcpHttpLink("127.0.0.1", clock.Port, 3000);
+
+        var pull = new HikPull(link, "admin", "Hik12345", 3000);
+        Assert.Equal("DS-K1T341AMF20260101", pull.DeviceInfo()["serialNumber"]);
+        Assert.Equal(sim.Clock, pull.Time());
+        var events = pull.Events(T0, T0.AddDays(1), 100);
+        Assert.Equal(37, events.Count);
+        Assert.Equal(1, sim.Challenges);                           // the nonce was kept after the first 401
+        Assert.Equal(("7", "card", "checkIn"), (events[0].EmployeeNo, events[0].Verify, events[0].AttendanceStatus));
+        Assert.Equal("fingerprint", events[1].Verify);             // the minor code, not the reader's mode text
+        Assert.Equal("face", events[36].Verify);
+
+        var wrong = new HikPull(link, "admin", "wrong", 3000);
+        Assert.Equal("auth", Assert.Throws<HikPull.DeviceException>(() => wrong.Time()).Code);
+    }
+
+    // CLOCK-05 (ZK): the simulator behind a TCP device link, packets as ZkProtocol builds them.
+    [Fact]
+    public void ZkSimulator_answers_connect_users_records_and_clear_over_tcp()
+    {
+        var sim = new ZkSimulator();
+        sim.Users.Add(new ZkProtocol.DeviceUser { Uid = 1, UserId = "101", Name = "Mona" });
+        sim.Punch("101", new DateTime(2026, 10, 5, 8, 1, 2), 0, 1);
+        sim.Punch("102", new DateTime(2026, 10, 5, 8, 3, 4), 1, 15);
+        using var clock = SimListener.Zk(sim);
+        using var link = new SocketBridgeLinks().Tcp("127.0.0.1", clock.Port, 3000);
+        ushort reply = 0;
+        ZkProtocol.Packet Ask(ushort cmd, ushort session, byte[] data)
+        {
+            link.Send(ZkProtocol.Build(cmd, session, ++reply, data));
+            return ZkProtocol.Parse(link.Receive(3000));
+        }
+        byte[] Dataset(ushort command, uint fct)
+        {
+            var q = new byte[11];
+            q[0] = 1;
+            ZkProtocol.Put16(q, 1, command);
+            ZkProtocol.Put32(q, 3, fct);
+            return q;
+        }
+
+        var hello = Ask(ZkProtocol.CMD_CONNECT, 0, null);
+        Assert.Equal(ZkProtocol.CMD_ACK_OK, hello.Command);
+        ushort s = hello.Session;
+        Assert.Equal((ushort)65532, Ask(ZkProtocol.CMD_GET_TIME, (ushort)(s + 1), null).Command);   // another session
+
+        var users = Ask(1503, s, Dataset(9, 5));
+        Assert.Equal(ZkProtocol.CMD_DATA, users.Command);
+        Assert.Equal((uint)ZkProtocol.UserSize, ZkProtocol.Get32(users.Data, 0));
+        Assert.Equal(("101", "Mona"), (ZkProtocol.Str(users.Data, 4 + 48, 24), ZkProtocol.Str(users.Data, 4 + 11, 24)));
+
+        var att = Ask(1503, s, Dataset(13, 0));
+        Assert.Equal((uint)(2 * ZkProtocol.RecordSize), ZkProtocol.Get32(att.Data, 0));
+        int second = 4 + ZkProtocol.RecordSize;
+        Assert.Equal("102", ZkProtocol.Str(att.Data, second + 2, 24));
+        Assert.Equal(new DateTime(2026, 10, 5, 8, 3, 4), ZkProtocol.FromTime(ZkProtocol.Get32(att.Data, second + 27)));
+        Assert.Equal(((byte)15, (byte)1), (att.Data[second + 26], att.Data[second + 31]));
+
+        Assert.Equal(ZkProtocol.CMD_ACK_OK, Ask(ZkProtocol.CMD_CLEAR_ATTLOG, s, null).Command);
+        Assert.Empty(sim.Records);
+        Assert.Single(sim.Users);
+        Assert.Equal(0u, ZkProtocol.Get32(Ask(1503, s, Dataset(13, 0)).Data, 0));
+        Assert.Equal(ZkProtocol.CMD_ACK_OK, Ask(ZkProtocol.CMD_EXIT, s, null).Command);
+    }
+
+    // CLOCK-04: a clock as bridge.json holds it, as the page may read it back, and the refusals.
+    [Fact]
+    public void BridgeDevice_round_trips_masks_secrets_and_refuses_a_bad_clock_with_its_key()
+    {
+        var d = BridgeDevice.FromJson(JsonText.Parse(
+            "{\"id\":\"front\",\"brand\":\"hik\",\"host\":\" 127.0.0.1 \",\"user\":\"admin\",\"password\":\"Hik12345\",\"last_serial\":1004}"));
+        Assert.Equal(("127.0.0.1", 80, 1004L, ""), (d.Host, d.PortOrDefault, d.LastSerial, d.Check()));
+        Assert.Equal(d.ToJson().ToString(), BridgeDevice.FromJson(JsonText.Parse(d.ToJson().ToString())).ToJson().ToString());
+        var pub = d.ToPublicJson();
+        Assert.Equal(("set", ""), ((string)pub["password"], (string)pub["key"]));
+
+        Assert.Equal("att_br_err_login", BridgeDevice.FromJson(JsonText.Parse("{\"id\":\"a\",\"brand\":\"hik\",\"host\":\"h\",\"user\":\"admin\"}")).Check());
+        Assert.Equal("att_br_err_port", BridgeDevice.FromJson(JsonText.Parse("{\"id\":\"a\",\"host\":\"h\",\"port\":70000}")).Check());
+        Assert.Equal("att_br_err_device", BridgeDevice.FromJson(JsonText.Parse("{\"host\":\"h\"}")).Check());
+        Assert.Null(BridgeDevice.FromJson(JsonText.Parse("{\"name\":\"nothing\"}")));
+    }
+
+    // The clock simulators on a 127.0.0.1 port, one connection each handed to the simulator
+    // (the same as stubs/ClockStandIn/ClockListener.cs).
+    sealed class SimListener : IDisposable
+    {
+        readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly Action<NetworkStream> _serve;
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        SimListener(Action<NetworkStream> serve)
+        {
+            _serve = serve;
+            _listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        public static SimListener Zk(ZkSimulator sim) => new SimListener(s =>
+        {
+            var head = new byte[8];
+            while (Fill(s, head))
+            {
+                var payload = new byte[ZkProtocol.Get32(head, 4)];
+                if (!Fill(s, payload)) return;
+                List<byte[]> replies;
+                lock (sim) replies = sim.Handle(payload);
+                foreach (var r in replies)
+                {
+                    var frame = new byte[8 + r.Length];
+                    Array.Copy(head, frame, 4);
+                    ZkProtocol.Put32(frame, 4, (uint)r.Length);
+                    Array.Copy(r, 0, frame, 8, r.Length);
+                    s.Write(frame, 0, frame.Length);
+                }
+            }
+        });
+
+        public static SimListener Hik(HikSimulator sim) => new SimListener(s =>
+        {
+            var raw = new List<byte>();
+            int b;
+            while ((b = s.ReadByte()) >= 0)
+            {
+                raw.Add((byte)b);
+                int n = raw.Count;
+                if (n >= 4 && raw[n - 4] == 13 && raw[n - 3] == 10 && raw[n - 2] == 13 && raw[n - 1] == 10) break;
+            }
+            var lines = Encoding.ASCII.GetString(raw.ToArray()).Split("\r\n");
+            var first = lines[0].Split(' ');
+            if (first.Length < 2) return;
+            var x = new HttpExchange { Method = first[0], Path = first[1] };
+            foreach (var line in lines.Skip(1))
+            {
+                int c = line.IndexOf(':');
+                if (c > 0) x.Headers[line[..c].Trim()] = line[(c + 1)..].Trim();
+            }
+            var body = new byte[x.Headers.TryGetValue("Content-Length", out var len) ? int.Parse(len) : 0];
+            Fill(s, body);
+            x.Body = Encoding.UTF8.GetString(body);
+            lock (sim) sim.Send(x, 0);
+            var answer = Encoding.UTF8.GetBytes(x.ResponseBody ?? "");
+            var sb = new StringBuilder("HTTP/1.1 " + x.Status + " X\r\n");
+            foreach (var kv in x.ResponseHeaders) sb.Append(kv.Key).Append(": ").Append(kv.Value).Append("\r\n");
+            sb.Append("Content-Length: ").Append(answer.Length).Append("\r\nConnection: close\r\n\r\n");
+            var h = Encoding.ASCII.GetBytes(sb.ToString());
+            s.Write(h, 0, h.Length);
+            s.Write(answer, 0, answer.Length);
+        });
+
+        static bool Fill(NetworkStream s, byte[] b)
+        {
+            for (int o = 0; o < b.Length;)
+            {
+                int k = s.Read(b, o, b.Length - o);
+                if (k <= 0) return false;
+                o += k;
+            }
+            return true;
+        }
+
+        void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    var c = _listener.AcceptTcpClient();
+                    Task.Run(() => { using (c) try { _serve(c.GetStream()); } catch (IOException) { } });
+                }
+            }
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { }
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+}
