@@ -1,6 +1,6 @@
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
+using SolsaTec.Shell;
 using SolsaTec.Stubs.Cloud;
 using Xunit;
 using ZalteRio;
@@ -15,31 +15,6 @@ namespace SolsaTec.Tests
     public class CloudTests
     {
         // ---------------------------------------------------------------- helpers
-
-        /// <summary>A plain ICloudTransport over HttpClient, for these tests only.</summary>
-        sealed class LoopTransport : ICloudTransport
-        {
-            static readonly HttpClient Http = new HttpClient();
-            public CloudResponse Send(string apiBase, CloudRequest r)
-            {
-                var m = new HttpRequestMessage(new HttpMethod(r.Method), r.Url(apiBase));
-                if (r.Method != "GET") m.Content = new ByteArrayContent(r.Body);
-                foreach (var h in r.Headers)
-                    if (!m.Headers.TryAddWithoutValidation(h.Key, h.Value) && m.Content != null)
-                    { m.Content.Headers.Remove(h.Key); m.Content.Headers.TryAddWithoutValidation(h.Key, h.Value); }
-                try
-                {
-                    using var cts = new CancellationTokenSource(r.TimeoutMs);
-                    using var resp = Http.Send(m, cts.Token);
-                    var o = new CloudResponse { Status = (int)resp.StatusCode, Body = resp.Content.ReadAsStringAsync().Result };
-                    foreach (var h in resp.Headers) o.Headers[h.Key] = string.Join(",", h.Value);
-                    foreach (var h in resp.Content.Headers) o.Headers[h.Key] = string.Join(",", h.Value);
-                    return o;
-                }
-                catch (HttpRequestException x) { throw new CloudTransportException(x.Message, false, x) { NotSent = true }; }
-                catch (OperationCanceledException x) { throw new CloudTransportException(x.Message, true, x); }
-            }
-        }
 
         static int FreePort()
         {
@@ -60,8 +35,8 @@ namespace SolsaTec.Tests
         static long _seq;
         static CloudClient Paired(CloudStandInServer s, string code = "123456")
         {
-            var id = CloudClient.Register(new LoopTransport(), s.BaseUrl + "/", code, "m1", "Till 1", "linux", "t1");
-            return new CloudClient(new LoopTransport(), id, () => Interlocked.Increment(ref _seq));
+            var id = CloudClient.Register(new HttpCloudTransport(), s.BaseUrl + "/", code, "m1", "Till 1", "linux", "t1");
+            return new CloudClient(new HttpCloudTransport(), id, () => Interlocked.Increment(ref _seq));
         }
 
         static Sale Sale(string tender, decimal paid, params (string pid, string name, decimal qty, decimal price)[] lines)
@@ -260,7 +235,7 @@ namespace SolsaTec.Tests
                 }
                 finally { Host.Reset(); ServerClock.Reset(); }
 
-                var stranger = new CloudClient(new LoopTransport(), new CloudIdentity { ApiBase = cloud.BaseUrl, Device = "devX", Secret = new byte[16] }, () => 1);
+                var stranger = new CloudClient(new HttpCloudTransport(), new CloudIdentity { ApiBase = cloud.BaseUrl, Device = "devX", Secret = new byte[16] }, () => 1);
                 Assert.Equal(CloudClient.HealthRevoked, stranger.HealthState());
             }
             finally { cloud.Stop(); }
@@ -299,7 +274,7 @@ namespace SolsaTec.Tests
             var cloud = StartCloud("123456");
             try
             {
-                var x = Assert.Throws<CloudException>(() => CloudClient.Register(new LoopTransport(), cloud.BaseUrl, "654321", "m1", "Till", "linux", "t1"));
+                var x = Assert.Throws<CloudException>(() => CloudClient.Register(new HttpCloudTransport(), cloud.BaseUrl, "654321", "m1", "Till", "linux", "t1"));
                 Assert.Equal(404, x.Status);
                 Assert.Equal("bad_code", x.Code);
                 Assert.False(x.Network);
@@ -349,7 +324,7 @@ namespace SolsaTec.Tests
             public string Backup() => "backup-1";
         }
 
-        static SyncClient Desk(CloudStandInServer s, MemStore store) => new SyncClient(new LoopTransport(), store, new MemFiles(), s.BaseUrl);
+        static SyncClient Desk(CloudStandInServer s, MemStore store) => new SyncClient(new HttpCloudTransport(), store, new MemFiles(), s.BaseUrl);
 
         // CLOUD-13/14: start a group, a join code, preview, join, push, pull, status, leave, remove a member.
         [Fact]
