@@ -115,7 +115,7 @@ namespace ZalteRio
         {
             "kitchen", "tables", "modifiers", "eta", "cust_display", "email_report", "telegram", "exports",
             "price_levels", "prep_waste", "kiosk", "scan_go", "pay_online", "delivery_desk", "staff_pay", // ٢٥/٣: كاش ديسك + موظفين
-            "warehouses", "projects", "expenses", "crm", "subscriptions"
+            "warehouses", "projects", "expenses", "crm", "subscriptions", "procurement"
         };
         public static readonly string[] ChainKeys = { "chain" };
 
