@@ -42,11 +42,15 @@ public class PaymentTests : IDisposable
         Assert.True(lost.MustResolve);
         var noStatus = engine.Card(sim, PayMoney.Request("till#5:p1", 20.06m, ""), "till#5", "");
         Assert.Equal(AttemptState.Unknown, noStatus.State);
+        var wallet = new SimQr(new FileSimStore(Path.Combine(_dir, "wallet.json")));
+        var shown = engine.QrStart(wallet, PayMoney.Request("till#7:p1", 8m, ""), "till#7", "");
 
         var engine2 = new PaymentEngine(PaymentJournal.InFolder(_dir, null, null));
         var sim2 = new SimTerminal(new FileSimStore(Path.Combine(_dir, "terminal.json")));
-        var back = engine2.Recover(code => code == SimTerminal.DriverId ? sim2 : null, null);
-        Assert.Equal(new[] { AttemptState.Approved, AttemptState.Unknown }, back.Select(a => a.State));
+        var wallet2 = new SimQr(new FileSimStore(Path.Combine(_dir, "wallet.json")));
+        Assert.True(wallet2.Pay(shown.Entry.QrId));                   // the customer paid while the till was down
+        var back = engine2.Recover(code => code == SimTerminal.DriverId ? sim2 : null, code => wallet2);
+        Assert.Equal(new[] { AttemptState.Approved, AttemptState.Unknown, AttemptState.Approved }, back.Select(a => a.State));
         Assert.Equal(3000, back[0].Result.AmountMinor);
         Assert.Equal(3, sim2.Charges);                                // 12.50, 30 and 20.06: recovered, not charged again
         Assert.Equal(AttemptState.AskCashier, engine2.ResolveWait(sim2, "till#5:p1", 1, null).State);
@@ -260,6 +264,8 @@ public class PaymentTests : IDisposable
         Assert.Equal(AttemptState.Pending, engine.QrPoll(q, "till#30:p1").State);
         var shortPaid = engine.QrPoll(q, "till#30:p1");
         Assert.Equal((AttemptState.Unmatched, "pay_msg_amount_mismatch", 1007L), (shortPaid.State, shortPaid.MessageKey, shortPaid.Result.AmountMinor));
+        var giveBack = engine.RefundUnmatched(null, q, "till#30:p1", "till#30:r1", "Mona");   // what arrived goes back
+        Assert.Equal((AttemptState.Approved, 1007L, JournalState.Refunded), (giveBack.State, giveBack.Entry.AmountMinor, engine.Journal.Find("till#30:p1").State));
         var a = engine.QrStart(q, PayMoney.Request("till#31:p1", 10m, ""), "till#31", "");
         var hook = q.Notification(a.Entry.QrId, true);
         Assert.True(q.VerifyWebhook(hook.Headers, hook.Body, out var id));
