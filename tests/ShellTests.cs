@@ -18,11 +18,15 @@ namespace SolsaTec.Tests
         readonly string _home = Path.Combine(Path.GetTempPath(), "shell-" + Guid.NewGuid().ToString("N"));
         readonly FakeCloud _cloud = new FakeCloud();
         readonly List<TillEngine> _engines = new List<TillEngine>();
+        // the engine sets the process's language from the shop's; put it back afterwards
+        readonly string _locale = L.Locale, _shellLocale = ShellText.Locale;
 
         public void Dispose()
         {
             foreach (var e in _engines) e.Stop();
             Host.Reset();
+            L.Locale = _locale;
+            ShellText.Locale = _shellLocale;
             try { Directory.Delete(_home, true); } catch (IOException) { }
         }
 
@@ -324,7 +328,7 @@ namespace SolsaTec.Tests
             public readonly List<string> Sales = new List<string>();
             public readonly Dictionary<string, object> Settings = new Dictionary<string, object>
             {
-                ["shop_name"] = "Corner Shop", ["feat_shifts"] = "1", ["feat_jobs"] = "0", ["empty_one"] = "", ["receipt_default"] = "print", ["language"] = "en",
+                ["shop_name"] = "Corner Shop", ["feat_shifts"] = "1", ["feat_jobs"] = "0", ["empty_one"] = "", ["receipt_default"] = "print",
             };
             public readonly Dictionary<string, object> Bundle;
             public long ChangeId = 40, AptV = 1;
