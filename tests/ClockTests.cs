@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 using SolsaTec.Shell;
+using SolsaTec.Stubs.Cloud;
 using ZalteRio;
 using ZalteRio.Devices;
 using Xunit;
@@ -101,6 +103,81 @@ public class ClockTests
         Assert.Equal("att_br_err_port", BridgeDevice.FromJson(JsonText.Parse("{\"id\":\"a\",\"host\":\"h\",\"port\":70000}")).Check());
         Assert.Equal("att_br_err_device", BridgeDevice.FromJson(JsonText.Parse("{\"host\":\"h\"}")).Check());
         Assert.Null(BridgeDevice.FromJson(JsonText.Parse("{\"name\":\"nothing\"}")));
+    }
+
+    // CLOCK-04 from the program's start: a paired till restarts with bridge.json naming a
+    // simulated terminal, its bridge posts the punches to the cloud stand-in, and only once.
+    [Fact]
+    public void Till_bridge_posts_a_clocks_new_punches_to_the_cloud_once()
+    {
+        var seed = JsonNode.Parse(CloudStandInServer.DefaultSeed());
+        seed["settings"]["feat_staff"] = "1";                      // staff attendance on (the shop plan has it)
+        var cloud = new CloudStandInServer(seed.ToJsonString(), new[] { "123456" });
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        cloud.Start(port);
+        var sim = new HikSimulator();
+        sim.Pass("7", "Mona", T0, 1, "checkIn");
+        sim.Pass("", "", T0.AddMinutes(1), 21, "");                  // door opened by its button: no punch
+        sim.Pass("8", "Omar", T0.AddMinutes(2), 75, "checkOut");
+        using var clock = SimListener.Hik(sim);
+        var home = Path.Combine(Path.GetTempPath(), "clock-" + Guid.NewGuid().ToString("N"));
+        var wire = new BridgeWire();
+        TillEngine Till()
+        {
+            var store = new ProfileIdentityStore(home);
+            return new TillEngine(new TillIdentity(store), store, home, null) { Transport = wire, Log = s => { } };
+        }
+        try
+        {
+            var first = Till();
+            first.Start();
+            first.Pair(cloud.BaseUrl, "123456", "Till 1");
+            first.EnsureBundle();
+            first.Stop();
+            File.WriteAllText(Path.Combine(home, TillEngine.BridgeFile), "{\"devices\":[{\"id\":\"front\",\"brand\":\"hik\",\"host\":\"127.0.0.1\",\"port\":"
+                + clock.Port + ",\"user\":\"admin\",\"password\":\"Hik12345\"}]}");
+
+            var till = Till();
+            till.BridgePollMs = 200;
+            till.Start();
+            for (int i = 0; i < 100 && wire.Count < 2; i++) Thread.Sleep(100);
+            till.Stop();
+
+            Assert.True(wire.Count >= 2, "the bridge posted " + wire.Count + " time(s)");
+            Assert.Equal(2L, JsonText.Long(JsonText.Parse(wire.Answers[0]), "punches"));
+            Assert.Equal(0L, JsonText.Long(JsonText.Parse(wire.Answers[1]), "punches"));
+            var body = JsonText.Parse(wire.Bodies[0]);
+            Assert.Equal(("front", "DS-K1T341AMF20260101"), (JsonText.Str(body, "device"), JsonText.Str(body, "serial")));
+            var punch = JsonText.Arr(body, "punches")[1];
+            Assert.Equal(("8", "2026-10-05 08:02:00", 1L, "face"),
+                (JsonText.Str(punch, "code"), JsonText.Str(punch, "time"), JsonText.Long(punch, "status"), JsonText.Str(punch, "verify")));
+            var kept = BridgeDevice.FromJson(JsonText.Arr(JsonText.Parse(File.ReadAllText(Path.Combine(home, TillEngine.BridgeFile))), "devices")[0]);
+            Assert.Equal((sim.Events[2].SerialNo, "2026-10-05 08:02:00", ""), (kept.LastSerial, kept.LastTime, kept.LastError));
+        }
+        finally
+        {
+            cloud.Stop();
+            try { Directory.Delete(home, true); } catch (IOException) { }
+        }
+    }
+
+    /// The till's own HTTP transport, keeping what went to and came back from the bridge path.
+    sealed class BridgeWire : ICloudTransport
+    {
+        readonly ICloudTransport _http = new HttpCloudTransport();
+        public readonly List<string> Bodies = new List<string>(), Answers = new List<string>();
+        public int Count { get { lock (Answers) return Answers.Count; } }
+
+        public CloudResponse Send(string apiBase, CloudRequest r)
+        {
+            var a = _http.Send(apiBase, r);
+            if (r.Path == TillEngine.BridgePath && a.Status == 200)
+                lock (Answers) { Bodies.Add(Encoding.UTF8.GetString(r.Body)); Answers.Add(a.Body); }
+            return a;
+        }
     }
 
     // The clock simulators on a 127.0.0.1 port, one connection each handed to the simulator
