@@ -39,6 +39,38 @@ public class ClockTests
         Assert.Equal("auth", Assert.Throws<HikPull.DeviceException>(() => wrong.Time()).Code);
     }
 
+    // SHELL-10: a terminal that answers chunked, with a character split across two chunks.
+    [Fact]
+    public void TcpHttpLink_joins_a_chunked_answer()
+    {
+        var body = Encoding.UTF8.GetBytes("{\"name\":\"\u00c9tienne\"}");
+        int cut = 10;                                                // inside the two bytes of É
+        var chunked = new MemoryStream();
+        void Put(string text) { var t = Encoding.ASCII.GetBytes(text); chunked.Write(t, 0, t.Length); }
+        Put("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + cut.ToString("x") + ";ext=1\r\n");
+        chunked.Write(body, 0, cut);
+        Put("\r\n" + (body.Length - cut).ToString("x") + "\r\n");
+        chunked.Write(body, cut, body.Length - cut);
+        Put("\r\n0\r\n\r\n");
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var request = Task.Run(() =>
+        {
+            using var c = server.AcceptTcpClient();
+            var s = c.GetStream();
+            var head = new List<byte>();
+            while (head.Count < 4 || head[^1] != 10 || head[^3] != 10) head.Add((byte)s.ReadByte());
+            s.Write(chunked.ToArray());
+            return Encoding.ASCII.GetString(head.ToArray());
+        });
+
+        var x = new HttpExchange { Method = "POST", Path = "/ISAPI/x" };
+        new TcpHttpLink("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port, 3000).Send(x, 0);
+        server.Stop();
+        Assert.StartsWith("POST /ISAPI/x HTTP/1.1", request.Result);
+        Assert.Equal((200, "{\"name\":\"\u00c9tienne\"}"), (x.Status, x.ResponseBody));
+    }
+
     // CLOCK-05 (ZK): the simulator behind a TCP device link, packets as ZkProtocol builds them.
     [Fact]
     public void ZkSimulator_answers_connect_users_records_and_clear_over_tcp()
