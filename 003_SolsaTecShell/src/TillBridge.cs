@@ -44,7 +44,7 @@ namespace SolsaTec.Shell
 
         public void StopBridge()
         {
-            var t = Interlocked.Exchange(ref _bridgeTimer, null);
+            var t = Interlocked.Exchange(ref _bridgeTimer, null!);
             if (t != null)
             {
                 t.Dispose();
