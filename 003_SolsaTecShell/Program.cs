@@ -19,6 +19,7 @@ try
 {
     if (Arg("--pair") != null) engine.Pair(Arg("--pair")!, Arg("--pair", 2) ?? "", Environment.MachineName);
     if (engine.Paired) engine.EnsureBundle();
+    if (engine.Paired && engine.BridgeOn) engine.StartBridge(); // Start() saw no bundle on a first run
 }
 catch (Exception ex) when (ex is CloudException || ex is InvalidOperationException)
 {
