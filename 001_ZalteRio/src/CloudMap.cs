@@ -434,8 +434,8 @@ namespace ZalteRio
         // ------------------------------------------------------------ user wire
 
         /// <summary>Maps one Cloud user item to a POS <see cref="User"/>
-        /// (Cloud rows carry no card: <see cref="User.Card"/> is the
-        /// <c>"cloud"</c> marker / <c>""</c>); an owner/manager role becomes
+        /// (Cloud rows carry no card, only its hash: <see cref="User.Card"/> stays
+        /// <c>""</c>, so no tap-card sign-in counts or matches it); an owner/manager role becomes
         /// <c>"admin"</c>, every other role <c>"cashier"</c>. An invited user is
         /// inactive. <c>null</c> for a null input.</summary>
         public static User UserFromJson(object o)
@@ -450,15 +450,12 @@ namespace ZalteRio
                 Name = JsonText.Str(o, "name"),
                 Role = role == "owner" || role == "manager" ? "admin" : "cashier",
                 Perms = JsonText.Str(o, "perms"),
-                Active = JsonText.Bool(o, "active", true) && JsonText.Str(o, "status", "active") != "invited",
-                Card = JsonText.Bool(o, "has_card") ? "cloud" : ""
+                Active = JsonText.Bool(o, "active", true) && JsonText.Str(o, "status", "active") != "invited"
             };
             u.Salt = JsonText.Str(o, "salt");
             u.Hash = JsonText.Str(o, "hash");
             u.PwAlgo = JsonText.Str(o, "pw_algo");
             u.CardHash = JsonText.Str(o, "card_hash");
-            // A stored card hash alone is enough to set the marker, even when has_card is false.
-            if (u.CardHash.Length > 0 && u.Card.Length == 0) u.Card = "cloud";
             return u;
         }
 

@@ -222,7 +222,8 @@ namespace ZalteRio
         public static bool TryOffset(string s, out TimeSpan off)
         {
             off = TimeSpan.Zero;
-            s = (s ?? "").Trim();
+            // Only the end is trimmed: the leading space is the sign.
+            s = (s ?? "").TrimEnd();
             if (s.Length == 0) return false;
             // Z counts as a valid zero offset, unlike an empty string, which is refused.
             if (s == "Z" || s == "z") return true;
