@@ -223,6 +223,19 @@ namespace SolsaTec.Tests
             Assert.Equal("unknown key", RstSettings.Invalid("nope", "1"));
         }
 
+        // STOCK-06 branches MissingPiecesTests leaves out: the cost blend's edges, the price that keeps a margin.
+        [Fact]
+        public void CostAveraging_AndKeepMarginEdges()
+        {
+            Assert.Equal(600L, Costs.Averaged(10000, 500, 5000, 800));          // 10 at 5.00 + 5 at 8.00
+            Assert.Equal(800L, Costs.Averaged(-2000, 500, 5000, 800));          // nothing on hand: the batch's cost
+            Assert.Equal(800L, Costs.Averaged(10000, 0, 5000, 800));            // no cost yet: not diluted by 0
+            Assert.Equal(500L, Costs.Averaged(10000, 500, 0, 800));             // a sale or a count changes nothing
+            Assert.Equal(10.00m, CostRiseMath.KeepMargin(6m, 40m, 14m, true, 0.25m));    // VAT added at the till
+            Assert.Equal(11.50m, CostRiseMath.KeepMargin(6m, 40m, 14m, false, 0.25m));   // 11.40 inside, up to the quarter
+            Assert.Equal((0m, 0m), (CostRiseMath.KeepMargin(6m, 100m, 14m, false, 0.25m), CostRiseMath.KeepMargin(0m, 40m, 14m, false, 0.25m)));
+        }
+
         // STOCK-08: a supplier's sheet -> PO lines; deliveries checked and received; outstanding; GRN rules.
         [Fact]
         public void PurchaseOrders_SheetReceiveOutstandingAndGrn()
