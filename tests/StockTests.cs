@@ -507,7 +507,7 @@ namespace SolsaTec.Tests
             var back = DeskInv.FromJson(inv.ToJson());
             Assert.Equal(("SI-1", "posted", 2, 2), (back.Ref, back.State, back.Match.Count, back.Billed.Count));
 
-            // 6 tins at 42.00 + 14% against 40.00 agreed; two go back and stay unbilled no more.
+            // 6 tins at 42.00 + 14% against 40.00 agreed; two go back, so four are left to bill.
             var po2 = new PurchaseOrder { Id = "po2", No = 8, SupplierId = "s2", Lines = new List<PoLine> { new PoLine { ProductId = "oil", Qty = 6, UnitCost = 40m } } };
             var got = new List<Receiving> { new Receiving { PoId = "po2", ProductId = "oil", Qty = 6, UnitCost = 40m } };
             var tins = new DeskInv { Id = "i3", No = 3, Number = "INV-200", Date = "2024-03-15", VatMode = VatModes.Exclusive, VatRate = 1400 };
