@@ -91,6 +91,168 @@ namespace SolsaTec.Tests
             Assert.False(CartPricing.SoldOut(cat, cat[0], true));
         }
 
+        // SALE-03
+        [Fact]
+        public void ProductRules_PricesFlagsVariantsAndRates()
+        {
+            var cat = Catalogue();
+            Product a = cat[0];
+            Assert.Equal(10m, a.SellPrice);                   // discounts feature off
+            Settings().Set("feat_discounts", true);
+            Assert.True(a.OnSale);
+            Assert.Equal(8m, a.SellPrice);
+            Host.Clock = new FixedClock { At = new DateTime(2026, 12, 14, 10, 0, 0) };
+            a.Expiry = new DateTime(2026, 12, 13);
+            Assert.True(a.Expired);
+            Settings().Set("feat_expiry", false);
+            Assert.False(a.Expired);                           // the expiry field is off
+
+            var idx = new VariantIndex(cat);
+            Assert.Equal(new[] { "S-M", "S-L" }, idx.Variants("S").Select(p => p.Id).ToArray());
+            Assert.True(idx.HasVariants(cat[2]));
+            Assert.False(idx.HasVariants(cat[3]));
+            cat[3].Stock = 3m; cat[4].Stock = 2m; cat[4].Active = false;
+            Assert.Equal(3m, idx.VariantStock(cat[2]));        // inactive L not counted
+            cat[2].Name = "Tee"; cat[2].Category = "Wear";
+            ProductRules.SyncVariants(cat, cat[2]);
+            Assert.Equal("Tee - M", cat[3].Name);
+            Assert.Equal("Wear", cat[4].Category);
+            Assert.Equal("C", ProductRules.FindByBarcode(cat, "123450").Id);
+
+            Settings().Set("vat_percent", "150");
+            Settings().Set("vat_mode", "added");
+            Settings().Set("service_percent", "12");
+            Assert.Equal(100m, Rates.VatPercent(Host.Settings));
+            Assert.True(Rates.VatAdded(Host.Settings));
+            Assert.Equal(12m, Rates.ServicePercent(Host.Settings, true));
+            Assert.Equal(0m, Rates.ServicePercent(Host.Settings, false));
+        }
+
+        // SALE-04
+        [Fact]
+        public void Promotions_ApplyCheckBadgeReturnAndUsage()
+        {
+            var cat = Catalogue();
+            var pct = new Promotion { Id = "p1", Name = "Twenty", Kind = "percent", Value = 20m, Products = { "A" } };
+            var off = new Promotion { Id = "p2", Name = "Basket", Kind = "amount", Scope = "basket", Value = 1m };
+            var rules = new List<Promotion> { pct, off };
+            Assert.Equal("", Promotions.Check(pct));
+            Assert.Equal("promo_value", Promotions.Check(new Promotion { Name = "x", Kind = "percent", Value = 120m, Products = { "A" } }));
+            Assert.Equal("promo_products", Promotions.Check(new Promotion { Name = "x", Kind = "percent", Value = 5m }));
+            Assert.Same(pct, Promotions.BadgeFor(rules, cat[0], DateTime.Now, "", cat));
+            Assert.Equal("-20%", Promotions.Badge(pct));
+            Assert.Null(Promotions.BadgeFor(rules, cat[1], DateTime.Now, "", cat));
+
+            Sale s = new Sale { ReceiptNo = 1 };
+            s.Lines.Add(Line("A", 2m, 10m));
+            s.Lines.Add(Line("B", 1m, 5m));
+            var hits = Promotions.Apply(rules, s, new PromoContext { Products = cat, Now = new DateTime(2026, 12, 14, 12, 0, 0) });
+            Assert.Equal(2, hits.Count);
+            Assert.Equal(4m, hits[0].Saving);                  // 20% of 20.00
+            Assert.Equal(1m, hits[1].Saving);                  // 1.00 over the basket
+            Assert.Equal(5m, s.PromoSaving);
+            Assert.Equal(20m, s.Total);
+            Assert.Equal(5m, s.Lines.Sum(l => l.PromoOff));
+
+            PromoVerdict ok = PromoVerify.Check(rules, s, new PromoContext { Products = cat, Now = new DateTime(2026, 12, 14, 12, 0, 0) });
+            Assert.True(ok.Ok);
+            s.Lines[0].Promo = "p1=6.00|p2=0.80";                 // claims 6.00 where 4.00 is allowed
+            s.Lines[0].Discount += 2m; s.Promos[0].Saving = 6m;
+            PromoVerdict bad = PromoVerify.Check(rules, s, new PromoContext { Products = cat, Now = new DateTime(2026, 12, 14, 12, 0, 0) });
+            Assert.Contains(PromoVerdict.ReasonOver, bad.Reasons);
+
+            Promotions.Apply(rules, s, new PromoContext { Products = cat });
+            Sale ret = Returns.Build(s, new List<ReturnLine> { new ReturnLine { ProductId = "A", Qty = 1m } }, "CASH", "c");
+            // The basket 1.00 went 0.80 / 0.20 by gross, so one A back refunds 10.00 - 2.00 - 0.40.
+            Assert.Equal("p1=-2.00|p2=-0.40", ret.Lines[0].Promo);
+            Assert.Equal(7.60m, Returns.Refund(ret));
+            var use = Promotions.Usage(new[] { s, ret });
+            Assert.Equal("p1", use[0].Id);
+            Assert.Equal(1, use[0].Receipts);
+        }
+
+        // SALE-11
+        [Fact]
+        public void ReturnsAndVoids_RefundWhatWasSoldAndRefuseTwice()
+        {
+            Sale sale = Cart();                                // total 27.66
+            var records = new List<Sale> { sale };
+            var one = new List<ReturnLine> { new ReturnLine { ProductId = "A", Qty = 1m } };
+            string bad; decimal left;
+            Assert.Equal("", SaleChecks.CanReturn(sale, records, one, out bad, out left));
+            Sale r1 = Returns.Build(sale, one, "CASH", "c", SaleChecks.ReturnedSoFar(sale, records), SaleChecks.RefundedSoFar(sale, records));
+            Assert.Equal(7, r1.RefNo);
+            Assert.Equal(-1m, r1.Lines[0].Qty);
+            Assert.Equal(-0.50m, r1.Lines[0].Discount);        // half the line discount
+            records.Add(r1);
+            // An over-return: 2 more A where only 1 is left.
+            var over = new List<ReturnLine> { new ReturnLine { ProductId = "A", Qty = 2m } };
+            Assert.Equal(Returns.ErrExceeds, SaleChecks.CanReturn(sale, records, over, out bad, out left));
+            Assert.Equal("A", bad);
+            Assert.Equal(1m, left);
+            Assert.Equal(Returns.ErrBadQty, SaleChecks.CanReturn(sale, records, new List<ReturnLine> { new ReturnLine { ProductId = "B", Qty = 0m } }, out bad, out left));
+            Assert.Equal(SaleChecks.ErrHasReturns, SaleChecks.CanVoid(sale, records));
+            var rest = new List<ReturnLine> { new ReturnLine { ProductId = "A", Qty = 1m }, new ReturnLine { ProductId = "B", Qty = 1m } };
+            Sale r2 = Returns.Build(sale, rest, "CREDIT", "c", SaleChecks.ReturnedSoFar(sale, records), SaleChecks.RefundedSoFar(sale, records));
+            Assert.Equal("CASH", r2.Tender);                   // a credit refund only for a credit sale
+            Assert.Equal(sale.Total, Returns.Refund(r1) + Returns.Refund(r2));
+            records.Add(r2);
+            Assert.Equal(sale.Total, SaleChecks.RefundedSoFar(sale, records));
+
+            Sale fresh = Cart();
+            Sale v = Voids.NegativeCopy(fresh, "m", DateTime.Now);
+            Assert.Equal(-fresh.Total, v.Total);
+            Assert.Equal(fresh.ReceiptNo, v.ReceiptNo);
+            var book = new List<Sale> { fresh };
+            Assert.Equal(SaleChecks.Ok, SaleChecks.CanVoid(fresh, book));
+            book.Add(v);
+            Assert.Equal(SaleChecks.ErrVoided, SaleChecks.CanVoid(fresh, book));
+            Assert.Equal(SaleChecks.ErrNotSale, SaleChecks.CanVoid(v, book));
+            Assert.Equal(SaleChecks.ErrVoided, SaleChecks.CanReturn(fresh, book, one, out bad, out left));
+        }
+
+        // SALE-14
+        [Fact]
+        public void SalesCsvAndJournalLines_AddUpAndReadBack()
+        {
+            Sale sale = Cart();                                // line discount 1.00, bill discount 2.45
+            sale.Time = new DateTime(2026, 12, 14, 9, 30, 0);
+            sale.CustomerName = "=cmd";
+            Sale v = Voids.NegativeCopy(sale, "m", sale.Time.AddMinutes(5));
+            int rows;
+            string csv = SalesExport.Csv(new[] { sale, v }, TimeZoneInfo.Utc, ",", out rows);
+            string[] lines = csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, rows);
+            Assert.Equal(3, lines.Length);
+            string[] head = lines[0].Split(',');
+            string[] cells = lines[1].Split(',');
+            Func<string, decimal> col = n => decimal.Parse(cells[Array.IndexOf(head, n)], Fmt.Inv);
+            Assert.Equal("1", cells[Array.IndexOf(head, "voided")]);
+            Assert.Equal("'=cmd", cells[Array.IndexOf(head, "customer")]);
+            // The columns add up: subtotal - discount + service + vat (added on top) = total.
+            Assert.Equal(25.50m, col("subtotal"));
+            Assert.Equal(3.45m, col("discount"));
+            Assert.Equal(col("total"), col("subtotal") - col("discount") + col("service") + col("vat"));
+
+            Sale back = Tsv.ParseSaleTsv(Tsv.SaleTsv(sale))[0];
+            Assert.Equal(2, back.Lines.Count);
+            Assert.Equal(sale.Total, back.Total);
+            Assert.Equal(sale.Discount, back.Discount);
+            Assert.Equal(1m, back.Lines[0].Discount);
+
+            var c = new Customer { Id = "c1", Name = "Mona" };
+            CreditEntry ce = Tsv.ParseCreditLine(Tsv.CreditLine(sale.Time, "CHARGE", c, 27.66m, 7, "n", new Stamp(), "CARD", "L1").TrimEnd());
+            Assert.Equal(27.66m, ce.Amount);
+            Assert.Equal(7, ce.ReceiptNo);
+            Assert.Equal("L1", ce.Link);
+            PayableEntry pe = Tsv.ParsePayableLine(Tsv.PayableLine(sale.Time, "CREDIT", new Supplier { Id = "s1", Name = "S" }, 9m, "", "w", new Stamp()).TrimEnd());
+            Assert.Equal("CREDIT", pe.Type);
+            Expense ex = Tsv.ParseExpenseLine(Tsv.ExpenseLine(sale.Time, "Rent", 100m, "dec", "w", new Stamp()).TrimEnd());
+            Assert.Equal(100m, ex.Amount);
+            string sh = Tsv.ShiftLine(sale.Time, "CLOSE", "w", 50m, "", 48m, new Stamp(), "e9");
+            Assert.Equal("e9", Tsv.StaffEntryOf(sh.TrimEnd().Split('\t')));
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()

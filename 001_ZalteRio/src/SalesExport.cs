@@ -57,7 +57,8 @@ namespace ZalteRio
                 Cell(s.Till),
                 Cell(s.PriceLevel),
                 Fmt.Qty(s.ItemCount),
-                Fmt.Money(s.Subtotal),
+                // Before line discounts, since the discount column holds them: the columns add up.
+                Fmt.Money(s.Subtotal + s.TotalDiscount - s.Discount),
                 Fmt.Money(s.TotalDiscount),
                 Fmt.Money(s.Service),
                 Fmt.Money(s.Vat),
