@@ -253,6 +253,73 @@ namespace SolsaTec.Tests
             Assert.Equal("e9", Tsv.StaffEntryOf(sh.TrimEnd().Split('\t')));
         }
 
+        // SALE-18
+        [Fact]
+        public void CheckerBook_AddPairAuthenticateRenewAndLimit()
+        {
+            var book = new CheckerBook();
+            DateTime now = new DateTime(2026, 12, 14, 9, 0, 0);
+            string code, token, err;
+            CheckerDevice d = book.Add("Aisle 3", now, out code);
+            book.Add("Aisle 4", now, out _);
+            Assert.Equal(8, code.Length);
+            Assert.Equal(6, d.Id.Length);
+            Assert.Null(book.Pair("12", now, out token, out err));           // a bad code
+            Assert.Equal("bad_code", err);
+            Assert.Same(d, book.Pair(code.Substring(0, 4) + "-" + code.Substring(4), now.AddMinutes(1), out token, out err));
+            Assert.Equal("", err);
+            Assert.Same(d, book.Authenticate(token));
+            Assert.Null(book.Pair(code, now.AddMinutes(2), out _, out err));  // a code works once
+            CheckerBook back = CheckerBook.Parse(book.Write());
+            Assert.Equal(2, back.Devices.Count);
+            Assert.Equal(d.Id, back.Authenticate(token).Id);
+            string code2 = book.Renew(d, now.AddMinutes(3));
+            Assert.Null(book.Authenticate(token));
+            Assert.Null(book.Pair(code2, now.AddMinutes(20), out _, out err));  // the window is 10 minutes
+
+            var lim = new CheckerLimiter(2, 30);
+            Assert.True(lim.Take("ip", now));
+            Assert.True(lim.Take("ip", now));
+            Assert.False(lim.Take("ip", now));
+            Assert.True(lim.Take("ip", now.AddSeconds(2)));                  // 30 a minute: one back in 2 s
+            Assert.True(lim.Take("other", now));
+        }
+
+        // SALE-19
+        [Fact]
+        public void PriceCheck_LooksUpItemsFamiliesAndLabels()
+        {
+            var cat = Catalogue();
+            cat[2].Barcode = "333";
+            Settings().Set("feat_variants", true);
+            Settings().Set("feat_discounts", true);
+            Settings().Set("feat_scale_barcodes", true);
+            Settings().Set("vat_percent", "14");
+            PriceCheckRules rules = PriceCheckRules.FromHost(null, null, DateTime.MinValue);
+            Assert.True(rules.Variants);
+            var item = JsonText.ParseObject(PriceCheck.Json(PriceCheck.Lookup(cat, rules, "\u0661\u0661\u0661"), "EGP"));
+            Assert.Equal("8.00", JsonText.Str(item, "price", ""));          // A on sale, VAT inside
+            Assert.Equal("10.00", JsonText.Str(item, "was", ""));
+            Assert.Equal("14", JsonText.Str(item, "vat", ""));
+            // A family quotes the range, and its cheapest size's unit price (was 0.00).
+            var fam = JsonText.ParseObject(PriceCheck.Json(PriceCheck.Lookup(cat, rules, "333"), "EGP"));
+            Assert.Equal("variants", JsonText.Str(fam, "kind", ""));
+            Assert.Equal("20.00", JsonText.Str(fam, "from", ""));
+            Assert.Equal("22.00", JsonText.Str(fam, "to", ""));
+            Assert.Equal("20.00", JsonText.Str(fam, "unit_price", ""));
+            PriceCheckAnswer w = PriceCheck.Lookup(cat, rules, "2123450025008");
+            Assert.Equal(PriceCheckAnswer.KindWeighed, w.Kind);
+            Assert.Equal(25m, w.Total);
+            Assert.Equal(1.25m, w.Qty);
+            Assert.Equal(PriceCheckAnswer.NotFound, PriceCheck.Lookup(cat, rules, "999").Status);
+            PriceCheckAnswer bad = PriceCheck.Lookup(cat, rules, "ab\u0001");
+            Assert.Equal(PriceCheckAnswer.Malformed, bad.Status);
+            Assert.Equal("bad_char", bad.Reason);
+            string html = CheckerPage.Html("<Shop>", "en", "", 30);
+            Assert.Contains("chk_scan_here", html);
+            Assert.DoesNotContain("<Shop>", html);
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()

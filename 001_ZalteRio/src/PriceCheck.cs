@@ -95,7 +95,8 @@ namespace ZalteRio
 					Price(one, v, 1, 0, products, rules);
 					// The first active size seeds both ends of the range; later sizes only widen
 					// it.
-					if (!seen || one.Total < a.From) a.From = one.Total;
+					// The cheapest size also gives the quote's unit price.
+					if (!seen || one.Total < a.From) { a.From = one.Total; a.UnitPrice = one.UnitPrice; }
 					if (!seen || one.Total > a.To) a.To = one.Total;
 					seen = true;
 					a.Variants++;
