@@ -320,6 +320,31 @@ namespace SolsaTec.Tests
             Assert.DoesNotContain("<Shop>", html);
         }
 
+        // Listed fault (POSCore.cs): a till's own release kept its reason only until reload.
+        [Fact]
+        public void LinkHolds_ReleaseReasonSurvivesReload()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sale-holds-" + Guid.NewGuid().ToString("N") + ".tsv");
+            try
+            {
+                DateTime now = new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc);
+                var book = new LinkHoldBook(path);
+                LinkHoldBook.Judge ok = held => HoldRules.Points(500, held, 200);
+                Assert.True(book.Ask("points", "@t1:1", "c1", 200, "t1", "ali", false, now, ok).Allowed);
+                Assert.True(book.Ask("points", "@t1:2", "c1", 200, "t1", "ali", false, now, ok).Allowed);
+                Assert.False(book.Ask("points", "@t1:3", "c1", 200, "t1", "ali", false, now, ok).Allowed);  // 100 left
+                Assert.Equal(LinkHoldBook.ReleasedOk, book.Release("@t1:1", now, "ali", "customer left", false, "t1"));
+                Assert.Equal(LinkHoldBook.ReleasedOk, book.Release("@t1:2", now, "boss", "wrong card", true, "t2"));
+                var back = new LinkHoldBook(path);
+                Assert.Equal("customer left", back.Find("@t1:1").ReleaseReason);
+                Assert.Equal("", back.Find("@t1:1").ReleasedBy);
+                Assert.Equal("boss", back.Find("@t1:2").ReleasedBy);
+                Assert.Equal(LinkHold.Released, back.Find("@t1:2").State);
+                Assert.Equal(0, back.Held("points", "c1", now));
+            }
+            finally { System.IO.File.Delete(path); }
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()

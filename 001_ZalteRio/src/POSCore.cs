@@ -146,9 +146,9 @@ namespace ZalteRio
                         // Release checks before writing one.
                         LinkHold rr2; if (!_byId.TryGetValue(f[1], out rr2) || rr2.State != LinkHold.Open) break;
                         rr2.State = LinkHold.Released;
-                        // Release writes the literal "manager" as the sixth field only for manager
-                        // releases. Only then are the name and reason fields read back.
-                        if (f.Length > 5 && f[5] == "manager") { rr2.ReleasedBy = f[3]; rr2.ReleaseReason = f[4]; }
+                        // Release writes the name and reason after the time (the literal "manager"
+                        // follows only for manager releases); older lines may lack them.
+                        if (f.Length > 4) { rr2.ReleasedBy = f[3]; rr2.ReleaseReason = f[4]; }
                         break;
                     case "ARM":
                         // ARM only reopens a settled hold, matching Rearm, which only writes ARM
@@ -347,11 +347,11 @@ namespace ZalteRio
                 // credit behind a printed sale, even as a manager.
                 if (h.Receipt > 0) return ReleaseReceipt;             // the till printed it: it is a sale
                 h.State = LinkHold.Released;
-                // The releasing name is kept only for manager releases, which are the only ones
-                // whose REL line carries it.
+                // The releasing name is kept only for manager releases; the reason is kept for
+                // every release, and the REL line carries both.
                 h.ReleasedBy = manager ? Clean(by) : "";
                 h.ReleaseReason = Clean(reason);
-                Append("REL\t" + id + "\t" + L(nowUtc.Ticks) + (manager ? "\t" + h.ReleasedBy + "\t" + h.ReleaseReason + "\tmanager" : ""));
+                Append("REL\t" + id + "\t" + L(nowUtc.Ticks) + "\t" + h.ReleasedBy + "\t" + h.ReleaseReason + (manager ? "\tmanager" : ""));
                 return ReleasedOk;
             }
         }
