@@ -345,6 +345,53 @@ namespace SolsaTec.Tests
             finally { System.IO.File.Delete(path); }
         }
 
+        static Dictionary<string, string> Rows(Dictionary<string, object> receipt, string part)
+        {
+            var d = new Dictionary<string, string>();
+            foreach (object o in JsonText.Arr(receipt, part))
+            {
+                var row = (Dictionary<string, object>)o;
+                if (JsonText.Str(row, "type", "") == "pair") d[JsonText.Str(row, "key", "")] = JsonText.Str(row, "value", "");
+            }
+            return d;
+        }
+
+        // SALE-05
+        [Fact]
+        public void ReceiptModel_BuildsLinesTotalsAndReviewQr()
+        {
+            Sale s = Cart();
+            s.Paid = 30m;
+            var shop = new ReceiptShop { Name = "Corner", TaxNumber = "123-456" };
+            var opt = new ReceiptOptions { Arabic = false, Review = ReviewLink.ForReceipt("shop.example.com/r", false) };
+            ReceiptModel m = ReceiptModel.Build(s, shop, opt);
+            var j = JsonText.ParseObject(m.ToJsonString());
+            Assert.Equal("7", JsonText.Str(j, "number", ""));
+            Assert.Equal(2, JsonText.Arr(j, "lines").Count);
+            var t = Rows(j, "totals");
+            Assert.Equal("24.50", t["subtotal"]);
+            Assert.Equal("-2.45", t["discount"]);
+            Assert.Equal("2.21", t["service"]);
+            Assert.Equal("3.40", t["vat"]);
+            Assert.Contains("27.66", t["total"]);
+            var foot = JsonText.Obj(j, "footer");
+            var review = JsonText.Obj(foot, "review");
+            Assert.Equal("https://shop.example.com/r", JsonText.Str(review, "link", ""));
+            Assert.NotEmpty(JsonText.Arr(review, "qr"));                  // QR rows of 1/0
+            Assert.Null(ReviewLink.Normalize("mailto:x@y.z"));
+
+            // The desktop layout starts from the gross before any discount, and it still foots.
+            ReceiptModel d = ReceiptModel.Build(s, shop, new ReceiptOptions { Arabic = false, Profile = ReceiptProfile.Desktop });
+            Assert.Equal("25.50", d.Find("subtotal").Value);
+            Assert.Equal("-3.45", d.Find("discount").Value);
+            Assert.Equal("123-456", d.Find("vat_no").Value);
+            // A return prints what was refunded.
+            Sale r = Returns.Build(s, new List<ReturnLine> { new ReturnLine { ProductId = "B", Qty = 1m } }, "CASH", "c");
+            ReceiptModel rm = ReceiptModel.Build(r, shop, new ReceiptOptions { Arabic = false, Profile = ReceiptProfile.Desktop });
+            Assert.Contains(Fmt.Money(Returns.Refund(r)), rm.Find("total").Value);
+            Assert.Equal("EGP", ReceiptCountryRules.For(null).Currency.Get(false));
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
