@@ -392,6 +392,92 @@ namespace SolsaTec.Tests
             Assert.Equal("EGP", ReceiptCountryRules.For(null).Currency.Get(false));
         }
 
+        // SALE-06
+        [Fact]
+        public void ReceiptCopy_PolicyFromSettings()
+        {
+            var set = new Dictionary<string, string>();
+            Func<string, string> get = k => set.TryGetValue(k, out var v) ? v : "";
+            Assert.Equal(ReceiptCopy.Print, ReceiptCopy.Default(get));           // nothing set
+            set[ReceiptCopy.DefaultSetting] = " Digital ";
+            Assert.Equal(ReceiptCopy.Digital, ReceiptCopy.Default(get));
+            Assert.Equal(ReceiptCopy.None, ReceiptCopy.Effective(get, "none", true));
+            Assert.Equal(ReceiptCopy.Print, ReceiptCopy.Effective(get, "", false)); // digital can't be sent
+            set[ReceiptCopy.ChoiceSetting] = "0";
+            Assert.False(ReceiptCopy.CashierMayChoose(get));
+            Assert.Equal(ReceiptCopy.Digital, ReceiptCopy.Effective(get, "none", true));
+            set[ReceiptCopy.PaperSetting] = "yes";
+            Assert.Equal(ReceiptCopy.Print, ReceiptCopy.Effective(get, "digital", true));
+            Assert.Equal(ReceiptCopy.DefaultSetting, ReceiptCopy.Invalid(new Dictionary<string, string> { { ReceiptCopy.DefaultSetting, "fax" } }));
+            Settings().Set(ReceiptCopy.LegacySetting, "0");
+            Assert.Equal(ReceiptCopy.None, ReceiptCopy.Default(Host.Settings));
+        }
+
+        // SALE-07
+        [Fact]
+        public void ReceiptNumbers_FollowTheirSeries()
+        {
+            string series = ReceiptNumbers.Series(" t-1x ", 12);
+            Assert.Equal("TX12", series);
+            Assert.Equal("TX12-000345", ReceiptNumbers.Format(series, 345, ReceiptNumbers.Digits("6")));
+            Assert.True(ReceiptNumbers.TryParse("TX12-000345", out string ser, out long seq));
+            Assert.Equal(("TX12", 345L), (ser, seq));
+            Assert.Equal(12000345, ReceiptNumbers.ToInt("TX12-000345"));
+            Assert.False(ReceiptNumbers.TryParse("T12-0", out _, out _));        // a bad receipt number
+            Assert.False(ReceiptNumbers.TryParse("1A-5", out _, out _));
+            Assert.Equal(9, ReceiptNumbers.Digits("12"));
+            Assert.Equal(57, ReceiptCounter.LastTaken("40", 57, out bool repaired));
+            Assert.True(repaired);
+            Assert.Equal(40, ReceiptCounter.LastTaken("40", 1000003, out repaired));
+            Assert.Equal(-1, ReceiptCounter.Parse("-5"));
+
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sale-nums-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                TillSeries t = TillSeries.Load(dir, "T3", 4, 0, null);
+                Assert.Equal("T3-0001", t.Next(out seq));
+                Assert.Equal("T3-0002", t.Next(out seq));
+                Assert.False(t.GiveBack(1));                                   // only the last one
+                Assert.True(t.GiveBack(2));
+                t.Raise(10);
+                Assert.Equal("T3-0011", t.Next(out seq));
+                TillSeries again = TillSeries.Load(dir, "T3", 4, 20, null);     // 20 is known taken
+                Assert.True(again.Repaired);
+                Assert.Equal("T3-0021", again.Next(out seq));
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
+
+        // SALE-08
+        [Fact]
+        public void TillSequence_ReservesBlocksAndStampsRecords()
+        {
+            var kv = TillSequence.ParseFile(new[] { "# x", "till_id=K1", "machine=M", "seq_reserved=2000" });
+            TillSequence s = TillSequence.Load(kv, "M", t => 0, () => "NEW", () => "2026-12-14T09:00:00+02:00");
+            Assert.Equal("K1", s.Till);
+            Assert.Equal(2001, s.NextSeq(out bool write));
+            Assert.True(write);
+            Assert.Equal(3000, s.Reserved);
+            Assert.Equal(2002, s.NextSeq(out write));
+            Assert.False(write);
+            Assert.Contains("seq_reserved=3000", s.FileText());
+            // Copied to another machine: a new till keeps the old one as previous.
+            TillSequence copy = TillSequence.Load(kv, "OTHER", t => 0, () => "NEW", () => "now");
+            Assert.Equal(("NEW", "K1", 1L), (copy.Till, copy.Previous, copy.NextSeq(out write)));
+            // Restored from an older copy: never below the mirror.
+            Assert.Equal(5001, TillSequence.Load(kv, "M", t => 5000, () => "X", () => "").NextSeq(out write));
+
+            Stamp st = Stamps.Make("K1", 2001, new DateTimeOffset(2026, 12, 14, 9, 0, 0, TimeSpan.FromHours(2)));
+            Assert.Equal("2026-12-14T09:00:00+02:00", st.At);
+            Stamp back = Stamp.Read(("x\t" + st.Cols()).Split('\t'), 1);
+            Assert.Equal((st.Till, st.Seq, st.At), (back.Till, back.Seq, back.At));
+            Assert.True(back.TryAt(out DateTimeOffset at));
+            Assert.Equal(TimeSpan.FromHours(2), at.Offset);
+            Assert.False(Stamps.TryParseIso("2026-12-14 09:00", out at));
+            Assert.False(Stamp.Read(new[] { "K1", "-3", "" }, 0).IsSet);
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
