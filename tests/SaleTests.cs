@@ -478,6 +478,37 @@ namespace SolsaTec.Tests
             Assert.False(Stamp.Read(new[] { "K1", "-3", "" }, 0).IsSet);
         }
 
+        // SALE-09
+        [Fact]
+        public void ReceiptPlacement_CentresOnPaper()
+        {
+            var r = ReceiptPlacement.Compute(80, 0, 0, 3, 0);                   // no driver width
+            Assert.Equal((72.0, 1.0, false), (r.WidthMm, r.OffsetMm, r.Measured));
+            r = ReceiptPlacement.Compute(80, 0, 76, 3, 2);                      // driver reports 76
+            Assert.Equal((72.0, 4.0, true), (r.WidthMm, r.OffsetMm, r.Measured));
+            r = ReceiptPlacement.Compute(58, 90, 48, 0, -30);                   // too wide, shift clamped
+            Assert.Equal((48.0, 0.0), (r.WidthMm, r.OffsetMm));
+            Assert.Equal(42, ReceiptPlacement.UsualHeadMm(50));
+        }
+
+        // SALE-10
+        [Fact]
+        public void ReceiptRequests_WindowSwitchesAndText()
+        {
+            var sold = new DateTimeOffset(2026, 12, 1, 12, 0, 0, TimeSpan.FromHours(2));
+            int days = ReceiptRequestRules.ReturnDays("10");
+            Assert.True(ReceiptRequestRules.InWindow(sold, sold.AddDays(10), days));
+            Assert.False(ReceiptRequestRules.InWindow(sold, sold.AddDays(10).AddSeconds(1), days));
+            Assert.Equal(14, ReceiptRequestRules.ReturnDays("400"));
+            Assert.True(ReceiptRequestRules.ReturnsOn(""));
+            Assert.False(ReceiptRequestRules.AskOn("0"));
+            Assert.Equal("0 or 1", ReceiptRequestRules.Invalid(ReceiptRequestRules.KeyAsk, "2"));
+            Assert.Null(ReceiptRequestRules.Invalid(ReceiptRequestRules.KeyReturnDays, "30"));
+            Assert.True(ReceiptRequestRules.IsOpen(ReceiptRequestRules.Accepted));
+            Assert.False(ReceiptRequestRules.KnownReason("bored"));
+            Assert.Equal("a\nb c", ReceiptRequestRules.Clean(" a\r\nb\tc\u0007 ", 10));
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
