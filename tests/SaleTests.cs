@@ -509,6 +509,76 @@ namespace SolsaTec.Tests
             Assert.Equal("a\nb c", ReceiptRequestRules.Clean(" a\r\nb\tc\u0007 ", 10));
         }
 
+        // SALE-12
+        [Fact]
+        public void Shift_XZRowsAndExpectedCash()
+        {
+            var day = new DateTime(2026, 12, 14);
+            var rows = ShiftMath.Rows(new[]
+            {
+                "2026-12-13 08:00:00\tOPEN\tali\t50.00", "2026-12-13 20:00:00\tCLOSE\tali\t0.00",
+                "2026-12-14 08:00:00\tOPEN\tmona\t100.00", "2026-12-14 09:00:00\tIN\tmona\t20.00\tchange",
+                "2026-12-14 10:00:00\tOUT\tmona\t5.00", "bad line",
+            });
+            ShiftInfo open = ShiftMath.Current(rows);
+            Assert.Equal(("mona", 100m), (open.Cashier, open.Float));
+            Sale cash = Cart(); cash.Time = day.AddHours(9);                                  // 27.66 cash
+            Sale card = Cart(); card.Tender = "CARD"; card.ReceiptNo = 8; card.Time = day.AddHours(10);
+            Sale credit = Cart(); credit.Tender = "CREDIT"; credit.ReceiptNo = 9; credit.Time = day.AddHours(11);
+            Sale ret = Returns.Build(cash, new List<ReturnLine> { new ReturnLine { ProductId = "B", Qty = 1m } }, "CASH", "mona");
+            ret.Time = day.AddHours(12);
+            Sale old = Cart(); old.Time = day.AddDays(-1);                                    // an earlier shift
+            Sale other = Cart(); other.Till = "T2"; other.Time = day.AddHours(13);
+            var credits = new List<CreditEntry> { new CreditEntry { Type = "PAYMENT", Amount = 10m, Time = day.AddHours(14) } };
+            var sales = new List<Sale> { cash, card, credit, ret, old, other };
+            ShiftSummary z = ShiftMath.Summarize(open, sales, credits, rows, day.AddHours(18), "mona", "T1", "T1");
+            Assert.Equal(3, z.Receipts);
+            Assert.Equal(1, z.Returns);
+            Assert.Equal(Returns.Refund(ret), z.Refunds);
+            Assert.Equal(27.66m - Returns.Refund(ret), z.CashSales);
+            Assert.Equal(27.66m, z.CardSales);
+            Assert.Equal(27.66m, z.CreditSales);
+            Assert.Equal((20m, 5m, 10m), (z.CashIn, z.CashOut, z.CreditPayments));
+            Assert.Equal(100m + z.CashSales + 10m + 20m - 5m, z.Expected);
+            Assert.True(z.OtherTills);
+            Assert.Equal(1, z.Tills[1].Receipts);
+            Assert.Equal("z_card_manual", ShiftMath.CardRows(z)[0][0]);
+            Assert.Equal(2, z.Movements.Count);
+
+            // The same figures one sale at a time, in minor units.
+            long cashMinor = 0;
+            foreach (Sale x in new[] { cash, card, credit, ret }) cashMinor += ShiftDelta.Of(x).CashSales;
+            Assert.Equal(Money.ToMinor(z.CashSales), cashMinor);
+            Assert.Equal(Money.ToMinor(z.Expected), ShiftDelta.Expected(10000, cashMinor, 1000, 2000, 500));
+            ShiftDelta v = ShiftDelta.Of(Voids.NegativeCopy(cash, "m", day));
+            Assert.Equal((0L, 1L, -2766L), (v.Receipts, v.Voids, v.CashSales));
+        }
+
+        // SALE-13
+        [Fact]
+        public void Rollup_DeltasAndProfit()
+        {
+            Sale s = Cart();                                   // cost 2 x 6.00 + 2.00
+            RollupDelta d = RollupDelta.Of(s);
+            Assert.Equal((2766L, 2205L, 1L, 1400L), (d.Sales, d.Net, d.Receipts, d.Cost));
+            Assert.Equal(2205L - 1400L, d.ProfitGoods);
+            Assert.Equal(d.Net, d.Products["A"].Sales + d.Products["B"].Sales);   // 17.10 + 4.95
+            Assert.Equal(1710L, d.Products["A"].Sales);
+            RollupDelta v = RollupDelta.Of(Voids.NegativeCopy(s, "m", DateTime.Now));
+            Assert.Equal((-1L, 1L, -2766L), (v.Receipts, v.Voids, v.Sales));
+            Assert.Equal(0L, d.Cost + v.Cost);
+            Sale r = Returns.Build(s, new List<ReturnLine> { new ReturnLine { ProductId = "A", Qty = 1m } }, "CASH", "c");
+            RollupDelta rd = RollupDelta.Of(r);
+            Assert.Equal((0L, 1L, -rd.Sales), (rd.Receipts, rd.Returns, rd.Refunds));
+
+            // VAT inside with service: the minor-unit profit matches the sale's own.
+            Sale inc = Cart(); inc.VatAdded = false;
+            long sales = Money.ToMinor(inc.Total), net = Money.ToMinor(inc.Net), svc = Money.ToMinor(inc.Service), vat = Money.ToMinor(inc.Vat);
+            Assert.Equal(Money.ToMinor(inc.GoodsProfit), ProfitMath.GoodsProfit(sales, net, svc, vat, Money.ToMinor(inc.CostOfGoods)));
+            Assert.Equal(Money.ToMinor(inc.Profit), ProfitMath.Profit(sales, vat, 1400));
+            Assert.Equal(1m, ProfitMath.GoodsRatio(100, 0, 0, 0));
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
