@@ -579,6 +579,67 @@ namespace SolsaTec.Tests
             Assert.Equal(1m, ProfitMath.GoodsRatio(100, 0, 0, 0));
         }
 
+        // SALE-15
+        [Fact]
+        public void SellerWire_ToColumnAndBack()
+        {
+            Sale s = Cart(); s.Seller = "u7"; s.SellerName = "Nour\tA";
+            string col = SellerWire.ToColumn(s);
+            Assert.DoesNotContain("\t", col);
+            Sale back = new Sale { Seller = "old" };
+            SellerWire.Apply(back, col);
+            Assert.Equal(("u7", "Nour\tA"), (back.Seller, back.SellerName));   // escaped in JSON, whole again
+            SellerWire.Apply(back, "{\"name\":\"nobody\"}");                  // a name without an id
+            Assert.Equal(("", ""), (back.Seller, back.SellerName));
+            SellerWire.Read("not json", out string id, out string name);
+            Assert.Equal("", id);
+            Assert.Equal("", SellerWire.ToColumn(new Sale()));
+            // A return and a void carry the seller along.
+            Assert.Equal("u7", Returns.Build(s, new List<ReturnLine> { new ReturnLine { ProductId = "B", Qty = 1m } }, "CASH", "c").Seller);
+            Assert.Equal("u7", Voids.NegativeCopy(s, "m", DateTime.Now).Seller);
+        }
+
+        // SALE-16
+        [Fact]
+        public void SameAgain_LinkRoundTripAndMatch()
+        {
+            string token = SameAgain.Token("b1", "T3-000042", "abcdef12");
+            string url = SameAgain.Url("https://menu.example.com/", "Corner", token);
+            Assert.Equal("https://menu.example.com/menu/Corner/r/b1.T3-000042.abcdef12", url);
+            Assert.True(SameAgain.TryParseLink(url + "?x=1", out string slug, out string tok));
+            Assert.Equal(("corner", token), (slug, tok));
+            Assert.True(SameAgain.TryParseToken(tok, out string branch, out string reference, out string sig));
+            Assert.Equal(("b1", "T3-000042", "abcdef12"), (branch, reference, sig));
+            Assert.False(SameAgain.TryParseToken("b1.T3-0.abcdef12", out _, out _, out _));  // a bad receipt number
+            Assert.False(SameAgain.TryParseToken("b1.42.short", out _, out _, out _));
+
+            var cat = Catalogue();
+            cat[1].Active = false;
+            var lines = new List<SaleLine> { Line("A", 2m, 10m), Line("C", 0.75m, 20m), Line("A", 0.4m, 10m), Line("B", 1m, 5m), Line("Z", 1m, 1m) };
+            AgainResult r = SameAgain.Match(lines, cat);
+            Assert.Equal(new[] { "A", "C" }, r.Lines.Select(l => l.Pid).ToArray());
+            Assert.Equal(3m, r.Lines[0].Qty);                  // 2 + a stored 0.4 counted as 1
+            Assert.Equal(0.75m, r.Lines[1].Qty);               // weighed goods keep their weight
+            Assert.Equal(new[] { "B", "Z" }, r.Missing.ToArray());
+        }
+
+        // SALE-17
+        [Fact]
+        public void TillFigures_PriceFitsAndChargesKey()
+        {
+            string groups = "Size:Small=0|Large=3";
+            Assert.True(TillFigures.PriceFits(13m, 10m, 0m, 0m, "", groups, "Large"));
+            Assert.False(TillFigures.PriceFits(10m, 10m, 0m, 0m, "", groups, "Large"));
+            Assert.True(TillFigures.PriceFits(8m, 10m, 8m, 0m, "", "", ""));        // sale price
+            Assert.False(TillFigures.PriceFits(12m, 10m, 12m, 0m, "", "", ""));     // a sale price above list
+            Assert.True(TillFigures.PriceFits(4m, 5m, 0m, 4m, "W", "", ""));
+            Assert.False(TillFigures.PriceFits(4m, 5m, 0m, 4m, "", "", ""));
+            Assert.Equal("1400|added|1000", TillFigures.ChargesKey(Cart()));
+            var set = new Dictionary<string, string> { { "vat_percent", "14" }, { "service_percent", "10" } };
+            Assert.Equal("1400|included|0", TillFigures.ChargesKey(k => set.TryGetValue(k, out var v) ? v : null));
+            Assert.Equal("0|-|0", TillFigures.ChargesKey(-5m, true, 0m));
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
