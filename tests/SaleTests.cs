@@ -640,6 +640,51 @@ namespace SolsaTec.Tests
             Assert.Equal("0|-|0", TillFigures.ChargesKey(-5m, true, 0m));
         }
 
+        static InsDeposit Dep(string id, string kind, long amt, string at, string tender = "", string dep = "")
+        {
+            return new InsDeposit { Id = id, Kind = kind, Dep = kind == InsDeposit.Take ? id : dep, Customer = "c1", Name = "Mona", Amount = amt, Tender = tender, At = "2026-12-14T" + at + ":00+00:00" };
+        }
+
+        // SALE-20
+        [Fact]
+        public void Deposits_BalancesLiabilityChecksAndShiftRows()
+        {
+            var events = InsDeposit.ParseLines(new[]
+            {
+                Dep("D1", InsDeposit.Take, 10000, "09:00", "CASH").Line(),
+                Dep("D2", InsDeposit.Take, 5000, "09:30", "CARD").Line(),
+                Dep("R1", InsDeposit.Refund, 2000, "10:00", "CASH", "D1").Line(),
+                Dep("F1", InsDeposit.Forfeit, 5000, "10:30", "", "D2").Line(),
+                Dep("D1", InsDeposit.Take, 99999, "11:00", "CASH").Line(),      // a repeated id
+                "not json", "{\"id\":\"x\",\"kind\":\"take\",\"amt\":0}",
+            });
+            Assert.Equal(4, events.Count);
+            // Applied to sales through the customer ledger: 30.00 (given back whole) and 20.00.
+            var pay = new CreditEntry { Type = "PAYMENT", Tender = "DEP", CustomerId = "c1", Amount = 30m, ReceiptNo = 7, Link = InsLink.Make(InsLink.Part("d", "D1"), InsLink.Part("s", "T1-7")), Time = new DateTime(2026, 12, 14, 11, 0, 0) };
+            var ledger = new List<CreditEntry> { pay };
+            ledger.Add(Deposits.UseReversal(ledger, pay, new DateTime(2026, 12, 14, 11, 30, 0)));
+            ledger.Add(new CreditEntry { Type = "PAYMENT", Tender = "DEP", CustomerId = "c1", Amount = 20m, Link = "d:D1;s:#8", Time = new DateTime(2026, 12, 14, 12, 0, 0) });
+            events.AddRange(Deposits.FromLedger(ledger));
+            var states = Deposits.States(events);
+            DepositState d1 = Deposits.Find(states, "D1");
+            Assert.Equal((10000L, 2000L, 2000L), (d1.Taken, d1.Applied, d1.Refunded));
+            Assert.Equal(6000L, d1.Left);
+            Assert.False(Deposits.Find(states, "D2").Open);
+            Assert.Equal(6000L, Deposits.Liability(states));
+            Assert.Single(Deposits.OpenOf(states, "c1"));
+            Assert.Single(Deposits.UsesOf(ledger, "T1-7"));
+            Assert.Null(Deposits.UseReversal(ledger, pay, DateTime.Now));          // given back once only
+            Assert.Equal("8", events.Last().Receipt);
+            Assert.Equal("", Deposits.Check(Dep("A9", InsDeposit.Apply, 6000, "13:00", "", "D1"), states));
+            Assert.Equal("ins_err_dep_left", Deposits.Check(Dep("A9", InsDeposit.Apply, 6001, "13:00", "", "D1"), states));
+            Assert.Equal("ins_err_dep", Deposits.Check(Dep("A9", InsDeposit.Apply, 1, "13:00", "", "D7"), states));
+            Assert.Equal("ins_err_tender", Deposits.Check(Dep("T9", InsDeposit.Take, 1, "13:00", "GOLD"), states));
+
+            var z = InsShiftTotals.Of(ledger, events, new DateTime(2026, 12, 14), new DateTime(2026, 12, 14, 23, 0, 0), null);
+            Assert.Equal((10000L, 5000L, 2000L, 2000L), (z.DepInCash, z.DepInCard, z.DepOutCash, z.DepUsed));
+            Assert.Equal(new[] { "ins_z_dep_in_cash", "ins_z_dep_in_card", "ins_z_dep_out_cash", "ins_z_dep_used" }, z.Rows().Select(r => r.Key).ToArray());
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
