@@ -685,6 +685,98 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "ins_z_dep_in_cash", "ins_z_dep_in_card", "ins_z_dep_out_cash", "ins_z_dep_used" }, z.Rows().Select(r => r.Key).ToArray());
         }
 
+        // SALE-21
+        [Fact]
+        public void DepositVat_PolicyMathMarkupNumbersAndStamp()
+        {
+            var set = new Dictionary<string, string> { { DvtKeys.On, "1" }, { "vat_percent", "14" }, { DvtKeys.MarkupTax, "cbe" }, { DvtKeys.CbeRate, "20" } };
+            DvtPolicy pol = DvtPolicy.Read(k => set.TryGetValue(k, out var v) ? v : null, null, true, true);
+            Assert.True(pol.Decided && pol.Charges && pol.MarkupCharges);
+            Assert.Equal((1400L, 2000L), (pol.VatPctH, pol.CbeRateH));
+            DvtPolicy ask = DvtPolicy.Read(k => k == "vat_percent" ? "14" : null, null, true, false);
+            Assert.True(ask.NeedsConfirm);
+            Assert.False(ask.On);
+            Assert.Equal("2026-12-14", ask.Answer(false, new DateTime(2026, 12, 14))[DvtKeys.Confirmed]);
+            Assert.Equal("0", ask.Answer(false, DateTime.Today)[DvtKeys.On]);
+
+            Assert.Equal(1400L, DvtMath.VatIn(11400, 1400));
+            Assert.Equal(65L, DvtMath.TakeVat(500, 1400, 2000, 260));
+            Assert.Equal(1000L, DvtMath.CbeInterest(10000, 2000, 6, "month"));
+            // A 80.00 markup on 800.00 financed over 4 months: 53.33 of it is CBE interest, the rest taxed.
+            var plan = new InsPlan { Total = 100000, Down = 20000, Fee = 8000, Every = "month" };
+            for (int i = 0; i < 4; i++) plan.Items.Add(new InsItem { No = i + 1, Amount = 22000 });
+            DvtMarkup.Apply(plan, pol);
+            Assert.Equal(("cbe", 2667L, 328L, 1400L), (plan.FeeTax, plan.FeeTaxable, plan.FeeVat, plan.FeeVatPctH));
+
+            string series = DvtNumbers.Series(DvtKeys.AdvanceSeries, 11);
+            Assert.Equal("AV11-000097", DvtNumbers.Format(series, 97));
+            Assert.True(DvtNumbers.TryParse("AV11-000097", out string ser, out long seq));
+            Assert.Equal(("AV11", 97L, 11), (ser, seq, DvtNumbers.TillOf(ser)));
+            Assert.False(DvtNumbers.TryParse("T11-000097", out _, out _));
+            Assert.False(DvtNumbers.TryParse("CN2-0", out _, out _));
+
+            // An advance deposit of 114.00 carrying 14.00 VAT; half of it applied to receipt 7.
+            var take = new InsDeposit { Id = "D1", Kind = "take", Dep = "D1", Customer = "c1", Amount = 11400, Tender = "CASH", VatMode = "adv", Vat = 1400, VatSet = true, VatPctH = 1400, Doc = "AV11-000001", At = "2026-12-14T09:00:00+00:00" };
+            var use = new InsDeposit { Id = "A1", Kind = "apply", Dep = "D1", Amount = 5700, Receipt = "7", At = "2026-12-14T10:00:00+00:00" };
+            var states = Deposits.States(new[] { take, use });
+            Assert.Equal((700L, 700L), (states[0].VatApplied, states[0].VatLeft));
+            DvtReceipt stamp = DvtReceipt.FromEvents(states, e => e.Receipt == "7", plan);
+            Assert.Equal(("AV11-000001", 5700L, 700L), (stamp.Uses[0].Doc, stamp.Uses[0].Amount, stamp.Uses[0].Vat));
+            DvtReceipt back = DvtReceipt.FromJson(JsonText.Parse(JsonText.Write(stamp.ToJson())));
+            Assert.Equal((700L, 328L), (back.Uses[0].Vat, back.FeeVat));
+            Sale sale = Cart();
+            DvtReceipt.Attach(sale, back);
+            Assert.Same(back, DvtReceipt.On(sale));
+            Assert.Equal(700L, DvtUse.Of(new[] { new KeyValuePair<string, long>("D1", 5700) }, states)[0].Vat);
+        }
+
+        // SALE-22
+        [Fact]
+        public void Instalments_CheckMakeLedgerDueRescheduleCancel()
+        {
+            var saleDay = new DateTime(2026, 12, 14);
+            var ask = new InsAsk { PlanId = "P1", Token = "TK1", Down = 20000, Count = 4, Every = "month", First = "2027-01-14", FeePct = 1000 };
+            Assert.Equal("", InsMath.Check(ask, 100000, saleDay, true, 24));
+            Assert.Equal("ins_err_markup", InsMath.Check(ask, 100000, saleDay, false, 24));
+            Assert.Equal("ins_err_too_much", InsMath.Check(new InsAsk { PlanId = "P", Token = "T", Down = 200000, Count = 1 }, 100000, saleDay, true, 24));
+            Assert.Equal("ins_err_count", InsMath.Check(new InsAsk { PlanId = "P", Token = "T", Count = 30, First = "2027-01-14" }, 100000, saleDay, true, 24));
+            Assert.Equal("ins_err_first", InsMath.Check(new InsAsk { PlanId = "P", Token = "T", Count = 2, First = "2026-12-01" }, 100000, saleDay, true, 24));
+            Assert.Equal(new long[] { 300, 300, 405 }, InsMath.Split(1005, 3, 2));
+
+            InsPlan plan = InsMath.Make(ask, 100000, "c1", "Mona", "010", "T1-7", 7, new DateTimeOffset(saleDay.AddHours(10), TimeSpan.Zero), "ali", "", 2);
+            Assert.Equal((8000L, 88000L), (plan.Fee, plan.Financed));        // 10% of 800.00 later
+            Assert.Equal(new long[] { 22000, 22000, 22000, 22000 }, plan.Items.Select(i => i.Amount).ToArray());
+            Assert.Equal(new[] { "2027-01-14", "2027-02-14", "2027-03-14", "2027-04-14" }, plan.Items.Select(i => i.Due).ToArray());
+
+            // The down payment and 300.00 paid against the plan's token.
+            var ledger = new List<CreditEntry>
+            {
+                new CreditEntry { Type = "PAYMENT", CustomerId = "c1", CustomerName = "Mona", Amount = 200m, Link = "s:TK1", Time = saleDay },
+                new CreditEntry { Type = "PAYMENT", CustomerId = "c1", CustomerName = "Mona", Amount = 300m, Link = "s:TK1", Time = saleDay.AddDays(40) },
+            };
+            var today = new DateTime(2027, 2, 20);
+            InsCustomerState cs = InsBook.Of("c1", ledger, new[] { plan }, today);
+            InsPlanState st = cs.Plans[0];
+            Assert.Equal((0L, 30000L, 58000L, 14000L, 6), (st.DownLeft, st.Paid, st.Left, st.Overdue, st.DaysLate));
+            Assert.Equal(InsItemState.StatePaid, st.Items[0].State);
+            Assert.Equal(InsItemState.StateOverdue, st.Items[1].State);
+            var due = InsBook.DueList(InsBook.All(ledger, new[] { plan }, today), today, 30);
+            Assert.Equal(new[] { 14000L, 22000L }, due.Select(r => r.Left).ToArray());
+
+            InsPlan re = InsMath.Reschedule(plan, st, 2, "month", "2027-03-01", today, 24, 2, out string err);
+            Assert.Equal("", err);
+            Assert.Equal(new long[] { 22000, 8000, 29000, 29000 }, re.Items.Select(i => i.Amount).ToArray());
+            Assert.Equal(2, re.Rev);
+            Assert.Null(InsMath.Reschedule(plan, st, 0, "month", "2027-03-01", today, 24, 2, out err));
+            Assert.Equal("ins_err_count", err);
+            InsPlan gone = InsMath.Cancel(re, DateTimeOffset.Now, "boss", "returned");
+            Assert.True(gone.IsVoid);
+            Assert.Null(InsMath.Cancel(gone, DateTimeOffset.Now, "boss", "again"));  // a void of a void
+            var latest = InsPlan.ParseLines(new[] { plan.Line(), gone.Line(), re.Line() });
+            Assert.Single(latest);
+            Assert.True(latest[0].IsVoid);
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
