@@ -730,12 +730,29 @@ namespace SolsaTec.Tests
             Assert.Equal(700L, DvtUse.Of(new[] { new KeyValuePair<string, long>("D1", 5700) }, states)[0].Vat);
         }
 
+        static InsAsk PlanAsk()
+        {
+            return new InsAsk { PlanId = "P1", Token = "TK1", Down = 20000, Count = 4, Every = "month", First = "2027-01-14", FeePct = 1000 };
+        }
+
+        // 1000.00 on credit: 200.00 down, 10% markup on the 800.00 later, four monthly 220.00; the
+        // ledger holds the sale, the markup, the down payment and 300.00 paid since.
+        static InsPlan PlanAndLedger(out List<CreditEntry> ledger)
+        {
+            var day = new DateTime(2026, 12, 14);
+            InsPlan plan = InsMath.Make(PlanAsk(), 100000, "c1", "Mona", "010", "T1-7", 7, new DateTimeOffset(day.AddHours(10), TimeSpan.Zero), "ali", "", 2);
+            Func<string, decimal, string, int, CreditEntry> e = (type, amt, link, d) =>
+                new CreditEntry { Type = type, CustomerId = "c1", CustomerName = "Mona", Amount = amt, Link = link, Time = day.AddDays(d) };
+            ledger = new List<CreditEntry> { e("CHARGE", 1000m, "s:TK1", 0), e("CHARGE", 80m, "f:P1;s:TK1", 0), e("PAYMENT", 200m, "s:TK1", 0), e("PAYMENT", 300m, "", 40) };
+            return plan;
+        }
+
         // SALE-22
         [Fact]
         public void Instalments_CheckMakeLedgerDueRescheduleCancel()
         {
             var saleDay = new DateTime(2026, 12, 14);
-            var ask = new InsAsk { PlanId = "P1", Token = "TK1", Down = 20000, Count = 4, Every = "month", First = "2027-01-14", FeePct = 1000 };
+            InsAsk ask = PlanAsk();
             Assert.Equal("", InsMath.Check(ask, 100000, saleDay, true, 24));
             Assert.Equal("ins_err_markup", InsMath.Check(ask, 100000, saleDay, false, 24));
             Assert.Equal("ins_err_too_much", InsMath.Check(new InsAsk { PlanId = "P", Token = "T", Down = 200000, Count = 1 }, 100000, saleDay, true, 24));
@@ -743,21 +760,16 @@ namespace SolsaTec.Tests
             Assert.Equal("ins_err_first", InsMath.Check(new InsAsk { PlanId = "P", Token = "T", Count = 2, First = "2026-12-01" }, 100000, saleDay, true, 24));
             Assert.Equal(new long[] { 300, 300, 405 }, InsMath.Split(1005, 3, 2));
 
-            InsPlan plan = InsMath.Make(ask, 100000, "c1", "Mona", "010", "T1-7", 7, new DateTimeOffset(saleDay.AddHours(10), TimeSpan.Zero), "ali", "", 2);
+            InsPlan plan = PlanAndLedger(out var ledger);
             Assert.Equal((8000L, 88000L), (plan.Fee, plan.Financed));        // 10% of 800.00 later
             Assert.Equal(new long[] { 22000, 22000, 22000, 22000 }, plan.Items.Select(i => i.Amount).ToArray());
             Assert.Equal(new[] { "2027-01-14", "2027-02-14", "2027-03-14", "2027-04-14" }, plan.Items.Select(i => i.Due).ToArray());
 
-            // The down payment and 300.00 paid against the plan's token.
-            var ledger = new List<CreditEntry>
-            {
-                new CreditEntry { Type = "PAYMENT", CustomerId = "c1", CustomerName = "Mona", Amount = 200m, Link = "s:TK1", Time = saleDay },
-                new CreditEntry { Type = "PAYMENT", CustomerId = "c1", CustomerName = "Mona", Amount = 300m, Link = "s:TK1", Time = saleDay.AddDays(40) },
-            };
             var today = new DateTime(2027, 2, 20);
             InsCustomerState cs = InsBook.Of("c1", ledger, new[] { plan }, today);
             InsPlanState st = cs.Plans[0];
             Assert.Equal((0L, 30000L, 58000L, 14000L, 6), (st.DownLeft, st.Paid, st.Left, st.Overdue, st.DaysLate));
+            Assert.Equal(st.Left, cs.Balance);                 // the ledger agrees with the plan
             Assert.Equal(InsItemState.StatePaid, st.Items[0].State);
             Assert.Equal(InsItemState.StateOverdue, st.Items[1].State);
             var due = InsBook.DueList(InsBook.All(ledger, new[] { plan }, today), today, 30);
@@ -775,6 +787,45 @@ namespace SolsaTec.Tests
             var latest = InsPlan.ParseLines(new[] { plan.Line(), gone.Line(), re.Line() });
             Assert.Single(latest);
             Assert.True(latest[0].IsVoid);
+        }
+
+        // SALE-23
+        [Fact]
+        public void InstalmentSlips_PlanPaymentDepositAndStatement()
+        {
+            Func<string, string> t = k => k;                   // no string tables: words are keys
+            Func<DateTime, string> date = d => d.ToString("yyyy-MM-dd");
+            InsPlan plan = PlanAndLedger(out var ledger);
+            InsSlip ps = InsText.PlanSlip(plan, t, date);
+            var rows = ps.Rows.ToDictionary(r => r[0], r => r[1]);
+            Assert.Equal("1000.00", rows["ins_total"]);
+            Assert.Equal("200.00", rows["ins_down (ins_tender_cash)"]);
+            Assert.Equal("80.00", rows["ins_markup (10%)"]);
+            Assert.Equal("220.00", rows["4.  2027-04-14"]);
+            Assert.Equal(("ins_financed", "880.00"), (ps.TotalLabel, ps.TotalValue));
+            ReceiptModel m = ps.ToModel("T1-7", "2026-12-14 10:00", false, "EGP");
+            Assert.Equal("DOC", m.Kind);
+            Assert.Equal(2 + ps.Rows.Count, m.Meta.Count);
+            Assert.Equal("880.00", m.Find("total").Value);
+
+            var today = new DateTime(2027, 2, 20);
+            InsCustomerState after = InsBook.Of("c1", ledger, new[] { plan }, today);
+            InsSlip pay = InsText.PaymentSlip("Mona", 30000, "CARD", new DateTimeOffset(2027, 1, 23, 12, 5, 0, TimeSpan.Zero), after, t, date);
+            rows = pay.Rows.ToDictionary(r => r[0], r => r[1]);
+            Assert.Equal(("300.00", "ins_tender_card", "580.00", "140.00"), (rows["ins_paid_now"], rows["ins_paid_by"], rows["ins_plans_left"], rows["ins_overdue"]));
+            Assert.Equal("2027-02-14  140.00", rows["ins_next_due"]);
+            Assert.Equal(("ins_balance", "580.00"), (pay.TotalLabel, pay.TotalValue));
+
+            var take = Dep("D1", InsDeposit.Take, 5000, "09:00", "CASH");
+            InsSlip ds = InsText.DepositSlip(take, Deposits.States(new[] { take })[0], t, date);
+            Assert.Equal(("ins_slip_dep", "50.00"), (ds.Title, ds.TotalValue));
+
+            var sections = InsText.Statement("Mona", "010", ledger, after, null, t, date, e => InsText.Describe(e, t));
+            Assert.Equal(new[] { "summary", "account", "plan-P1" }, sections.Select(x => x.Key).ToArray());
+            Assert.Equal(580m, sections[1].TotalRow[4]);
+            Assert.Equal("ins_st_fee", sections[1].Rows[1][1]);
+            Assert.Equal("ins_st_down (ins_tender_cash)", sections[1].Rows[2][1]);
+            Assert.Equal("ins_state_overdue · ins_state_part", sections[2].Rows[1][5]);
         }
 
         // SALE-01
