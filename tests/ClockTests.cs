@@ -1,3 +1,4 @@
+using ClockStandIn;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -22,7 +23,7 @@ public class ClockTests
         sim.Pass("7", "Mona", T0, 1, "checkIn");                  // card
         sim.Pass("7", "Mona", T0.AddHours(8), 38, "checkOut");    // fingerprint
         for (int i = 0; i < 35; i++) sim.Pass("9", "Omar", T0.AddMinutes(i), 75, "");   // face, two pages
-        using var clock = SimListener.Hik(sim);
+        using var clock = ClockListener.Hik(sim, 0);
         using var link = new TcpHttpLink("127.0.0.1", clock.Port, 3000);
 
         var pull = new HikPull(link, "admin", "Hik12345", 3000);
@@ -79,7 +80,7 @@ public class ClockTests
         sim.Users.Add(new ZkProtocol.DeviceUser { Uid = 1, UserId = "101", Name = "Mona" });
         sim.Punch("101", new DateTime(2026, 10, 5, 8, 1, 2), 0, 1);
         sim.Punch("102", new DateTime(2026, 10, 5, 8, 3, 4), 1, 15);
-        using var clock = SimListener.Zk(sim);
+        using var clock = ClockListener.Zk(sim, 0);
         using var link = new SocketBridgeLinks().Tcp("127.0.0.1", clock.Port, 3000);
         ushort reply = 0;
         ZkProtocol.Packet Ask(ushort cmd, ushort session, byte[] data)
@@ -154,7 +155,7 @@ public class ClockTests
         sim.Pass("7", "Mona", T0, 1, "checkIn");
         sim.Pass("", "", T0.AddMinutes(1), 21, "");                  // door opened by its button: no punch
         sim.Pass("8", "Omar", T0.AddMinutes(2), 75, "checkOut");
-        using var clock = SimListener.Hik(sim);
+        using var clock = ClockListener.Hik(sim, 0);
         var home = Path.Combine(Path.GetTempPath(), "clock-" + Guid.NewGuid().ToString("N"));
         var wire = new BridgeWire();
         TillEngine Till()
@@ -212,98 +213,4 @@ public class ClockTests
         }
     }
 
-    // The clock simulators on a 127.0.0.1 port, one connection each handed to the simulator
-    // (the same as stubs/ClockStandIn/ClockListener.cs).
-    sealed class SimListener : IDisposable
-    {
-        readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-        readonly Action<NetworkStream> _serve;
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        SimListener(Action<NetworkStream> serve)
-        {
-            _serve = serve;
-            _listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
-        }
-
-        public static SimListener Zk(ZkSimulator sim) => new SimListener(s =>
-        {
-            var head = new byte[8];
-            while (Fill(s, head))
-            {
-                var payload = new byte[ZkProtocol.Get32(head, 4)];
-                if (!Fill(s, payload)) return;
-                List<byte[]> replies;
-                lock (sim) replies = sim.Handle(payload);
-                foreach (var r in replies)
-                {
-                    var frame = new byte[8 + r.Length];
-                    Array.Copy(head, frame, 4);
-                    ZkProtocol.Put32(frame, 4, (uint)r.Length);
-                    Array.Copy(r, 0, frame, 8, r.Length);
-                    s.Write(frame, 0, frame.Length);
-                }
-            }
-        });
-
-        public static SimListener Hik(HikSimulator sim) => new SimListener(s =>
-        {
-            var raw = new List<byte>();
-            int b;
-            while ((b = s.ReadByte()) >= 0)
-            {
-                raw.Add((byte)b);
-                int n = raw.Count;
-                if (n >= 4 && raw[n - 4] == 13 && raw[n - 3] == 10 && raw[n - 2] == 13 && raw[n - 1] == 10) break;
-            }
-            var lines = Encoding.ASCII.GetString(raw.ToArray()).Split("\r\n");
-            var first = lines[0].Split(' ');
-            if (first.Length < 2) return;
-            var x = new HttpExchange { Method = first[0], Path = first[1] };
-            foreach (var line in lines.Skip(1))
-            {
-                int c = line.IndexOf(':');
-                if (c > 0) x.Headers[line[..c].Trim()] = line[(c + 1)..].Trim();
-            }
-            var body = new byte[x.Headers.TryGetValue("Content-Length", out var len) ? int.Parse(len) : 0];
-            Fill(s, body);
-            x.Body = Encoding.UTF8.GetString(body);
-            lock (sim) sim.Send(x, 0);
-            var answer = Encoding.UTF8.GetBytes(x.ResponseBody ?? "");
-            var sb = new StringBuilder("HTTP/1.1 " + x.Status + " X\r\n");
-            foreach (var kv in x.ResponseHeaders) sb.Append(kv.Key).Append(": ").Append(kv.Value).Append("\r\n");
-            sb.Append("Content-Length: ").Append(answer.Length).Append("\r\nConnection: close\r\n\r\n");
-            var h = Encoding.ASCII.GetBytes(sb.ToString());
-            s.Write(h, 0, h.Length);
-            s.Write(answer, 0, answer.Length);
-        });
-
-        static bool Fill(NetworkStream s, byte[] b)
-        {
-            for (int o = 0; o < b.Length;)
-            {
-                int k = s.Read(b, o, b.Length - o);
-                if (k <= 0) return false;
-                o += k;
-            }
-            return true;
-        }
-
-        void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    var c = _listener.AcceptTcpClient();
-                    Task.Run(() => { using (c) try { _serve(c.GetStream()); } catch (IOException) { } });
-                }
-            }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
-        }
-
-        public void Dispose() => _listener.Stop();
-    }
 }
