@@ -95,10 +95,11 @@ namespace ZalteRio
 				// units with 1 taken gives the part 0.75 and leaves 2.25, so the two always add
 				// back to the original.
 				decimal pd = q == 0 ? 0 : Money.Round(l.Discount * t / q);
-				part.Lines.Add(Copy(l, t, pd));
-				// A taken line is rebuilt with a positive quantity even when the source line was
-				// negative.
-				if (t < q) rest.Lines.Add(Copy(l, q - t, l.Discount - pd));
+				// Both halves keep the source line's sign, so part and rest of a negative (refund)
+				// line stay negative and add back to it.
+				decimal sg = l.Qty < 0 ? -1 : 1;
+				part.Lines.Add(Copy(l, sg * t, pd));
+				if (t < q) rest.Lines.Add(Copy(l, sg * (q - t), l.Discount - pd));
 			}
 			decimal s0 = bill.Subtotal;
 			if (bill.Discount != 0 && s0 > 0)
