@@ -1178,6 +1178,11 @@ namespace ZalteRio
                 sb.Append("NOTE\t").Append(Clean(o.Note)).Append("\r\n");
             }
 
+            if (!Fmt.IsBlank(o.Key))
+            {
+                sb.Append("KEY\t").Append(Clean(o.Key)).Append("\r\n");
+            }
+
             foreach (string[] item in o.Lines)
             {
                 // Each item is stored as quantity, display text and cook flag. The cook flag
