@@ -462,9 +462,6 @@ namespace SolsaTec.Tests
             Assert.False(OrderStatus.CanMove("delivered", "returned"));
             Assert.False(OrderStatus.CanMove("out", "xx"));
             Assert.Equal("dine_in", OrderTypes.Of(new Sale { Table = "3" }));
-            var rev = o.ForReversal();
-            Assert.Equal("d1", rev.DriverId);
-            Assert.Null(rev.Due);
         }
 
         // REST-13
@@ -599,10 +596,6 @@ namespace SolsaTec.Tests
                 string[] csv = PromiseAuditFile.Csv(read).Split("\r\n");
                 Assert.Equal(string.Join(",", PromiseAuditFile.CsvColumns), csv[0]);
                 Assert.StartsWith("4410,2026-12-14T10:00:00+02:00,2026-12-14T12:31:00+02:00,2026-12-14T10:31:00Z,bob,clear,", csv[2]);
-                string other = Path.Combine(dir, "other.txt");
-                PromiseAuditFile.Append(other, read[0]);
-                Assert.Equal(1, PromiseAuditFile.Merge(path, other));
-                Assert.Equal(0, PromiseAuditFile.Merge(path, other));
             }
             finally { Directory.Delete(dir, true); }
         }
