@@ -357,6 +357,8 @@ namespace SolsaTec.Tests
             Assert.Equal("lemon=0.01 cola=0.05 ice=3", show(Recipes.Needs(ps, ps[6], 1, "")));           // syrup expanded
             Assert.Equal("cola=-0.33 ice=-2 lemon=-0.005", show(Recipes.Effect(ps, ps[4], -1, "", true)));
             Assert.Equal("drink=2", show(Recipes.Effect(ps, ps[4], 2, "", false)));
+            Assert.Empty(Recipes.Needs(ps, ps[4], 0, ""));
+            Assert.Empty(Recipes.Needs(ps, ps[0], 1, ""));                  // cola carries no recipe
             Assert.Equal("stew=2", show(Recipes.Effect(ps, ps[7], 2, "", true)));
 
             Assert.Equal(7.00m, Recipes.CostOf(ps, ps[4]));                 // 6.60 + 0.20 + 0.20
