@@ -118,6 +118,8 @@ namespace SolsaTec.Tests
             Assert.Equal("Tee - M", cat[3].Name);
             Assert.Equal("Wear", cat[4].Category);
             Assert.Equal("C", ProductRules.FindByBarcode(cat, "123450").Id);
+            cat[3].Stock = 1m;                                 // 20% of par; L is at 40%
+            Assert.Equal(new[] { "S-M" }, ProductRules.LowStock(cat, 25).Select(p => p.Id).ToArray());
 
             Settings().Set("vat_percent", "150");
             Settings().Set("vat_mode", "added");
