@@ -158,5 +158,110 @@ namespace SolsaTec.Tests
             var ps = Punch.ParseLines(new[] { input.Existing[0].Line(), "{\"staff\":\"eg1\",\"kind\":\"jump\",\"at\":\"2026-11-02T09:00:00Z\"}" });
             Assert.Equal(("eg1", "in"), (ps.Single().Staff, ps.Single().Kind));
         }
+
+        static Punch P(string staff, string kind, string at) { return new Punch { Id = Ids.New(), Staff = staff, Kind = kind, At = at + ":00+00:00" }; }
+
+        // HR-06. A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
+        [Fact]
+        public void Hr06_TimesheetAndEvaluation()
+        {
+            var m = Person("eg1", "Mona");
+            for (int d = 0; d <= 4; d++) m.Schedule.Add(new ScheduleDay { Day = d, From = 540, To = 1020 });   // Sun-Thu 09-17
+            var punches = new List<Punch> {
+                P("eg1", "in", "2026-11-01T09:00"), P("eg1", "out", "2026-11-01T17:00"),
+                P("eg1", "in", "2026-11-02T09:40"), P("eg1", "out", "2026-11-02T17:00"),
+                P("eg1", "in", "2026-11-03T09:00"), P("eg1", "break", "2026-11-03T13:00"), P("eg1", "back", "2026-11-03T13:30"),
+                P("eg1", "out", "2026-11-03T19:30"), P("eg2", "in", "2026-11-03T08:00") };
+            var ts = Attendance.Build(m, punches, Nov1, new DateTime(2026, 11, 7), TimeZoneInfo.Utc, new DateTimeOffset(2026, 11, 10, 12, 0, 0, TimeSpan.Zero), new Attendance.Options());
+            // 480 + 440 + (630 - 30) worked; 120 over 8 h on Tuesday; Wed and Thu absent on the sheet.
+            Assert.Equal((1520, 120, 30, 3, 1, 2), (ts.Worked, ts.Overtime, ts.Breaks, ts.DaysWorked, ts.Late, ts.Absent));
+            Assert.Equal(40, ts.Days.Single(d => d.Date.Day == 2).LateBy);
+            Assert.Equal("", Attendance.StateOf(Attendance.Effective(punches), "eg1", out _));
+            Assert.Equal(("stf_err_not_in", "in"), (Attendance.CanPunch("", "out"), Attendance.NextKind("")));
+            Assert.Equal("-1:15", Attendance.Hours(-75));
+            var s = HrSettings.From(null, "EG");
+            var leave = new List<LeaveRequest> { new LeaveRequest { Staff = "eg1", From = "2026-11-05", To = "2026-11-05", Status = "approved" } };
+            var ev = TimesheetEval.Evaluate(new TimesheetEval.Input { Sheet = ts, Settings = s, Today = new DateTime(2026, 11, 10),
+                Leave = HrLeave.Marks(leave, "eg1", Nov1, Nov30) });
+            // EG rules: 40 late is in the 31..120 deduct band; EG night starts 19:00, so 30 of the 120 OT is night.
+            var mon = ev.Days.Single(d => d.Date.Day == 2);
+            Assert.Equal((40, "deduct", 40), (mon.LateMin, mon.LateAction, mon.LateDeduct));
+            var tue = ev.Days.Single(d => d.Date.Day == 3);
+            Assert.Equal((90, 30, true), (tue.OtNormal, tue.OtNight, tue.BreakShort));
+            Assert.Equal((1, 1, true), (ev.AbsentDays, ev.LateDays, ev.Days.Single(d => d.Date.Day == 5).OnLeave));
+            // A correction needs a reason; with one it voids the Monday in.
+            Assert.Equal("stf_err_reason", Attendance.CheckCorrection(punches[2], "in", null, true, " "));
+            var fix = Attendance.Correction(punches[2], "", "", "", "", true, "forgot", "boss", DateTimeOffset.UtcNow);
+            Assert.Equal(7, Attendance.Effective(punches.Concat(new[] { fix })).Count(p => p.Staff == "eg1"));
+        }
+
+        // HR-07. Clock-in prompt at sign-in.
+        [Fact]
+        public void Hr07_ShiftStartPrompt()
+        {
+            var now = new DateTimeOffset(2026, 11, 2, 12, 0, 0, TimeSpan.Zero);
+            Assert.Equal(("require", "prompt"), (ShiftStart.Mode(" REQUIRE "), ShiftStart.Mode("sometimes")));
+            Assert.False(ShiftStart.Valid("sometimes"));
+            Assert.Equal("stale", ShiftStart.Seen("in", now.AddHours(-17), now));
+            Assert.Equal("break", ShiftStart.Seen("break", now.AddHours(-2), now));
+            var open = ShiftStart.OpenShift(new[] {
+                new ShiftStart.Where { Branch = "cairo", Seen = "in", Since = now.AddHours(-3) },
+                new ShiftStart.Where { Branch = "giza", Seen = "break", Since = now.AddHours(-1) },
+                new ShiftStart.Where { Branch = "alex", Seen = "stale", Since = now.AddMinutes(-5) } });
+            Assert.Equal("giza", open.Branch);
+            Assert.Equal(("shift_other_branch", "shift_already_in", ""), (ShiftStart.CanStart(open, "cairo"), ShiftStart.CanStart(open, "giza"), ShiftStart.CanStart(null, "giza")));
+            Assert.Equal(60L, ShiftStart.Minutes(open, now));
+            Assert.True(ShiftStart.Ask("prompt", true, null));
+            Assert.False(ShiftStart.Ask("off", true, null));
+            Assert.False(ShiftStart.Ask("prompt", false, null));
+            Assert.True(ShiftStart.Blocks("require", true, open, "cairo"));
+            Assert.False(ShiftStart.Blocks("require", true, open, "giza"));
+            Assert.False(ShiftStart.Blocks("prompt", true, null, "giza"));
+        }
+
+        // HR-08. Geofence a punch.
+        [Fact]
+        public void Hr08_Geofence()
+        {
+            string doc = "{\"main\":{\"lat\":30.0444,\"lon\":31.2357,\"r\":5},\"dubai\":{\"lat\":25.2048,\"lon\":55.2708}}";
+            var p = GeoPoint.Of(doc, null);
+            Assert.Equal(20, p.Radius);                                                  // r clamped up to 20
+            Assert.Equal(150, GeoPoint.Of(doc, "dubai").Radius);
+            Assert.Equal("inside", GeoPoint.Check(p, 30.0444, 31.2357, out int band)); Assert.Equal(0, band);
+            Assert.Equal("outside", GeoPoint.Check(p, 30.0454, 31.2357, out band)); Assert.Equal(500, band);   // ~111 m
+            Assert.Equal("outside", GeoPoint.Check(p, 30.0744, 31.2357, out band)); Assert.Equal(2001, band);  // ~3.3 km
+            Assert.Equal("none", GeoPoint.Check(p, null, 31.2, out band)); Assert.Equal(-1, band);
+            Assert.Equal("given", GeoPoint.Check(GeoPoint.Of(doc, "alex"), 30.0, 31.0, out band));
+            Assert.InRange(GeoPoint.Metres(30.0444, 31.2357, 30.0454, 31.2357), 111, 112);
+            Assert.Equal("branch → {lat, lon, r}", GeoPoint.Invalid("{\"main\":{\"lat\":95,\"lon\":0}}"));
+        }
+
+        // HR-09. Weekly roster from a pattern; the rules find double booking, leave, minors, weekly hours.
+        [Fact]
+        public void Hr09_RosterWeek()
+        {
+            var am = new ShiftTemplate { Id = "am", Name = "Morning", Start = 360, End = 840, BreakMin = 30 };
+            var night = new ShiftTemplate { Id = "night", Name = "Night", Start = 1320, End = 360 };
+            Assert.Equal((450, true, ""), (am.Paid, night.CrossesMidnight, am.Check()));
+            Assert.Equal("hr_err_shift_span", new ShiftTemplate { Name = "x", Start = 600, End = 620 }.Check());
+            Assert.Null(RosterPattern.Parse("4-0"));
+            var sat = RosterWeek.StartOfWeek(new DateTime(2026, 11, 11), 6);
+            Assert.Equal(new DateTime(2026, 11, 7), sat);
+            var week = new RosterWeek { WeekStart = sat };
+            week.Cells.AddRange(RosterPattern.Lay(RosterPattern.Parse("4-2"), sat, "eg1", "am", sat));
+            Assert.Equal(new[] { 7, 8, 9, 10, 13 }, week.Cells.Select(c => c.Day.Day).ToArray());   // 4 on, 2 off, on again
+            var extra = new RosterCell { Id = "x", Staff = "eg1", Shift = "am", Day = new DateTime(2026, 11, 10), Start = 780, End = 900 };
+            week.Cells.Add(extra);
+            week.Cells.Add(new RosterCell { Id = "y", Staff = "eg2", Shift = "night", Day = new DateTime(2026, 11, 8) });
+            week.Cells.Add(new RosterCell { Id = "open", Shift = "am", Day = new DateTime(2026, 11, 8) });
+            var found = RosterRules.Check(new RosterRules.Input { Week = week, Shifts = new List<ShiftTemplate> { am, night }, WeekMaxMin = 2000,
+                People = new List<StaffMember> { Person("eg1", "Mona"), Person("eg2", "Omar") },
+                Files = new List<HrEmployee> { new HrEmployee { StaffId = "eg2", Dob = "2010-01-01" } },
+                Leave = new List<LeaveRequest> { new LeaveRequest { Staff = "eg1", From = "2026-11-13", To = "2026-11-13", Status = "approved" } },
+                Settings = HrSettings.From(null, "EG") });
+            // 13:00-15:00 overlaps 06:00-14:00 by 60; 5 x 450 + (120 - 30) = 2340 paid minutes.
+            Assert.Equal(new[] { "hr_rc_double:x:60", "hr_rc_leave::0", "hr_rc_week_hours::2340", "hr_rc_minor:y:480" },
+                found.Select(c => c.Key + ":" + (c.Key == "hr_rc_leave" ? "" : c.Cell) + ":" + c.Minutes).ToArray());
+        }
     }
 }

@@ -164,7 +164,8 @@ namespace ZalteRio
 				d.RestDay = expectPaid == 0 && x.Settings != null && x.Settings.Weekend.Contains((int)day.DayOfWeek);
 				d.ExpectedMin = rules.ExpectedOf(expectPaid, day);
 
-				if (reging != null)
+				// A day the register marked absent (scheduled, nothing clocked) is judged below as an absence.
+				if (reging != null && !reging.Absent)
 				{
 					d.Raw = reging.Worked;
 					d.Breaks = reging.Breaks;
