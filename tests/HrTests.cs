@@ -161,17 +161,29 @@ namespace SolsaTec.Tests
 
         static Punch P(string staff, string kind, string at) { return new Punch { Id = Ids.New(), Staff = staff, Kind = kind, At = at + ":00+00:00" }; }
 
-        // HR-06. A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
-        [Fact]
-        public void Hr06_TimesheetAndEvaluation()
+        static StaffMember Mona()
         {
             var m = Person("eg1", "Mona");
             for (int d = 0; d <= 4; d++) m.Schedule.Add(new ScheduleDay { Day = d, From = 540, To = 1020 });   // Sun-Thu 09-17
-            var punches = new List<Punch> {
+            return m;
+        }
+        // Sun 1 Nov on time, Mon 2 in 40 late, Tue 3 till 19:30 with a 30 min break; nothing Wed 4, Thu 5.
+        static List<Punch> WeekPunches()
+        {
+            return new List<Punch> {
                 P("eg1", "in", "2026-11-01T09:00"), P("eg1", "out", "2026-11-01T17:00"),
                 P("eg1", "in", "2026-11-02T09:40"), P("eg1", "out", "2026-11-02T17:00"),
                 P("eg1", "in", "2026-11-03T09:00"), P("eg1", "break", "2026-11-03T13:00"), P("eg1", "back", "2026-11-03T13:30"),
                 P("eg1", "out", "2026-11-03T19:30"), P("eg2", "in", "2026-11-03T08:00") };
+        }
+        static Timesheet WeekSheet(StaffMember m) { return Attendance.Build(m, WeekPunches(), Nov1, new DateTime(2026, 11, 7), TimeZoneInfo.Utc, new DateTimeOffset(2026, 11, 10, 12, 0, 0, TimeSpan.Zero), new Attendance.Options()); }
+        static readonly List<LeaveRequest> Nov5Leave = new List<LeaveRequest> { new LeaveRequest { Staff = "eg1", Type = "annual", From = "2026-11-05", To = "2026-11-05", Status = "approved" } };
+
+        // HR-06. A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
+        [Fact]
+        public void Hr06_TimesheetAndEvaluation()
+        {
+            var m = Mona(); var punches = WeekPunches();
             var ts = Attendance.Build(m, punches, Nov1, new DateTime(2026, 11, 7), TimeZoneInfo.Utc, new DateTimeOffset(2026, 11, 10, 12, 0, 0, TimeSpan.Zero), new Attendance.Options());
             // 480 + 440 + (630 - 30) worked; 120 over 8 h on Tuesday; Wed and Thu absent on the sheet.
             Assert.Equal((1520, 120, 30, 3, 1, 2), (ts.Worked, ts.Overtime, ts.Breaks, ts.DaysWorked, ts.Late, ts.Absent));
@@ -180,9 +192,8 @@ namespace SolsaTec.Tests
             Assert.Equal(("stf_err_not_in", "in"), (Attendance.CanPunch("", "out"), Attendance.NextKind("")));
             Assert.Equal("-1:15", Attendance.Hours(-75));
             var s = HrSettings.From(null, "EG");
-            var leave = new List<LeaveRequest> { new LeaveRequest { Staff = "eg1", From = "2026-11-05", To = "2026-11-05", Status = "approved" } };
             var ev = TimesheetEval.Evaluate(new TimesheetEval.Input { Sheet = ts, Settings = s, Today = new DateTime(2026, 11, 10),
-                Leave = HrLeave.Marks(leave, "eg1", Nov1, Nov30) });
+                Leave = HrLeave.Marks(Nov5Leave, "eg1", Nov1, Nov30) });
             // EG rules: 40 late is in the 31..120 deduct band; EG night starts 19:00, so 30 of the 120 OT is night.
             var mon = ev.Days.Single(d => d.Date.Day == 2);
             Assert.Equal((40, "deduct", 40), (mon.LateMin, mon.LateAction, mon.LateDeduct));
@@ -262,6 +273,46 @@ namespace SolsaTec.Tests
             // 13:00-15:00 overlaps 06:00-14:00 by 60; 5 x 450 + (120 - 30) = 2340 paid minutes.
             Assert.Equal(new[] { "hr_rc_double:x:60", "hr_rc_leave::0", "hr_rc_week_hours::2340", "hr_rc_minor:y:480" },
                 found.Select(c => c.Key + ":" + (c.Key == "hr_rc_leave" ? "" : c.Cell) + ":" + c.Minutes).ToArray());
+        }
+
+        static HrEmployee EgFile() { return new HrEmployee { StaffId = "eg1", JobTitle = "Cashier", Joined = "2021-03-01", Basic = 1000000, Scheme = "nosi", PayMethod = "cash" }; }
+        static HrSettings EgPay() { return HrSettings.From(new Dictionary<string, string> { { "hr_ded_absent", "1" }, { "hr_ded_late", "1" } }, "EG"); }
+
+        // HR-10. EG pay run for November: the week above, leave, a manual bonus; edits, period, steps, variance, postings.
+        [Fact]
+        public void Hr10_PayRun()
+        {
+            var m = Mona(); var s = EgPay();
+            var input = new PayInput { Staff = m, File = EgFile(), Sheet = WeekSheet(m), Leave = Nov5Leave };
+            var bonus = new PayAdjust { Kind = PayAdjust.Bonus, Label = "Eid", Amount = 50000, Reason = "eid" };
+            var l = HrPayroll.Compute(input, s, Nov1, Nov30, new[] { bonus }, null);
+            // Day rate 10,000/30; minute rate 333.33/8/60. OT 120 min x 1.25 = 104.17; Wed absent 333.33 (Thu is leave); late 40 min = 27.78.
+            Assert.Equal((1000000L, 10417L, 33333L, 2778L, 1, 1520), (l.Basic, l.Overtime, l.Absent, l.Late, l.AbsentDays, l.WorkedMin));
+            Assert.Equal(1060417L, l.Gross);
+            // The bonus is in the statutory base: SI 11% of 10,604.17 = 1,166.46; martyrs 0.05% = 5.30;
+            // tax on (10,604.17 - 1,166.46) x 12 - 20,000 = 93,252.52 a year: 1,500 + 2,250 + 4,650.50 = 8,400.50 -> 700.04 a month.
+            Assert.Equal((1060417L, 116646L, 530L, 70004L), (l.Stat.Wage, l.SiEmp, l.StatOther, l.Tax));
+            Assert.Equal(1060417L - 33333 - 2778 - 116646 - 530 - 70004, l.Net);
+            Assert.Equal(l.Net, l.CashAmount);
+            var run = new HrRun { Id = "r11", From = "2026-11-01", To = "2026-11-30" };
+            run.Lines.Add(l);
+            Assert.Equal("hr_err_reason", HrPayroll.CheckEdit(run, "eg1", "late", 0, " "));
+            Assert.Equal("hr_err_field", HrPayroll.CheckEdit(run, "eg1", "bonus", 0, "x"));
+            Assert.Equal("", HrPayroll.CheckEdit(run, "eg1", "late", 0, "excused"));
+            HrPayroll.Edit(l, "late", 0, "excused", "boss", "2026-11-30");
+            Assert.Equal((0L, 2778L), (l.Late, l.Edits.Single().From));
+            Assert.Equal("hr_err_period_taken", HrPayroll.CheckPeriod(new DateTime(2026, 11, 15), new DateTime(2026, 12, 14), "main", new[] { run }));
+            Assert.Equal("hr_err_period", HrPayroll.CheckPeriod(Nov1, new DateTime(2027, 1, 15), "main", null));
+            Assert.Equal("hr_err_not_reviewed", HrPayroll.CheckStep(run, "approve", "u1", true));
+            run.Status = HrRun.Reviewed; run.ReviewedBy = "u1";
+            Assert.Equal("hr_err_two_person", HrPayroll.CheckStep(run, "approve", "u1", true));
+            var prev = new HrRun { Id = "r10" }; prev.Lines.Add(new PayLine { Staff = "eg1", Basic = 600000 });
+            Assert.Equal(600000L, HrPayroll.Variance(run, prev, 20).Single().From);
+            Assert.Empty(HrPayroll.Variance(run, run, 20));
+            run.Status = HrRun.Final;
+            Assert.Equal("hr_err_locked", HrPayroll.CheckEdit(run, "eg1", "late", 0, "x"));
+            var post = HrPayroll.Postings(run, null, "boss", "2026-12-01", k => k);
+            Assert.Equal((run.Net, 0), (post.Expense, post.Entries.Count));              // no commission, no repayments
         }
     }
 }

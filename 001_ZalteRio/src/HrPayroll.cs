@@ -271,6 +271,8 @@ namespace ZalteRio {
             if (s.DedAbsent && salaried) l.Absent = Round(l.AbsentDays * l.DayRate);
             if (s.DedLate) l.Late = Round(l.LateMin * hm);
 
+            // Manual additions ride on the line before the statutory basis is built, so they are taxed and insured.
+            if (adjusts != null) l.Adjusts.AddRange(adjusts);
             // Income tax applies only when the country is EG, compared case-insensitively; an
             // empty country means no tax.
             bool tax = string.Equals((s.Country ?? "").ToUpperInvariant(), "EG", StringComparison.Ordinal);
@@ -300,7 +302,6 @@ namespace ZalteRio {
             // return here as advance parts.
             foreach (RepayPart r in Repayments(i, s, from, to, l.Loans)) { l.Repays.Add(r); l.Advance += r.Amount; }
             foreach (RepayPart r in l.Loans) l.Loan += r.Amount;
-            if (adjusts != null) l.Adjusts.AddRange(adjusts);
             if (edits != null)
                 foreach (PayEdit e in edits) {
                     l.Edits.Add(e);
