@@ -314,5 +314,62 @@ namespace SolsaTec.Tests
             var post = HrPayroll.Postings(run, null, "boss", "2026-12-01", k => k);
             Assert.Equal((run.Net, 0), (post.Expense, post.Entries.Count));              // no commission, no repayments
         }
+
+        // HR-11. A UAE day-rate line with an allowance and two retro items; the run to JSON lines and back.
+        [Fact]
+        public void Hr11_RunRecords()
+        {
+            var ae = HrSettings.From(null, "AE");
+            var f = HrEmployee.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"joined\":\"2024-01-01\",\"pay_basis\":\"daily\",\"daily\":20000," +
+                "\"items\":[{\"id\":\"tr\",\"label\":\"Transport\",\"amount\":30000},{\"label\":\"\"}]}"));
+            Assert.Equal(("daily", 1), (f.PayBasis, f.Items.Count));
+            Assert.False(PayBasis.Known("yearly"));
+            Assert.Equal("hr_err_amount", new PayItem { Label = "x" }.Check());
+            var retro = new List<PayRetro> { PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":10000}")),
+                PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":-2500}")) };
+            Assert.Null(PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":0}")));
+            var l = HrPayroll.Compute(new PayInput { Staff = Person("ae1", "Sara"), File = f, Retro = retro }, ae, Nov1, Nov30, null, null);
+            // No sheet: every AE working day of November counts, 30 - 9 Sat/Sun = 21 x 200.00.
+            Assert.Equal((21, 420000L, 30000L, 10000L, 2500L), (l.DaysWorked, l.DaysPay, l.ItemAllowances, l.RetroPlus, l.RetroMinus));
+            Assert.Equal((460000L, 457500L), (l.Gross, l.Net));
+            Assert.Contains("hr_warn_no_account", l.Warnings);
+            var run = new HrRun { Id = "r1", From = "2026-11-01", To = "2026-11-30", Country = "AE", Status = HrRun.Final };
+            run.Lines.Add(l);
+            var draft = new HrRun { Id = "r1", From = "2026-11-01", To = "2026-11-30" };
+            var back = HrRun.ParseLines(new[] { JsonText.Write(run.ToJson()), "{torn", JsonText.Write(draft.ToJson()),
+                "{\"id\":\"r2\",\"from\":\"bad\"}" });
+            Assert.Equal(("r1", HrRun.Final, 457500L), (back.Single().Id, back.Single().Status, back.Single().Net));   // the final run is not replaced
+            Assert.Equal((420000L, 30000L, 2), (back[0].Lines[0].DaysPay, back[0].Lines[0].ItemAllowances, back[0].Lines[0].Retros.Count));
+        }
+
+        // HR-12. Social insurance and tax tables: EG monthly and cumulative, disabled exemption, uprating; UAE GPSSA.
+        [Fact]
+        public void Hr12_TaxAndSocialInsurance()
+        {
+            var eg = RuleTables.Defaults("EG");
+            var end = new DateTime(2026, 3, 31);
+            Func<StatInput, Statutory> run = i => StatCalc.Compute(i, eg);
+            // 10,000 a month, no SI: (120,000 - 20,000) -> 1,500 + 2,250 + 6,000 = 9,750 a year, 812.50 a month.
+            Assert.Equal(81250L, run(new StatInput { TaxOn = true, Gross = 1000000, PeriodEnd = end }).Tax);
+            Assert.Equal(64583L, run(new StatInput { TaxOn = true, Disabled = true, Gross = 1000000, PeriodEnd = end }).Tax); // 30,000 exempt: 7,750/12
+            // Cumulative in March: 28,000 so far x 4 = 112,000 - 20,000 -> 8,150 a year; 3/12 = 2,037.50 less 1,200 paid.
+            var cum = run(new StatInput { TaxOn = true, Gross = 1000000, PeriodEnd = end, Method = "cumulative", YtdMonths = 2, YtdTaxable = 1800000, YtdTax = 120000 });
+            Assert.Equal((815000L, 83750L), (cum.AnnualTax, cum.Tax));
+            // NOSI 2026: 20,000 gross is cut to the 16,700 ceiling; 11% / 18.75%.
+            var si = run(new StatInput { Scheme = "nosi", Gross = 2000000, PeriodEnd = new DateTime(2026, 6, 30) });
+            Assert.Equal((1670000L, 183700L, 313125L), (si.Insurable, si.SiEmp, si.SiEr));
+            // 2027 has no table of its own: 2026's floor 2,700 x 1.15 = 3,105 -> 3,200 (up to EGP 100).
+            var t27 = eg.SiOn("nosi", new DateTime(2027, 6, 30));
+            Assert.Equal((320000L, true), (t27.Floor, t27.Projected));
+            Assert.Equal("hr_st_no_table", run(new StatInput { Scheme = "gpssa", Gross = 1, PeriodEnd = end }).Steps[0].Key);
+            // UAE GPSSA on the fixed wage: 11% / 15% / 2.5% state; a wage under the AED 3,000 floor is raised to it.
+            var ae = RuleTables.Defaults("AE");
+            var g = StatCalc.Compute(new StatInput { Scheme = "gpssa", Basic = 1200000, Fixed = 2000000, Gross = 2500000, PeriodEnd = end }, ae);
+            Assert.Equal((2000000L, 220000L, 300000L, 50000L, 0L), (g.Insurable, g.SiEmp, g.SiEr, g.SiGov, g.Tax));
+            Assert.Equal(300000L, StatCalc.Compute(new StatInput { Scheme = "gpssa", Fixed = 200000, PeriodEnd = end }, ae).Insurable);
+            Assert.Null(ae.TaxOn(end));
+            Assert.Equal("a JSON list of tax tables", RuleTables.InvalidTax("{\"bands\":1}"));
+            Assert.Equal(2, RuleTables.From("[]", "", "EG").Si.Count);                     // empty tax list kept, SI defaults
+        }
     }
 }
