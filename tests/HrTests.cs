@@ -278,14 +278,29 @@ namespace SolsaTec.Tests
         static HrEmployee EgFile() { return new HrEmployee { StaffId = "eg1", JobTitle = "Cashier", Joined = "2021-03-01", Basic = 1000000, Scheme = "nosi", PayMethod = "cash" }; }
         static HrSettings EgPay() { return HrSettings.From(new Dictionary<string, string> { { "hr_ded_absent", "1" }, { "hr_ded_late", "1" } }, "EG"); }
 
+        static PayLine EgLine()
+        {
+            var m = Mona();
+            var bonus = new PayAdjust { Kind = PayAdjust.Bonus, Label = "Eid", Amount = 50000, Reason = "eid" };
+            return HrPayroll.Compute(new PayInput { Staff = m, File = EgFile(), Sheet = WeekSheet(m), Leave = Nov5Leave }, EgPay(), Nov1, Nov30, new[] { bonus }, null);
+        }
+        static HrEmployee AeFile()
+        {
+            return HrEmployee.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"joined\":\"2024-01-01\",\"pay_basis\":\"daily\",\"daily\":20000," +
+                "\"items\":[{\"id\":\"tr\",\"label\":\"Transport\",\"amount\":30000},{\"label\":\"\"}]}"));
+        }
+        static List<PayRetro> AeRetro()
+        {
+            return new List<PayRetro> { PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":10000}")),
+                PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":-2500}")) };
+        }
+        static PayLine AeLine(HrEmployee f) { return HrPayroll.Compute(new PayInput { Staff = Person("ae1", "Sara"), File = f, Retro = AeRetro() }, HrSettings.From(null, "AE"), Nov1, Nov30, null, null); }
+
         // HR-10. EG pay run for November: the week above, leave, a manual bonus; edits, period, steps, variance, postings.
         [Fact]
         public void Hr10_PayRun()
         {
-            var m = Mona(); var s = EgPay();
-            var input = new PayInput { Staff = m, File = EgFile(), Sheet = WeekSheet(m), Leave = Nov5Leave };
-            var bonus = new PayAdjust { Kind = PayAdjust.Bonus, Label = "Eid", Amount = 50000, Reason = "eid" };
-            var l = HrPayroll.Compute(input, s, Nov1, Nov30, new[] { bonus }, null);
+            var l = EgLine();
             // Day rate 10,000/30; minute rate 333.33/8/60. OT 120 min x 1.25 = 104.17; Wed absent 333.33 (Thu is leave); late 40 min = 27.78.
             Assert.Equal((1000000L, 10417L, 33333L, 2778L, 1, 1520), (l.Basic, l.Overtime, l.Absent, l.Late, l.AbsentDays, l.WorkedMin));
             Assert.Equal(1060417L, l.Gross);
@@ -319,16 +334,12 @@ namespace SolsaTec.Tests
         [Fact]
         public void Hr11_RunRecords()
         {
-            var ae = HrSettings.From(null, "AE");
-            var f = HrEmployee.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"joined\":\"2024-01-01\",\"pay_basis\":\"daily\",\"daily\":20000," +
-                "\"items\":[{\"id\":\"tr\",\"label\":\"Transport\",\"amount\":30000},{\"label\":\"\"}]}"));
+            var f = AeFile();
             Assert.Equal(("daily", 1), (f.PayBasis, f.Items.Count));
             Assert.False(PayBasis.Known("yearly"));
             Assert.Equal("hr_err_amount", new PayItem { Label = "x" }.Check());
-            var retro = new List<PayRetro> { PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":10000}")),
-                PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":-2500}")) };
             Assert.Null(PayRetro.FromJson(JsonText.Parse("{\"staff\":\"ae1\",\"amount\":0}")));
-            var l = HrPayroll.Compute(new PayInput { Staff = Person("ae1", "Sara"), File = f, Retro = retro }, ae, Nov1, Nov30, null, null);
+            var l = AeLine(f);
             // No sheet: every AE working day of November counts, 30 - 9 Sat/Sun = 21 x 200.00.
             Assert.Equal((21, 420000L, 30000L, 10000L, 2500L), (l.DaysWorked, l.DaysPay, l.ItemAllowances, l.RetroPlus, l.RetroMinus));
             Assert.Equal((460000L, 457500L), (l.Gross, l.Net));
@@ -370,6 +381,40 @@ namespace SolsaTec.Tests
             Assert.Null(ae.TaxOn(end));
             Assert.Equal("a JSON list of tax tables", RuleTables.InvalidTax("{\"bands\":1}"));
             Assert.Equal(2, RuleTables.From("[]", "", "EG").Si.Count);                     // empty tax list kept, SI defaults
+        }
+
+        // HR-13. Payslip, summary, register, cash sheet, year to date, org list, export, timesheet sheet.
+        [Fact]
+        public void Hr13_PayslipsAndPrintouts()
+        {
+            var eg = EgLine(); var ae = AeLine(AeFile());
+            var run = new HrRun { Id = "r11", From = "2026-11-01", To = "2026-11-30", Status = HrRun.Final };
+            run.Lines.Add(eg); run.Lines.Add(ae);
+            var slip = HrText.Payslip(run, eg, "Cairo shop", "en", HrKeys.Day);
+            // basic, overtime, the bonus; absent, late, SI, tax, martyrs' fund - each side adds up to the line.
+            Assert.Equal(new[] { "hr_f_basic", "hr_f_overtime", "Eid" }, slip.Earnings.Select(r => r.Label).ToArray());
+            Assert.Equal(eg.Gross, slip.Earnings.Sum(r => r.Amount));
+            Assert.Equal((5, eg.Deductions), (slip.Deductions.Count, slip.Deductions.Sum(r => r.Amount)));
+            Assert.Equal(("hr_pay_cash", "2026-11-01 → 2026-11-30"), (slip.Paid, slip.Period));
+            Assert.Equal(new[] { "hr_ps_stat_note" }, slip.Notes.ToArray());                      // final run: no draft note
+            Assert.Contains("hr_f_net: " + eg.Net, HrText.PayslipText(slip, v => v.ToString()));
+            Func<long, decimal> money = v => v / 100m;
+            var sum = HrText.Summary(run, "en", money);
+            Assert.Equal((2, money(eg.Gross + ae.Gross), money(run.Net)), (sum.Rows.Count, (decimal)sum.TotalRow[9], (decimal)sum.TotalRow[15]));
+            var reg = HrPayText.Register(run, "en", money);
+            Assert.Equal(("nosi", "", money(eg.SiEmp), money(eg.Tax)), ((string)reg.Rows[0][1], (string)reg.Rows[1][1], (decimal)reg.TotalRow[4], (decimal)reg.TotalRow[7]));
+            var cash = HrPayText.CashSheet(run, "en", money);
+            Assert.Equal((1, money(eg.Net)), (cash.Rows.Count, (decimal)cash.TotalRow[3]));           // the UAE line is paid by bank
+            HrPayText.Ytd(new[] { run, new HrRun { Id = "d", From = "2026-10-01", To = "2026-10-31" } }, "eg1", new DateTime(2026, 12, 1), out long taxable, out long tax, out decimal months);
+            Assert.Equal((eg.Gross - eg.SiEmp, eg.Tax, 1m), (taxable, tax, months));                 // the draft October run is left out
+            Assert.Single(HrPayText.Year(new[] { run }, "ae1", 2026));
+            var org = HrText.OrgList(new[] { Mona(), Person("ae1", "Sara") }, id => id == "eg1" ? EgFile() : null, "en", b => b);
+            Assert.Equal(("Cashier", "2021-03-01", "2020-01-01"), ((string)org.Rows[0][1], (string)org.Rows[0][5], (string)org.Rows[1][5]));
+            var x = HrText.ExportPerson(Mona(), EgFile(), null, Nov5Leave, new[] { run }, null, WeekPunches(), "2026-12-01");
+            var back = JsonText.Parse(JsonText.Write(x));
+            Assert.Equal((1, 1, 8), (JsonText.Arr(back, "leave").Count, JsonText.Arr(back, "payroll").Count, JsonText.Arr(back, "punches").Count));
+            var sheet = StaffExport.Timesheet(WeekSheet(Mona()), k => k, HrKeys.Day);
+            Assert.Equal((5, "25:20", "2:00"), (sheet[1].Rows.Count, (string)sheet[1].TotalRow[4], (string)sheet[1].TotalRow[5]));   // 1,520 min, 120 OT
         }
     }
 }
