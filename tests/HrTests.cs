@@ -416,5 +416,114 @@ namespace SolsaTec.Tests
             var sheet = StaffExport.Timesheet(WeekSheet(Mona()), k => k, HrKeys.Day);
             Assert.Equal((5, "25:20", "2:00"), (sheet[1].Rows.Count, (string)sheet[1].TotalRow[4], (string)sheet[1].TotalRow[5]));   // 1,520 min, 120 OT
         }
+
+        // HR-14. UAE gratuity: 21 days a year to five, 30 after, the pre-2022 resignation share; EG compensation; caps.
+        [Fact]
+        public void Hr14_Gratuity()
+        {
+            var g = Gratuity.FromYears(900000, 7m);                                           // AED 9,000 basic: 300 a day
+            Assert.Equal((3150000L, 1800000L, 4950000L, 21600000L), (g.FirstFive, g.AfterFive, g.Amount, g.Cap));
+            var young = Gratuity.FromDates(900000, new DateTime(2026, 1, 1), new DateTime(2026, 11, 30), 0);
+            Assert.Equal((false, 0L, "hr_gr_a_under_one"), (young.Eligible, young.Amount, young.Assumptions.Last()));
+            // 1 Jan 2020 - 30 Nov 2026 = 2,526 days = 6.92 years: 5 x 21 x 300 + 1.92 x 30 x 300.
+            var c = Gratuity.Compute(new GratuityInput { BasicMonthly = 900000, Joined = new DateTime(2020, 1, 1), LastDay = new DateTime(2026, 11, 30), Resigned = true, Unlimited = true });
+            Assert.Equal((3150000L, 1728493L, 0L), (c.FirstFive, c.AfterFive, c.LegacyCut));   // five years or more: the whole share
+            // Resigned after 3.0 years, 246 days of them before 2 Feb 2022: a third of those days' gratuity is cut.
+            var r = Gratuity.Compute(new GratuityInput { BasicMonthly = 900000, Joined = new DateTime(2021, 6, 1), LastDay = new DateTime(2024, 5, 31), Resigned = true, Unlimited = true });
+            Assert.Equal((1891726L, 141534L, 1750192L), (r.FirstFive, r.LegacyCut, r.Amount));
+            var half = Gratuity.Compute(new GratuityInput { BasicMonthly = 900000, Joined = new DateTime(2020, 1, 1), LastDay = new DateTime(2026, 11, 30), PartPct = 50 });
+            Assert.Equal(1575000L, half.FirstFive);
+            Assert.Equal(315000L, Gratuity.LeaveEncashment(900000, 10.5m));
+            var eg = EosTable.Default("EG");
+            Assert.Equal((6000000L, 0L), (EosCalc.Compensation(eg, "employer", "open", 1000000, 3m), EosCalc.Compensation(eg, "resign", "open", 1000000, 3m)));
+            Assert.Equal(3000000L, EosCalc.Compensation(eg, "employer", "fixed", 1000000, 3m));
+            Assert.Equal((50m, 10m), (DeductionCap.Of("ae").LoanPct, DeductionCap.Of(null).LoanPct));
+            Assert.True(EosTable.From("", "AE")[0].Gratuity);
+            Assert.Equal("hr_err_rt_eos", new EosTable { Effective = "2026-01-01", WageDivisor = 10 }.Check());
+            Assert.Equal("a JSON list of end-of-service tables", EosTable.Invalid("{}"));
+        }
+
+        // HR-15. A UAE leaver's final settlement: salary, leave left, notice, gratuity, open advance, assets; edit; pay line.
+        [Fact]
+        public void Hr15_FinalSettlement()
+        {
+            var m = Person("ae2", "Sara");
+            var f = new HrEmployee { StaffId = "ae2", Joined = "2020-01-01", Basic = 900000, Housing = 300000, Contract = "open" };
+            var ledger = StaffEntry.ParseLines(new[] {
+                "{\"id\":\"a1\",\"staff\":\"ae2\",\"kind\":\"advance\",\"amount\":200000,\"at\":\"2026-10-01T10:00:00+04:00\"}",
+                "{\"id\":\"p1\",\"staff\":\"ae2\",\"kind\":\"adjustment\",\"amount\":50000,\"period\":\"hrrepay:a1\",\"at\":\"2026-10-31T10:00:00+04:00\"}" }).ToList();
+            var leave = new List<LeaveRequest> { new LeaveRequest { Staff = "ae2", Type = "annual", From = "2026-11-02", To = "2026-11-06", Status = "approved" } };
+            var r = Settlement.Compute(new SettleInput { Staff = m, File = f, Settings = HrSettings.From(null, "AE"), LastDay = new DateTime(2026, 11, 17),
+                NoticeDays = 30, NoticeDeducted = true, AssetsValue = 50000, Leave = leave, Ledger = ledger, Reason = "resign" }, "en");
+            // 12,000 x 17/30; 30 x 321/365 = 26.38 accrued - 5 taken = 21.38 days x 300; 30 days' notice at 400;
+            // 6.885 years: 31,500 + 1.885 x 30 x 300; 2,000 advance less 500 repaid.
+            Assert.Equal(new[] { "salary:680000", "encash:641400", "notice:-1200000", "gratuity:4846438", "loans:-150000", "assets:-50000" },
+                r.Lines.Select(x => x.Key + ":" + x.Amount).ToArray());
+            Assert.Equal("hr_err_field", Settlement.Edit(r, "bonus", 1, "x", "boss"));
+            Assert.Equal("hr_err_reason", Settlement.Edit(r, "notice", 0, " ", "boss"));
+            Assert.Equal("", Settlement.Edit(r, "notice", 0, "waived", "boss"));
+            Assert.Equal((0L, -1200000L), (r.Line("notice").Amount, r.Line("notice").Computed));
+            var l = Settlement.ToLine(r, m, f, ledger, "boss", "2026-11-18");
+            Assert.Equal((true, 680000L, 150000L, "a1"), (l.Settlement, l.Basic, l.Advance, l.Repays.Single().Advance));
+            Assert.Equal((6167838L, 200000L, 5967838L, 641400L), (l.Gross, l.Deductions, l.Net, l.Encashed));
+        }
+
+        // HR-16. A loan on an advance repaid through the pay run, a second advance repaid whole; a Ramadan bonus preset.
+        [Fact]
+        public void Hr16_LoansAndBonuses()
+        {
+            var loan = HrLoan.FromJson(JsonText.Parse("{\"staff\":\"eg1\",\"advance\":\"a1\",\"amount\":300000,\"instalment\":100000,\"start\":\"2026-10-01\"}"));
+            Assert.Equal(new[] { "2026-11:100000:100000", "2026-12:100000:0" }, loan.Schedule(200000, Nov1).Select(x => x.Month + ":" + x.Amount + ":" + x.Left).ToArray());
+            Assert.Equal((0L, "hr_err_amount"), (new HrLoan { Paused = true, Instalment = 5 }.Due(Nov1, Nov30, 100), new HrLoan { Staff = "x", Amount = 10, Instalment = 11 }.Check()));
+            var p = BonusPresets.Find("EG", "ramadan");
+            var item = BonusPresets.Item(p, "Ramadan", 1000000, 0, 0, new DateTime(2026, 11, 15));
+            Assert.Equal((500000L, true, true, "bonus-ramadan-2026-11"), (item.Amount, item.OneOff, item.Insurable, item.Id));
+            Assert.False(BonusPresets.Find("AE", "ramadan").Insurable);
+            Assert.Null(BonusPresets.Item(p, "x", 0, 0, 0, Nov1));
+            var f = new HrEmployee { StaffId = "eg1", Joined = "2021-03-01", Basic = 1000000, PayMethod = "cash" };
+            f.Items.Add(item);
+            var ledger = StaffEntry.ParseLines(new[] {
+                "{\"id\":\"a1\",\"staff\":\"eg1\",\"kind\":\"advance\",\"amount\":300000,\"at\":\"2026-09-01T10:00:00+02:00\"}",
+                "{\"id\":\"r1\",\"staff\":\"eg1\",\"kind\":\"adjustment\",\"amount\":100000,\"period\":\"hrrepay:a1\",\"at\":\"2026-10-31T10:00:00+02:00\"}",
+                "{\"id\":\"a2\",\"staff\":\"eg1\",\"kind\":\"advance\",\"amount\":50000,\"at\":\"2026-10-05T10:00:00+02:00\"}" });
+            var l = HrPayroll.Compute(new PayInput { Staff = Person("eg1", "Mona"), File = f, Ledger = ledger, Loans = new[] { loan } }, HrSettings.From(null, "EG"), Nov1, Nov30, null, null);
+            // 100.00 instalment on a1 (under the 10% loan cap of 15,000 gross); a2's 500 repaid whole by default.
+            Assert.Equal((1500000L, 100000L, 50000L), (l.Gross, l.Loan, l.Advance));
+            // The bonus is taxed: (15,000 x 12 - 20,000) = 160,000 -> 1,500 + 2,250 + 18,000 = 21,750 a year.
+            Assert.Equal(181250L, l.Tax);
+            var run = new HrRun { Id = "r11", From = "2026-11-01", To = "2026-11-30", Status = HrRun.Final };
+            run.Lines.Add(l);
+            Assert.Equal(new[] { "hrrepay:a2:50000", "hrrepay:a1:100000" }, HrPayroll.Postings(run, ledger, "boss", "2026-12-01", k => k).Entries.Select(e => e.Period + ":" + e.Amount).ToArray());
+            item.Taken = "r11";
+            Assert.False(item.Applies(new DateTime(2026, 12, 1), new DateTime(2026, 12, 31)));
+        }
+
+        // HR-17. Salary bank files: WPS SIF for the UAE line, the Egyptian bank CSV, bulk transfer, bank sheet.
+        [Fact]
+        public void Hr17_BankFiles()
+        {
+            var f = AeFile(); f.Iban = "AE07 0331 2345 6789 0123 456"; f.WpsPersonId = "100123"; f.WpsRouting = "123456789";
+            var ae = AeLine(f); var eg = EgLine();
+            var run = new HrRun { Id = "r11", From = "2026-11-01", To = "2026-11-30", Country = "AE" };
+            run.Lines.Add(ae); run.Lines.Add(eg);
+            var s = HrSettings.From(new Dictionary<string, string> { { "hr_wps_employer", "1234567" }, { "hr_wps_routing", "987654321" }, { "hr_wps_ref", "Nov, pay" } }, "AE");
+            var when = new DateTime(2026, 12, 1, 9, 30, 0);
+            Assert.Equal("hr_sif_not_final", Wps.Build(run, s, null, null, when).Problems.Single().Key);
+            run.Status = HrRun.Final;
+            var sif = Wps.Build(run, s, id => Person(id, id), id => id == "ae1" ? f : null, when);
+            Assert.Equal("EDR,00000000100123,123456789,AE070331234567890123456,2026-11-01,2026-11-30,30,4575.00,0.00,0\r\n" +
+                "SCR,0000001234567,987654321,2026-12-01,0930,112026,1,4575.00,AED,Nov pay\r\n", sif.Content);
+            Assert.Equal(("0000001234567261201093000.SIF", "hr_sif_cash", false), (sif.FileName, sif.Problems.Single().Key, sif.Problems.Single().Blocking));
+            f.Iban = "AE070331234567890123457"; ae.Iban = f.Iban;
+            Assert.Contains(Wps.Build(run, s, null, null, when).Problems, x => x.Key == "hr_sif_account" && x.Staff == "ae1");
+            Assert.Equal("IBAN,PaymentType,Amount,EmployeeId,BeneficiaryName,Remarks\r\nAE070331234567890123457,SAL,4575.00,ae1,Sara,Nov pay\r\n", Wps.BulkTransfer(run, "Nov, pay"));
+            // Egypt: the cash line is skipped; paid by bank it lands in the CSV.
+            eg.PayMethod = "bank"; eg.Iban = "EG380019000500000000263180002"; eg.Bank = "NBE, Cairo";
+            var csv = Wps.EgyptBank(run, "Nov");
+            Assert.Equal((1, eg.Net, "hr_bank_eg_iban"), (csv.Count, csv.Total, csv.Problems.Single().Key));
+            Assert.EndsWith("Mona,EG380019000500000000263180002," + Wps.Amount(eg.Net) + ",EGP,SALA,Nov,\"NBE, Cairo\",eg1\r\n", csv.Content);
+            Assert.Equal("-1.50", Wps.Amount(-150));
+            Assert.Equal((eg.Net + ae.BankAmount) / 100m, (decimal)Wps.BankSheet(run, k => k, v => v / 100m).TotalRow[5]);
+        }
     }
 }
