@@ -525,5 +525,101 @@ namespace SolsaTec.Tests
             Assert.Equal("-1.50", Wps.Amount(-150));
             Assert.Equal((eg.Net + ae.BankAmount) / 100m, (decimal)Wps.BankSheet(run, k => k, v => v / 100m).TotalRow[5]);
         }
+
+        // HR-18. Letters: the edited body, merged; numbering; letterhead; the record.
+        [Fact]
+        public void Hr18_Letters()
+        {
+            string tpl = "{\"salary\":{\"en\":\"To [to]: [name], [title], earns [salary] since [joined]. [unknown]\"}}";
+            Assert.Null(LetterTemplates.Invalid(tpl));
+            Assert.Equal("unknown kind bonus", LetterTemplates.Invalid("{\"bonus\":{}}"));
+            Assert.Equal("an object per kind", LetterTemplates.Invalid("{\"noc\":\"text\"}"));
+            string body = LetterTemplates.Of(tpl, HrLetterKinds.Salary, "en");
+            Assert.Equal("hr_lt_noc", LetterTemplates.Of(tpl, HrLetterKinds.Noc, "en"));            // no edit: the shipped key
+            Assert.Equal("hr_lt_salary", LetterTemplates.Of(tpl, HrLetterKinds.Salary, "ar"));
+            var merged = LetterTemplates.Merge(body, new Dictionary<string, string> { { "to", "Bank Misr" }, { "name", "Mona" },
+                { "title", "Cashier" }, { "salary", "EGP 10,000.00" }, { "joined", "2021-03-01" } });
+            Assert.Equal("To Bank Misr: Mona, Cashier, earns EGP 10,000.00 since 2021-03-01. [unknown]", merged);
+            Assert.Equal(("L-2026-0007", "L-2026-12345"), (LetterTemplates.Number(2026, 7), LetterTemplates.Number(2026, 12345)));
+            Assert.True(HrLetterKinds.Askable("noc")); Assert.False(HrLetterKinds.Askable("warning"));
+            var head = Letterhead.Parse("{\"company\":\"Zalte Cairo\",\"signer\":\"Omar\"}");
+            Assert.Equal(("Zalte Cairo", "Omar"), (Letterhead.Parse(head.Write()).Company, head.Signer));
+            Assert.Equal("", Letterhead.Parse("[1]").Company);
+            var rec = HrLetterRecord.FromJson(JsonText.Parse(JsonText.Write(new HrLetterRecord { Id = "l1", Number = "L-2026-0007", Kind = "salary", Staff = "eg1", Body = merged, Void = "2026-11-02" }.ToJson())));
+            Assert.Equal(("L-2026-0007", merged, true), (rec.Number, rec.Body, rec.IsVoid));
+        }
+
+        // HR-19. Hiring: an applicant checked against the roles, moved along, kept for a while.
+        [Fact]
+        public void Hr19_Hiring()
+        {
+            var roles = Hiring.Roles("Cashier, Barista,,Cashier");
+            Assert.Equal(new[] { "Cashier", "Barista" }, roles.ToArray());
+            var a = HrApplicant.FromJson(JsonText.Parse("{\"name\":\"Ali Hassan\",\"phone\":\"+20100\",\"role\":\"Barista\",\"status\":\"weird\",\"at\":\"2026-05-01T10:00:00+02:00\"}"));
+            Assert.Equal((HrApplicant.New, (string)null), (a.Status, a.Check(roles)));
+            a.Role = "Chef"; Assert.Equal("hr_err_app_role", a.Check(roles));
+            a.Email = "ali"; Assert.Equal("hr_err_email", a.Check(roles));
+            Assert.Equal("hr_err_app_contact", new HrApplicant { Name = "Ali" }.Check(null));
+            Assert.Equal("hr_err_app_name", new HrApplicant { Name = "A", Phone = "1" }.Check(null));
+            Assert.True(HrApplicant.CanMove("new", "interview"));
+            Assert.False(HrApplicant.CanMove("new", "offer"));
+            Assert.True(HrApplicant.CanMove("offer", "rejected"));
+            Assert.False(HrApplicant.CanMove("hired", "rejected"));
+            Assert.False(Hiring.Expired(a, new DateTime(2027, 1, 1), 180));                 // still open
+            a.Status = HrApplicant.Rejected;
+            Assert.False(Hiring.Expired(a, new DateTime(2026, 10, 27), 180));
+            Assert.True(Hiring.Expired(a, new DateTime(2026, 10, 28), 180));                  // 1 May + 180 days
+        }
+
+        // HR-20. Reviews: a cycle, an entry with goals, the employee's own view, the scale.
+        [Fact]
+        public void Hr20_Reviews()
+        {
+            var c = ReviewCycle.FromJson(JsonText.Parse("{\"id\":\"c1\",\"name\":\"H2 2026\",\"kind\":\"probation\",\"status\":\"odd\"}"));
+            Assert.Equal((ReviewCycle.Probation, true), (c.Kind, c.Live));
+            var e = ReviewEntry.FromJson(JsonText.Parse("{\"id\":\"e1\",\"cycle\":\"c1\",\"staff\":\"eg1\",\"status\":\"self_done\",\"self_rating\":\"Good\"," +
+                "\"mgr_rating\":\"Great\",\"mgr_notes\":\"private\",\"goals\":[{\"text\":\"Learn the till\",\"done\":true},null]}"));
+            Assert.Equal((1, true), (e.Goals.Count, e.Goals[0].Done));
+            var self = JsonText.Parse(JsonText.Write(e.ToSelfJson()));
+            Assert.Equal(("Good", "", ""), (JsonText.Str(self, "self_rating"), JsonText.Str(self, "mgr_rating"), JsonText.Str(self, "mgr_notes")));
+            e.Status = ReviewEntry.Done;
+            self = JsonText.Parse(JsonText.Write(e.ToSelfJson()));
+            Assert.Equal(("Great", ""), (JsonText.Str(self, "mgr_rating"), JsonText.Str(self, "mgr_notes")));
+            Assert.Equal(new[] { "Poor", "Good", "Great" }, ReviewScale.Parse("Poor, Good,Great").ToArray());
+            Assert.Equal(5, ReviewScale.Parse("Only").Count);
+            Assert.Equal("2 to 10 labels", ReviewScale.Invalid("Only"));
+            Assert.True(ReviewScale.Has("Poor,Good,Great", "Great"));
+            Assert.False(ReviewScale.Has("Poor,Good,Great", "4"));
+        }
+
+        // HR-21. API keys and webhooks.
+        [Fact]
+        public void Hr21_ApiKeysAndWebhooks()
+        {
+            string secret = HrApiKey.NewSecret();
+            string token = HrApiKey.Compose("k1", secret);
+            Assert.True(HrApiKey.Split(" " + token + " ", out string id, out string sec));
+            Assert.Equal(("k1", secret), (id, sec));
+            Assert.False(HrApiKey.Split("hrk_k1_short", out _, out _));
+            Assert.False(HrApiKey.Split("key_k1_" + secret, out _, out _));
+            string stored = HrApiKey.HashOf("k1", secret);
+            Assert.True(HrApiKey.SameHash(stored, HrApiKey.HashOf(id, sec)));
+            Assert.False(HrApiKey.SameHash(stored, HrApiKey.HashOf("k2", secret)));
+            var key = HrApiKey.FromJson(JsonText.Parse("{\"id\":\"k1\",\"hash\":\"" + stored + "\",\"scopes\":[\"people:read\",\"root\",\"people:read\"]}"));
+            Assert.Equal((1, true, false), (key.ScopeList.Count, key.Has(HrApiKey.ScopePeople), JsonText.Write(key.ToPublicJson()).Contains(stored)));
+            // RFC 4231-style check with a well-known vector.
+            Assert.Equal("sha256=f7bc83f430538424b13298e6aa6fb143ef4d59a14946175997479dbc2d1a3cd8",
+                HrWebhook.Sign("key", System.Text.Encoding.UTF8.GetBytes("The quick brown fox jumps over the lazy dog")));
+            var hook = new HrWebhook { Url = "http://hooks.example.com/x" };
+            Assert.Equal("hr_err_hook_https", hook.Check());
+            hook.Url = "http://127.0.0.1:8080/x"; Assert.Equal("hr_err_hook_events", hook.Check());
+            hook.EventList.Add(HrWebhook.EvPunch); Assert.Equal("", hook.Check());
+            var now = new DateTimeOffset(2026, 11, 2, 10, 0, 0, TimeSpan.FromHours(2));
+            Assert.Equal(("2026-11-02T10:01:00+02:00", "2026-11-02T12:00:00+02:00", "2026-11-03T10:00:00+02:00"),
+                (HookDelivery.NextTry(0, now), HookDelivery.NextTry(3, now), HookDelivery.NextTry(40, now)));
+            string env = HookDelivery.Envelope("d1", HrWebhook.EvPunch, "2026-11-02T10:00:00+02:00", "shop1", JsonText.Obj().Set("staff", "eg1"));
+            var o = JsonText.Parse(env);
+            Assert.Equal(("punch.recorded", 1L, "eg1"), (JsonText.Str(o, "event"), JsonText.Long(o, "version"), JsonText.Str(JsonText.Obj(o, "data"), "staff")));
+        }
     }
 }
