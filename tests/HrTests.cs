@@ -621,5 +621,47 @@ namespace SolsaTec.Tests
             var o = JsonText.Parse(env);
             Assert.Equal(("punch.recorded", 1L, "eg1"), (JsonText.Str(o, "event"), JsonText.Long(o, "version"), JsonText.Str(JsonText.Obj(o, "data"), "staff")));
         }
+
+        static Sale Sold(string time, params (string cat, string pid, decimal price)[] lines)
+        {
+            var s = new Sale { Time = DateTime.Parse(time, System.Globalization.CultureInfo.InvariantCulture) };
+            foreach (var l in lines) s.Lines.Add(new SaleLine { Category = l.cat, ProductId = l.pid, Qty = 1, Price = l.price });
+            return s;
+        }
+
+        // HR-22. Commission over a month's receipts: product, category, personal and tier rates; the team bonus.
+        [Fact]
+        public void Hr22_Commission()
+        {
+            var rules = CommissionRules.Parse("{\"pct\":2,\"cats\":[{\"cat\":\"Phones\",\"pct\":5},{\"cat\":\"Phones\",\"pct\":9}]," +
+                "\"products\":[{\"pid\":\"p9\",\"pct\":0}],\"tiers\":[{\"target\":100000,\"pct\":3},{\"target\":-5,\"pct\":9}]}");
+            Assert.Equal((1, 1), (rules.Categories.Count, rules.Tiers.Count));
+            var mona = Person("eg1", "Mona"); mona.UserId = "u1";
+            var omar = Person("eg2", "Omar"); omar.Commission = 1.5m;
+            var guest = Sold("2026-11-04T12:00:00", ("Food", "", 300m)); guest.Cashier = "Guest";
+            var byOmar = Sold("2026-11-03T12:00:00", ("Accessories", "", 1000m)); byOmar.Seller = "eg2";
+            var receipts = new[] {
+                new CommissionSale { Sale = Sold("2026-11-02T12:00:00", ("Phones", "p1", 500m), ("Accessories", "p2", 700m)), CashierId = "u1" },
+                new CommissionSale { Sale = Sold("2026-11-20T12:00:00", ("Accessories", "p9", 200m)), CashierId = "u1" },
+                new CommissionSale { Sale = byOmar }, new CommissionSale { Sale = guest } };
+            var rep = Commission.Build(receipts, new List<StaffMember> { mona, omar }, new List<User>(), rules, Nov1, Nov30);
+            // Mona: 500 x 5% (category) + 700 x 3% (her month base 1,400 reaches the 1,000 tier) + 200 x 0% (product) = 46.00.
+            // Omar: 1,000 at his own 1.5% = 15.00, no tier. The guest's sale is unassigned and last.
+            Assert.Equal(new[] { "eg1:140000:4600", "eg2:100000:1500", ":30000:0" }, rep.Rows.Select(r => r.Staff + ":" + r.Sales + ":" + r.Commission).ToArray());
+            Assert.Equal((6100L, 2), (rep.Commission, Commission.Of(rep, "eg1").ByDay.Count));
+            Assert.Equal(3m, Commission.Of(rep, "eg1").Tiers["2026-11"]);
+            Assert.Null(Commission.Of(rep, ""));
+            // Teams: a blank (every branch) team listed before Cairo's own must not hide it.
+            var scheme = CommScheme.Parse("{\"approve\":true,\"teams\":[{\"branch\":\"\",\"target\":100000,\"pct\":2},{\"branch\":\"cairo\",\"target\":500000,\"pct\":5},{\"branch\":\"x\",\"target\":0,\"pct\":5}]}");
+            Assert.Equal(2, scheme.Teams.Count);
+            Assert.Equal(0L, scheme.TeamBonus("cairo", 400000, 40000));                       // Cairo's target 5,000 not reached
+            Assert.Equal(2000L, scheme.TeamBonus("cairo", 600000, 40000));                    // 5% of 400.00
+            Assert.Equal(800L, scheme.TeamBonus("giza", 150000, 40000));                      // no team of its own: the blank one, 2%
+            Assert.Equal("a JSON object", CommScheme.Invalid("[]"));
+            var ap = CommApproval.FromJson(JsonText.Parse(JsonText.Write(new CommApproval { Staff = "eg1", Period = Commission.PeriodKey(Nov1, Nov30),
+                Status = CommApproval.Approved, Computed = 4600, Approved_ = 4000, Note = "capped" }.ToJson())));
+            Assert.Equal(("approved", 4600L, 4000L, "2026-11-01..2026-11-30"), (ap.Status, ap.Computed, ap.Approved_, ap.Period));
+            Assert.Equal("cairo|2026-11|eg1", CommApproval.IdOf("cairo", "2026-11", "eg1"));
+        }
     }
 }

@@ -31,11 +31,16 @@ namespace ZalteRio
         /// </summary>
         public bool Clawback = true;
 
+        /// <summary>The branch's own team, else the first blank (every-branch) team.</summary>
         public Team TeamOf(string branch)
         {
+            Team any = null;
             foreach (Team t in Teams)
-                if (t.Branch == (branch ?? "") || t.Branch.Length == 0) return t;
-            return null;
+            {
+                if (t.Branch == (branch ?? "")) return t;
+                if (any == null && t.Branch.Length == 0) any = t;
+            }
+            return any;
         }
 
         public static CommScheme Parse(string json)
