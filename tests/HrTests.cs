@@ -663,5 +663,189 @@ namespace SolsaTec.Tests
             Assert.Equal(("approved", 4600L, 4000L, "2026-11-01..2026-11-30"), (ap.Status, ap.Computed, ap.Approved_, ap.Period));
             Assert.Equal("cairo|2026-11|eg1", CommApproval.IdOf("cairo", "2026-11", "eg1"));
         }
+
+        // HR-23. Tip pool: equal, by hours, by role points.
+        [Fact]
+        public void Hr23_TipPool()
+        {
+            var points = TipPool.ParsePoints("{\"Waiter\":2,\"runner\":1}");
+            Assert.Null(TipPool.ParsePoints("{\"waiter\":2000}"));
+            Func<List<TipShare>> crew = () => new List<TipShare> { new TipShare { Staff = "a", Role = "waiter", Minutes = 300 },
+                new TipShare { Staff = "b", Role = "runner", Minutes = 200 }, new TipShare { Staff = "c", Role = "cook", Minutes = 100 } };
+            var pool = new TipPool { Id = "t1", From = "2026-11-01", To = "2026-11-30", Amount = 10000 };
+            pool.Share(crew(), points);
+            Assert.Equal(new[] { 3334L, 3333L, 3333L }, pool.Shares.Select(x => x.Amount).ToArray());     // the spare unit to the first
+            pool.Rule = TipPool.RuleHours; pool.Share(crew(), points);
+            Assert.Equal(new[] { 5000L, 3333L, 1667L }, pool.Shares.Select(x => x.Amount).ToArray());
+            pool.Rule = TipPool.RulePoints; pool.Share(crew(), points);
+            Assert.Equal(new[] { 5000L, 2500L, 2500L }, pool.Shares.Select(x => x.Amount).ToArray());     // the cook has no points: 1
+            Assert.Equal((10000L, 2), (pool.Shared, pool.Of("a").Points));
+            Assert.Equal("", pool.Check());
+            Assert.Equal("hr_err_period", new TipPool { From = "2026-11-01", To = "2027-01-15", Amount = 1 }.Check());
+            Assert.Equal("hr_err_amount", new TipPool { From = "2026-11-01", To = "2026-11-30" }.Check());
+            var back = TipPool.FromJson(JsonText.Parse(JsonText.Write(pool.ToJson())));
+            Assert.Equal((TipPool.RulePoints, 3, 2500L), (back.Rule, back.Shares.Count, back.Of("c").Amount));
+        }
+
+        // HR-24. Staff money ledger: entries to a running balance; what may be posted.
+        [Fact]
+        public void Hr24_StaffLedger()
+        {
+            var all = StaffEntry.ParseLines(new[] {
+                "{\"id\":\"e1\",\"staff\":\"eg1\",\"kind\":\"commission\",\"amount\":10000,\"period\":\"2026-10\",\"at\":\"2026-11-01T10:00:00+02:00\"}",
+                "{\"id\":\"e2\",\"staff\":\"eg1\",\"kind\":\"advance\",\"amount\":-3000,\"at\":\"2026-11-02T10:00:00+02:00\"}",
+                "{\"id\":\"e3\",\"staff\":\"eg1\",\"kind\":\"deduction\",\"amount\":1000,\"at\":\"2026-11-03T10:00:00+02:00\"}",
+                "{\"id\":\"e5\",\"staff\":\"eg1\",\"kind\":\"settle\",\"amount\":2000,\"at\":\"2026-11-05T10:00:00+02:00\"}",
+                "{\"id\":\"e4\",\"staff\":\"eg1\",\"kind\":\"adjustment\",\"amount\":-500,\"at\":\"2026-11-04T10:00:00+02:00\"}",
+                "{\"id\":\"e1\",\"staff\":\"eg1\",\"kind\":\"commission\",\"amount\":99,\"at\":\"2026-11-01T10:00:00+02:00\"}",
+                "{\"id\":\"x\",\"staff\":\"eg1\",\"kind\":\"gift\",\"amount\":5,\"at\":\"2026-11-01T10:00:00+02:00\"}",
+                "{\"id\":\"o1\",\"staff\":\"eg2\",\"kind\":\"advance\",\"amount\":700,\"at\":\"2026-11-01T10:00:00+02:00\"}" });
+            Assert.Equal(6, all.Count);
+            var b = StaffLedger.Of("eg1", "Mona", all);
+            Assert.Equal(new[] { 10000L, 7000L, 6000L, 5500L, 3500L }, b.Lines.Select(x => x.Value).ToArray());   // in time order
+            Assert.Equal((3000L, 1000L, -500L, 2000L, 3500L), (b.Advances, b.Deductions, b.Adjustments, b.Settled, b.Balance));
+            Assert.Equal(-700L, StaffLedger.Of("eg2", "Omar", all).Balance);
+            Assert.Equal("stf_err_period", StaffLedger.Check(new StaffEntry { Staff = "eg1", Kind = "commission", Amount = 1 }, all));
+            Assert.Equal("stf_err_posted", StaffLedger.Check(new StaffEntry { Staff = "eg1", Kind = "commission", Amount = 1, Period = "2026-10" }, all));
+            Assert.Equal("stf_err_amount", StaffLedger.Check(new StaffEntry { Staff = "eg1", Kind = "adjustment" }, all));
+            Assert.Equal("stf_err_kind", StaffLedger.Check(new StaffEntry { Staff = "eg1", Kind = "deduction", Amount = 5, Drawer = true }, all));
+            Assert.Equal("", StaffLedger.Check(new StaffEntry { Staff = "eg1", Kind = "advance", Amount = 5, Drawer = true }, all));
+        }
+
+        // HR-26. Turnover over 2026: a joiner, a leaver, an erased file with no leaving day.
+        [Fact]
+        public void Hr26_Turnover()
+        {
+            var people = new List<StaffMember> { Person("a", "A"), Person("b", "B"), Person("c", "C"), Person("d", "D") };
+            people[2].Active = false;
+            var files = new List<HrEmployee> { new HrEmployee { StaffId = "b", Joined = "2026-03-10" },
+                new HrEmployee { StaffId = "c", Status = "left", LeftOn = "2026-06-15" }, new HrEmployee { StaffId = "d", Erased = "2026-01-01" } };
+            var r = Turnover.Of(people, files, new DateTime(2026, 1, 1), new DateTime(2026, 12, 14));
+            // start A, C; end A, B: average 2, one leaver -> 50%.
+            Assert.Equal((2, 2, 1, 1, 2m, 50m), (r.Start, r.End, r.Joiners, r.Leavers, r.Average, r.Rate));
+            var year = Turnover.Year(people, files, 2026, new DateTime(2026, 12, 14));
+            Assert.Equal(13, year.Count);                                                        // 12 months and the year
+            Assert.Equal(("2026-12-14", 1), (year[11].To, year[5].Leavers));
+            Assert.Equal(0m, Turnover.Of(null, null, Nov1, Nov30).Rate);
+        }
+
+        // HR-27. Erase a leaver after the retention period: alias everywhere, report.
+        [Fact]
+        public void Hr27_EraseLeaver()
+        {
+            var s = HrSettings.From(null, "EG");                                                // EG pack keeps 1,826 days
+            var m = Mona(); m.Phone = "+20100"; m.SetPin("1234");
+            var f = EgFile(); f.Status = "left"; f.LeftOn = "2020-01-10"; f.Iban = "EG380019000500000000263180002"; f.Email = "m@x.eg";
+            Assert.Equal(new DateTime(2025, 1, 9), HrErase.DueDay(f, s));
+            Assert.Equal("hr_err_er_not_left", HrErase.Refusal(m, EgFile(), s, new DateTime(2026, 1, 1), "Mona"));
+            Assert.Equal("hr_err_er_retention", HrErase.Refusal(m, f, s, new DateTime(2025, 1, 8), "Mona"));
+            Assert.Equal("hr_err_er_confirm", HrErase.Refusal(m, f, s, new DateTime(2025, 1, 9), "mona"));
+            Assert.Equal("", HrErase.Refusal(m, f, s, new DateTime(2025, 1, 9), " Mona "));
+            string alias = HrErase.Alias("en", 7);
+            var run = new HrRun { Id = "r1", From = "2019-12-01", To = "2019-12-31" }; run.Lines.Add(new PayLine { Staff = "eg1", Name = "Mona", Iban = f.Iban });
+            var punches = WeekPunches();
+            var report = new HrEraseReport { Alias = alias, Number = 7 };
+            HrErase.Profile(m, alias); HrErase.File(f, "2025-01-09T10:00:00+02:00", 7);
+            report.Runs = HrErase.Run(run, "eg1", alias) ? 1 : 0;
+            report.Punches = punches.Count(p => HrErase.Punch(p, "eg1", alias));
+            report.Leave = Nov5Leave.Count(l => HrErase.Leave(new LeaveRequest { Staff = l.Staff, Name = "Mona" }, "eg1", alias));
+            HrErase.Describe(report);
+            Assert.Equal((alias, false, "", "", 0L), (m.Name, m.HasPin, f.Iban, f.Email, f.Basic));
+            Assert.Equal((alias, "", 8, 1), (run.Lines[0].Name, run.Lines[0].Iban, report.Punches, report.Leave));
+            Assert.Equal(1000000L, EgFile().Basic);
+            Assert.Contains("hr_er_k_payroll", report.Kept); Assert.DoesNotContain("hr_er_documents", report.Erased);
+            Assert.Equal("hr_err_er_done", HrErase.Refusal(m, f, s, new DateTime(2026, 1, 1), alias));
+        }
+
+        // HR-28. Self-service links and requests, delegations, notices, warnings, the org chart.
+        [Fact]
+        public void Hr28_SelfServiceAndNotices()
+        {
+            string token = SelfLink.NewToken();
+            Assert.True(SelfLink.LooksLikeToken(token)); Assert.False(SelfLink.LooksLikeToken("0" + token.Substring(1)));
+            Assert.Equal(SelfLink.HashOf(token), SelfLink.HashOf(" " + token + " "));
+            var adv = new HrRequest { Kind = HrRequest.Advance, Staff = "eg1", At = "2026-11-02T09:00:00+02:00" };
+            Assert.Equal("hr_err_amount", adv.Check());
+            adv.Amount = 50000; Assert.Equal("", adv.Check());
+            Assert.Equal((false, true), (adv.Overdue(new DateTime(2026, 11, 4), 3), adv.Overdue(new DateTime(2026, 11, 5), 3)));
+            Assert.Equal("hr_err_req_letter", new HrRequest { Kind = "letter", Staff = "eg1", What = "warning" }.Check());
+            Assert.Equal("hr_err_day", new HrRequest { Kind = "punch", Staff = "eg1", What = "in", Day = "2/11/2026", Text = "forgot" }.Check());
+            Assert.Equal("hr_err_req_kind", new HrRequest { Kind = "raise", Staff = "eg1" }.Check());
+            var del = HrDelegation.Parse("{\"boss\":{\"to\":\"deputy\",\"until\":\"2026-11-30\"},\"hr\":{\"to\":\"deputy\"}}");
+            Assert.Equal(new[] { "boss", "hr" }, HrDelegation.ActingFor(del, "deputy", Nov30).ToArray());
+            Assert.Equal(new[] { "hr" }, HrDelegation.ActingFor(del, "deputy", new DateTime(2026, 12, 1)).ToArray());
+            Assert.Equal(("deputy", "boss", "clerk"), (HrDelegation.DeciderFor(del, "boss", Nov30), HrDelegation.DeciderFor(del, "boss", new DateTime(2026, 12, 1)), HrDelegation.DeciderFor(del, "clerk", Nov30)));
+            var ann = new Announcement { Title = "Eid", Text = "Closed", To = "team:x" };
+            Assert.Equal("hr_err_ann_to", ann.Check());
+            ann.To = "role:Cashier"; ann.Expires = "2026-11-30"; Assert.Equal("", ann.Check());
+            var mona = Mona(); mona.Role = "cashier";
+            Assert.Equal((true, false), (ann.Targets(mona, "x"), ann.Targets(Person("z", "Z"), "x")));
+            Assert.Equal((false, true), (ann.Expired(Nov30), ann.Expired(new DateTime(2026, 12, 1))));
+            var w = HrWarning.FromJson(JsonText.Parse("{\"staff\":\"eg1\",\"level\":\"severe\",\"day\":\"2026-11-02\",\"text\":\" \"}"));
+            Assert.Equal(("written", "hr_err_req_text"), (w.Level, w.Check()));
+            w.Text = "Late three times"; w.Day = "yesterday"; Assert.Equal("hr_err_day", w.Check());
+            var nodes = new List<OrgNode> { new OrgNode { Id = "boss", Name = "R&D <Head>" }, new OrgNode { Id = "a", Name = "A", Manager = "boss" },
+                new OrgNode { Id = "b", Name = "B", Manager = "boss" }, new OrgNode { Id = "c", Name = "C", Manager = "a" },
+                new OrgNode { Id = "x", Name = "X", Manager = "y" }, new OrgNode { Id = "y", Name = "Y", Manager = "x" } };
+            var roots = OrgChart.Build(nodes);
+            // The x/y loop is broken into two roots; boss spans two leaves: 150 + 16 + 150.
+            Assert.Equal(new[] { "boss", "x", "y" }, roots.Select(r => r.Id).ToArray());
+            Assert.Equal((316, 83, 332, 2), (roots[0].Width, roots[0].X, roots[1].X, nodes[3].Depth));
+            string svg = OrgChart.Svg(roots);
+            Assert.Contains("width=\"650\" height=\"226\"", svg);                                    // 316+16+150+16+150, 3 rows
+            Assert.Contains("R&amp;D &lt;Head&gt;", svg);
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(svg, "<path").Count);          // boss-a, boss-b, a-c
+        }
+
+        // HR-29. Document expiry board and the reminders due today.
+        [Fact]
+        public void Hr29_ExpiryReminders()
+        {
+            var today = new DateTime(2026, 11, 10);
+            var docs = new List<HrDocument> {
+                new HrDocument { Id = "d1", Owner = "eg1", Type = "passport", Expires = "2026-11-22" },
+                new HrDocument { Id = "d2", Owner = "eg1", Type = "visa", Expires = "2026-11-09" },
+                new HrDocument { Id = "d3", Owner = "shop", Type = "custom", Name = "Trade licence", Expires = "2027-02-18" },
+                new HrDocument { Id = "d4", Owner = "eg1", Type = "visa", Expires = "2026-11-11", Archived = true } };
+            var board = HrExpiry.Board(docs, id => id == "eg1" ? "Mona" : "", today, new List<int> { 90, 60, 30, 7 }, false);
+            Assert.Equal(new[] { "d2:-1:0", "d1:12:30" }, board.Select(r => r.Doc.Id + ":" + r.DaysLeft + ":" + r.Window).ToArray());
+            Assert.Equal(-1, HrExpiry.Board(docs, null, today, new List<int> { 90 }, true).Single(r => r.Doc.Id == "d3").Window);  // 100 days off
+            var s = HrSettings.From(new Dictionary<string, string> { { "hr_rem_leave", "3" } }, "EG");
+            var people = new List<StaffMember> { Mona(), Person("eg2", "Omar"), Person("eg3", "Old") };
+            var files = new List<HrEmployee> { new HrEmployee { StaffId = "eg1", Dob = "1990-11-10", Joined = "2021-11-10", ProbationEnd = "2026-11-15" },
+                new HrEmployee { StaffId = "eg3", Status = "left", LeftOn = "2021-01-01" } };
+            var leave = new List<LeaveRequest> { new LeaveRequest { Id = "l1", Staff = "eg2", Status = "pending", At = "2026-11-07T09:00:00+02:00", From = "2026-12-01" },
+                new LeaveRequest { Id = "l2", Staff = "eg2", Status = "pending", At = "2026-11-08T09:00:00+02:00" } };
+            var due = HrExpiry.Due(docs, people, files, leave, s, today, id => id);
+            // l1 waited 3 days; eg3's 1,826 days ran out on 2026-01-01; d2 overdue, d1 in the 30-day window;
+            // Mona's 36th birthday, 5th anniversary, probation ending in 5 days.
+            Assert.Equal(new[] { "leave:3", "retention:313", "doc:-1", "doc:12", "birthday:36", "anniversary:5", "probation:5" },
+                due.Select(r => r.Kind + ":" + (r.Kind == "birthday" || r.Kind == "anniversary" ? r.Years : r.DaysLeft)).ToArray());
+            Assert.Equal("hr-doc:d1:2026-11-22:30", due[3].Ref);
+        }
+
+        // HR-30. Emiratisation: the share due now and next, and the gap; the exact-count band.
+        [Fact]
+        public void Hr30_Emiratisation()
+        {
+            var targets = Emiratisation.From("");
+            Assert.Equal(8, targets.Count);
+            Assert.Equal(8, Emiratisation.From("[]").Count);
+            Assert.Equal("a JSON list of targets", Emiratisation.Invalid("{}"));
+            Assert.Null(EmiTarget.FromJson(JsonText.Parse("{\"due\":\"2027-01-01\",\"pct\":120}")));
+            var people = Enumerable.Range(1, 60).Select(i => Person("s" + i, "S" + i)).ToList();
+            var files = Enumerable.Range(1, 3).Select(i => new HrEmployee { StaffId = "s" + i, Emirati = true }).ToList();
+            files.Add(new HrEmployee { StaffId = "s60", Status = "left", LeftOn = "2026-10-31" });
+            var st = Emiratisation.Of(people, files, Nov30, targets, false);
+            // 59 on the register, skill unstated so all skilled: 9% of 59 = 5.31 -> 5 now, 10% -> 5.9 -> 5 at year end; 3 Emiratis: gap 2.
+            Assert.Equal((59, true, "2026-06-30", 5, "2026-12-31", 5, 2), (st.Staff, st.SkilledAssumed, st.Now.Due, st.RequiredNow, st.Next.Due, st.RequiredNext, st.Gap));
+            Assert.Equal(5.31m, st.NowExact);
+            // 25 staff in a named sector: two Emiratis of any skill by 2025-12-31; one unskilled Emirati -> gap 1.
+            var small = people.Take(25).ToList();
+            var sf = new List<HrEmployee> { new HrEmployee { StaffId = "s1", Emirati = true }, new HrEmployee { StaffId = "s2", Skilled = true } };
+            var band = Emiratisation.Of(small, sf, Nov30, targets, true);
+            Assert.Equal((2, 1, 1, 1), (band.RequiredNow, band.Emiratis, band.Skilled, band.Gap));
+            Assert.Null(Emiratisation.Of(small, sf, Nov30, targets, false).Now);
+        }
     }
 }
