@@ -1,7 +1,10 @@
+using ClockStandIn;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 using SolsaTec.Shell;
+using SolsaTec.Stubs.Cloud;
 using ZalteRio;
 using ZalteRio.Devices;
 using Xunit;
@@ -20,7 +23,7 @@ public class ClockTests
         sim.Pass("7", "Mona", T0, 1, "checkIn");                  // card
         sim.Pass("7", "Mona", T0.AddHours(8), 38, "checkOut");    // fingerprint
         for (int i = 0; i < 35; i++) sim.Pass("9", "Omar", T0.AddMinutes(i), 75, "");   // face, two pages
-        using var clock = SimListener.Hik(sim);
+        using var clock = ClockListener.Hik(sim, 0);
         using var link = new TcpHttpLink("127.0.0.1", clock.Port, 3000);
 
         var pull = new HikPull(link, "admin", "Hik12345", 3000);
@@ -37,6 +40,38 @@ public class ClockTests
         Assert.Equal("auth", Assert.Throws<HikPull.DeviceException>(() => wrong.Time()).Code);
     }
 
+    // SHELL-10: a terminal that answers chunked, with a character split across two chunks.
+    [Fact]
+    public void TcpHttpLink_joins_a_chunked_answer()
+    {
+        var body = Encoding.UTF8.GetBytes("{\"name\":\"\u00c9tienne\"}");
+        int cut = 10;                                                // inside the two bytes of É
+        var chunked = new MemoryStream();
+        void Put(string text) { var t = Encoding.ASCII.GetBytes(text); chunked.Write(t, 0, t.Length); }
+        Put("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + cut.ToString("x") + ";ext=1\r\n");
+        chunked.Write(body, 0, cut);
+        Put("\r\n" + (body.Length - cut).ToString("x") + "\r\n");
+        chunked.Write(body, cut, body.Length - cut);
+        Put("\r\n0\r\n\r\n");
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var request = Task.Run(() =>
+        {
+            using var c = server.AcceptTcpClient();
+            var s = c.GetStream();
+            var head = new List<byte>();
+            while (head.Count < 4 || head[^1] != 10 || head[^3] != 10) head.Add((byte)s.ReadByte());
+            s.Write(chunked.ToArray());
+            return Encoding.ASCII.GetString(head.ToArray());
+        });
+
+        var x = new HttpExchange { Method = "POST", Path = "/ISAPI/x" };
+        new TcpHttpLink("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port, 3000).Send(x, 0);
+        server.Stop();
+        Assert.StartsWith("POST /ISAPI/x HTTP/1.1", request.Result);
+        Assert.Equal((200, "{\"name\":\"\u00c9tienne\"}"), (x.Status, x.ResponseBody));
+    }
+
     // CLOCK-05 (ZK): the simulator behind a TCP device link, packets as ZkProtocol builds them.
     [Fact]
     public void ZkSimulator_answers_connect_users_records_and_clear_over_tcp()
@@ -45,7 +80,7 @@ public class ClockTests
         sim.Users.Add(new ZkProtocol.DeviceUser { Uid = 1, UserId = "101", Name = "Mona" });
         sim.Punch("101", new DateTime(2026, 10, 5, 8, 1, 2), 0, 1);
         sim.Punch("102", new DateTime(2026, 10, 5, 8, 3, 4), 1, 15);
-        using var clock = SimListener.Zk(sim);
+        using var clock = ClockListener.Zk(sim, 0);
         using var link = new SocketBridgeLinks().Tcp("127.0.0.1", clock.Port, 3000);
         ushort reply = 0;
         ZkProtocol.Packet Ask(ushort cmd, ushort session, byte[] data)
@@ -103,98 +138,79 @@ public class ClockTests
         Assert.Null(BridgeDevice.FromJson(JsonText.Parse("{\"name\":\"nothing\"}")));
     }
 
-    // The clock simulators on a 127.0.0.1 port, one connection each handed to the simulator
-    // (the same as stubs/ClockStandIn/ClockListener.cs).
-    sealed class SimListener : IDisposable
+    // CLOCK-04 from the program's start: a paired till restarts with bridge.json naming a
+    // simulated terminal, its bridge posts the punches to the cloud stand-in, and only once.
+    [Fact]
+    public void Till_bridge_posts_a_clocks_new_punches_to_the_cloud_once()
     {
-        readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-        readonly Action<NetworkStream> _serve;
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        SimListener(Action<NetworkStream> serve)
+        var seed = JsonNode.Parse(CloudStandInServer.DefaultSeed());
+        seed["settings"]["feat_staff"] = "1";                      // staff attendance on (the shop plan has it)
+        var cloud = new CloudStandInServer(seed.ToJsonString(), new[] { "123456" });
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        cloud.Start(port);
+        var sim = new HikSimulator();
+        sim.Pass("7", "Mona", T0, 1, "checkIn");
+        sim.Pass("", "", T0.AddMinutes(1), 21, "");                  // door opened by its button: no punch
+        sim.Pass("8", "Omar", T0.AddMinutes(2), 75, "checkOut");
+        using var clock = ClockListener.Hik(sim, 0);
+        var home = Path.Combine(Path.GetTempPath(), "clock-" + Guid.NewGuid().ToString("N"));
+        var wire = new BridgeWire();
+        TillEngine Till()
         {
-            _serve = serve;
-            _listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
+            var store = new ProfileIdentityStore(home);
+            return new TillEngine(new TillIdentity(store), store, home, null) { Transport = wire, Log = s => { } };
         }
-
-        public static SimListener Zk(ZkSimulator sim) => new SimListener(s =>
+        try
         {
-            var head = new byte[8];
-            while (Fill(s, head))
-            {
-                var payload = new byte[ZkProtocol.Get32(head, 4)];
-                if (!Fill(s, payload)) return;
-                List<byte[]> replies;
-                lock (sim) replies = sim.Handle(payload);
-                foreach (var r in replies)
-                {
-                    var frame = new byte[8 + r.Length];
-                    Array.Copy(head, frame, 4);
-                    ZkProtocol.Put32(frame, 4, (uint)r.Length);
-                    Array.Copy(r, 0, frame, 8, r.Length);
-                    s.Write(frame, 0, frame.Length);
-                }
-            }
-        });
+            var first = Till();
+            first.Start();
+            first.Pair(cloud.BaseUrl, "123456", "Till 1");
+            first.EnsureBundle();
+            first.Stop();
+            File.WriteAllText(Path.Combine(home, TillEngine.BridgeFile), "{\"devices\":[{\"id\":\"front\",\"brand\":\"hik\",\"host\":\"127.0.0.1\",\"port\":"
+                + clock.Port + ",\"user\":\"admin\",\"password\":\"Hik12345\"}]}");
 
-        public static SimListener Hik(HikSimulator sim) => new SimListener(s =>
-        {
-            var raw = new List<byte>();
-            int b;
-            while ((b = s.ReadByte()) >= 0)
-            {
-                raw.Add((byte)b);
-                int n = raw.Count;
-                if (n >= 4 && raw[n - 4] == 13 && raw[n - 3] == 10 && raw[n - 2] == 13 && raw[n - 1] == 10) break;
-            }
-            var lines = Encoding.ASCII.GetString(raw.ToArray()).Split("\r\n");
-            var first = lines[0].Split(' ');
-            if (first.Length < 2) return;
-            var x = new HttpExchange { Method = first[0], Path = first[1] };
-            foreach (var line in lines.Skip(1))
-            {
-                int c = line.IndexOf(':');
-                if (c > 0) x.Headers[line[..c].Trim()] = line[(c + 1)..].Trim();
-            }
-            var body = new byte[x.Headers.TryGetValue("Content-Length", out var len) ? int.Parse(len) : 0];
-            Fill(s, body);
-            x.Body = Encoding.UTF8.GetString(body);
-            lock (sim) sim.Send(x, 0);
-            var answer = Encoding.UTF8.GetBytes(x.ResponseBody ?? "");
-            var sb = new StringBuilder("HTTP/1.1 " + x.Status + " X\r\n");
-            foreach (var kv in x.ResponseHeaders) sb.Append(kv.Key).Append(": ").Append(kv.Value).Append("\r\n");
-            sb.Append("Content-Length: ").Append(answer.Length).Append("\r\nConnection: close\r\n\r\n");
-            var h = Encoding.ASCII.GetBytes(sb.ToString());
-            s.Write(h, 0, h.Length);
-            s.Write(answer, 0, answer.Length);
-        });
+            var till = Till();
+            till.BridgePollMs = 200;
+            till.Start();
+            for (int i = 0; i < 100 && wire.Count < 2; i++) Thread.Sleep(100);
+            till.Stop();
 
-        static bool Fill(NetworkStream s, byte[] b)
-        {
-            for (int o = 0; o < b.Length;)
-            {
-                int k = s.Read(b, o, b.Length - o);
-                if (k <= 0) return false;
-                o += k;
-            }
-            return true;
+            Assert.True(wire.Count >= 2, "the bridge posted " + wire.Count + " time(s)");
+            Assert.Equal(2L, JsonText.Long(JsonText.Parse(wire.Answers[0]), "punches"));
+            Assert.Equal(0L, JsonText.Long(JsonText.Parse(wire.Answers[1]), "punches"));
+            var body = JsonText.Parse(wire.Bodies[0]);
+            Assert.Equal(("front", "DS-K1T341AMF20260101"), (JsonText.Str(body, "device"), JsonText.Str(body, "serial")));
+            var punch = JsonText.Arr(body, "punches")[1];
+            Assert.Equal(("8", "2026-10-05 08:02:00", 1L, "face"),
+                (JsonText.Str(punch, "code"), JsonText.Str(punch, "time"), JsonText.Long(punch, "status"), JsonText.Str(punch, "verify")));
+            var kept = BridgeDevice.FromJson(JsonText.Arr(JsonText.Parse(File.ReadAllText(Path.Combine(home, TillEngine.BridgeFile))), "devices")[0]);
+            Assert.Equal((sim.Events[2].SerialNo, "2026-10-05 08:02:00", ""), (kept.LastSerial, kept.LastTime, kept.LastError));
         }
-
-        void Accept()
+        finally
         {
-            try
-            {
-                while (true)
-                {
-                    var c = _listener.AcceptTcpClient();
-                    Task.Run(() => { using (c) try { _serve(c.GetStream()); } catch (IOException) { } });
-                }
-            }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
+            cloud.Stop();
+            try { Directory.Delete(home, true); } catch (IOException) { }
         }
-
-        public void Dispose() => _listener.Stop();
     }
+
+    /// The till's own HTTP transport, keeping what went to and came back from the bridge path.
+    sealed class BridgeWire : ICloudTransport
+    {
+        readonly ICloudTransport _http = new HttpCloudTransport();
+        public readonly List<string> Bodies = new List<string>(), Answers = new List<string>();
+        public int Count { get { lock (Answers) return Answers.Count; } }
+
+        public CloudResponse Send(string apiBase, CloudRequest r)
+        {
+            var a = _http.Send(apiBase, r);
+            if (r.Path == TillEngine.BridgePath && a.Status == 200)
+                lock (Answers) { Bodies.Add(Encoding.UTF8.GetString(r.Body)); Answers.Add(a.Body); }
+            return a;
+        }
+    }
+
 }
