@@ -155,6 +155,8 @@ namespace SolsaTec.Tests
             var held = PunchRules.Apply(input, new[] { raw("42", "2026-11-03T09:00:00+00:00", 1) });
             Assert.Equal(("hold", "in", "att_why_status_ignored"), (held[0].Outcome, held[0].Punch.Kind, held[0].Why));
             Assert.Null(RawPunch.FromJson(JsonText.Parse("{\"code\":\"42\",\"at\":\"yesterday\"}")));
+            Assert.Equal("42", AttHolding.FromJson(JsonText.Parse("{\"dev\":\"d1\",\"code\":\" 0042 \",\"count\":3}")).Code);
+            Assert.Null(AttHolding.FromJson(JsonText.Parse("{\"code\":\"!!\"}")));                 // no card number left
             var ps = Punch.ParseLines(new[] { input.Existing[0].Line(), "{\"staff\":\"eg1\",\"kind\":\"jump\",\"at\":\"2026-11-02T09:00:00Z\"}" });
             Assert.Equal(("eg1", "in"), (ps.Single().Staff, ps.Single().Kind));
         }
