@@ -339,15 +339,14 @@ namespace ZalteRio
         /// erased, so a mistake survives to be seen in the preview.</summary>
         public static string Fill(string text, IDictionary<string, string> values)
         {
-            string t = text ?? "";
-            foreach (var ph in Placeholders)
+            // Names are trimmed and lower-cased as Unknown does, so "{Name}" and "{ name }" are
+            // filled like "{name}".
+            string t = System.Text.RegularExpressions.Regex.Replace(text ?? "", @"\{([^{}]*)\}", m =>
             {
-                string v;
-                if (values == null || !values.TryGetValue(ph, out v)) { v = ""; }
-                // Only the exact lower-case and upper-case forms are replaced. "{Name}" and names
-                // with spaces inside the braces stay as typed.
-                t = t.Replace("{" + ph + "}", v ?? "").Replace("{" + ph.ToUpperInvariant() + "}", v ?? "");
-            }
+                string ph = m.Groups[1].Value.Trim().ToLowerInvariant(), v;
+                if (Array.IndexOf(Placeholders, ph) < 0) { return m.Value; }
+                return values != null && values.TryGetValue(ph, out v) ? v ?? "" : "";
+            });
             return t.Trim();
         }
 

@@ -217,11 +217,12 @@ namespace ZalteRio
             string s = " " + (text ?? "").ToLowerInvariant()
                 .Replace('ة', 'ه').Replace('أ', 'ا').Replace('إ', 'ا') + " ";
             // Order matters: the first matching group wins, so "printing house" resolves to
-            // supplies through "printing" before marketing is reached.
+            // supplies through "printing" before marketing is reached. A Latin hint matches whole
+            // words (a plural "s" allowed), so "dinner" is not an "inn" nor "business" a "bus".
             foreach (var h in Hints)
             {
                 foreach (string w in h.Item2)
-                    if (s.Contains(w))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(s, "(?<![a-z])" + System.Text.RegularExpressions.Regex.Escape(w.Trim()) + "s?(?![a-z])"))
                         return h.Item1;
             }
             return Other;

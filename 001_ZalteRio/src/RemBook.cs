@@ -64,12 +64,12 @@ namespace ZalteRio {
 
         /// <summary>
         /// A null customerId takes every entry and plan; entries with no customer id are always
-        /// taken.
+        /// taken. The phone is the customer's own, which the ledger does not carry.
         /// </summary>
         public static RemAccount Of(string customerId,
             IEnumerable<CreditEntry> entries, IEnumerable<InsPlan> plans,
-            DateTime today, int terms) {
-            RemAccount acc = new RemAccount { Customer = customerId ?? "" };
+            DateTime today, int terms, string phone = "") {
+            RemAccount acc = new RemAccount { Customer = customerId ?? "", Phone = phone ?? "" };
 
             var ces = new List<CreditEntry>();
             if (entries != null)

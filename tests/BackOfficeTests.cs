@@ -1,0 +1,347 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+using ZalteRio;
+
+namespace SolsaTec.Tests
+{
+    public class BackOfficeTests
+    {
+        static readonly DateTime Today = new DateTime(2026, 12, 14);
+
+        static CrmFacts Cust(string cid, long amount, params int[] daysAgo)
+        {
+            var f = new CrmFacts { Cid = cid, Name = cid };
+            foreach (int d in daysAgo) f.Purchases.Add(new CrmPurchase { Day = Today.AddDays(-d), Amount = amount });
+            return f;
+        }
+
+        // BACK-01: RFM groups, rule segments, own-pace churn and the deal win rate.
+        [Fact]
+        public void Crm_SegmentsScoresChurnAndWinRate()
+        {
+            var champ = Cust("c1", 1000, 3, 8, 13, 18, 23, 28, 33, 38, 43, 48, 53, 58);   // 12 visits, 12000
+            var fresh = Cust("c2", 500, 2);
+            var lapsed = Cust("c3", 300, 200, 210, 220, 230);                            // 1200, gap 10
+            var gone = Cust("c4", 900, 400);
+            var never = Cust("c5", 0);
+            var all = new List<CrmFacts> { champ, fresh, lapsed, gone, never };
+            CrmRfm.Score(all, Today);
+            // M by rank over the three active: 500 -> 1, 1200 -> 2, 12000 -> 4.
+            Assert.Equal(new[] { 5, 5, 4 }, new[] { champ.R, champ.F, champ.M });
+            Assert.Equal(new[] { "champions", "new", "at_risk", "lost", "" }, all.Select(f => f.Rfm).ToArray());
+
+            var rules = new List<CrmRule> {
+                new CrmRule { Kind = "spent_over", Amount = 1000, Days = 365 },
+                new CrmRule { Kind = "rfm", Value = "at_risk" } };
+            Assert.Equal(new[] { "c3" }, CrmSegments.Members(all, rules, Today).Select(f => f.Cid));
+            Assert.Equal(5, CrmSegments.Members(all, new List<CrmRule>(), Today).Count);
+            Assert.Equal("amount", new CrmRule { Kind = "visits", Days = 30, Amount = 0 }.Invalid());
+            Assert.Equal("value", new CrmRule { Kind = "rfm", Value = "vip" }.Invalid());
+
+            // Champ buys every 5 days and was here 3 days ago; c3's gap is 10 and she is 200 days out.
+            Assert.Equal(new[] { "c3" }, CrmChurn.List(all, Today, 10).Select(f => f.Cid));
+
+            var conv = CrmConversion.Of(new[] {
+                ("won", 1000L, Today.AddDays(-13), Today.AddDays(-3)),
+                ("won", 500L, Today.AddDays(-4), Today.AddDays(-2)),
+                ("lost", 300L, Today.AddDays(-9), Today),
+                ("lead", 200L, Today, DateTime.MinValue),
+                ("bogus", 999L, Today, Today) });
+            Assert.Equal(6667, conv.WinRateBp);          // 2 won of 3 decided
+            Assert.Equal(6, conv.AvgDaysToWin);          // (10 + 2) / 2
+            Assert.Equal(1500, conv.Value["won"]);
+            Assert.Equal(1, conv.Count["lead"]);
+        }
+
+        // BACK-02: consent gate, template check and fill, pacing, settings, ad reference.
+        [Fact]
+        public void Crm_MessagingRules()
+        {
+            var consent = new Dictionary<string, CrmConsentEntry> {
+                ["whatsapp"] = new CrmConsentEntry { State = "yes" }, ["sms"] = new CrmConsentEntry { State = "no" } };
+            Assert.True(CrmConsent.MaySend(consent, "whatsapp"));
+            Assert.False(CrmConsent.MaySend(consent, "sms"));
+            Assert.False(CrmConsent.MaySend(consent, "email"));
+            Assert.True(CrmConsent.IsStop(" STOP! "));
+
+            var v = new Dictionary<string, string> { ["name"] = "Sara", ["points"] = "120" };
+            Assert.Equal("nmae", CrmTemplate.Unknown("Hi {nmae} {Name}, {points}"));
+            Assert.Equal("Hi Sara, 120 points", CrmTemplate.Fill("Hi {name}, {points} points", v));
+            // The check passes {Name} and { name } as known, so Fill must fill them too.
+            Assert.Equal("Hi Sara / Sara", CrmTemplate.Fill("Hi {Name} / { name }", v));
+
+            var pace = new CrmPacing();                                   // 200 a day, quiet 21:00-09:00
+            var at10 = new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.FromHours(2));
+            Assert.Equal(2, pace.Allowed(at10, 0));                       // 200 over 132 passes
+            Assert.Equal(0, pace.Allowed(at10.AddHours(12), 0));          // 22:00 is quiet
+            Assert.Equal(0, pace.Allowed(at10, 200));
+
+            var s = CrmSettings.FromJson("{\"daily_cap\":5000,\"quiet_to\":780,\"stuck_days\":20}", "AE");
+            Assert.Equal(1000, s.Pacing.DailyCap);
+            Assert.Equal(720, s.Pacing.QuietTo);                          // 13:00 pulled back to noon
+            Assert.Equal("", s.Check());
+            s.StuckDays = 0;
+            Assert.Equal("stuck_days", s.Check());
+
+            string reference = "BG-" + new string('a', 24);
+            Assert.Equal(reference, AdMeasurement.ConsentedReference("granted", reference));
+            Assert.Equal("", AdMeasurement.ConsentedReference("denied", reference));
+            Assert.Equal("", AdMeasurement.CleanReference("BG-" + new string('A', 24)));
+        }
+
+        static CreditEntry Ce(string cid, string type, decimal amount, DateTime at, int receipt = 0) =>
+            new CreditEntry { CustomerId = cid, CustomerName = cid == "c1" ? "Mona Adel" : "Karim", Type = type, Amount = amount, Time = at, ReceiptNo = receipt };
+
+        static List<CreditEntry> Ledger() => new List<CreditEntry> {
+            Ce("c1", "CHARGE", 100m, new DateTime(2026, 9, 1), 1),
+            Ce("c1", "CHARGE", 50m, new DateTime(2026, 11, 20), 2),
+            Ce("c1", "PAYMENT", 30m, new DateTime(2026, 12, 1)),
+            Ce("c2", "CHARGE", 20m, new DateTime(2026, 12, 10), 3) };
+
+        // BACK-03: debt allocation, ageing, totals, search and the credit limit.
+        [Fact]
+        public void Rem_DebtAgeingAndLimit()
+        {
+            var a = RemBook.Of("c1", Ledger(), null, Today, 30, "01001234567");
+            Assert.Equal(12000, a.Balance);
+            Assert.Equal(12000, a.Owed);
+            Assert.Equal(7000, a.Overdue);                          // the loose 30.00 crossed off the oldest
+            Assert.Equal(new long[] { 5000, 0, 0, 7000 }, a.Ageing);
+            Assert.Equal(74, a.DaysOverdue);                        // due 1 Oct
+            Assert.Equal(new DateTime(2026, 12, 20), a.NextDue);
+            var b = RemBook.Of("c2", Ledger(), null, Today, 30);
+            var t = RemBook.Sum(new[] { a, b });
+            Assert.Equal(new long[] { 2, 14000, 7000, 1 }, new long[] { t.Customers, t.Owed, t.Overdue, t.OverdueCustomers });
+
+            var s = new RemSettings { On = true, Limit = 15000, Block = true };
+            Assert.True(RemBook.Matches(a, null, s, "overdue", "mona", -1));
+            Assert.False(RemBook.Matches(b, null, s, "overdue", "", -1));
+            Assert.True(RemBook.Matches(a, null, s, "", "100 123", -1));   // by phone digits
+            Assert.False(RemBook.Matches(a, null, s, "over_limit", "", -1));
+
+            var c = RemLimitCheck.Of(s, -1, a.Balance, 5000);
+            Assert.True(c.Refused);
+            Assert.Equal(2000, c.Over);
+            Assert.Equal("ok", RemLimitCheck.Of(s, 20000, a.Balance, 5000).Verdict);   // her own limit wins
+            s.Block = false;
+            Assert.Equal("warn", RemLimitCheck.Of(s, -1, a.Balance, 5000).Verdict);
+        }
+
+        // BACK-04: settings, a pass over the credit book, the queue, the report and the text.
+        [Fact]
+        public void Rem_ReminderPassQueueAndText()
+        {
+            var cfg = new Dictionary<string, string> { ["feat_remind"] = "1", ["rem_auto"] = "1", ["rem_every"] = "500", ["rem_ch"] = "whatsapp" };
+            var s = RemSettings.Read(k => cfg.TryGetValue(k, out var x) ? x : null);
+            Assert.Equal(90, s.Every);                                              // clamped
+            Assert.Equal("a whole number from 1 to 90", RemSettings.Invalid("rem_every", "0"));
+            s.Every = 7;
+
+            var a = RemBook.Of("c1", Ledger(), null, Today, 30, "01001234567");
+            var b = RemBook.Of("c2", Ledger(), null, Today, 30, "01112223344");
+            var due = RemRules.Due(a, null, s, Today);
+            Assert.Equal(new object[] { "overdue", "friendly", 7000L }, new object[] { due.Stage, due.Tone, due.Amount });
+            Assert.Null(RemRules.Due(b, null, s, Today));                           // nothing overdue yet
+            var eg = CountryPacks.Of("EG");
+            Assert.Equal(new[] { "whatsapp" }, RemRules.Channels(null, a.Phone, s, eg));
+
+            var book = RemFile.Parse(new[] {
+                "\uFEFF{\"rec\":\"profile\",\"cid\":\"c9\",\"lang\":\"ar\"}", "not json", "{\"rec\":\"note\",\"cid\":\"\",\"kind\":\"note\"}" });
+            Assert.True(book.HasProfile("c9"));
+            Assert.Empty(book.Notes);                                                // no customer: dropped
+            var pass = RemFile.Pass(book, new[] { a, b }, s, eg, Today, "en", false, "2026-12-14T10:00:00+02:00");
+            Assert.Equal(0, pass.NoChannel);
+            var e = Assert.Single(pass.Added);
+            Assert.Equal(new object[] { "c1", "01001234567", 7000L, "whatsapp" }, new object[] { e.Customer, e.Phone, e.Amount, e.Channel });
+
+            // The queued entry round-trips through the file and comes up to send today.
+            var again = RemFile.Parse(new[] { RemFile.QueueLine(e) });
+            Assert.Equal(e.Id, Assert.Single(again.ToSend(Today)).Id);
+            Assert.Equal(1, RemFile.Pass(again, new[] { a }, s, eg, Today, "en", false, "x").Skipped);
+            s.On = false;
+            Assert.Equal(RemKeys.ErrOff, RemFile.Pass(again, new[] { a }, s, eg, Today, "en", false, "x").Why);
+
+            s.Templates["friendly|en"] = "Hi {name}, {amount} is due. {shop}";
+            string text = RemText.Message(s, "en", due.Stage, due.Tone, a.Name, due.Amount, due.Due, "", "Nile Shop",
+                m => (m / 100m).ToString("0.00"), d => d.ToString("yyyy-MM-dd"));
+            Assert.Equal("Hi Mona, 70.00 is due. Nile Shop", text);
+        }
+
+        // BACK-07: the till event log appends, hands on the unsent tail and never goes back.
+        [Fact]
+        public void TillEventLog_AppendUnsentMarkSent()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "backa-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var log = new TillEventLog(Path.Combine(dir, "till-events.jsonl"));
+                log.Append(new TillEvent { Id = "e1", Kind = TillEvent.LineRemoved, At = "2026-12-14T10:00:00+02:00", Amount = 1500 });
+                log.Append(new TillEvent { Id = "e2", Kind = "teleport", At = "2026-12-14T10:01:00+02:00" });   // unknown kind
+                log.Append(new TillEvent { Id = "e3", Kind = TillEvent.CartCleared, At = "2026-12-14T10:02:00+02:00", Lines = 3 });
+                File.AppendAllText(log.Path, "{\"id\":\"e4\",\"ki");                                            // still being written
+                var batch = log.Unsent(10, out int upTo);
+                Assert.Equal(new[] { "e1", "e3" }, batch.Select(x => x.Id));
+                Assert.Equal(3, upTo);
+                Assert.Equal(1500, batch[0].Amount);
+                log.MarkSent(upTo);
+                log.MarkSent(1);                                                     // never backwards
+                Assert.Equal(3, log.SentCount());
+                Assert.Equal(0, log.Waiting);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        // BACK-08: a claim against the policy, VAT recovery, duplicates and the category guess.
+        [Fact]
+        public void Exp_ClaimChecksVatAndGuess()
+        {
+            var s = ExpSettings.Defaults("AE");                          // receipt above 25.00
+            s.Categories["meals"] = new ExpCategoryPolicy { Limit = 5000 };
+            var lines = new List<ExpLine> {
+                new ExpLine { Id = "l1", Category = "meals", Gross = 6000, Day = "2026-12-04" },
+                new ExpLine { Id = "l2", Kind = "mileage", Category = "mileage", Km = 36421, Rate = 50 },
+                new ExpLine { Id = "l3", Kind = "per_diem", Category = "per_diem", Days = 2, Rate = 10000, Card = true },
+                new ExpLine { Id = "l4", Category = "other", Gross = 0 } };
+            var c = ExpMath.Check(s, lines, Today);
+            Assert.Equal(new[] { "cat_limit:l1", "no_receipt:l1", "no_amount:l4" }, c.Breaches.Select(x => x.Kind + ":" + x.Line));
+            Assert.True(c.Blocked);
+            Assert.Equal(new[] { "owner" }, c.Steps);
+            Assert.Equal((27821L, 20000L, 7821L), ExpMath.Totals(lines));   // 6000 + 1821 + 20000
+            s.Steps = 2;
+            Assert.Equal(new[] { "manager", "owner" }, ExpMath.Approvers(s, false));
+
+            var r = new ExpLine { Gross = 6000, Vat = 286, Trn = "100-123456789012" };
+            Assert.Equal(286, ExpVat.Recoverable("AE", r, "standard", true, out string why));
+            Assert.Equal("ok", why);
+            r.Trn = "200123456789012";
+            Assert.Equal(0, ExpVat.Recoverable("AE", r, "standard", true, out why));
+            Assert.Equal("no_trn", why);
+            Assert.Equal(ExpDup.Key("Al-Noor Cafe", "2026-12-04", 6000), ExpDup.Key("al noor CAFE", "2026-12-04", 6000));
+            Assert.Equal("", ExpDup.Key("", "2026-12-04", 6000));
+
+            Assert.Equal("lodging", ExpCategories.Guess("Hilton Hotels"));
+            Assert.Equal("fuel", ExpCategories.Guess("محطة بنزين"));
+            // Hints are words: "dinner" holds "inn", "business" holds "bus".
+            Assert.Equal("meals", ExpCategories.Guess("Team dinner at Zaitoon Restaurant"));
+            Assert.Equal("supplies", ExpCategories.Guess("Business Centre Printing"));
+            Assert.Equal("other", ExpCategories.Guess("Winner Trading"));
+            Assert.Equal("phone", ExpCategories.Guess("du store Mall"));
+        }
+
+        // BACK-09: the petty cash box.
+        [Fact]
+        public void Exp_PettyCashBox()
+        {
+            Assert.True(ExpBoxMath.Low(9999, 50000, 2000));
+            Assert.False(ExpBoxMath.Low(10000, 50000, 2000));
+            Assert.Equal(-200, ExpBoxMath.Variance(5000, 4800));
+            Assert.Equal(40001, ExpBoxMath.ToFloat(9999, 50000));
+            Assert.Equal(0, ExpBoxMath.ToFloat(60000, 50000));
+            var t = L.For("en");
+            Assert.Equal(t.T("exp_own_box_low", "Main box", "99.99"), ExpText.Alert(t, "exp_box_low", "", "Main box", 0, "99.99"));
+            Assert.Equal("exp_nonsense", ExpText.Alert(t, "exp_nonsense", "", "", 0, ""));
+        }
+
+        // BACK-10: a contract billed by progress with retention, advance and VAT; T&M; profit.
+        [Fact]
+        public void Prj_InvoiceTmProfitAndStates()
+        {
+            long gross = PrjMath.ProgressGross(1000000, 4000, 250000);                 // 40% of 1,000,000 less 250,000
+            Assert.Equal(150000, gross);
+            var inv = PrjMath.Invoice(gross, 500, 100000, 60000, 1400);
+            Assert.Equal(new long[] { 150000, 7500, 60000, 82500, 11550, 94050 },
+                new[] { inv.Gross, inv.Retention, inv.Advance, inv.Net, inv.Vat, inv.Total });
+
+            var time = new[] {
+                new PrjTimeLine { Minutes = 90, BillRate = 2500, CostRate = 1000, Billable = true, State = "approved" },
+                new PrjTimeLine { Minutes = 60, Billable = true, State = "open" },
+                new PrjTimeLine { Minutes = 30, Billable = true, State = "approved", Invoice = 7 } };
+            var costs = new[] { new PrjCostLine { Amount = 10000, MarkupBp = 1000, Billable = true, Kind = "material" } };
+            var tm = PrjMath.Tm(time, costs, 2000);
+            Assert.Equal(new long[] { 90, 3750, 11000, 14750 }, new[] { tm.Minutes, tm.Labour, tm.CostsCharged, tm.Total });
+
+            var invoices = new[] {
+                new PrjInvoiceLine { Kind = "advance", Gross = 100000, Net = 100000 },
+                new PrjInvoiceLine { Kind = "progress", Gross = 150000, Retention = 7500, Advance = 60000, Net = 82500, Paid = 50000 },
+                new PrjInvoiceLine { Kind = "progress", Gross = 99999, Void = true } };
+            PrjMath.Balances(invoices, out long retention, out long advance, out long progress);
+            Assert.Equal(new long[] { 7500, 40000, 150000 }, new[] { retention, advance, progress });
+            var p = PrjMath.Profit(200000, time, costs, invoices);
+            Assert.Equal(150000, p.Revenue);
+            Assert.Equal(180, p.Minutes);
+            Assert.Equal(11500, p.CostTotal);                                      // 1500 labour cost + 10000 material
+            Assert.Equal(182500, p.Invoiced);
+
+            Assert.Equal("PRJ-000123", PrjKeys.Number(123));
+            Assert.Equal(123, PrjKeys.ParseNumber("prj-000123"));
+            Assert.Equal(0, PrjKeys.ParseNumber("-5"));
+            Assert.True(PrjStates.CanMove("quote", "active"));
+            Assert.False(PrjStates.CanMove("done", "cancelled"));
+            Assert.False(PrjStates.CanMove("cancelled", "active"));
+            Assert.Equal("retention_bp", PrjSettings.FromJson("{\"retention_bp\":6000}").Check());
+            Assert.Equal("", PrjSettings.FromJson("{\"retention_bp\":500,\"rates\":{\"eng\":3000,\"x\":0}}").Check());
+        }
+
+        // BACK-11: a plan, its periods, a mid-period switch, the invoice and churn.
+        [Fact]
+        public void Sub_PlanDatesProrationInvoiceChurn()
+        {
+            var plan = SubPlanDef.FromJson("{\"name\":\"Coffee club\",\"cycle\":\"monthly\",\"price\":6000,\"includes\":[{\"pid\":\"p1\",\"qty\":10}]}");
+            Assert.Equal("", plan.Check());
+            Assert.Equal("cycle", SubPlanDef.FromJson("{\"name\":\"x\",\"cycle\":\"fortnightly\"}").Check());
+            Assert.Equal("every", SubPlanDef.FromJson("{\"name\":\"x\",\"cycle\":\"weekly\",\"every\":2}").Check());
+
+            Assert.Equal(new DateTime(2024, 2, 29), SubDates.Add(new DateTime(2024, 1, 31), "monthly", 1, 1));
+            Assert.Equal(new DateTime(2024, 3, 31), SubDates.Add(new DateTime(2024, 1, 31), "monthly", 1, 2));
+            SubDates.Period(new DateTime(2026, 1, 1), "monthly", 1, new DateTime(2026, 12, 21), out var start, out var end);
+            Assert.Equal((new DateTime(2026, 12, 1), new DateTime(2027, 1, 1)), (start, end));
+
+            // Switch from 30.00 to 60.00 with 11 of 31 days left.
+            var pr = SubMath.Prorate("prorate", 3000, 6000, start, end, new DateTime(2026, 12, 21));
+            Assert.Equal(new long[] { 11, 31, 1065, 2129, 1064 }, new long[] { pr.DaysLeft, pr.Days, pr.Credit, pr.Charge, pr.Net });
+            Assert.Equal(6000 - 1065, SubMath.Prorate("full", 3000, 6000, start, end, new DateTime(2026, 12, 21)).Net);
+
+            SubMath.Invoice(6000, 1000, 1065, 1400, true, out long net, out long vat, out long total, out long used);
+            Assert.Equal(new long[] { 5935, 831, 6766, 1065 }, new[] { net, vat, total, used });
+            SubMath.Invoice(500, 0, 9000, 1400, true, out net, out vat, out total, out used);
+            Assert.Equal(new long[] { 0, 0, 500 }, new[] { net, total, used });     // credit capped at the gross
+            Assert.Equal(750, SubMath.Churn(40, 3));
+            Assert.Equal(0, SubMath.Churn(0, 3));
+            Assert.Equal(433, SubMath.Monthly(100, "weekly", 1));
+        }
+
+        // BACK-12: dunning calendar, retries, quiet hours, included usage and alert text.
+        [Fact]
+        public void Sub_DunningUsageAndAlert()
+        {
+            var s = SubSettings.Default();
+            Assert.Equal("d3:remind", s.Due(5, new HashSet<string> { "d0:link" }).Key);
+            Assert.Null(s.Due(5, new HashSet<string> { "d0:link", "d3:remind" }));
+            Assert.Equal("d14:suspend", s.Due(20, new HashSet<string> { "d0:link", "d3:remind", "d7:remind2" }).Key);
+            Assert.True(s.RetryDue(4, new HashSet<int> { 1 }));
+            Assert.False(s.RetryDue(4, new HashSet<int> { 1, 3 }));
+            Assert.Equal(3, s.RetryDay(4));
+            Assert.True(s.QuietAt(1260));
+            Assert.False(s.QuietAt(540));
+            Assert.Equal("steps", SubSettings.FromJson("{\"steps\":[{\"day\":2,\"action\":\"sms\"}]}").Check());
+
+            var plan = new SubPlanDef();
+            plan.Includes.Add(new SubInclude { Pid = "p1", Qty = 10 });
+            plan.Includes.Add(new SubInclude { Name = " Croissant ", Qty = 4 });
+            var u = SubUsage.For(plan, "2026-12", "2026-11", new Dictionary<string, int> { ["p1"] = 9 });
+            Assert.Equal(10, u.Left("p1"));                                        // last month's use is not carried
+            Assert.True(u.Redeem("p1", 3));
+            Assert.Equal(7, u.Left("p1"));
+            Assert.False(u.Redeem("n:Croissant", 5));
+            Assert.Equal(4, u.Left("n:Croissant"));
+
+            var t = L.For("en");
+            Assert.Equal(t.T("sub_own_churn", "12.6", 4), SubText.Alert(t, "sub_churn", "", 4, 1255, ""));
+            Assert.Equal("sub_what", SubText.Alert(t, "sub_what", "", 0, 0, ""));
+        }
+    }
+}
