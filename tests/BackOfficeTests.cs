@@ -343,5 +343,220 @@ namespace SolsaTec.Tests
             Assert.Equal(t.T("sub_own_churn", "12.6", 4), SubText.Alert(t, "sub_churn", "", 4, 1255, ""));
             Assert.Equal("sub_what", SubText.Alert(t, "sub_what", "", 0, 0, ""));
         }
+
+        // BACK-15: a country file read by Parse (what DataFilesTests does not cover), and tokens.
+        [Fact]
+        public void CountryPack_ParseAndTokens()
+        {
+            var sa = CountryPack.Parse("{\"code\":\" sa \",\"currency\":{\"code\":\"SAR\",\"symbol_en\":\"SAR\",\"short_ar\":\"ر.س\"},"
+                + "\"tax\":{\"vat_percent\":\"15\"},\"phone\":{\"country_code\":\"+966\"},\"time\":{\"week_start\":\"sunday\"},"
+                + "\"payments\":{\"qr\":[\" STC-Pay \"]}}");
+            Assert.Equal(("SA", "SAR", 15m, "966", DayOfWeek.Sunday), (sa.Code, sa.CurrencyCode, sa.VatPercent, sa.PhoneCountryCode, sa.WeekStart));
+            Assert.Equal(new[] { "stc-pay" }, sa.PayQr);
+            Assert.Equal(CountryPack.BuiltInEgypt().Languages, sa.Languages);     // none given: defaults kept
+            Assert.Equal("12 SAR / 12 ر.س", CountryTokens.Fill("12 {cur_short} / ", "en", sa) + CountryTokens.Fill("12 {cur_short}", "ar", sa));
+            Assert.Null(CountryPacks.Get("XX"));
+            Assert.ThrowsAny<ArgumentException>(() => CountryPack.Parse("{\"phone\":{\"mobile_pattern\":\"(\"}}"));
+        }
+
+        // BACK-17: a product's second-language name on receipts and tiles.
+        [Fact]
+        public void AltNames_LineAndTile()
+        {
+            Assert.Equal("Tea  ·  شاي", AltNames.Line("Tea", "شاي", "both"));
+            Assert.Equal("شاي", AltNames.Line("Tea", "شاي", "alt"));
+            Assert.Equal("Tea", AltNames.Line("Tea", "شاي", "main"));
+            Assert.Equal("Tea  ·  شاي", AltNames.Line("Tea", "شاي", "sideways"));   // unknown mode reads as both
+            Assert.Equal("Tea", AltNames.First("Tea", " ", "alt"));                 // no alternative: the name
+            Assert.Equal("", AltNames.Second("Tea", "Tea", "both"));
+            var p = new Product { Id = "p1", Name = "Tea", AltName = "شاي" };
+            var set = new Dictionary<string, string>();
+            AltNames.Tile(p, "both", true, (k, v) => set[k] = v);                    // Arabic reader leads with Arabic
+            Assert.Equal("alt_name=شاي;show=شاي;alt=Tea;cart=شاي", string.Join(";", set.Select(kv => kv.Key + "=" + kv.Value)));
+            set.Clear();
+            AltNames.Tile(new Product { Name = "Tea" }, "both", (k, v) => set[k] = v);
+            Assert.Empty(set);
+        }
+
+        // BACK-18: help links for a screen.
+        [Fact]
+        public void ContextHelp_ScreenLinks()
+        {
+            Assert.Equal("https://vendor.example/en/manual/online/checkout/", ContextHelp.ForScreen("web", "Sell", "en"));
+            Assert.Equal("https://vendor.example/manual/desktop/checkout/", ContextHelp.ForScreen("desktop", "MainForm", "ar-EG"));
+            Assert.Equal("https://vendor.example/guide-account/#web-accountemail", ContextHelp.ForScreen("web", "AccountEmail", "ar"));
+            Assert.Equal("", ContextHelp.ForScreen("web", "sell", "en"));               // keys are case-sensitive
+            Assert.Equal("https://vendor.example/en/manual/", ContextHelp.Manual("fr"));
+            Assert.True(ContextHelp.UsesEnglish("fr"));
+        }
+
+        // BACK-19: typing, deleting and pasting a licence key through the mask.
+        [Fact]
+        public void CodeMask_TypeDeletePaste()
+        {
+            var f = CodeFormat.LicenceKey;
+            Assert.Equal("ABCD10", CodeMask.Clean("ab-cd lo u", f));                      // L->1, O->0, U not in the alphabet
+            Assert.Equal("ABCD-1234-", CodeMask.Format("ABCD1234", f));
+            Assert.Equal("ABCD-1234-EFGH-JKMN", CodeMask.Canonical("key: abcd-1234-efgh-jkmn, thanks", f));
+            var typed = CodeMask.Apply("ABCD", "ABCDE", 5, EditKey.Other, f);
+            Assert.Equal(("ABCD-E", 6), (typed.Text, typed.Caret));
+            var back = CodeMask.Apply("ABCD-E", "ABCDE", 4, EditKey.Backspace, f);       // backspace over the dash
+            Assert.Equal(("ABCE-", 3), (back.Text, back.Caret));
+            var pin = CodeMask.Apply("", "code ١٢٣٤٥٦", 11, EditKey.Other, CodeFormat.PairingCode);
+            Assert.Equal(("123456", 6), (pin.Text, pin.Caret));
+            var st = CodeMask.Step("", "", "EXT-ab12-cd34", 13, EditKey.Other, CodeFormat.ExtensionCode, null);
+            Assert.Equal(("AB12-CD34", "EXT-ab12-cd34"), (st.Shown, st.Raw));
+        }
+
+        // BACK-20: the feature finder on English, Arabic and misspelt queries.
+        [Fact]
+        public void Finder_ParseAndRank()
+        {
+            Assert.NotNull(FinderQuery.Parse("  Waiters ").Concept("waiter"));
+            var typo = FinderQuery.Parse("kitchn").Concept("kitchen");
+            Assert.True(typo.Typo);
+            Assert.NotNull(FinderQuery.Parse("ترابيزة").Concept("table"));
+            Assert.True(FinderQuery.Parse("#12-34").IsReference);
+            Assert.False(FinderQuery.Parse("split bill").IsReference);
+            Assert.Equal(FinderQuery.MaxLength, FinderQuery.Parse(new string('a', 200)).Raw.Length);
+
+            var tables = new FinderDoc { Titles = new[] { "Tables" } };
+            Assert.Equal(FinderRank.Exact, FinderRank.Score(FinderQuery.Parse("tables"), tables).Tier);
+            var pre = FinderRank.Score(FinderQuery.Parse("tab"), tables);
+            Assert.Equal((FinderRank.Prefix, 50), (pre.Tier, pre.Weight));
+            Assert.Equal(FinderRank.Typo, FinderRank.Score(FinderQuery.Parse("tabels"), tables).Tier);
+            Assert.False(FinderRank.Score(FinderQuery.Parse("kitchen"), tables).Matched);
+            Assert.Contains("/tables", FinderLexicon.Concepts.First(c => c.Id == "table").Routes);
+        }
+
+        // BACK-21: offer windows, window fit, UI scale and the touch scroll.
+        [Fact]
+        public void Screen_ScheduleFitScaleAndPan()
+        {
+            var fri = new OfferWindow { From = ScreenSchedule.ParseHm("22:00"), To = ScreenSchedule.ParseHm("2:00"), Days = ScreenSchedule.DayBit(DayOfWeek.Friday) };
+            Assert.True(ScreenSchedule.Live(fri, new DateTime(2026, 12, 19, 1, 30, 0)));     // Saturday 01:30 is Friday night
+            Assert.False(ScreenSchedule.Live(fri, new DateTime(2026, 12, 19, 23, 0, 0)));
+            Assert.Equal(-1, ScreenSchedule.ParseHm("24:30"));
+
+            var fit = ScreenFit.Fit(new FitBox(500, 100, 1400, 600), new FitBox(0, 0, 1000, 700), true, 8);
+            Assert.Equal("16,100,984,600", $"{fit.Left},{fit.Top},{fit.Width},{fit.Height}");    // shrunk to the area less margins, slid inside
+
+            Assert.Equal(100, ScreenScale.Initial("", true, 1920, 1080, out bool auto));
+            Assert.False(auto);
+            Assert.Equal(90, ScreenScale.Initial("", true, 1024, 768, out auto));
+            Assert.True(auto);
+            Assert.Equal(120, ScreenScale.Initial("118", true, 1024, 768, out auto));          // stored wins, snapped
+            Assert.Equal(34, ScreenScale.Px(40, 70, ScreenScale.TouchMinPx));                   // 28 raised to the touch floor
+
+            var pan = new PanGesture(10);
+            pan.Begin(100, 100, 0);
+            Assert.False(pan.Move(105, 100, 20, out _, out _));                                // under the threshold
+            Assert.True(pan.Move(130, 100, 40, out int dx, out _));
+            Assert.Equal(30, dx);
+            pan.Move(160, 100, 60, out _, out _);
+            Assert.False(pan.End(70, out double vx, out _));
+            Assert.Equal(1000, vx);                                                            // 60 px over 60 ms
+            pan.Begin(0, 0, 0);
+            Assert.True(pan.End(50, out vx, out _));                                           // a tap
+            var glide = new PanGlide(1000, 0);
+            glide.Step(160, out int gx, out _);
+            Assert.Equal(115, gx);                                                             // 1000 px/s x 0.16 s x 0.721
+            Assert.Equal(0, PanGlide.Clamp(10, 50, 300));
+        }
+
+        // BACK-22: a shop kind's settings rows and what each role sees.
+        [Fact]
+        public void Workspace_ChoiceAndRoles()
+        {
+            var custom = Workspace.ParseCustom("+jobs,-food_cost,+bogus,tables");
+            Assert.Equal("-food_cost,+jobs", Workspace.WriteCustom(custom));          // unknown and unsigned dropped
+            var shown = Workspace.EffectiveShown("restaurant", "cafe", custom);
+            Assert.DoesNotContain("prep", shown);                                   // needs food_cost
+            Assert.Contains("jobs", shown);
+            var rows = Workspace.Choice("restaurant", "diner", custom, k => k != "kitchen");
+            Assert.Equal("restaurant", rows["store_type"]);                         // unknown subtype: the kind's first
+            Assert.Equal("1", rows["feat_tables"]);
+            Assert.False(rows.ContainsKey("kitchen_enabled"));                      // not on the plan
+            Assert.Contains("food_cost", rows["ws_hidden"].Split(','));
+            Assert.True(Workspace.TillHides("restaurant", rows["ws_hidden"] + ",kitchen", "kitchen_enabled"));
+            Assert.False(Workspace.TillHides("restaurant", "", "kitchen_enabled"));
+
+            var mine = RoleWorkspaces.Of(false, r => r == "sell" || r == "reports", true);
+            Assert.Equal(new[] { "cashier", "accountant", "self" }, mine);
+            Assert.True(RoleWorkspaces.Visible(mine, "cashier", "/pos/sell"));
+            Assert.False(RoleWorkspaces.Visible(mine, "cashier", "/books/ledger"));
+            Assert.True(RoleWorkspaces.Visible(mine, "cashier", "/hr/me/leave"));   // self-service from anywhere
+            Assert.True(RoleWorkspaces.Visible(mine, "nobody", "/help/start"));
+            Assert.Equal(RoleWorkspaces.NonePage, RoleWorkspaces.LandingOf("nobody"));
+        }
+    }
+
+    [Collection("Host")]
+    public class BackOfficeHostTests
+    {
+        // BACK-13: the brand name, links and plan tokens (no brand.json ships: code defaults).
+        [Fact]
+        public void Brand_NamePlansAndPrices()
+        {
+            try
+            {
+                Assert.Equal("SolsaTec", Brand.Name);
+                ((MemorySettings)Host.Settings).Set("brand", "  Nile Mart ");
+                Assert.Equal("Nile Mart", Brand.Name);
+                Assert.Equal("Nile Mart", Brand.DesktopTitle);
+                Assert.Equal("PM", BrandPack.LicensePrefix);
+                Assert.Equal("https://app.vendor.example/buy", BrandPack.OfflinePurchaseUrl);
+                Assert.Equal("five plans: Basic 499, Cashier 999, Shop 1,999, Business 2,500, Chain 5,000; branch 750; chain 5,000; x {price_x}",
+                    BrandPlans.Fill("{plan_count} plans: {plans}; branch {price_branch}; chain {price_chain}; x {price_x}", "en"));
+                Assert.StartsWith("أساسي 499، كاشير 999", BrandPlans.List("ar"));
+                Assert.Equal("132.50", BrandPlans.Amount(13250));
+                Assert.Equal("no plan here", BrandPlans.Fill("no plan here", "en"));
+            }
+            finally { Host.Reset(); }
+        }
+
+        // BACK-14: theme choice and colours (no brand.json ships: the classic theme).
+        [Fact]
+        public void BrandTheme_SelectResolveContrast()
+        {
+            try
+            {
+                Assert.Equal("classic", BrandTheme.Select("ocean"));                 // unknown id: the default
+                Assert.Equal("classic", BrandTheme.Resolve(" Classic "));
+                Assert.Equal(BrandTheme.DefaultPrimary, BrandTheme.Primary);
+                Assert.Equal(BrandTheme.DefaultTiles, BrandTheme.Tiles);
+                Assert.Equal("/* SolsaTec brand tokens (brand.json theme.web) */\n", BrandTheme.WebCss());
+                Assert.Equal("#AABBCC", BrandTheme.Norm("#abc"));
+                Assert.Null(BrandTheme.Norm("red"));
+                Assert.Equal(21.0, BrandTheme.Contrast("#fff", "#000"), 3);
+                Assert.Equal(1.0, BrandTheme.Contrast("red", "#000000"), 3);          // unreadable reads as black
+            }
+            finally { BrandTheme.Select(null); Host.Reset(); }
+        }
+
+        // BACK-16: localised text (no string tables ship: keys, country texts, locale rules).
+        [Fact]
+        public void L_TextLocalesAndFonts()
+        {
+            string before = L.Locale;
+            try
+            {
+                Assert.Equal("فاتورة", L.For("ar-EG").T("inv_title"));              // the EG pack's own words
+                Assert.Equal("Invoice", L.For("en").T("inv_title"));
+                Assert.Equal("no_such_key", L.For("en").T("no_such_key"));
+                Assert.Null(L.GetIn("no_such_key", "en"));
+                Assert.Equal(new[] { "ar-SA", "ar", "en" }, L.Chain("AR_sa"));
+                Assert.True(L.IsRtlLocale("ur-PK"));
+                Assert.False(L.IsRtlLocale("hi"));
+                Assert.Equal(new[] { "Nirmala UI", "Vrinda" }, L.UiFontsFor("bn"));
+                ((MemorySettings)Host.Settings).Set("language", "EN_gb");
+                L.Init();
+                Assert.Equal("en", L.Locale);                                           // no en-GB shipped: same language
+                ((MemorySettings)Host.Settings).Set("language", "fr");
+                L.Init();
+                Assert.Equal("ar-EG", L.Locale);                                        // unknown: the brand default
+            }
+            finally { L.Locale = before; Host.Reset(); }
+        }
     }
 }
