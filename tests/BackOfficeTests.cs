@@ -164,6 +164,16 @@ namespace SolsaTec.Tests
             s.On = false;
             Assert.Equal(RemKeys.ErrOff, RemFile.Pass(again, new[] { a }, s, eg, Today, "en", false, "x").Why);
 
+            // Paid 30.00 on 1 Dec, reminded on 5 Dec, paid 20.00 on 8 Dec; one promise made and kept.
+            var sentBook = RemFile.Parse(new[] {
+                RemFile.QueueLine(new RemQueueEntry { Id = "q1", Day = "2026-12-05", Customer = "c1", State = RemKeys.Sent, At = "2026-12-05T10:00:00+02:00" }),
+                RemFile.NoteLine(new RemNote { Customer = "c1", Kind = RemFile.NotePromise, At = "2026-12-06T09:00:00+02:00" }),
+                RemFile.NoteLine(new RemNote { Customer = "c1", Kind = RemFile.NotePromiseKept, At = "2026-12-10T09:00:00+02:00" }) });
+            var rep = RemFile.Report(new DateTime(2026, 12, 1), Today, 7, RemReport.PaymentsOf("c1",
+                Ledger().Where(x => x.CustomerId == "c1").Append(Ce("c1", "PAYMENT", 20m, new DateTime(2026, 12, 8))), x => "amr"), sentBook);
+            Assert.Equal(new long[] { 1, 1, 2000, 5000, 1, 1, 0 },
+                new long[] { rep.Reminded, rep.PaidAfter, rep.PaidAfterAmount, rep.ByCashier["amr"], rep.Promises, rep.PromisesKept, rep.PromisesBroken });
+
             s.Templates["friendly|en"] = "Hi {name}, {amount} is due. {shop}";
             string text = RemText.Message(s, "en", due.Stage, due.Tone, a.Name, due.Amount, due.Due, "", "Nile Shop",
                 m => (m / 100m).ToString("0.00"), d => d.ToString("yyyy-MM-dd"));
