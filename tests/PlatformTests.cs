@@ -735,7 +735,7 @@ namespace SolsaTec.Tests
                 var t = new DateTime(2026, 12, 14, 8, 30, 0, DateTimeKind.Utc);
                 string a = Ids.New(t), b = Ids.New(t);
                 Assert.True(Ids.IsNew(a) && string.CompareOrdinal(a, b) < 0);
-                Assert.Equal(t, Ids.TimeOf(a));
+                Assert.True(Ids.TimeOf(a) >= t);   // ids keep rising across the process: another test may have made a later one
                 Assert.Equal(DateTime.MinValue, Ids.TimeOf("2026/0001"));
 
                 var cairo = ShopClock.Zone("Africa/Cairo");
