@@ -89,7 +89,7 @@ namespace ZalteRio
         /// Example: "19.990000000000002" becomes "19.99" and "5.0" becomes "5"; unparsable text
         /// such as "N/A" is returned unchanged.
         /// </summary>
-        private static string Number(string raw)
+        internal static string Number(string raw)
         {
             double d;
             if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return raw;
@@ -131,7 +131,7 @@ namespace ZalteRio
             return entries.ContainsKey("xl/worksheets/sheet1.xml") ? "xl/worksheets/sheet1.xml" : null;
         }
 
-        private static List<string> SharedStrings(Dictionary<string, ZipArchiveEntry> entries)
+        internal static List<string> SharedStrings(Dictionary<string, ZipArchiveEntry> entries)
         {
             var list = new List<string>();
             ZipArchiveEntry e;
@@ -174,7 +174,7 @@ namespace ZalteRio
             return a == null ? "" : a.Value;
         }
 
-        private static int Column(string r)
+        internal static int Column(string r)
         {
             int col = 0, len = 0;
             var s = r ?? "";
