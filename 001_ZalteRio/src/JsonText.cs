@@ -98,7 +98,6 @@ namespace ZalteRio
 
         public static int Int(object o, string key, int def = 0)
         {
-            if (!Has(o, key) || Get(o, key) == null) return def;
             long v = Long(o, key, long.MinValue);
             return v == long.MinValue ? def : (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, v));
         }

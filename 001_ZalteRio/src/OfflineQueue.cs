@@ -67,10 +67,7 @@ namespace ZalteRio
                 {
                     string s;
                     long n;
-                    object b;
-                    try { b = JsonText.ParseObject(c.Body); }
-                    catch (Exception) { continue; }
-                    if (ReceiptNumbers.TryParse(JsonText.Str(b, "number"), out s, out n) && s == series && n > top) top = n;
+                    if (ReceiptNumbers.TryParse(JsonText.Str(JsonText.ParseObject(c.Body), "number"), out s, out n) && s == series && n > top) top = n;
                 }
             }
             return top;
