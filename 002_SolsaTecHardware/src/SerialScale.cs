@@ -18,7 +18,6 @@ public sealed class ScaleReading
     public decimal Weight;
     public string Unit = "";
     public bool Stable;
-    public string Raw = "";
     public string Reason = "";            // "" | port | timeout | format | unstable
     public string? Error;
 }
@@ -28,7 +27,7 @@ public sealed class ScaleReading
 //   continuous: lines such as "ST,GS,+  1.234kg" (US = unstable), sent over and over.
 public static class SerialScale
 {
-    public static int TimeoutMs = 1500;
+    private const int TimeoutMs = 1500;
 
     public static ScaleReading Read(ScaleConfig c)
     {
@@ -64,7 +63,7 @@ public static class SerialScale
     public static ScaleReading Parse(string line, ScaleConfig c)
     {
         string raw = line.Trim('\x02', '\x03', ' ');
-        var r = new ScaleReading { Raw = raw, Unit = c.Unit };
+        var r = new ScaleReading { Unit = c.Unit };
         r.Stable = !raw.StartsWith("?") && !raw.StartsWith("US");
         var m = Regex.Match(raw, @"([-+]?)\s*(\d+(?:\.\d+)?)\s*([a-zA-Z]*)\s*$");
         if (m.Success)
