@@ -322,7 +322,7 @@ namespace SolsaTec.Shell
             var l = Call(() => Api.Login(user, password, card));
             lock (_lock)
             {
-                User = FindUser(l.UserId) ?? new User { Id = l.UserId, Name = l.Name, Role = l.Role == "owner" || l.Role == "manager" ? "admin" : "cashier", Perms = l.Perms };
+                User = FindUser(l.UserId) ?? CloudMap.UserFromJson(JsonText.Obj().Set("id", l.UserId).Set("name", l.Name).Set("role", l.Role).Set("perms", l.Perms));
             }
             SaveCacheNow();
             Log("till: " + User.Name + " signed in");
