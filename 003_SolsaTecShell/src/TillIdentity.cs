@@ -108,7 +108,7 @@ public sealed class TillIdentity
     {
         var id = CloudClient.Register(Transport, apiBase, code, "", name, RuntimeInformation.OSDescription, Store.TillId);
         var text = JsonText.Write(JsonText.Obj().Set("api", id.ApiBase).Set("device", id.Device).Set("tenant", id.Tenant)
-            .Set("branch", id.Branch).Set("role", id.Role).Set("name", id.Name).Set("secret", Convert.ToHexString(id.Secret)));
+            .Set("branch", id.Branch).Set("role", id.Role).Set("name", id.Name).Set("secret", TillSigning.Hex(id.Secret)));
         Directory.CreateDirectory(Store.Dir);
         OfflineQueue.WriteDurable(FilePath, Protector.Protect(Encoding.UTF8.GetBytes(text)));
         OfflineProtection.MakePrivate(FilePath);
