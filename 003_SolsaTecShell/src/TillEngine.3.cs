@@ -263,15 +263,6 @@ namespace SolsaTec.Shell
             return Bundle == null || string.IsNullOrEmpty(id) ? null : Bundle.Customers.Find(c => c.Id == id);
         }
 
-        private CountryPack Pack
-        {
-            get
-            {
-                var cc = Subscription.Country;
-                return cc.Length > 0 ? CountryPacks.Of(cc) : CountryPacks.Home;
-            }
-        }
-
         /// The shop's zone, from the subscription.
         private TimeZoneInfo ShopZone => ShopClock.Zone(Subscription.Tz);
 
@@ -279,7 +270,8 @@ namespace SolsaTec.Shell
 
         private List<OrderChannel> Channels()
         {
-            return OrderChannels.Load(Pack, Setting(OrderChannels.SettingKey, ""));
+            var cc = Subscription.Country;
+            return OrderChannels.Load(cc.Length > 0 ? CountryPacks.Of(cc) : CountryPacks.Home, Setting(OrderChannels.SettingKey, ""));
         }
 
         private bool InstalmentsOn => Feature(InsKeys.Switch);
