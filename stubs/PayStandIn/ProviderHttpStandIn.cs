@@ -4,7 +4,7 @@
 //   Ziina:  POST .../payment_intent, GET .../payment_intent/{id}, POST .../refund (Bearer Token checked).
 //   Fawry:  POST .../payments/charge, GET .../payments/status/v2, POST .../payments/refund
 //           (signatures checked when SecureKey is set; an expired charge answers EXPIRED).
-// A test moves an intent with Pay(id) / Fail(id); id is Ziina's intent id or Fawry's merchantRefNum.
+// A test pays an intent with Pay(id); id is Ziina's intent id or Fawry's merchantRefNum.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -31,14 +31,6 @@ namespace SolsaTec.Stubs.Pay
             Intent i;
             if (!Intents.TryGetValue(id, out i) || i.Status != "pending") return false;
             i.Status = "paid"; i.Paid = minor < 0 ? i.Amount : minor;
-            return true;
-        }
-
-        public bool Fail(string id)
-        {
-            Intent i;
-            if (!Intents.TryGetValue(id, out i) || i.Status != "pending") return false;
-            i.Status = "failed";
             return true;
         }
 
@@ -84,7 +76,7 @@ namespace SolsaTec.Stubs.Pay
 
         JsonObj ZiinaIntent(Intent i)
         {
-            var status = i.Status == "paid" ? "completed" : i.Status == "failed" ? "failed" : "requires_payment_instrument";
+            var status = i.Status == "paid" ? "completed" : "requires_payment_instrument";
             var o = JsonText.Obj().Set("id", i.Id).Set("amount", i.Status == "paid" ? i.Paid : i.Amount)
                 .Set("currency_code", i.Currency).Set("status", status).Set("created_at", Host.Clock.NowOffset.ToUnixTimeMilliseconds());
             if (i.Status == "paid") o.Set("card_details", JsonText.Obj().Set("brand", "VISA").Set("last_four", "4242"));
