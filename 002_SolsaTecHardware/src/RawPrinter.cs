@@ -30,8 +30,6 @@ public sealed class PrintTarget
         // A bare name is a queue of this system's spooler.
         return new PrintTarget { Kind = Platform.IsWindows ? "spool" : "lp", Name = t };
     }
-
-    public override string ToString() => Kind == "tcp" || Kind == "serial" ? Kind + ":" + Name + ":" + Port : Kind + ":" + Name;
 }
 
 // Sends bytes to a printer as they are (no driver), the way ESC/POS printers take them.
