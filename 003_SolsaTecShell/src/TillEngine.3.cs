@@ -263,15 +263,6 @@ namespace SolsaTec.Shell
             return Bundle == null || string.IsNullOrEmpty(id) ? null : Bundle.Customers.Find(c => c.Id == id);
         }
 
-        private CountryPack Pack
-        {
-            get
-            {
-                var cc = Subscription.Country;
-                return cc.Length > 0 ? CountryPacks.Of(cc) : CountryPacks.Home;
-            }
-        }
-
         /// The shop's zone, from the subscription.
         private TimeZoneInfo ShopZone => ShopClock.Zone(Subscription.Tz);
 
@@ -279,7 +270,8 @@ namespace SolsaTec.Shell
 
         private List<OrderChannel> Channels()
         {
-            return OrderChannels.Load(Pack, Setting(OrderChannels.SettingKey, ""));
+            var cc = Subscription.Country;
+            return OrderChannels.Load(cc.Length > 0 ? CountryPacks.Of(cc) : CountryPacks.Home, Setting(OrderChannels.SettingKey, ""));
         }
 
         private bool InstalmentsOn => Feature(InsKeys.Switch);
@@ -322,7 +314,7 @@ namespace SolsaTec.Shell
             var l = Call(() => Api.Login(user, password, card));
             lock (_lock)
             {
-                User = FindUser(l.UserId) ?? new User { Id = l.UserId, Name = l.Name, Role = l.Role == "owner" || l.Role == "manager" ? "admin" : "cashier", Perms = l.Perms };
+                User = FindUser(l.UserId) ?? CloudMap.UserFromJson(JsonText.Obj().Set("id", l.UserId).Set("name", l.Name).Set("role", l.Role).Set("perms", l.Perms));
             }
             SaveCacheNow();
             Log("till: " + User.Name + " signed in");
