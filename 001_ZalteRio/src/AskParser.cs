@@ -33,6 +33,9 @@ namespace ZalteRio
             var q = new AskQuery();
             var today = (ctx ?? new AskContext()).Today.Date;
             var norm = Normalize(text);
+            q.Lang = LangOf(norm, out q.Latin);
+            q.LatinLang = q.Latin ? q.Lang : "en";
+            q.Locale = q.Lang;
             if (norm.Length == 0) return q;
             var padded = " " + norm + " ";
 
@@ -43,6 +46,7 @@ namespace ZalteRio
                 int score = Score(padded, AskWords.Intents, intent) + Score(padded, AskWords.IntentsMlBn, intent);
                 if (score > best) { best = score; q.Intent = intent; }
             }
+            q.Score = best;
 
             foreach (var table in new[] { AskWords.Breaks, AskWords.BreaksMlBn })
                 foreach (var kv in table)
@@ -152,6 +156,32 @@ namespace ZalteRio
         {
             foreach (var x in a) yield return x;
             foreach (var x in b) yield return x;
+        }
+
+        // The language by script; Latin text is English unless it reads as romanised Hindi,
+        // Arabic, Malayalam or Bengali.
+        static string LangOf(string norm, out bool latin)
+        {
+            latin = false;
+            foreach (char c in norm)
+            {
+                if (c >= '\u0900' && c <= '\u097F') return "hi";
+                if (c >= '\u0980' && c <= '\u09FF') return "bn";
+                if (c >= '\u0D00' && c <= '\u0D7F') return "ml";
+                if (c >= '\u0600' && c <= '\u06FF')
+                    return norm.IndexOfAny(new[] { 'ے', 'ہ', 'ں', 'ٹ', 'ڈ', 'ڑ', 'ھ', 'ۓ', 'ک', 'ی', 'گ' }) >= 0 ? "ur" : "ar";
+            }
+            latin = true;
+            var padded = " " + norm + " ";
+            string lang = "en";
+            int most = 0;
+            foreach (var kv in new[] { ("hi", AskWords.Hinglish), ("ar", AskWords.Arabizi), ("ml", AskWords.Manglish), ("bn", AskWords.Banglish) })
+            {
+                int n = 0;
+                foreach (var w in kv.Item2) if (Has(padded, w)) n++;
+                if (n > most) { most = n; lang = kv.Item1; }
+            }
+            return lang;
         }
     }
 }
