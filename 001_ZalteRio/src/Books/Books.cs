@@ -223,15 +223,15 @@ public static class BooksStatementText
         if (raw.Length < 8 || !DateTime.TryParseExact(raw.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) throw new BooksException("bks_bank_file_invalid");
         return BooksKeys.Day(d);
     }
-    private static long Amount(string raw, bool comma = false)
+    private static long Amount(string raw, string currency, bool comma = false)
     {
         // The comma form matches MT940 and allows an empty fraction, as in "12,". The dot form
-        // needs one or two decimals when a dot is present.
-        if (!Regex.IsMatch(raw, comma ? @"^[+-]?[0-9]+,[0-9]{0,2}$" : @"^[+-]?[0-9]+(?:\.[0-9]{1,2})?$")) throw new BooksException("bks_bank_file_invalid");
+        // needs one to three decimals when a dot is present; more than the currency has is refused.
+        if (!Regex.IsMatch(raw, comma ? @"^[+-]?[0-9]+,[0-9]{0,3}$" : @"^[+-]?[0-9]+(?:\.[0-9]{1,3})?$")) throw new BooksException("bks_bank_file_invalid");
         decimal d;
         // The pattern already fixes the shape, so a failed parse here can only be an overflow.
         if (!decimal.TryParse(comma ? raw.Replace(',', '.') : raw, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out d)) throw new BooksException("bks_amount_too_large");
-        return BooksBanking.Minor(d);
+        return BooksBanking.Minor(d, currency);
     }
     public static BooksBankStatement Ofx(string text)
     {
@@ -261,7 +261,7 @@ public static class BooksStatementText
             if (!Regex.IsMatch(posted, @"^[0-9]{8}(?:[0-9]{6}(?:\.[0-9]+)?(?:\[[^\]\r\n]{1,30}\])?)?$")) throw new BooksException("bks_bank_file_invalid");
             stmt.Lines.Add(new BooksBankLine
             {
-                Row = stmt.Lines.Count + 1, Day = Date(posted), Amount = Amount(Value(t.Groups[1].Value, "TRNAMT", true)),
+                Row = stmt.Lines.Count + 1, Day = Date(posted), Amount = Amount(Value(t.Groups[1].Value, "TRNAMT", true), stmt.Currency),
                 ExternalId = Value(t.Groups[1].Value, "FITID", true),
                 Reference = Value(t.Groups[1].Value, "REFNUM").Length > 0 ? Value(t.Groups[1].Value, "REFNUM") : Value(t.Groups[1].Value, "CHECKNUM"),
                 Description = (Value(t.Groups[1].Value, "NAME") + " " + Value(t.Groups[1].Value, "MEMO")).Trim()
@@ -271,7 +271,7 @@ public static class BooksStatementText
         if (balanceBlocks.Count > 1) throw new BooksException("bks_bank_file_invalid");
         if (balanceBlocks.Count == 1)
         {
-            stmt.Closing = Amount(Value(balanceBlocks[0].Groups[1].Value, "BALAMT", true));
+            stmt.Closing = Amount(Value(balanceBlocks[0].Groups[1].Value, "BALAMT", true), stmt.Currency);
             stmt.End = Date(Value(balanceBlocks[0].Groups[1].Value, "DTASOF", true));
         }
         BooksBanking.Validate(stmt);
@@ -295,13 +295,13 @@ public static class BooksStatementText
             if (name == "25") { if (stmt.Account.Length > 0) throw new BooksException("bks_bank_file_invalid"); stmt.Account = value; continue; }
             if (name == "60F" || name == "62F")
             {
-                var balance = Regex.Match(value.Split('\n')[0].Trim(), @"^([CD])([0-9]{6})([A-Z]{3})([0-9]+,[0-9]{0,2})$");
+                var balance = Regex.Match(value.Split('\n')[0].Trim(), @"^([CD])([0-9]{6})([A-Z]{3})([0-9]+,[0-9]{0,3})$");
                 // The opening balance must come first and only once, and the closing balance must
                 // follow it once. Statement lines are only accepted between the two.
                 if (!balance.Success || (name == "60F" && (opened || closed)) || (name == "62F" && (!opened || closed))) throw new BooksException("bks_bank_file_invalid");
                 if (stmt.Currency.Length > 0 && stmt.Currency != balance.Groups[3].Value) throw new BooksException("bks_bank_file_invalid");
                 stmt.Currency = balance.Groups[3].Value;
-                var amount = Amount(balance.Groups[4].Value, true) * (balance.Groups[1].Value == "D" ? -1 : 1);
+                var amount = Amount(balance.Groups[4].Value, stmt.Currency, true) * (balance.Groups[1].Value == "D" ? -1 : 1);
                 if (name == "60F") { stmt.Opening = amount; opened = true; }
                 else { stmt.Closing = amount; stmt.End = Date(balance.Groups[2].Value, true); closed = true; current = null; }
                 continue;
@@ -309,12 +309,12 @@ public static class BooksStatementText
             if (name == "61")
             {
                 if (!opened || closed) throw new BooksException("bks_bank_file_invalid");
-                var m = Regex.Match(value, @"^([0-9]{6})(?:[0-9]{4})?(RC|RD|C|D)(?:[A-Z])?([0-9]+,[0-9]{0,2})([A-Z][A-Z0-9]{3})([^\n]*)(?:\n(.*))?$", RegexOptions.Singleline);
+                var m = Regex.Match(value, @"^([0-9]{6})(?:[0-9]{4})?(RC|RD|C|D)(?:[A-Z])?([0-9]+,[0-9]{0,3})([A-Z][A-Z0-9]{3})([^\n]*)(?:\n(.*))?$", RegexOptions.Singleline);
                 if (!m.Success) throw new BooksException("bks_bank_file_invalid");
                 // A reversal of a credit (RC) counts as money out and a reversal of a debit (RD)
                 // as money in.
                 var sign = m.Groups[2].Value == "D" || m.Groups[2].Value == "RC" ? -1 : 1;
-                current = new BooksBankLine { Row = stmt.Lines.Count + 1, Day = Date(m.Groups[1].Value, true), Amount = Amount(m.Groups[3].Value, true) * sign, Reference = m.Groups[5].Value.Trim(), Description = m.Groups[6].Value.Trim() };
+                current = new BooksBankLine { Row = stmt.Lines.Count + 1, Day = Date(m.Groups[1].Value, true), Amount = Amount(m.Groups[3].Value, stmt.Currency, true) * sign, Reference = m.Groups[5].Value.Trim(), Description = m.Groups[6].Value.Trim() };
                 stmt.Lines.Add(current); continue;
             }
             if (name == "86" && current != null) current.Description = (current.Description + " " + value).Trim();

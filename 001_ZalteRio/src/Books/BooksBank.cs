@@ -90,7 +90,7 @@ namespace ZalteRio.Books {
             if(t.Kind=="transfer"){ if(!MoneyAccount(from)||t.Fee!=0)throw new BooksException("bks_invalid_account"); }
             else if(t.Kind=="settlement"){ if(from.System!="card_clearing"||to.Sub!="bank")throw new BooksException("bks_invalid_account"); }
             else throw new BooksException("bks_invalid_entry");
-            var p=new PostingRequest{Tenant=tenant,Branch=branch,At=at,Source="books.bank",SourceRef=t.Id,Memo=(t.Reference+" "+t.Memo).Trim()};
+            var p=new PostingRequest{Tenant=tenant,Branch=branch,At=at,Source=t.Kind=="transfer"?"books.transfer":"books.bank",SourceRef=t.Id,Memo=(t.Reference+" "+t.Memo).Trim()};
             // Debits the destination with the net amount and the fee account with the fee, and
             // credits the source with the gross amount, so the entry balances. For example, amount
             // 10000 with fee 250 debits 9750 and 250 and credits 10000.
@@ -99,13 +99,13 @@ namespace ZalteRio.Books {
             p.Lines.Add(new PostingLine{AccountKey="id:"+t.From,Credit=t.Amount});
             return p;
         }
-        public static long Minor(decimal value){
+        public static long Minor(decimal value,string currency=""){
             decimal m;
-            // Amounts are held in minor units, two decimal places. For example, 12.34 becomes
-            // 1234. A multiply that overflows decimal becomes a domain error instead of an
-            // OverflowException.
-            try{m=checked(value*100);}catch(OverflowException){throw new BooksException("bks_amount_too_large");}
-            // A value with more than two decimal places, such as 1.005, leaves a fraction after
+            // Amounts are held in the currency's minor units: 12.34 USD becomes 1234, 12.345 KWD
+            // 12345 and 1234 JPY 1234. A multiply that overflows decimal becomes a domain error
+            // instead of an OverflowException.
+            try{m=checked(value*(decimal)Math.Pow(10,PayMoney.MinorDigits(currency)));}catch(OverflowException){throw new BooksException("bks_amount_too_large");}
+            // A value with more decimal places than the currency has, such as 1.005 USD, leaves a fraction after
             // scaling. It is rejected rather than rounded.
             if(m!=decimal.Truncate(m))throw new BooksException("bks_bank_file_invalid");
             // The range is symmetric and leaves out long.MinValue, so Math.Abs on the result can
@@ -224,7 +224,7 @@ namespace ZalteRio.Books {
             long amount=Math.Abs(line.Amount);string memo=(line.Reference+" "+line.Description).Trim();if(memo.Length>800)memo=memo.Substring(0,800);
             // A positive line is money received: debit the bank and credit the contra. A negative
             // line reverses both sides.
-            return new PostingRequest{Tenant=tenant,Branch=branch,At=at,Source="books.bank",Memo=memo,Lines=new List<PostingLine>{new PostingLine{AccountKey="id:"+bank,Debit=line.Amount>0?amount:0,Credit=line.Amount<0?amount:0},new PostingLine{AccountKey="id:"+contra,Debit=line.Amount<0?amount:0,Credit=line.Amount>0?amount:0}}};
+            return new PostingRequest{Tenant=tenant,Branch=branch,At=at,Source="books.bank",SourceRef=line.Key,Memo=memo,Lines=new List<PostingLine>{new PostingLine{AccountKey="id:"+bank,Debit=line.Amount>0?amount:0,Credit=line.Amount<0?amount:0},new PostingLine{AccountKey="id:"+contra,Debit=line.Amount<0?amount:0,Credit=line.Amount>0?amount:0}}};
         }
         /// <summary>
         /// Difference compares the statement with the cleared balance. Uncleared is the book

@@ -98,6 +98,14 @@ namespace ZalteRio.Books
                 case "loyalty":
                 case "clearing":
                     return "suspense";
+                // Payroll costs go to payroll expense and what the run owes to the payroll
+                // liability; any other spend waits in suspense for the accountant to classify.
+                case "exp:":
+                    return bucket == "exp:salaries" || bucket == "exp:employer_contributions" ? "payroll_expense" : "suspense";
+                case "payroll_payable":
+                case "si_payable":
+                case "payroll_tax":
+                    return "payroll_payable";
                 default:
                     return "";
             }
