@@ -1,0 +1,138 @@
+using System.Text;
+using ZalteRio;
+using ZalteRio.Books;
+using ZalteRio.Books.Ports;
+using ZalteRio.Suite;
+using Xunit;
+
+namespace SolsaTec.Tests
+{
+    // Issue 18: the accounting jobs ACC-01..ACC-26 as library calls.
+    [Collection("Host")]
+    public class AccountingTests
+    {
+        static readonly DateTime D1 = new DateTime(2026, 12, 14), D2 = new DateTime(2026, 12, 15);
+
+        static Sale Sold(string till, DateTime at, string tender, params (string cat, decimal qty, decimal price, decimal cost)[] lines)
+        {
+            var s = new Sale { Till = till, Time = at, Tender = tender, VatPercent = 14, Number = till + "-" + at.Hour };
+            foreach (var l in lines) s.Lines.Add(new SaleLine { Category = l.cat, Qty = l.qty, Price = l.price, Cost = l.cost });
+            return s;
+        }
+
+        // Two days of a two-till shop: sales, an expense, drawer moves and a locked payroll run.
+        static AccJournal TwoDays(AccOptions options)
+        {
+            var receipts = AccSources.Receipts(new[]
+            {
+                Sold("T1", D1.AddHours(10), "CASH", ("Food", 2, 50, 20), ("Drinks", 1, 14, 0)),
+                Sold("T2", D1.AddHours(11), "CARD", ("Food", 1, 57, 30)),
+                null,
+                Sold("T1", D2.AddHours(9), "CASH", ("Food", 2, 114, 0)),
+            });
+            var events = new List<AccEvent>();
+            AccSources.AddExpenses(events, new[] { new Expense { Time = D1.AddHours(12), Amount = 50, Category = "rent" },
+                new Expense { Time = D1.AddHours(13), Amount = 0, Category = "rent" } }, D1, D2);
+            AccSources.AddShifts(events, new[]
+            {
+                new[] { "2026-12-14 08:00:00", "IN", "", "100", "float" },
+                new[] { "2026-12-14 15:00:00", "OUT", "", "30", "to bank" },
+                new[] { "2026-12-14 22:00:00", "CLOSE", "Mona", "105.50", "", "100" },
+                new[] { "14/12/2026", "IN", "", "999", "bad stamp" },
+            }, D1, D2);
+            var run = new HrRun { Status = HrRun.Final, Journal = true, From = "2026-12-01", To = "2026-12-31", PayDate = "2026-12-15" };
+            run.Lines.Add(new PayLine { Basic = 500000, SiEmp = 55000, Tax = 10000 });
+            var draft = new HrRun { Status = HrRun.Draft, Journal = true, From = "2026-12-01", To = "2026-12-31", PayDate = "2026-12-15" };
+            draft.Lines.Add(new PayLine { Basic = 999 });
+            AccSources.AddPayroll(events, new[] { run, draft }, D1, D2);
+            return AccBuilder.Build(D2, D1, receipts, events, options);
+        }
+
+        // Net per bucket over the vouchers of one number (payroll posts one voucher per kind under one number).
+        static Dictionary<string, long> Net(IEnumerable<AccVoucher> vs) => vs.SelectMany(v => v.Lines).GroupBy(l => l.Bucket)
+            .Select(g => (g.Key, n: g.Sum(l => l.Debit - l.Credit))).Where(x => x.n != 0).ToDictionary(x => x.Key, x => x.n);
+
+        [Fact]
+        public void Acc01_period_journal_from_two_days_of_till_records()
+        {
+            var j = TwoDays(new AccOptions());
+            Assert.True(j.Balanced);
+            Assert.Equal((D1, D2, 3, 0), (j.From, j.To, j.Receipts, j.Returns));
+            var v = j.Vouchers.GroupBy(x => x.Number).ToDictionary(g => g.Key, g => g.ToList());
+            // Each till's sales post on their own voucher (AccReceipt.Of now carries the till).
+            Assert.Equal(new Dictionary<string, long> { { "cash", 11400 }, { "vat:1400", -1400 }, { "sales:Drinks", -1228 }, { "sales:Food", -8772 } },
+                Net(v["POS-S-20261214-T1"]));
+            Assert.Equal(new Dictionary<string, long> { { "card", 5700 }, { "vat:1400", -700 }, { "sales:Food", -5000 } }, Net(v["POS-S-20261214-T2"]));
+            Assert.Equal(("T2", 3000L), (v["POS-C-20261214-T2"][0].Branch, Net(v["POS-C-20261214-T2"])["cogs"]));
+            Assert.Equal(4000, Net(v["POS-C-20261214-T1"])["cogs"]);
+            Assert.Equal(5000, Net(v["POS-EX-20261214"])["exp:rent"]);           // the zero expense made no voucher
+            Assert.Equal(10000, Net(v["POS-CI-20261214"])["cash"]);             // the unreadable stamp was skipped
+            Assert.Equal(-3000, Net(v["POS-CO-20261214"])["cash"]);
+            Assert.Equal(550, Net(v["POS-OS-20261214"])["cash"]);                // 105.50 counted against 100 expected
+            // Payroll: 5000.00 earned, 550 insurance and 100 tax held back, 4350 paid; the payable nets out; the draft run is left out.
+            Assert.Equal(new Dictionary<string, long> { { "exp:salaries", 500000 }, { "clearing", -435000 }, { "si_payable", -55000 }, { "payroll_tax", -10000 } },
+                Net(v["POS-PR-20261215"]));
+            Assert.Equal(1400 + 700 + 2800, j.NetVat);
+            Assert.Equal(new SortedDictionary<long, long> { { 1400, 4900 } }, j.VatByRate());
+        }
+
+        [Fact]
+        public void Acc02_account_map_from_settings()
+        {
+            var set = new Dictionary<string, string> { { AccMap.KeySoftware, " XERO " }, { AccMap.KeyBy, "rate" }, { AccMap.KeyDiscounts, "enabled" },
+                { AccMap.KeyMap, "cash=Drawer%20A|090&vat%3A1400=&bogus" } };
+            var m = AccMap.Load(k => set.GetValueOrDefault(k), "ae", "");
+            Assert.Equal(("xero", "rate", false, true, "AE"), (m.Software, m.SalesBy, m.Discounts, m.Cost, m.Country));
+            Assert.Single(m.Own);                                                // the empty and the "=="-less pairs are dropped
+            var cash = m.Resolve("cash");
+            Assert.Equal(("Drawer A", "090", AccType.Cash), (cash.Name, cash.Code, cash.Type));
+            Assert.Equal(("POS Cash Drawer", "094"), (m.Defaults().Resolve("cash").Name, m.Defaults().Resolve("cash").Code));
+            Assert.Equal(AccType.Tax, m.Resolve("vat:1400").Type);
+            Assert.Equal("Bank Accounts", AccType.TallyGroup(m.Resolve("card_qr").Type));
+            Assert.Equal(AccSoftware.Generic, AccSoftware.Normalize("sage"));
+            var rows = m.Buckets(new[] { "Food" }, new[] { 0L, 1400L }, new[] { "rent" }, false, true);
+            Assert.Contains("sales_rate:1400", rows);
+            Assert.Contains("payroll_payable", rows);
+            Assert.DoesNotContain("sales:Food", rows);                             // rate mode keeps no category rows
+            Assert.DoesNotContain("vat:0", rows);
+            Assert.True(rows.IndexOf("cash") < rows.IndexOf("exp:rent"));
+            m.Set("cash", "POS Cash Drawer", "094");                              // the defaults again: the own entry goes
+            Assert.Empty(m.Own);
+        }
+
+        [Fact]
+        public void Acc03_export_files_for_tally_zoho_quickbooks_xero_and_csv()
+        {
+            var j = TwoDays(new AccOptions { SalesBy = AccOptions.BySingle });
+            var map = AccMap.Load(k => null, "EG", "en");
+            var shop = new AccShop { Name = "Cafe", Currency = "EGP" };
+            string Text(AccFile f) => Encoding.UTF8.GetString(f.Bytes).TrimStart('\uFEFF');
+            var csv = AccExport.File(AccExport.Csv, j, map, shop, "en");
+            Assert.Equal(("journal-2026-12-14-2026-12-15.csv", "text/csv; charset=utf-8"), (csv.Name, csv.ContentType));
+            var rows = AccExport.ParseCsv(Text(csv));
+            var lines = j.Vouchers.Sum(v => v.Lines.Count);
+            Assert.Equal(lines + 1, rows.Count);
+            decimal Sum(List<List<string>> r, int col) => r.Skip(1).Sum(x => x[col].Length == 0 ? 0m : decimal.Parse(x[col], System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Equal(Sum(rows, 8), Sum(rows, 9));                           // debits = credits
+            Assert.Contains(rows, r => r[1] == "POS-S-20261214-T2" && r[11] == "T2" && r[10] == "EGP");
+
+            var tally = Text(AccExport.File(AccExport.Tally, j, map, shop, "en"));
+            Assert.Equal(j.Vouchers.Count, System.Text.RegularExpressions.Regex.Matches(tally, "<VOUCHER ").Count);
+            Assert.Contains("<VOUCHER VCHTYPE=\"Sales\"", tally);
+            Assert.Contains("<LEDGERNAME>Cash</LEDGERNAME><ISDEEMEDPOSITIVE>Yes</ISDEEMEDPOSITIVE><AMOUNT>-114.00</AMOUNT>", tally);
+            var ledgers = Text(AccExport.File(AccExport.TallyLedgers, j, map, shop, "en"));
+            Assert.Contains("<LEDGER NAME=\"Cash\" ACTION=\"Create\">", ledgers);
+            Assert.Contains("<PARENT>Cash-in-Hand</PARENT>", ledgers);
+
+            var zoho = AccExport.ParseCsv(Text(AccExport.File(AccExport.Zoho, j, map, shop, "en")));
+            Assert.Equal(Sum(zoho, 10), Sum(zoho, 11));
+            var chart = AccExport.ParseCsv(Text(AccExport.File(AccExport.ZohoAccounts, j, map, shop, "en")));
+            Assert.Contains(chart, r => r[0] == "Petty Cash" && r[3] == "Cash");
+            var qbo = AccExport.ParseCsv(Text(AccExport.File(AccExport.QuickBooks, j, map, shop, "en")));
+            Assert.Contains(qbo, r => r[0] == "POS-S-20261214-T2" && r[1] == "14/12/2026" && r[8] == "T2");
+            var xero = AccExport.ParseCsv(Text(AccExport.File(AccExport.Xero, j, map, shop, "en")));
+            Assert.Equal(0m, Sum(xero, 5));                                      // signed amounts net to nothing
+            Assert.Contains(xero, r => r[3] == "094" && r[5] == "114.00");
+        }
+    }
+}
