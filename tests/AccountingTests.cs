@@ -134,5 +134,104 @@ namespace SolsaTec.Tests
             Assert.Equal(0m, Sum(xero, 5));                                      // signed amounts net to nothing
             Assert.Contains(xero, r => r[3] == "094" && r[5] == "114.00");
         }
+
+        // The Egyptian books chart as a ledger snapshot: account ids are the codes.
+        static BooksSnapshot Chart(DateTime day)
+        {
+            var pack = BooksPack.Of("EG");
+            var snap = new BooksSnapshot { Enabled = true, Tenant = "t1", Day = day, Currency = pack.Currency, Period = "2026-12" };
+            foreach (var a in pack.Accounts)
+            {
+                a.Id = a.Code;
+                snap.Accounts[a.Id] = a;
+                if (a.System.Length > 0) snap.System[a.System] = a.Id;
+            }
+            snap.Accounts["6100"] = new BooksAccount { Id = "6100", Code = "6100", Name = "Rent", Kind = "expense" };
+            snap.CostCentres["CC1"] = new BooksCostCentre { Id = "CC1", Name = "Kitchen" };
+            return snap;
+        }
+
+        // An in-memory ledger store the host would hand in.
+        sealed class MemLedger : IBooksLedgerStore
+        {
+            public readonly BooksSnapshot Snap;
+            public readonly List<(BooksEntry e, bool reversal)> Entries = new();
+            public MemLedger(BooksSnapshot snap) { Snap = snap; }
+            public bool Enabled(string tenant) => true;
+            public Task<BooksSnapshot> Read(string tenant, DateTimeOffset at) { Snap.Day = at.Date; return Task.FromResult(Snap); }
+            public Task<BooksEntry> Find(string tenant, string source, string sourceRef, bool reversal) =>
+                Task.FromResult(Entries.Where(x => x.e.Source == source && x.e.SourceRef == sourceRef && x.reversal == reversal).Select(x => x.e).FirstOrDefault());
+            public Task<bool> Commit(BooksSnapshot snapshot, BooksEntry entry, bool reversal) { Entries.Add((entry, reversal)); Snap.Counter++; return Task.FromResult(true); }
+        }
+
+        static PostingLine L(string account, long debit, long credit) => new PostingLine { AccountKey = account, Debit = debit, Credit = credit };
+
+        static string Code(Action a) => Assert.Throws<BooksException>(a).Code;
+        static string Code(Func<Task> a) => Assert.ThrowsAsync<BooksException>(a).Result.Code;
+
+        [Fact]
+        public async Task Acc04_post_and_reverse_a_manual_entry()
+        {
+            var store = new MemLedger(Chart(D1));
+            var ledger = new BooksLedger(store, () => "E" + store.Entries.Count, () => new DateTimeOffset(D2.AddHours(9), TimeSpan.Zero));
+            var at = new DateTimeOffset(D1.AddHours(12), TimeSpan.Zero);
+            var rent = new PostingRequest { Tenant = "t1", Source = "books.manual", SourceRef = "rent-dec", At = at, Branch = "main", Memo = "December rent",
+                Lines = { L("id:6100", 300000, 0), L("bank_fees", 1500, 0), L("cash", 0, 301500) } };
+            var e = await ledger.PostEntry(rent, "owner", false, costCentres: new[] { "CC1", "", "" });
+            Assert.Equal(("00000001", "2026-12-14", 301500L), (e.Number, e.Day, e.Total));
+            Assert.Equal(new[] { "6100", "5200", "1010" }, e.Lines.Select(l => l.Account));
+            Assert.Equal("CC1", e.Lines[0].CostCentre);
+            Assert.Same(e, await ledger.PostEntry(rent, "owner", false));                  // the same request again: the entry already posted
+            var back = await ledger.ReverseEntry("t1", "books.manual", "rent-dec", "typed twice", "owner");
+            Assert.Equal(("00000002", e.Id, "CC1"), (back.Number, back.Reverses, back.Lines[0].CostCentre));
+            Assert.Equal(e.Lines.Select(l => (l.Account, l.Credit, l.Debit)), back.Lines.Select(l => (l.Account, l.Debit, l.Credit)));
+            Assert.Equal(2, store.Entries.Count);
+
+            rent.SourceRef = "rent-jan";
+            rent.Lines[2].Credit = 300000;
+            Assert.Equal("bks_unbalanced", Code(() => ledger.PostEntry(rent, "owner", false)));
+            rent.Lines[2].Credit = 301500;
+            Assert.Equal("bks_invalid_cost_centre", Code(() => ledger.PostEntry(rent, "owner", false, costCentres: new[] { "CC9", "", "" })));
+            Assert.Equal("bks_reason_required", Code(() => ledger.ReverseEntry("t1", "books.manual", "rent-dec", " ", "owner")));
+            Assert.Equal("bks_not_found", Code(() => ledger.ReverseEntry("t1", "books.manual", "nope", "x", "owner")));
+            store.Snap.LockDate = "2026-12-31";
+            Assert.Equal("bks_period_closed", Code(() => ledger.PostEntry(rent, "owner", false)));
+            Assert.Equal(2, store.Entries.Count);
+        }
+
+        [Fact]
+        public void Acc13_pos_day_with_expenses_and_payroll_posts_to_the_chart()
+        {
+            var snap = Chart(D2);
+            var j = TwoDays(new AccOptions { SalesBy = AccOptions.BySingle });
+            var at = new DateTimeOffset(D2.AddHours(23), TimeSpan.Zero);
+            var posted = new Dictionary<string, long>();
+            var before = BooksPosFeed.Totals(AccBuilder.Build(D1, D1, null, null, null), BooksPosFeed.SystemAccount);
+            var after = BooksPosFeed.Totals(j, BooksPosFeed.SystemAccount);
+            Assert.DoesNotContain(after, r => r.AccountKey == "");                  // expense and payroll buckets now have accounts
+            var requests = BooksPosFeed.Changes("t1", "main", at, "2026-12-15", 0, before, after);
+            Assert.All(requests, r => Assert.True(r.Lines.Count <= 10 && r.Source == "pos.day"));
+            Assert.Equal("main#2026-12-15", requests[0].SourceRef);
+            Assert.Equal("main#2026-12-15#p2", requests[1].SourceRef);
+            foreach (var r in requests)
+                foreach (var line in BooksRules.Prepare(r, snap, "E", "pos").Lines)
+                    posted[line.Account] = posted.GetValueOrDefault(line.Account) + line.Debit - line.Credit;
+            Assert.Equal(0, posted.Values.Sum());
+            Assert.Equal(500000, posted["5100"]);                                   // salaries to payroll expense
+            Assert.Equal(-65000, posted["2300"]);                                   // still owed: 55000 insurance, 10000 tax
+            Assert.Equal(-10000 + 3000 - 435000, posted["1900"]);                  // suspense: drawer in/out and net pay via clearing; rent nets out there
+            Assert.Equal(11400 + 10000 - 3000 + 550 + 22800, posted["1010"]);      // cash: two days' cash sales, in, out, over
+            Assert.Equal(-(10000 + 5000 + 20000), posted["4010"]);
+
+            // A later snapshot of the same day posts only what changed.
+            var more = BooksPosFeed.Totals(AccBuilder.Build(D1, D2, AccSources.Receipts(new[] { Sold("T1", D1.AddHours(10), "CASH", ("Food", 1, 11.4m, 0)) }), null,
+                new AccOptions { SalesBy = AccOptions.BySingle }), BooksPosFeed.SystemAccount);
+            var delta = BooksPosFeed.Changes("t1", "main", at, "2026-12-15", 2, before, more);
+            Assert.Equal("main#2026-12-15#2", delta.Single().SourceRef);
+            Assert.Equal(new[] { ("cash", 1140L, 0L), ("vat_out", 0L, 140L), ("sales", 0L, 1000L) }.OrderBy(x => x.Item1),
+                delta.Single().Lines.GroupBy(l => l.AccountKey).Select(g => (g.Key, g.Sum(l => l.Debit), g.Sum(l => l.Credit))).OrderBy(x => x.Key));
+            after[0].Credit += 1;
+            Assert.Equal("bks_unbalanced", Code(() => BooksPosFeed.Changes("t1", "main", at, "2026-12-15", 0, before, after)));
+        }
     }
 }
