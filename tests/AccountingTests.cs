@@ -233,5 +233,111 @@ namespace SolsaTec.Tests
             after[0].Credit += 1;
             Assert.Equal("bks_unbalanced", Code(() => BooksPosFeed.Changes("t1", "main", at, "2026-12-15", 0, before, after)));
         }
+
+        // The Egyptian tax codes with the chart's VAT accounts.
+        static Dictionary<string, BooksTaxCode> Taxes()
+        {
+            var t = BooksPack.Of("EG").Taxes.ToDictionary(x => x.Code);
+            foreach (var x in t.Values) { x.OutputAccount = "2100"; x.InputAccount = "1300"; }
+            return t;
+        }
+
+        static BooksDocumentLine Item(string text, long qty, long price, string tax, long pct = 0) =>
+            new BooksDocumentLine { Description = text, Quantity = qty, Price = price, TaxCode = tax, DiscountPercent = pct };
+
+        [Fact]
+        public void Acc05_quote_to_invoice_and_credit_note()
+        {
+            var taxes = Taxes();
+            var quote = new BooksDocument { Id = "Q1", Kind = "quote", Number = "QT-1", Customer = "c1", Day = "2026-12-14", Due = "2026-12-28", DocumentDiscount = 500,
+                Lines = { Item("Tables", 2000, 10000, "VAT14"), Item("Delivery", 1000, 5000, "ZERO", 1000) } };
+            BooksDocumentRules.Calculate(quote, taxes);
+            // 2 x 100.00 + 50.00 less 10% = 245.00; less 5.00 spread by value; 14% on the tables' 195.92 share.
+            Assert.Equal((25000L, 1000L, 24000L, 2743L, 26743L), (quote.Subtotal, quote.Discount, quote.Net, quote.Tax, quote.Total));
+            Assert.Equal(quote.Total, quote.Lines.Sum(l => l.Total));
+            Assert.Equal("bks_conversion_invalid", Code(() => BooksFlow.Convert(quote, "I1", "invoice", "2026-12-15", new[] { new BooksQuantity { Line = 0, Quantity = 1000 } })));
+            quote.Status = "accepted";
+            var inv = BooksFlow.Convert(quote, "I1", "invoice", "2026-12-15", new[] { new BooksQuantity { Line = 0, Quantity = 1000 } });
+            Assert.Equal(("invoice", "Q1", "2026-12-29", 1000L), (inv.Kind, inv.From, inv.Due, inv.Lines.Single().Quantity));
+            Assert.Equal(("accepted", 1000L), (quote.Status, quote.Lines[0].Converted));      // half converted: still open
+            Assert.Equal("bks_conversion_invalid", Code(() => BooksFlow.Convert(quote, "I2", "invoice", "2026-12-15", new[] { new BooksQuantity { Line = 0, Quantity = 1001 } })));
+            BooksDocumentRules.Calculate(inv, taxes);
+            var p = BooksDocumentRules.Posting(inv, "t1", DateTimeOffset.UtcNow);
+            Assert.Equal(("books.invoice", "I1"), (p.Source, p.SourceRef));
+            Assert.Equal(new[] { ("ar", inv.Total, 0L), ("id:2100", 0L, inv.Tax), ("sales", 0L, inv.Net) }, p.Lines.Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            Assert.Equal(inv.Total, BooksRules.Prepare(p, Chart(D2), "E1", "u").Total);
+            var credit = BooksFlow.Copy(inv, "C1", "2026-12-16");
+            credit.Kind = "credit";
+            BooksDocumentRules.Calculate(credit, taxes);
+            Assert.Equal(("ar", 0L, inv.Total), (BooksDocumentRules.Posting(credit, "t1", DateTimeOffset.UtcNow).Lines[0].AccountKey, 0L, BooksDocumentRules.Posting(credit, "t1", DateTimeOffset.UtcNow).Lines[0].Credit));
+
+            var chair = new BooksProduct { Id = "p1", Active = true, Supported = true, Price = 10000, WholesalePrice = 8000, Unit = "pc" };
+            Assert.Equal((8000L, "wholesale"), Pick(BooksCustomerPrices.Select(chair, new BooksPriceProfile(), null, true, null)));
+            Assert.Equal((10000L, "retail"), Pick(BooksCustomerPrices.Select(chair, null, null, false, "sale")));      // no sale price set
+            Assert.Equal((7000L, "customer"), Pick(BooksCustomerPrices.Select(chair, null, new BooksCustomerPrice { Product = "p1", Price = 7000, Unit = "pc" }, true, null)));
+            Assert.Equal("bks_price_unit_changed", Code(() => BooksCustomerPrices.Select(chair, null, new BooksCustomerPrice { Product = "p1", Price = 7000, Unit = "box" }, true, null)));
+            var monthly = new BooksRecurring { Next = "2026-01-31", Anchor = 31 };
+            monthly.Next = BooksRecurring.Following(monthly);
+            Assert.Equal(("2026-02-28", "2026-03-31"), (monthly.Next, BooksRecurring.Following(monthly)));
+        }
+
+        static (long, string) Pick(BooksSelectedPrice p) => (p.Price, p.Source);
+
+        [Fact]
+        public void Acc06_bill_payment_and_egypt_withholding()
+        {
+            var bill = new BooksBill { Id = "B1", Supplier = "s1", Day = "2026-12-14", Due = "2027-01-13", Number = "BL-1",
+                Lines = { new BooksDocumentLine { Description = "Rent", Price = 300000, TaxCode = "EXEMPT", Account = "6100" },
+                          new BooksDocumentLine { Description = "Flour", Quantity = 10000, Price = 1140, TaxCode = "VAT14", Account = "1200" } } };
+            BooksPurchaseRules.Calculate(bill, Taxes());
+            Assert.Equal((311400L, 1596L, 312996L), (bill.Net, bill.Tax, bill.Total));
+            var p = BooksPurchaseRules.Posting(bill, "t1", DateTimeOffset.UtcNow);
+            Assert.Equal(new[] { ("ap", 0L, bill.Total), ("id:6100", 300000L, 0L), ("id:1200", 11400L, 0L), ("id:1300", 1596L, 0L) },
+                p.Lines.Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            Assert.Equal(("books.bill", "supplier", "s1"), (p.Source, p.Lines[0].PartyKind, p.Lines[0].PartyId));
+            Assert.Equal(bill.Total, BooksRules.Prepare(p, Chart(D2), "E1", "u").Total);
+            bill.Kind = "expense";
+            Assert.Equal("bks_invalid_entry", Code(() => BooksPurchaseRules.Calculate(bill, Taxes())));
+
+            var wht = Taxes()["WHT1"];
+            var w = BooksWithholdingRules.Prepare("EG", wht, "in", "c1", 100000, 114000);
+            Assert.Equal((1000L, "1300", "WHT1"), (w.Amount, w.Account, w.Code));
+            Assert.Equal("bks_invalid_entry", Code(() => BooksWithholdingRules.Prepare("AE", wht, "in", "c1", 100000, 114000)));
+            Assert.Equal("bks_invalid_entry", Code(() => BooksWithholdingRules.Prepare("EG", wht, "in", "c1", 200000, 114000)));
+
+            // A supplier payment of 80.00: 50.00 and 20.00 applied to bills of two branches, 10.00 left unapplied.
+            var lines = BooksPaymentControls.Build(true, "s1", "main", new Dictionary<string, long> { { "main", 5000 }, { "b2", 2000 } }, 1000);
+            Assert.Equal(new[] { ("main", 6000L), ("b2", 2000L) }, lines.Select(l => (l.Branch, l.Debit)));
+            var advance = BooksPaymentControls.Build(true, "s1", "main", new Dictionary<string, long> { { "main", 5000 } }, 1000, advanceAsset: true);
+            Assert.Equal(new[] { ("ap", 5000L), ("supplier_advances", 1000L) }, advance.Select(l => (l.AccountKey, l.Debit)));
+            var moved = BooksPaymentControls.Reclassify(new BooksBillPayment { Supplier = "s1", Unallocated = 1000 });
+            Assert.Equal(new[] { ("supplier_advances", 1000L, 0L), ("ap", 0L, 1000L) }, moved.Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            Assert.Equal("bks_invalid_entry", Code(() => BooksPaymentControls.Reclassify(new BooksBillPayment { Unallocated = -1 })));
+        }
+
+        [Fact]
+        public void Acc07_currencies_and_month_end_revaluation()
+        {
+            Assert.Equal(485000, BooksFx.Convert(10000, "USD", "EGP", 48_500000));          // 100.00 USD at 48.5
+            Assert.Equal(32000, BooksFx.Convert(1000, "JPY", "EGP", 320000));              // 1000 yen at 0.32
+            Assert.Equal(15750, BooksFx.Convert(1000, "KWD", "EGP", 157_500000));          // 1.000 KWD at 157.5
+            Assert.Equal("1,000.500", BooksFx.Format(1000500, "KWD", System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Equal("bks_invalid_currency", Code(() => BooksFx.Validate("USD", "USD", 2_000000)));
+            var moves = new[]
+            {
+                new BooksFxExposure { Kind = "invoice", Currency = "USD", Branch = "main", Month = "2026-11", Amount = 10000, Carrying = 480000 },
+                new BooksFxExposure { Kind = "credit", Currency = "USD", Branch = "main", Month = "2026-12", Amount = 2000, Carrying = 96000 },
+                new BooksFxExposure { Kind = "bill", Currency = "EUR", Branch = "main", Month = "2026-12", Amount = 5000, Carrying = 260000 },
+                new BooksFxExposure { Kind = "bill", Currency = "EUR", Branch = "main", Month = "2027-01", Amount = 9999, Carrying = 9999 },
+            };
+            var prior = new[] { new BooksFxRevaluationRow { Side = "receivable", Currency = "USD", Branch = "main", Adjustment = 1000, Fx = 48_000000 } };
+            var rows = BooksFxRevaluation.Plan(moves, "2026-12", "EGP", new Dictionary<string, long> { { "USD", 48_500000 }, { "EUR", 51_000000 } }, prior);
+            Assert.Equal(new[] { ("payable#EUR#main", 5000L, 255000L, -5000L, -5000L), ("receivable#USD#main", 8000L, 388000L, 4000L, 3000L) },
+                rows.Select(r => (r.Key, r.Amount, r.Translated, r.Adjustment, r.Delta)));
+            Assert.Equal(new[] { ("id:2010", 5000L, 0L), ("fx_gain_loss", 0L, 5000L) }, BooksFxRevaluation.Lines(rows[0], "1100", "2010", false).Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            Assert.Equal(new[] { ("id:1100", 0L, 3000L), ("fx_gain_loss", 3000L, 0L) }, BooksFxRevaluation.Lines(rows[1], "1100", "2010", true).Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            moves[0].Currency = "EGP";
+            Assert.Equal("bks_invalid_entry", Code(() => BooksFxRevaluation.Plan(moves, "2026-12", "EGP", new Dictionary<string, long>(), null)));
+        }
     }
 }
