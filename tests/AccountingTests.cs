@@ -339,5 +339,64 @@ namespace SolsaTec.Tests
             moves[0].Currency = "EGP";
             Assert.Equal("bks_invalid_entry", Code(() => BooksFxRevaluation.Plan(moves, "2026-12", "EGP", new Dictionary<string, long>(), null)));
         }
+
+        const string KwdOfx = "OFXHEADER:100\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>KWD<BANKACCTFROM><ACCTID>KW-77</ACCTID></BANKACCTFROM><BANKTRANLIST>"
+            + "<STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20261214120000[+3:AST]<TRNAMT>12.345<FITID>F1<NAME>ACME CO<MEMO>INV-77</STMTTRN>"
+            + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20261215<TRNAMT>-0.5<FITID>F2<NAME>Bank charge</STMTTRN>"
+            + "</BANKTRANLIST><LEDGERBAL><BALAMT>100.000<DTASOF>20261215</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>";
+        const string JpyMt940 = ":20:STMT1\n:25:EG123/456\n:28C:1/1\n:60F:C261213JPY100000,\n:61:2612141214C12500,NTRFINV-77//B1\n:86:ACME CO payment\nINV-77\n"
+            + ":61:261215D2500,NCHGFEE\n:62F:C261215JPY110000,\n";
+
+        [Fact]
+        public void Acc08_bank_statements_matching_and_postings()
+        {
+            // Amounts land in the currency's own minor units: fils for KWD, whole yen for JPY.
+            var kwd = BooksStatementText.Ofx(KwdOfx);
+            Assert.Equal(("KW-77", "KWD", "2026-12-14", "2026-12-15"), (kwd.Account, kwd.Currency, kwd.Start, kwd.End));
+            Assert.Equal(new[] { (12345L, "F1", "ACME CO INV-77"), (-500L, "F2", "Bank charge") }, kwd.Lines.Select(l => (l.Amount, l.ExternalId, l.Description)));
+            Assert.Equal(100000L, kwd.Closing);
+            Assert.Equal("bks_bank_file_invalid", Code(() => BooksStatementText.Ofx(KwdOfx.Replace("12.345", "12.3456"))));
+            Assert.Equal(-50L, BooksStatementText.Ofx(KwdOfx.Replace("KWD", "USD").Replace("12.345", "12.34")).Lines[1].Amount);
+            Assert.Equal("bks_bank_file_invalid", Code(() => BooksStatementText.Ofx(KwdOfx.Replace("KWD", "USD"))));   // 12.345 dollars
+            var jpy = BooksStatementText.Mt940(JpyMt940.Replace("\n", "\r\n"));
+            Assert.Equal(("EG123/456", 100000L, 110000L), (jpy.Account, jpy.Opening, jpy.Closing));
+            Assert.Equal(new[] { (12500L, "2026-12-14", "INV-77//B1"), (-2500L, "2026-12-15", "FEE") }, jpy.Lines.Select(l => (l.Amount, l.Day, l.Reference)));
+            Assert.Equal("ACME CO payment\nINV-77", jpy.Lines[0].Description);
+            Assert.Equal("bks_bank_file_invalid", Code(() => BooksStatementText.Mt940(JpyMt940.Replace("110000,", "110001,"))));  // balances do not add up
+
+            var line = jpy.Lines[0];
+            var candidate = new BooksBankCandidate { Amount = 12500, Day = "2026-12-12", Reference = "INV-77", Party = "Acme Co" };
+            Assert.Equal(100 + 5 + 40 + 20, BooksBankMatching.Score(line, candidate));
+            Assert.Equal(0, BooksBankMatching.Score(line, new BooksBankCandidate { Amount = 12500, Day = "2026-12-01" }));
+            var rec = BooksBankMatching.Reconcile("1020", "2026-12-15", 110000, 112500, 110000, 2, 0);
+            Assert.Equal((0L, 2500L, true), (rec.Difference, rec.Uncleared, BooksBankMatching.CanFinish(rec)));
+
+            // Posting a line straight to an account, and by a rule with tax: both carry the line's key.
+            var snap = Chart(D2);
+            var at = DateTimeOffset.UtcNow;
+            line.Key = "EG123-L1";
+            var entry = BooksBankMatching.Entry(line, "1020", "4010", "t1", "main", at, snap.Accounts, "EGP");
+            var posted = BooksRules.Prepare(entry, snap, "E1", "u");
+            Assert.Equal(("books.bank", "EG123-L1"), (posted.Source, posted.SourceRef));
+            Assert.Equal(new[] { ("1020", 12500L, 0L), ("4010", 0L, 12500L) }, posted.Lines.Select(l => (l.Account, l.Debit, l.Credit)));
+            jpy.Lines[1].Key = "EG123-L2";
+            var rule = new BooksBankRule { Name = "Fees", Contains = "fee", Direction = "out", Contra = "5200", TaxCode = "VAT14" };
+            BooksBankMatching.Validate(rule);
+            Assert.True(BooksBankMatching.Applies(rule, "1020", jpy.Lines[1]));
+            Assert.False(BooksBankMatching.Applies(rule, "1020", line));
+            var byRule = BooksBankRulePosting.Build(jpy.Lines[1], "1020", rule, "t1", "main", at, snap.Accounts, "EGP", Taxes());
+            var fee = BooksRules.Prepare(byRule.Request, snap, "E2", "u");
+            Assert.Equal(("EG123-L2", 2500L), (fee.SourceRef, fee.Total));
+            Assert.Equal(new[] { ("1020", 0L, 2500L), ("5200", 2193L, 0L), ("1300", 307L, 0L) }, fee.Lines.Select(l => (l.Account, l.Debit, l.Credit)));
+            Assert.Equal("bks_invalid_account", Code(() => BooksBankMatching.Entry(line, "1020", "2010", "t1", "main", at, snap.Accounts, "EGP")));
+
+            // A transfer between money accounts posts as a transfer; a card settlement as bank, with its fee.
+            var move = BooksBanking.Posting(new BooksBankTransaction { Id = "TR1", From = "1010", To = "1020", Amount = 50000 }, "t1", "main", at, snap.Accounts, "EGP");
+            Assert.Equal(("books.transfer", 50000L), (move.Source, BooksRules.Prepare(move, snap, "E3", "u").Total));
+            var settle = BooksBanking.Posting(new BooksBankTransaction { Id = "TR2", Kind = "settlement", From = "1030", To = "1020", Amount = 10000, Fee = 250 }, "t1", "main", at, snap.Accounts, "EGP");
+            Assert.Equal("books.bank", settle.Source);
+            Assert.Equal(new[] { ("1020", 9750L), ("5200", 250L), ("1030", -10000L) }, BooksRules.Prepare(settle, snap, "E4", "u").Lines.Select(l => (l.Account, l.Debit - l.Credit)));
+            Assert.Equal("bks_invalid_account", Code(() => BooksBanking.Posting(new BooksBankTransaction { Id = "TR3", From = "1010", To = "1020", Amount = 500, Fee = 10 }, "t1", "main", at, snap.Accounts, "EGP")));
+        }
     }
 }
