@@ -398,5 +398,140 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { ("1020", 9750L), ("5200", 250L), ("1030", -10000L) }, BooksRules.Prepare(settle, snap, "E4", "u").Lines.Select(l => (l.Account, l.Debit - l.Credit)));
             Assert.Equal("bks_invalid_account", Code(() => BooksBanking.Posting(new BooksBankTransaction { Id = "TR3", From = "1010", To = "1020", Amount = 500, Fee = 10 }, "t1", "main", at, snap.Accounts, "EGP")));
         }
+
+        [Fact]
+        public void Acc09_uae_return_by_emirate_and_egypt_pos_day()
+        {
+            var taxes = BooksPack.Of("AE").Taxes.ToDictionary(x => x.Code);
+            foreach (var x in taxes.Values) { x.OutputAccount = "2100"; x.InputAccount = "1300"; }
+            var inv = new BooksDocument { Id = "I1", Customer = "c1", Day = "2026-12-14", Due = "2026-12-14",
+                Lines = { Item("Cake", 1000, 10000, "SR"), Item("Export juice", 1000, 2000, "ZR") } };
+            BooksDocumentRules.Calculate(inv, taxes);
+            var bill = new BooksBill { Supplier = "s1", Day = "2026-12-14", Due = "2026-12-14",
+                Lines = { Item("Flour", 1000, 4000, "SR"), Item("Software abroad", 1000, 1000, "RC") } };
+            BooksPurchaseRules.Calculate(bill, taxes);
+            var facts = BooksTaxReturns.Sales("AE", inv, "DXB").Concat(BooksTaxReturns.Purchases("AE", bill)).ToList();
+            var r = BooksTaxReturns.Build("AE", "2026-10", 3, facts);
+            Assert.Equal(("2026-10-01", "2026-12-31"), (r.From, r.Through));
+            Assert.Equal((500L + 50, 200L + 50, 300L, 0L), (r.Output, r.Input, r.Net, r.Review));
+            BooksTaxBox Box(string b, string e = "") => r.Boxes.Single(x => x.Box == b && x.Emirate == e);
+            Assert.Equal((10000L, 500L), (Box("1", "DXB").Base, Box("1", "DXB").Tax));
+            Assert.Equal((2000L, 200L, 50L, 50L), (Box("4").Base, Box("9").Tax, Box("3").Tax, Box("10").Tax));
+            Assert.Equal(7 + 1 + 11, r.Boxes.Count);                               // seven emirates, the unassigned row, the rest
+            Assert.Equal(new[] { ("id:2100", 550L, 0L), ("id:1300", 0L, 250L), ("vat_settlement", 0L, 300L) },
+                BooksTaxReturns.Settlement(facts, "vat_settlement").Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            var stray = BooksTaxReturns.Sales("AE", inv, "XX").Single(a => a.Box == "1");
+            Assert.Equal(("", 1L, "emirate"), (stray.Emirate, stray.Review, stray.Reason));
+            Assert.Equal("bks_invalid_entry", Code(() => BooksTaxReturns.Build("EG", "2026-10", 3, facts)));     // UAE boxes in an Egyptian return
+            Assert.Equal("bks_invalid_entry", Code(() => BooksTaxReturns.Build("AE", "2026-10", 2, facts)));
+
+            var day = new BooksPosDay { Branch = "main", TaxVersion = 1, TaxVat = 1400, TaxBase = 10500,
+                Taxes = { new BooksPosTax { Rate = 1400, Base = 10000, Tax = 1400 }, new BooksPosTax { Rate = 0, Base = 500 } } };
+            var eg = BooksTaxReturns.Build("EG", "2026-12", 1, BooksTaxReturns.Pos("EG", day, "2100", null));
+            Assert.Equal((1400L, 1400L, 1L), (eg.Output, eg.Net, eg.Review));
+            Assert.Equal(500L, eg.Boxes.Single(b => b.Box == "review").Base);   // a zero-rate till sale waits for review
+            day.TaxVat = 1500;
+            Assert.Equal("bks_feed_mismatch", Code(() => BooksTaxReturns.Pos("EG", day, "2100", null)));
+        }
+
+        static BooksMonthBalance Month(string month, string account, long debit, long credit, string branch = "main") =>
+            new BooksMonthBalance { Month = month, Account = account, Branch = branch, Debit = debit, Credit = credit };
+
+        [Fact]
+        public void Acc10_statements_budget_forecast_and_owner_figures()
+        {
+            var accounts = Chart(D1).Accounts.Values.ToList();
+            var balances = new[]
+            {
+                Month("2026-11", "1010", 50000, 0), Month("2026-11", "3010", 0, 50000),                // capital paid in
+                Month("2026-12", "1010", 30000, 10000), Month("2026-12", "4010", 0, 25000), Month("2026-12", "4010", 0, 5000, "b2"),
+                Month("2026-12", "6100", 10000, 0, "b2"),
+            };
+            var pl = BooksFinancials.Build(accounts, balances, "2026-12", "2026-12", false);
+            Assert.Equal((30000L, 10000L, 20000L, "2026-11"), (pl.Income, pl.Expenses, pl.Profit, pl.PreviousFrom));
+            Assert.Equal(new[] { "4010", "6100" }, pl.Rows.Select(x => x.Code));
+            var bs = BooksFinancials.Build(accounts, balances, "2026-12", "2026-12", true);
+            Assert.Equal((70000L, 70000L, 70000L, true), (bs.Assets, bs.Equity, bs.Cash, bs.Balanced));     // 50000 capital + 20000 unclosed profit
+            Assert.Equal(new[] { ("b2", 5000L, 10000L, -5000L), ("main", 25000L, 0L, 25000L) },
+                BooksFinancials.BranchProfit(accounts, balances, "2026-12", "2026-12").Select(b => (b.Branch, b.Income, b.Expenses, b.Profit)));
+            Assert.Equal("bks_invalid_date", Code(() => BooksFinancials.Build(accounts, balances, "2026-12", "2026-11", false)));
+
+            var sales = accounts.Single(a => a.Code == "4010");
+            var budget = new BooksBudget { Account = "4010", Year = 2026, Months = Enumerable.Repeat(25000L, 12).ToList() };
+            BooksBudgets.Validate(budget, sales);
+            var br = BooksBudgets.Build(accounts, new[] { budget }, balances, "2026-12", "2026-12", "");
+            Assert.Equal((25000L, 30000L, 5000L), (br.Rows.Single(x => x.Account == "4010").Budget, br.Rows.Single(x => x.Account == "4010").Actual, br.Rows.Single(x => x.Account == "4010").Variance));
+            budget.Months.RemoveAt(0);
+            Assert.Equal("bks_invalid_entry", Code(() => BooksBudgets.Validate(budget, sales)));
+
+            var rent = new BooksCashPlan { Name = "Rent", Day = "2026-12-20", Unit = "month", Amount = 10000 };
+            var moves = BooksCashForecast.Planned(rent, D1).Concat(new[]
+            {
+                new BooksCashMovement { Day = "2026-12-10", Kind = "receivable", Amount = 5000 },
+                new BooksCashMovement { Day = "2026-12-22", Kind = "payable", Amount = 3000 },
+                new BooksCashMovement { Day = "2026-12-28", Kind = "payroll", Amount = 20000 },
+                new BooksCashMovement { Day = "2027-06-01", Kind = "in", Amount = 99999 },
+            }).ToList();
+            Assert.Equal(3, moves.Count(m => m.Kind == "out"));                   // 20 Dec, 20 Jan, 20 Feb inside 90 days
+            var f = BooksCashForecast.Build(D1, 100000, moves);
+            Assert.Equal((13, 5000L, 100000L + 5000 - 3000 - 20000 - 30000), (f.Weeks.Count, f.OverdueIn, f.Closing));
+            Assert.Equal(105000L - 10000 - 3000, f.Weeks[1].Closing);              // week 2 (21-27 Dec) holds the payable
+            Assert.Equal("bks_invalid_entry", Code(() => BooksCashForecast.Build(D1, 0, new[] { new BooksCashMovement { Day = "2026-12-15", Kind = "gift", Amount = 1 } })));
+
+            var o = BooksOwnerDashboard.Obligations(D1, new[] { new BooksDueAmount { Day = "2026-12-13", Balance = 1000 }, new BooksDueAmount { Day = "2026-12-21", Balance = 2000 } },
+                new[] { new BooksDueAmount { Day = "2026-12-17", Balance = 500 }, new BooksDueAmount { Day = "2027-01-13", Balance = 700 } });
+            Assert.Equal((3000L, 1000L, 1200L, 500L), (o.Receivables, o.OverdueReceivables, o.Payables, o.PayablesDueWeek));
+            Assert.Equal("2026-11", BooksOwnerDashboard.TaxPeriod(D1, 3, "2026-02"));
+        }
+
+        [Fact]
+        public void Acc11_fixed_asset_schedule_depreciation_and_disposal()
+        {
+            var oven = new BooksAsset { Id = "A1", Name = "Oven", Acquired = "2026-01-10", Start = "2026-01", Cost = 120000, LifeMonths = 12,
+                AssetAccount = "1600", AccumulatedAccount = "1610", ExpenseAccount = "5600" };
+            var plan = BooksAssets.Schedule(oven, "2027-06");
+            Assert.Equal(12, plan.Count);                                          // never past its life
+            Assert.All(plan, r => Assert.Equal(10000, r.Charge));
+            Assert.Equal(0, plan[^1].Closing);
+            Assert.Equal("bks_invalid_date", Code(() => BooksAssets.Next(oven, "2026-02")));      // January first
+            var jan = BooksAssets.Next(oven, "2026-01");
+            Assert.Equal(new[] { ("id:5600", 10000L, 0L), ("id:1610", 0L, 10000L) }, BooksAssets.Depreciation(oven, jan).Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            var van = new BooksAsset { Id = "A2", Name = "Van", Acquired = "2026-01-01", Start = "2026-01", Cost = 100000, Method = "declining_balance", AnnualRate = 2400,
+                AssetAccount = "1600", AccumulatedAccount = "1610", ExpenseAccount = "5600" };
+            Assert.Equal(new[] { 2000L, 1960L, 1921L }, BooksAssets.Schedule(van, "2026-03").Select(r => r.Charge));   // 2% a month of what is left
+
+            oven.LastMonth = "2026-03"; oven.Accumulated = 30000;
+            var sale = new BooksAssetDisposal { Day = "2026-04-10", Proceeds = 95000, Account = "1020", GainAccount = "4900", LossAccount = "5900" };
+            Assert.Equal(new[] { ("id:1020", 95000L, 0L), ("id:1610", 30000L, 0L), ("id:1600", 0L, 120000L), ("id:4900", 0L, 5000L) },
+                BooksAssets.Disposal(oven, sale).Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            Assert.Equal((90000L, 5000L), (sale.Carrying, sale.Gain));
+            Assert.Equal("bks_invalid_date", Code(() => BooksAssets.Disposal(oven, new BooksAssetDisposal { Day = "2026-06-01", GainAccount = "4900", LossAccount = "5900" })));
+        }
+
+        [Fact]
+        public void Acc12_year_end_closes_income_and_opens_balances()
+        {
+            var chart = Chart(D1).Accounts;
+            Assert.Equal(("2026-07", "2027-06"), BooksYearClosing.Period(2026, "07-01"));
+            var year = new List<BooksYearBalance>
+            {
+                new() { Month = "2026-01", Account = "1010", Branch = "main", Debit = 90000 }, new() { Month = "2026-01", Account = "3010", Branch = "main", Credit = 50000 },
+                new() { Month = "2026-06", Account = "4010", Branch = "main", Credit = 40000 }, new() { Month = "2026-09", Account = "5300", Branch = "b2", Debit = 10000 },
+                new() { Month = "2026-09", Account = "1010", Branch = "b2", Credit = 10000 },
+            };
+            var moves = BooksYearClosing.Transfers(chart, year, "2026-01", "2026-12");
+            Assert.Equal(new[] { ("4010", "main", -40000L), ("5300", "b2", 10000L) }, moves.Select(m => (m.Account, m.Branch, m.Net)));
+            Assert.Equal(new[] { ("id:4010", 40000L, 0L), ("id:3100", 0L, 40000L) }, BooksYearClosing.Lines(moves[0], "3100").Select(l => (l.AccountKey, l.Debit, l.Credit)));
+            Assert.Equal("bks_prior_year_open", Code(() => BooksYearClosing.Transfers(chart, year, "2027-01", "2027-12")));
+            foreach (var m in moves)
+                foreach (var l in BooksYearClosing.Lines(m, "3100"))
+                    year.Add(new BooksYearBalance { Month = "2026-12", Account = l.AccountKey.Substring(3), Branch = m.Branch, Debit = l.Debit, Credit = l.Credit });
+            var open = BooksYearClosing.Opening(chart, year, "2026-12");
+            Assert.Empty(BooksYearClosing.Transfers(chart, year, "2027-01", "2027-12"));            // last year now closed
+            Assert.Contains(open, x => (x.Account, x.Branch, x.Balance) == ("3100", "main", -40000));
+            Assert.Contains(open, x => (x.Account, x.Branch, x.Balance) == ("1010", "", 80000));      // all branches together
+            Assert.Equal(0, open.Where(x => x.Branch.Length > 0).Sum(x => x.Balance));
+            Assert.Equal("bks_invalid_date", Code(() => BooksYearClosing.Transfers(chart, year, "2026-01", "2026-11")));
+        }
     }
 }
