@@ -533,5 +533,55 @@ namespace SolsaTec.Tests
             Assert.Equal(0, open.Where(x => x.Branch.Length > 0).Sum(x => x.Balance));
             Assert.Equal("bks_invalid_date", Code(() => BooksYearClosing.Transfers(chart, year, "2026-01", "2026-11")));
         }
+
+        [Fact]
+        public void Acc14_recurring_journal_and_journal_search()
+        {
+            var snap = Chart(D1);
+            var rent = BooksRules.Prepare(new PostingRequest { Tenant = "t1", Source = "books.manual", SourceRef = "m1", Branch = "main", Memo = "December rent",
+                Lines = { L("id:6100", 300000, 0), L("cash", 0, 300000) } }, snap, "E1", "owner");
+            var plan = new BooksJournalSchedule { Id = "S1", Name = " Rent ", Next = "2026-12-31", Anchor = 31, Entry = rent };
+            var due = BooksJournalSchedule.Request(plan, "t1", DateTimeOffset.UtcNow);
+            Assert.Equal(("Rent", "books.manual", "JSCHED#S1#2026-12-31"), (plan.Name, due.Source, due.SourceRef));
+            Assert.Equal(300000, BooksRules.Prepare(due, snap, "E2", "auto").Total);
+            var cash = BooksJournalSchedule.Forecast(plan, D1, new HashSet<string> { "1010" }).ToList();
+            Assert.Equal(new[] { "2026-12-31", "2027-01-31", "2027-02-28" }, cash.Select(m => m.Day));    // within 90 days, anchored to month end
+            Assert.All(cash, m => Assert.Equal(("out", 300000L), (m.Kind, m.Amount)));
+            plan.Reverse = true; plan.Reason = "wrong month";
+            Assert.Equal("bks_invalid_entry", Code(() => BooksJournalSchedule.Validate(plan)));     // a reversal runs once
+            plan.Unit = "once";
+            Assert.Equal(("m1", 300000L), (BooksJournalSchedule.Request(plan, "t1", DateTimeOffset.UtcNow).SourceRef, BooksJournalSchedule.Request(plan, "t1", DateTimeOffset.UtcNow).Lines[0].Credit));
+
+            var terms = BooksJournalSearch.Terms(rent);
+            Assert.Contains("T|DECEMBER", terms);
+            Assert.Contains("A|300000", terms);
+            Assert.Contains("N|00000001", terms);
+            var q = BooksJournalSearch.Query(new BooksJournalQuery { From = "2026-11-20", To = "2027-01-05", Text = "rent, ＤＥＣＥＭＢＥＲ", Amount = 300000 });
+            Assert.Equal(new[] { "A|300000", "T|DECEMBER", "T|RENT" }, q.Filters);
+            Assert.Equal(new[] { "2026-11", "2026-12", "2027-01" }, q.Months);
+            Assert.True(q.Filters.All(terms.Contains));                           // every filter term is one of the entry's terms
+            Assert.Equal(new[] { BooksJournalSearch.DateTerm }, BooksJournalSearch.Query(new BooksJournalQuery { From = "2026-12-01", To = "2026-12-31" }).Filters);
+            Assert.Equal("bks_search_invalid", Code(() => BooksJournalSearch.Query(new BooksJournalQuery { From = "2026-12-01", To = "2026-12-31", Text = "!!!" })));
+            Assert.Equal("bks_invalid_date", Code(() => BooksJournalSearch.Query(new BooksJournalQuery { From = "2026-12-31", To = "2026-12-01" })));
+        }
+
+        [Fact]
+        public void Acc16_books_csv_and_attachment_rules()
+        {
+            var csv = BooksExport.Csv(new List<object[]> { new object[] { "Code", "Name", "Amount" }, new object[] { "4010", "Sales \"dine-in\"", 1234.5m }, new object[] { 7L, "=SUM(A1)", -3m } });
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, csv.Take(3));
+            Assert.Equal("\"Code\",\"Name\",\"Amount\"\r\n\"4010\",\"Sales \"\"dine-in\"\"\",\"1234.50\"\r\n\"7\",\"'=SUM(A1)\",\"-3.00\"\r\n", Encoding.UTF8.GetString(csv, 3, csv.Length - 3));
+
+            Assert.Equal("receipt.pdf", BooksAttachmentRules.Name(@"C:\docs\..\receipt.pdf "));
+            Assert.Equal("bks_file_invalid", Code(() => BooksAttachmentRules.Name("scans/..")));
+            var pdf = Encoding.ASCII.GetBytes("%PDF-1.7\n%abc\n");
+            var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13 };
+            Assert.Equal(("application/pdf", "image/png"), (BooksAttachmentRules.ContentType(pdf), BooksAttachmentRules.ContentType(png)));
+            Assert.Equal("bks_file_invalid", Code(() => BooksAttachmentRules.ContentType(Encoding.ASCII.GetBytes("<html>hello</html>"))));
+            Assert.Equal(("journal#2026-12-14#E1", "bill##B1"), (BooksAttachmentRules.Target("journal", "E1", "2026-12-14"), BooksAttachmentRules.Target("bill", "B1", "")));
+            Assert.Equal("bks_invalid_entry", Code(() => BooksAttachmentRules.Target("bill", "B1", "2026-12-14")));
+            Assert.Equal("bks_not_found", Code(() => BooksAttachmentRules.Target("payslip", "P1", "")));
+            Assert.Equal(("books_post", "books_sales", "books_purchases"), (BooksAttachmentRules.Right("journal"), BooksAttachmentRules.Right("document"), BooksAttachmentRules.Right("bill")));
+        }
     }
 }
