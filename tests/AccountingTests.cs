@@ -583,5 +583,120 @@ namespace SolsaTec.Tests
             Assert.Equal("bks_not_found", Code(() => BooksAttachmentRules.Target("payslip", "P1", "")));
             Assert.Equal(("books_post", "books_sales", "books_purchases"), (BooksAttachmentRules.Right("journal"), BooksAttachmentRules.Right("document"), BooksAttachmentRules.Right("bill")));
         }
+
+        // Two days at the till: a 14% sale and an untaxed one, then the first voided and a return of an earlier receipt.
+        static List<Sale> VatSales()
+        {
+            Sale S(int no, DateTime at, string kind, decimal pct, params (string cat, decimal qty, decimal price)[] lines)
+            {
+                var s = new Sale { ReceiptNo = no, Number = no.ToString(), Time = at, Kind = kind, VatPercent = pct };
+                foreach (var l in lines) s.Lines.Add(new SaleLine { Category = l.cat, Qty = l.qty, Price = l.price });
+                return s;
+            }
+            var ret = S(5, D2.AddHours(12), Sale.KindReturn, 14, ("Food", -1, 57));
+            ret.RefNo = 77;
+            return new List<Sale> { S(1, D1.AddHours(10), Sale.KindSale, 14, ("Food", 2, 50), ("Drinks", 1, 14)), S(2, D1.AddHours(11), Sale.KindSale, 0, ("Bread", 1, 50)),
+                S(1, D2.AddHours(9), Sale.KindVoid, 14, ("Food", -2, 50), ("Drinks", -1, 14)), ret };
+        }
+
+        [Fact]
+        public void Acc17_vat_summary_by_rate_day_category_and_deposit()
+        {
+            var sales = VatSales();
+            var r = TaxReport.OfSales(D1, D2, sales, true, s => s.Kind == Sale.KindSale && s.ReceiptNo == 1 ? "Valid" : null);
+            var t = r.Total;
+            Assert.Equal((2, 1, 1), (t.Receipts, t.Voids, t.Returns));
+            Assert.Equal((16400L, 1400L, 17100L, 2100L, -700L), (t.SalesTotal, t.SalesVat, t.BackTotal, t.BackVat, t.NetVat));
+            Assert.Equal(new[] { 1400L, 0L }, r.Rates.Keys);                           // highest rate first
+            Assert.Equal((1, 5000L, 0L), (r.Rates[0].Receipts, r.Rates[0].SalesTotal, r.Rates[0].SalesVat));
+            Assert.Equal((1400L, 2100L), (r.Rates[1400].SalesVat, r.Rates[1400].BackVat));
+            Assert.Equal((1, 700L), (r.BackOfEarlier, r.BackOfEarlierVat));        // the return of no. 77, sold before the period
+            Assert.Equal((1, 1), (r.EtaAccepted, r.EtaNotSent));
+            Assert.Equal(new[] { "2026-12-14", "2026-12-15" }, r.Days.Keys);
+            Assert.Equal((10000L, 1400L, 5000L), (r.Categories["Food"].SalesTotal + r.Categories["Drinks"].SalesTotal - 1400, r.Categories["Drinks"].SalesTotal, r.Categories["Bread"].SalesTotal));
+            Assert.Equal(t.NetTotal, r.Categories.Values.Sum(c => c.NetTotal));
+            Assert.Equal(2, TaxReport.Build(D2, D2, sales.Select(TaxEntry.Of), false).Outside);
+
+            // A deposit taken on the 14th folds into the sums without counting as a receipt.
+            var withDeposit = new TaxReport(D1, D2, false);
+            foreach (var s in sales) withDeposit.Add(TaxEntry.Of(s));
+            withDeposit.AddAdvance(new TaxAdvance { Day = D1, Kind = TaxAdvance.Take, VatPctH = 1400, Total = 11400, Vat = 1400, Doc = "AV-1" });
+            withDeposit.AddAdvance(new TaxAdvance { Day = D1, Kind = TaxAdvance.Forfeit, Total = 500 });
+            withDeposit.Finish();
+            Assert.Equal((2, 700L, 1400L), (withDeposit.Total.Receipts, withDeposit.Total.NetVat, withDeposit.Advances.TakenVat));
+            Assert.Equal(1, withDeposit.Advances.Forfeits);
+
+            TaxPeriod.Resolve(TaxPeriod.LastQuarter, "", default, default, D1, out var f, out var to);
+            Assert.Equal((new DateTime(2026, 7, 1), new DateTime(2026, 9, 30)), (f, to));
+            TaxPeriod.Resolve(TaxPeriod.Month, "2028-02", default, default, D1, out f, out to);
+            Assert.Equal((new DateTime(2028, 2, 1), new DateTime(2028, 2, 29)), (f, to));
+            TaxPeriod.Resolve(TaxPeriod.Custom, "", D1, new DateTime(2020, 1, 1), D1, out f, out to);
+            Assert.Equal((D1.AddDays(-366), D1), (f, to));                           // reversed and too long: swapped and capped
+            TaxPeriod.Resolve(TaxPeriod.Month, "Feb 2028", default, default, D1, out f, out to);
+            Assert.Equal(new DateTime(2026, 12, 1), f);                             // unreadable month: this month
+        }
+
+        [Fact]
+        public void Acc18_vat_settlements_gaps_changes_and_proposal()
+        {
+            var sales = VatSales();
+            var r = TaxReport.OfSales(D1, D2, sales, false, null);
+            var early = new TaxSettlement { Id = "S1", From = new DateTime(2026, 12, 1), To = new DateTime(2026, 12, 10), Amount = 5000 };
+            var d1 = new TaxSettlement { Id = "S2", From = D1, To = D1, Amount = 1400, Note = "paid\tat the bank\n" };
+            Assert.Equal("", TaxSettlements.Validate(new[] { early }, d1, D2, null, out _));
+            TaxSettlements.Normalize(d1, D2);
+            d1.TakeNumbers(r);
+            Assert.Equal((1400L, 2, "2026-12-14:2:16400:1400:0", D2, "paid at the bank"), (d1.Vat, d1.Receipts, d1.Snapshot, d1.PaidOn, d1.Note));
+            var all = new List<TaxSettlement> { d1, early };
+            Assert.Equal(TaxSettlements.ErrOverlap, TaxSettlements.Validate(all, new TaxSettlement { From = D1, To = D2 }, D2, null, out var clash));
+            Assert.Equal("S2", clash.Id);
+            Assert.Equal(TaxSettlements.ErrFuture, TaxSettlements.Validate(all, new TaxSettlement { From = D2, To = D2.AddDays(1) }, D2, null, out _));
+            Assert.Equal(TaxSettlements.ErrAmount, TaxSettlements.Validate(all, new TaxSettlement { From = D2, To = D2, Amount = -1 }, D2, null, out _));
+            Assert.Equal(new[] { new KeyValuePair<DateTime, DateTime>(new DateTime(2026, 12, 11), new DateTime(2026, 12, 13)) }, TaxSettlements.Gaps(all));
+
+            // A sale rung late for the 14th shows as a change against the settled snapshot.
+            sales.Add(new Sale { ReceiptNo = 3, Time = D1.AddHours(23), VatPercent = 14, Lines = { new SaleLine { Qty = 1, Price = 114 } } });
+            var again = TaxReport.OfSales(D1, D2, sales, false, null);
+            var change = TaxSettlements.Changes(all, again).Single();
+            Assert.Equal(("2026-12-14", "S2", 2L, 3L, 1400L, 2800L), (change.Day, change.SettlementId, change.WasRecords, change.NowRecords, change.WasVat, change.NowVat));
+            var st = TaxSettlements.Status(all, again, D2);
+            Assert.Equal((D1, D2, 1), (st.LastSettled, st.UnsettledSince, st.SettledDaysInRange));
+            var next = TaxSettlements.Proposal(again, st, D2);
+            Assert.Equal((D2, D2, 0L), (next.From, next.To, next.Amount));        // the 15th nets to a refund: nothing to pay
+
+            var back = TaxSettlement.FromTsv(d1.ToTsv());
+            Assert.Equal((d1.Id, d1.From, d1.Amount, d1.Snapshot, d1.Note), (back.Id, back.From, back.Amount, back.Snapshot, back.Note));
+            Assert.Null(TaxSettlement.FromTsv(TaxSettlement.TsvHeader));
+            Assert.Null(TaxSettlement.FromTsv("S9\tnot a day\t2026-12-14\t\t100"));
+        }
+
+        [Fact]
+        public void Acc19_vat_report_as_sections_csv_and_thermal_lines()
+        {
+            var r = TaxReport.OfSales(D1, D2, VatSales(), true, null);
+            var settled = new TaxSettlement { Id = "S2", From = D1, To = D1, Amount = 1400 };
+            settled.TakeNumbers(r);
+            var st = TaxSettlements.Status(new[] { settled }, r, D2);
+            var sections = TaxExport.Sections(r, st, new[] { settled }, false, false);
+            Assert.Equal(new[] { "summary", "rates", "days", "categories", "status", "settlements" }, sections.Select(x => x.Key));   // one branch: no branch table
+            var sum = sections[0];
+            Assert.Equal(-7.00m, sum.Rows.Single(x => (string)x[0] == "tax_net_vat")[1]);
+            Assert.Contains(sum.BoldRows, i => (string)sum.Rows[i][0] == "tax_net_vat");
+            Assert.Equal(new object[] { "tax_total_row", 2L, 0.00m, 14.00m, 21.00m, -7.00m, 0.00m }.Select(TaxExport.Cell), sections[1].TotalRow.Select(TaxExport.Cell));
+
+            var csv = Encoding.UTF8.GetString(TaxExport.Csv(sections, "VAT = Dec")).TrimStart('\uFEFF');
+            var rows = AccExport.ParseCsv(csv);
+            Assert.Equal("'VAT = Dec", rows[0][0]);                                 // a formula-looking title is defused
+            Assert.Contains(rows, x => x.Count == 2 && x[0] == "tax_net_vat" && x[1] == "-7.00");
+            Assert.Contains(rows, x => x.Count == 7 && x[0] == "tax_total_row");
+
+            var lines = TaxExport.Thermal(r, st, false);
+            Assert.Equal(("tax_period", true), (lines[0].Left, lines[0].Bold));
+            Assert.Contains(lines, l => l.Left == "tax_net_vat" && l.Right == "-7.00" && l.Bold);
+            Assert.Contains(lines, l => l.Left == "tax_back_vat" && l.Right == "-21.00");
+            Assert.Contains(lines, l => l.Rule);
+            Assert.Contains(lines, l => l.Left.StartsWith("12-15 (0)"));           // the day lines, for a two-day period
+            Assert.Equal("tax-2026-12-14-2026-12-15.csv", TaxExport.FileName(r, "csv"));
+        }
     }
 }
