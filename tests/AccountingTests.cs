@@ -684,9 +684,9 @@ namespace SolsaTec.Tests
             Assert.Contains(sum.BoldRows, i => (string)sum.Rows[i][0] == "tax_net_vat");
             Assert.Equal(new object[] { "tax_total_row", 2L, 0.00m, 14.00m, 21.00m, -7.00m, 0.00m }.Select(TaxExport.Cell), sections[1].TotalRow.Select(TaxExport.Cell));
 
-            var csv = Encoding.UTF8.GetString(TaxExport.Csv(sections, "VAT = Dec")).TrimStart('\uFEFF');
+            var csv = Encoding.UTF8.GetString(TaxExport.Csv(sections, "=VAT Dec")).TrimStart('\uFEFF');
             var rows = AccExport.ParseCsv(csv);
-            Assert.Equal("'VAT = Dec", rows[0][0]);                                 // a formula-looking title is defused
+            Assert.Equal("'=VAT Dec", rows[0][0]);                                 // a formula-looking title is defused
             Assert.Contains(rows, x => x.Count == 2 && x[0] == "tax_net_vat" && x[1] == "-7.00");
             Assert.Contains(rows, x => x.Count == 7 && x[0] == "tax_total_row");
 
