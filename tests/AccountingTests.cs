@@ -698,5 +698,51 @@ namespace SolsaTec.Tests
             Assert.Contains(lines, l => l.Left.StartsWith("12-15 (0)"));           // the day lines, for a two-day period
             Assert.Equal("tax-2026-12-14-2026-12-15.csv", TaxExport.FileName(r, "csv"));
         }
+
+        // A 114.00 advance at 14% taken on the 14th; 57.00 of it used on a sale and 22.80 refunded on the 15th.
+        static List<DepositState> Advance() => Deposits.States(new[]
+        {
+            new InsDeposit { Id = "D1", Kind = InsDeposit.Take, Customer = "c1", Name = "Mona", Held = "Sofa", Amount = 11400, Tender = "CASH", At = "2026-12-14T10:00:00+02:00",
+                VatMode = DvtKeys.ModeAdvance, Vat = 1400, VatPctH = 1400, Doc = "AV1-000001", Branch = "main" },
+            new InsDeposit { Id = "D2", Kind = InsDeposit.Apply, Dep = "D1", Amount = 5700, Receipt = "R-9", At = "2026-12-15T10:00:00+02:00" },
+            new InsDeposit { Id = "D3", Kind = InsDeposit.Refund, Dep = "D1", Amount = 2280, Tender = "CASH", Doc = "CN1-000001", At = "2026-12-15T12:00:00+02:00" },
+        });
+
+        static string Bare(string s) => new string(s.Where(c => c != '\u200E' && c != '\u200F' && (c < '\u2066' || c > '\u2069')).ToArray());
+        static Dictionary<string, string> Rows(InsSlip s) => s.Rows.ToDictionary(r => r[0], r => Bare(r[1]));
+
+        [Fact]
+        public void Acc20_advance_vat_documents_rows_and_tax_entries()
+        {
+            var st = Advance().Single();
+            Assert.Equal((5700L, 700L, 2280L, 280L), (st.Applied, st.VatApplied, st.Refunded, st.VatRefunded));   // VAT follows the money pro rata
+            var shop = new DvtShop { Name = "Sofa House", TaxNo = "123-456-789" };
+            Func<string, string> t = k => k;
+            var adv = DvtText.Document(st.Events[0], st, shop, t, d => Fmt.Date(d), false);
+            Assert.Equal(("dvt_doc_adv_title", "Sofa House", "114.00"), (adv.Title, adv.Subtitle, adv.TotalValue));
+            var rows = Rows(adv);
+            Assert.Equal(("AV1-000001", "100.00", "14.00", "123-456-789"), (rows["dvt_doc_no"], rows["dvt_doc_net"], rows["dvt_doc_vat"], rows["dvt_doc_trn"]));
+            Assert.Equal("2026-12-14 10:00", rows["dvt_doc_date"]);
+            var cn = DvtText.Document(st.Events.Single(e => e.Id == "D3"), st, shop, t, d => Fmt.Date(d), false);
+            rows = Rows(cn);
+            Assert.Equal(("dvt_doc_cn_title", "57.00", "34.20", "20.00", "2.80", "22.80"),
+                (cn.Title, rows["dvt_doc_cn_was"], rows["dvt_doc_cn_now"], rows["dvt_doc_cn_diff"], rows["dvt_doc_vat"], cn.TotalValue));
+            Assert.Null(DvtText.Document(st.Events.Single(e => e.Id == "D2"), st, shop, t, d => Fmt.Date(d), false));     // a use prints on its sale
+            Assert.Equal(new[] { "-57.00", "-7.00", "7.00" }, DvtText.ReceiptRows(new[] { new DvtUse { Doc = "AV1-000001", Amount = 5700, Vat = 700 } }, null, 1400, t).Select(r => Bare(r[1])));
+            Assert.Equal("ins_err_dep_left", Deposits.Check(new InsDeposit { Id = "D4", Kind = InsDeposit.Refund, Dep = "D1", Amount = 4000, Tender = "CASH" }, new[] { st }));
+
+            var entries = DvtReport.Entries(Advance(), null, null);
+            Assert.Equal(new[] { ("take", D1, 1400L), ("use", D2, 700L), ("credit", D2, 280L) }, entries.Select(e => (e.Kind, e.Day, e.Vat)));
+            Assert.Equal("CN1-000001", entries[2].Doc);
+            var r = new TaxReport(D1, D2, false);
+            DvtReport.AddTo(r, entries);
+            r.Finish();
+            Assert.Equal((1400L - 700 - 280, 420L, 0), (r.Total.NetVat, r.Advances.NetVat, r.Total.Receipts));
+            Assert.Empty(DvtReport.Entries(Advance(), null, "b2"));
+            var j = AccBuilder.Build(D1, D2, null, DvtReport.AccEvents(entries), null);
+            Assert.True(j.Balanced);
+            Assert.Equal(1400 - 700 - 280, j.NetVat);
+            Assert.Equal(new[] { "POS-AV-20261214", "POS-AVR-20261215" }, j.Vouchers.Select(v => v.Number));
+        }
     }
 }
