@@ -744,5 +744,79 @@ namespace SolsaTec.Tests
             Assert.Equal(1400 - 700 - 280, j.NetVat);
             Assert.Equal(new[] { "POS-AV-20261214", "POS-AVR-20261215" }, j.Vouchers.Select(v => v.Number));
         }
+
+        static MemorySettings EtaShop()
+        {
+            var st = new MemorySettings();
+            st.Set("vat_number", "123456789");                                      // no eta_rin: the VAT number stands in
+            st.Set("shop_name", "Cafe Nile");
+            st.Set("eta_pos_serial", "SN-1");
+            return st;
+        }
+
+        // A value in parsed JSON, as invariant text.
+        static string At(object json, params object[] path)
+        {
+            foreach (var p in path) json = p is int i ? ((List<object>)json)[i] : ((Dictionary<string, object>)json)[(string)p];
+            return Convert.ToString(json, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void Acc21_eta_e_receipt_with_uuid_and_queue_check()
+        {
+            var st = EtaShop();
+            var products = new List<Product> { new Product { Id = "p1", Name = "Latte", EtaCode = "6221234567890" } };
+            var sale = new Sale { ReceiptNo = 7, Time = D1.AddHours(10), VatPercent = 14, Tender = "CARD",
+                Lines = { new SaleLine { ProductId = "p1", Name = "Latte", Qty = 2, Price = 57 }, new SaleLine { ProductId = "p9", Name = "Cake", Qty = 1, Price = 11.40m } } };
+            var doc = EtaReceipt.Build(sale, st, products, null, "", "");
+            var json = JsonText.Parse(doc.Json);
+            Assert.Matches("^[0-9a-f]{64}$", doc.Uuid);
+            Assert.Equal(doc.Uuid, At(json, "header", "uuid"));
+            Assert.Equal(sale.Time.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), doc.Issued);
+            Assert.Equal((125.4m, "125.4", "110", "15.4"), (doc.Total, At(json, "totalAmount"), At(json, "netAmount"), At(json, "taxTotals", 0, "amount")));
+            Assert.Equal(("GS1", "6221234567890", "100", "14"), (At(json, "itemData", 0, "itemType"), At(json, "itemData", 0, "itemCode"), At(json, "itemData", 0, "netSale"), At(json, "itemData", 0, "taxableItems", 0, "amount")));
+            Assert.Equal(("EGS", "EG-123456789-p9"), (At(json, "itemData", 1, "itemType"), At(json, "itemData", 1, "itemCode")));   // unknown product: the VAT number too
+            Assert.Equal(("123456789", "Cafe Nile", "V", "S"), (At(json, "seller", "rin"), At(json, "seller", "companyTradeName"), At(json, "paymentMethod"), At(json, "documentType", "receiptType")));
+            Assert.Equal(doc.Uuid, EtaReceipt.Build(sale, st, products, null, "", "").Uuid);                    // the same receipt hashes the same
+            Assert.NotEqual(doc.Uuid, EtaReceipt.Build(sale, st, products, null, "prev", "").Uuid);           // the chain is in the hash
+            Assert.Equal("7\tSALE\t" + doc.Uuid + "\t" + doc.Issued + "\t125.4\r\n", EtaReceipt.UuidLine(sale, doc));
+
+            sale.Kind = Sale.KindReturn;
+            var back = JsonText.Parse(EtaReceipt.Build(sale, st, products, new Customer { Name = "Acme", TaxNo = "987654321" }, doc.Uuid, doc.Uuid).Json);
+            Assert.Equal(("R", doc.Uuid, "B", "987654321"), (At(back, "documentType", "receiptType"), At(back, "header", "referenceUUID"), At(back, "buyer", "type"), At(back, "buyer", "id")));
+            st.Set("eta_receipt_type", "sc");
+            Assert.Equal(("SC", "RC"), (EtaReceipt.ReceiptType(st, false), EtaReceipt.ReceiptType(st, true)));
+
+            Assert.Null(EtaQueueCheck.Problem(doc.Json));
+            Assert.Equal("no uuid", EtaQueueCheck.Problem("{\"header\":{\"uuid\":\"\"}}"));
+            Assert.Equal("empty", EtaQueueCheck.Problem("  "));
+            Assert.StartsWith("not JSON", EtaQueueCheck.Problem("{\"uuid\":"));
+            Assert.Same(EtaScheme.Instance, EInvoice.Of(CountryPacks.Of("EG")));
+            Assert.Null(EInvoice.Of(CountryPacks.Of("AE")));
+        }
+
+        [Fact]
+        public void Acc22_eta_documents_for_an_advance_its_use_and_refund()
+        {
+            var docs = EtaAdvance.Of(Advance(), null, null);
+            Assert.Equal(new[] { ("AV:D1", "sale", "AV1-000001", 11400L, 1400L, ""), ("AU:D2", "return", "AV1-000001-U1", 5700L, 700L, "AV:D1"), ("AC:D3", "return", "CN1-000001", 2280L, 280L, "AV:D1") },
+                docs.Select(d => (d.Key, d.Kind, d.Number, d.Gross, d.Vat, d.RefKey)));
+            Assert.Empty(EtaAdvance.Of(Advance(), null, "b2"));
+            var st = EtaShop();
+            var take = EtaAdvance.Build(docs[0], st, null, "", "");
+            var json = JsonText.Parse(take.Json);
+            Assert.Equal((114m, "100", "14", "EG-123456789-ADVANCE", "ADVANCE", "S"),
+                (take.Total, At(json, "itemData", 0, "netSale"), At(json, "taxTotals", 0, "amount"), At(json, "itemData", 0, "itemCode"), At(json, "itemData", 0, "internalCode"), At(json, "documentType", "receiptType")));
+            Assert.Equal("2026-12-14T08:00:00Z", take.Issued);                       // 10:00 in Cairo
+            var use = JsonText.Parse(EtaAdvance.Build(docs[1], st, null, take.Uuid, take.Uuid).Json);
+            Assert.Equal(("R", take.Uuid, "50", "7"), (At(use, "documentType", "receiptType"), At(use, "header", "referenceUUID"), At(use, "netAmount"), At(use, "taxTotals", 0, "amount")));
+            st.Set("eta_advance_code", "EG-123456789-DEP");
+            Assert.Equal("EG-123456789-DEP", EtaAdvance.ItemCode(st, "advance"));
+            var again = EtaAdvanceDoc.FromJson(JsonText.Parse(docs[2].ToJson().ToString()));
+            Assert.Equal((docs[2].Key, docs[2].Number, docs[2].Gross, docs[2].Vat, docs[2].RefKey), (again.Key, again.Number, again.Gross, again.Vat, again.RefKey));
+            Assert.Null(EtaAdvanceDoc.FromJson(JsonText.Parse("{\"key\":\"AV:x\",\"gross\":0}")));
+            var state = Advance().Single();
+            Assert.Null(EtaAdvance.ForEvent(state, state.Events[0], 0));             // the take is not an event doc
+        }
     }
 }

@@ -204,7 +204,7 @@ namespace ZalteRio
                 var li = new J();
                 li.Add("internalCode", ln.ProductId).Add("description", ln.Display)
                   .Add("itemType", p != null ? CodeType(p.EtaCode) : "EGS")
-                  .Add("itemCode", p != null ? ItemCode(p, st) : "EG-" + st.Get("eta_rin", "") + "-" + ln.ProductId)
+                  .Add("itemCode", p != null ? ItemCode(p, st) : "EG-" + Rin(st) + "-" + ln.ProductId)
                   .Add("unitType", UnitType(p)).Add("quantity", qty).Add("unitPrice", unitNet)
                   // الصافي = المبيعات − الخصم؛ الخصم مُضاف إلى الأسطر أعلاه فيطابق الصافي إجمالي الإيصال.
                   .Add("netSale", net).Add("totalSale", sales).Add("total", net + v)
