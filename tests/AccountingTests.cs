@@ -818,5 +818,52 @@ namespace SolsaTec.Tests
             var state = Advance().Single();
             Assert.Null(EtaAdvance.ForEvent(state, state.Events[0], 0));             // the take is not an event doc
         }
+
+        [Fact]
+        public void Acc23_asset_depreciation_schedule_disposal_and_categories()
+        {
+            // 1200.00 over 12 months, bought on 21 January: January is charged 11/31 of a month, the last month the rest.
+            var oven = new FaBasis { Cost = 120000, Life = 12, Method = FaKeys.StraightLine, Start = new DateTime(2026, 1, 21) };
+            Assert.Equal("", oven.Check());
+            var rows = FaMath.Schedule(oven);
+            Assert.Equal(("2026-01", 3548L, 21, 31), (rows[0].Month, rows[0].Charge, rows[0].FromDay, rows[0].ToDay));
+            Assert.Equal(10000, rows[1].Charge);
+            Assert.Equal(("2027-01", 20, 120000L, 0L), (rows[^1].Month, rows[^1].ToDay, rows[^1].Accum, rows[^1].Nbv));
+            Assert.Equal(120000, rows.Sum(r => r.Charge));
+            Assert.Equal(3548 + 5000, FaMath.AccumAt(oven, new DateTime(2026, 2, 14)));        // half of February
+            Assert.Equal(10000, FaMath.Charge(oven, 3548, "2026-02"));
+            var sold = FaMath.Disposal(oven, 3548, new DateTime(2026, 2, 14), 100000);
+            Assert.Equal((5000L, 120000L, 111452L, -11452L), (sold.DepDelta, sold.CostTotal, sold.Nbv, sold.Gain));
+            var van = new FaBasis { Cost = 100000, Life = 60, Method = FaKeys.Declining, Start = new DateTime(2026, 1, 1) };
+            Assert.Equal(new[] { 3333L, 3222L }, FaMath.Schedule(van).Take(2).Select(r => r.Charge));   // 40% a year on what is left
+            van.Adjust.Add(new FaAdjust { Month = "2025-12", Amount = 20000 });                          // an upgrade before it ran
+            Assert.Equal(4000, FaMath.Schedule(van)[0].Charge);
+            Assert.Equal("salvage", new FaBasis { Cost = 100, Salvage = 100, Start = D1 }.Check());
+            Assert.Equal("opening_month", new FaBasis { Cost = 100, OpeningAccum = 10, Start = D1 }.Check());
+            Assert.Equal(140, FaMath.Vat(1000, 1400));
+
+            Assert.Equal(FaKeys.KWarrantyDays, new FaSettings { WarrantyDays = 0 }.Check());
+            Assert.Equal("", new FaSettings().Check());
+            var cats = FaDefaults.Categories();
+            Assert.Equal((FaKeys.Declining, 4000), (cats.Single(c => c.Id == "vehicles").Method, cats.Single(c => c.Id == "vehicles").RateBp));
+            Assert.All(cats, c => Assert.Equal("", c.Check()));
+            Assert.Equal("[fa_cat_furniture]", cats[1].Shown(k => "[" + k + "]"));
+            Assert.Equal("name", new FaCategory { Id = "7" }.Check());
+            Assert.Equal(FaText.Status(FaKeys.InUse, "en"), FaText.Status("lost", "en"));
+            Assert.Equal(new[] { "2026-11", "2026-12", "2027-01", "2027-02" }, FaDates.Range("2026-11", "2027-02"));
+            Assert.Equal((new DateTime(2028, 2, 29), "2026-11", ""), (FaDates.End("2028-02"), FaDates.LastEnded(D1), FaDates.AddMonths("2026-13", 1)));
+        }
+
+        [Fact]
+        public void Acc24_asset_count_against_the_register()
+        {
+            var scanned = new[] { "FA-000003", "fa 1", "FA-000001", "FA-000009", "not a tag", "FA-000000" }.Select(FaKeys.ParseTag);
+            var r = FaCount.Compare(new long[] { 5, 1, 2, 3, 3 }, scanned);
+            Assert.Equal(new long[] { 1, 3 }, r.Found);                              // the double read of no. 1 counts once
+            Assert.Equal(new long[] { 2, 5 }, r.Missing);
+            Assert.Equal(new long[] { 9 }, r.Extra);                                 // unreadable tags are dropped, not extra
+            Assert.Equal(new long[] { 1, 2 }, FaCount.Compare(new long[] { 2, 1 }, null).Missing);
+            Assert.Equal("FA-000042", FaKeys.Tag(FaKeys.ParseTag("fa - 000042")));
+        }
     }
 }
