@@ -2,6 +2,7 @@ using System.Text;
 using ZalteRio;
 using ZalteRio.Books;
 using ZalteRio.Books.Ports;
+using ZalteRio.Consolidation;
 using ZalteRio.Suite;
 using Xunit;
 
@@ -513,6 +514,10 @@ namespace SolsaTec.Tests
         {
             var chart = Chart(D1).Accounts;
             Assert.Equal(("2026-07", "2027-06"), BooksYearClosing.Period(2026, "07-01"));
+            Assert.False(BooksSetup.FiscalStart("07-15"));
+            Assert.Equal("bks_invalid_date", Code(() => BooksYearClosing.Period(2026, "02-30")));
+            Assert.Equal("+hr_view,+books_view,+books_sales,+books_purchases,+books_bank,+books_post,+books_close",
+                BooksSetup.AccountantPermissions("+books_view, -books_close, +hr_view,x"));     // other rights kept, every books right granted
             var year = new List<BooksYearBalance>
             {
                 new() { Month = "2026-01", Account = "1010", Branch = "main", Debit = 90000 }, new() { Month = "2026-01", Account = "3010", Branch = "main", Credit = 50000 },
@@ -864,6 +869,72 @@ namespace SolsaTec.Tests
             Assert.Equal(new long[] { 9 }, r.Extra);                                 // unreadable tags are dropped, not extra
             Assert.Equal(new long[] { 1, 2 }, FaCount.Compare(new long[] { 2, 1 }, null).Missing);
             Assert.Equal("FA-000042", FaKeys.Tag(FaKeys.ParseTag("fa - 000042")));
+        }
+
+        [Fact]
+        public void Acc25_group_consolidation_in_one_currency()
+        {
+            var cairo = new EntityFigures { Tenant = "cai", Name = "Cairo", Currency = "EGP", Sales = 1140000, Revenue = 1000000, Cost = 600000, Profit = 400000,
+                Receivables = 200000, IcSales = 100000, IcSalesGross = 114000, IcReceivables = 50000, IcUnrealised = 10000, Receipts = 100 };
+            var dubai = new EntityFigures { Tenant = "dxb", Name = "Dubai", Currency = "aed ", Revenue = 100000, Cost = 70000, Profit = 30000, Payables = 4000, IcPurchases = 8000, IcPayables = 4000, Receipts = 10 };
+            var riyadh = new EntityFigures { Tenant = "ruh", Name = "Riyadh", Currency = "SAR", Revenue = 5000 };
+            var alex = new EntityFigures { Tenant = "alx", Name = "Alex", Currency = "EGP", Missing = true };
+            var c = GroupMath.Consolidate(new[] { cairo, dubai, riyadh, alex }, "EGP", new Dictionary<string, decimal> { { "dxb", GroupMath.ParseRate(" 12.5 ") } });
+            Assert.Equal(("ruh", "alx"), (c.NoRate.Single(), c.Missing.Single()));
+            Assert.Equal((2250000L, 100000L, 2150000L), (c.Sum.Revenue, c.Eliminations.Revenue, c.Total.Revenue));    // 1000.00 AED at 12.5 = 12500.00 EGP
+            Assert.Equal((1475000L - 90000, 775000L - 10000, 110L), (c.Total.Cost, c.Total.Profit, c.Total.Receipts));  // the margin still in Dubai's stock stays out
+            Assert.Equal(c.Total.Revenue - c.Total.Cost, c.Total.Profit);
+            Assert.Equal((150000L, 0L, 0L, 10000L), (c.Total.Receivables, c.Total.Payables, c.IcUnmatched, c.Unrealised));
+            Assert.Equal((0m, 0m, 0.123457m), (GroupMath.ParseRate("0"), GroupMath.ParseRate("abc"), GroupMath.ParseRate("0.12345675")));
+            Assert.Equal(300, GroupMath.Unrealised(new[] { new GroupMath.IcLine { Pid = "p1", Qty = 3000, UnitPrice = 1000, UnitCost = 700 } }, new Dictionary<string, long> { { "p1", 1000 } }));
+            Assert.Equal(10000, GroupMath.BudgetToDate(31000, new DateTime(2026, 12, 10)));
+
+            StatementRow R(string acc, string kind, string sub, long amount) => new StatementRow { Account = acc, Kind = kind, Sub = sub, Amount = amount };
+            var books = new[]
+            {
+                new EntityStatement { Tenant = "cai", Available = true, IcReceivables = 50000, Rows = { R("1010", "asset", "cash", 500000), R("1100", "asset", "receivable", 200000), R("3010", "equity", "equity", 700000) } },
+                new EntityStatement { Tenant = "dxb", Available = true, Rate = 12.5m, IcPayables = 3200, Rows = { R("1010", "asset", "cash", 40000), R("2010", "liability", "payable", 3200), R("3100", "equity", "retained", 36800) } },
+                new EntityStatement { Tenant = "ruh", Available = false, Rows = { R("1010", "asset", "cash", 999) } },
+            };
+            var maps = new Dictionary<string, IDictionary<string, string>> { { "cai", new Dictionary<string, string> { { "1010", "G110" }, { "1100", "G400" } } } };
+            var bs = GroupChart.Build(true, "EGP", books, maps);
+            GroupStatementRow Row(string code) => bs.Rows.Single(r => r.Account.Code == code);
+            Assert.Equal((500000L, 500000L, 150000L), (Row("G110").Total, Row("G100").Total, Row("G120").Total));   // owner's map; a wrong-kind map falls back
+            Assert.Equal((0L, -10000L, -10000L), (Row("G200").Total, bs.IcDifference, Row("G390").Total));        // payables 400 short of receivables
+            Assert.Equal((1150000L, 0L, 1150000L, true), (bs.Assets, bs.Liabilities, bs.Equity, bs.Balanced));
+            Assert.False(Row("G100").PerEntity.ContainsKey("ruh"));
+        }
+
+        [Fact]
+        public void Acc26_group_master_data_push()
+        {
+            PushItem P(string id, string name, string barcode, params (string f, string v)[] fields)
+            {
+                var p = new PushItem { Id = id, Name = name, Barcode = barcode };
+                foreach (var f in fields) p.Fields[f.f] = f.v;
+                return p;
+            }
+            var source = new[] { P("s1", "Latte", "111", ("price", "50"), ("cost", "20")), P("s2", "Tea", "", ("price", "20")), P("s3", "Cake", "333", ("name", "Cake"), ("price", "30"), ("unit", "")),
+                P("s4", "Muffin", "", ("price", "15")), P("s5", "Latte copy", "111", ("price", "99")) };
+            var target = new[] { P("t1", "LATTE", " 111", ("price", "45"), ("cost", "20")), P("t2", "tea", "", ("price", "20")), P("t3", "Muffin", ""), P("t4", "muffin", "9") };
+            var rows = GroupDiff.Diff(GroupKeys.SyncProducts, source, target);
+            Assert.Equal(new[] { ("Cake", PushRow.Add, ""), ("Latte", PushRow.Change, "t1"), ("Tea", PushRow.Same, "t2") }, rows.Select(r => (r.Name, r.Action, r.TargetId)));
+            Assert.Equal(new[] { ("name", "", "Cake"), ("price", "", "30") }, rows[0].Changes.Select(x => (x.Field, x.From, x.To)));     // blank fields are not pushed
+            Assert.Equal(new[] { ("price", "45", "50") }, rows[1].Changes.Select(x => (x.Field, x.From, x.To)));
+            Assert.Equal(new[] { "b:111" }, GroupDiff.Diff(GroupKeys.SyncPrices, source, target).Where(r => r.Action != PushRow.Same).Select(r => r.Key));   // prices add nothing new
+
+            var print = GroupDiff.Fingerprint(rows);
+            Assert.Matches("^[0-9a-f]{24}$", print);
+            target[1].Fields["cost"] = "5";                                          // a field the source does not carry: still the same plan
+            Assert.Equal(print, GroupDiff.Fingerprint(GroupDiff.Diff(GroupKeys.SyncProducts, source, target)));
+            target[0].Fields["price"] = "48";                                        // the target moved on: the approval no longer fits
+            Assert.NotEqual(print, GroupDiff.Fingerprint(GroupDiff.Diff(GroupKeys.SyncProducts, source, target)));
+
+            Assert.Equal(new[] { "products", "prices" }, GroupKeys.CleanKinds(new[] { " prices", "bogus", "products", "prices" }));
+            Assert.Equal(("Nile Group", null), (GroupKeys.CleanName("  Nile   Group "), GroupKeys.CleanName("x")));
+            Assert.Equal((true, false, false), (GroupKeys.CanBooks(GroupKeys.RoleAccountant), GroupKeys.CanBooks(GroupKeys.RoleViewer), GroupKeys.CanManage(GroupKeys.RoleAccountant)));
+            Assert.Contains(GroupKeys.Plan, GroupModule.PlanKeys);
+            Assert.Equal(GroupDiff.PriceFields, GroupDiff.FieldsOf(GroupKeys.SyncPrices));
         }
     }
 }
