@@ -9,6 +9,9 @@ using SolsaTec.Shell;
 using Xunit;
 using ZalteRio;
 
+// Host's clock, settings and locale are process-wide: test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SolsaTec.Tests
 {
     [Collection("Host")]
