@@ -197,6 +197,38 @@ public class ClockTests
         }
     }
 
+
+    // CLOCK-02: a devices file with three brands, a repeated id, a broken line and a bad clock;
+    // then settings with values out of range, clamped on load and refused by the form's check.
+    [Fact]
+    public void AttDevice_lines_and_AttSettings_come_back_checked_clamped_and_refused_with_their_keys()
+    {
+        var list = AttDevice.ParseLines(new[] {
+            "# attendance devices",
+            "{\"id\":\"d1\",\"name\":\"Front door\",\"brand\":\"ZKTeco\",\"serial\":\" ckj-1234 56 \",\"route\":\"ftp\",\"status\":\"ok\",\"meaning\":\"first_last\",\"zone\":\"Asia/Dubai\",\"trusted\":false,\"drift\":-3}",
+            "{\"id\":\"d2\",\"name\":\"Store\",\"brand\":\"Hikvision\",\"route\":\"bridge\",\"status\":\"maybe\",\"meaning\":\"sideways\",\"branch\":\"\",\"since\":\"01/10/2026\"}",
+            "{not json",
+            "{\"id\":\"d3\",\"name\":\"Gate\",\"brand\":\"Anviz\",\"zone\":\"Mars/Olympus\"}",
+            "{\"id\":\"d2\",\"name\":\"Store room\",\"brand\":\"Hikvision\",\"route\":\"bridge\"}",
+        });
+        Assert.Equal(new[] { "d1", "d2", "d3" }, list.Select(d => d.Id));
+        var zk = list[0];
+        Assert.Equal(("CKJ-123456", "push", "first_last", false, true), (zk.Serial, zk.Route, zk.Meaning, zk.Trusted, zk.Approved));
+        Assert.Equal(("Store room", "main", "new", "status", ""), (list[1].Name, list[1].Branch, list[1].Status, list[1].Meaning, list[1].Since));
+        Assert.Equal(("", "", "att_err_zone"), (zk.Check(), list[1].Check(), list[2].Check()));
+        Assert.Equal("att_err_brand", new AttDevice { Name = "Back" }.Check());
+        Assert.Equal(JsonText.Write(zk.ToJson()), JsonText.Write(AttDevice.ParseLines(AttDevice.Lines(list).Split('\n'))[0].ToJson()));
+
+        var kv = new Dictionary<string, string> { { "att_on", "1" }, { "att_photos", "yes" }, { "att_dedupe_sec", "900" },
+            { "att_photo_days", "0" }, { "att_day_start", "-5" }, { "att_future_min", "abc" }, { "att_offline_min", "2" } };
+        var map = AttSettings.From(kv).ToMap();
+        Assert.Equal("1 600 0 1 0 15 5", string.Join(" ", AttKeys.AllKeys.Select(k => map[k])));
+        Assert.Equal(new string[] { null, "seconds from 0 to 600", "0 or 1", "days from 1 to 365", "minutes from 0 to 720", "minutes from 0 to 1440", "minutes from 5 to 1440" },
+            AttKeys.AllKeys.Select(k => AttKeys.Invalid(k, kv[k])));
+        Assert.All(map, p => Assert.Null(AttKeys.Invalid(p.Key, p.Value)));
+        Assert.Equal("unknown key", AttKeys.Invalid("att_bogus", "1"));
+    }
+
     /// The till's own HTTP transport, keeping what went to and came back from the bridge path.
     sealed class BridgeWire : ICloudTransport
     {
