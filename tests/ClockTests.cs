@@ -197,7 +197,6 @@ public class ClockTests
         }
     }
 
-
     // CLOCK-02: a devices file with three brands, a repeated id, a broken line and a bad clock;
     // then settings with values out of range, clamped on load and refused by the form's check.
     [Fact]
