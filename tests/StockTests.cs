@@ -612,6 +612,16 @@ namespace SolsaTec.Tests
             Assert.Equal((4, 3, 1, 1, 1), (x.Lines, x.Counted, x.Over, x.Under, x.Same));
             Assert.Equal((500L, 1000L, 2000L, 1500L, 500L), (x.UnitsOver, x.UnitsUnder, x.ValueOver, x.ValueUnder, x.Net));
 
+            // The shelf under a plain branch key, a negative row and per-row truncation: 9000 + 499 (1.5 milk at 3.33).
+            var floor = WhMath.Value("b1", new Dictionary<string, long> { { "flour", 4000 }, { "milk", 1500 }, { "eggs", -2000 } }, new Dictionary<string, long> { { "flour", 2250 }, { "milk", 333 }, { "eggs", 1000 } });
+            Assert.Equal(("b1", "b1", 2, 5500L, 9499L), (floor.Branch, floor.Loc, floor.Products, floor.Units, floor.Value));
+            var fill = WhMath.Refill(new Dictionary<string, long> { { "milk", 1500 }, { "eggs", -2000 } }, new Dictionary<string, long> { { "milk", 500 } },
+                new List<WhPar> { new WhPar { Pid = "milk", Min = 2000 }, new WhPar { Pid = "salt", Min = 1500 }, new WhPar { Pid = "jam", Max = 2000 }, new WhPar { Pid = "eggs", Min = 1000, Max = 3000 } },
+                new Dictionary<string, long> { { "salt", -5 }, { "jam", 3000 } }, "b1~L2", null, null);
+            Assert.Equal(new[] { ("eggs", 5000L, 0L), ("jam", 2000L, 2000L), ("salt", 1500L, 0L) }, fill.Select(r => (r.Pid, r.Need, r.Qty)));   // milk sits at its min; jam and salt tie on 0, by name
+            var odd = WhMath.Variance(new[] { new WhCountLine { Expected = 3, Counted = 0, Cost = 2500 }, new WhCountLine { Expected = 1500, Counted = 1501, Cost = 333 } });
+            Assert.Equal((1, 1, 0L, 7L, -7L), (odd.Over, odd.Under, odd.ValueOver, odd.ValueUnder, odd.Net));   // -7.5 and +0.333 truncate toward zero
+
             Assert.True(WhMath.InScope(WhMath.ScopeBin, "a1 ", "x", " A1"));
             Assert.False(WhMath.InScope(WhMath.ScopeCategory, "Food", "food", ""));
             List<string> twice;
