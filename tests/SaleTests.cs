@@ -830,6 +830,111 @@ namespace SolsaTec.Tests
             Assert.Equal("ins_state_overdue · ins_state_part", sections[2].Rows[1][5]);
         }
 
+        static Sale Stamped(string kind, int no, string tender, string cid, decimal price, string till, long seq)
+        {
+            Sale s = new Sale { Kind = kind, ReceiptNo = no, Tender = tender, CustomerId = cid, CustomerName = cid, Stamp = new Stamp { Till = till, Seq = seq } };
+            s.Lines.Add(Line("A", 1m, price));
+            return s;
+        }
+
+        // SALE-26
+        [Fact]
+        public void Ledgers_BalancesMissingChargesVoidsAndSuppliers()
+        {
+            var t = new DateTime(2026, 12, 14, 10, 0, 0);
+            Func<string, string, decimal, int, CreditEntry> e = (type, cid, amt, no) => new CreditEntry { Type = type, CustomerId = cid, CustomerName = cid, Amount = amt, ReceiptNo = no, Time = t };
+            var ledger = new List<CreditEntry> { e("CHARGE", "c1", 100m, 5), e("CHARGE", "c1", 20m, 5), e("PAYMENT", "c1", 30m, 0), e("RETURN", "c1", 10m, 9), e("CHARGE", "c2", 50m, 6) };
+            Assert.Equal((80m, 50m, 0m), (Ledgers.CustomerBalance(ledger, "c1"), Ledgers.CustomerBalance(ledger, "c2"), Ledgers.CustomerBalance(ledger, "zz")));
+
+            // Only #7 is owed: #5 is charged, #8 voided later in the batch, #10 cash, #11 another
+            // till's, #12 has no customer; the repeated #7 row is charged once.
+            var records = new List<Sale> { Stamped("SALE", 5, "CREDIT", "c1", 120m, "T1", 1), Stamped("SALE", 7, "CREDIT", "c1", 40m, "T1", 2),
+                Stamped("SALE", 7, "CREDIT", "c1", 40m, "T1", 2), Stamped("SALE", 8, "CREDIT", "c2", 25m, "T1", 3), Stamped("SALE", 10, "CASH", "c2", 25m, "T1", 4),
+                Stamped("SALE", 11, "CREDIT", "c2", 25m, "T2", 1), Stamped("SALE", 12, "CREDIT", "", 25m, "T1", 5), Stamped("VOID", 8, "CREDIT", "c2", 25m, "T1", 6) };
+            CreditEntry owed = Assert.Single(Ledgers.MissingCharges(records, ledger, "T1", t));
+            Assert.Equal(("CHARGE", "c1", 40m, 7), (owed.Type, owed.CustomerId, owed.Amount, owed.ReceiptNo));
+            Assert.Empty(Ledgers.MissingCharges(records, ledger, "", t));
+
+            // Both charges on #5 are reversed together, once, and only for their own customer.
+            CreditEntry back = Ledgers.VoidReversal(ledger, 5, "c1", t);
+            Assert.Equal(("VOID", "c1", 120m), (back.Type, back.CustomerId, back.Amount));
+            Assert.Null(Ledgers.VoidReversal(ledger, 5, "c2", t));
+            Assert.Null(Ledgers.VoidReversal(ledger, 0, "c1", t));
+            ledger.Add(back);
+            Assert.Null(Ledgers.VoidReversal(ledger, 5, "c1", t));
+            Assert.Equal(-40m, Ledgers.CustomerBalance(ledger, "c1"));
+
+            var payables = new List<PayableEntry> { new PayableEntry { SupplierId = "s1", Amount = 500m }, new PayableEntry { Type = "PAYMENT", SupplierId = "s1", Amount = 200m },
+                new PayableEntry { Type = "CREDIT", SupplierId = "s1", Amount = 50m }, new PayableEntry { SupplierId = "s2", Amount = 100m }, new PayableEntry { Type = "PAYMENT", SupplierId = "s2", Amount = 120m } };
+            var owes = Ledgers.SupplierBalances(payables);
+            Assert.Equal((250m, -20m), (owes["s1"], owes["s2"]));
+            Assert.Equal(250m, Ledgers.TotalOwedToSuppliers(payables));
+        }
+
+        // SALE-28
+        [Fact]
+        public void LinkNumbers_BlocksCountersDuplicatesClockAndReconcile()
+        {
+            Assert.Equal((32000000, 21000000, 2139000000), (LinkNumbers.BlockStart(3, 2), LinkNumbers.BlockStart(0, 1), LinkNumbers.BlockStart(213, 9)));
+            int b = 32000000;
+            Assert.Equal((32000040, true), (LinkNumbers.LastTakenInBlock("32000010", new[] { 32000040, 5 }, b, out bool rep), rep));
+            Assert.Equal((32999999, false), (LinkNumbers.LastTakenInBlock("32999999", null, b, out rep), rep));   // a full block is kept
+            Assert.Equal((31999999, true), (LinkNumbers.LastTakenInBlock("x1", new[] { 33000001 }, b, out rep), rep));
+            Assert.Equal(7, LinkNumbers.OfflineLastTaken("5", "9", new[] { 2000007, 3000009 }, 2));
+            Assert.Equal(9, LinkNumbers.OfflineLastTaken("x", "9", null, 2));
+            var now = new DateTime(2026, 12, 14, 10, 0, 0);
+            Assert.True(LinkNumbers.UseLocalRange(now, now.AddMinutes(-5), now.AddSeconds(-10)));
+            Assert.False(LinkNumbers.UseLocalRange(now, now.AddMinutes(-5), now.AddSeconds(-30)));
+
+            Sale a = Stamped("SALE", 5, "CASH", "", 10m, "T1", 4), bare = Stamped("SALE", 5, "CASH", "", 10m, "", 0), v = Stamped("VOID", 5, "CASH", "", 10m, "", 0);
+            Assert.Equal(new[] { "5:SALE", "5:VOID" }, LinkNumbers.Missing(new[] { a, bare, v }, new[] { "@T1:4", null }).Select(LinkNumbers.SaleKey).ToArray());
+            Assert.True(LinkIdempotency.AlreadyBooked(new[] { null, new Stamp { Till = "T1", Seq = 4 } }, a.Stamp));
+            Assert.False(LinkIdempotency.AlreadyBooked(new[] { new Stamp { Till = "T1" } }, new Stamp { Till = "T1" }));
+
+            var clock = new PeerClock();
+            Assert.False(clock.Learn(1045, 1000));               // under a minute is no offset
+            Assert.True(clock.Learn(1075, 1000));
+            Assert.Equal(2075, clock.Now(2000));
+            Assert.False(clock.Learn(0, 2000));
+
+            Assert.Equal(new DateTime(2026, 12, 8), LinkReconcile.From(new DateTime(2026, 12, 10, 15, 0, 0), now));
+            Assert.Equal(new DateTime(2026, 11, 13), LinkReconcile.From(DateTime.MinValue, now));
+            Assert.True(LinkReconcile.LegacyGap(new DateTime(2026, 12, 1), new DateTime(2026, 12, 5), now));
+            a.Lines.Add(Line("B", 1.5m, 2m)); a.Paid = a.PaidCash = 13m;
+            Assert.Equal("SALE/5/1300/0/1300/CASH/1300/0/0/0/2/2500", LinkReconcile.Fingerprint(a));
+            var c = LinkReconcile.Compare(new Dictionary<string, string> { { "@T1:4", "fpA" }, { "@T1:5", "fpB" }, { "@T1:6", "fpC" }, { "7:SALE", "x" } },
+                new[] { "@T1:4|fpA", "@T1:4", "@T1:5|fpZ", "7:SALE", "7:SALE", "" });
+            Assert.Equal(("@T1:6", 2, "@T1:5"), (string.Join(",", c.Missing), c.Twice["@T1:4"], string.Join(",", c.Differs)));
+            Assert.Single(c.Twice);                              // unstamped keys are only looked for
+        }
+
+        // SALE-29
+        [Fact]
+        public void MktMath_ChannelPriceStockFeesAndPayout()
+        {
+            Assert.Equal((800L, 1000L, 700L, 1000L), (MktMath.Base(" Sale ", 1000, 800, 700), MktMath.Base("sale", 1000, 1200, 700), MktMath.Base("wholesale", 1000, 800, 700), MktMath.Base("wholesale", 1000, 800, 0)));
+            Assert.Equal((1150L, 1125L, 900L, 0L), (MktMath.ChannelPrice(1000, 1250, 50), MktMath.ChannelPrice(1000, 1250, 1), MktMath.ChannelPrice(1000, -1000, 0), MktMath.ChannelPrice(1000, -20000, 0)));
+            Assert.Equal((2L, 0L, 5L, 6L), (MktMath.Available(2500, true, 0, 0, 99), MktMath.Available(-500, true, 0, 0, 99), MktMath.Available(10000, true, 3, 2, 0), MktMath.Available(0, false, 1, -5, 7)));
+            Assert.True(MktMath.Mismatch(10, 13, 2));
+            Assert.False(MktMath.Mismatch(10, 12, 2));
+
+            // 100.00 sold at 15% + 2.00 fee, 14% VAT on the fee; a fee the channel reported wins, even 0.
+            long fee = MktMath.Fee(10000, 1500, 200, -1), vat = MktMath.FeeVat(fee, 1400);
+            Assert.Equal((1700L, 238L, 8062L, 17.00m), (fee, vat, MktMath.Payout(10000, fee, vat), MktMath.CommissionPct(10000, fee)));
+            Assert.Equal((0L, 333L, 500L), (MktMath.Fee(10000, 1500, 200, 0), MktMath.Fee(10000, 1500, 200, 333), MktMath.Fee(3333, 1500, 0, -1)));
+            Assert.Equal(-1838L, MktMath.Payout(100, 1700, 238));
+            Assert.Equal((1400L, 123L, 10000L), (MktMath.VatInside(11400, 1400), MktMath.VatInside(1000, 1400), MktMath.ShopUnitPrice(11400, 1400, true)));
+
+            Assert.True(MktMath.Included("Categories", new[] { "c1" }, null, null, "p1", "c1", true));
+            Assert.False(MktMath.Included("categories", new[] { "c1" }, null, new[] { "p1" }, "p1", "c1", true));
+            Assert.False(MktMath.Included("all", null, null, null, "p1", "", false));
+            Assert.Equal(("4006381333931", "ean", "", ""), (MktMath.Gtin("4006381333931"), MktMath.GtinType("4006381333931"), MktMath.Gtin("4006381333932"), MktMath.Gtin("12345")));
+            Assert.Equal("upc", MktMath.GtinType(MktMath.Gtin("036000291452")));
+            Assert.NotEqual(MktMath.Fingerprint("ab", "c"), MktMath.Fingerprint("a", "bc"));
+            var total = MktMath.Total(new[] { new MktMath.Row { Channel = "amz", Orders = 3, Sales = 10000, Returns = 1000, Fees = 1500, FeeVat = 210 }, new MktMath.Row { Channel = "noon", Orders = 1, Sales = 1 } });
+            Assert.Equal((4L, 7291L, 2500L, ""), (total.Orders, total.Net, total.Average, total.Channel));
+        }
+
         // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
