@@ -400,6 +400,52 @@ namespace SolsaTec.Tests
             Assert.False(ImpText.Defuse(ref n));
         }
 
+        // ------------------------------------------------------------ IMP-10 legacy install
+
+        [Fact]
+        public void A_legacy_install_is_planned_then_written_matching_by_barcode_name_and_variant()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "legacy-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Host.Reset();
+            try
+            {
+                var shop = Host.Data.Products;
+                shop.Add(new Product { Id = "p1", Name = "Tea", Barcode = "111", Price = 10m, Stock = 2 });
+                shop.Add(new Product { Id = "p2", Name = "Coffee", Price = 20m, Category = "Hot" });
+                shop.Add(new Product { Id = "p2L", Name = "Coffee - Large", Parent = "p2", Variant = "Large", Price = 25m, Category = "Hot" });
+                shop.Add(new Product { Id = "p3", Name = "Juice", Barcode = "333", Price = 5m });
+                var src = new LegacySource { File = Path.Combine(dir, "items.dat"), Pictures = new Dictionary<string, byte[]> { { "cola.png", new byte[] { 1, 2, 3 } } },
+                    Products = new List<Product> {
+                        new Product { Id = "o1", Name = "Tea", Barcode = "111", Price = 12m, Cost = 8m, Stock = 10, Description = "Black" },
+                        new Product { Id = "o2", Name = "coffee", Barcode = "222", Price = 20m },
+                        new Product { Id = "o2L", Name = "Coffee Large", Parent = "o2", Variant = "Large", Price = 25m },
+                        new Product { Id = "o2S", Name = "Coffee Small", Parent = "o2", Variant = "Small", Price = 15m, Barcode = "223" },
+                        new Product { Id = "o3", Name = "Cola", Barcode = "444", Price = 7m, Stock = 5, Image = "cola.png", Modifiers = "bad" },
+                        new Product { Id = "o5", Name = "Gone", Active = false, Price = 1m },
+                        // The same code again: skipped, and its variant has no parent to go under.
+                        new Product { Id = "o6", Name = "Water", Barcode = "444", Price = 7m },
+                        new Product { Id = "o6B", Name = "Water Big", Parent = "o6", Variant = "Big", Price = 9m } } };
+                LegacyPlan plan = LegacyPlan.Analyze(src, src.Products, true, true, true, false);
+                Assert.Equal(new[] { 2, 2, 1, 1 }, new[] { plan.ToAdd, plan.ToUpdate, plan.Same, plan.Skipped });
+                Assert.Equal(new[] { "p1", "p2", "p2L" }, new[] { "o1", "o2", "o2L" }.Select(id => plan.MatchOf(id).Id).ToArray());
+                string media = Path.Combine(dir, "media");
+                plan.CopyImage = img => { Directory.CreateDirectory(media); File.WriteAllBytes(Path.Combine(media, img), src.Pictures[img]); return "media/" + img; };
+                LegacyPlan.Apply(plan);
+                Assert.Equal(new[] { 2, 2, 1 }, new[] { plan.Added, plan.Updated, ((MemoryData)Host.Data).Saves });
+                Assert.Equal(new[] { "p1:Tea:12:8:10:Black:111", "p2:Coffee:20:0:0::222", "p2L:Coffee - Large:25:0:0::", "o2S:Coffee - Small:15:0:0::223", "p3:Juice:5:0:0::333", "o3:Cola:7:0:5::444" },
+                    shop.Select(p => string.Join(":", p.Id, p.Name, p.Price.ToString("0"), p.Cost.ToString("0"), p.Stock.ToString("0"), p.Description, p.Barcode)).ToArray());
+                Product cola = shop.Single(p => p.Id == "o3");
+                Assert.Equal(new[] { "Hot", "General", "", "media/cola.png" }, new[] { shop.Single(p => p.Id == "o2S").Category, cola.Category, cola.Modifiers, cola.Image });
+                Assert.True(File.Exists(Path.Combine(media, "cola.png")));
+                Assert.Equal(new[] { "p1 8 10 legacy:" + dir, "o3 5 5 legacy:" + dir }, ((MemoryStock)Host.Stock).Movements.Select(m => m.ProductId + " " + m.Delta.ToString("0") + " " + m.After.ToString("0") + " " + m.Ref).ToArray());
+                // Run again with nothing new to add: every row now matches and nothing would change.
+                LegacyPlan again = LegacyPlan.Analyze(src, src.Products, true, false, false, false);
+                Assert.Equal(new[] { 0, 0, 6 }, new[] { again.ToAdd, again.ToUpdate, again.Same });
+            }
+            finally { Host.Reset(); Directory.Delete(dir, true); }
+        }
+
         // ------------------------------------------------------------ IMP-11 / IMP-12 backups and the cloud move
 
         [Fact]

@@ -116,7 +116,7 @@ namespace ZalteRio
                 var m = plan.MatchOf(o.Parent);
                 // A variant whose parent had no match is still counted when its parent is wanted
                 // and would be added; otherwise the variant is ignored.
-                if (m != null || (plan.AddNew && IsWanted(plan, FindOld(plan, o.Parent))))
+                if (m != null || (plan.AddNew && IsWanted(plan, FindOld(plan, o.Parent)) && !plan._match.ContainsKey(o.Parent)))
                     Classify(plan, o, m);
             }
             return plan;
@@ -155,7 +155,7 @@ namespace ZalteRio
             if (!plan.AddNew) return;
             // Skipped is counted here, during analysis, for a row whose code is already owned, not
             // only for rows skipped while writing.
-            if (plan.CodeTaken(o.Barcode, null)) { plan.Skipped++; return; }
+            if (plan.CodeTaken(o.Barcode, null)) { plan.Skipped++; plan.SetMatch(o.Id, null, false); return; }
             // The code is claimed before the next row is checked, so two legacy rows with the same
             // barcode produce one add and one skip.
             plan.ClaimCode(o.Barcode);
@@ -206,7 +206,7 @@ namespace ZalteRio
             // overwrites a filled one.
             if (Fmt.IsBlank(cur.Barcode) && !Fmt.IsBlank(o.Barcode)) return true;
             if (Fmt.IsBlank(cur.Description) && !Fmt.IsBlank(o.Description)) return true;
-            if (Fmt.IsBlank(cur.Modifiers) && !Fmt.IsBlank(o.Modifiers)) return true;
+            if (Fmt.IsBlank(cur.Modifiers) && !Fmt.IsBlank(o.Modifiers) && ModifierRules.Validate(o.Modifiers) == null) return true;
             if (Fmt.IsBlank(cur.EtaCode) && !Fmt.IsBlank(o.EtaCode)) return true;
             if (Fmt.IsBlank(cur.Unit) && !Fmt.IsBlank(o.Unit)) return true;
             if (Fmt.IsBlank(cur.AltName) && !Fmt.IsBlank(o.AltName)) return true;
