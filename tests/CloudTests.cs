@@ -287,6 +287,45 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); }
         }
 
+        // CLOUD-11: the queue straight through OfflineReplay.Run: a customer made offline lends its cloud id
+        // to the credit sale after it, a void's path gets the sale's final number, and a torn body is sent
+        // as it stands, refused, and stops the run with the next command never sent.
+        [Fact]
+        public void OfflineQueueSwapsInCustomerAndSaleNumbersAndStopsAtARefusal()
+        {
+            var cloud = StartCloud("123456");
+            var dir = Path.Combine(Path.GetTempPath(), "replay-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var api = Paired(cloud);
+                OfflineCommand Cmd(long seq, string kind, string path, string prov, string body) => new OfflineCommand
+                    { Seq = seq, Key = "dev1#" + seq, Kind = kind, Path = path, Provisional = prov, Body = body, Cashier = "u1" };
+                var credit = Sale("CREDIT", 0m, ("p2", "Coffee", 2m, 30m));
+                credit.CustomerId = "L-c1";
+                var q = new OfflineQueue(dir, null, null);
+                q.Pending.AddRange(new[] {
+                    Cmd(1, "customer", "/v1/customers", "L-c1", "{\"name\":\"Omar\"}"),
+                    Cmd(2, "sale", "/v1/sales", "A-2", JsonText.Write(CloudMap.SaleRequest(credit, "", DateTimeOffset.Now))),
+                    Cmd(3, "void", "/v1/sales/A-2/void", "A-3", "{\"reason\":\"wrong\"}"),
+                    Cmd(4, "sale", "/v1/sales", "A-4", "{\"kind\":\"SALE\",\"lines\":["),
+                    Cmd(5, "sale", "/v1/sales", "A-5", "{}") });
+
+                var r = OfflineReplay.Run(q, api, DateTimeOffset.Now, null);
+                Assert.Equal(3, r.Done);
+                Assert.Equal(ReplayStop.Refused, r.Stop);
+                Assert.Equal("A-4", r.Failed.Provisional);
+                Assert.Equal("bad_json", Assert.Single(q.Failed).Code);
+                Assert.Equal("A-5", q.First.Provisional);
+                Assert.Equal(0, q.First.Attempts);
+
+                string cid = q.MappedCustomer("L-c1");
+                Assert.True(q.TryFinal("A-2", out long no));
+                Assert.Equal(cid, JsonText.Str(api.SaleByNo(no), "customer"));
+                Assert.Equal(new[] { "CHARGE", "VOID" }, api.Statement(cid).Entries.ConvertAll(e => e.Type));
+            }
+            finally { cloud.Stop(); if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+        }
+
         // ---------------------------------------------------------------- desktop group sync
 
         sealed class MemFiles : ISyncFiles

@@ -123,7 +123,7 @@ namespace ZalteRio
             Dictionary<string, object> o;
             try { o = JsonText.ParseObject(cmd.Body); }
             catch (Exception) { return cmd.Body; }
-            if (o.Count == 0) return cmd.Body;
+            if (o == null || o.Count == 0) return cmd.Body;
             bool changed = false;
 
             if (cmd.Kind == "return")
