@@ -365,6 +365,32 @@ namespace SolsaTec.Tests
 
         static SyncClient Desk(CloudStandInServer s, MemStore store) => new SyncClient(new HttpCloudTransport(), store, new MemFiles(), s.BaseUrl);
 
+        // CLOUD-14 (SyncFields, SyncHistory, SyncMatch): a side without price tiers or stock sends no price2,
+        // par or expiry, so its values leave ours; a pulled return puts stock back and is fitted for a side
+        // without tables or loyalty; pairing matches by id, barcode, then name, each of theirs once.
+        [Fact]
+        public void SyncValuesSkipWhatASideLacksAndEachOfTheirsMatchesOnce()
+        {
+            var theirs = new Product { Id = "B1", Name = "Tea", Price = 16m, Expiry = new DateTime(2027, 3, 1) };
+            var ours = new Product { Id = "A1", Name = "Tea", Price = 15m, Price2 = 14m, Par = 2m, Expiry = new DateTime(2027, 1, 1) };
+            SyncFields.ApplyTo(ours, SyncFields.Of(theirs, "", "", new SyncCaps { Price2 = false, Stock = false }), "");
+            Assert.Equal((16m, 14m, 2m, new DateTime(2027, 1, 1)), (ours.Price, ours.Price2, ours.Par, ours.Expiry));
+
+            var ret = new Sale { Kind = "RETURN", ReceiptNo = 9, RefNo = 4, Time = DateTime.Now, Table = "T4", PointsEarned = -3 };
+            ret.Lines.Add(new SaleLine { ProductId = "A1", Name = "Tea", Qty = -2m, Price = 15m });
+            var row = (Dictionary<string, object>)JsonText.Parse(JsonText.Write(SyncHistory.Of(ret, "dev-a", "Branch A", id => "G" + id)));
+            Assert.Equal(2000, SyncHistory.StockDeltas(row)["GA1"]);
+            Assert.Equal(new[] { "skip_tables", "skip_loyalty" }, SyncHistory.Fit(row, new SyncCaps { Tables = false, Loyalty = false }));
+            var back = SyncHistory.ToSale(row, gid => gid.Substring(1));
+            Assert.Equal(("RETURN", 4, "", 0L, "A1", -2m), (back.Kind, back.RefNo, back.Table, back.PointsEarned, back.Lines[0].ProductId, back.Lines[0].Qty));
+
+            SyncMatch.Item I(string id, string bc, string name) => new SyncMatch.Item { Id = id, Barcode = bc, Name = name };
+            var m = SyncMatch.Match(new[] { I("G2", "", "Coffee"), I("L1", " 111", "Tea"), I("L3", "", " cola  ZERO"), I("L4", "", "Cola Zero") },
+                new[] { I("G1", "111", "Black tea"), I("G2", "", "Coffee"), I("G3", "", "Cola zero") });
+            Assert.Equal((1, 1, 1, 1), (m.ById, m.ByBarcode, m.ByName, m.Kept));
+            Assert.Equal(new[] { "G2->G2", "L1->G1", "L3->G3" }, m.Map.Select(kv => kv.Key + "->" + kv.Value).OrderBy(s => s));
+        }
+
         // CLOUD-13/14: start a group, a join code, preview, join, push, pull, status, leave, remove a member.
         [Fact]
         public void DesktopsShareProductsInAGroup()
