@@ -287,6 +287,45 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); }
         }
 
+        // CLOUD-11: the queue straight through OfflineReplay.Run: a customer made offline lends its cloud id
+        // to the credit sale after it, a void's path gets the sale's final number, and a torn body is sent
+        // as it stands, refused, and stops the run with the next command never sent.
+        [Fact]
+        public void OfflineQueueSwapsInCustomerAndSaleNumbersAndStopsAtARefusal()
+        {
+            var cloud = StartCloud("123456");
+            var dir = Path.Combine(Path.GetTempPath(), "replay-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var api = Paired(cloud);
+                OfflineCommand Cmd(long seq, string kind, string path, string prov, string body) => new OfflineCommand
+                    { Seq = seq, Key = "dev1#" + seq, Kind = kind, Path = path, Provisional = prov, Body = body, Cashier = "u1" };
+                var credit = Sale("CREDIT", 0m, ("p2", "Coffee", 2m, 30m));
+                credit.CustomerId = "L-c1";
+                var q = new OfflineQueue(dir, null, null);
+                q.Pending.AddRange(new[] {
+                    Cmd(1, "customer", "/v1/customers", "L-c1", "{\"name\":\"Omar\"}"),
+                    Cmd(2, "sale", "/v1/sales", "A-2", JsonText.Write(CloudMap.SaleRequest(credit, "", DateTimeOffset.Now))),
+                    Cmd(3, "void", "/v1/sales/A-2/void", "A-3", "{\"reason\":\"wrong\"}"),
+                    Cmd(4, "sale", "/v1/sales", "A-4", "{\"kind\":\"SALE\",\"lines\":["),
+                    Cmd(5, "sale", "/v1/sales", "A-5", "{}") });
+
+                var r = OfflineReplay.Run(q, api, DateTimeOffset.Now, null);
+                Assert.Equal(3, r.Done);
+                Assert.Equal(ReplayStop.Refused, r.Stop);
+                Assert.Equal("A-4", r.Failed.Provisional);
+                Assert.Equal("bad_json", Assert.Single(q.Failed).Code);
+                Assert.Equal("A-5", q.First.Provisional);
+                Assert.Equal(0, q.First.Attempts);
+
+                string cid = q.MappedCustomer("L-c1");
+                Assert.True(q.TryFinal("A-2", out long no));
+                Assert.Equal(cid, JsonText.Str(api.SaleByNo(no), "customer"));
+                Assert.Equal(new[] { "CHARGE", "VOID" }, api.Statement(cid).Entries.ConvertAll(e => e.Type));
+            }
+            finally { cloud.Stop(); if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+        }
+
         // ---------------------------------------------------------------- desktop group sync
 
         sealed class MemFiles : ISyncFiles
@@ -325,6 +364,32 @@ namespace SolsaTec.Tests
         }
 
         static SyncClient Desk(CloudStandInServer s, MemStore store) => new SyncClient(new HttpCloudTransport(), store, new MemFiles(), s.BaseUrl);
+
+        // CLOUD-14 (SyncFields, SyncHistory, SyncMatch): a side without price tiers or stock sends no price2,
+        // par or expiry, so its values leave ours; a pulled return puts stock back and is fitted for a side
+        // without tables or loyalty; pairing matches by id, barcode, then name, each of theirs once.
+        [Fact]
+        public void SyncValuesSkipWhatASideLacksAndEachOfTheirsMatchesOnce()
+        {
+            var theirs = new Product { Id = "B1", Name = "Tea", Price = 16m, Expiry = new DateTime(2027, 3, 1) };
+            var ours = new Product { Id = "A1", Name = "Tea", Price = 15m, Price2 = 14m, Par = 2m, Expiry = new DateTime(2027, 1, 1) };
+            SyncFields.ApplyTo(ours, SyncFields.Of(theirs, "", "", new SyncCaps { Price2 = false, Stock = false }), "");
+            Assert.Equal((16m, 14m, 2m, new DateTime(2027, 1, 1)), (ours.Price, ours.Price2, ours.Par, ours.Expiry));
+
+            var ret = new Sale { Kind = "RETURN", ReceiptNo = 9, RefNo = 4, Time = DateTime.Now, Table = "T4", PointsEarned = -3 };
+            ret.Lines.Add(new SaleLine { ProductId = "A1", Name = "Tea", Qty = -2m, Price = 15m });
+            var row = (Dictionary<string, object>)JsonText.Parse(JsonText.Write(SyncHistory.Of(ret, "dev-a", "Branch A", id => "G" + id)));
+            Assert.Equal(2000, SyncHistory.StockDeltas(row)["GA1"]);
+            Assert.Equal(new[] { "skip_tables", "skip_loyalty" }, SyncHistory.Fit(row, new SyncCaps { Tables = false, Loyalty = false }));
+            var back = SyncHistory.ToSale(row, gid => gid.Substring(1));
+            Assert.Equal(("RETURN", 4, "", 0L, "A1", -2m), (back.Kind, back.RefNo, back.Table, back.PointsEarned, back.Lines[0].ProductId, back.Lines[0].Qty));
+
+            SyncMatch.Item I(string id, string bc, string name) => new SyncMatch.Item { Id = id, Barcode = bc, Name = name };
+            var m = SyncMatch.Match(new[] { I("G2", "", "Coffee"), I("L1", " 111", "Tea"), I("L3", "", " cola  ZERO"), I("L4", "", "Cola Zero") },
+                new[] { I("G1", "111", "Black tea"), I("G2", "", "Coffee"), I("G3", "", "Cola zero") });
+            Assert.Equal((1, 1, 1, 1), (m.ById, m.ByBarcode, m.ByName, m.Kept));
+            Assert.Equal(new[] { "G2->G2", "L1->G1", "L3->G3" }, m.Map.Select(kv => kv.Key + "->" + kv.Value).OrderBy(s => s));
+        }
 
         // CLOUD-13/14: start a group, a join code, preview, join, push, pull, status, leave, remove a member.
         [Fact]
