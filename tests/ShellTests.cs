@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using SolsaTec.Hardware;
@@ -67,6 +68,19 @@ namespace SolsaTec.Tests
             Assert.Equal(id.Secret, again.Identity.Current.Secret);
             // the secret is not on disk in the clear
             Assert.DoesNotContain(TillSigning.Hex(id.Secret), File.ReadAllText(Path.Combine(_home, TillIdentity.FileName), Encoding.Latin1));
+
+            // unpairing forgets the identity and the cached bundle; the next start is unpaired until paired again
+            again.LoadBundle();
+            Assert.True(File.Exists(Path.Combine(_home, OfflineCache.FileName)));
+            again.Unpair();
+            Assert.False(again.Paired);
+            Assert.Null(again.Bundle);
+            Assert.False(File.Exists(Path.Combine(_home, TillIdentity.FileName)) || File.Exists(Path.Combine(_home, OfflineCache.FileName)));
+            Assert.Equal("not_paired", Assert.Throws<InvalidOperationException>(() => again.EnsureBundle()).Message);
+            again.Stop();
+            Assert.False(Engine().Paired);
+            again.Pair(Api, FakeCloud.Code, "Till 2");
+            Assert.Equal(2, again.LoadBundle().Products.Count);
         }
 
         [Fact]
@@ -303,6 +317,24 @@ namespace SolsaTec.Tests
             Assert.Equal(AptCart.Sold, back.State);
             Assert.Equal(1000, back.Lines[0].Qty);
             Assert.False(new PaySession().Approved);
+
+            // ForSale (internal, no caller yet: reached by reflection) stamps the channel's terms on a copy of the order
+            var e = Paired();
+            _cloud.Settings[OrderChannels.SettingKey] = "[{\"code\":\"talabat\",\"comm\":\"15\",\"app_collects\":true}]";
+            e.LoadBundle();
+            var forSale = typeof(TillEngine).GetMethod("ForSale", BindingFlags.NonPublic | BindingFlags.Instance);
+            var order = new OrderInfo { Type = OrderTypes.Delivery, Channel = "talabat" };
+            var sold = (OrderInfo)forSale.Invoke(e, new object[] { order, false });
+            Assert.True(sold.AppCollects);
+            Assert.Equal(15m, sold.Commission);
+            Assert.Equal(OrderStatus.Delivered, sold.Status);
+            Assert.False(order.AppCollects || order.Status.Length > 0); // the order passed in is left as it was
+            Assert.Equal("", ((OrderInfo)forSale.Invoke(e, new object[] { order, true })).Status); // a quote stays open
+            // a channel not in the list: no app collection, no commission; a bare pickup keeps its status
+            var stray = (OrderInfo)forSale.Invoke(e, new object[] { new OrderInfo { Type = OrderTypes.Takeaway, Channel = "nope", AppCollects = true, Commission = 9 }, false });
+            Assert.False(stray.AppCollects);
+            Assert.Equal(0m, stray.Commission);
+            Assert.Equal("", stray.Status);
         }
 
         [Fact]
