@@ -326,6 +326,21 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         }
 
+        // CLOUD-10: a sale answered offline keeps its local receipt through the queue file; no receipt,
+        // or one that cannot be read, gives none.
+        [Fact]
+        public void AQueuedSaleGivesBackItsLocalReceipt()
+        {
+            var cmd = new OfflineCommand { Seq = 7, Kind = OfflineCommand.Sale, Provisional = OfflineNumbers.Provisional("A", 7),
+                Receipt = "{\"kind\":\"SALE\",\"provisional\":\"A-7\",\"offline\":true,\"at\":\"2026-12-14T10:05:00+02:00\",\"tender\":\"CASH\"," +
+                    "\"paid\":5000,\"cashier_name\":\"Sami\",\"lines\":[{\"pid\":\"p1\",\"name\":\"Tea\",\"qty\":2000,\"price\":1500}]}" };
+            var s = OfflineCommand.FromJson(JsonText.Parse(JsonText.Write(cmd.ToJson()))).LocalReceipt();
+            Assert.Equal(("A-7", true, "Sami", new DateTime(2026, 12, 14, 10, 5, 0), 30m, 50m), (s.Provisional, s.Offline, s.Cashier, s.Time, s.Total, s.Paid));
+            Assert.Equal("p1 Tea 2", string.Join(";", s.Lines.Select(l => l.ProductId + " " + l.Name + " " + l.Qty)));
+            Assert.Null(new OfflineCommand { Kind = OfflineCommand.Sale }.LocalReceipt());
+            Assert.Null(new OfflineCommand { Kind = OfflineCommand.Sale, Receipt = "{\"kind\":\"SALE\",\"lines\":[" }.LocalReceipt());
+        }
+
         // ---------------------------------------------------------------- desktop group sync
 
         sealed class MemFiles : ISyncFiles
@@ -541,6 +556,19 @@ namespace SolsaTec.Tests
                 Assert.True(member.Run(), member.LastError);
                 Assert.True(master.Run());
                 Assert.Equal(11m, a.Products[0].Price);
+
+                // Both change Tea's price, the master first: the member's edit is refused, the group's
+                // value lands, and the loss is on the conflict list and the report until cleared.
+                a.Products[0].Price = 17m;
+                Assert.True(master.Run());
+                m.Products.Find(p => p.Name == "Tea").Price = 12m;
+                Assert.True(member.Run(), member.LastError);
+                Assert.Equal(17m, m.Products.Find(p => p.Name == "Tea").Price);
+                Assert.Equal(new[] { "Tea", "price", "1200", "1700" }, Assert.Single(member.Conflicts()).Skip(1));
+                Assert.Equal("1", member.Report["conflict_master_won"][0]);
+                member.ClearReport();
+                Assert.Empty(member.Conflicts());
+                Assert.Empty(member.Report);
             }
             finally { cloud.Stop(); }
         }
