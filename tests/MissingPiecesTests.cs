@@ -273,6 +273,14 @@ namespace SolsaTec.Tests
                 new StampEntry { Kind = StampEntry.Back, Count = -1, Ref = "r2", Time = new DateTime(2026, 6, 21) } }, stamps.Needed, stamps.ExpiryDays, new DateTime(2026, 7, 5));
             Assert.Equal((1, 2, 1, new DateTime(2026, 7, 20)), (card.Have, card.Expired, card.TakenBack, card.NextExpiry));
             Assert.Equal(StampCard.ErrNotFull, StampCard.CheckRedeem(card));
+            // Take-backs: per item the coffees come back (cake doesn't count), never more than the
+            // receipt still has; per visit only a full return or a void takes the stamp.
+            var back = new Sale { Kind = Sale.KindReturn, CustomerId = "c1" };
+            back.Lines.Add(new SaleLine { Category = "Coffee", Qty = -2m, Price = 10m });
+            back.Lines.Add(new SaleLine { Category = "Cake", Qty = -1m, Price = 10m });
+            Assert.Equal((2, 1, 4), (StampCard.TakeBack(stamps, back, false, false, 5, 0), StampCard.TakeBack(stamps, back, false, false, 5, 4), StampCard.TakeBack(stamps, back, true, false, 5, 1)));
+            var visit = StampRules.From(new Dictionary<string, string> { { "stamp_enabled", "1" } });
+            Assert.Equal((0, 1, 0), (StampCard.TakeBack(visit, back, false, false, 1, 0), StampCard.TakeBack(visit, back, false, true, 1, 0), StampCard.TakeBack(visit, back, true, true, 1, 1)));
         }
 
         [Fact]

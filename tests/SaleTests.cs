@@ -324,7 +324,7 @@ namespace SolsaTec.Tests
 
         // Listed fault (POSCore.cs): a till's own release kept its reason only until reload.
         [Fact]
-        public void LinkHolds_ReleaseReasonSurvivesReload()
+        public void LinkHolds_ReleaseReasonAndFreezeSurviveReload()
         {
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sale-holds-" + Guid.NewGuid().ToString("N") + ".tsv");
             try
@@ -343,6 +343,20 @@ namespace SolsaTec.Tests
                 Assert.Equal("boss", back.Find("@t1:2").ReleasedBy);
                 Assert.Equal(LinkHold.Released, back.Find("@t1:2").State);
                 Assert.Equal(0, back.Held("points", "c1", now));
+                // A restore freezes the book: a new hold is refused and names the restore, a known id is
+                // still answered, the freeze outlasts a reload and only its own name thaws it.
+                back.Freeze("", now);
+                Assert.Equal("", back.Frozen);
+                back.Freeze("rst-1", now);
+                HoldReply frozen = back.Ask("points", "@t1:4", "c1", 100, "t1", "ali", false, now, ok);
+                Assert.Equal((false, HoldReply.Restore, "rst-1"), (frozen.Allowed, frozen.Verdict, frozen.Error));
+                Assert.True(back.Ask("points", "@t1:3", "c1", 200, "t1", "ali", false, now, ok).Repeat);
+                var restored = new LinkHoldBook(path);
+                Assert.Equal("rst-1", restored.Frozen);
+                Assert.False(restored.Thaw("rst-0", "boss", "old", now));
+                Assert.True(restored.Thaw("rst-1", "boss", "checked", now));
+                Assert.True(restored.Ask("points", "@t1:4", "c1", 100, "t1", "ali", false, now, ok).Allowed);
+                Assert.Equal("", new LinkHoldBook(path).Frozen);
             }
             finally { System.IO.File.Delete(path); }
         }
