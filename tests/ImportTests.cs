@@ -69,6 +69,15 @@ namespace SolsaTec.Tests
             ImpSession one = ImpEngine.Start(l, "", null);
             Assert.Equal("loyverse", one.ProfileId);
             Assert.Equal(new[] { "stock", "" }, one.Mapping().Skip(5).ToArray());
+
+            // Read with a wider column limit: a data row one cell wider than a 250-column header
+            // keeps every header column (the last is Price), it does not cut the map to 200.
+            string wideHead = string.Join(",", Enumerable.Range(0, 249).Select(i => "Col" + i)) + ",Price";
+            ImpBook wide = ImpReader.Read(Utf8(wideHead + "\n" + string.Join(",", Enumerable.Range(0, 251)) + "\n"), "w.csv", new ImpLimits { MaxColumns = 400 });
+            var ws = new ImpSession { Kind = "products" };
+            ImpEngine.AutoMap(wide, ws, new ImpContext(), null);
+            Assert.Equal(250, ws.Columns.Count);
+            Assert.Equal("price", ws.Columns[249].Field);
         }
 
         [Fact]

@@ -221,7 +221,7 @@ public static class ImpEngine
         {
             // A data row wider than the header widens the mapping, but never beyond SampleRows
             // columns. The header's own width is not capped.
-            if (P.Value.Length > width) width = Math.Min(P.Value.Length, SampleRows);
+            if (P.Value.Length > width) width = Math.Max(width, Math.Min(P.Value.Length, SampleRows));
         }
         s.Columns.Clear();
         ImpProfile profile = ImpProfiles.Detect(Names, s.Kind);
