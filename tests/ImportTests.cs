@@ -254,6 +254,8 @@ namespace SolsaTec.Tests
             Assert.Equal(ImportFileKind.Empty, ImportFiles.Inspect(new byte[0], "e.csv").Kind);
 
             Host.Reset();
+            string locale = L.Locale;
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
             try
             {
                 Host.Data.Products.Add(new Product { Id = "p1", Name = "Tea", Barcode = "6221234567891", Price = 10m, Stock = 2 });
@@ -266,8 +268,22 @@ namespace SolsaTec.Tests
                 Assert.Equal(new[] { 1250m, 10m }, new[] { tea.Price, tea.Stock });
                 Assert.Equal(7m, Host.Data.Products.Single(p => p.Name == "Milk").Price);
                 Assert.Contains("import_no_name_col", ProductIO.Build(new List<string[]> { new[] { "Price" }, new[] { "1" } }, null).Errors);
+
+                // The shop exported: a variant after its parent, a cell holding the separator
+                // quoted, headers in the UI's language; the file reads back as three updates.
+                Host.Data.Products.Insert(0, new Product { Id = "v1", Name = "Tea - Big", Parent = "p1", Variant = "Big", Price = 15m, Description = "big, hot" });
+                System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+                L.IsArabic = false;
+                string[] lines = ProductIO.ExportText().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(string.Join(",", ProductIO.Keys.Take(ProductIO.BaseColumns)), lines[0]);
+                Assert.Equal(new[] { "Tea:1250.00", "Tea - Big:15.00", "Milk:7.00" }, lines.Skip(1).Select(x => x.Split(',')[2] + ":" + x.Split(',')[3]).ToArray());
+                Assert.Contains(",\"big, hot\",", lines[2]);
+                ProductIO.Plan back = ProductIO.Read(Utf8(string.Join("\n", lines)), "back.csv");
+                Assert.Equal(new[] { 0, 3, 0 }, new[] { back.ToAdd, back.ToUpdate, back.Errors.Count });
+                L.IsArabic = true;
+                Assert.Equal(ProductIO.Keys.Take(ProductIO.BaseColumns), ProductIO.GuessMap(ProductIO.ExportText().Split('\n')[0].TrimEnd('\r').Split(',')));
             }
-            finally { Host.Reset(); }
+            finally { Host.Reset(); L.Locale = locale; System.Globalization.CultureInfo.CurrentCulture = culture; }
         }
 
         // ------------------------------------------------------------ 6. clock export files
@@ -561,6 +577,14 @@ namespace SolsaTec.Tests
             Assert.Equal(CatalogState.NotReady, CatalogReach.FromHttp(503, "{\"error\":\"pack\"}", 0).State);
             Assert.Equal("HTTP 500", CatalogReach.FromHttp(500, "", 0).Code);
             Assert.False(CatalogReach.FromHttp(403, "{\"reason\":\"trial_ended\"}", 0).CanRetry);
+            // No answer at all: offline when the network is down or the OS says no internet, and a
+            // name that did not resolve unless the OS says the internet is there; else unreachable.
+            Assert.Equal(new[] { CatalogState.Offline, CatalogState.Offline, CatalogState.Offline, CatalogState.Unreachable, CatalogState.Unreachable },
+                new[] { CatalogReach.FromFailure(NetFailure.Timeout, false, true), CatalogReach.FromFailure(NetFailure.Connect, true, false),
+                    CatalogReach.FromFailure(NetFailure.NameResolution, true, null), CatalogReach.FromFailure(NetFailure.NameResolution, true, true),
+                    CatalogReach.FromFailure(NetFailure.Timeout, true, null) }.Select(x => x.State).ToArray());
+            CatalogAnswer down = CatalogReach.FromFailure(NetFailure.Secure, true, null);
+            Assert.Equal(("Secure", "catr_unreachable", true), (down.Code, down.Key, down.CanRetry));
             int calls = 0;
             CatalogAnswer a = CatalogReach.GetWithRetry(() => ++calls == 1 ? CatalogReach.FromHttp(403, "{\"reason\":\"share\"}", 0) : CatalogReach.FromHttp(200, "", 0),
                 true, (out string err) => { err = ""; return true; }, null, null);
