@@ -468,6 +468,10 @@ namespace SolsaTec.Tests
             var l = Settlement.ToLine(r, m, f, ledger, "boss", "2026-11-18");
             Assert.Equal((true, 680000L, 150000L, "a1"), (l.Settlement, l.Basic, l.Advance, l.Repays.Single().Advance));
             Assert.Equal((6167838L, 200000L, 5967838L, 641400L), (l.Gross, l.Deductions, l.Net, l.Encashed));
+            // A weekly leaver at 700 a week: a day is 100, so 26.14 days and 7 days' notice; gratuity on 100 x 30 a month.
+            var w = Settlement.Compute(new SettleInput { Staff = m, File = new HrEmployee { StaffId = "ae2", Joined = "2020-01-01", Basic = 70000, PayBasisSet = "weekly" },
+                Settings = HrSettings.From(null, "AE"), LastDay = new DateTime(2026, 11, 14), NoticeDays = 7 }, "en");
+            Assert.Equal((261400L, 70000L, 10000m, 7200000L), (w.Line("encash").Amount, w.Line("notice").Amount, w.GratuityDetail.DailyWage, w.GratuityDetail.Cap));
         }
 
         // HR-16. A loan on an advance repaid through the pay run, a second advance repaid whole; a Ramadan bonus preset.

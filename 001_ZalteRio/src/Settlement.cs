@@ -32,8 +32,11 @@ namespace ZalteRio
                 ? EosCalc.CleanContract(i.Contract) : f.Contract;
             // Day rate divisor for encashment and notice: the table's wage divisor, or 30 when
             // there is no table or it is not positive. With 30 and a basic of 9000, one day is
-            // worth 300.
+            // worth 300. A weekly basic is a week's pay, as the pay run reads it: a day is a
+            // seventh, and a month for compensation and gratuity is div such days.
             int div = p != null && p.WageDivisor > 0 ? p.WageDivisor : 30;
+            int days = f.PayBasis == "weekly" ? 7 : div;
+            Func<long, long> month = w => HrPayroll.Round((decimal)w * div / days);
             // With no paid-to date, salary runs from the first of the last month. A last day of
             // the 17th then pays the 1st to the 17th.
             DateTime paid = i.PaidTo != DateTime.MinValue
@@ -71,7 +74,7 @@ namespace ZalteRio
                 : Math.Max(0m, HrLeave.Balance(annual, m, f, i.Leave, i.LastDay.Year, i.LastDay, s).Left);
             // Encashment uses the basic, not the fixed pay. For example, 12.5 days × 9000 / 30 =
             // 3750.
-            long enc = left > 0m && f.Basic > 0 ? HrPayroll.Round(left * f.Basic / div) : 0;
+            long enc = left > 0m && f.Basic > 0 ? HrPayroll.Round(left * f.Basic / days) : 0;
             r.Lines.Add(new SettleLine { Key = "encash", Label = T("hr_se_encash"),
                 Detail = HrText.T(locale, "hr_ps_days_n", left.ToString("0.#", CultureInfo.InvariantCulture)),
                 Amount = enc, Computed = enc });
@@ -83,7 +86,7 @@ namespace ZalteRio
             {
                 // Notice is valued on fixed pay. 15 days × 6000 / 30 = 3000, which becomes −3000
                 // when the notice is deducted from the person.
-                long nb = HrPayroll.Round((decimal)i.NoticeDays * f.Fixed / div);
+                long nb = HrPayroll.Round((decimal)i.NoticeDays * f.Fixed / days);
                 if (i.NoticeDeducted) nb = -nb;
                 r.Lines.Add(new SettleLine { Key = "notice", Label = T(i.NoticeDeducted ? "hr_se_notice_ded" : "hr_se_notice"),
                     Detail = HrText.T(locale, "hr_ps_days_n", i.NoticeDays.ToString(CultureInfo.InvariantCulture)),
@@ -93,7 +96,7 @@ namespace ZalteRio
 
             // Years of service are computed again for the detail text below; both calls must get
             // the same arguments so the line and its text agree.
-            long comp = EosCalc.Compensation(p, r.Reason, r.Contract, f.Fixed,
+            long comp = EosCalc.Compensation(p, r.Reason, r.Contract, month(f.Fixed),
                 EosCalc.Years(joined, i.LastDay, i.UnpaidDays));
             if (comp > 0)
             {
@@ -113,7 +116,7 @@ namespace ZalteRio
             {
                 GratuityResult g = Gratuity.Compute(new GratuityInput
                 {
-                    BasicMonthly = f.Basic, Joined = joined, LastDay = i.LastDay,
+                    BasicMonthly = month(f.Basic), Joined = joined, LastDay = i.LastDay,
                     UnpaidDays = i.UnpaidDays,
                     PartPct = f.EmpType == "full" ? 0 : f.PartPct,
                     Resigned = r.Reason == "resign",
