@@ -405,6 +405,7 @@ namespace SolsaTec.Tests
             Sale r = Returns.Build(s, new List<ReturnLine> { new ReturnLine { ProductId = "B", Qty = 1m } }, "CASH", "c");
             ReceiptModel rm = ReceiptModel.Build(r, shop, new ReceiptOptions { Arabic = false, Profile = ReceiptProfile.Desktop });
             Assert.Contains(Fmt.Money(Returns.Refund(r)), rm.Find("total").Value);
+            Assert.Equal("-0.55", ReceiptModel.Build(r, shop, new ReceiptOptions { Arabic = false }).Find("discount").Value);
             Assert.Equal("EGP", ReceiptCountryRules.For(null).Currency.Get(false));
         }
 

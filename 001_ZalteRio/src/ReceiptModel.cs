@@ -635,7 +635,7 @@ namespace ZalteRio
                     // discount. That manual discount then becomes the single "discount" row.
                     decimal pFlat = PromoRows(false);
                     if (pFlat != 0)
-                        Total(Pair("discount", W("discount"), "-" + Money(pFlat), "body"));
+                        Total(Pair("discount", W("discount"), "-" + Money(Math.Abs(pFlat)), "body"));
                 }
                 else if (shownAddOns || invoice)
                     Total(Pair("subtotal", W("subtotal"), Money(Math.Abs(s.Net)), "body"));
@@ -733,7 +733,7 @@ namespace ZalteRio
                     Total(Pair("subtotal", W("subtotal"), Money(s.Subtotal), "body"));
                 PromoRows(true);
                 if (s.Discount != 0)
-                    Total(Pair("discount", W("discount"), "-" + Money(s.Discount), "body"));
+                    Total(Pair("discount", W("discount"), "-" + Money(Math.Abs(s.Discount)), "body"));
                 if (s.Service != 0)
                     Total(Pair("service", W("service") + " " + Pct(s.ServicePercent) + "%",
                               Money(s.Service), "body"));
