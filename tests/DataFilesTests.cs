@@ -95,6 +95,7 @@ namespace SolsaTec.Tests
             var k40 = AttDeviceCatalog.Get("zk-k40");
             Assert.Equal(("ZKTeco", "zk", AttDeviceModel.VerifiedSimulator), (k40.Brand, k40.Bridge, k40.Verified));
             Assert.True(k40.Supports("push") && !k40.Supports("hook"));
+            Assert.Contains("4370", k40.Steps.Single().Network);
             Assert.Same(k40, AttDeviceCatalog.Find("", "k-40"));
             Assert.Equal("zk-speedface-v5l", AttDeviceCatalog.Find("zkteco", "V5L").Id);
             Assert.Equal("hik-ds-k1t341amf", AttDeviceCatalog.Find("Hikvision", "ds k1t341 amf").Id);
@@ -106,6 +107,7 @@ namespace SolsaTec.Tests
                 Assert.All(m.Files, f => Assert.Contains(f, profiles));
                 Assert.Contains(m.Bridge, new[] { "", BridgeDevice.Zk, BridgeDevice.Hik, BridgeDevice.Anviz });
                 Assert.Contains(m.Brand, AttFileProfiles.All.Select(p => p.Brand));
+                Assert.NotEmpty(m.Steps.Single().Usb);
             }
         }
 
