@@ -60,12 +60,10 @@ namespace SolsaTec.Tests
             Assert.True(j.Balanced);
             Assert.Equal((D1, D2, 3, 0), (j.From, j.To, j.Receipts, j.Returns));
             var v = j.Vouchers.GroupBy(x => x.Number).ToDictionary(g => g.Key, g => g.ToList());
-            // Each till's sales post on their own voucher (AccReceipt.Of now carries the till).
-            Assert.Equal(new Dictionary<string, long> { { "cash", 11400 }, { "vat:1400", -1400 }, { "sales:Drinks", -1228 }, { "sales:Food", -8772 } },
-                Net(v["POS-S-20261214-T1"]));
-            Assert.Equal(new Dictionary<string, long> { { "card", 5700 }, { "vat:1400", -700 }, { "sales:Food", -5000 } }, Net(v["POS-S-20261214-T2"]));
-            Assert.Equal(("T2", 3000L), (v["POS-C-20261214-T2"][0].Branch, Net(v["POS-C-20261214-T2"])["cogs"]));
-            Assert.Equal(4000, Net(v["POS-C-20261214-T1"])["cogs"]);
+            // A till is not a branch: both tills' sales of the day post on one voucher.
+            Assert.Equal(new Dictionary<string, long> { { "cash", 11400 }, { "card", 5700 }, { "vat:1400", -2100 }, { "sales:Drinks", -1228 }, { "sales:Food", -13772 } },
+                Net(v["POS-S-20261214"]));
+            Assert.Equal(("", 7000L), (v["POS-C-20261214"].Single().Branch, Net(v["POS-C-20261214"])["cogs"]));
             Assert.Equal(5000, Net(v["POS-EX-20261214"])["exp:rent"]);           // the zero expense made no voucher
             Assert.Equal(10000, Net(v["POS-CI-20261214"])["cash"]);             // the unreadable stamp was skipped
             Assert.Equal(-3000, Net(v["POS-CO-20261214"])["cash"]);
@@ -115,7 +113,7 @@ namespace SolsaTec.Tests
             Assert.Equal(lines + 1, rows.Count);
             decimal Sum(List<List<string>> r, int col) => r.Skip(1).Sum(x => x[col].Length == 0 ? 0m : decimal.Parse(x[col], System.Globalization.CultureInfo.InvariantCulture));
             Assert.Equal(Sum(rows, 8), Sum(rows, 9));                           // debits = credits
-            Assert.Contains(rows, r => r[1] == "POS-S-20261214-T2" && r[11] == "T2" && r[10] == "EGP");
+            Assert.Contains(rows, r => r[1] == "POS-S-20261214" && r[11] == "" && r[10] == "EGP");
 
             var tally = Text(AccExport.File(AccExport.Tally, j, map, shop, "en"));
             Assert.Equal(j.Vouchers.Count, System.Text.RegularExpressions.Regex.Matches(tally, "<VOUCHER ").Count);
@@ -130,7 +128,7 @@ namespace SolsaTec.Tests
             var chart = AccExport.ParseCsv(Text(AccExport.File(AccExport.ZohoAccounts, j, map, shop, "en")));
             Assert.Contains(chart, r => r[0] == "Petty Cash" && r[3] == "Cash");
             var qbo = AccExport.ParseCsv(Text(AccExport.File(AccExport.QuickBooks, j, map, shop, "en")));
-            Assert.Contains(qbo, r => r[0] == "POS-S-20261214-T2" && r[1] == "14/12/2026" && r[8] == "T2");
+            Assert.Contains(qbo, r => r[0] == "POS-S-20261214" && r[1] == "14/12/2026" && r[8] == "");
             var xero = AccExport.ParseCsv(Text(AccExport.File(AccExport.Xero, j, map, shop, "en")));
             Assert.Equal(0m, Sum(xero, 5));                                      // signed amounts net to nothing
             Assert.Contains(xero, r => r[3] == "094" && r[5] == "114.00");

@@ -86,7 +86,6 @@ namespace ZalteRio
                 Day = s.Time.Date,
                 Time = s.Time,
                 Number = s.DisplayNo,
-                Branch = s.Till ?? "",
                 RefNumber = s.RefDisplay,
                 VatPctH = s.VatPercent > 0M ? Money.ToPctHundredths(s.VatPercent) : 0L,
                 Total = total,
