@@ -196,32 +196,25 @@ namespace SolsaTec.Tests
         [Fact]
         public void TableBoard_FloorMoveMergeAndWaiters()
         {
-            // No string tables ship; the pack's words make numbered tables read "Table n".
-            Host.CountryProvider = () => CountryPack.Parse("{\"code\":\"EG\",\"texts\":{\"table_n\":[\"طاولة {0}\",\"Table {0}\"]}}");
-            try
-            {
-                var held = new List<HeldOrder> { Held(1, "2", 30m), Held(2, "Table 2", 20m, 2), Held(3, "طاولة ٣", 15m),
-                    Held(4, "Terrace", 50m), Held(5, "takeaway", 9m), Held(6, "", 7m) };
-                var floor = TableBoard.Build(held, 4, 3);
-                Assert.Equal(5, floor.Count);                               // tables 1-4 and Terrace
-                Assert.Equal(new[] { 0, 2, 1, 0, 1 }, floor.ConvertAll(s => s.Orders));
-                Assert.Equal(50m, floor[1].Total);
-                Assert.Equal(1, floor[1].Held.No);
-                Assert.True(floor[2].InCart);
-                Assert.Equal("Terrace", floor[4].Label);
-                Assert.Equal(5, Assert.Single(TableBoard.Takeaway(held, 0)).No);
+            var held = new List<HeldOrder> { Held(1, "2", 30m), Held(2, "Table 2", 20m, 2), Held(3, "طاولة ٣", 15m),
+                Held(4, "Terrace", 50m), Held(5, "takeaway", 9m), Held(6, "", 7m) };
+            var floor = TableBoard.Build(held, 4, 3);
+            Assert.Equal(new[] { "Table 1", "Table 2", "Table 3", "Table 4", "Terrace" }, floor.ConvertAll(s => s.Label));
+            Assert.Equal(new[] { 0, 2, 1, 0, 1 }, floor.ConvertAll(s => s.Orders));
+            Assert.Equal(50m, floor[1].Total);
+            Assert.Equal(1, floor[1].Held.No);                          // "2" and "Table 2" both on table 2's spot
+            Assert.True(floor[2].InCart);
+            Assert.Equal(5, Assert.Single(TableBoard.Takeaway(held, 0)).No);
 
-                Assert.Equal(TableBoard.MoveCheck.SameTable, TableBoard.CheckMove(held[0], "Table 2", held));
-                Assert.Equal(TableBoard.MoveCheck.TargetBusy, TableBoard.CheckMove(held[0], "3", held));
-                Assert.Equal(TableBoard.MoveCheck.Ok, TableBoard.CheckMove(held[0], "1", held));
-                Assert.Equal(TableBoard.MoveCheck.Ok, TableBoard.CheckMove(held[0], "Take-Away", held));
-                HeldOrder into;
-                Assert.Equal(TableBoard.MergeCheck.Ok, TableBoard.CheckMerge(held[3], "٣", held, out into));
-                Assert.Equal(3, into.No);
-                Assert.Equal(TableBoard.MergeCheck.TargetFree, TableBoard.CheckMerge(held[3], "1", held, out into));
-                Assert.Null(into);
-            }
-            finally { Host.Reset(); }
+            Assert.Equal(TableBoard.MoveCheck.SameTable, TableBoard.CheckMove(held[0], "Table 2", held));
+            Assert.Equal(TableBoard.MoveCheck.TargetBusy, TableBoard.CheckMove(held[0], "3", held));
+            Assert.Equal(TableBoard.MoveCheck.Ok, TableBoard.CheckMove(held[0], "1", held));
+            Assert.Equal(TableBoard.MoveCheck.Ok, TableBoard.CheckMove(held[0], "Take-Away", held));
+            HeldOrder into;
+            Assert.Equal(TableBoard.MergeCheck.Ok, TableBoard.CheckMerge(held[3], "٣", held, out into));
+            Assert.Equal(3, into.No);
+            Assert.Equal(TableBoard.MergeCheck.TargetFree, TableBoard.CheckMerge(held[3], "1", held, out into));
+            Assert.Null(into);
 
             Assert.Equal(new[] { "T22", "T22", "Room 12", "TAKEAWAY" },
                 new[] { TableText.Key("Table 22"), TableText.Key("طاولة ٢٢"), TableText.Key("Room 12"), TableText.Key("take away") });
@@ -251,7 +244,7 @@ namespace SolsaTec.Tests
             Assert.True(groups[1].Multi);
             Assert.Equal("Size:Small=0|Medium=5|Large=9.5;Extras*:Cheese=3|Olives=2.25", ModifierRules.Format(groups));
             Assert.Null(ModifierRules.Validate("Size:S|M"));
-            Assert.Equal("modifiers_bad", ModifierRules.Validate("Size:S;oops"));
+            Assert.Equal("Cannot read the modifiers at \"oops\"; write Group:Option=price|Option", ModifierRules.Validate("Size:S;oops"));
 
             string text, bad; decimal delta;
             Assert.Equal("", ModifierChoice.Resolve(spec, new[] { "Cheese", " Large ", "Olives", "Cheese" }, "en", out text, out delta, out bad));
@@ -326,15 +319,20 @@ namespace SolsaTec.Tests
             Assert.Equal("Large:*=x1.5|ice=+1 pc;No ice:ice=x0", Recipes.FormatMods(mods));
 
             Assert.Null(Recipes.Validate("cola=0.33 l;ice=2", ps, "drink"));
-            Assert.Equal("recipe_self", Recipes.Validate("drink=1", ps, "drink"));
-            Assert.Equal("recipe_unknown", Recipes.Validate("milk=1", ps, "drink"));
-            Assert.Equal("recipe_bad_unit", Recipes.Validate("cola=2 kg", ps, "drink"));
-            Assert.Equal("recipe_bad_term", Recipes.Validate("@0;cola=1", ps, "x"));
-            Assert.Equal("recipe_too_deep", Recipes.Validate("punch=1", ps, "x"));
+            Assert.Equal("A dish cannot be an ingredient of itself", Recipes.Validate("drink=1", ps, "drink"));
+            Assert.Equal("Unit \"kg\" does not convert to the unit of Cola", Recipes.Validate("cola=2 kg", ps, "drink"));
+            Assert.Equal("Cannot read \"@0\"; write ingredient=qty unit", Recipes.Validate("@0;cola=1", ps, "x"));
+            Assert.Equal("Punch has a recipe with made ingredients of its own; recipes go one level deep only", Recipes.Validate("punch=1", ps, "x"));
             var drink = ps[4];
             Assert.Null(Recipes.ValidateMods(drink.RecipeMods, drink.Recipe, drink.Modifiers, ps));
-            Assert.Equal("recipe_mod_unknown", Recipes.ValidateMods("Huge:ice=+1", drink.Recipe, drink.Modifiers, ps));
-            Assert.Equal("recipe_unknown", Recipes.ValidateMods("Large:syrup=+1", drink.Recipe, drink.Modifiers, ps));
+            Assert.Equal("Unknown option: Huge", Recipes.ValidateMods("Huge:ice=+1", drink.Recipe, drink.Modifiers, ps));
+            foreach (bool arabic in new[] { false, true })                  // only English ships, so both read it
+            {
+                Assert.Equal("Unknown ingredient: milk", Recipes.Validate("milk=1", ps, "drink", arabic));
+                Assert.Equal("A dish cannot be an ingredient of itself", Recipes.Validate("drink=1", ps, "drink", arabic));
+                Assert.Equal("Unknown ingredient: syrup", Recipes.ValidateMods("Large:syrup=+1", drink.Recipe, drink.Modifiers, ps, arabic));
+                Assert.Equal("Unit \"kg\" does not convert to the unit of Ice", Recipes.ValidateMods("Large:ice=+1 kg", drink.Recipe, drink.Modifiers, ps, arabic));
+            }
 
             Assert.Equal(new[] { "cola", "ice", "lemon", "syrup" }, Recipes.Ingredients(ps).ConvertAll(p => p.Id));
             Assert.Equal(new[] { "syrup", "drink", "roti" }, Recipes.UsedIn(ps, "cola").ConvertAll(p => p.Id));

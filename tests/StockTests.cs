@@ -629,7 +629,7 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "AB1", "C2" }, twice);
             Assert.Equal("", WhMath.Serial(new string('x', 61)));
             Assert.Equal((123L, 45L, 0L), (WhMath.TransferNo("https://x/t?no=123"), WhMath.TransferNo("#45"), WhMath.TransferNo("abc")));
-            Assert.Equal("wh_issue_shortwh_list_sepwh_issue_damaged", WhText.Kinds(L.For("en"), "short,,damaged"));   // no string tables ship
+            Assert.Equal("short, damaged", WhText.Kinds(L.For("en"), "short,,damaged"));
         }
 
         // STOCK-18: pick, send, count, receive with close, then settle every issue.

@@ -44,14 +44,14 @@ namespace SolsaTec.Tests
             Assert.Equal(10m, money.Label);                     // 0.025 × 400 gives the 10 back
             var pcs = line("3x");
             Assert.Equal(0.75m, pcs.Qty);                       // 3 pieces of 250 g
-            Assert.Equal("[wgt_note_pieces]", pcs.Note);
+            Assert.Equal("[3 pcs]", pcs.Note);
             Assert.Equal(1.5m, line("1.5").Qty);
 
             var tared = WeighEntry.Tared(1.2m, "", 150m, "", "Jar", coffee, null, "en");
             Assert.Equal(1.05m, tared.Qty);
             Assert.Equal(1.2m, tared.Gross);
             Assert.Equal(0.15m, tared.Tare);
-            Assert.Equal("[Jar: wgt_note_tare]", tared.Note);
+            Assert.Equal("[Jar: gross 1.200 kg - tare 0.150 kg]", tared.Note);
 
             // the code's own refusals
             Assert.Equal(WeighEntry.ErrUnit, line("3 l").Error);
@@ -275,7 +275,7 @@ namespace SolsaTec.Tests
             Assert.Equal(("0.755 kg", "180.00/kg", "135.90", 135.90m), (w.Net, w.UnitPrice, w.Total, w.Amount));
             Assert.Equal("2001234007559", w.Code);
             Assert.Equal(new DateTime(2026, 12, 19), w.BestBefore);
-            Assert.Equal(5, w.Lines.Count);
+            Assert.Equal(new[] { "cheese", "Net 0.755 kg  180.00/kg", "Total 135.90 EGP", "Packed 2026-12-14", "Best before 2026-12-19" }, w.Lines);
             Assert.Equal(0.755m, ScaleLayouts.Read(products, w.Code, new[] { weight }, null, null).Qty);
 
             var price = ScaleLayouts.Preset("p-2-5-5");
@@ -550,7 +550,7 @@ namespace SolsaTec.Tests
             Assert.Equal(Waste.Other, Waste.ReasonOf(new Movement { Kind = "waste", Ref = "R-5" }));
             Assert.Equal("", Waste.ReasonOf(new Movement { Kind = "sale", Ref = r }));
             Assert.Equal("", Waste.ReasonOfRef("R-5"));
-            Assert.Equal("waste_other", Waste.Label("weird"));
+            Assert.Equal(("Other", "Spoiled", "Shrinkage"), (Waste.Label("weird"), Waste.Label("spoiled"), Waste.Label("shrinkage")));
         }
     }
 }
