@@ -113,6 +113,9 @@ namespace SolsaTec.Tests
             var rows = AccExport.ParseCsv(Text(csv));
             var lines = j.Vouchers.Sum(v => v.Lines.Count);
             Assert.Equal(lines + 1, rows.Count);
+            Assert.Equal(new[] { "Date", "Voucher", "Type", "Reference", "Account code", "Account", "Party", "Description", "Debit", "Credit", "Currency", "Branch" }, rows[0]);
+            Assert.Contains(rows, r => r[1] == "POS-OS-20261214" && r[2] == "Cash over/short" && r[7] == "Cash over/short 2026-12-14" && r[8] == "5.50");
+            Assert.Contains(rows, r => r[1] == "POS-PR-20261215" && r[2] == "Payroll social insurance" && r[5] == "Social Insurance Payable" && r[9] == "550.00");
             decimal Sum(List<List<string>> r, int col) => r.Skip(1).Sum(x => x[col].Length == 0 ? 0m : decimal.Parse(x[col], System.Globalization.CultureInfo.InvariantCulture));
             Assert.Equal(Sum(rows, 8), Sum(rows, 9));                           // debits = credits
             Assert.Contains(rows, r => r[1] == "POS-S-20261214-T2" && r[11] == "T2" && r[10] == "EGP");
@@ -120,6 +123,7 @@ namespace SolsaTec.Tests
             var tally = Text(AccExport.File(AccExport.Tally, j, map, shop, "en"));
             Assert.Equal(j.Vouchers.Count, System.Text.RegularExpressions.Regex.Matches(tally, "<VOUCHER ").Count);
             Assert.Contains("<VOUCHER VCHTYPE=\"Sales\"", tally);
+            Assert.Contains("<NARRATION>Payroll net pay 2026-12-15</NARRATION>", tally);
             Assert.Contains("<LEDGERNAME>Cash</LEDGERNAME><ISDEEMEDPOSITIVE>Yes</ISDEEMEDPOSITIVE><AMOUNT>-114.00</AMOUNT>", tally);
             var ledgers = Text(AccExport.File(AccExport.TallyLedgers, j, map, shop, "en"));
             Assert.Contains("<LEDGER NAME=\"Cash\" ACTION=\"Create\">", ledgers);
@@ -130,10 +134,10 @@ namespace SolsaTec.Tests
             var chart = AccExport.ParseCsv(Text(AccExport.File(AccExport.ZohoAccounts, j, map, shop, "en")));
             Assert.Contains(chart, r => r[0] == "Petty Cash" && r[3] == "Cash");
             var qbo = AccExport.ParseCsv(Text(AccExport.File(AccExport.QuickBooks, j, map, shop, "en")));
-            Assert.Contains(qbo, r => r[0] == "POS-S-20261214-T2" && r[1] == "14/12/2026" && r[8] == "T2");
+            Assert.Contains(qbo, r => r[0] == "POS-S-20261214-T2" && r[1] == "14/12/2026" && r[5] == "Sales 2026-12-14" && r[8] == "T2");
             var xero = AccExport.ParseCsv(Text(AccExport.File(AccExport.Xero, j, map, shop, "en")));
             Assert.Equal(0m, Sum(xero, 5));                                      // signed amounts net to nothing
-            Assert.Contains(xero, r => r[3] == "094" && r[5] == "114.00");
+            Assert.Contains(xero, r => r[0] == "POS-S-20261214-T1 Sales 2026-12-14" && r[3] == "094" && r[5] == "114.00");
         }
 
         // The Egyptian books chart as a ledger snapshot: account ids are the codes.
@@ -685,20 +689,25 @@ namespace SolsaTec.Tests
             var sections = TaxExport.Sections(r, st, new[] { settled }, false, false);
             Assert.Equal(new[] { "summary", "rates", "days", "categories", "status", "settlements" }, sections.Select(x => x.Key));   // one branch: no branch table
             var sum = sections[0];
-            Assert.Equal(-7.00m, sum.Rows.Single(x => (string)x[0] == "tax_net_vat")[1]);
-            Assert.Contains(sum.BoldRows, i => (string)sum.Rows[i][0] == "tax_net_vat");
-            Assert.Equal(new object[] { "tax_total_row", 2L, 0.00m, 14.00m, 21.00m, -7.00m, 0.00m }.Select(TaxExport.Cell), sections[1].TotalRow.Select(TaxExport.Cell));
+            Assert.Equal(("Summary", "By VAT rate", "VAT settlements"), (sum.Title, sections[1].Title, sections[5].Title));
+            Assert.Equal(-7.00m, sum.Rows.Single(x => (string)x[0] == "Net VAT")[1]);
+            Assert.Contains(sum.BoldRows, i => (string)sum.Rows[i][0] == "Net VAT");
+            Assert.Equal(new object[] { "Total", 2L, 0.00m, 14.00m, 21.00m, -7.00m, 0.00m }.Select(TaxExport.Cell), sections[1].TotalRow.Select(TaxExport.Cell));
 
             var csv = Encoding.UTF8.GetString(TaxExport.Csv(sections, "=VAT Dec")).TrimStart('\uFEFF');
             var rows = AccExport.ParseCsv(csv);
             Assert.Equal("'=VAT Dec", rows[0][0]);                                 // a formula-looking title is defused
-            Assert.Contains(rows, x => x.Count == 2 && x[0] == "tax_net_vat" && x[1] == "-7.00");
-            Assert.Contains(rows, x => x.Count == 7 && x[0] == "tax_total_row");
+            Assert.Contains(rows, x => x.Count == 2 && x[0] == "Net VAT" && x[1] == "-7.00");
+            Assert.Contains(rows, x => x.SequenceEqual(new[] { "Rate", "Receipts", "Sales before VAT", "VAT collected", "VAT back", "Net VAT", "Net service" }));
+            Assert.Contains(rows, x => x.SequenceEqual(new[] { "Total", "2", "0.00", "14.00", "21.00", "-7.00", "0.00" }));
+            Assert.Contains(rows, x => x.Count == 2 && x[0] == "Includes returns and voids of receipts from before the period: 1 (7.00 VAT).");
+            Assert.Contains(rows, x => x.Count == 2 && x[0] == "Not settled since 2026-12-15: VAT 0.00, service 0.00.");
 
             var lines = TaxExport.Thermal(r, st, false);
-            Assert.Equal(("tax_period", true), (lines[0].Left, lines[0].Bold));
-            Assert.Contains(lines, l => l.Left == "tax_net_vat" && l.Right == "-7.00" && l.Bold);
-            Assert.Contains(lines, l => l.Left == "tax_back_vat" && l.Right == "-21.00");
+            Assert.Equal(("Period", true), (lines[0].Left, lines[0].Bold));
+            Assert.Contains(lines, l => l.Left == "Net VAT" && l.Right == "-7.00" && l.Bold);
+            Assert.Contains(lines, l => l.Left == "VAT given back" && l.Right == "-21.00");
+            Assert.Contains(lines, l => l.Left == "Receipts 2 · voids 1 · returns 1");
             Assert.Contains(lines, l => l.Rule);
             Assert.Contains(lines, l => l.Left.StartsWith("12-15 (0)"));           // the day lines, for a two-day period
             Assert.Equal("tax-2026-12-14-2026-12-15.csv", TaxExport.FileName(r, "csv"));

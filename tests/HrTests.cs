@@ -394,12 +394,16 @@ namespace SolsaTec.Tests
             run.Lines.Add(eg); run.Lines.Add(ae);
             var slip = HrText.Payslip(run, eg, "Cairo shop", "en", HrKeys.Day);
             // basic, overtime, the bonus; absent, late, SI, tax, martyrs' fund - each side adds up to the line.
-            Assert.Equal(new[] { "hr_f_basic", "hr_f_overtime", "Eid" }, slip.Earnings.Select(r => r.Label).ToArray());
+            Assert.Equal(new[] { "Basic salary", "Overtime", "Eid" }, slip.Earnings.Select(r => r.Label).ToArray());
             Assert.Equal(eg.Gross, slip.Earnings.Sum(r => r.Amount));
             Assert.Equal((5, eg.Deductions), (slip.Deductions.Count, slip.Deductions.Sum(r => r.Amount)));
-            Assert.Equal(("hr_pay_cash", "2026-11-01 → 2026-11-30"), (slip.Paid, slip.Period));
-            Assert.Equal(new[] { "hr_ps_stat_note" }, slip.Notes.ToArray());                      // final run: no draft note
-            Assert.Contains("hr_f_net: " + eg.Net, HrText.PayslipText(slip, v => v.ToString()));
+            Assert.Equal(("Cash", "2026-11-01 → 2026-11-30"), (slip.Paid, slip.Period));
+            Assert.Equal(new[] { "Social insurance and tax are worked out from the country's published tables." }, slip.Notes.ToArray());   // final run: no draft note
+            string text = HrText.PayslipText(slip, v => (v / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Contains("Payslip — 2026-11-01 → 2026-11-30\nMona · Cashier\n\nEarnings\n  Basic salary: 10000.00\n", text);
+            Assert.Contains("  Absence (1 day(s)): 333.33", text);
+            Assert.Contains("  Overtime (2:00): 104.17", text);
+            Assert.Contains("Total deductions: 2232.91\n\nNet pay: 8371.26\nCash\n", text);
             Func<long, decimal> money = v => v / 100m;
             var sum = HrText.Summary(run, "en", money);
             Assert.Equal((2, money(eg.Gross + ae.Gross), money(run.Net)), (sum.Rows.Count, (decimal)sum.TotalRow[9], (decimal)sum.TotalRow[15]));
@@ -537,8 +541,11 @@ namespace SolsaTec.Tests
             Assert.Equal("unknown kind bonus", LetterTemplates.Invalid("{\"bonus\":{}}"));
             Assert.Equal("an object per kind", LetterTemplates.Invalid("{\"noc\":\"text\"}"));
             string body = LetterTemplates.Of(tpl, HrLetterKinds.Salary, "en");
-            Assert.Equal("hr_lt_noc", LetterTemplates.Of(tpl, HrLetterKinds.Noc, "en"));            // no edit: the shipped key
-            Assert.Equal("hr_lt_salary", LetterTemplates.Of(tpl, HrLetterKinds.Salary, "ar"));
+            string noc = LetterTemplates.Of(tpl, HrLetterKinds.Noc, "en");                         // no edit: the shipped body
+            Assert.StartsWith("To: [to]\nDate: [date]\nRef: [number]\n\nNo objection certificate\n", noc);
+            Assert.Contains("\nZalte Cairo has no objection to Mona, Egyptian, our Cashier since 2021-03-01, for travel.\n", LetterTemplates.Merge(noc, new Dictionary<string, string> {
+                { "company", "Zalte Cairo" }, { "name", "Mona" }, { "nationality", "Egyptian" }, { "title", "Cashier" }, { "joined", "2021-03-01" }, { "purpose", "travel" } }));
+            Assert.StartsWith("To: [to]\nDate: [date]\nRef: [number]\n\nSalary certificate", LetterTemplates.Of(tpl, HrLetterKinds.Salary, "ar"));
             var merged = LetterTemplates.Merge(body, new Dictionary<string, string> { { "to", "Bank Misr" }, { "name", "Mona" },
                 { "title", "Cashier" }, { "salary", "EGP 10,000.00" }, { "joined", "2021-03-01" } });
             Assert.Equal("To Bank Misr: Mona, Cashier, earns EGP 10,000.00 since 2021-03-01. [unknown]", merged);

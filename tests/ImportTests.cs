@@ -212,10 +212,11 @@ namespace SolsaTec.Tests
         {
             byte[] x = ImpTemplates.Build("products", "en", "xlsx", null);
             ImpBook b = ImpReader.Read(x, ImpTemplates.FileName("products", "xlsx"), null);
-            Assert.Equal(2, b.Sheets.Count);
-            Assert.Equal(ImpTemplates.Columns("products").Length, b.Sheets[0].Rows[0].Length);
+            Assert.Equal(new[] { "Products", "How to fill in" }, b.Sheets.Select(s => s.Name).ToArray());
+            Assert.Equal(new[] { "Name", "Alternative name", "Barcode", "Category", "Price", "Cost", "Unit", "Stock", "Expiry date" }, b.Sheets[0].Rows[0]);
             Assert.Equal(new[] { "Mineral water 600 ml", "6223000000014", "6", "48" },
                 new[] { b.Sheets[0].Rows[1][0], b.Sheets[0].Rows[1][2], b.Sheets[0].Rows[1][4], b.Sheets[0].Rows[1][7] });
+            Assert.Equal(new[] { "How to fill in this template" }, b.Sheets[1].Rows[0]);
             Assert.Equal(5, b.Sheets[1].Rows.Count);
             Assert.Equal("template-customers.csv", ImpTemplates.FileName("customers", "csv"));
 
@@ -225,6 +226,16 @@ namespace SolsaTec.Tests
             Assert.Equal(3, cb.Sheets[0].Rows.Count);
             Assert.Equal("أحمد علي", cb.Sheets[0].Rows[1][0]);
             Assert.Equal("250", cb.Sheets[0].Rows[1][3]);
+            Assert.Equal(new[] { "Customer name", "Phone", "Email", "Opening balance (customer owes you)", "Tax number", "Address", "Note" }, cb.Sheets[0].Rows[0]);   // no Arabic table yet: English
+
+            // Read back, every template maps each of its columns to the field it was written for.
+            foreach (var kind in ImpKinds.All)
+                foreach (var fmt in new[] { "xlsx", "csv" })
+                {
+                    ImpBook t = ImpReader.Read(ImpTemplates.Build(kind, "en", fmt, null), ImpTemplates.FileName(kind, fmt), null);
+                    Assert.Equal(ImpTemplates.Columns(kind), ImpEngine.Start(t, kind, new ImpContext()).Mapping());
+                }
+            Assert.Equal("Opening balance (you owe the supplier)", ImpReader.Read(ImpTemplates.Build("suppliers", "en", "csv", null), "s.csv", null).Sheets[0].Rows[0][3]);
         }
 
         // ------------------------------------------------------------ 5. dropped product files
@@ -267,7 +278,7 @@ namespace SolsaTec.Tests
                 Product tea = Host.Data.Products.Single(p => p.Id == "p1");
                 Assert.Equal(new[] { 1250m, 10m }, new[] { tea.Price, tea.Stock });
                 Assert.Equal(7m, Host.Data.Products.Single(p => p.Name == "Milk").Price);
-                Assert.Contains("import_no_name_col", ProductIO.Build(new List<string[]> { new[] { "Price" }, new[] { "1" } }, null).Errors);
+                Assert.Contains("The file has no name column.", ProductIO.Build(new List<string[]> { new[] { "Price" }, new[] { "1" } }, null).Errors);
 
                 // The shop exported: a variant after its parent, a cell holding the separator
                 // quoted, headers in the UI's language; the file reads back as three updates.
