@@ -174,9 +174,12 @@ namespace SolsaTec.Tests
             Assert.Equal(new long[] { 1, 1, 2000, 5000, 1, 1, 0 },
                 new long[] { rep.Reminded, rep.PaidAfter, rep.PaidAfterAmount, rep.ByCashier["amr"], rep.Promises, rep.PromisesKept, rep.PromisesBroken });
 
+            Func<long, string> money = m => (m / 100m).ToString("0.00");
+            Assert.Equal("Hello Mona, a friendly reminder from Nile Shop: 70.00 has been due since 2026-10-01.\nYour statement: https://pay.example/c1",
+                RemText.Message(s, "en", due.Stage, due.Tone, a.Name, due.Amount, due.Due, "https://pay.example/c1", "Nile Shop", money, d => d.ToString("yyyy-MM-dd")));
             s.Templates["friendly|en"] = "Hi {name}, {amount} is due. {shop}";
             string text = RemText.Message(s, "en", due.Stage, due.Tone, a.Name, due.Amount, due.Due, "", "Nile Shop",
-                m => (m / 100m).ToString("0.00"), d => d.ToString("yyyy-MM-dd"));
+                money, d => d.ToString("yyyy-MM-dd"));
             Assert.Equal("Hi Mona, 70.00 is due. Nile Shop", text);
         }
 
@@ -252,7 +255,7 @@ namespace SolsaTec.Tests
             Assert.Equal(40001, ExpBoxMath.ToFloat(9999, 50000));
             Assert.Equal(0, ExpBoxMath.ToFloat(60000, 50000));
             var t = L.For("en");
-            Assert.Equal(t.T("exp_own_box_low", "Main box", "99.99"), ExpText.Alert(t, "exp_box_low", "", "Main box", 0, "99.99"));
+            Assert.Equal("Petty cash Main box is low: 99.99 left", ExpText.Alert(t, "exp_box_low", "", "Main box", 0, "99.99"));
             Assert.Equal("exp_nonsense", ExpText.Alert(t, "exp_nonsense", "", "", 0, ""));
         }
 
@@ -350,7 +353,8 @@ namespace SolsaTec.Tests
             Assert.Equal(4, u.Left("n:Croissant"));
 
             var t = L.For("en");
-            Assert.Equal(t.T("sub_own_churn", "12.6", 4), SubText.Alert(t, "sub_churn", "", 4, 1255, ""));
+            Assert.Equal("Churn at 12.6%: 4 subscriptions cancelled", SubText.Alert(t, "sub_churn", "", 4, 1255, ""));
+            Assert.Equal("3 subscriptions past due, 180.00 owed", OwnText.Body(new OwnEvent { Kind = "sub_past_due", Count = 3, Amount = 18000 }, "en", m => (m / 100m).ToString("0.00")));
             Assert.Equal("sub_what", SubText.Alert(t, "sub_what", "", 0, 0, ""));
         }
 

@@ -241,11 +241,11 @@ namespace SolsaTec.Tests
             var report = BookingReports.Build(input, Dubai, "en", At(16, 9)).ToDictionary(r => r.Key);
             Assert.Equal(new[] { "summary", "day", "week", "month", "staff", "resource", "service", "sources", "hours", "waitlist", "liability", "reminders" }, report.Keys);
             var summary = report["summary"].Rows.ToDictionary(r => (string)r[0], r => r[1]);
-            Assert.Equal(3, summary["apt_visits"]);
-            Assert.Equal(1, summary["apt_s_done"]);
-            Assert.Equal(200m, summary["apt_report_revenue"]);
-            Assert.Equal(33.3m, summary["apt_report_noshow_rate"]);
-            Assert.Equal(400m, summary["apt_report_lost"]);
+            Assert.Equal(3, summary["Visits"]);
+            Assert.Equal(1, summary["Done"]);
+            Assert.Equal(200m, summary["Revenue"]);
+            Assert.Equal(33.3m, summary["No-show rate %"]);
+            Assert.Equal(400m, summary["Value lost"]);
             Assert.Equal(new object[] { "Amy", 60L, 480L, 12.5m, 200m }, report["staff"].Rows[0]);
             Assert.Equal(new object[] { "2026-12-14", 3, 1, 1, 200m }, report["week"].Rows.Single());
             var reminders = report["reminders"].Rows;

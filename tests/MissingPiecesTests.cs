@@ -26,7 +26,8 @@ namespace SolsaTec.Tests
             Assert.True(r.Squeezed);
             Assert.Null(CostRiseMath.Check(6m, 6.5m, 11.4m, 14m, false, 10, 30, 0.25m));
             Assert.True(CostRiseMath.Under(10m, 8m, 0m, false, 25));
-            Assert.StartsWith("sta_rise_costs", StockAlertText.RiseLine(r, "en", v => v.ToString("0.00")));
+            Assert.Equal("Cost 6.00 → 7.20 (+20%). Margin now 28% at price 11.40 (was 40%). Price 13.75 keeps the 40% margin. Below the 30% margin floor.",
+                StockAlertText.RiseLine(r, "en", v => v.ToString("0.00")));
 
             var here = new RstInput { Today = Today };
             here.Products.Add(new Product { Id = "p1", Name = "Old tea", Stock = 12, Cost = 10m, Price = 14m, Par = 5 });
@@ -57,7 +58,7 @@ namespace SolsaTec.Tests
             Assert.StartsWith("Mall: ", StockMoveText.Target(t, "en"));
             Assert.Equal("1.25", StockMoveText.Num(1.250m));
             var soon = new OwnEvent { Kind = "expires_soon", Product = "Yoghurt", Qty = 6000, Count = 3, Note = "LOT7", Amount = 1800 };
-            Assert.Equal("rst_t_expires_soon — LOT7", OwnText.Body(soon, "en", v => (v / 100m).ToString("0.00")));
+            Assert.Equal("Yoghurt: 6 expire in 3 days, worth 18.00 — LOT7", OwnText.Body(soon, "en", v => (v / 100m).ToString("0.00")));
         }
 
         // 2. Owner alerts over sales, shift closes, stock moves and till events.
@@ -92,14 +93,14 @@ namespace SolsaTec.Tests
             Func<long, string> money = v => (v / 100m).ToString("0.00");
             var login = OwnRules.OfLoginFailures(set, "amr", "u1", "T1", 3, new DateTimeOffset(Today.AddHours(16), TimeSpan.FromHours(2)));
             var msg = OwnText.Message(login, "en", money, null, "https://app.example/").Split('\n');
-            Assert.Equal("🚨 own_k_login_failed", msg[0]);
-            Assert.Equal("own_who · T1 · 16:00", msg[2]);
+            Assert.Equal(new[] { "🚨 Failed sign-ins", "3 failed sign-in attempts", "by amr · T1 · 16:00" }, msg[..3]);
             Assert.Equal("https://app.example/team/activity", msg[3]);
             var digest = OwnText.Digest(ev, "en", money, "Shop", "https://app.example", 3).Split('\n');
-            Assert.Equal("🔔 own_digest_title — Shop", digest[0]);
-            Assert.StartsWith("own_k_void ×1 · own_k_refund ×1 · own_k_discount_cap ×1", digest[1]);
-            Assert.StartsWith("• 22:00 own_k_outside_hours: ", digest[2]);
-            Assert.Equal(new[] { "own_digest_more", "https://app.example/owner/alerts" }, new[] { digest[5], digest[6] });
+            Assert.Equal("🔔 8 alerts — Shop", digest[0]);
+            Assert.StartsWith("Void ×1 · Refund ×1 · Discount over the cap ×1", digest[1]);
+            Assert.Equal("• 22:00 Sale outside opening hours: Receipt 4 at 22:00, outside opening hours 09:00–21:00 (by amr)", digest[2]);
+            Assert.Equal("• 20:00 Cash difference: Cash short by 60.00: counted 940.00, expected 1000.00 (by amr)", digest[3]);
+            Assert.Equal(new[] { "… and 5 more", "https://app.example/owner/alerts" }, new[] { digest[5], digest[6] });
 
             // Norms: three voids today against one in ten earlier days.
             var history = new List<Sale>();
@@ -273,6 +274,8 @@ namespace SolsaTec.Tests
                 new StampEntry { Kind = StampEntry.Back, Count = -1, Ref = "r2", Time = new DateTime(2026, 6, 21) } }, stamps.Needed, stamps.ExpiryDays, new DateTime(2026, 7, 5));
             Assert.Equal((1, 2, 1, new DateTime(2026, 7, 20)), (card.Have, card.Expired, card.TakenBack, card.NextExpiry));
             Assert.Equal(StampCard.ErrNotFull, StampCard.CheckRedeem(card));
+            var block = StampCard.ForReceipt(new StampState { Have = 13, Needed = 10 }, "", "https://s.example/c", "en");
+            Assert.Equal(("Stamps", "3 of 10", "Reward ready: a free item", "Your stamp card"), (block.Label, block.Value, block.Reward, block.LinkLabel));
             // Take-backs: per item the coffees come back (cake doesn't count), never more than the
             // receipt still has; per visit only a full return or a void takes the stamp.
             var back = new Sale { Kind = Sale.KindReturn, CustomerId = "c1" };

@@ -690,16 +690,18 @@ namespace SolsaTec.Tests
             j.Deposit = 1000; j.Due = "2026-12-03T18:00"; j.Prov = "P-1"; j.Number = "";
             var st = JobState.Of(j, null, -1, 0, false);
             var shop = new JobTicketShop { Name = "Clean Co", Currency = "EGP", TrackUrl = "https://t.example/job/abc" };
-            var m = JobText.Ticket(st, s, shop, T, false);
-            Assert.Equal(("P-1", true, "job_ticket_title"), (m.Number, m.Provisional, m.Header.Title));
+            Func<string, string> en = L.For("en").T;                        // the words a caller hands in
+            var m = JobText.Ticket(st, s, shop, en, false);
+            Assert.Equal(("P-1", true, "Job ticket"), (m.Number, m.Provisional, m.Header.Title));
             Assert.Equal(("Mona", "…5678"), (m.Find("customer").Value, m.Find("phone").Value));
             Assert.Equal("2026-12-03 18:00", m.Find("due").Value);
             Assert.Equal(new[] { "2", "25.00" }, new[] { m.Lines[0].Qty, m.Lines[0].Total });
             Assert.Equal(("65.00", "10.00", "55.00"), (m.Find("total").Value, m.Find("deposit").Value, m.Find("balance").Value));
-            Assert.Equal(new[] { "Keep this ticket", "No refunds", "job_provisional_line" }, m.Footer.Lines);
+            Assert.Equal(new[] { "Keep this ticket", "No refunds", "Provisional number: the final job number follows once the till is back online" }, m.Footer.Lines);
             Assert.Equal("Mona Aly", JobText.Ticket(st, s, shop, T, true).Find("customer").Value);
 
-            Assert.Equal("job_msg_ready job_msg_balance\njob_msg_track", JobText.ReadyMessage(st, "Clean Co", shop.TrackUrl, T));
+            Assert.Equal("Hello Mona, your order P-1 is ready to collect at Clean Co. Balance to pay: 55.00\nTrack it here: https://t.example/job/abc",
+                JobText.ReadyMessage(st, "Clean Co", shop.TrackUrl, en));
             Func<string, string> words = k => k == "job_msg_ready" ? "Hi {0}, {1} is ready at {2}." : k == "job_msg_balance" ? "Due: {0}" : k;
             Assert.Equal("Hi Mona, P-1 is ready at Clean Co. Due: 55.00", JobText.ReadyMessage(st, "Clean Co", null, words));
             Assert.Equal("Hi {0} {1} {2} {3}", JobText.F(k => "Hi {0} {1} {2} {3}", "x", "a"));   // the mistake: too few fills
@@ -711,8 +713,8 @@ namespace SolsaTec.Tests
             Assert.Equal(4, JsonText.Arr(pub, "steps").Count);             // received, progress, ready + collected
             Assert.False(JsonText.Has(pub, "phone"));
 
-            var list = JobText.ListSection(new[] { st }, s, T, d => d.ToString("yyyy-MM-dd"), At.AddDays(5));
-            Assert.Equal("job_s_received (job_overdue)", list.Rows[0][4]);
+            var list = JobText.ListSection(new[] { st }, s, en, d => d.ToString("yyyy-MM-dd"), At.AddDays(5));
+            Assert.Equal("Received (overdue)", list.Rows[0][4]);
             Assert.Equal(new object[] { 65.00m, 10.00m, 55.00m }, list.TotalRow.Skip(7));
         }
 

@@ -318,7 +318,7 @@ namespace SolsaTec.Tests
             Assert.Equal(PriceCheckAnswer.Malformed, bad.Status);
             Assert.Equal("bad_char", bad.Reason);
             string html = CheckerPage.Html("<Shop>", "en", "", 30);
-            Assert.Contains("chk_scan_here", html);
+            Assert.Contains("<title>Scan here to check a price</title>", html);
             Assert.DoesNotContain("<Shop>", html);
         }
 
@@ -394,6 +394,7 @@ namespace SolsaTec.Tests
             var review = JsonText.Obj(foot, "review");
             Assert.Equal("https://shop.example.com/r", JsonText.Str(review, "link", ""));
             Assert.NotEmpty(JsonText.Arr(review, "qr"));                  // QR rows of 1/0
+            Assert.Equal("Scan to leave us a review", JsonText.Str(review, "label", ""));
             Assert.Null(ReviewLink.Normalize("mailto:x@y.z"));
 
             // The desktop layout starts from the gross before any discount, and it still foots.
@@ -401,6 +402,8 @@ namespace SolsaTec.Tests
             Assert.Equal("25.50", d.Find("subtotal").Value);
             Assert.Equal("-3.45", d.Find("discount").Value);
             Assert.Equal("123-456", d.Find("vat_no").Value);
+            Assert.Equal(new[] { "Subtotal", "Discount", "Service 10%", "VAT 14%", "Total", "Tax reg. no." },
+                new[] { "subtotal", "discount", "service", "vat", "total", "vat_no" }.Select(k => d.Find(k).Label));
             // A return prints what was refunded.
             Sale r = Returns.Build(s, new List<ReturnLine> { new ReturnLine { ProductId = "B", Qty = 1m } }, "CASH", "c");
             ReceiptModel rm = ReceiptModel.Build(r, shop, new ReceiptOptions { Arabic = false, Profile = ReceiptProfile.Desktop });
