@@ -172,6 +172,7 @@ namespace SolsaTec.Tests
         }
 
         // CLOUD-07: product create, update (version lock), picture, delete; categories; settings; dashboard.
+        // A customer and a product sent without an id get new ids, none of the seed's.
         [Fact]
         public void BackOfficeEditsLand()
         {
@@ -179,6 +180,8 @@ namespace SolsaTec.Tests
             try
             {
                 var api = Paired(cloud);
+                var buyer = api.CustomerCreate("Nuts Buyer", "", "", "", false);
+                var nuts = JsonText.Str(api.ProductCreate(JsonText.Obj().Set("name", "Nuts").Set("price", 900L)), "id");
                 var made = api.ProductCreate(CloudMap.ProductToJson(new Product { Id = "p9", Name = "Juice", Category = "Drinks", Price = 20m }, 0, false));
                 long v = JsonText.Long(made, "v");
                 var p = CloudMap.ProductFromJson(api.ProductUpdate("p9", CloudMap.ProductPatch(new Product { Id = "p9", Name = "Juice", Category = "Drinks", Price = 22m },
@@ -196,6 +199,8 @@ namespace SolsaTec.Tests
                 var b = api.Bundle();
                 Assert.Equal(22m, b.Products.Find(x => x.Id == "p9").Price);
                 Assert.DoesNotContain(b.Products, x => x.Id == "p1");
+                Assert.Equal(new[] { "Coffee", "Croissant", "Rice", "Nuts" }, new[] { "p2", "p3", "p4", nuts }.Select(id => b.Products.Find(x => x.Id == id).Name));
+                Assert.Equal(new[] { "Hassan Ali", "Layla Fathy", "Nuts Buyer" }, new[] { "c1", "c2", buyer.Id }.Select(id => b.Customers.Find(x => x.Id == id).Name));
                 Assert.Equal(new[] { "Juices" }, b.Categories);
                 Assert.Equal("Juices", JsonText.Str(api.Categories()[0], "key"));
                 Assert.Equal("Thanks", b.Settings["receipt_footer"]);

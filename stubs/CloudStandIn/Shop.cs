@@ -50,7 +50,14 @@ public sealed partial class Shop
                 if (S(a, k).StartsWith("T")) a[k] = today + S(a, k);
     }
 
-    string NewId(string prefix) => prefix + (++_ids).ToString(Inv);
+    /// <summary>The next id not already held by a device, product, customer or shift (the seed's included).</summary>
+    string NewId(string prefix)
+    {
+        string id;
+        do id = prefix + (++_ids).ToString(Inv);
+        while (Devices.ContainsKey(id) || _products.ContainsKey(id) || _customers.ContainsKey(id) || _shifts.ContainsKey(id));
+        return id;
+    }
     string Now() => Iso(DateTimeOffset.Now);
 
     /// <summary>Every change gets the next change id and goes on the feed.</summary>
