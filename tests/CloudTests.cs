@@ -25,7 +25,7 @@ namespace SolsaTec.Tests
             return port;
         }
 
-        static CloudStandInServer StartCloud(params string[] codes)
+        internal static CloudStandInServer StartCloud(params string[] codes)
         {
             var s = new CloudStandInServer(null, codes);
             s.Start(FreePort());
@@ -33,13 +33,13 @@ namespace SolsaTec.Tests
         }
 
         static long _seq;
-        static CloudClient Paired(CloudStandInServer s, string code = "123456")
+        internal static CloudClient Paired(CloudStandInServer s, string code = "123456")
         {
             var id = CloudClient.Register(new HttpCloudTransport(), s.BaseUrl + "/", code, "m1", "Till 1", "linux", "t1");
             return new CloudClient(new HttpCloudTransport(), id, () => Interlocked.Increment(ref _seq));
         }
 
-        static Sale Sale(string tender, decimal paid, params (string pid, string name, decimal qty, decimal price)[] lines)
+        internal static Sale Sale(string tender, decimal paid, params (string pid, string name, decimal qty, decimal price)[] lines)
         {
             var s = new Sale { Tender = tender, Paid = paid };
             foreach (var l in lines) s.Lines.Add(new SaleLine { ProductId = l.pid, Name = l.name, Qty = l.qty, Price = l.price });

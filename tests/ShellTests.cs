@@ -267,6 +267,18 @@ namespace SolsaTec.Tests
             // less the advance, its VAT, and the VAT still due (texts fall back to their keys: no strings ship)
             Assert.Equal(3, rows.Count);
             Assert.StartsWith("-", rows[0][1]);
+
+            // The cloud stand-in's last number in a series is the highest deposit_doc of the sales it stored.
+            var cloud = CloudTests.StartCloud("123456");
+            try
+            {
+                var api = CloudTests.Paired(cloud);
+                const string last = "/v1/instalments/dvt/series/AV1/last";
+                Assert.Equal(0L, JsonText.Long(api.Get(last), "last"));
+                api.Post("/v1/sales", CloudMap.SaleRequest(CloudTests.Sale("CASH", 15m, ("p1", "Tea", 1m, 15m)), "", DateTimeOffset.Now).Set("deposit_doc", "AV1-000009"));
+                Assert.Equal(9L, JsonText.Long(api.Get(last), "last"));
+            }
+            finally { cloud.Stop(); }
         }
 
         [Fact]
