@@ -25,7 +25,7 @@ namespace SolsaTec.Tests
             return port;
         }
 
-        static CloudStandInServer StartCloud(params string[] codes)
+        internal static CloudStandInServer StartCloud(params string[] codes)
         {
             var s = new CloudStandInServer(null, codes);
             s.Start(FreePort());
@@ -33,13 +33,13 @@ namespace SolsaTec.Tests
         }
 
         static long _seq;
-        static CloudClient Paired(CloudStandInServer s, string code = "123456")
+        internal static CloudClient Paired(CloudStandInServer s, string code = "123456")
         {
             var id = CloudClient.Register(new HttpCloudTransport(), s.BaseUrl + "/", code, "m1", "Till 1", "linux", "t1");
             return new CloudClient(new HttpCloudTransport(), id, () => Interlocked.Increment(ref _seq));
         }
 
-        static Sale Sale(string tender, decimal paid, params (string pid, string name, decimal qty, decimal price)[] lines)
+        internal static Sale Sale(string tender, decimal paid, params (string pid, string name, decimal qty, decimal price)[] lines)
         {
             var s = new Sale { Tender = tender, Paid = paid };
             foreach (var l in lines) s.Lines.Add(new SaleLine { ProductId = l.pid, Name = l.name, Qty = l.qty, Price = l.price });
@@ -172,6 +172,7 @@ namespace SolsaTec.Tests
         }
 
         // CLOUD-07: product create, update (version lock), picture, delete; categories; settings; dashboard.
+        // A customer and a product sent without an id get new ids, none of the seed's.
         [Fact]
         public void BackOfficeEditsLand()
         {
@@ -179,6 +180,8 @@ namespace SolsaTec.Tests
             try
             {
                 var api = Paired(cloud);
+                var buyer = api.CustomerCreate("Nuts Buyer", "", "", "", false);
+                var nuts = JsonText.Str(api.ProductCreate(JsonText.Obj().Set("name", "Nuts").Set("price", 900L)), "id");
                 var made = api.ProductCreate(CloudMap.ProductToJson(new Product { Id = "p9", Name = "Juice", Category = "Drinks", Price = 20m }, 0, false));
                 long v = JsonText.Long(made, "v");
                 var p = CloudMap.ProductFromJson(api.ProductUpdate("p9", CloudMap.ProductPatch(new Product { Id = "p9", Name = "Juice", Category = "Drinks", Price = 22m },
@@ -196,6 +199,8 @@ namespace SolsaTec.Tests
                 var b = api.Bundle();
                 Assert.Equal(22m, b.Products.Find(x => x.Id == "p9").Price);
                 Assert.DoesNotContain(b.Products, x => x.Id == "p1");
+                Assert.Equal(new[] { "Coffee", "Croissant", "Rice", "Nuts" }, new[] { "p2", "p3", "p4", nuts }.Select(id => b.Products.Find(x => x.Id == id).Name));
+                Assert.Equal(new[] { "Hassan Ali", "Layla Fathy", "Nuts Buyer" }, new[] { "c1", "c2", buyer.Id }.Select(id => b.Customers.Find(x => x.Id == id).Name));
                 Assert.Equal(new[] { "Juices" }, b.Categories);
                 Assert.Equal("Juices", JsonText.Str(api.Categories()[0], "key"));
                 Assert.Equal("Thanks", b.Settings["receipt_footer"]);
