@@ -88,6 +88,7 @@ namespace SolsaTec.Shell
                         }
                     }
                 }
+                if (r.Stop == ReplayStop.None) Log("till: online");
                 Raise();
             }
             catch (Exception ex)
