@@ -156,13 +156,19 @@ public sealed partial class Shop
         if (S(n, "mode") == "till" && d != null)
         {
             var series = S(n, "prefix", "T") + d.TillNo.ToString(Inv);
-            long last = 0;
-            foreach (var s in _sales)
-                if (S(s, "number").StartsWith(series + "-") && long.TryParse(S(s, "number").Substring(series.Length + 1), out var q)) last = Math.Max(last, q);
-            n["series"] = series; n["till_no"] = d.TillNo; n["last"] = last;
+            n["series"] = series; n["till_no"] = d.TillNo; n["last"] = Highest("number", series);
         }
         else n["last"] = _saleNo;
         return n;
+    }
+
+    /// <summary>The highest NNNNNN of a stored sale's field "SERIES-NNNNNN" in the series, else 0.</summary>
+    long Highest(string field, string series)
+    {
+        long last = 0;
+        foreach (var s in _sales)
+            if (S(s, field).StartsWith(series + "-") && long.TryParse(S(s, field).Substring(series.Length + 1), out var q)) last = Math.Max(last, q);
+        return last;
     }
 
     public JsonObject Bundle(Device d)

@@ -147,13 +147,8 @@ public sealed partial class Shop
     // ------------------------------------------------------------------ advance VAT, attendance
 
     /// <summary>The highest number in the series: the seed's, or a stored sale's deposit_doc "SERIES-NNNNNN".</summary>
-    public JsonObject DvtLast(string series)
-    {
-        long last = L(Get(_seed, "dvt_series"), series);
-        foreach (var s in _sales)
-            if (S(s, "deposit_doc").StartsWith(series + "-") && long.TryParse(S(s, "deposit_doc").Substring(series.Length + 1), out var q)) last = Math.Max(last, q);
-        return new JsonObject { ["series"] = series, ["last"] = last };
-    }
+    public JsonObject DvtLast(string series) =>
+        new JsonObject { ["series"] = series, ["last"] = Math.Max(L(Get(_seed, "dvt_series"), series), Highest("deposit_doc", series)) };
 
     public JsonObject Bridge(JsonNode body)
     {
