@@ -548,7 +548,7 @@ namespace SolsaTec.Tests
             finally { BrandTheme.Select(null); Host.Reset(); }
         }
 
-        // BACK-16: localised text (no string tables ship: keys, country texts, locale rules).
+        // BACK-16: localised text (the English table, country texts, locale rules).
         [Fact]
         public void L_TextLocalesAndFonts()
         {

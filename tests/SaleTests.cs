@@ -813,7 +813,7 @@ namespace SolsaTec.Tests
         [Fact]
         public void InstalmentSlips_PlanPaymentDepositAndStatement()
         {
-            Func<string, string> t = k => k;                   // no string tables: words are keys
+            Func<string, string> t = k => k;                   // words are keys here, so rows are found by key
             Func<DateTime, string> date = d => d.ToString("yyyy-MM-dd");
             InsPlan plan = PlanAndLedger(out var ledger);
             InsSlip ps = InsText.PlanSlip(plan, t, date);

@@ -264,7 +264,7 @@ namespace SolsaTec.Tests
             DvtReceipt.Attach(s, DvtReceipt.Of(new[] { new DvtUse { Doc = "AV1-000001", Deposit = "d1", Amount = 11500, Vat = 1500 } }, null));
             var rows = e.DvtNotesOf(s, "en");
             Assert.NotNull(rows);
-            // less the advance, its VAT, and the VAT still due (texts fall back to their keys: no strings ship)
+            // less the advance, its VAT, and the VAT still due
             Assert.Equal(3, rows.Count);
             Assert.StartsWith("-", rows[0][1]);
 
