@@ -49,7 +49,7 @@ namespace SolsaTec.Tests
             return AccBuilder.Build(D2, D1, receipts, events, options);
         }
 
-        // Net per bucket over the vouchers of one number (payroll posts one voucher per kind under one number).
+        // Net per bucket over the vouchers of one number.
         static Dictionary<string, long> Net(IEnumerable<AccVoucher> vs) => vs.SelectMany(v => v.Lines).GroupBy(l => l.Bucket)
             .Select(g => (g.Key, n: g.Sum(l => l.Debit - l.Credit))).Where(x => x.n != 0).ToDictionary(x => x.Key, x => x.n);
 
@@ -113,7 +113,7 @@ namespace SolsaTec.Tests
             Assert.Equal(lines + 1, rows.Count);
             Assert.Equal(new[] { "Date", "Voucher", "Type", "Reference", "Account code", "Account", "Party", "Description", "Debit", "Credit", "Currency", "Branch" }, rows[0]);
             Assert.Contains(rows, r => r[1] == "POS-OS-20261214" && r[2] == "Cash over/short" && r[7] == "Cash over/short 2026-12-14" && r[8] == "5.50");
-            Assert.Contains(rows, r => r[1] == "POS-PR-20261215" && r[2] == "Payroll social insurance" && r[5] == "Social Insurance Payable" && r[9] == "550.00");
+            Assert.Contains(rows, r => r[1] == "POS-PR-20261215" && r[2] == "Payroll gross pay" && r[5] == "Social Insurance Payable" && r[9] == "550.00");
             decimal Sum(List<List<string>> r, int col) => r.Skip(1).Sum(x => x[col].Length == 0 ? 0m : decimal.Parse(x[col], System.Globalization.CultureInfo.InvariantCulture));
             Assert.Equal(Sum(rows, 8), Sum(rows, 9));                           // debits = credits
             Assert.Contains(rows, r => r[1] == "POS-S-20261214" && r[11] == "" && r[10] == "EGP");
@@ -121,7 +121,7 @@ namespace SolsaTec.Tests
             var tally = Text(AccExport.File(AccExport.Tally, j, map, shop, "en"));
             Assert.Equal(j.Vouchers.Count, System.Text.RegularExpressions.Regex.Matches(tally, "<VOUCHER ").Count);
             Assert.Contains("<VOUCHER VCHTYPE=\"Sales\"", tally);
-            Assert.Contains("<NARRATION>Payroll net pay 2026-12-15</NARRATION>", tally);
+            Assert.Contains("<NARRATION>Payroll gross pay 2026-12-15 (4)</NARRATION>", tally);
             Assert.Contains("<LEDGERNAME>Cash</LEDGERNAME><ISDEEMEDPOSITIVE>Yes</ISDEEMEDPOSITIVE><AMOUNT>-114.00</AMOUNT>", tally);
             var ledgers = Text(AccExport.File(AccExport.TallyLedgers, j, map, shop, "en"));
             Assert.Contains("<LEDGER NAME=\"Cash\" ACTION=\"Create\">", ledgers);

@@ -129,7 +129,7 @@ namespace ZalteRio
                     int n; seq.TryGetValue(num, out n); n++; seq[num] = n;
                     num += "-" + n.ToString(CultureInfo.InvariantCulture);
                 }
-                string gk = ev.Kind + "|" + num;
+                string gk = code + "|" + num;
                 Sums s = Open(gk, ev.Kind, num, ev.Day, ev.Branch, order, groups, heads);
                 s.Count++;
                 if (o.PerReceipt) heads[gk].Narration = ev.Note ?? "";
