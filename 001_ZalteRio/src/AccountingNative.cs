@@ -92,17 +92,18 @@ namespace ZalteRio
                 Vat = vat,
                 Service = service
             };
-            // When the service was netted of refunds, the tax on the full charge
-            // is taken off what is left.
+            // When the service was netted of refunds, what is left keeps the full
+            // charge's share of tax.
             var svcExPt = s.ServiceExVat;
             var svcFullPt = s.Service;
             long serviceExVatFull = Money.ToMinor(svcExPt);
             long serviceFull = Money.ToMinor(svcFullPt);
-            // For example, a full charge of 1000 with 877 ex-tax, refunded down to 500, gives 500
-            // - 123 = 377. All of the charge's tax comes off the remainder.
+            // For example, a full charge of 1000 with 877 ex-tax, refunded down to 500, gives
+            // 500 × 877 / 1000, rounded to 439. The remainder carries tax in the same proportion.
             r.ServiceExVat = service == serviceFull
                 ? serviceExVatFull
-                : service - (serviceFull - serviceExVatFull);
+                : serviceFull == 0 ? service
+                : (long)Math.Round((decimal)service * serviceExVatFull / serviceFull, MidpointRounding.AwayFromZero);
             decimal discount = s.TotalDiscount;
             r.Discount = Money.ToMinor(discount);
             // With tax added on top, or no tax, the discount has no tax inside it. Otherwise the
