@@ -120,8 +120,8 @@ namespace ZalteRio
         {
             if (p == null) { return false; }
             if (string.IsNullOrEmpty(q)) { return true; }
-            // Only the product text is lower-cased; q is matched as given, so an upper-case query
-            // does not match.
+            // Both the product text and q are lower-cased, so the match ignores case.
+            q = q.ToLowerInvariant();
             if ((p.Name ?? "").ToLowerInvariant().IndexOf(q, StringComparison.Ordinal) >= 0) { return true; }
             if (p.HasAltName && p.AltName.ToLowerInvariant().IndexOf(q, StringComparison.Ordinal) >= 0) { return true; }
             return !Fmt.IsBlank(p.Barcode) && p.Barcode.ToLowerInvariant().IndexOf(q, StringComparison.Ordinal) >= 0;
