@@ -49,8 +49,7 @@ namespace ZalteRio
                     bad = g;
                     return ErrGuests;
                 }
-                // Empty Ids are not checked for repeats, but Due and MergeGuests look guests up by
-                // Id.
+                // Empty Ids are not checked for repeats; Due adds up the guests that share one.
                 if (!string.IsNullOrEmpty(gg.Id) && !ids.Add(gg.Id))
                 {
                     bad = g;
@@ -461,7 +460,11 @@ namespace ZalteRio
                 // share was.
                 if (paid != null && paid.TryGetValue(r.Guests[g].Id, out p) && p > 0)
                 {
-                    settled += p;
+                    // Guests sharing one Id are one payer, so their payment counts once.
+                    if (!due.ContainsKey(r.Guests[g].Id))
+                    {
+                        settled += p;
+                    }
                     due[r.Guests[g].Id] = 0;
                 }
                 else
@@ -488,7 +491,9 @@ namespace ZalteRio
             long[] shares = Spread(remain, Weights(wts));
             for (int i = 0; i < open.Count; i++)
             {
-                due[r.Guests[open[i]].Id] = shares[i];
+                long prev;
+                due.TryGetValue(r.Guests[open[i]].Id, out prev);
+                due[r.Guests[open[i]].Id] = prev + shares[i];
             }
             return due;
         }
