@@ -254,13 +254,13 @@ namespace ZalteRio.Bookings
                 bool due = s.Unit == "day" ? age % s.Every == 0 : age / 7 % s.Every == 0 && (s.Weekdays.Count == 0 ? day.DayOfWeek == start.DayOfWeek : s.Weekdays.Contains((int)day.DayOfWeek));
                 if (!due) continue;
                 // Until is compared as yyyy-MM-dd text, which sorts the same as date order.
-                if (s.Until.Length > 0 && string.CompareOrdinal(day.ToString("yyyy-MM-dd"), s.Until) > 0) break;
+                if (s.Until.Length > 0 && string.CompareOrdinal(day.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), s.Until) > 0) break;
                 created++;
                 List<DateTimeOffset> instants = BookingRules.Instants(day + start.TimeOfDay, zone);
                 if (instants.Count == 0)
                 {
                     // Times skipped by a clock change are reported in gaps, not silently moved.
-                    if (day >= ShopClock.Day(from, zone) && gaps != null) gaps.Add((day + start.TimeOfDay).ToString("yyyy-MM-dd HH:mm"));
+                    if (day >= ShopClock.Day(from, zone) && gaps != null) gaps.Add((day + start.TimeOfDay).ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                     continue;
                 }
                 // At a repeated time, the earlier instant is taken.
