@@ -74,9 +74,9 @@ namespace ZalteRio.Books
             row.Balance = checked(row.Balance + amount);
         }
 
-        public static List<PostingLine> Lines(IList<BooksAccountTransfer> transfers, string source, string target)
+        public static List<PostingLine> Lines(IList<BooksAccountTransfer> transfers, string source, string target, out List<string> centres)
         {
-            var lines = new List<PostingLine>();
+            var lines = new List<PostingLine>(); centres = new List<string>();
             foreach (var t in transfers)
             {
                 // Each transfer posts a pair of equal lines: the source is cleared and the target
@@ -86,6 +86,7 @@ namespace ZalteRio.Books
                     Debit = t.Balance < 0 ? amount : 0, Credit = t.Balance > 0 ? amount : 0 });
                 lines.Add(new PostingLine { AccountKey = "id:" + target, Branch = t.Branch,
                     Debit = t.Balance > 0 ? amount : 0, Credit = t.Balance < 0 ? amount : 0 });
+                centres.Add(t.CostCentre); centres.Add(t.CostCentre);
             }
             return lines;
         }
