@@ -243,7 +243,7 @@ namespace ZalteRio.Books
         /// </summary>
         public static IEnumerable<BooksCashMovement> Planned(BooksCashPlan p, DateTime today)
         {
-            Validate(p); if (!p.Active) yield break;
+            Validate(p); if (!p.Active) yield break; today = today.Date;
             var first = BooksKeys.ParseDay(p.Day); var through = today.AddDays(90); var end = string.IsNullOrEmpty(p.End) ? through : BooksKeys.ParseDay(p.End); if (end > through) end = through;
             // Skips whole periods before today; may land one short, and the d >= today check drops
             // that one.
