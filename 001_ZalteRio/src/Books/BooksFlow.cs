@@ -34,7 +34,8 @@ foreach(var request in selected)source.Lines[request.Line].Converted=checked(sou
 /// <summary>
 /// Completion can never exceed what was converted for a line.
 /// </summary>
-public static void Complete(BooksDocument source,BooksDocument child){if(child.From!=source.Id||source.ConversionKind!=child.Kind)throw new BooksException("bks_conversion_invalid");foreach(var line in child.Lines){if(line.SourceLine<0||line.SourceLine>=source.Lines.Count)throw new BooksException("bks_conversion_invalid");var l=source.Lines[line.SourceLine];l.Completed=checked(l.Completed+line.Quantity);if(l.Completed>l.Converted)throw new BooksException("bks_conversion_invalid");}
+public static void Complete(BooksDocument source,BooksDocument child){if(child.From!=source.Id||source.ConversionKind!=child.Kind)throw new BooksException("bks_conversion_invalid");var added=new Dictionary<int,long>();foreach(var line in child.Lines){if(line.SourceLine<0||line.SourceLine>=source.Lines.Count)throw new BooksException("bks_conversion_invalid");var l=source.Lines[line.SourceLine];long sum;added.TryGetValue(line.SourceLine,out sum);sum=checked(sum+line.Quantity);added[line.SourceLine]=sum;if(checked(l.Completed+sum)>l.Converted)throw new BooksException("bks_conversion_invalid");}
+foreach(var line in child.Lines){var l=source.Lines[line.SourceLine];l.Completed=checked(l.Completed+line.Quantity);}
 // Only orders track completion status. The status follows the child's kind.
 if(source.Kind=="order")source.Status=source.Lines.All(l=>l.Completed==l.Quantity)?child.Kind=="delivery"?"delivered":"invoiced":child.Kind=="delivery"?"partly_delivered":"partly_invoiced";}}
 }
