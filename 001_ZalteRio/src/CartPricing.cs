@@ -260,7 +260,7 @@ namespace ZalteRio
                     // The manual discount works on what the promotions left of the line.
                     decimal lineGross = line.Gross - line.Discount;
                     decimal d = ask.DiscPct > 0
-                        ? Money.Round(lineGross * ask.DiscPct / 10000m) : Money.FromMinor(ask.Disc);
+                        ? Money.Round(lineGross * ask.DiscPct / 10000m) : Money.Round(Money.FromMinor(ask.Disc) * line.Qty);
                     // The discount is clamped to between 0 and the line's remaining gross, so a
                     // line never goes negative.
                     decimal ld = Math.Max(0m, Math.Min(d, lineGross));
