@@ -99,7 +99,7 @@ namespace ZalteRio
             .Set("ref", l.Ref ?? "")
             .Set("unit_cost", Money.ToPiastres(l.UnitCost))
             .Set("po", l.PoId ?? "")
-            .Set("at", l.Time > System.DateTime.MinValue ? Stamps.Iso(new System.DateTimeOffset(l.Time, System.TimeSpan.Zero)) : "");
+            .Set("at", l.Time > System.DateTime.MinValue ? Stamps.IsoAt(l.Time, System.TimeZoneInfo.Local) : "");
 
         // ------------------------------------------------------------ push patch
 
@@ -304,6 +304,7 @@ namespace ZalteRio
             // As in ProductPatch, only the day counts, so a same-day time difference still counts
             // as untouched and the live expiry is taken.
             if (saved.Expiry.Date == shown.Expiry.Date) saved.Expiry = live.Expiry;
+            if (saved.Order == shown.Order) saved.Order = live.Order;
             if ((saved.Recipe ?? "") == (shown.Recipe ?? "")) saved.Recipe = live.Recipe;
             if ((saved.RecipeMods ?? "") == (shown.RecipeMods ?? "")) saved.RecipeMods = live.RecipeMods;
             if (saved.Ingredient == shown.Ingredient) saved.Ingredient = live.Ingredient;
