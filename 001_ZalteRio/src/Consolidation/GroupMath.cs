@@ -85,7 +85,7 @@ namespace ZalteRio.Consolidation
         public static decimal ParseRate(string s)
         {
             // Invariant culture, so "1,5" is not read as 1.5 under a comma-decimal locale.
-            if (!decimal.TryParse((s ?? "").Trim(), NumberStyles.Number, CultureInfo.InvariantCulture,
+            if (!decimal.TryParse((s ?? "").Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture,
                 out var v)) return 0m;
             // Returning 0 makes a bad rate look exactly like no rate, so Consolidate excludes the
             // entity.
