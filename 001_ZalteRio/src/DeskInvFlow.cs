@@ -279,10 +279,15 @@ namespace ZalteRio
             if (unbilled != null)
                 foreach (var kv in unbilled)
                 {
-                    // This invoice is taken to bill everything still unbilled, and Booked is the
-                    // received cost of exactly that, which Post compares against.
-                    inv.Billed[kv.Key] = kv.Value[0];
-                    inv.Booked += kv.Value[1];
+                    // This invoice bills what it invoices of the unbilled goods, and Booked is the
+                    // received cost of exactly that share, which Post compares against.
+                    long used = 0;
+                    foreach (var l in inv.Lines) if (l.Pid == kv.Key) used += l.Qty;
+                    if (used <= 0) continue;
+                    if (used > kv.Value[0]) used = kv.Value[0];
+                    inv.Billed[kv.Key] = used;
+                    inv.Booked += used == kv.Value[0] ? kv.Value[1]
+                        : (long)Math.Round((decimal)kv.Value[1] * used / kv.Value[0], MidpointRounding.AwayFromZero);
                 }
             inv.PoId = po.Id;
             inv.PoNumber = po.Number;
