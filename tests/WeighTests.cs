@@ -510,7 +510,7 @@ namespace SolsaTec.Tests
             var sync = ExpiryMath.Sync(existing, wanted, new HashSet<string>(lots.Where(l => l.Open).Select(l => l.Id)), Today, p => "-" + Fmt.Qty(p) + "%");
             var put = Assert.Single(sync.Put);
             Assert.Equal(("rstmd-y1", 50m, Today.AddDays(1), "-50%"), (put.Id, put.Value, put.End, put.Name));
-            Assert.Equal(new[] { "rstmd-old" }, sync.Delete);
+            Assert.Equal(new[] { "rstmd-m1", "rstmd-old" }, sync.Delete);   // m1 sells in time: its cut is retired
             Assert.Equal(new[] { "Yogurt:3", "Milk:10" }, ExpiryMath.Labels(board, false).Select(l => l.Name + ":" + l.Count));
             Assert.Equal(new[] { "m0", "m1" }, ExpiryMath.Returnable(board, s, "S1").Select(r => r.LotId));
 

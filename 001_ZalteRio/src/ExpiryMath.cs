@@ -177,9 +177,9 @@ namespace ZalteRio
                         decimal owed = Math.Max(0m, rate * (r.DaysLeft + 1) - ahead);
                         r.WillSell = Math.Min(r.Qty, owed);
                         r.LeftOver = r.Qty - r.WillSell;
-                        // Every unit of this lot, not just the part expected to sell, is added to
-                        // what stands ahead of later lots.
-                        ahead += r.Qty;
+                        // Only the part of this lot expected to sell is added to what stands
+                        // ahead of later lots.
+                        ahead += r.WillSell;
                     }
 
                     r.Window = WindowOf(r.DaysLeft, s.Windows);
@@ -272,8 +272,8 @@ namespace ZalteRio
 
         // From what the store already holds and what is wanted, what has to be
         // written and what retired. Rules this module did not write are left alone;
-        // one of its own is retired once it has ended, names no lot, or names a lot
-        // that is no longer open.
+        // one of its own is retired once it has ended, names no lot, names a lot
+        // that is no longer open, or is no longer wanted.
         public static XpSync Sync(IList<Promotion> existing, IEnumerable<XpMarkdown> apply,
             ICollection<string> openLots, DateTime today, Func<decimal, string> nameOf)
         {
@@ -283,12 +283,14 @@ namespace ZalteRio
                 foreach (Promotion p in existing)
                     if (IsMarkdown(p)) mine[p.Id] = p;
 
+            var keep = new HashSet<string>(StringComparer.Ordinal);
             if (apply != null)
                 foreach (XpMarkdown m in apply)
                 {
                     // The display name comes from the percentage and is part of the comparison
                     // below, so changing the name format rewrites every rule.
                     Promotion want = RuleFor(m, nameOf != null ? nameOf(m.Pct) ?? "" : "");
+                    keep.Add(want.Id);
                     Promotion have;
                     // A rule is written again if it is missing, disabled, at another cut, with
                     // another end date or under another name; otherwise it is left untouched.
@@ -303,7 +305,8 @@ namespace ZalteRio
             foreach (Promotion p in mine.Values)
             {
                 bool gone = p.Lots.Count == 0
-                    || (p.End > DateTime.MinValue && p.End.Date < today.Date);
+                    || (p.End > DateTime.MinValue && p.End.Date < today.Date)
+                    || (apply != null && !keep.Contains(p.Id));
                 // One lot that is no longer open is enough to retire the whole rule; with no set
                 // of open lots given, every rule that names a lot is retired.
                 foreach (string id in p.Lots)
