@@ -540,6 +540,7 @@ public static class ImpEngine
             if (V.Length == 0) continue;
             // Several codes in one cell: the first is taken, the rest are mentioned.
             string[] Parts = V.Split(new[] { ',', ';', '|', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (Parts.Length == 0) continue;
             // Only the first of several codes is kept. Digits from other scripts are turned into
             // ASCII and spaces are removed.
             string Code = ImpText.AsciiDigits(Parts[0].Trim()).Replace(" ", "");
@@ -602,7 +603,7 @@ public static class ImpEngine
         {
             string V = Cell(row, col);
             if (V.Length == 0 || Rec.Phone != null) continue;
-            string First = V.Split(new[] { '/', ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+            string First = (V.Split(new[] { '/', ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? V).Trim();
             string Dialable = PhoneRules.ValidLocal(First, ctx.Country);
             if (Dialable == null)
             {
@@ -914,7 +915,7 @@ public static class ImpEngine
                 if (Rec.TaxNo != null && (Have2.TaxNo ?? "").Length == 0) Rec.Changes.Add("taxno");
                 // Outside "all", an existing note is never overwritten. It is only filled in when
                 // empty.
-                if (mode == "all" && Rec.Note != null && Have2.Note.Length > 0 && Have2.Note != Rec.Note) Rec.Changes.Add("note");
+                if (mode == "all" && Rec.Note != null && (Have2.Note ?? "").Length > 0 && Have2.Note != Rec.Note) Rec.Changes.Add("note");
                 // A balance is set only in "all" mode and only when the party's balance is still
                 // zero. Otherwise the existing balance is kept and this is reported.
                 if (Rec.Balance.HasValue && Rec.Balance > 0) { if (mode == "all" && Have2.Balance == 0) { Rec.PostBalance = true; Rec.Changes.Add("balance"); } else R.Note(Rec.Row, "", "balance_kept", "info", Rec.Name, Have2.Balance.ToString("0.00", CultureInfo.InvariantCulture)); }
