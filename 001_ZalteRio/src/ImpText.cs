@@ -314,7 +314,7 @@ namespace ZalteRio
         // dropped; null unless there are exactly three non-empty parts.
         static string[] Parts(string s)
         {
-            int sp = s.IndexOfAny(new[] { ' ', 'T' });
+            int sp = Regex.Match(s, " |(?<=\\d)T").Index;
             if (sp > 0) s = s.Substring(0, sp);  // a spreadsheet's "yyyy-mm-dd hh:mm"
             var p = s.Split('/', '-', '.');
             if (p.Length != 3) return null;
@@ -380,7 +380,7 @@ namespace ZalteRio
                     {
                         // A two-digit year is taken as 20xx here as well.
                         if (year < 100) year += 2000;
-                        if (day >= 1 && day <= DateTime.DaysInMonth(year, mo)) return new DateTime(year, mo, day);
+                        if (year <= 9999 && day >= 1 && day <= DateTime.DaysInMonth(year, mo)) return new DateTime(year, mo, day);
                     }
                 }
             }
