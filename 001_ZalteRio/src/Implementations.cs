@@ -116,11 +116,12 @@ namespace ZalteRio
                     OriginalRef = CardMask.Text(r.OriginalRef, 80)
                 };
 
+                Txn orig = null;
                 if (kind != "sale")
                 {
                     // refund and void answer for the SALE they reverse — its reference,
                     // or its attempt key when the card returned none
-                    Txn orig = FindSale(r.OriginalRef, r.OriginalKey);
+                    orig = FindSale(r.OriginalRef, r.OriginalKey);
                     long left = orig == null ? 0 : orig.Amount - orig.Refunded;
                     // A void must reverse the whole untouched sale; any earlier refund, or an
                     // amount different from the sale, turns it into a failure.
@@ -129,13 +130,6 @@ namespace ZalteRio
                     // approval is declined.
                     if (orig == null || orig.Outcome != "approved" || orig.Voided || r.AmountMinor > left || voidSplit)
                         s = SimStep.Fail;
-                    else if (s == SimStep.Approve)
-                    {
-                        // The original is debited only on approval, so a declined or cancelled
-                        // reversal leaves the remaining amount unchanged.
-                        orig.Refunded += r.AmountMinor;
-                        if (kind == "void") orig.Voided = true;
-                    }
                 }
 
                 switch (s)
@@ -165,6 +159,14 @@ namespace ZalteRio
                     default:
                         Approve(t, kind);
                         break;
+                }
+
+                // The original is debited only on approval, so a declined or cancelled
+                // reversal leaves the remaining amount unchanged.
+                if (orig != null && t.Outcome == "approved")
+                {
+                    orig.Refunded += t.Amount;
+                    if (kind == "void") orig.Voided = true;
                 }
 
                 // Timeout stores the result hidden behind StatusPolls polls of "in progress"; a
