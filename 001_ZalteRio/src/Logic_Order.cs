@@ -63,10 +63,10 @@ namespace ZalteRio
         // Stamps and times do not travel — a reversal is a different event and gets its own.
         public OrderInfo ForReversal()
         {
-            // Only classification and driver travel to the reversal, so a void stays in the same
-            // channel, type and driver row as the sale it cancels.
+            // Only classification, fee and driver travel to the reversal, so a void stays in the same
+            // channel, type and driver row as the sale it cancels and takes its fee back out.
             return new OrderInfo {
-                Type = Type, Channel = Channel, AppCollects = AppCollects, Commission = Commission,
+                Type = Type, Channel = Channel, Fee = Fee, AppCollects = AppCollects, Commission = Commission,
                 DriverId = DriverId, DriverName = DriverName, Status = Status
             };
         }
