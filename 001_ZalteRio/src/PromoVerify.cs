@@ -329,7 +329,7 @@ namespace ZalteRio
             {
                 // Existing hits keep their order and name but take the kept amount. A repeated id
                 // keeps only its first hit.
-                if (!kept.ContainsKey(h.Id) || result.Find(x => x.Id == h.Id) != null) continue;
+                if (h.Id == null || !kept.ContainsKey(h.Id) || result.Find(x => x.Id == h.Id) != null) continue;
                 PromoHit hit = new PromoHit();
                 hit.Id = h.Id;
                 hit.Name = h.Name;

@@ -1226,6 +1226,7 @@ namespace ZalteRio
                     foreach (PromoHit h in s.Promos)
                     {
                         PromoUsage u;
+                        if (h.Id == null) continue;
                         if (!by.TryGetValue(h.Id, out u))
                         {
                             u = new PromoUsage();
