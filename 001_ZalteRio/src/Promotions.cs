@@ -928,12 +928,14 @@ namespace ZalteRio
                 {
                     if (per[i] <= 0m) continue;
                     SaleLine l = s.Lines[i];
-                    l.Discount += per[i];
+                    decimal add = Math.Min(per[i], Math.Max(0m, l.Gross - l.Discount));
+                    if (add <= 0m) continue;
+                    l.Discount += add;
                     if (l.Discount > l.Gross) l.Discount = l.Gross;
-                    l.Promo = AddPart(l.Promo, p.Id, per[i]);
-                    h.Saving += per[i];
+                    l.Promo = AddPart(l.Promo, p.Id, add);
+                    h.Saving += add;
                 }
-                s.Promos.Add(h);
+                if (h.Saving > 0m) s.Promos.Add(h);
             }
             return s.Promos;
         }
