@@ -25,7 +25,7 @@ namespace ZalteRio
                 // eq > 0 skips lines with no key; commented lines are copied as they are even when
                 // they hold the mask.
                 if (eq > 0 && !line.StartsWith("#", StringComparison.Ordinal)
-                    && line.Substring(eq + 1) == Masked)
+                    && line.Substring(eq + 1).Trim() == Masked)
                 {
                     string key = line.Substring(0, eq).Trim();
                     string live;
