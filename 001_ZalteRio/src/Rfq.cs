@@ -63,7 +63,7 @@ namespace ZalteRio
 					long avail;
 					// With no limit given, the whole requested quantity is taken.
 					long take = q.Qty.TryGetValue(l.Pid, out avail) ? Math.Min(avail, l.Qty) : l.Qty;
-					if (take < l.Qty) row.Full = false;
+					if (take < l.Qty) { row.Full = false; if (take <= 0) continue; }
 					row.Total += ReqLine.LineTotal(take, c);
 					row.Lines++;
 				}
