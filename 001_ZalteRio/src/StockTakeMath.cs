@@ -193,6 +193,8 @@ namespace ZalteRio
                         line.Who = who;
                         result.Zeroed++;
                     }
+                    // A count that is not frozen is measured against the stock as it stands now.
+                    if (!line.Frozen) line.Expected = p.Stock;
                     result.Counted++;
                     if (line.Diff != 0) result.Changed++;
                     result.ValueDiff += line.ValueDiff;
