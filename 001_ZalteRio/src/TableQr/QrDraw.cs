@@ -74,7 +74,7 @@ namespace ZalteRio.TableQr {
 
    // A hidden shop name is treated the same as an empty one, so the one-line layout below takes
    // over.
-   string shopLine = c.ShowShop ? c.Shop : "";
+   string shopLine = c.ShowShop ? c.Shop ?? "" : "";
    string tableLine = c.Headline ?? "";
    // With both lines the shop name sits higher and larger. Each width is measured a little above
    // its baseline, where a round chip is narrower.
