@@ -111,8 +111,8 @@ namespace ZalteRio.TableQr
                 // shaped one by one.
                 if (c == 'ل' && i + 1 < text.Length && "اآأإ".IndexOf(text[i + 1]) >= 0)
                 {
-                    var lig = Find(f, text[i + 1], left ? 5 : 4);
-                    if (lig != null) { outp.Add(lig); i++; continue; }
+                    Glyph lig;
+                    if (f.G.TryGetValue(text[i + 1] * 8 + (left ? 5 : 4), out lig)) { outp.Add(lig); i++; continue; }
                 }
                 int form;
                 if (left && right) form = 2; else if (left) form = 3; else if (right) form = 1; else form = 0;
