@@ -19,7 +19,7 @@ namespace ZalteRio
         /// Any is based on counts only, so amounts with all counts at zero are not written to the
         /// report JSON.
         /// </summary>
-        public bool Any { get { return Docs + Uses + Credits + Forfeits + Markups + MarkupBacks + ExemptMarkups + ExemptMarkupBacks > 0; } }
+        public bool Any { get { return Uses != 0 || Docs + Credits + Forfeits + Markups + MarkupBacks + ExemptMarkups + ExemptMarkupBacks > 0; } }
 
         /// <summary>Net VAT the advances moved: taken less used and refunded,
         /// plus markups less markup backs. Forfeits are their own line

@@ -216,7 +216,7 @@ namespace ZalteRio {
             if (a.Docs > 0) sec.Rows.Add(new object[] { T("dvt_tax_adv", ar), (long)a.Docs, M(a.Taken), M(a.TakenVat) });
             // Uses, credits and markup reversals reduce the advance balance, so they are shown
             // negated.
-            if (a.Uses > 0) sec.Rows.Add(new object[] { T("dvt_tax_used", ar), (long)a.Uses, M(-a.Used), M(-a.UsedVat) });
+            if (a.Uses != 0) sec.Rows.Add(new object[] { T("dvt_tax_used", ar), (long)a.Uses, M(-a.Used), M(-a.UsedVat) });
             if (a.Credits > 0) sec.Rows.Add(new object[] { T("dvt_tax_cn", ar), (long)a.Credits, M(-a.Refunded), M(-a.RefundedVat) });
             if (a.Forfeits > 0) sec.Rows.Add(new object[] { T("dvt_tax_forfeit", ar), (long)a.Forfeits, M(a.Forfeited), M(a.ForfeitedVat) });
             if (a.Markups > 0) sec.Rows.Add(new object[] { T("dvt_tax_markup", ar), (long)a.Markups, M(a.Markup), M(a.MarkupVat) });
