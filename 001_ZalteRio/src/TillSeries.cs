@@ -69,7 +69,7 @@ namespace ZalteRio
                             t._all[line.Substring(0, eq).Trim()] = v;
                     }
                 }
-                catch (Exception e) { if (log != null) log("till numbers: cannot read " + FileName + ": " + e.Message); }
+                catch (Exception e) { if (log != null) log("till numbers: cannot read " + FileName + ": " + e.Message); throw; }
             }
 
             long cur;
