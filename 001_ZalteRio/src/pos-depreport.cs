@@ -132,7 +132,7 @@ namespace ZalteRio
                 // Takings are left out because the state's Taken already holds them.
                 if (e.Kind == "take" || e.Id == d.Id) continue;
                 int c = e.Moment.CompareTo(d.Moment);
-                if (c < 0 || c == 0 && string.CompareOrdinal(e.Id, d.Id) < 0) sum += e.Amount;
+                if (c < 0 || c == 0 && string.CompareOrdinal(e.Id, d.Id) < 0) sum += e.Kind == "unapply" ? -e.Amount : e.Amount;
             }
             return sum;
         }
