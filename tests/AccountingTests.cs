@@ -476,6 +476,7 @@ namespace SolsaTec.Tests
                 new BooksCashMovement { Day = "2027-06-01", Kind = "in", Amount = 99999 },
             }).ToList();
             Assert.Equal(3, moves.Count(m => m.Kind == "out"));                   // 20 Dec, 20 Jan, 20 Feb inside 90 days
+            Assert.Equal("2026-12-14", BooksCashForecast.Planned(new BooksCashPlan { Name = "Wages", Day = "2026-12-14", Unit = "month", Amount = 5000 }, D1.AddHours(9)).First().Day);   // due today, asked at 09:00
             var f = BooksCashForecast.Build(D1, 100000, moves);
             Assert.Equal((13, 5000L, 100000L + 5000 - 3000 - 20000 - 30000), (f.Weeks.Count, f.OverdueIn, f.Closing));
             Assert.Equal(105000L - 10000 - 3000, f.Weeks[1].Closing);              // week 2 (21-27 Dec) holds the payable
@@ -892,7 +893,7 @@ namespace SolsaTec.Tests
             Assert.Equal((1475000L - 90000, 775000L - 10000, 110L), (c.Total.Cost, c.Total.Profit, c.Total.Receipts));  // the margin still in Dubai's stock stays out
             Assert.Equal(c.Total.Revenue - c.Total.Cost, c.Total.Profit);
             Assert.Equal((150000L, 0L, 0L, 10000L), (c.Total.Receivables, c.Total.Payables, c.IcUnmatched, c.Unrealised));
-            Assert.Equal((0m, 0m, 0.123457m), (GroupMath.ParseRate("0"), GroupMath.ParseRate("abc"), GroupMath.ParseRate("0.12345675")));
+            Assert.Equal((0m, 0m, 0.123457m, 0m), (GroupMath.ParseRate("0"), GroupMath.ParseRate("abc"), GroupMath.ParseRate("0.12345675"), GroupMath.ParseRate("12,5")));   // a decimal comma is no rate
             Assert.Equal(300, GroupMath.Unrealised(new[] { new GroupMath.IcLine { Pid = "p1", Qty = 3000, UnitPrice = 1000, UnitCost = 700 } }, new Dictionary<string, long> { { "p1", 1000 } }));
             Assert.Equal(10000, GroupMath.BudgetToDate(31000, new DateTime(2026, 12, 10)));
 
@@ -942,6 +943,69 @@ namespace SolsaTec.Tests
             Assert.Equal((true, false, false), (GroupKeys.CanBooks(GroupKeys.RoleAccountant), GroupKeys.CanBooks(GroupKeys.RoleViewer), GroupKeys.CanManage(GroupKeys.RoleAccountant)));
             Assert.Contains(GroupKeys.Plan, GroupModule.PlanKeys);
             Assert.Equal(GroupDiff.PriceFields, GroupDiff.FieldsOf(GroupKeys.SyncPrices));
+        }
+
+        [Fact]
+        public void Acc01_refunded_service_keeps_its_share_of_tax()
+        {
+            // 100.00 of goods with 10% service and 14% VAT inside: the service is 10.00, 8.77 of it before tax.
+            var s = new Sale { Time = D1.AddHours(10), Tender = "CASH", VatPercent = 14, ServicePercent = 10, Number = "T1-1", Lines = { new SaleLine { Qty = 1, Price = 100 } } };
+            var gone = AccReceipt.Of(s, 0, 0, 0);                                    // refunded in full
+            Assert.Equal((0L, 0L), (gone.ServiceExVat, gone.GoodsExVat));
+            Assert.Equal(439, AccReceipt.Of(s, 5500, 676, 500).ServiceExVat);      // half the service refunded: half of 8.77
+        }
+
+        [Fact]
+        public async Task Acc04_account_merge_moves_cost_centre_balances()
+        {
+            var store = new MemLedger(Chart(D1));
+            store.Snap.Accounts["6110"] = new BooksAccount { Id = "6110", Code = "6110", Name = "Rent and rates", Kind = "expense" };
+            var ledger = new BooksLedger(store, () => "E" + store.Entries.Count, () => new DateTimeOffset(D2, TimeSpan.Zero));
+            var at = new DateTimeOffset(D1.AddHours(12), TimeSpan.Zero);
+            var rent = await ledger.PostEntry(new PostingRequest { Tenant = "t1", Source = "books.manual", SourceRef = "rent-dec", At = at, Branch = "main",
+                Lines = { L("id:6100", 300000, 0), L("cash", 0, 300000) } }, "owner", false, costCentres: new[] { "CC1", "" });
+            var months = BooksRules.Balances(rent).Select(b => new BooksMonthBalance { Month = "2026-12", Account = b.Account, Branch = b.Branch, CostCentre = b.CostCentre, Debit = b.Debit, Credit = b.Credit });
+            var lines = BooksAccountMerge.Lines(BooksAccountMerge.Transfers(months, "6100"), "6100", "6110", out var centres);
+            var merge = await ledger.PostEntry(new PostingRequest { Tenant = "t1", Source = "books.manual", SourceRef = "merge-6100", At = at, Branch = "main", Lines = lines },
+                "owner", false, costCentres: centres);
+            // The kitchen's rent leaves the merged account and arrives on the kept one.
+            Assert.Equal(new Dictionary<string, long> { { "6100", -300000 }, { "6110", 300000 } },
+                BooksRules.Balances(merge).Where(b => b.CostCentre == "CC1" && b.Branch == "").ToDictionary(b => b.Account, b => b.Net));
+        }
+
+        [Fact]
+        public void Acc05_refused_delivery_leaves_the_order_as_it_was()
+        {
+            var order = new BooksDocument { Id = "O1", Kind = "order", Status = "sent", Customer = "c1", Day = "2026-12-14", Due = "2026-12-28",
+                Lines = { Item("Tables", 2000, 10000, "VAT14"), Item("Chairs", 4000, 5000, "VAT14") } };
+            var note = BooksFlow.Convert(order, "N1", "delivery", "2026-12-15", new[] { new BooksQuantity { Line = 0, Quantity = 2000 }, new BooksQuantity { Line = 1, Quantity = 4000 } });
+            note.Lines[1].Quantity = 5000;                                           // one chair more than ordered
+            Assert.Equal("bks_conversion_invalid", Code(() => BooksFlow.Complete(order, note)));
+            Assert.Equal(0L, order.Lines[0].Completed);
+            note.Lines[1].Quantity = 4000;
+            BooksFlow.Complete(order, note);
+            Assert.Equal(("delivered", 2000L), (order.Status, order.Lines[0].Completed));
+        }
+
+        [Fact]
+        public void Acc20_use_undone_later_shows_in_the_report_and_on_the_credit_note()
+        {
+            // 114.00 taken and 57.00 used on the 14th; the sale is undone on the 15th and 22.80 refunded.
+            var st = Deposits.States(new[]
+            {
+                new InsDeposit { Id = "D1", Kind = InsDeposit.Take, Customer = "c1", Name = "Mona", Amount = 11400, Tender = "CASH", At = "2026-12-14T10:00:00+02:00",
+                    VatMode = DvtKeys.ModeAdvance, Vat = 1400, VatPctH = 1400, Doc = "AV1-000001", Branch = "main" },
+                new InsDeposit { Id = "D2", Kind = InsDeposit.Apply, Dep = "D1", Amount = 5700, Receipt = "R-9", At = "2026-12-14T11:00:00+02:00" },
+                new InsDeposit { Id = "D3", Kind = InsDeposit.Unapply, Dep = "D1", Amount = 5700, Receipt = "R-9", At = "2026-12-15T09:00:00+02:00" },
+                new InsDeposit { Id = "D4", Kind = InsDeposit.Refund, Dep = "D1", Amount = 2280, Tender = "CASH", Doc = "CN1-000001", At = "2026-12-15T12:00:00+02:00" },
+            }).Single();
+            var rows = Rows(DvtText.Document(st.Events.Single(e => e.Id == "D4"), st, new DvtShop { Name = "Sofa House" }, k => k, d => Fmt.Date(d), false));
+            Assert.Equal(("114.00", "91.20"), (rows["dvt_doc_cn_was"], rows["dvt_doc_cn_now"]));
+            var r = new TaxReport(D2, D2, false);
+            DvtReport.AddTo(r, DvtReport.Entries(new[] { st }, null, null));
+            r.Finish();
+            var used = TaxExport.Sections(r, null, null, false, false).Single(x => x.Key == "advances").Rows.Single(x => (string)x[0] == "Advances used on sales");
+            Assert.Equal((-1L, 57.00m, 7.00m), ((long)used[1], (decimal)used[2], (decimal)used[3]));
         }
     }
 }
