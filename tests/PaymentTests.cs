@@ -253,6 +253,9 @@ public class PaymentTests : IDisposable
         Assert.Equal(PaymentOutcome.Declined, t.Refund(PayMoney.Reversal("k1r", PaymentKind.Refund, 11m, "", "k1", "")).Outcome);
         Assert.Equal(PaymentOutcome.Approved, t.Refund(PayMoney.Reversal("k1r2", PaymentKind.Refund, 4m, "", "k1", "")).Outcome);
         Assert.Equal(PaymentOutcome.Declined, t.Void(PayMoney.Reversal("k1v", PaymentKind.Void, 10m, "", "k1", "")).Outcome);
+        t.Enqueue(SimStep.Timeout);                                   // the last 6.00 goes back, the answer comes late
+        Assert.Equal(PaymentOutcome.Unknown, t.Refund(PayMoney.Reversal("k1r3", PaymentKind.Refund, 6m, "", "k1", "")).Outcome);
+        Assert.Equal(PaymentOutcome.Declined, t.Refund(PayMoney.Reversal("k1r4", PaymentKind.Refund, 1m, "", "k1", "")).Outcome);
         var reloaded = new SimTerminal(new FileSimStore(tFile));
         Assert.Equal((2, PaymentOutcome.Approved, 499L), (reloaded.Charges, reloaded.Status("k2").Outcome, reloaded.Status("k2").AmountMinor));
 

@@ -75,6 +75,7 @@ namespace SolsaTec.Tests
             Assert.False(r.OverCap);                            // 4.00 of 43.00 is under 10%
             Assert.True(CartPricing.OverCap(r.Sale.Subtotal, r.LineDiscount, 3m, 10m, false));
             Assert.Equal(4m, CartPricing.Price(cat, rules, new List<CartLineAsk> { new CartLineAsk { Pid = "B", Qty = 1000 } }, "W", 0).Sale.Total);
+            Assert.Equal(9.00m, CartPricing.Price(cat, rules, new List<CartLineAsk> { new CartLineAsk { Pid = "B", Qty = 2000, Disc = 50 } }, "", 0).Sale.Lines[0].Total);   // 0.50 off each of 2
             var miss = Assert.Throws<CloudException>(() => CartPricing.Price(cat, rules, new List<CartLineAsk> { new CartLineAsk { Pid = "Z", Qty = 1000 } }, "", 0));
             Assert.Equal("not_found", miss.Code);
             Assert.Equal("variant_required", Assert.Throws<CloudException>(() => CartPricing.Price(cat, rules, new List<CartLineAsk> { new CartLineAsk { Pid = "S", Qty = 1000 } }, "", 0)).Code);
@@ -155,6 +156,12 @@ namespace SolsaTec.Tests
             Assert.Equal(5m, s.PromoSaving);
             Assert.Equal(20m, s.Total);
             Assert.Equal(5m, s.Lines.Sum(l => l.PromoOff));
+            // A line the cashier already took 9.00 off keeps 1.00 for the offers, and only that is recorded.
+            Sale m = new Sale();
+            m.Lines.Add(Line("A", 1m, 10m, 9m));
+            Assert.Equal(new[] { 1m }, Promotions.Apply(rules, m, new PromoContext { Products = cat }).Select(h => h.Saving).ToArray());
+            Promotions.Clear(m);
+            Assert.Equal(9m, m.Lines[0].Discount);
 
             PromoVerdict ok = PromoVerify.Check(rules, s, new PromoContext { Products = cat, Now = new DateTime(2026, 12, 14, 12, 0, 0) });
             Assert.True(ok.Ok);
