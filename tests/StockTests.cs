@@ -91,6 +91,13 @@ namespace SolsaTec.Tests
                 Assert.Equal(new[] { -3m, -0.5m, -6m }, moves.Select(m => m.Delta));
                 Assert.All(moves, m => Assert.Equal("stocktake:done-20240430-180000#9", m.Ref));
                 Assert.Contains("p3\tOil\t6\t0\t-6\t10.00\t-60.00\tann", r.VarianceText);
+
+                // A count that is not frozen is weighed against the stock when applied: one tea came back since.
+                var again = StockTakeMath.Lines(new List<Product> { tea }, new[] { StockTakeMath.CountLine("p1", 6, now, "ann").TrimEnd('\r', '\n') });
+                tea.Stock = 8;
+                var r2 = StockTakeMath.Apply(again, "ann", false, Stamps.Make("T1", 10, new DateTimeOffset(now, Cairo)), now, out done);
+                Assert.Equal((-4m, 6m), (r2.ValueDiff, tea.Stock));                // (6 - 8) * 2
+                Assert.Contains("p1\tTea\t8\t6\t-2\t", r2.VarianceText);
             }
             finally { Host.Reset(); }
         }
@@ -402,6 +409,8 @@ namespace SolsaTec.Tests
             Assert.Equal("A", q.Best);
             Assert.Equal(("C", "A", "B"), (q.CheapestPerLine["rice"], q.CheapestPerLine["oil"], q.CheapestPerLine["salt"]));
             Assert.Equal("", QuoteCompare.Of(lines, new List<Quote> { new Quote { Supplier = "D" } }).Best);
+            var e = new Quote { Supplier = "E" }; foreach (var l in lines) { e.Prices[l.Pid] = 100; e.Qty[l.Pid] = 0; }
+            Assert.Equal("B", QuoteCompare.Of(lines, new List<Quote> { b, e }).Best);   // E prices all but can supply none
 
             var token = RfqToken.Token("shop1", 12, 3, "nonce1234", "SIG_abcdefghijklmn");
             Assert.Equal("https://x/po/q/shop1.12.3.nonce1234.SIG_abcdefghijklmn?hl=en", RfqToken.Url("https://x/", token, "en"));
@@ -517,6 +526,13 @@ namespace SolsaTec.Tests
             Assert.Equal("", DeskInvFlow.ReturnGoods(tins, new Dictionary<string, long> { { "oil", 2000 } }, 8400, true, "m", "M", "two tins dented", "t"));
             Assert.Equal(("returned", 8400L), (tins.State, tins.ReturnedValue));
             Assert.Equal(new[] { 4000L, 16000L }, DeskInvFlow.Unbilled(po2, got, new[] { tins }, "")["oil"]);
+
+            // An invoice for 5 of the 20 rice bills only those; the rest and the oil stay to be billed.
+            var part = new DeskInv { Id = "i4", No = 4, Number = "INV-300", Date = "2024-03-20" };
+            part.Lines.Add(new InvLine { Pid = "rice", Qty = 5000, Price = 1520 });
+            Assert.Equal("", DeskInvFlow.Record(part, po, DeskInvFlow.Unbilled(po, recs, null, ""), s, true, null, "u", "U", "t"));
+            Assert.Equal((1, 5000L, 7600L), (part.Billed.Count, part.Billed["rice"], part.Booked));      // 304.00 * 5/20
+            Assert.Equal(new[] { 15000L, 22800L }, DeskInvFlow.Unbilled(po, recs, new[] { part }, "")["rice"]);
         }
 
         // STOCK-15: payables -> each supplier's balance spread over its newest invoices, by age.

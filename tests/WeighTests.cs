@@ -504,6 +504,9 @@ namespace SolsaTec.Tests
             Assert.Equal((50m, 1.24m), (board[1].DuePct, board[1].NewPrice));    // 2.49 less 1.25
             Assert.Equal((30m, 14m, 110m), (board[2].OnPct, board[2].NewPrice, board[2].Value));
             Assert.Equal(96m, board[3].Value);                                   // no lot cost: the product's 12
+            // 100 milk going off in 2 days sell only 12; the 20 behind them still sell 4 a day after that.
+            var glut = ExpiryMath.Board(new List<Lot> { NewLot("g1", "milk", 100, 2), NewLot("g2", "milk", 20, 6) }, products, rates, null, s, Today, true);
+            Assert.Equal(new[] { "12/88", "16/4" }, glut.Select(r => Fmt.Qty(r.WillSell) + "/" + r.LeftOver));
 
             var wanted = ExpiryMath.Wanted(board);
             Assert.Equal("y1", Assert.Single(wanted).LotId);
