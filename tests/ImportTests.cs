@@ -128,6 +128,16 @@ namespace SolsaTec.Tests
         static string[] Codes(ImpResult r, int line) { return r.Issues.Where(i => i.Row == line).Select(i => i.Code).ToArray(); }
 
         [Fact]
+        public void A_cell_of_separators_only_is_no_barcode_and_a_bad_phone()
+        {
+            ImpResult p = Check("name,barcode,price\nRice,/,5\nSugar,6221234567884,30\n", "products", Existing(), ImpModes.Skip);
+            Assert.Equal(2, p.Add);
+            Assert.Null(Rec(p, 2).Barcode);
+            ImpResult c = Check("name,phone\nMona,/\n", "customers", Existing(), ImpModes.Skip);
+            Assert.Contains("bad_phone", Codes(c, 2));
+        }
+
+        [Fact]
         public void Check_plans_products_customers_suppliers_and_stock_and_names_what_a_bad_row_does_wrong()
         {
             ImpResult p = Check("name,barcode,price,cost,stock,expiry\n"
@@ -430,6 +440,9 @@ namespace SolsaTec.Tests
             Assert.Equal(new DateTime(2026, 1, 17), ImpText.ParseDate("٢٠٢٦-٠١-١٧", ImpDateOrder.Auto));
             Assert.Equal(new DateTime(2025, 12, 9), ImpText.ParseDate("46000", ImpDateOrder.Auto));
             Assert.Equal(DateTime.MinValue, ImpText.ParseDate("31/02/2026", ImpDateOrder.Auto));
+            // An upper-case month name holding a T is still a month; a mistyped year is no date.
+            Assert.Equal(new DateTime(2026, 10, 17), ImpText.ParseDate("17-OCT-2026", ImpDateOrder.Auto));
+            Assert.Equal(DateTime.MinValue, ImpText.ParseDate("17-Jan-20266", ImpDateOrder.Auto));
             string f = "=1+2", n = "-5";
             Assert.True(ImpText.Defuse(ref f));
             Assert.Equal("1+2", f);
@@ -549,6 +562,9 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "z:5", "b:3" }, merged.Select(p => p.Id + ":" + p.Price.ToString("0")).ToArray());
             Assert.Throws<FormatException>(() => SettingsMove.Parse(Utf8("{\"format\":\"x\"}")));
             Assert.Equal("smtp_pass=s3\r\nshop_name=A\r\n", RestoreRules.SettingsText(new[] { "\uFEFFsmtp_pass=***", "shop_name=A" },
+                new Dictionary<string, string> { { "smtp_pass", "s3" } }));
+            // Spaces round the equals sign leave the mask a mask.
+            Assert.Equal("smtp_pass=s3\r\n", RestoreRules.SettingsText(new[] { "smtp_pass = ***" },
                 new Dictionary<string, string> { { "smtp_pass", "s3" } }));
         }
 

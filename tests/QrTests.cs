@@ -149,6 +149,8 @@ namespace SolsaTec.Tests
                 Assert.Contains("href=\"data:image/png;base64,", svg);
                 Assert.EndsWith("</svg>", svg);
                 Assert.Equal(svg.Split("<g ").Length, svg.Split("</g>").Length);
+                // A piece with no shop name set is drawn with its headline alone.
+                Assert.EndsWith("</svg>", ArtSvg.Write(QrStudio.Preview(sheet, new QrCard { Url = cards[0].Url, Shop = null })));
             }
 
             var logo = Logo();
