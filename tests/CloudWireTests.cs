@@ -65,5 +65,18 @@ namespace SolsaTec.Tests
             Assert.Equal("x1", back.Lines[1].Promo);
             Assert.Equal(s.Total, back.Total);
         }
+
+        // CLOUD-09: on a resend, the fields this user left alone take the newer Cloud values.
+        [Fact]
+        public void ResendKeepsAnotherUsersSortOrder()
+        {
+            var shown = new Product { Id = "p1", Name = "Cola", Price = 10m, Order = 1 };
+            var saved = new Product { Id = "p1", Name = "Cola", Price = 12m, Order = 1 };
+            var live = CloudMap.ProductFromJson(JsonText.Parse(@"{""id"":""p1"",""name"":""Cola"",""price"":1000,""ord"":5}"));
+            CloudMap.KeepUntouched(saved, shown, live);
+            var wire = JsonText.Parse(CloudMap.ProductToJson(saved, 0, false).ToString());
+            Assert.Equal(5, JsonText.Long(wire, "ord"));
+            Assert.Equal(1200, JsonText.Long(wire, "price"));
+        }
     }
 }
