@@ -120,6 +120,16 @@ namespace SolsaTec.Tests
             var monWed = new BookingSeries { Unit = "week", Every = 1, Count = 4, Weekdays = { 1, 3 }, Template = { Start = At(7, 10) } };
             Assert.Equal(new[] { At(9, 10), At(14, 10), At(16, 10) },
                 BookingRecurrence.Dates(monWed, Dubai, At(8, 0), At(1, 0, 0, 3, 2027)));   // Dec 7 counts but is before 'from'
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                // The end date holds on a server whose culture uses another calendar.
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ar-SA");
+                var weekly = new BookingSeries { Count = 10, Until = "2026-12-21", Template = { Start = At(7, 10) } };
+                Assert.Equal(new[] { At(7, 10), At(14, 10), At(21, 10) },
+                    BookingRecurrence.Dates(weekly, Dubai, At(1, 0), At(1, 0, 0, 3, 2027)));
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
             Assert.False(BookingKeys.Can("", true, "", BookingKeys.View));
             Assert.True(BookingKeys.Can("u1", true, "", BookingKeys.Manage));

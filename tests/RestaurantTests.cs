@@ -120,6 +120,10 @@ namespace SolsaTec.Tests
             var fixedPlan = BillShares.MergeGuests(eq, re, "z", "x");
             Assert.Equal(SharePlan.Amounts, fixedPlan.Mode);
             Assert.Equal(13960, fixedPlan.Guests[0].Amount);
+            // Guests entered without an id share one key; what they owe still adds up to the bill.
+            var anon = new SharePlan { Mode = SharePlan.Equally };
+            for (int i = 0; i < 3; i++) anon.Guests.Add(new ShareGuest());
+            Assert.Equal(20940, BillShares.Due(BillShares.Share(bill, anon), bill.Total, null)[""]);
 
             // Half the pizza and the salad taken: the rest stays unallocated and still adds up.
             var part = new SharePlan();
@@ -527,6 +531,8 @@ namespace SolsaTec.Tests
             var total = DeliveryMath.Total(rows);
             Assert.Equal(new long[] { 4, 39500, 36525 }, new[] { total.Orders, total.Sales, total.Net });
             Assert.Equal(new[] { "takeaway", "delivery" }, DeliveryMath.ByType(sales).ConvertAll(r => r.Key));
+            var sold = Delivered(8, "SALE", 50m, "phone", "", 10m);           // a void made at the till takes its fee back
+            Assert.Equal(0, DeliveryMath.ByChannel(new[] { sold, Voids.NegativeCopy(sold, "m", DateTime.Now) }, null, "en")[0].Fees);
 
             var drivers = Driver.Parse("[{\"id\":\"d1\",\"name\":\"Omar\"},{\"id\":\"d2\",\"name\":\"Ali\"}]");
             var dr = DeliveryMath.Drivers(sales, null, drivers);
