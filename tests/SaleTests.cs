@@ -329,7 +329,7 @@ namespace SolsaTec.Tests
             Assert.DoesNotContain("<Shop>", html);
         }
 
-        // Listed fault (POSCore.cs): a till's own release kept its reason only until reload.
+        // Listed fault (LinkHolds.cs): a till's own release kept its reason only until reload.
         [Fact]
         public void LinkHolds_ReleaseReasonAndFreezeSurviveReload()
         {

@@ -97,7 +97,7 @@ public sealed partial class Shop
         return null;
     }
 
-    /// <summary>PBKDF2-HMAC-SHA256 (100000 rounds) or the legacy SHA-256 of salt|password, as Users.cs stores them.</summary>
+    /// <summary>PBKDF2-HMAC-SHA256 (100000 rounds) or the legacy SHA-256 of salt|password, as Passwords.cs stores them.</summary>
     static bool PasswordOk(JsonObject u, string password)
     {
         var hash = S(u, "hash");
