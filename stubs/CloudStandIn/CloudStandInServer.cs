@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using static SolsaTec.Stubs.Cloud.W;
+using static SolsaTec.Stubs.Cloud.Wire;
 
 namespace SolsaTec.Stubs.Cloud;
 

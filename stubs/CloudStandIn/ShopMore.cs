@@ -2,7 +2,7 @@
 // Back-office edits (products, pictures, categories, settings), bookings state, the
 // advance-VAT series high-water and the attendance bridge.
 using System.Text.Json.Nodes;
-using static SolsaTec.Stubs.Cloud.W;
+using static SolsaTec.Stubs.Cloud.Wire;
 
 namespace SolsaTec.Stubs.Cloud;
 

@@ -2,7 +2,7 @@
 // Sales, returns and voids: numbered, checked against their total, moving stock, customer
 // balances and the shift.
 using System.Text.Json.Nodes;
-using static SolsaTec.Stubs.Cloud.W;
+using static SolsaTec.Stubs.Cloud.Wire;
 
 namespace SolsaTec.Stubs.Cloud;
 

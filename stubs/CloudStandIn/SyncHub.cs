@@ -3,7 +3,7 @@
 // pictures, and the numbered log of pushed changes that members pull.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using static SolsaTec.Stubs.Cloud.W;
+using static SolsaTec.Stubs.Cloud.Wire;
 
 namespace SolsaTec.Stubs.Cloud;
 

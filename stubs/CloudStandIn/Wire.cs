@@ -24,7 +24,7 @@ public sealed class Refusal : Exception
     }
 }
 
-public static class W
+public static class Wire
 {
     public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
