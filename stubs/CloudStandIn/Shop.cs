@@ -37,8 +37,8 @@ public sealed partial class Shop
     {
         _seed = seed;
         _codes = new HashSet<string>(pairingCodes ?? Array.Empty<string>());
-        foreach (var p in Arr(seed, "products")) { var o = (JsonObject)p.DeepClone(); if (!Has(o, "v")) o["v"] = 1; _products[S(o, "id")] = o; }
-        foreach (var c in Arr(seed, "customers")) { var o = (JsonObject)c.DeepClone(); _customers[S(o, "id")] = o; _ledger[S(o, "id")] = new(); }
+        foreach (var p in Arr(seed, "products")) { var o = (JsonObject)p.DeepClone(); if (!Has(o, "v")) o["v"] = 1; _products[Str(o, "id")] = o; }
+        foreach (var c in Arr(seed, "customers")) { var o = (JsonObject)c.DeepClone(); _customers[Str(o, "id")] = o; _ledger[Str(o, "id")] = new(); }
         foreach (var u in Arr(seed, "users")) _users.Add((JsonObject)u.DeepClone());
         _categories = (JsonArray)(Arr(seed, "categories").DeepClone());
         _settings = Get(seed, "settings")?.DeepClone() as JsonObject ?? new JsonObject();
@@ -47,7 +47,7 @@ public sealed partial class Shop
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd", Inv);
         foreach (var a in Arr(_bookings, "appointments"))
             foreach (var k in new[] { "start", "end" })
-                if (S(a, k).StartsWith("T")) a[k] = today + S(a, k);
+                if (Str(a, k).StartsWith("T")) a[k] = today + Str(a, k);
     }
 
     /// <summary>The next id not already held by a device, product, customer or shift (the seed's included).</summary>
@@ -72,19 +72,19 @@ public sealed partial class Shop
 
     public JsonObject Register(JsonNode body)
     {
-        var code = S(body, "code").Trim();
+        var code = Str(body, "code").Trim();
         if (code.Length == 0 || !_codes.Remove(code))
             throw new Refusal(404, "bad_code", "This pairing code is not known or was already used", "كود الربط غير معروف أو مستخدم قبل كده");
         var d = new Device
         {
-            Id = NewId("dev"), Name = S(body, "name"), TillNo = Devices.Count + 1,
+            Id = NewId("dev"), Name = Str(body, "name"), TillNo = Devices.Count + 1,
             Secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant(),
         };
         Devices[d.Id] = d;
         return new JsonObject
         {
-            ["device"] = d.Id, ["tenant"] = S(Get(_seed, "shop"), "tenant", "demo"),
-            ["branch"] = S(Get(_seed, "shop"), "branch", "main"), ["role"] = d.Role, ["secret"] = d.Secret,
+            ["device"] = d.Id, ["tenant"] = Str(Get(_seed, "shop"), "tenant", "demo"),
+            ["branch"] = Str(Get(_seed, "shop"), "branch", "main"), ["role"] = d.Role, ["secret"] = d.Secret,
         };
     }
 
@@ -93,27 +93,27 @@ public sealed partial class Shop
     JsonObject FindUser(string who)
     {
         foreach (var u in _users)
-            if (S(u, "id") == who || string.Equals(S(u, "name"), who, StringComparison.OrdinalIgnoreCase)) return u;
+            if (Str(u, "id") == who || string.Equals(Str(u, "name"), who, StringComparison.OrdinalIgnoreCase)) return u;
         return null;
     }
 
     /// <summary>PBKDF2-HMAC-SHA256 (100000 rounds) or the legacy SHA-256 of salt|password, as Passwords.cs stores them.</summary>
     static bool PasswordOk(JsonObject u, string password)
     {
-        var hash = S(u, "hash");
+        var hash = Str(u, "hash");
         if (hash.Length == 0) return string.IsNullOrWhiteSpace(password);
-        string mine = S(u, "pw_algo") == "pbkdf2"
-            ? Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password ?? ""), Encoding.UTF8.GetBytes(S(u, "salt")), 100000, HashAlgorithmName.SHA256, 32))
-            : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(S(u, "salt") + "|" + password)));
+        string mine = Str(u, "pw_algo") == "pbkdf2"
+            ? Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password ?? ""), Encoding.UTF8.GetBytes(Str(u, "salt")), 100000, HashAlgorithmName.SHA256, 32))
+            : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Str(u, "salt") + "|" + password)));
         return string.Equals(mine, hash, StringComparison.OrdinalIgnoreCase);
     }
 
     JsonObject CheckLogin(JsonNode body)
     {
-        var u = FindUser(S(body, "user"));
-        if (u == null || !PasswordOk(u, S(body, "password")))
+        var u = FindUser(Str(body, "user"));
+        if (u == null || !PasswordOk(u, Str(body, "password")))
             throw new Refusal(401, "bad_login", "Wrong user or password", "اسم المستخدم أو كلمة السر غلط");
-        if (!B(u, "active", true) || S(u, "status", "active") != "active")
+        if (!Bool(u, "active", true) || Str(u, "status", "active") != "active")
             throw new Refusal(403, "user_inactive", "This account is not active", "الحساب ده مش مفعّل");
         return u;
     }
@@ -122,13 +122,13 @@ public sealed partial class Shop
     {
         var u = CheckLogin(body);
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-        _sessions[token] = S(u, "id");
+        _sessions[token] = Str(u, "id");
         var shift = OpenShiftOf(d);
         return new JsonObject
         {
             ["session"] = token,
-            ["user"] = new JsonObject { ["id"] = S(u, "id"), ["name"] = S(u, "name"), ["role"] = S(u, "role"), ["perms"] = S(u, "perms") },
-            ["shift"] = shift == null ? "" : S(shift, "id"),
+            ["user"] = new JsonObject { ["id"] = Str(u, "id"), ["name"] = Str(u, "name"), ["role"] = Str(u, "role"), ["perms"] = Str(u, "perms") },
+            ["shift"] = shift == null ? "" : Str(shift, "id"),
         };
     }
 
@@ -140,11 +140,11 @@ public sealed partial class Shop
 
     public JsonObject Approve(JsonNode body)
     {
-        var pw = S(body, "manager_password", S(body, "password"));
-        var u = CheckLogin(new JsonObject { ["user"] = S(body, "user"), ["password"] = pw });
-        var role = S(u, "role");
+        var pw = Str(body, "manager_password", Str(body, "password"));
+        var u = CheckLogin(new JsonObject { ["user"] = Str(body, "user"), ["password"] = pw });
+        var role = Str(u, "role");
         if (role != "owner" && role != "manager")
-            throw new Refusal(403, "forbidden", "This account cannot approve " + S(body, "right"), "الحساب ده مايقدرش يوافق");
+            throw new Refusal(403, "forbidden", "This account cannot approve " + Str(body, "right"), "الحساب ده مايقدرش يوافق");
         return new JsonObject { ["approval"] = "apr-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant() };
     }
 
@@ -153,9 +153,9 @@ public sealed partial class Shop
     JsonObject Numbering(Device d)
     {
         var n = Get(_seed, "numbering")?.DeepClone() as JsonObject ?? new JsonObject { ["mode"] = "server" };
-        if (S(n, "mode") == "till" && d != null)
+        if (Str(n, "mode") == "till" && d != null)
         {
-            var series = S(n, "prefix", "T") + d.TillNo.ToString(Inv);
+            var series = Str(n, "prefix", "T") + d.TillNo.ToString(Inv);
             n["series"] = series; n["till_no"] = d.TillNo; n["last"] = Highest("number", series);
         }
         else n["last"] = _saleNo;
@@ -167,7 +167,7 @@ public sealed partial class Shop
     {
         long last = 0;
         foreach (var s in _sales)
-            if (S(s, field).StartsWith(series + "-") && long.TryParse(S(s, field).Substring(series.Length + 1), out var q)) last = Math.Max(last, q);
+            if (Str(s, field).StartsWith(series + "-") && long.TryParse(Str(s, field).Substring(series.Length + 1), out var q)) last = Math.Max(last, q);
         return last;
     }
 
@@ -187,7 +187,7 @@ public sealed partial class Shop
             ["settings"] = _settings.DeepClone(), ["hw"] = Get(_seed, "hw")?.DeepClone() ?? new JsonObject(),
             ["subscription"] = Get(_seed, "subscription")?.DeepClone(),
             ["shift"] = OpenShiftOf(d)?.DeepClone(),
-            ["device"] = new JsonObject { ["id"] = d.Id, ["branch"] = S(Get(_seed, "shop"), "branch", "main"), ["role"] = d.Role, ["name"] = d.Name },
+            ["device"] = new JsonObject { ["id"] = d.Id, ["branch"] = Str(Get(_seed, "shop"), "branch", "main"), ["role"] = d.Role, ["name"] = d.Name },
             ["held"] = new JsonArray(),
         };
     }
@@ -197,7 +197,7 @@ public sealed partial class Shop
     public JsonObject Changes(long after)
     {
         var list = new JsonArray();
-        foreach (var c in _changes) if (L(c, "change_id") > after) list.Add(c.DeepClone());
+        foreach (var c in _changes) if (Long(c, "change_id") > after) list.Add(c.DeepClone());
         return new JsonObject { ["change_id"] = _change, ["changes"] = list };
     }
 
@@ -207,16 +207,16 @@ public sealed partial class Shop
 
     public JsonObject CustomerCreate(JsonNode body)
     {
-        var name = S(body, "name").Trim();
+        var name = Str(body, "name").Trim();
         if (name.Length == 0) throw new Refusal(400, "name_required", "A customer needs a name", "العميل محتاج اسم");
         var c = new JsonObject
         {
-            ["id"] = NewId("c"), ["name"] = name, ["phone"] = S(body, "phone"), ["note"] = S(body, "note"),
-            ["tax_no"] = S(body, "tax_no"), ["wholesale"] = B(body, "wholesale"), ["balance"] = 0, ["points"] = 0,
+            ["id"] = NewId("c"), ["name"] = name, ["phone"] = Str(body, "phone"), ["note"] = Str(body, "note"),
+            ["tax_no"] = Str(body, "tax_no"), ["wholesale"] = Bool(body, "wholesale"), ["balance"] = 0, ["points"] = 0,
             ["last_activity"] = Now(),
         };
-        _customers[S(c, "id")] = c; _ledger[S(c, "id")] = new();
-        c["change_id"] = Changed("customer", S(c, "id"), c);
+        _customers[Str(c, "id")] = c; _ledger[Str(c, "id")] = new();
+        c["change_id"] = Changed("customer", Str(c, "id"), c);
         return (JsonObject)c.DeepClone();
     }
 
@@ -234,21 +234,21 @@ public sealed partial class Shop
     /// <summary>Moves a customer's balance (what the customer owes) and puts it on the feed.</summary>
     long Owe(JsonObject c, long delta)
     {
-        var b = L(c, "balance") + delta;
+        var b = Long(c, "balance") + delta;
         c["balance"] = b; c["last_activity"] = Now();
-        Changed("customer", S(c, "id"), c);
+        Changed("customer", Str(c, "id"), c);
         return b;
     }
 
     public JsonObject Payment(string cid, JsonNode body, Device d)
     {
         var c = Customer(cid);
-        var amount = L(body, "amount");
+        var amount = Long(body, "amount");
         if (amount <= 0) throw new Refusal(400, "bad_amount", "The amount must be above zero", "المبلغ لازم يكون أكبر من صفر");
-        var e = Entry(cid, "PAYMENT", amount, 0, S(body, "note"), S(body, "at"), d);
+        var e = Entry(cid, "PAYMENT", amount, 0, Str(body, "note"), Str(body, "at"), d);
         var bal = Owe(c, -amount);
         var shift = OpenShiftOf(d);
-        if (shift != null) { shift["credit_payments"] = L(shift, "credit_payments") + amount; Changed("shift", S(shift, "id"), shift); }
+        if (shift != null) { shift["credit_payments"] = Long(shift, "credit_payments") + amount; Changed("shift", Str(shift, "id"), shift); }
         return new JsonObject { ["balance"] = bal, ["entry"] = e.DeepClone(), ["change_id"] = _change };
     }
 
@@ -257,7 +257,7 @@ public sealed partial class Shop
         var c = Customer(cid);
         var list = new JsonArray();
         foreach (var e in _ledger[cid]) list.Add(e.DeepClone());
-        return new JsonObject { ["customer"] = c.DeepClone(), ["balance"] = L(c, "balance"), ["entries"] = list };
+        return new JsonObject { ["customer"] = c.DeepClone(), ["balance"] = Long(c, "balance"), ["entries"] = list };
     }
 
     // ------------------------------------------------------------------ shifts
@@ -265,7 +265,7 @@ public sealed partial class Shop
     JsonObject OpenShiftOf(Device d)
     {
         if (d == null) return null;
-        foreach (var s in _shifts.Values) if (S(s, "dev") == d.Id && S(s, "closed").Length == 0) return s;
+        foreach (var s in _shifts.Values) if (Str(s, "dev") == d.Id && Str(s, "closed").Length == 0) return s;
         return null;
     }
 
@@ -273,7 +273,7 @@ public sealed partial class Shop
 
     static void Expected(JsonObject s)
     {
-        s["expected"] = L(s, "float") + L(s, "cash_sales") + L(s, "credit_payments") + L(s, "cash_in") - L(s, "cash_out");
+        s["expected"] = Long(s, "float") + Long(s, "cash_sales") + Long(s, "credit_payments") + Long(s, "cash_in") - Long(s, "cash_out");
     }
 
     public JsonObject ShiftOpen(JsonNode body, Device d, string userId)
@@ -282,15 +282,15 @@ public sealed partial class Shop
         var u = FindUser(userId);
         var s = new JsonObject
         {
-            ["id"] = NewId("sh"), ["dev"] = d.Id, ["cashier"] = userId ?? "", ["cashier_name"] = u == null ? "" : S(u, "name"),
-            ["opened"] = S(body, "at", Now()), ["float"] = L(body, "float"),
+            ["id"] = NewId("sh"), ["dev"] = d.Id, ["cashier"] = userId ?? "", ["cashier_name"] = u == null ? "" : Str(u, "name"),
+            ["opened"] = Str(body, "at", Now()), ["float"] = Long(body, "float"),
         };
         foreach (var k in new[] { "sales", "cash_sales", "card_sales", "credit_sales", "discounts", "refunds", "vat", "service",
                      "cash_in", "cash_out", "credit_payments", "items", "counted", "receipts", "returns", "voids" }) s[k] = 0;
         s["movements"] = new JsonArray();
         Expected(s);
-        _shifts[S(s, "id")] = s;
-        var ch = Changed("shift", S(s, "id"), s);
+        _shifts[Str(s, "id")] = s;
+        var ch = Changed("shift", Str(s, "id"), s);
         return new JsonObject { ["shift"] = s.DeepClone(), ["change_id"] = ch };
     }
 
@@ -298,21 +298,21 @@ public sealed partial class Shop
 
     static void MustBeOpen(JsonObject s)
     {
-        if (S(s, "closed").Length > 0) throw new Refusal(409, "shift_closed", "This shift is closed", "الوردية دي مقفولة");
+        if (Str(s, "closed").Length > 0) throw new Refusal(409, "shift_closed", "This shift is closed", "الوردية دي مقفولة");
     }
 
     public JsonObject ShiftCash(string id, JsonNode body)
     {
         var s = Shift(id);
         MustBeOpen(s);
-        var kind = S(body, "kind");
-        var amount = L(body, "amount");
+        var kind = Str(body, "kind");
+        var amount = Long(body, "amount");
         if (kind != "IN" && kind != "OUT") throw new Refusal(400, "bad_kind", "kind is IN or OUT", "النوع IN أو OUT");
         if (amount <= 0) throw new Refusal(400, "bad_amount", "The amount must be above zero", "المبلغ لازم يكون أكبر من صفر");
-        var m = new JsonObject { ["at"] = S(body, "at", Now()), ["kind"] = kind, ["amount"] = amount, ["note"] = S(body, "note") };
+        var m = new JsonObject { ["at"] = Str(body, "at", Now()), ["kind"] = kind, ["amount"] = amount, ["note"] = Str(body, "note") };
         ((JsonArray)s["movements"]).Add(m);
         var key = kind == "IN" ? "cash_in" : "cash_out";
-        s[key] = L(s, key) + amount;
+        s[key] = Long(s, key) + amount;
         Expected(s);
         var ch = Changed("shift", id, s);
         return new JsonObject { ["shift"] = s.DeepClone(), ["movement"] = m.DeepClone(), ["change_id"] = ch };
@@ -323,9 +323,9 @@ public sealed partial class Shop
         var s = Shift(id);
         MustBeOpen(s);
         Expected(s);
-        s["counted"] = L(body, "counted");
-        s["closed"] = S(body, "at", Now());
-        s["difference"] = L(s, "counted") - L(s, "expected");
+        s["counted"] = Long(body, "counted");
+        s["closed"] = Str(body, "at", Now());
+        s["difference"] = Long(s, "counted") - Long(s, "expected");
         var ch = Changed("shift", id, s);
         return new JsonObject { ["shift"] = s.DeepClone(), ["change_id"] = ch };
     }
@@ -333,10 +333,10 @@ public sealed partial class Shop
     /// <summary>The shift a sale books on: the one it names, else the till's open one.</summary>
     JsonObject ShiftFor(JsonNode body, Device d)
     {
-        var id = S(body, "shift");
-        if (id.Length > 0 && _shifts.TryGetValue(id, out var s) && S(s, "closed").Length == 0) return s;
+        var id = Str(body, "shift");
+        if (id.Length > 0 && _shifts.TryGetValue(id, out var s) && Str(s, "closed").Length == 0) return s;
         return OpenShiftOf(d);
     }
 
-    static void Book(JsonObject s, string key, long delta) { if (s != null) s[key] = L(s, key) + delta; }
+    static void Book(JsonObject s, string key, long delta) { if (s != null) s[key] = Long(s, key) + delta; }
 }

@@ -11,27 +11,27 @@ public sealed partial class Shop
     readonly List<JsonObject> _punches = new();
 
     JsonObject Product(string pid) =>
-        _products.TryGetValue(pid ?? "", out var p) && !B(p, "deleted") ? p : throw NotFound("product " + pid);
+        _products.TryGetValue(pid ?? "", out var p) && !Bool(p, "deleted") ? p : throw NotFound("product " + pid);
 
     /// <summary>POST and PUT both upsert; a "v" sent is the version the edit was made on.</summary>
     public JsonObject ProductSave(string pid, JsonNode body)
     {
         if (body is not JsonObject patch) throw new Refusal(400, "bad_json", "A product is a JSON object", "الصنف لازم يكون JSON");
-        pid = string.IsNullOrEmpty(pid) ? S(patch, "id") : pid;
+        pid = string.IsNullOrEmpty(pid) ? Str(patch, "id") : pid;
         if (pid.Length == 0) pid = NewId("p");
         _products.TryGetValue(pid, out var cur);
-        if (cur != null && !B(cur, "deleted") && Has(patch, "v") && L(patch, "v") != L(cur, "v"))
+        if (cur != null && !Bool(cur, "deleted") && Has(patch, "v") && Long(patch, "v") != Long(cur, "v"))
             throw new Refusal(409, "stale", "Someone changed this product since it was loaded", "حد غيّر الصنف ده بعد ما اتفتح",
-                new JsonObject { ["v"] = L(cur, "v"), ["current"] = cur.DeepClone() });
-        if (cur == null || B(cur, "deleted"))
+                new JsonObject { ["v"] = Long(cur, "v"), ["current"] = cur.DeepClone() });
+        if (cur == null || Bool(cur, "deleted"))
         {
-            if (S(patch, "name").Trim().Length == 0) throw new Refusal(400, "name_required", "A product needs a name", "الصنف محتاج اسم");
-            cur = new JsonObject { ["id"] = pid, ["cat"] = "General", ["active"] = true, ["stock"] = 0, ["v"] = L(cur, "v") };
+            if (Str(patch, "name").Trim().Length == 0) throw new Refusal(400, "name_required", "A product needs a name", "الصنف محتاج اسم");
+            cur = new JsonObject { ["id"] = pid, ["cat"] = "General", ["active"] = true, ["stock"] = 0, ["v"] = Long(cur, "v") };
             _products[pid] = cur;
         }
         foreach (var kv in patch)
             if (kv.Key != "id" && kv.Key != "v") cur[kv.Key] = Copy(kv.Value);
-        cur["v"] = L(cur, "v") + 1;
+        cur["v"] = Long(cur, "v") + 1;
         cur.Remove("deleted");
         var ch = Changed("product", pid, cur);
         var o = (JsonObject)cur.DeepClone(); o["change_id"] = ch;
@@ -41,7 +41,7 @@ public sealed partial class Shop
     public JsonObject ProductDelete(string pid)
     {
         var p = Product(pid);
-        p["deleted"] = true; p["v"] = L(p, "v") + 1;
+        p["deleted"] = true; p["v"] = Long(p, "v") + 1;
         var ch = Changed("product", pid, p);
         return new JsonObject { ["id"] = pid, ["deleted"] = true, ["change_id"] = ch };
     }
@@ -57,9 +57,9 @@ public sealed partial class Shop
         else
         {
             _pictures[pid] = bytes;
-            p["image"] = pid + "-" + (L(p, "v") + 1).ToString(Inv) + (type != null && type.Contains("png") ? ".png" : ".jpg");
+            p["image"] = pid + "-" + (Long(p, "v") + 1).ToString(Inv) + (type != null && type.Contains("png") ? ".png" : ".jpg");
         }
-        p["v"] = L(p, "v") + 1;
+        p["v"] = Long(p, "v") + 1;
         var ch = Changed("product", pid, p);
         var o = (JsonObject)p.DeepClone(); o["change_id"] = ch;
         return o;
@@ -93,7 +93,7 @@ public sealed partial class Shop
     void RequireBookings(string userId)
     {
         if (userId.Length == 0) throw new Refusal(401, "session_required", "Sign in first", "لازم تسجل دخول الأول");
-        if (!B(BookingAccess(userId), "on")) throw new Refusal(403, "apt_off", "Bookings are not open to this account", "الحجوزات مش متاحة للحساب ده");
+        if (!Bool(BookingAccess(userId), "on")) throw new Refusal(403, "apt_off", "Bookings are not open to this account", "الحجوزات مش متاحة للحساب ده");
     }
 
     public JsonObject BookingCatalog(string userId)
@@ -107,13 +107,13 @@ public sealed partial class Shop
         RequireBookings(userId);
         var items = new JsonArray();
         foreach (var a in Arr(_bookings, "appointments"))
-            if (S(a, "start").StartsWith(day ?? "") && (branch.Length == 0 || S(a, "branch", branch) == branch)) items.Add(a.DeepClone());
+            if (Str(a, "start").StartsWith(day ?? "") && (branch.Length == 0 || Str(a, "branch", branch) == branch)) items.Add(a.DeepClone());
         return new JsonObject { ["day"] = day, ["items"] = items };
     }
 
     JsonNode Appointment(string id)
     {
-        foreach (var a in Arr(_bookings, "appointments")) if (S(a, "id") == id) return a;
+        foreach (var a in Arr(_bookings, "appointments")) if (Str(a, "id") == id) return a;
         throw NotFound("appointment " + id);
     }
 
@@ -128,17 +128,17 @@ public sealed partial class Shop
     {
         RequireBookings(userId);
         var acc = BookingAccess(userId);
-        if (!B(acc, "manage") && S(acc, "own").Length == 0)
+        if (!Bool(acc, "manage") && Str(acc, "own").Length == 0)
             throw new Refusal(403, "forbidden", "This account cannot change appointments", "الحساب ده مايقدرش يغيّر المواعيد", new JsonObject { ["right"] = "bookings_manage" });
         var a = Appointment(id);
-        if (L(body, "v") != L(a, "v"))
-            throw new Refusal(409, "apt_stale", "The appointment changed; look again", "الميعاد اتغيّر، بص تاني", new JsonObject { ["v"] = L(a, "v") });
-        var want = S(body, "status");
-        var now = S(a, "status");
+        if (Long(body, "v") != Long(a, "v"))
+            throw new Refusal(409, "apt_stale", "The appointment changed; look again", "الميعاد اتغيّر، بص تاني", new JsonObject { ["v"] = Long(a, "v") });
+        var want = Str(body, "status");
+        var now = Str(a, "status");
         bool ok = want == "arrived" ? now == "requested" || now == "confirmed" : want == "in_service" && now == "arrived";
         if (!ok) throw new Refusal(409, "apt_state", "The appointment cannot go from " + now + " to " + want, "الميعاد مايقدرش يتنقل للحالة دي",
             new JsonObject { ["status"] = now });
-        a["status"] = want; a["v"] = L(a, "v") + 1;
+        a["status"] = want; a["v"] = Long(a, "v") + 1;
         var ch = Changed("appointment", id, a);
         var o = (JsonObject)a.DeepClone(); o["change_id"] = ch;
         return o;
@@ -148,12 +148,12 @@ public sealed partial class Shop
 
     /// <summary>The highest number in the series: the seed's, or a stored sale's deposit_doc "SERIES-NNNNNN".</summary>
     public JsonObject DvtLast(string series) =>
-        new JsonObject { ["series"] = series, ["last"] = Math.Max(L(Get(_seed, "dvt_series"), series), Highest("deposit_doc", series)) };
+        new JsonObject { ["series"] = series, ["last"] = Math.Max(Long(Get(_seed, "dvt_series"), series), Highest("deposit_doc", series)) };
 
     public JsonObject Bridge(JsonNode body)
     {
         var punches = Arr(body, "punches");
-        foreach (var p in punches) _punches.Add(new JsonObject { ["device"] = S(body, "device"), ["serial"] = S(body, "serial"), ["punch"] = p.DeepClone() });
+        foreach (var p in punches) _punches.Add(new JsonObject { ["device"] = Str(body, "device"), ["serial"] = Str(body, "serial"), ["punch"] = p.DeepClone() });
         return new JsonObject { ["ok"] = true, ["punches"] = punches.Count };
     }
 }

@@ -66,9 +66,9 @@ public sealed class SyncHub
 
     public JsonObject Start(JsonNode body)
     {
-        var g = new SyncGroup { Id = "g" + (++_ids).ToString(Inv), Name = S(body, "name"), Tier = S(body, "tier") };
+        var g = new SyncGroup { Id = "g" + (++_ids).ToString(Inv), Name = Str(body, "name"), Tier = Str(body, "tier") };
         Groups[g.Id] = g;
-        var m = Add(g, S(body, "name"), "master");
+        var m = Add(g, Str(body, "name"), "master");
         return new JsonObject { ["group"] = g.Id, ["member"] = m.Id, ["secret"] = m.Secret, ["name"] = g.Name };
     }
 
@@ -88,11 +88,11 @@ public sealed class SyncHub
 
     public JsonObject Preview(JsonNode body)
     {
-        var g = ByCode(S(body, "code"));
+        var g = ByCode(Str(body, "code"));
         int same = 0;
         foreach (var p in Arr(body, "products"))
             foreach (var f in g.Products.Values)
-                if (S(p, "barcode").Length > 0 && S(p, "barcode") == S(f, "barcode") || S(p, "name").Length > 0 && S(p, "name") == S(f, "name")) { same++; break; }
+                if (Str(p, "barcode").Length > 0 && Str(p, "barcode") == Str(f, "barcode") || Str(p, "name").Length > 0 && Str(p, "name") == Str(f, "name")) { same++; break; }
         return new JsonObject
         {
             ["group"] = g.Id, ["name"] = g.Name, ["members"] = g.Members.Values.Count(x => !x.Removed),
@@ -102,14 +102,14 @@ public sealed class SyncHub
 
     public JsonObject Join(JsonNode body)
     {
-        var g = ByCode(S(body, "code"));
-        if (!B(body, "confirm")) throw new Refusal(400, "sync_confirm", "Confirm the join", "أكد الانضمام");
-        g.Codes.Remove(Clean(S(body, "code")));
-        var m = Add(g, S(body, "name"), "member");
+        var g = ByCode(Str(body, "code"));
+        if (!Bool(body, "confirm")) throw new Refusal(400, "sync_confirm", "Confirm the join", "أكد الانضمام");
+        g.Codes.Remove(Clean(Str(body, "code")));
+        var m = Add(g, Str(body, "name"), "member");
         return new JsonObject
         {
             ["group"] = g.Id, ["member"] = m.Id, ["secret"] = m.Secret, ["master"] = g.Name,
-            ["snapshot"] = g.Log.Count == 0 ? 0 : L(g.Log[^1], "seq"), ["tier"] = g.Tier,
+            ["snapshot"] = g.Log.Count == 0 ? 0 : Long(g.Log[^1], "seq"), ["tier"] = g.Tier,
         };
     }
 
@@ -121,7 +121,7 @@ public sealed class SyncHub
         return new JsonObject
         {
             ["group"] = g.Id, ["name"] = g.Name, ["member"] = m.Id, ["role"] = m.Role, ["members"] = list,
-            ["products"] = g.Products.Count, ["head"] = g.Log.Count == 0 ? 0 : L(g.Log[^1], "seq"), ["paused"] = g.Paused,
+            ["products"] = g.Products.Count, ["head"] = g.Log.Count == 0 ? 0 : Long(g.Log[^1], "seq"), ["paused"] = g.Paused,
         };
     }
 
@@ -159,8 +159,8 @@ public sealed class SyncHub
 
     JsonObject PushOne(SyncGroup g, SyncMember m, JsonNode c)
     {
-        var kind = S(c, "k");
-        var gid = S(c, "gid");
+        var kind = Str(c, "k");
+        var gid = Str(c, "gid");
         if (kind == "history")
         {
             var seq = Append(g, new JsonObject { ["k"] = "history", ["h"] = Copy(Get(c, "h")), ["origin"] = m.Id });
@@ -169,8 +169,8 @@ public sealed class SyncHub
         if (kind == "stock")
         {
             if (m.Role != "master" || !g.Products.TryGetValue(gid, out var sp)) return new JsonObject { ["status"] = "skipped" };
-            sp["stock"] = L(c, "stock").ToString(Inv);
-            var seq = Append(g, new JsonObject { ["k"] = "stock", ["gid"] = gid, ["stock"] = L(c, "stock"), ["through"] = L(c, "through"), ["origin"] = m.Id });
+            sp["stock"] = Long(c, "stock").ToString(Inv);
+            var seq = Append(g, new JsonObject { ["k"] = "stock", ["gid"] = gid, ["stock"] = Long(c, "stock"), ["through"] = Long(c, "through"), ["origin"] = m.Id });
             return new JsonObject { ["status"] = "ok", ["seq"] = seq };
         }
         if (kind != "product") return new JsonObject { ["status"] = "skipped" };
@@ -178,17 +178,17 @@ public sealed class SyncHub
         if (!g.Products.ContainsKey(gid))
         {
             // A new product the group already holds under the same barcode takes the group's id.
-            var bc = S(f, "barcode");
+            var bc = Str(f, "barcode");
             if (bc.Length > 0)
                 foreach (var kv in g.Products)
-                    if (S(kv.Value, "barcode") == bc)
+                    if (Str(kv.Value, "barcode") == bc)
                         return new JsonObject { ["status"] = "mapped", ["gid"] = kv.Key, ["current"] = kv.Value.DeepClone() };
             g.Products[gid] = new JsonObject();
             g.FieldSeq[gid] = new Dictionary<string, long>();
         }
         var cur = g.Products[gid];
         var seen = g.FieldSeq[gid];
-        long b = L(c, "base");
+        long b = Long(c, "base");
         var taken = new JsonObject();
         var rejected = new JsonObject();
         foreach (var kv in f)
@@ -197,7 +197,7 @@ public sealed class SyncHub
             // loses to it; the master's edits always land.
             if (m.Role != "master" && seen.TryGetValue(kv.Key, out var at) && at > b && g.FieldOrigin.GetValueOrDefault(gid + "|" + kv.Key) != m.Id)
             {
-                rejected[kv.Key] = S(cur, kv.Key);
+                rejected[kv.Key] = Str(cur, kv.Key);
                 continue;
             }
             taken[kv.Key] = Copy(kv.Value);
@@ -220,19 +220,19 @@ public sealed class SyncHub
     public JsonObject Pull(SyncGroup g, SyncMember m, long after, int limit)
     {
         var r = new JsonObject { ["master"] = g.Master };
-        long head = g.Log.Count == 0 ? 0 : L(g.Log[^1], "seq");
+        long head = g.Log.Count == 0 ? 0 : Long(g.Log[^1], "seq");
         r["head"] = head;
         if (g.Paused.Length > 0) { r["paused"] = g.Paused; r["entries"] = new JsonArray(); r["next"] = after; r["more"] = false; return r; }
         var entries = new JsonArray();
         long next = after;
         foreach (var e in g.Log)
         {
-            long seq = L(e, "seq");
+            long seq = Long(e, "seq");
             if (seq <= after) continue;
             if (entries.Count >= Math.Max(1, limit)) break;
             next = seq;
             // A desktop is not sent back what it pushed itself.
-            if (S(e, "origin") != m.Id) entries.Add(e.DeepClone());
+            if (Str(e, "origin") != m.Id) entries.Add(e.DeepClone());
         }
         r["entries"] = entries; r["next"] = next; r["more"] = next < head;
         return r;

@@ -33,7 +33,7 @@ public static class Wire
     public static JsonNode Get(JsonNode n, string k) => n is JsonObject o && o.TryGetPropertyValue(k, out var v) ? v : null;
     public static bool Has(JsonNode n, string k) => n is JsonObject o && o.ContainsKey(k);
 
-    public static string S(JsonNode n, string k, string d = "")
+    public static string Str(JsonNode n, string k, string d = "")
     {
         var v = Get(n, k);
         if (v is not JsonValue jv) return d;
@@ -41,7 +41,7 @@ public static class Wire
         return jv.ToJsonString().Trim('"');
     }
 
-    public static long L(JsonNode n, string k, long d = 0)
+    public static long Long(JsonNode n, string k, long d = 0)
     {
         var v = Get(n, k) as JsonValue;
         if (v == null) return d;
@@ -51,7 +51,7 @@ public static class Wire
         return d;
     }
 
-    public static bool B(JsonNode n, string k, bool d = false)
+    public static bool Bool(JsonNode n, string k, bool d = false)
     {
         var v = Get(n, k) as JsonValue;
         if (v == null) return d;
