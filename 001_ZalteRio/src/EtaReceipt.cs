@@ -25,10 +25,10 @@ namespace ZalteRio
         /// Ordered key/value list used instead of a dictionary because field order decides both the
         /// JSON output and the hash text; duplicate keys are kept and Get returns the first.
         /// </summary>
-        sealed class J
+        sealed class OrderedJson
         {
             public List<KeyValuePair<string, object>> Items = new List<KeyValuePair<string, object>>();
-            public J Add(string k, object v) { Items.Add(new KeyValuePair<string, object>(k, v)); return this; }
+            public OrderedJson Add(string k, object v) { Items.Add(new KeyValuePair<string, object>(k, v)); return this; }
             public object Get(string k) { foreach (var kv in Items) if (kv.Key == k) return kv.Value; return null; }
         }
         // الكتابة الصحيحة (مفاتيح بحالتها)
@@ -37,7 +37,7 @@ namespace ZalteRio
             // A null value is written as an empty string, not as JSON null, which matches how
             // Canon hashes null.
             if (v == null) { sb.Append("\"\""); return; }
-            var j = v as J;
+            var j = v as OrderedJson;
             if (j != null)
             {
                 sb.Append('{');
@@ -78,7 +78,7 @@ namespace ZalteRio
         {
             // Key is null only for the document root; a list always arrives with the key of the
             // field that holds it, so key.ToUpperInvariant on a list never sees null here.
-            var j = v as J;
+            var j = v as OrderedJson;
             var list = v as List<object>;
             if (j != null)
             {
@@ -201,17 +201,17 @@ namespace ZalteRio
                 // VAT is computed on net whenever rate > 0, including when VatAdded left prices
                 // untouched.
                 decimal v = rate > 0 ? Math.Round(net * rate / 100, 5) : 0;
-                var li = new J();
+                var li = new OrderedJson();
                 li.Add("internalCode", ln.ProductId).Add("description", ln.Display)
                   .Add("itemType", p != null ? CodeType(p.EtaCode) : "EGS")
                   .Add("itemCode", p != null ? ItemCode(p, st) : "EG-" + Rin(st) + "-" + ln.ProductId)
                   .Add("unitType", UnitType(p)).Add("quantity", qty).Add("unitPrice", unitNet)
                   // الصافي = المبيعات − الخصم؛ الخصم مُضاف إلى الأسطر أعلاه فيطابق الصافي إجمالي الإيصال.
                   .Add("netSale", net).Add("totalSale", sales).Add("total", net + v)
-                  .Add("commercialDiscountData", lineDisc > 0 ? new List<object> { new J().Add("amount", lineDisc).Add("description", "discount") } : new List<object>())
+                  .Add("commercialDiscountData", lineDisc > 0 ? new List<object> { new OrderedJson().Add("amount", lineDisc).Add("description", "discount") } : new List<object>())
                   .Add("itemDiscountData", new List<object>()).Add("valueDifference", 0m);
                 var tl = new List<object>();
-                if (rate > 0) tl.Add(new J().Add("taxType", "T1").Add("amount", v).Add("subType", "V009").Add("rate", rate));
+                if (rate > 0) tl.Add(new OrderedJson().Add("taxType", "T1").Add("amount", v).Add("subType", "V009").Add("rate", rate));
                 li.Add("taxableItems", tl);
                 lines.Add(li);
                 totalSales += sales; totalDiscount += lineDisc; vatTotal += v;
@@ -222,13 +222,13 @@ namespace ZalteRio
             if (sv > 0)
             {
                 decimal v = rate > 0 ? Math.Round(sv * rate / 100, 5) : 0;
-                var li = new J();
+                var li = new OrderedJson();
                 li.Add("internalCode", "SERVICE").Add("description", L.T("r_service", Fmt.Qty(s.ServicePercent)))
                   .Add("itemType", CodeType(ServiceCode(st))).Add("itemCode", ServiceCode(st))
                   .Add("unitType", "EA").Add("quantity", 1m).Add("unitPrice", sv).Add("netSale", sv).Add("totalSale", sv).Add("total", sv + v)
                   .Add("commercialDiscountData", new List<object>()).Add("itemDiscountData", new List<object>()).Add("valueDifference", 0m);
                 var tl = new List<object>();
-                if (rate > 0) tl.Add(new J().Add("taxType", "T1").Add("amount", v).Add("subType", "V009").Add("rate", rate));
+                if (rate > 0) tl.Add(new OrderedJson().Add("taxType", "T1").Add("amount", v).Add("subType", "V009").Add("rate", rate));
                 li.Add("taxableItems", tl);
                 lines.Add(li);
                 totalSales += sv; vatTotal += v;
@@ -239,7 +239,7 @@ namespace ZalteRio
             vatTotal = Math.Round(vatTotal, 5);
             decimal total = Math.Round(net2 + vatTotal, 5);
             string prev = previousUuid ?? "", refU = referenceUuid ?? "";
-            var header = new J();
+            var header = new OrderedJson();
             // A void keeps the receipt number with a "-V" suffix so it does not collide with the
             // original receipt.
             header.Add("dateTimeIssued", issued).Add("receiptNumber", s.ReceiptNo.ToString(CultureInfo.InvariantCulture) + (s.Kind == "VOID" ? "-V" : ""))
@@ -249,14 +249,14 @@ namespace ZalteRio
             if (isReturn) header.Add("referenceUUID", refU);
             header.Add("referenceOldUUID", "").Add("currency", "EGP").Add("exchangeRate", 0m)
                   .Add("sOrderNameCode", "").Add("orderdeliveryMode", "").Add("grossWeight", 0m).Add("netWeight", 0m);
-            var doc = new J();
+            var doc = new OrderedJson();
             doc.Add("header", header);
-            doc.Add("documentType", new J().Add("receiptType", ReceiptType(st, isReturn)).Add("typeVersion", "1.2"));
-            doc.Add("seller", new J()
+            doc.Add("documentType", new OrderedJson().Add("receiptType", ReceiptType(st, isReturn)).Add("typeVersion", "1.2"));
+            doc.Add("seller", new OrderedJson()
                 .Add("rin", st.Get("eta_rin", st.Get("vat_number", "")).Trim())
                 .Add("companyTradeName", st.Get("eta_name", st.Get("shop_name", "")).Trim())
                 .Add("branchCode", st.Get("eta_branch", "0").Trim())
-                .Add("branchAddress", new J().Add("country", "EG").Add("governate", st.Get("eta_gov", "").Trim())
+                .Add("branchAddress", new OrderedJson().Add("country", "EG").Add("governate", st.Get("eta_gov", "").Trim())
                     .Add("regionCity", st.Get("eta_city", "").Trim()).Add("street", st.Get("eta_street", "").Trim())
                     .Add("buildingNumber", st.Get("eta_building", "").Trim()))
                 .Add("deviceSerialNumber", st.Get("eta_pos_serial", "").Trim())
@@ -264,17 +264,17 @@ namespace ZalteRio
             // A customer with a tax number makes the buyer type "B"; otherwise the buyer is "P"
             // with an empty id.
             bool b2 = c != null && !Fmt.IsBlank(c.TaxNo);
-            doc.Add("buyer", new J().Add("type", b2 ? "B" : "P").Add("id", b2 ? c.TaxNo.Trim() : "")
+            doc.Add("buyer", new OrderedJson().Add("type", b2 ? "B" : "P").Add("id", b2 ? c.TaxNo.Trim() : "")
                 .Add("name", c != null ? c.Name : (s.CustomerName ?? ""))
                 .Add("mobileNumber", c != null ? c.Phone : "").Add("paymentNumber", ""));
             doc.Add("itemData", lines);
             doc.Add("totalSales", totalSales).Add("totalCommercialDiscount", totalDiscount).Add("totalItemsDiscount", 0m)
                .Add("extraReceiptDiscountData", new List<object>()).Add("netAmount", net2).Add("feesAmount", 0m).Add("totalAmount", total);
             var taxT = new List<object>();
-            if (rate > 0) taxT.Add(new J().Add("taxType", "T1").Add("amount", vatTotal));
+            if (rate > 0) taxT.Add(new OrderedJson().Add("taxType", "T1").Add("amount", vatTotal));
             doc.Add("taxTotals", taxT);
             doc.Add("paymentMethod", s.Tender == "CARD" ? "V" : "C").Add("adjustment", 0m)
-               .Add("contractor", new J().Add("name", "").Add("amount", 0m).Add("rate", 0m)).Add("beneficiaryAmount", 0m);
+               .Add("contractor", new OrderedJson().Add("name", "").Add("amount", 0m).Add("rate", 0m)).Add("beneficiaryAmount", 0m);
             // البصمة: SHA-256 للنص الصوري لجذر الوثيقة (uuid مُستثنى)
             header.Items.RemoveAll(kv => kv.Key == "uuid");
             var canon = new StringBuilder();
@@ -300,47 +300,47 @@ namespace ZalteRio
             // Inputs are rounded first so the line, the totals and the hash all use the same
             // five-decimal values.
             net = Math.Round(net, 5); vat = Math.Round(vat, 5);
-            var li = new J();
+            var li = new OrderedJson();
             li.Add("internalCode", internalCode).Add("description", description)
               .Add("itemType", CodeType(itemCode)).Add("itemCode", itemCode)
               .Add("unitType", "EA").Add("quantity", 1m).Add("unitPrice", net)
               .Add("netSale", net).Add("totalSale", net).Add("total", net + vat)
               .Add("commercialDiscountData", new List<object>()).Add("itemDiscountData", new List<object>()).Add("valueDifference", 0m);
             var tl = new List<object>();
-            if (rate > 0) tl.Add(new J().Add("taxType", "T1").Add("amount", vat).Add("subType", "V009").Add("rate", rate));
+            if (rate > 0) tl.Add(new OrderedJson().Add("taxType", "T1").Add("amount", vat).Add("subType", "V009").Add("rate", rate));
             li.Add("taxableItems", tl);
             decimal total = Math.Round(net + vat, 5);
-            var header = new J();
+            var header = new OrderedJson();
             header.Add("dateTimeIssued", issued).Add("receiptNumber", receiptNumber ?? "").Add("uuid", "")
                   .Add("previousUUID", previousUuid ?? "");
             if (isReturn) header.Add("referenceUUID", referenceUuid ?? "");
             header.Add("referenceOldUUID", "").Add("currency", "EGP").Add("exchangeRate", 0m)
                   .Add("sOrderNameCode", "").Add("orderdeliveryMode", "").Add("grossWeight", 0m).Add("netWeight", 0m);
-            var doc = new J();
+            var doc = new OrderedJson();
             doc.Add("header", header);
-            doc.Add("documentType", new J().Add("receiptType", ReceiptType(st, isReturn)).Add("typeVersion", "1.2"));
-            doc.Add("seller", new J()
+            doc.Add("documentType", new OrderedJson().Add("receiptType", ReceiptType(st, isReturn)).Add("typeVersion", "1.2"));
+            doc.Add("seller", new OrderedJson()
                 .Add("rin", st.Get("eta_rin", st.Get("vat_number", "")).Trim())
                 .Add("companyTradeName", st.Get("eta_name", st.Get("shop_name", "")).Trim())
                 .Add("branchCode", st.Get("eta_branch", "0").Trim())
-                .Add("branchAddress", new J().Add("country", "EG").Add("governate", st.Get("eta_gov", "").Trim())
+                .Add("branchAddress", new OrderedJson().Add("country", "EG").Add("governate", st.Get("eta_gov", "").Trim())
                     .Add("regionCity", st.Get("eta_city", "").Trim()).Add("street", st.Get("eta_street", "").Trim())
                     .Add("buildingNumber", st.Get("eta_building", "").Trim()))
                 .Add("deviceSerialNumber", st.Get("eta_pos_serial", "").Trim())
                 .Add("syndicateLicenseNumber", "").Add("activityCode", st.Get("eta_activity", "").Trim()));
             bool b2 = c != null && !Fmt.IsBlank(c.TaxNo);
-            doc.Add("buyer", new J().Add("type", b2 ? "B" : "P").Add("id", b2 ? c.TaxNo.Trim() : "")
+            doc.Add("buyer", new OrderedJson().Add("type", b2 ? "B" : "P").Add("id", b2 ? c.TaxNo.Trim() : "")
                 .Add("name", c != null ? c.Name : (name ?? "")).Add("mobileNumber", c != null ? c.Phone : (phone ?? ""))
                 .Add("paymentNumber", ""));
             doc.Add("itemData", new List<object> { li });
             doc.Add("totalSales", net).Add("totalCommercialDiscount", 0m).Add("totalItemsDiscount", 0m)
                .Add("extraReceiptDiscountData", new List<object>()).Add("netAmount", net).Add("feesAmount", 0m).Add("totalAmount", total);
             var taxT = new List<object>();
-            if (rate > 0) taxT.Add(new J().Add("taxType", "T1").Add("amount", vat));
+            if (rate > 0) taxT.Add(new OrderedJson().Add("taxType", "T1").Add("amount", vat));
             doc.Add("taxTotals", taxT);
             // An empty payment method defaults to cash "C".
             doc.Add("paymentMethod", string.IsNullOrEmpty(paymentMethod) ? "C" : paymentMethod)
-               .Add("adjustment", 0m).Add("contractor", new J().Add("name", "").Add("amount", 0m).Add("rate", 0m)).Add("beneficiaryAmount", 0m);
+               .Add("adjustment", 0m).Add("contractor", new OrderedJson().Add("name", "").Add("amount", 0m).Add("rate", 0m)).Add("beneficiaryAmount", 0m);
             header.Items.RemoveAll(kv => kv.Key == "uuid");
             var canon = new StringBuilder();
             Canon(canon, null, doc);
