@@ -29,7 +29,7 @@ namespace ZalteRio
 		private long _maxThrough;
 		private List<long[]> _ownSeq;
 		private List<string> _ownGid;
-		private HashSet<string> _hkeys;
+		private HashSet<string> _historyKeys;
 		public string Secret = "";
 		public string RequestCode = "";
 		public string LicenceKey = "";
@@ -997,11 +997,11 @@ namespace ZalteRio
 		{
 			get
 			{
-				if (_hkeys != null) return _hkeys;
-				_hkeys = new HashSet<string>(StringComparer.Ordinal);
+				if (_historyKeys != null) return _historyKeys;
+				_historyKeys = new HashSet<string>(StringComparer.Ordinal);
 				var text = Files.Read("history/keys.txt");
-				if (text != null) foreach (var line in text.Replace("\r", "").Split('\n')) if (line.Length > 0) _hkeys.Add(line);
-				return _hkeys;
+				if (text != null) foreach (var line in text.Replace("\r", "").Split('\n')) if (line.Length > 0) _historyKeys.Add(line);
+				return _historyKeys;
 			}
 		}
 		private static string HKey(Dictionary<string, object> h) { return SyncHistory.Key(JsonText.Str(h, "src"), JsonText.Str(h, "kind"), JsonText.Long(h, "no")); }
