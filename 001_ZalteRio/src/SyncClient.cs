@@ -494,7 +494,7 @@ namespace ZalteRio
 			// Local change ids only increase; out_n resets to zero only on start, join or reset.
 			var n = GetLong("out_n") + 1; Set("out_n", n);
 			change.Set("id", n);
-			Outbox.Add((Dictionary<string, object>)change);
+			Outbox.Add(change);
 		}
 
 		private HashSet<string> Sent
@@ -1132,9 +1132,9 @@ namespace ZalteRio
 					}
 					Store.SaveProducts();
 				});
-				Set("matched", (long)match.Matched);
-				Set("kept", (long)match.Kept);
-				Set("group_products", (long)group.Count);
+				Set("matched", match.Matched);
+				Set("kept", match.Kept);
+				Set("group_products", group.Count);
 				SaveMap();
 				Set("first_stage", "pictures");
 				SaveState();
