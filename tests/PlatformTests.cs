@@ -765,8 +765,8 @@ namespace SolsaTec.Tests
                 Assert.Null(ErrorHelp.UrlOf(new InvalidOperationException("x")));
                 Assert.Null(ErrorHelp.UrlOfKey(""));
                 Assert.Equal(("اسم المحل", "شكراً لزيارتكم"), (FreshShop.ShopName, FreshShop.ReceiptFooter));
-                Assert.Equal("\"a\\\"b\\n\\u003c/script>\\u0001\"", Json.Q("a\"b\n</script>\u0001"));
-                Assert.Equal("\"\"", Json.Q(null));
+                Assert.Equal("\"a\\\"b\\n\\u003c/script>\\u0001\"", Json.Quote("a\"b\n</script>\u0001"));
+                Assert.Equal("\"\"", Json.Quote(null));
 
                 var scale = ChartScale.Money(new List<decimal> { 120m, 930m, -40m });
                 Assert.Equal((-500m, 1000m, 500m), (scale.Min, scale.Max, scale.Step));

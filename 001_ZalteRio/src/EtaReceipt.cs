@@ -46,7 +46,7 @@ namespace ZalteRio
                 {
                     if (!first) sb.Append(',');
                     first = false;
-                    sb.Append(Json.Q(kv.Key)).Append(':');
+                    sb.Append(Json.Quote(kv.Key)).Append(':');
                     WriteJson(sb, kv.Value);
                 }
                 sb.Append('}');
@@ -69,7 +69,7 @@ namespace ZalteRio
             // ToString.
             if (v is decimal) { sb.Append(Num((decimal)v)); return; }
             if (v is int) { sb.Append(((int)v).ToString(CultureInfo.InvariantCulture)); return; }
-            sb.Append(Json.Q(v.ToString()));
+            sb.Append(Json.Quote(v.ToString()));
         }
         // نص البصمة: كل حقل عارٍ عن الأقواس — المفاتيح بالحروف «الكبيرة» ومغلَّفة بعلامتي تنصيص، وكل قيمة
         // مغلَّفة بعلامتي تنصيص بدون فاصل بينها، والمصفوفات: المفتاح مرة ثم عناصرها كل عنصر بمفتاحه.

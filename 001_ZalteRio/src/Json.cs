@@ -7,7 +7,7 @@ namespace ZalteRio
     public static class Json
     {
         // quote a string as a json string literal.
-        public static string Q(string s)
+        public static string Quote(string s)
         {
             // Null is written as an empty string literal, not as null.
             if (s == null) return "\"\"";

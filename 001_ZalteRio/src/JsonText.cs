@@ -140,7 +140,7 @@ namespace ZalteRio
 
         public static void WriteString(StringBuilder sb, string s)
         {
-            sb.Append(Json.Q(s));
+            sb.Append(Json.Quote(s));
         }
 
         static void Write(StringBuilder sb, object v)
