@@ -36,7 +36,7 @@ namespace SolsaTec.Tests
                 Assert.True(Perms.Can(cashier, Perms.Drawer));              // a default right
                 Assert.False(Perms.Can(cashier, Perms.Reports));
                 Assert.True(Perms.Can(new User { Role = User.Admin, Perms = "-reports" }, Perms.Reports));
-                Assert.False(Perms.Can((User)null, Perms.Sell));
+                Assert.False(Perms.Can(null, Perms.Sell));
                 Assert.Equal("-drawer,+void", Perms.Encode(new Dictionary<string, bool> { { "sell", true }, { "void", true }, { "drawer", false }, { "nope", true } }));
 
                 PasswordHash.Make("s3cret", out var salt, out var hash);
