@@ -5,7 +5,7 @@ using ZalteRio;
 
 namespace SolsaTec.Shell;
 
-/// <summary>A request to sell a booking: the apartment, its key and the language.</summary>
+/// <summary>A request to sell a booking: the appointment, its key and the language.</summary>
 public sealed class BookingSaleAsk
 {
     public string Apt = "", Key = "", Lang = "";
