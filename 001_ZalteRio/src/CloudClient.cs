@@ -85,9 +85,8 @@ namespace ZalteRio
         public object CallWithKey(string method, string path, string bodyJson, string key,
             IDictionary<string, string> extraHeaders)
         {
-            // Casting to object picks the overload that accepts an explicit key; the string body
-            // is UTF-8 encoded byte for byte, with no re-serialisation.
-            return Call(method, path, (object)bodyJson, key, extraHeaders);
+            // The string body is UTF-8 encoded byte for byte, with no re-serialisation.
+            return Call(method, path, bodyJson, key, extraHeaders);
         }
         private object Call(string method, string path, object body, string key, IDictionary<string, string> extraHeaders)
         {
