@@ -20,14 +20,14 @@ namespace ZalteRio
         public readonly List<OfflineFailed> Failed = new List<OfflineFailed>();
 
         private readonly string _dir;
-        private readonly IQueueProtector _p;
+        private readonly IQueueProtector _protector;
         private readonly Action<string> _log;
         private readonly object _lock = new object();
 
         public OfflineQueue(string dir, IQueueProtector protector, Action<string> log)
         {
             _dir = dir;
-            _p = protector ?? new PlainProtector();
+            _protector = protector ?? new PlainProtector();
             _log = log ?? delegate { };
         }
 
@@ -91,8 +91,8 @@ namespace ZalteRio
                     try
                     {
                         string rec = raw.Substring(tab + 1).Trim();
-                        o = JsonText.Parse(_p is PlainProtector ? rec
-                            : Encoding.UTF8.GetString(_p.Unprotect(Convert.FromBase64String(rec))));
+                        o = JsonText.Parse(_protector is PlainProtector ? rec
+                            : Encoding.UTF8.GetString(_protector.Unprotect(Convert.FromBase64String(rec))));
                     }
                     catch (Exception)
                     {
@@ -226,8 +226,8 @@ namespace ZalteRio
         private string Line(string tag, JsonObj o)
         {
             string json = JsonText.Write(o);
-            return tag + "\t" + (_p is PlainProtector ? json
-                : Convert.ToBase64String(_p.Protect(Encoding.UTF8.GetBytes(json)))) + "\n";
+            return tag + "\t" + (_protector is PlainProtector ? json
+                : Convert.ToBase64String(_protector.Protect(Encoding.UTF8.GetBytes(json)))) + "\n";
         }
 
         private void Append(string tag, JsonObj o)

@@ -297,7 +297,7 @@ namespace ZalteRio
     {
         private readonly IJournalStore _store;
 
-        private readonly IQueueProtector _p;
+        private readonly IQueueProtector _protector;
 
         private readonly Action<string> _log;
 
@@ -321,7 +321,7 @@ namespace ZalteRio
         {
             if (store == null) { throw new ArgumentNullException("store"); }
             _store = store;
-            _p = protector;
+            _protector = protector;
             _log = log ?? delegate { };
         }
 
@@ -379,7 +379,7 @@ namespace ZalteRio
         private string Wrap(PaymentJournalEntry e)
         {
             string json = JsonText.Write(e.ToJson());
-            return _p == null ? json : Convert.ToBase64String(_p.Protect(Encoding.UTF8.GetBytes(json)));
+            return _protector == null ? json : Convert.ToBase64String(_protector.Protect(Encoding.UTF8.GetBytes(json)));
         }
 
         /// <summary>
@@ -391,9 +391,9 @@ namespace ZalteRio
             try
             {
                 string json = line.Trim();
-                if (_p != null)
+                if (_protector != null)
                 {
-                    json = Encoding.UTF8.GetString(_p.Unprotect(Convert.FromBase64String(json)));
+                    json = Encoding.UTF8.GetString(_protector.Unprotect(Convert.FromBase64String(json)));
                 }
                 return PaymentJournalEntry.FromJson(JsonText.Parse(json));
             }
