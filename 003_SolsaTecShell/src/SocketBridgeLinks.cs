@@ -17,7 +17,7 @@ public sealed class SocketBridgeLinks : IBridgeLinks
 public sealed class TcpDeviceLink : IDeviceLink
 {
     private readonly TcpClient _tcp = new TcpClient();
-    private readonly NetworkStream _s;
+    private readonly NetworkStream _stream;
 
     public TcpDeviceLink(string host, int port, int timeoutMs)
     {
@@ -29,7 +29,7 @@ public sealed class TcpDeviceLink : IDeviceLink
         }
         _tcp.EndConnect(r);
         _tcp.SendTimeout = timeoutMs;
-        _s = _tcp.GetStream();
+        _stream = _tcp.GetStream();
     }
 
     public void Send(byte[] payload)
@@ -38,7 +38,7 @@ public sealed class TcpDeviceLink : IDeviceLink
         frame[0] = 0x50; frame[1] = 0x50; frame[2] = 0x82; frame[3] = 0x7D;
         ZkProtocol.Put32(frame, 4, (uint)payload.Length);
         Array.Copy(payload, 0, frame, 8, payload.Length);
-        _s.Write(frame, 0, frame.Length);
+        _stream.Write(frame, 0, frame.Length);
     }
 
     // Null when nothing arrives in time or the clock closed the connection, as a dead clock
@@ -63,7 +63,7 @@ public sealed class TcpDeviceLink : IDeviceLink
         var b = new byte[n];
         for (int o = 0; o < n;)
         {
-            int k = _s.Read(b, o, n - o);
+            int k = _stream.Read(b, o, n - o);
             if (k <= 0) return null;
             o += k;
         }
