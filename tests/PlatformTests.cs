@@ -36,7 +36,7 @@ namespace SolsaTec.Tests
                 Assert.True(Perms.Can(cashier, Perms.Drawer));              // a default right
                 Assert.False(Perms.Can(cashier, Perms.Reports));
                 Assert.True(Perms.Can(new User { Role = User.Admin, Perms = "-reports" }, Perms.Reports));
-                Assert.False(Perms.Can((User)null, Perms.Sell));
+                Assert.False(Perms.Can(null, Perms.Sell));
                 Assert.Equal("-drawer,+void", Perms.Encode(new Dictionary<string, bool> { { "sell", true }, { "void", true }, { "drawer", false }, { "nope", true } }));
 
                 PasswordHash.Make("s3cret", out var salt, out var hash);
@@ -765,8 +765,8 @@ namespace SolsaTec.Tests
                 Assert.Null(ErrorHelp.UrlOf(new InvalidOperationException("x")));
                 Assert.Null(ErrorHelp.UrlOfKey(""));
                 Assert.Equal(("اسم المحل", "شكراً لزيارتكم"), (FreshShop.ShopName, FreshShop.ReceiptFooter));
-                Assert.Equal("\"a\\\"b\\n\\u003c/script>\\u0001\"", Json.Q("a\"b\n</script>\u0001"));
-                Assert.Equal("\"\"", Json.Q(null));
+                Assert.Equal("\"a\\\"b\\n\\u003c/script>\\u0001\"", Json.Quote("a\"b\n</script>\u0001"));
+                Assert.Equal("\"\"", Json.Quote(null));
 
                 var scale = ChartScale.Money(new List<decimal> { 120m, 930m, -40m });
                 Assert.Equal((-500m, 1000m, 500m), (scale.Min, scale.Max, scale.Step));

@@ -29,7 +29,7 @@ namespace ZalteRio
 		private long _maxThrough;
 		private List<long[]> _ownSeq;
 		private List<string> _ownGid;
-		private HashSet<string> _hkeys;
+		private HashSet<string> _historyKeys;
 		public string Secret = "";
 		public string RequestCode = "";
 		public string LicenceKey = "";
@@ -494,7 +494,7 @@ namespace ZalteRio
 			// Local change ids only increase; out_n resets to zero only on start, join or reset.
 			var n = GetLong("out_n") + 1; Set("out_n", n);
 			change.Set("id", n);
-			Outbox.Add((Dictionary<string, object>)change);
+			Outbox.Add(change);
 		}
 
 		private HashSet<string> Sent
@@ -997,11 +997,11 @@ namespace ZalteRio
 		{
 			get
 			{
-				if (_hkeys != null) return _hkeys;
-				_hkeys = new HashSet<string>(StringComparer.Ordinal);
+				if (_historyKeys != null) return _historyKeys;
+				_historyKeys = new HashSet<string>(StringComparer.Ordinal);
 				var text = Files.Read("history/keys.txt");
-				if (text != null) foreach (var line in text.Replace("\r", "").Split('\n')) if (line.Length > 0) _hkeys.Add(line);
-				return _hkeys;
+				if (text != null) foreach (var line in text.Replace("\r", "").Split('\n')) if (line.Length > 0) _historyKeys.Add(line);
+				return _historyKeys;
 			}
 		}
 		private static string HKey(Dictionary<string, object> h) { return SyncHistory.Key(JsonText.Str(h, "src"), JsonText.Str(h, "kind"), JsonText.Long(h, "no")); }
@@ -1132,9 +1132,9 @@ namespace ZalteRio
 					}
 					Store.SaveProducts();
 				});
-				Set("matched", (long)match.Matched);
-				Set("kept", (long)match.Kept);
-				Set("group_products", (long)group.Count);
+				Set("matched", match.Matched);
+				Set("kept", match.Kept);
+				Set("group_products", group.Count);
 				SaveMap();
 				Set("first_stage", "pictures");
 				SaveState();
