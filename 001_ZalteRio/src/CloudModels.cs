@@ -5,7 +5,7 @@ using System.Globalization;
 namespace ZalteRio
 {
     /// <summary>
-    /// ترخيص السحاب Phase 11 — ١٨+م. الخطة والميزات الإضافية والحالة + الدولة للضريبة/الفاتورة.
+    /// ترخيص السحاب — الخطة والميزات الإضافية والحالة + الدولة للضريبة/الفاتورة.
     /// ما هو مقفول تظهر معاينته ويفتح زر البولينج (نداء/منتج…) — الهوك ما يسقطش.
     /// </summary>
     public sealed class CloudSubscription
@@ -18,7 +18,7 @@ namespace ZalteRio
         public string ShopName = "";
         public string Currency = "";
         public string Tz = "";
-        public string Country = "";        // ٢٤م: قناة الفاتورة/الضريبة (EG)
+        public string Country = "";        // قناة الفاتورة/الضريبة (EG)
         public bool ReadOnly;
         public List<string> Features = new List<string>();
 
@@ -89,7 +89,7 @@ namespace ZalteRio
         }
     }
 
-    /// <summary>الخطط وخريطة الميزات التسويقية ⇄ الميزة التقنية (جدول ٨/٦). السيرفر هو مصدر الحقيقة.</summary>
+    /// <summary>الخطط وخريطة الميزات التسويقية ⇄ الميزة التقنية. السيرفر هو مصدر الحقيقة.</summary>
     public static class CloudPlans
     {
         /// <summary>
@@ -114,12 +114,12 @@ namespace ZalteRio
         public static readonly string[] BusinessKeys =
         {
             "kitchen", "tables", "modifiers", "eta", "cust_display", "email_report", "telegram", "exports",
-            "price_levels", "prep_waste", "kiosk", "scan_go", "pay_online", "delivery_desk", "staff_pay", // ٢٥/٣: كاش ديسك + موظفين
+            "price_levels", "prep_waste", "kiosk", "scan_go", "pay_online", "delivery_desk", "staff_pay", // كاش ديسك + موظفين
             "warehouses", "projects", "expenses", "crm", "subscriptions", "procurement"
         };
         public static readonly string[] ChainKeys = { "chain" };
 
-        /// <summary>ترتيب الخطط (للترقية/التنزيل داخل الخطة — جدول ١٧).</summary>
+        /// <summary>ترتيب الخطط (للترقية/التنزيل داخل الخطة).</summary>
         public static int TierOfPlan(string code)
         {
             switch ((code ?? "").ToLowerInvariant())
@@ -200,7 +200,7 @@ namespace ZalteRio
             }
         }
 
-        /// <summary>قدرات بلا Setting محلي كافٍ (hooks كاملة عند التنفيذ — جدول ٦).</summary>
+        /// <summary>قدرات بلا Setting محلي كافٍ (hooks كاملة عند التنفيذ).</summary>
         public static string KeyOfCapability(string cap)
         {
             switch (cap)
@@ -223,9 +223,9 @@ namespace ZalteRio
                 case "pay_terminal":
                 case "kiosk": return cap; // hooks
                 case "feat_delivery": return "order_channels"; // واجهة + hooks كاملة (بدل الشريط المؤقت)
-                case "dlv_drivers": return "delivery_desk"; // ٢٤أ.١ — سائقو الديليفري
-                case "feat_staff": return "staff_attendance"; // ٢٤أ.١ — تباع الحضور والانصراف
-                case "staff_pay": return "staff_pay"; // ٢٥/٣ — كاش ديسك: الرواتب والمستحقات والسلف
+                case "dlv_drivers": return "delivery_desk"; // سائقو الديليفري
+                case "feat_staff": return "staff_attendance"; // تباع الحضور والانصراف
+                case "staff_pay": return "staff_pay"; // كاش ديسك: الرواتب والمستحقات والسلف
                 // "features" returns "", so Has("") reports it as always granted. Access is left
                 // to the plan's own gates.
                 case "features": return ""; // ميزات إداري = صفحة واجهة والخطة هي اللي تتحكم في البوابات
@@ -282,7 +282,7 @@ namespace ZalteRio
         public long Receipts, Returns, Voids;
         public List<string[]> Movements = new List<string[]>(); // [وقت محلي, نوع, مبلغ, ملاحظة] للعرض
         public List<object> MovementsJson = new List<object>();  // نفس السجلات بصيغة السيرفر (عند الإقفال)
-        // Phase 23: فلوس الديليفري اللي في عهدة السواق (الأئتمان) — ٠ في غير الديليفري
+        // فلوس الديليفري اللي في عهدة السواق (الأئتمان) — ٠ في غير الديليفري
         public decimal DriverCash, DriverIn;
 
         /// <summary>
@@ -430,7 +430,7 @@ namespace ZalteRio
             Expected = Float + CashSales + CreditPayments + CashIn - CashOut - DriverCash + DriverIn;
         }
 
-        /// <summary>إزالة فاتورة محلية من النسبة (رفضها السيرفر — جدول ١٧).</summary>
+        /// <summary>إزالة فاتورة محلية من النسبة (رفضها السيرفر).</summary>
         public void RemoveLocal(Sale s)
         {
             // This mirrors AddLocal field for field. Any change there must be repeated here, or
@@ -535,7 +535,7 @@ namespace ZalteRio
         public List<Customer> Customers = new List<Customer>();
         public List<User> Users = new List<User>();
         public List<string> Categories = new List<string>();
-        public List<string> NoPrintCategories = new List<string>(); // تليفون ٢٠م.٤
+        public List<string> NoPrintCategories = new List<string>();
         public Dictionary<string, string> Settings = new Dictionary<string, string>();
         public Dictionary<string, string> Hw = new Dictionary<string, string>();
         public CloudSubscription Subscription = new CloudSubscription();
@@ -544,10 +544,10 @@ namespace ZalteRio
         public string Role = "";
         public string DeviceName = "";   // undefined حتى يوسم من الأدمن (مؤقت الاسم هو الموديل)
         public CloudNumbering Numbering = new CloudNumbering(); // server | till
-        public long ChangeId;            // أحدث change_id في السيرفر وقت التنفيذ (تليفون ٢٤م.٧.٥ t6)
-        public CloudShift Shift;         // ورديتك المفتوحة لو موجودة (تليفون ٢٠ج.٤) / null
-        public List<Lot> Lots = new List<Lot>();                 // Phase 18F: دفعات الصلاحية
-        public List<Promotion> Promotions = new List<Promotion>(); // Phase 19
+        public long ChangeId;            // أحدث change_id في السيرفر وقت التنفيذ
+        public CloudShift Shift;         // ورديتك المفتوحة لو موجودة / null
+        public List<Lot> Lots = new List<Lot>();                 // دفعات الصلاحية
+        public List<Promotion> Promotions = new List<Promotion>();
 
         public static CloudBundle Parse(object o)
         {
