@@ -5,7 +5,7 @@ using System.Text;
 
 namespace ZalteRio
 {
-    // §A1 — the text the shop owner reads about an alert, in three shapes:
+    // The text the shop owner reads about an alert, in three shapes:
     //   * the one-line body of a single alert;
     //   * a full preview message: headline, body, where and when, app link;
     //   * digest lines, one per alert, under a count of each kind.
@@ -291,7 +291,7 @@ namespace ZalteRio
         }
     }
 
-    // §A2 — the prudence norms, pure so the arithmetic can be pinned by tests.
+    // The prudence norms, pure so the arithmetic can be pinned by tests.
     //
     // A norm compares one cashier's day with that cashier's own earlier days:
     // voids, returns and the share of sales given away as discount.
@@ -436,7 +436,7 @@ namespace ZalteRio
     }
 
     // ---------------------------------------------------------------------
-    // §A3 — what happened at the till, not only what was paid for.
+    // What happened at the till, not only what was paid for.
     // ---------------------------------------------------------------------
     // A line was removed after it was scanned, a line was reduced, the whole
     // cart was cleared, or a sale ended with nothing paid. None of these
