@@ -7,7 +7,7 @@ namespace ZalteRio {
 
 /// <summary>
 /// Everything a job puts on paper or on a line, and the one builder behind
-/// the four quanta (BUILD_JOBS.md §10). Ticket, ready-to-collect message,
+/// the four quanta: ticket, ready-to-collect message,
 /// the two sheets; all shop context passes in, nothing global.
 /// </summary>
 public static class JobText {
@@ -36,7 +36,7 @@ public static class JobText {
 	/// </summary>
 	public static string When(DateTime d, string dateFormat) => d == DateTime.MinValue ? "" : d.ToString((dateFormat ?? "yyyy-MM-dd") + " HH:mm", CultureInfo.InvariantCulture);
 
-	/// <summary>A public link a feed hands out shows the last four digits at most (§4.8).</summary>
+	/// <summary>A public link a feed hands out shows the last four digits at most.</summary>
 	public static string MaskPhone(string phone) {
 		// Only digits count, so spaces, dashes and a plus sign never reach the last four.
 		string d = PhoneRules.Digits(phone);
@@ -47,7 +47,7 @@ public static class JobText {
 	/// <summary>Template name through its locale key.</summary>
 	public static string TemplateName(string template, Func<string, string> t) => t("job_tpl_" + JobKeys.CleanTemplate(template));
 
-	/// <summary>One line's group words in the fixed order (§4.4) — the ticket, the why-not note, the order draft.</summary>
+	/// <summary>One line's group words in the fixed order — the ticket, the why-not note, the order draft.</summary>
 	public static string LineNote(JobLine l, Func<string, string> t) {
 		List<string> w = new List<string>();
 		// Tag words come first, then express, then the free note, so every place that shows a line
@@ -58,7 +58,7 @@ public static class JobText {
 		return string.Join(" · ", w.ToArray());
 	}
 
-	/// <summary>A registration/measurement row: label + value, nothing when the value is empty (§6.3 prints what was taken).</summary>
+	/// <summary>A registration/measurement row: label + value, nothing when the value is empty (only what was taken is printed).</summary>
 	public static List<string[]> Details(Job j, Func<string, string> t, bool full) {
 		List<string[]> d = new List<string[]>();
 		// An empty or null value adds no row, so a field never filled leaves no bare label behind.
@@ -106,9 +106,9 @@ public static class JobText {
 	}
 
 	/// <summary>
-	/// The order/deposit ticket (§14.11) or, with shopCopy, the job sheet
-	/// (§11.1) — the slim version of it: the same ReceiptModel, the same
-	/// five lanes, the pairs the machine reads.
+	/// The order/deposit ticket or, with shopCopy, the job sheet — the
+	/// slim version of it: the same ReceiptModel, the same five lanes, the
+	/// pairs the machine reads.
 	/// </summary>
 	public static ReceiptModel Ticket(JobState st, JobSettings s, JobTicketShop shop, Func<string, string> t, bool shopCopy) {
 		Job j = st.Job;
@@ -185,7 +185,7 @@ public static class JobText {
 		return m;
 	}
 
-	/// <summary>One-liner (§3.8): the shop's words, its name, the track link, balance when one is due.</summary>
+	/// <summary>One-liner: the shop's words, its name, the track link, balance when one is due.</summary>
 	public static string ReadyMessage(JobState st, string shopName, string trackUrl, Func<string, string> t) {
 		Job j = st.Job;
 		StringBuilder sb = new StringBuilder();
@@ -201,8 +201,8 @@ public static class JobText {
 	public static string ReadySubject(Job j, string shopName, Func<string, string> t) => F(t, "job_mail_subject", j.Shown, shopName ?? "");
 
 	/// <summary>
-	/// wa.me for the ready message (§3.8): impossible to open on a sample
-	/// number (§4.15); a number that won't make an international shape
+	/// wa.me for the ready message: impossible to open on a sample
+	/// number; a number that won't make an international shape
 	/// hands back "" so the button says so instead of opening nothing.
 	/// </summary>
 	public static string WhatsAppLink(string phone, string text, CountryPack c) {
@@ -217,7 +217,7 @@ public static class JobText {
 		return "https://wa.me/" + i + (string.IsNullOrEmpty(text) ? "" : "?text=" + Uri.EscapeDataString(text));
 	}
 
-	/// <summary>The public record (§4.7) — the page, offline copies and the ask flow.</summary>
+	/// <summary>The public record — the page, offline copies and the ask flow.</summary>
 	public static JsonObj PublicJson(JobState st, JobSettings s, Func<string, string> t) {
 		Job j = st.Job;
 		List<object> steps = new List<object>();
@@ -241,9 +241,9 @@ public static class JobText {
 		return o;
 	}
 
-	// ---- the lists and reports (§13.1 / §13.2) ---------------------------------
+	// ---- the lists and reports -------------------------------------------------
 
-	/// <summary>One row per job (§13.1) — phone shows in full.</summary>
+	/// <summary>One row per job — phone shows in full.</summary>
 	public static TaxSection ListSection(IEnumerable<JobState> states, JobSettings s, Func<string, string> t, Func<DateTime, string> date, DateTimeOffset now) {
 		TaxSection sec = new TaxSection { Key = "jobs", Title = t("job_list_title") };
 		sec.Columns = new string[] { t("job_no"), t("job_received"), t("job_customer"), t("job_phone"), t("job_status"), t("job_due"), t("job_staff"), t("job_total"), t("job_deposit_held"), t("job_balance") };
@@ -260,7 +260,7 @@ public static class JobText {
 		return sec;
 	}
 
-	/// <summary>The uncollected list — jobs in an aging bucket, the bucket named (§6.7 / §13.1).</summary>
+	/// <summary>The uncollected list — jobs in an aging bucket, the bucket named.</summary>
 	public static TaxSection UncollectedSection(IEnumerable<JobState> states, JobSettings s, Func<string, string> t, Func<DateTime, string> date, DateTimeOffset now) {
 		TaxSection sec = new TaxSection { Key = "uncollected", Title = t("job_uncollected_title") };
 		sec.Columns = new string[] { t("job_no"), t("job_customer"), t("job_phone"), t("job_ready_since"), t("job_days_waiting"), t("job_age"), t("job_rack"), t("job_deposit_held"), t("job_balance") };
