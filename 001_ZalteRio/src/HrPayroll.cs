@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 
 namespace ZalteRio {
-    // Computes a pay run: one pure function per staff per period (`.net/THEORY_HR.md` P3, P5); every
-    // line carries the inputs that produced it (P7). Edits, the run's state machine, variance and the
+    // Computes a pay run: one pure function per staff per period; every
+    // line carries the inputs that produced it. Edits, the run's state machine, variance and the
     // ledger postings of a finalised run live here too.
     public static class HrPayroll {
         // CONVENTION: these two prefixes and their `+ Id` suffix are frozen; changing either one
@@ -17,7 +17,7 @@ namespace ZalteRio {
         public const string PayPeriod = "hrpay:";
 
         // Money is integer minor units in storage; a salary is whole; Round is the one place a
-        // fraction is decided. THEORY_PAYROLL S2: prorate before round, so the days sum to a month.
+        // fraction is decided. Prorate before round, so the days sum to a month.
         public static long Round(decimal v) { return (long)Math.Round(v, 0, MidpointRounding.AwayFromZero); }
 
         // Calendar-day prorate across a period, month by month, within the days the employee is on
@@ -56,10 +56,10 @@ namespace ZalteRio {
             return b < a ? 0 : (int)(b - a).TotalDays + 1;
         }
 
-        // `.net/THEORY_HR.md` P11: a rest day for a monthly worker is a day they do not work.
+        // A rest day for a monthly worker is a day they do not work.
         public static bool RestDay(DateTime d, StaffMember m, HrSettings s) { return !HrLeave.Working(d, m, s); }
 
-        // THEORY_HR P10: prorate a monthly amount by the DAYS THE PLACE OPERATES in the span, not by
+        // Prorate a monthly amount by the DAYS THE PLACE OPERATES in the span, not by
         // calendar days, month by month.
         public static decimal ProrateWorking(long monthly, DateTime from, DateTime to, DateTime joined, DateTime left, System.Func<DateTime, bool> working) {
             // Same guards as Prorate: nothing for a non-positive amount or a reversed span.
@@ -96,7 +96,7 @@ namespace ZalteRio {
             // empty.
             if (i.Ledger == null || i.Staff == null) return parts;
 
-            // Already-repaid per advance, so a re-run and a second open window do not double-count. THEORY_LEDGER.md: a period is per advance.
+            // Already-repaid per advance, so a re-run and a second open window do not double-count. A period is per advance.
             var repaid = new Dictionary<string, long>(StringComparer.Ordinal);
             foreach (StaffEntry e in i.Ledger) {
                 if (e.Staff != i.Staff.Id || e.Kind != "adjustment") continue;
@@ -173,7 +173,7 @@ namespace ZalteRio {
             DateTime joined = f.JoinedDay(m), left = f.LeftDay;
             l.EmployedDays = EmployedDays(from, to, joined, left);
 
-            // P10: what the place OPERATES. With the toggle on this is the working days in the span;
+            // What the place OPERATES. With the toggle on this is the working days in the span;
             // off, it is every calendar day the employee is on the books.
             var working = (System.Func<DateTime, bool>)(d => HrLeave.Working(d, m, s));
             // Chooses operating-day or calendar-day prorating once, so all four monthly columns
@@ -181,7 +181,7 @@ namespace ZalteRio {
             System.Func<long, decimal> prorated = monthly =>
                 s.ProrataWorking ? ProrateWorking(monthly, from, to, joined, left, working)
                                  : Prorate(monthly, from, to, joined, left);
-            // THEORY_PAYROLL S3: a daily and a piece worker have no monthly salary to prorate; their
+            // A daily and a piece worker have no monthly salary to prorate; their
             // amount comes from the days they worked below.
             if (l.Basis == "monthly") { l.Basic = Round(prorated(f.Basic)); l.Housing = Round(prorated(f.Housing)); l.Transport = Round(prorated(f.Transport)); l.Other = Round(prorated(f.Other)); }
             else if (l.Basis == "weekly") { System.Func<long, long> byWeek = w => Round((decimal)w / 7 * l.EmployedDays); l.Basic = byWeek(f.Basic); l.Housing = byWeek(f.Housing); l.Transport = byWeek(f.Transport); l.Other = byWeek(f.Other); }
@@ -259,10 +259,10 @@ namespace ZalteRio {
                     long a = it.Of(l.Basic);
                     if (a > 0) l.Items.Add(new PayAdjust { Id = it.Id, Kind = it.IsAllowance ? "add" : "deduct", Label = it.Label, Amount = a, Reason = it.OneOff ? "one_off" : "recurring" });
                 }
-            // THEORY_PAYROLL.md S6: unapplied retro items for this staff ride on the line.
+            // Unapplied retro items for this staff ride on the line.
             if (i.Retro != null) foreach (PayRetro p in i.Retro) if (!p.Applied && p.Staff == m.Id) l.Retros.Add(p);
 
-            // `.net/THEORY_HR.md` P12: only an UNPAID leave deducts.
+            // Only an UNPAID leave deducts.
             l.UnpaidDays = HrLeave.UnpaidDays(i.Leave, m, s, from, to);
             // Unpaid leave and absence are deducted from a salaried worker only, each behind its switch.
             bool salaried = l.Basis == "monthly" || l.Basis == "weekly";
@@ -330,7 +330,7 @@ namespace ZalteRio {
             return Math.Max(0.01m, (decimal)((int)(to - from).TotalDays + 1) / 30);
         }
 
-        // --- The recompute: one place the invariants are enforced. THEORY_HR P3. ---
+        // --- The recompute: one place the invariants are enforced. ---
         public static void Settle(PayLine l) { Settle(l, null); }
         // The cap bounds loan repayment and total deductions against gross pay (not on a settlement
         // line); loan repayment is cut first, then advance. When the net is still negative, loan and
@@ -387,7 +387,7 @@ namespace ZalteRio {
                 }
             } else if (total > sum && parts.Count > 0) {
                 // A repayment is limited to what the advance actually owes, and any amount left
-                // over goes back onto the last one. THEORY_FLOW S7.
+                // over goes back onto the last one.
                 long give = total - sum;
                 foreach (RepayPart p in parts) {
                     // Growth fills each part up to what it still owes, in order.
@@ -400,7 +400,7 @@ namespace ZalteRio {
             }
         }
 
-        // --- Manual edit of a COMPUTED line: validated and stored; with a reason. THEORY_HR P3. ---
+        // --- Manual edit of a COMPUTED line: validated and stored; with a reason. ---
         // "" when allowed, otherwise the translation key of why not. No clamps, no capping here.
         public static string CheckEdit(HrRun run, string staff, string field, long value, string reason) {
             if (run == null || run.Locked) return "hr_err_locked";
@@ -422,7 +422,7 @@ namespace ZalteRio {
             Settle(l); // a cut that frees room for a repayment re-splits, under the same floors
         }
 
-        // --- Manual addition or deduction: validated, stored, shown. THEORY_HR P3. ---
+        // --- Manual addition or deduction: validated, stored, shown. ---
         public static string CheckAdjust(HrRun run, string staff, PayAdjust a) {
             if (run == null || run.Locked) return "hr_err_locked";
             if (!run.Editable) return "hr_err_not_draft";
@@ -454,7 +454,7 @@ namespace ZalteRio {
             return "";
         }
 
-        // --- State machine. "" when the move is legal, else why not. THEORY_HR P6. ---
+        // --- State machine. "" when the move is legal, else why not. ---
         // review: from a draft. approve: from reviewed, never by the reviewer when two people are
         // required. finalise: with two people, from approved and never by the approver; then for
         // good. `back` reopens a decision.
@@ -485,7 +485,7 @@ namespace ZalteRio {
             return "";
         }
 
-        // --- Variance: threshold, storage, recall. Advisory, not a block. THEORY_HR.md P5. ---
+        // --- Variance: threshold, storage, recall. Advisory, not a block. ---
         public sealed class VarianceRow {
             public string Staff = "", Name = "";
             public long From, To;
@@ -509,7 +509,7 @@ namespace ZalteRio {
             return rows;
         }
 
-        // --- A pay run's default crew. THEORY_HR.md P5: someone is paid because they belong to the
+        // --- A pay run's default crew: someone is paid because they belong to the
         // branch. ---
         // `InRun` decides which staff row a run pays. A row with NO branch belongs to the place the
         // master list was built for: `main`. A row stamped another branch is excluded.
@@ -529,8 +529,8 @@ namespace ZalteRio {
             return EmployedDays(from, to, joined, left) > 0;
         }
 
-        // THEORY_PAYROLL S5: what the ledger receives when a run is FINALISED, and only then. A
-        // settle is always a NEW entry (D5): a mistaken one is corrected by hand, and posting it
+        // What the ledger receives when a run is FINALISED, and only then. A
+        // settle is always a NEW entry: a mistaken one is corrected by hand, and posting it
         // twice would double the ledger-reported liability.
         public static RunPostings Postings(HrRun run, IEnumerable<StaffEntry> ledger, string by, string at, System.Func<string, string> t) {
             var r = new RunPostings();
