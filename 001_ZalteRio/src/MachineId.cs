@@ -40,7 +40,7 @@ namespace ZalteRio
         }
     }
 
-    /// <summary>Version 2 of the machine identifier (Audit.6 P0): a fingerprint PLUS the
+    /// <summary>Version 2 of the machine identifier: a fingerprint PLUS the
     /// human code the cashier reads for binding. Both start with schema -v2-; anything else
     /// (including the legacy 45-char hash) is an M1 value that is compared once and then
     /// replaced on the next identity write.</summary>
