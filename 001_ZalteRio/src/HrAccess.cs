@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace ZalteRio
 {
-    // م8ا — who may open HR. One setting (`hr_access`) maps user ids to rights: a people-management
+    // Who may open HR. One setting (`hr_access`) maps user ids to rights: a people-management
     // table is read and edited whole.
     public sealed class HrAccess
     {
@@ -27,7 +27,7 @@ namespace ZalteRio
             return right == HrKeys.RView && (h.Contains(HrKeys.RManage) || h.Contains(HrKeys.RPayroll));
         }
 
-        // ---------- storage (هـ/م8ا) ----------
+        // ---------- storage ----------
 
         public static HrAccess Parse(string json)
         {

@@ -3,25 +3,24 @@ using System.Globalization;
 
 namespace ZalteRio
 {
-    // هـ — keys and paths of the human-resources module. The HR module is built from many milestones,
-    // so the constants live in one place. Every *switch* is a plain `Settings` row; every *list* is a
-    // JSON object inside a single setting (a taxonomy or a schedule is always read and edited whole, so
-    // one row is the cheapest store).
+    // Keys and paths of the human-resources module; the constants live in one place. Every *switch*
+    // is a plain `Settings` row; every *list* is a JSON object inside a single setting (a taxonomy or
+    // a schedule is always read and edited whole, so one row is the cheapest store).
     public static class HrKeys
     {
         // The module switch.
         public const string Switch = "feat_hr";
-        // Plan-file slugs: the attendance area (م8ج) and the payslip area (م8و).
+        // Plan-file slugs: the attendance area and the payslip area.
         public const string PlanFile = "staff_attendance";
         /// <summary>
         /// Plan-file slugs name storage areas and are not Settings keys, so they stay out of
         /// AllKeys.
         /// </summary>
         public const string PlanPay = "staff_pay";
-        // Alert kind raised by the daily reminders (م8ح-5).
+        // Alert kind raised by the daily reminders.
         public const string AlertKind = "hr_reminder";
 
-        // ---------- per-user rights (م8ا) ----------
+        // ---------- per-user rights ----------
 
         // Owners always pass. `hr_view` is implied by `hr_manage` or `hr_payroll`.
         public const string RView = "hr_view";
@@ -32,7 +31,7 @@ namespace ZalteRio
         /// </summary>
         public static readonly string[] Rights = { RView, RManage, RPayroll };
 
-        // Every HR `Settings` key, switches and lists alike (م8ا), so a new key must land here too.
+        // Every HR `Settings` key, switches and lists alike, so a new key must land here too.
         public static readonly string[] AllKeys = { KOn, KAccess, KLeave, KHolidays, KWeekend, KOt1,
             KOt2, KOtDay, KDayBasis, KDedUnpaid, KDedAbsent, KDedLate, KDedOn, KComm, KAdvDefault,
             KExpense, KWpsEmployer, KWpsRouting, KWpsRef, KWpsEvp, KRemWindows, KRemDates, KHolidayOt,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ZalteRio
 {
-    // م8ب — leave domain rules: the working days a leave covers, accrual, overlap and the reports.
+    // Leave domain rules: the working days a leave covers, accrual, overlap and the reports.
     //
     // One rule above all: a day someone is not scheduled to work is never a day of their leave. A
     // 3-day leave over a public holiday costs 2 days, and one over the weekend costs the days between
@@ -13,7 +13,7 @@ namespace ZalteRio
         // ---------- working days ----------
 
         // Is this staff member scheduled to work on `d` — the holiday always wins, then their rota when
-        // they have one (م8ب-1), then the shop's weekend.
+        // they have one, then the shop's weekend.
         public static bool Working(DateTime d, StaffMember m, HrSettings s)
         {
             // A holiday is checked first so it beats even a rota that lists that weekday.

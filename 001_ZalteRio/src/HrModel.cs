@@ -4,7 +4,7 @@ using System.Text;
 
 namespace ZalteRio
 {
-    // docs/hr.md: the employee file and its series. One object per line.
+    // The employee file and its series. One object per line.
 
     /// <summary>The person file. Admin-only: it carries the EID and the salary.</summary>
     public sealed class HrEmployee
@@ -20,7 +20,7 @@ namespace ZalteRio
         public string Nationality = "", Dob = "";
         public string Phone = "", Email = "", EmergencyName = "", EmergencyPhone = "";
 
-        // How the salary is paid, and to whom (docs/hr.md "Pay file")
+        // How the salary is paid, and to whom
         public string PayMethod = PayBank;
         public string BankName = "", Iban = "", AccountNo = "";
         public string WpsPersonId = "";   // the person id on this employee's WPS record
@@ -28,7 +28,7 @@ namespace ZalteRio
         public long Basic, Housing, Transport, Other;   // fils per month
         public long HourlyRate;                          // fils per hour, Hourly only
 
-        // The pay basis and its rates (docs/hr.md "Two pay bases")
+        // The pay basis and its rates
         public string PayBasisSet = "";   // "" = the employee type decides: monthly, or hourly for Hourly
         /// <summary>
         /// These rates are kept beside Basic and the others whatever the basis is. Only values
@@ -41,7 +41,7 @@ namespace ZalteRio
         /// </summary>
         public long CashPart;             // fils per month paid in cash, PayMixed only
 
-        // Payroll law (docs/payroll.md)
+        // Payroll law
         public string Scheme = "";     // the SI scheme this employee is on; "" uses the default
         public bool TaxOff;
         public bool TaxDisabled;
@@ -51,7 +51,7 @@ namespace ZalteRio
         public bool Nafis;
         public bool Skilled;
 
-        // Other standing pay items (docs/payroll.md)
+        // Other standing pay items
         public readonly List<PayItem> Items = new List<PayItem>();
 
         // How much of each advance is repaid each month, in fils, by advance.
@@ -64,7 +64,7 @@ namespace ZalteRio
         public string Status = Active;
         public string LeftOn = "", LeftReason = "";
 
-        // The erasure reference and its register number (docs/wps.md).
+        // The erasure reference and its register number.
         public string Erased = "";
         /// <summary>
         /// This is written only together with a non-empty Erased.
@@ -238,11 +238,11 @@ namespace ZalteRio
             // Only 1 to 99 is kept. Anything else, 100 included, is stored as 0 and is then not
             // written.
             m.PartPct = pct > 0 && pct < 100 ? pct : 0;
-            // The people-card flags (hr.md).
+            // The people-card flags.
             m.Emirati = JsonText.Bool(o, "emirati");
             m.Nafis = JsonText.Bool(o, "nafis");
             m.Skilled = JsonText.Bool(o, "skilled");
-            // Erased varieties and rejected items (docs/wps.md)
+            // Erased varieties and rejected items
             m.Erased = HrKeys.Cut(JsonText.Str(o, "erased"), 40);
             m.ErasedNo = JsonText.Int(o, "erased_no", 0);
             foreach (object a in JsonText.Arr(o, "avail"))
@@ -623,7 +623,7 @@ namespace ZalteRio
         }
     }
 
-    /// <summary>One change to a figure of a computed month (docs/payroll.md):
+    /// <summary>One change to a figure of a computed month:
     /// the old number is kept beside the new one, who changed it and the stated
     /// reason.</summary>
     public sealed class PayEdit
