@@ -9,19 +9,19 @@ namespace ZalteRio
     public sealed class ProcSettings
     {
         public bool On;
-        public long QtyTol = 0;          // PROC-05, หน่วย milli
+        public long QtyTol = 0;          // หน่วย milli
         public long PriceTol = 100;      // สตางค์
-        public int TermsDays = 30;       // PROC-36 เพดานวันจ่าย — DECISION-06 = 30
-        public int WaitHours = 24;       // PROC-37
-        public int LateDays = 1;         // PROC-33
+        public int TermsDays = 30;       // เพดานวันจ่าย
+        public int WaitHours = 24;
+        public int LateDays = 1;
 
         public readonly Dictionary<string, ProcBranchRule> Rules =
             new Dictionary<string, ProcBranchRule>(StringComparer.Ordinal);
         public readonly List<string> Approvers = new List<string>();
-        public readonly List<string> SecondApprovers = new List<string>();   // PROC-62
-        public readonly List<ProcBudget> Budgets = new List<ProcBudget>();   // PROC-45
+        public readonly List<string> SecondApprovers = new List<string>();
+        public readonly List<ProcBudget> Budgets = new List<ProcBudget>();
         public readonly Dictionary<string, int> SupplierTerms =
-            new Dictionary<string, int>(StringComparer.Ordinal);             // PROC-35
+            new Dictionary<string, int>(StringComparer.Ordinal);
 
         public ProcBranchRule RuleFor(string branch)
         {
@@ -34,7 +34,7 @@ namespace ZalteRio
             return new ProcBranchRule();              // 0/0 = อนุมัติหนึ่งขั้นเสมอ
         }
 
-        public int TermsFor(string supplier)          // PROC-35
+        public int TermsFor(string supplier)
         {
             int d;
             return !string.IsNullOrEmpty(supplier) && SupplierTerms.TryGetValue(supplier, out d)
@@ -159,7 +159,7 @@ namespace ZalteRio
         }
     }
 
-    /* ─── งบคงเหลือของหมวด (PROC-45) ─── */
+    /* ─── งบคงเหลือของหมวด ─── */
     public sealed class BudgetCheck
     {
         public string Cat = "";
@@ -181,7 +181,7 @@ namespace ZalteRio
         {
             // A passed hard budget forces two steps even when the total is below AutoBelow, and it
             // overrides the branch rule, so a null rule still gets 2 here.
-            if (hardBudgetPassed) return 2;          // เกินงบแข็ง ต้อง 2 ขั้น (PROC-45)
+            if (hardBudgetPassed) return 2;          // เกินงบแข็ง ต้อง 2 ขั้น
             if (rule == null) return 1;
             // The two-step check comes before the auto check, so when both could match, the larger
             // threshold wins. Check keeps AutoBelow below TwoStepAbove, so both cannot match for
@@ -233,7 +233,7 @@ namespace ZalteRio
             return outp;
         }
 
-        /* อนุมัติได้ไหม — "" = ได้ (PROC-70/72, DECISION-03)
+        /* อนุมัติได้ไหม — "" = ได้
            done = คำสั่งอนุมัติที่ทำแล้ว เรียงตามลำดับ ไม่รวมครั้งนี้ */
         public static string CannotApprove(ProcSettings s, int stepsNeeded,
             IList<ReqDecision> done, string requester, string userId,
@@ -251,13 +251,13 @@ namespace ZalteRio
                 foreach (ReqDecision d in done)
                     if (d.Approve && d.By == userId) return "twice";
 
-            /* DECISION-03: คนขอห้ามอนุมัติ "เอง" — ยกเว้นเจ้าของ เมื่อใบต้องอนุมัติขั้นเดียว */
+            /* คนขอห้ามอนุมัติ "เอง" — ยกเว้นเจ้าของ เมื่อใบต้องอนุมัติขั้นเดียว */
             if (userId == requester && !(isOwner && stepsNeeded == 1)) return "own";
 
             // The first approval checks Approvers and the second checks SecondApprovers. When a
             // list is non-empty it replaces the right and manager checks entirely.
             List<string> list = step == 1 ? s.Approvers : s.SecondApprovers;
-            if (list.Count > 0)                                   // PROC-62 ผู้อนุมัติคนละชุด
+            if (list.Count > 0)                                   // ผู้อนุมัติคนละชุด
             {
                 // The owner may take step 2 without being listed, but is never exempt from an
                 // unlisted step 1.

@@ -4,7 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace ZalteRio
 {
-	// HR-5 — roster conflicts. Pure function. No IO.
+	// Roster conflicts. Pure function. No IO.
 	//
 	// A conflict is flagged, never blocked — the manager always keeps the
 	// override. Each staff member's cells are laid out in time order, and

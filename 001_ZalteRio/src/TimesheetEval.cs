@@ -6,7 +6,7 @@ using ZalteRio;
 
 namespace ZalteRio
 {
-	// HR-4 — the timesheet. Pure function: punches + roster + rules → days,
+	// The timesheet. Pure function: punches + roster + rules → days,
 	// numbers, exceptions. No IO.
 	//
 	// This prices what was worked and raises what deserves looking at. It
@@ -113,8 +113,7 @@ namespace ZalteRio
 			e.Name = x.Sheet.Staff == null ? "" : x.Sheet.Staff.Name;
 
 			// The register's own view of each day, for days with closes but
-			// no roster and no punches (HR-2/HR-3's era of everyone on
-			// "Open").
+			// no roster and no punches (the era of everyone on "Open").
 			var reg = new Dictionary<DateTime, TimesheetDay>();
 			foreach (var d in x.Sheet.Days) reg[d.Date] = d;
 			var byDay = new Dictionary<DateTime, List<RosterCell>>();
