@@ -9,7 +9,7 @@ namespace SolsaTec.Shell
 {
     public sealed partial class TillEngine : IDisposable
     {
-        // === multi-channel below ===================================
+        // === multi-channel =================================================
 
         internal ZalteRio.OrderInfo ForSale(ZalteRio.OrderInfo o, bool quote)
         {
@@ -822,7 +822,7 @@ namespace SolsaTec.Shell
             }
         }
 
-        // === DVT book below ========================================
+        // === DVT book ======================================================
 
         private string DvtDir { get { return System.IO.Path.Combine(Home, "dvt"); } }
 
