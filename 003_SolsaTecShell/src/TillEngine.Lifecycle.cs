@@ -806,7 +806,7 @@ namespace SolsaTec.Shell
                     var at = DateTimeOffset.TryParse(doc.Substring(0, cut), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var ts) ? ts : DateTimeOffset.MinValue;
                     // A draft whose time cannot be parsed counts as MinValue and so is always too
                     // old.
-                    if (Now() - at > TimeSpan.FromHours(12))
+                    if (Now() - at > TimeSpan.FromHours(DraftHours))
                     {
                         return "";
                     }
