@@ -7,7 +7,7 @@ using ZalteRio.Restaurant;
 
 namespace SolsaTec.Tests
 {
-    // Restaurant and food (REST-01..17; REST-05 lives in MissingPiecesTests). Money runs on the
+    // Restaurant and food (REST-01..17; REST-05 lives in ShopLogicTests). Money runs on the
     // default country (two minor digits), read through Host, hence the collection.
     [Collection("Host")]
     public class RestaurantTests

@@ -6,7 +6,7 @@ using ZalteRio;
 
 namespace SolsaTec.Tests
 {
-    // STOCK-01..19 (05, 06, 07 are in MissingPiecesTests). Figures in the comments are worked by hand.
+    // STOCK-01..19 (05, 06, 07 are in ShopLogicTests). Figures in the comments are worked by hand.
     [Collection("Host")]
     public class StockTests
     {
@@ -230,7 +230,7 @@ namespace SolsaTec.Tests
             Assert.Equal("unknown key", RstSettings.Invalid("nope", "1"));
         }
 
-        // STOCK-06 branches MissingPiecesTests leaves out: the cost blend's edges, the price that keeps a margin.
+        // STOCK-06 branches ShopLogicTests leaves out: the cost blend's edges, the price that keeps a margin.
         [Fact]
         public void CostAveraging_AndKeepMarginEdges()
         {

@@ -9,11 +9,11 @@ using ZalteRio.Restaurant;
 
 namespace SolsaTec.Tests
 {
-    public class MissingPiecesTests
+    public class ShopLogicTests
     {
         static readonly DateTime Today = new DateTime(2026, 12, 14);
 
-        // 1. Cost rise, slow stock and moves between branches.
+        // Cost rise, slow stock and moves between branches.
         [Fact]
         public void StockFigures_CostRiseSlowStockAndMoves()
         {
@@ -61,7 +61,7 @@ namespace SolsaTec.Tests
             Assert.Equal("Yoghurt: 6 expire in 3 days, worth 18.00 — LOT7", OwnText.Body(soon, "en", v => (v / 100m).ToString("0.00")));
         }
 
-        // 2. Owner alerts over sales, shift closes, stock moves and till events.
+        // Owner alerts over sales, shift closes, stock moves and till events.
         [Fact]
         public void OwnerAlerts_FromSalesShiftsMovesAndTillEvents()
         {
@@ -114,7 +114,7 @@ namespace SolsaTec.Tests
             Assert.Equal(ev.FindAll(e => e.Cashier == "amr").Count, need.Today.Alerts);
         }
 
-        // 3. A group owner's question, in English and in Arabic.
+        // A group owner's question, in English and in Arabic.
         [Fact]
         public void GroupAsk_ReadsIntentPeriodAndWindow()
         {
@@ -142,7 +142,7 @@ namespace SolsaTec.Tests
             Assert.Equal((GroupAsk.Budget, "month"), (GroupAsk.Parse("are we behind budget this week", Today).Intent, GroupAsk.Parse("budget", Today).Period));
         }
 
-        // 4. Kitchen timing: facts to batches, batches to performance, against the targets.
+        // Kitchen timing: facts to batches, batches to performance, against the targets.
         [Fact]
         public void KitchenTiming_BatchesPerformanceAndTargets()
         {
@@ -177,7 +177,7 @@ namespace SolsaTec.Tests
             Assert.Equal(("Mona", 60L), (waiter.Name, waiter.ReadyToServedMedian));
         }
 
-        // 5. Labour against the sales of each hour and the rota.
+        // Labour against the sales of each hour and the rota.
         [Fact]
         public async Task Labour_AgainstSalesAndRota()
         {
@@ -227,7 +227,7 @@ namespace SolsaTec.Tests
             public Task<HashSet<string>> SellingToday(string branch, DateTime day) { throw new NotSupportedException(); }
         }
 
-        // 6. Loyalty points and the stamp card.
+        // Loyalty points and the stamp card.
         [Fact]
         public void Loyalty_EarnRedeemReverseExpireMembersAndStamps()
         {
@@ -313,7 +313,7 @@ namespace SolsaTec.Tests
             return new PointsEntry { Type = type, Time = new DateTime(y, mo, d), CustomerId = "c2", CustomerName = "L", Points = points };
         }
 
-        // 7. Portal commands and the trial days a till reports.
+        // Portal commands and the trial days a till reports.
         [Fact]
         public void PortalCommands_RepliesResultsAndTrialDays()
         {
