@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SolsaTec.Tests
 {
-    // Issue 18: the accounting jobs ACC-01..ACC-26 as library calls.
+    // Accounting, as library calls.
     [Collection("Host")]
     public class AccountingTests
     {

@@ -18,7 +18,7 @@ namespace SolsaTec.Tests
             return f;
         }
 
-        // BACK-01: RFM groups, rule segments, own-pace churn and the deal win rate.
+        // RFM groups, rule segments, own-pace churn and the deal win rate.
         [Fact]
         public void Crm_SegmentsScoresChurnAndWinRate()
         {
@@ -56,7 +56,7 @@ namespace SolsaTec.Tests
             Assert.Equal(1, conv.Count["lead"]);
         }
 
-        // BACK-02: consent gate, template check and fill, pacing, settings, ad reference.
+        // Consent gate, template check and fill, pacing, settings, ad reference.
         [Fact]
         public void Crm_MessagingRules()
         {
@@ -101,7 +101,7 @@ namespace SolsaTec.Tests
             Ce("c1", "PAYMENT", 30m, new DateTime(2026, 12, 1)),
             Ce("c2", "CHARGE", 20m, new DateTime(2026, 12, 10), 3) };
 
-        // BACK-03: debt allocation, ageing, totals, search and the credit limit.
+        // Debt allocation, ageing, totals, search and the credit limit.
         [Fact]
         public void Rem_DebtAgeingAndLimit()
         {
@@ -130,7 +130,7 @@ namespace SolsaTec.Tests
             Assert.Equal("warn", RemLimitCheck.Of(s, -1, a.Balance, 5000).Verdict);
         }
 
-        // BACK-04: settings, a pass over the credit book, the queue, the report and the text.
+        // Settings, a pass over the credit book, the queue, the report and the text.
         [Fact]
         public void Rem_ReminderPassQueueAndText()
         {
@@ -183,7 +183,7 @@ namespace SolsaTec.Tests
             Assert.Equal("Hi Mona, 70.00 is due. Nile Shop", text);
         }
 
-        // BACK-07: the till event log appends, hands on the unsent tail and never goes back.
+        // The till event log appends, hands on the unsent tail and never goes back.
         [Fact]
         public void TillEventLog_AppendUnsentMarkSent()
         {
@@ -208,7 +208,7 @@ namespace SolsaTec.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        // BACK-08: a claim against the policy, VAT recovery, duplicates and the category guess.
+        // A claim against the policy, VAT recovery, duplicates and the category guess.
         [Fact]
         public void Exp_ClaimChecksVatAndGuess()
         {
@@ -245,7 +245,7 @@ namespace SolsaTec.Tests
             Assert.Equal("phone", ExpCategories.Guess("du store Mall"));
         }
 
-        // BACK-09: the petty cash box.
+        // The petty cash box.
         [Fact]
         public void Exp_PettyCashBox()
         {
@@ -259,7 +259,7 @@ namespace SolsaTec.Tests
             Assert.Equal("exp_nonsense", ExpText.Alert(t, "exp_nonsense", "", "", 0, ""));
         }
 
-        // BACK-10: a contract billed by progress with retention, advance and VAT; T&M; profit.
+        // A contract billed by progress with retention, advance and VAT; T&M; profit.
         [Fact]
         public void Prj_InvoiceTmProfitAndStates()
         {
@@ -299,7 +299,7 @@ namespace SolsaTec.Tests
             Assert.Equal("", PrjSettings.FromJson("{\"retention_bp\":500,\"rates\":{\"eng\":3000,\"x\":0}}").Check());
         }
 
-        // BACK-11: a plan, its periods, a mid-period switch, the invoice and churn.
+        // A plan, its periods, a mid-period switch, the invoice and churn.
         [Fact]
         public void Sub_PlanDatesProrationInvoiceChurn()
         {
@@ -327,7 +327,7 @@ namespace SolsaTec.Tests
             Assert.Equal(433, SubMath.Monthly(100, "weekly", 1));
         }
 
-        // BACK-12: dunning calendar, retries, quiet hours, included usage and alert text.
+        // Dunning calendar, retries, quiet hours, included usage and alert text.
         [Fact]
         public void Sub_DunningUsageAndAlert()
         {
@@ -358,7 +358,7 @@ namespace SolsaTec.Tests
             Assert.Equal("sub_what", SubText.Alert(t, "sub_what", "", 0, 0, ""));
         }
 
-        // BACK-15: a country file read by Parse (what DataFilesTests does not cover), and tokens.
+        // A country file read by Parse (what DataFilesTests does not cover), and tokens.
         [Fact]
         public void CountryPack_ParseAndTokens()
         {
@@ -373,7 +373,7 @@ namespace SolsaTec.Tests
             Assert.ThrowsAny<ArgumentException>(() => CountryPack.Parse("{\"phone\":{\"mobile_pattern\":\"(\"}}"));
         }
 
-        // BACK-17: a product's second-language name on receipts and tiles.
+        // A product's second-language name on receipts and tiles.
         [Fact]
         public void AltNames_LineAndTile()
         {
@@ -392,7 +392,7 @@ namespace SolsaTec.Tests
             Assert.Empty(set);
         }
 
-        // BACK-18: help links for a screen.
+        // Help links for a screen.
         [Fact]
         public void ContextHelp_ScreenLinks()
         {
@@ -404,7 +404,7 @@ namespace SolsaTec.Tests
             Assert.True(ContextHelp.UsesEnglish("fr"));
         }
 
-        // BACK-19: typing, deleting and pasting a licence key through the mask.
+        // Typing, deleting and pasting a licence key through the mask.
         [Fact]
         public void CodeMask_TypeDeletePaste()
         {
@@ -422,7 +422,7 @@ namespace SolsaTec.Tests
             Assert.Equal(("AB12-CD34", "EXT-ab12-cd34"), (st.Shown, st.Raw));
         }
 
-        // BACK-20: the feature finder on English, Arabic and misspelt queries.
+        // The feature finder on English, Arabic and misspelt queries.
         [Fact]
         public void Finder_ParseAndRank()
         {
@@ -443,7 +443,7 @@ namespace SolsaTec.Tests
             Assert.Contains("/tables", FinderLexicon.Concepts.First(c => c.Id == "table").Routes);
         }
 
-        // BACK-21: offer windows, window fit, UI scale and the touch scroll.
+        // Offer windows, window fit, UI scale and the touch scroll.
         [Fact]
         public void Screen_ScheduleFitScaleAndPan()
         {
@@ -478,7 +478,7 @@ namespace SolsaTec.Tests
             Assert.Equal(0, PanGlide.Clamp(10, 50, 300));
         }
 
-        // BACK-22: a shop kind's settings rows and what each role sees.
+        // A shop kind's settings rows and what each role sees.
         [Fact]
         public void Workspace_ChoiceAndRoles()
         {
@@ -508,7 +508,7 @@ namespace SolsaTec.Tests
     [Collection("Host")]
     public class BackOfficeHostTests
     {
-        // BACK-13: the brand name, links and plan tokens (no brand.json ships: code defaults).
+        // The brand name, links and plan tokens (no brand.json ships: code defaults).
         [Fact]
         public void Brand_NamePlansAndPrices()
         {
@@ -529,7 +529,7 @@ namespace SolsaTec.Tests
             finally { Host.Reset(); }
         }
 
-        // BACK-14: theme choice and colours (no brand.json ships: the classic theme).
+        // Theme choice and colours (no brand.json ships: the classic theme).
         [Fact]
         public void BrandTheme_SelectResolveContrast()
         {
@@ -548,7 +548,7 @@ namespace SolsaTec.Tests
             finally { BrandTheme.Select(null); Host.Reset(); }
         }
 
-        // BACK-16: localised text (the English table, country texts, locale rules).
+        // Localised text (the English table, country texts, locale rules).
         [Fact]
         public void L_TextLocalesAndFonts()
         {

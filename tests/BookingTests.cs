@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SolsaTec.Tests
 {
-    // Bookings (BOOK-01..06). The shop sits in Dubai (UTC+4, no clock changes).
+    // Bookings. The shop sits in Dubai (UTC+4, no clock changes).
     [Collection("Host")]
     public class BookingTests
     {

@@ -15,7 +15,7 @@ public class ClockTests
 {
     static readonly DateTimeOffset T0 = new DateTimeOffset(2026, 10, 5, 8, 0, 0, TimeSpan.FromHours(4));
 
-    // CLOCK-03, CLOCK-05 (Hik), SHELL-10: HikPull over TcpHttpLink to the simulator on a socket.
+    // Hik: HikPull over TcpHttpLink to the simulator on a socket.
     [Fact]
     public void HikPull_reads_info_time_and_events_with_digest_login_over_tcp()
     {
@@ -40,7 +40,7 @@ public class ClockTests
         Assert.Equal("auth", Assert.Throws<HikPull.DeviceException>(() => wrong.Time()).Code);
     }
 
-    // SHELL-10: a terminal that answers chunked, with a character split across two chunks.
+    // A terminal that answers chunked, with a character split across two chunks.
     [Fact]
     public void TcpHttpLink_joins_a_chunked_answer()
     {
@@ -72,7 +72,7 @@ public class ClockTests
         Assert.Equal((200, "{\"name\":\"\u00c9tienne\"}"), (x.Status, x.ResponseBody));
     }
 
-    // CLOCK-05 (ZK): the simulator behind a TCP device link, packets as ZkProtocol builds them.
+    // ZK: the simulator behind a TCP device link, packets as ZkProtocol builds them.
     [Fact]
     public void ZkSimulator_answers_connect_users_records_and_clear_over_tcp()
     {
@@ -121,7 +121,7 @@ public class ClockTests
         Assert.Equal(ZkProtocol.CMD_ACK_OK, Ask(ZkProtocol.CMD_EXIT, s, null).Command);
     }
 
-    // CLOCK-04: a clock as bridge.json holds it, as the page may read it back, and the refusals.
+    // A clock as bridge.json holds it, as the page may read it back, and the refusals.
     [Fact]
     public void BridgeDevice_round_trips_masks_secrets_and_refuses_a_bad_clock_with_its_key()
     {
@@ -138,7 +138,7 @@ public class ClockTests
         Assert.Null(BridgeDevice.FromJson(JsonText.Parse("{\"name\":\"nothing\"}")));
     }
 
-    // CLOCK-04 from the program's start: a paired till restarts with bridge.json naming a
+    // From the program's start: a paired till restarts with bridge.json naming a
     // simulated terminal, its bridge posts the punches to the cloud stand-in, and only once.
     [Fact]
     public void Till_bridge_posts_a_clocks_new_punches_to_the_cloud_once()
@@ -197,7 +197,7 @@ public class ClockTests
         }
     }
 
-    // CLOCK-02: a devices file with three brands, a repeated id, a broken line and a bad clock;
+    // A devices file with three brands, a repeated id, a broken line and a bad clock;
     // then settings with values out of range, clamped on load and refused by the form's check.
     [Fact]
     public void AttDevice_lines_and_AttSettings_come_back_checked_clamped_and_refused_with_their_keys()

@@ -50,7 +50,7 @@ namespace SolsaTec.Tests
 
         // ---------------------------------------------------------------- jobs
 
-        // CLOUD-04 (with CLOUD-03 sign-in): numbered sales, a return, a void, lookups; a resent write replays.
+        // Sign-in, numbered sales, a return, a void, lookups; a resent write replays.
         [Fact]
         public void SalesAreNumberedReturnedVoidedAndFound()
         {
@@ -97,7 +97,7 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); }
         }
 
-        // CLOUD-05: a new customer, a credit sale, a payment, the statement; the credit limit survives the offline cache.
+        // A new customer, a credit sale, a payment, the statement; the credit limit survives the offline cache.
         [Fact]
         public void CustomersChargePayAndKeepTheirCreditLimit()
         {
@@ -138,7 +138,7 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); }
         }
 
-        // CLOUD-06: open a shift, sell into it, cash in and out, read it, close it.
+        // Open a shift, sell into it, cash in and out, read it, close it.
         [Fact]
         public void ShiftOpensTakesCashAndClosesWithTotals()
         {
@@ -171,7 +171,7 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); }
         }
 
-        // CLOUD-07: product create, update (version lock), picture, delete; categories; settings; dashboard.
+        // Product create, update (version lock), picture, delete; categories; settings; dashboard.
         // A customer and a product sent without an id get new ids, none of the seed's.
         [Fact]
         public void BackOfficeEditsLand()
@@ -213,7 +213,7 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); }
         }
 
-        // CLOUD-01/08: health, the change feed head and its items; a skewed clock resyncs once; an unknown till is revoked.
+        // Health, the change feed head and its items; a skewed clock resyncs once; an unknown till is revoked.
         [Fact]
         public void HealthAndChangeFeed()
         {
@@ -256,7 +256,7 @@ namespace SolsaTec.Tests
             public DateTimeOffset NowOffset => DateTimeOffset.Now + _by;
         }
 
-        // CLOUD-02: the signature covers method, target, time, nonce and body.
+        // The signature covers method, target, time, nonce and body.
         [Fact]
         public void SignedRequestsCheckOut()
         {
@@ -272,7 +272,7 @@ namespace SolsaTec.Tests
             Assert.Equal("unsigned", Check("POST", body, 1000, ""));
         }
 
-        // SHELL-02 / CLOUD-01: a wrong pairing code comes back as the cloud's refusal, in both languages.
+        // A wrong pairing code comes back as the cloud's refusal, in both languages.
         [Fact]
         public void RegisterWithAWrongCodeIsRefused()
         {
@@ -292,7 +292,7 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); }
         }
 
-        // CLOUD-11: the queue straight through OfflineReplay.Run: a customer made offline lends its cloud id
+        // The queue straight through OfflineReplay.Run: a customer made offline lends its cloud id
         // to the credit sale after it, a void's path gets the sale's final number, and a torn body is sent
         // as it stands, refused, and stops the run with the next command never sent.
         [Fact]
@@ -331,7 +331,7 @@ namespace SolsaTec.Tests
             finally { cloud.Stop(); if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         }
 
-        // CLOUD-10: a sale answered offline keeps its local receipt through the queue file; no receipt,
+        // A sale answered offline keeps its local receipt through the queue file; no receipt,
         // or one that cannot be read, gives none.
         [Fact]
         public void AQueuedSaleGivesBackItsLocalReceipt()
@@ -385,7 +385,7 @@ namespace SolsaTec.Tests
 
         static SyncClient Desk(CloudStandInServer s, MemStore store) => new SyncClient(new HttpCloudTransport(), store, new MemFiles(), s.BaseUrl);
 
-        // CLOUD-14 (SyncFields, SyncHistory, SyncMatch): a side without price tiers or stock sends no price2,
+        // SyncFields, SyncHistory, SyncMatch: a side without price tiers or stock sends no price2,
         // par or expiry, so its values leave ours; a pulled return puts stock back and is fitted for a side
         // without tables or loyalty; pairing matches by id, barcode, then name, each of theirs once.
         [Fact]
@@ -411,7 +411,7 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "G2->G2", "L1->G1", "L3->G3" }, m.Map.Select(kv => kv.Key + "->" + kv.Value).OrderBy(s => s));
         }
 
-        // CLOUD-13/14: start a group, a join code, preview, join, push, pull, status, leave, remove a member.
+        // Start a group, a join code, preview, join, push, pull, status, leave, remove a member.
         [Fact]
         public void DesktopsShareProductsInAGroup()
         {
@@ -467,7 +467,7 @@ namespace SolsaTec.Tests
             }
             finally { cloud.Stop(); }
         }
-        // CLOUD-14: a pause the group reports holds the member (first sync included); a desktop that
+        // A pause the group reports holds the member (first sync included); a desktop that
         // leaves and joins another group brings none of the old group's own-sale counts along.
         [Fact]
         public void APausedGroupHoldsAndARejoinStartsClean()
@@ -524,7 +524,7 @@ namespace SolsaTec.Tests
             }
             finally { cloud.Stop(); Host.Reset(); ServerClock.Reset(); }
         }
-        // CLOUD-15: after a restore the member waits; taking the group puts back the group's values
+        // After a restore the member waits; taking the group puts back the group's values
         // and products; keeping the restore sends it on.
         [Fact]
         public void ARestoredDesktopWaitsThenTakesOrKeeps()

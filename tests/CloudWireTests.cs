@@ -5,7 +5,7 @@ namespace SolsaTec.Tests
 {
     public class CloudWireTests
     {
-        // CLOUD-08: the till's bundle as the cloud sends it.
+        // The till's bundle as the cloud sends it.
         [Fact]
         public void BundleReadsCatalogueUsersAndPlan()
         {
@@ -39,7 +39,7 @@ namespace SolsaTec.Tests
             Assert.Equal("d1", b.DeviceId);
         }
 
-        // CLOUD-09: a sale goes to the wire and comes back as the same sale.
+        // A sale goes to the wire and comes back as the same sale.
         [Fact]
         public void SaleRoundTripsThroughTheWire()
         {
@@ -66,7 +66,7 @@ namespace SolsaTec.Tests
             Assert.Equal(s.Total, back.Total);
         }
 
-        // CLOUD-09: on a resend, the fields this user left alone take the newer Cloud values.
+        // On a resend, the fields this user left alone take the newer Cloud values.
         [Fact]
         public void ResendKeepsAnotherUsersSortOrder()
         {

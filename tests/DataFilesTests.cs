@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SolsaTec.Tests
 {
-    // The data files embedded under 001_ZalteRio/resources (issue 11).
+    // The data files embedded under 001_ZalteRio/resources.
     [Collection("Host")]
     public class DataFilesTests
     {

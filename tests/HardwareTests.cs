@@ -276,7 +276,7 @@ public sealed class HardwareTests : IDisposable
     }
 
     [Fact]
-    public void Raster_bits_and_bands()   // HW-04
+    public void Raster_bits_and_bands()
     {
         // Mid grey dithers to about half the dots; rows pad to whole bytes.
         byte[] bits = EscRaster.ToBits(Enumerable.Repeat((byte)128, 10 * 8).ToArray(), 10, 8, 128);
@@ -293,7 +293,7 @@ public sealed class HardwareTests : IDisposable
     }
 
     [Fact]
-    public void Printer_presence_from_the_printers_found()   // HW-09
+    public void Printer_presence_from_the_printers_found()
     {
         var hw = new HardwareService(new DeviceConfig());
         var names = hw.Printers().Select(p => p.Name).ToList();
@@ -308,7 +308,7 @@ public sealed class HardwareTests : IDisposable
     }
 
     [Fact]
-    public void Receipt_qr_rows_become_raster_dots()   // QR-02
+    public void Receipt_qr_rows_become_raster_dots()
     {
         var qr = new ReceiptQr { Rows = new[] { "101", "01", null! } };
         byte[] b = qr.Bits(2, out int side);

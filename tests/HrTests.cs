@@ -6,13 +6,13 @@ using ZalteRio;
 
 namespace SolsaTec.Tests
 {
-    // HR (issue 17): one short test per job HR-01..HR-30, an Egyptian and a UAE employee.
+    // HR: one short test per feature, an Egyptian and a UAE employee.
     public class HrTests
     {
         static readonly DateTime Nov1 = new DateTime(2026, 11, 1), Nov30 = new DateTime(2026, 11, 30);
         static StaffMember Person(string id, string name) { return new StaffMember { Id = id, Name = name, Start = "2020-01-01" }; }
 
-        // HR-01. Settings: key/values and country pack -> typed settings, back to keys; errors.
+        // Settings: key/values and country pack -> typed settings, back to keys; errors.
         [Fact]
         public void Hr01_SettingsPackAccessRules()
         {
@@ -44,7 +44,7 @@ namespace SolsaTec.Tests
             Assert.Equal("a JSON object", WorkRules.Invalid("[1]"));
         }
 
-        // HR-02. Employee file lines -> checked records; documents, checklists, assets.
+        // Employee file lines -> checked records; documents, checklists, assets.
         [Fact]
         public void Hr02_EmployeeFileDocumentsChecklistsAssets()
         {
@@ -82,7 +82,7 @@ namespace SolsaTec.Tests
             Assert.Equal("hr_err_asset_name", new HrAsset { Name = " " }.Check());
         }
 
-        // HR-03. Staff records, PIN and card.
+        // Staff records, PIN and card.
         [Fact]
         public void Hr03_StaffPinCard()
         {
@@ -108,7 +108,7 @@ namespace SolsaTec.Tests
             Assert.Equal("feat_staff", StaffKeys.Switch);
         }
 
-        // HR-04. Leave (EG pack; the UAE count path is in DataFilesTests): check, balance, carry, unpaid.
+        // Leave (EG pack; the UAE count path is in DataFilesTests): check, balance, carry, unpaid.
         [Fact]
         public void Hr04_LeaveCheckBalanceCarryUnpaid()
         {
@@ -133,7 +133,7 @@ namespace SolsaTec.Tests
             Assert.Equal(0.5m, HrLeave.UnpaidDays(all, m, s, Nov1, Nov30));                 // half an unpaid day
         }
 
-        // HR-05. Raw clock punches -> applied, held, unmapped, duplicate; the card map.
+        // Raw clock punches -> applied, held, unmapped, duplicate; the card map.
         [Fact]
         public void Hr05_PunchRules()
         {
@@ -181,7 +181,7 @@ namespace SolsaTec.Tests
         static Timesheet WeekSheet(StaffMember m) { return Attendance.Build(m, WeekPunches(), Nov1, new DateTime(2026, 11, 7), TimeZoneInfo.Utc, new DateTimeOffset(2026, 11, 10, 12, 0, 0, TimeSpan.Zero), new Attendance.Options()); }
         static readonly List<LeaveRequest> Nov5Leave = new List<LeaveRequest> { new LeaveRequest { Staff = "eg1", Type = "annual", From = "2026-11-05", To = "2026-11-05", Status = "approved" } };
 
-        // HR-06. A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
+        // A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
         [Fact]
         public void Hr06_TimesheetAndEvaluation()
         {
@@ -208,7 +208,7 @@ namespace SolsaTec.Tests
             Assert.Equal(7, Attendance.Effective(punches.Concat(new[] { fix })).Count(p => p.Staff == "eg1"));
         }
 
-        // HR-07. Clock-in prompt at sign-in.
+        // Clock-in prompt at sign-in.
         [Fact]
         public void Hr07_ShiftStartPrompt()
         {
@@ -232,7 +232,7 @@ namespace SolsaTec.Tests
             Assert.False(ShiftStart.Blocks("prompt", true, null, "giza"));
         }
 
-        // HR-08. Geofence a punch.
+        // Geofence a punch.
         [Fact]
         public void Hr08_Geofence()
         {
@@ -249,7 +249,7 @@ namespace SolsaTec.Tests
             Assert.Equal("branch → {lat, lon, r}", GeoPoint.Invalid("{\"main\":{\"lat\":95,\"lon\":0}}"));
         }
 
-        // HR-09. Weekly roster from a pattern; the rules find double booking, leave, minors, weekly hours.
+        // Weekly roster from a pattern; the rules find double booking, leave, minors, weekly hours.
         [Fact]
         public void Hr09_RosterWeek()
         {
@@ -298,7 +298,7 @@ namespace SolsaTec.Tests
         }
         static PayLine AeLine(HrEmployee f) { return HrPayroll.Compute(new PayInput { Staff = Person("ae1", "Sara"), File = f, Retro = AeRetro() }, HrSettings.From(null, "AE"), Nov1, Nov30, null, null); }
 
-        // HR-10. EG pay run for November: the week above, leave, a manual bonus; edits, period, steps, variance, postings.
+        // EG pay run for November: the week above, leave, a manual bonus; edits, period, steps, variance, postings.
         [Fact]
         public void Hr10_PayRun()
         {
@@ -332,7 +332,7 @@ namespace SolsaTec.Tests
             Assert.Equal((run.Net, 0), (post.Expense, post.Entries.Count));              // no commission, no repayments
         }
 
-        // HR-11. A UAE day-rate line with an allowance and two retro items; the run to JSON lines and back.
+        // A UAE day-rate line with an allowance and two retro items; the run to JSON lines and back.
         [Fact]
         public void Hr11_RunRecords()
         {
@@ -355,7 +355,7 @@ namespace SolsaTec.Tests
             Assert.Equal((420000L, 30000L, 2), (back[0].Lines[0].DaysPay, back[0].Lines[0].ItemAllowances, back[0].Lines[0].Retros.Count));
         }
 
-        // HR-12. Social insurance and tax tables: EG monthly and cumulative, disabled exemption, uprating; UAE GPSSA.
+        // Social insurance and tax tables: EG monthly and cumulative, disabled exemption, uprating; UAE GPSSA.
         [Fact]
         public void Hr12_TaxAndSocialInsurance()
         {
@@ -385,7 +385,7 @@ namespace SolsaTec.Tests
             Assert.Equal(2, RuleTables.From("[]", "", "EG").Si.Count);                     // empty tax list kept, SI defaults
         }
 
-        // HR-13. Payslip, summary, register, cash sheet, year to date, org list, export, timesheet sheet.
+        // Payslip, summary, register, cash sheet, year to date, org list, export, timesheet sheet.
         [Fact]
         public void Hr13_PayslipsAndPrintouts()
         {
@@ -423,7 +423,7 @@ namespace SolsaTec.Tests
             Assert.Equal((5, "25:20", "2:00"), (sheet[1].Rows.Count, (string)sheet[1].TotalRow[4], (string)sheet[1].TotalRow[5]));   // 1,520 min, 120 OT
         }
 
-        // HR-14. UAE gratuity: 21 days a year to five, 30 after, the pre-2022 resignation share; EG compensation; caps.
+        // UAE gratuity: 21 days a year to five, 30 after, the pre-2022 resignation share; EG compensation; caps.
         [Fact]
         public void Hr14_Gratuity()
         {
@@ -449,7 +449,7 @@ namespace SolsaTec.Tests
             Assert.Equal("a JSON list of end-of-service tables", EosTable.Invalid("{}"));
         }
 
-        // HR-15. A UAE leaver's final settlement: salary, leave left, notice, gratuity, open advance, assets; edit; pay line.
+        // A UAE leaver's final settlement: salary, leave left, notice, gratuity, open advance, assets; edit; pay line.
         [Fact]
         public void Hr15_FinalSettlement()
         {
@@ -478,7 +478,7 @@ namespace SolsaTec.Tests
             Assert.Equal((261400L, 70000L, 10000m, 7200000L), (w.Line("encash").Amount, w.Line("notice").Amount, w.GratuityDetail.DailyWage, w.GratuityDetail.Cap));
         }
 
-        // HR-16. A loan on an advance repaid through the pay run, a second advance repaid whole; a Ramadan bonus preset.
+        // A loan on an advance repaid through the pay run, a second advance repaid whole; a Ramadan bonus preset.
         [Fact]
         public void Hr16_LoansAndBonuses()
         {
@@ -508,7 +508,7 @@ namespace SolsaTec.Tests
             Assert.False(item.Applies(new DateTime(2026, 12, 1), new DateTime(2026, 12, 31)));
         }
 
-        // HR-17. Salary bank files: WPS SIF for the UAE line, the Egyptian bank CSV, bulk transfer, bank sheet.
+        // Salary bank files: WPS SIF for the UAE line, the Egyptian bank CSV, bulk transfer, bank sheet.
         [Fact]
         public void Hr17_BankFiles()
         {
@@ -536,7 +536,7 @@ namespace SolsaTec.Tests
             Assert.Equal((eg.Net + ae.BankAmount) / 100m, (decimal)Wps.BankSheet(run, k => k, v => v / 100m).TotalRow[5]);
         }
 
-        // HR-18. Letters: the edited body, merged; numbering; letterhead; the record.
+        // Letters: the edited body, merged; numbering; letterhead; the record.
         [Fact]
         public void Hr18_Letters()
         {
@@ -562,7 +562,7 @@ namespace SolsaTec.Tests
             Assert.Equal(("L-2026-0007", merged, true), (rec.Number, rec.Body, rec.IsVoid));
         }
 
-        // HR-19. Hiring: an applicant checked against the roles, moved along, kept for a while.
+        // Hiring: an applicant checked against the roles, moved along, kept for a while.
         [Fact]
         public void Hr19_Hiring()
         {
@@ -584,7 +584,7 @@ namespace SolsaTec.Tests
             Assert.True(Hiring.Expired(a, new DateTime(2026, 10, 28), 180));                  // 1 May + 180 days
         }
 
-        // HR-20. Reviews: a cycle, an entry with goals, the employee's own view, the scale.
+        // Reviews: a cycle, an entry with goals, the employee's own view, the scale.
         [Fact]
         public void Hr20_Reviews()
         {
@@ -605,7 +605,7 @@ namespace SolsaTec.Tests
             Assert.False(ReviewScale.Has("Poor,Good,Great", "4"));
         }
 
-        // HR-21. API keys and webhooks.
+        // API keys and webhooks.
         [Fact]
         public void Hr21_ApiKeysAndWebhooks()
         {
@@ -642,7 +642,7 @@ namespace SolsaTec.Tests
             return s;
         }
 
-        // HR-22. Commission over a month's receipts: product, category, personal and tier rates; the team bonus.
+        // Commission over a month's receipts: product, category, personal and tier rates; the team bonus.
         [Fact]
         public void Hr22_Commission()
         {
@@ -677,7 +677,7 @@ namespace SolsaTec.Tests
             Assert.Equal("cairo|2026-11|eg1", CommApproval.IdOf("cairo", "2026-11", "eg1"));
         }
 
-        // HR-23. Tip pool: equal, by hours, by role points.
+        // Tip pool: equal, by hours, by role points.
         [Fact]
         public void Hr23_TipPool()
         {
@@ -700,7 +700,7 @@ namespace SolsaTec.Tests
             Assert.Equal((TipPool.RulePoints, 3, 2500L), (back.Rule, back.Shares.Count, back.Of("c").Amount));
         }
 
-        // HR-24. Staff money ledger: entries to a running balance; what may be posted.
+        // Staff money ledger: entries to a running balance; what may be posted.
         [Fact]
         public void Hr24_StaffLedger()
         {
@@ -725,7 +725,7 @@ namespace SolsaTec.Tests
             Assert.Equal("", StaffLedger.Check(new StaffEntry { Staff = "eg1", Kind = "advance", Amount = 5, Drawer = true }, all));
         }
 
-        // HR-26. Turnover over 2026: a joiner, a leaver, an erased file with no leaving day.
+        // Turnover over 2026: a joiner, a leaver, an erased file with no leaving day.
         [Fact]
         public void Hr26_Turnover()
         {
@@ -742,7 +742,7 @@ namespace SolsaTec.Tests
             Assert.Equal(0m, Turnover.Of(null, null, Nov1, Nov30).Rate);
         }
 
-        // HR-27. Erase a leaver after the retention period: alias everywhere, report.
+        // Erase a leaver after the retention period: alias everywhere, report.
         [Fact]
         public void Hr27_EraseLeaver()
         {
@@ -770,7 +770,7 @@ namespace SolsaTec.Tests
             Assert.Equal("hr_err_er_done", HrErase.Refusal(m, f, s, new DateTime(2026, 1, 1), alias));
         }
 
-        // HR-28. Self-service links and requests, delegations, notices, warnings, the org chart.
+        // Self-service links and requests, delegations, notices, warnings, the org chart.
         [Fact]
         public void Hr28_SelfServiceAndNotices()
         {
@@ -810,7 +810,7 @@ namespace SolsaTec.Tests
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(svg, "<path").Count);          // boss-a, boss-b, a-c
         }
 
-        // HR-29. Document expiry board and the reminders due today.
+        // Document expiry board and the reminders due today.
         [Fact]
         public void Hr29_ExpiryReminders()
         {
@@ -837,7 +837,7 @@ namespace SolsaTec.Tests
             Assert.Equal("hr-doc:d1:2026-11-22:30", due[3].Ref);
         }
 
-        // HR-30. Emiratisation: the share due now and next, and the gap; the exact-count band.
+        // Emiratisation: the share due now and next, and the gap; the exact-count band.
         [Fact]
         public void Hr30_Emiratisation()
         {

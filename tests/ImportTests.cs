@@ -414,7 +414,7 @@ namespace SolsaTec.Tests
             using (var r = new StreamReader(z.GetEntry(name).Open())) return r.ReadToEnd();
         }
 
-        // ------------------------------------------------------------ IMP-05 cells
+        // ------------------------------------------------------------ cells
 
         [Fact]
         public void ImpText_reads_encodings_arabic_digits_number_shapes_and_dates()
@@ -449,7 +449,7 @@ namespace SolsaTec.Tests
             Assert.False(ImpText.Defuse(ref n));
         }
 
-        // ------------------------------------------------------------ IMP-10 legacy install
+        // ------------------------------------------------------------ legacy install
 
         [Fact]
         public void A_legacy_install_is_planned_then_written_matching_by_barcode_name_and_variant()
@@ -495,7 +495,7 @@ namespace SolsaTec.Tests
             finally { Host.Reset(); Directory.Delete(dir, true); }
         }
 
-        // ------------------------------------------------------------ IMP-11 / IMP-12 backups and the cloud move
+        // ------------------------------------------------------------ backups and the cloud move
 
         [Fact]
         public void A_cloud_move_file_checks_unpacks_with_its_own_info_and_inspects_as_a_backup()
@@ -540,7 +540,7 @@ namespace SolsaTec.Tests
             finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
         }
 
-        // ------------------------------------------------------------ IMP-13 settings pack
+        // ------------------------------------------------------------ settings pack
 
         [Fact]
         public void A_settings_pack_round_trips_and_its_plan_keeps_secrets_hardware_and_licence_out()
@@ -568,7 +568,7 @@ namespace SolsaTec.Tests
                 new Dictionary<string, string> { { "smtp_pass", "s3" } }));
         }
 
-        // ------------------------------------------------------------ IMP-14..16 catalogue
+        // ------------------------------------------------------------ catalogue
 
         [Fact]
         public void A_catalogue_pack_opens_with_its_key_only()
@@ -637,7 +637,7 @@ namespace SolsaTec.Tests
             Assert.Null(again[0].Get("name"));
         }
 
-        // ------------------------------------------------------------ IMP-17 / IMP-18 report tables and data files
+        // ------------------------------------------------------------ report tables and data files
 
         [Fact]
         public void Report_tables_parse_and_convert_and_the_shops_data_files_round_trip()

@@ -17,7 +17,6 @@ public class PaymentTests : IDisposable
     public PaymentTests() { Host.Reset(); Directory.CreateDirectory(_dir); }
     public void Dispose() { Host.Reset(); try { Directory.Delete(_dir, true); } catch (IOException) { } }
 
-    // ---- PAY-01 --------------------------------------------------------------------------
     [Fact]
     public void Card_payment_is_approved_declined_or_unknown_and_recovered_after_a_restart()
     {
@@ -66,7 +65,6 @@ public class PaymentTests : IDisposable
         Assert.Equal(1.255m, kwd.Record().Amount);
     }
 
-    // ---- PAY-02 --------------------------------------------------------------------------
     [Fact]
     public void Qr_payment_through_HttpQrDriver_is_paid_expires_and_is_refunded()
     {
@@ -105,7 +103,6 @@ public class PaymentTests : IDisposable
         Assert.Equal(AttemptState.Cancelled, engine.QrCancel(q, "till#9:p1").State);
     }
 
-    // ---- PAY-03 --------------------------------------------------------------------------
     [Fact]
     public void Fawry_wire_over_HttpTransport_charges_polls_refunds_and_checks_webhooks()
     {
@@ -157,7 +154,6 @@ public class PaymentTests : IDisposable
         Assert.False(map.VerifyWebhook(null, hook.Set("orderAmount", 1m).ToString(), c, out _));
     }
 
-    // ---- PAY-04 --------------------------------------------------------------------------
     [Fact]
     public void Ziina_wire_creates_an_intent_reads_its_status_refunds_and_checks_webhooks()
     {
@@ -200,7 +196,6 @@ public class PaymentTests : IDisposable
         Assert.False(map.VerifyWebhook(headers, hook.Replace("status", "state"), c, out _));
     }
 
-    // ---- PAY-05 --------------------------------------------------------------------------
     [Fact]
     public void Kashier_terminal_sells_refunds_voids_and_answers_status_through_the_journal()
     {
@@ -232,7 +227,6 @@ public class PaymentTests : IDisposable
         Assert.Equal("pay_err_no_refund", engine.Card(bare, PayMoney.Reversal("till#20:r9", PaymentKind.Refund, 1m, "x", "y", ""), "till#20", "").MessageKey);
     }
 
-    // ---- PAY-06 --------------------------------------------------------------------------
     [Fact]
     public void Simulators_follow_their_script_keep_state_on_file_and_serve_through_WithSimulator()
     {
@@ -278,7 +272,6 @@ public class PaymentTests : IDisposable
         Assert.Equal(2, new SimQr(new FileSimStore(qFile)).Payments);
     }
 
-    // ---- PAY-07 --------------------------------------------------------------------------
     [Fact]
     public void Journal_file_keeps_the_last_line_per_key_skips_a_torn_line_and_compacts()
     {
@@ -302,7 +295,6 @@ public class PaymentTests : IDisposable
         Assert.Null(PaymentJournal.InFolder(_dir, null, null).Find("till#40:p1"));
     }
 
-    // ---- PAY-08 --------------------------------------------------------------------------
     [Fact]
     public void Amounts_keys_masks_and_signatures()
     {
@@ -335,7 +327,6 @@ public class PaymentTests : IDisposable
         Assert.False(PaySign.SameText("", ""));
     }
 
-    // ---- PAY-09 --------------------------------------------------------------------------
     [Fact]
     public void Provider_setup_reads_pay_settings_and_names_what_is_missing()
     {
@@ -386,7 +377,6 @@ public class PaymentTests : IDisposable
             (JsonText.Str(body, "customerName"), JsonText.Str(body, "customerEmail"), JsonText.Str(body, "orderWebHookUrl")));
     }
 
-    // ---- PAY-10 --------------------------------------------------------------------------
     [Fact]
     public void Tender_lines_round_trip_split_check_plan_a_reversal_and_print()
     {
@@ -423,7 +413,6 @@ public class PaymentTests : IDisposable
         Assert.Equal(("terminal:az", "manual"), (PayVia.Normalize(" Terminal:AZ "), PayVia.Normalize("cash")));
     }
 
-    // ---- PAY-11 --------------------------------------------------------------------------
     [Fact]
     public void Payment_screen_messages_follow_the_attempt()
     {

@@ -10,7 +10,7 @@ using ZalteRio.Modules;
 
 namespace SolsaTec.Tests
 {
-    // BACK-23..45: rights, cards, the licence refusals, the cloud-admin helpers, modules,
+    // Rights, cards, the licence refusals, the cloud-admin helpers, modules,
     // support, files, questions, phones, updates, the job book and the shared utilities.
     // Licence parts are exercised only by refusals: no key, signature or token here is valid.
     [Collection("Host")]
@@ -24,7 +24,6 @@ namespace SolsaTec.Tests
             TrialExtension.B64Url(Encoding.UTF8.GetBytes(header)) + "." + TrialExtension.B64Url(Encoding.UTF8.GetBytes(claims))
             + "." + TrialExtension.B64Url(new byte[64]);
 
-        // BACK-23
         [Fact]
         public void Rights_and_passwords()
         {
@@ -64,7 +63,7 @@ namespace SolsaTec.Tests
             finally { Host.Reset(); }
         }
 
-        // BACK-24 (and the CloudMap.cs mend: a cloud-only card marker no tap can match)
+        // Also the CloudMap.cs mend: a cloud-only card marker no tap can match.
         [Fact]
         public void Staff_card_sign_in()
         {
@@ -95,7 +94,6 @@ namespace SolsaTec.Tests
             finally { Host.Reset(); }
         }
 
-        // BACK-25
         [Fact]
         public void Licence_keys_refuse_and_request_codes_derive()
         {
@@ -131,7 +129,6 @@ namespace SolsaTec.Tests
             finally { File.Delete(path); }
         }
 
-        // BACK-26
         [Fact]
         public void Licence_card_refuses_mistyped_cards()
         {
@@ -174,7 +171,6 @@ namespace SolsaTec.Tests
             public bool Save(string id) { Id = id; return true; }
         }
 
-        // BACK-27
         [Fact]
         public void Machine_identity_and_binding()
         {
@@ -213,7 +209,6 @@ namespace SolsaTec.Tests
             Assert.Null(Smbios.SystemUuid(raw));
         }
 
-        // BACK-28
         [Fact]
         public void Master_key_refuses()
         {
@@ -231,7 +226,6 @@ namespace SolsaTec.Tests
             Assert.False(MasterKey.StampApplies("master", "", "PM-AAAA-BBBB-CCCC", false));
         }
 
-        // BACK-29
         [Fact]
         public void Trial_extension_refuses_unsigned_tokens()
         {
@@ -257,7 +251,6 @@ namespace SolsaTec.Tests
             Assert.Equal(new DateTime(2026, 12, 1), applied);                  // the earlier application stays
         }
 
-        // BACK-30
         [Fact]
         public void Tier_locks_and_shop_type_change()
         {
@@ -286,7 +279,6 @@ namespace SolsaTec.Tests
         static string Cmd(string code, string command, string at, string nonce) => Unsigned("{\"alg\":\"ES256\",\"typ\":\"PMC\"}",
             "{\"request_code\":\"" + code + "\",\"command\":\"" + command + "\",\"issued_at\":\"" + at + "\",\"nonce\":\"" + nonce + "\"}");
 
-        // BACK-31
         [Fact]
         public void Remote_block_refuses_unsigned_commands()
         {
@@ -308,7 +300,6 @@ namespace SolsaTec.Tests
             Assert.True(TillCommand.IsNewer(p, sameSecond));                    // a tie goes to block
         }
 
-        // BACK-33
         [Fact]
         public void Settings_push_refuses_unsigned_packages()
         {
@@ -329,7 +320,6 @@ namespace SolsaTec.Tests
             Assert.False(SettingsCommand.IsHex("0123456789abcdeg", 16, 64));
         }
 
-        // BACK-34
         [Fact]
         public void Cloud_admin_risk_messages_and_campaigns()
         {
@@ -368,7 +358,6 @@ namespace SolsaTec.Tests
             Assert.Equal("", SignupCampaign.Clean("utm_x", "y"));
         }
 
-        // BACK-35
         [Fact]
         public void Module_definitions()
         {
@@ -391,7 +380,6 @@ namespace SolsaTec.Tests
             Assert.Empty(new StockModule().Define().EffectiveAddonKeys);        // a plan module, no add-on keys
         }
 
-        // BACK-36
         [Fact]
         public void Remote_support_rules()
         {
@@ -425,7 +413,7 @@ namespace SolsaTec.Tests
             Assert.StartsWith("2026-12-01 09:05:00\tsup1\tabcdefgh\tsetting", line);
         }
 
-        // BACK-37: what DataFilesTests leaves out - typos, syntax, keeping what was typed.
+        // What DataFilesTests leaves out - typos, syntax, keeping what was typed.
         [Fact]
         public void Email_typos_and_syntax()
         {
@@ -442,7 +430,6 @@ namespace SolsaTec.Tests
             Assert.Equal(1, EmailCheck.Distance("gmial", "gmail"));
         }
 
-        // BACK-38
         [Fact]
         public void Crash_safe_files()
         {
@@ -470,7 +457,6 @@ namespace SolsaTec.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        // BACK-39
         [Fact]
         public void Owner_questions_in_seven_languages()
         {
@@ -509,7 +495,6 @@ namespace SolsaTec.Tests
             Assert.Equal("المبيعات Cola 500\n\nwww.x.com/a", AskBidi.Strip(rtl));
         }
 
-        // BACK-40
         [Fact]
         public void Phone_numbers()
         {
@@ -534,7 +519,6 @@ namespace SolsaTec.Tests
             finally { Host.Reset(); }
         }
 
-        // BACK-41
         [Fact]
         public void Update_notice()
         {
@@ -572,7 +556,6 @@ namespace SolsaTec.Tests
             return j;
         }
 
-        // BACK-42
         [Fact]
         public void Job_book_records()
         {
@@ -616,7 +599,6 @@ namespace SolsaTec.Tests
             Assert.Equal("generic", JobTemplate.Of("spaceship").Code);
         }
 
-        // BACK-43
         [Fact]
         public void Job_workflow_and_money()
         {
@@ -681,7 +663,6 @@ namespace SolsaTec.Tests
             Assert.Equal((22900L, 22800L, 24.0), (rep.ReceivedValue, rep.CollectedValue, rep.TurnaroundHours));
         }
 
-        // BACK-44
         [Fact]
         public void Job_ticket_and_messages()
         {
@@ -718,7 +699,6 @@ namespace SolsaTec.Tests
             Assert.Equal(new object[] { 65.00m, 10.00m, 55.00m }, list.TotalRow.Skip(7));
         }
 
-        // BACK-45
         [Fact]
         public void Shared_utilities()
         {

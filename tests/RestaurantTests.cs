@@ -7,7 +7,7 @@ using ZalteRio.Restaurant;
 
 namespace SolsaTec.Tests
 {
-    // Restaurant and food (REST-01..17; REST-05 lives in ShopLogicTests). Money runs on the
+    // Restaurant and food (kitchen timing lives in ShopLogicTests). Money runs on the
     // default country (two minor digits), read through Host, hence the collection.
     [Collection("Host")]
     public class RestaurantTests
@@ -31,7 +31,6 @@ namespace SolsaTec.Tests
             return h;
         }
 
-        // REST-01
         [Fact]
         public void BillSplit_PartRestRoundMoveAndMerge()
         {
@@ -88,7 +87,6 @@ namespace SolsaTec.Tests
             Assert.Equal(bill.Total, r.Part.Total + r.Rest.Total);
         }
 
-        // REST-02
         [Fact]
         public void BillShares_ExactGuestSharesDueAndMerge()
         {
@@ -145,7 +143,6 @@ namespace SolsaTec.Tests
             Assert.Equal(BillShares.ErrMode, Assert.Throws<ArgumentException>(() => BillShares.Share(bill, odd)).Message);
         }
 
-        // REST-03
         [Fact]
         public void HeldOrder_TextRoundTripSaleAndKitchenTicket()
         {
@@ -196,7 +193,6 @@ namespace SolsaTec.Tests
             Assert.Equal("k-5-a", Tsv.ParseOrder(Tsv.SerializeOrder(o).Split("\r\n")).Key);
         }
 
-        // REST-04
         [Fact]
         public void TableBoard_FloorMoveMergeAndWaiters()
         {
@@ -238,7 +234,6 @@ namespace SolsaTec.Tests
             Assert.False(ServiceRouting.HolderActive(a, new[] { "w2" }));
         }
 
-        // REST-06
         [Fact]
         public void Modifiers_ParseResolveAndDescribe()
         {
@@ -267,7 +262,6 @@ namespace SolsaTec.Tests
                 JsonText.Write(ModifierChoice.Describe("Size:S=0|L=9.5")));
         }
 
-        // REST-07
         [Fact]
         public void OnlineMenu_PublishVerdictsSignatureAndPages()
         {
@@ -310,7 +304,6 @@ namespace SolsaTec.Tests
             new Product { Id = "punch", Name = "Punch", Price = 20m, Active = true, Recipe = "syrup=0.2 l;ice=3" },
             new Product { Id = "stew", Name = "Stew", Price = 30m, Cost = 9m, Active = true, Recipe = "lemon=1", PreparedAhead = true, Par = 5m } };
 
-        // REST-08
         [Fact]
         public void Recipes_ParseFormatValidateAndUnits()
         {
@@ -347,7 +340,6 @@ namespace SolsaTec.Tests
             Assert.False(RecipeUnits.Convert(3m, "pc", "pack", 0m, out r));
         }
 
-        // REST-09
         [Fact]
         public void Recipes_IngredientsTakenAndDishCost()
         {
@@ -376,7 +368,6 @@ namespace SolsaTec.Tests
         static Movement Move(string id, string kind, decimal d, string at, string rf = "")
             => new Movement { ProductId = id, Kind = kind, Delta = d, Ref = rf, Stamp = new Stamp { At = at } };
 
-        // REST-10
         [Fact]
         public void RecipeReports_UsageWasteAndFoodCost()
         {
@@ -411,7 +402,6 @@ namespace SolsaTec.Tests
             Assert.Equal(3.00m, food.Margin);
         }
 
-        // REST-11
         [Fact]
         public void DishStock_PortionsLimitAndLowDishes()
         {
@@ -438,7 +428,6 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "icecup", "punch", "drink", "syrup", "roti" }, DishStock.LowDishes(ps, true, 30).ConvertAll(f => f.Dish.Id));
         }
 
-        // REST-12
         [Fact]
         public void DeliveryOrder_WireAndStatusMoves()
         {
@@ -468,7 +457,6 @@ namespace SolsaTec.Tests
             Assert.Equal("dine_in", OrderTypes.Of(new Sale { Table = "3" }));
         }
 
-        // REST-13
         [Fact]
         public void DeliveryChannels_AreasDriversAndAddresses()
         {
@@ -514,7 +502,6 @@ namespace SolsaTec.Tests
             return s;
         }
 
-        // REST-14
         [Fact]
         public void DeliveryMath_ChannelsDriversAndSettlement()
         {
@@ -550,7 +537,6 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { 100m, 145m }, new[] { cash, handedIn });
         }
 
-        // REST-15
         [Fact]
         public void DeliveryPromises_MakeQueueOverdueRowsAndAudit()
         {
@@ -613,7 +599,6 @@ namespace SolsaTec.Tests
             public void GetBytes(byte[] buffer) { for (int i = 0; i < buffer.Length; i++) buffer[i] = _b; }
         }
 
-        // REST-16
         [Fact]
         public void Kiosk_TendersLimitsBagCheckAndStaff()
         {
@@ -646,7 +631,6 @@ namespace SolsaTec.Tests
             finally { Host.Reset(); }
         }
 
-        // REST-17
         [Fact]
         public void Boards_StatusVisibilityPairCodesRankingAndPaths()
         {

@@ -6,7 +6,7 @@ using ZalteRio;
 
 namespace SolsaTec.Tests
 {
-    // SALE (issue 12): sales, pricing, receipts, customer money. Every test may touch Host, so the
+    // Sales, pricing, receipts, customer money. Every test may touch Host, so the
     // class runs in the Host collection and puts Host back after each test.
     [Collection("Host")]
     public class SaleTests : IDisposable
@@ -53,7 +53,6 @@ namespace SolsaTec.Tests
             };
         }
 
-        // SALE-02
         [Fact]
         public void CartPricing_PricesACartAndResolvesScans()
         {
@@ -92,7 +91,6 @@ namespace SolsaTec.Tests
             Assert.False(CartPricing.SoldOut(cat, cat[0], true));
         }
 
-        // SALE-03
         [Fact]
         public void ProductRules_PricesFlagsVariantsAndRates()
         {
@@ -131,7 +129,6 @@ namespace SolsaTec.Tests
             Assert.Equal(0m, Rates.ServicePercent(Host.Settings, false));
         }
 
-        // SALE-04
         [Fact]
         public void Promotions_ApplyCheckBadgeReturnAndUsage()
         {
@@ -180,7 +177,6 @@ namespace SolsaTec.Tests
             Assert.Equal(1, use[0].Receipts);
         }
 
-        // SALE-11
         [Fact]
         public void ReturnsAndVoids_RefundWhatWasSoldAndRefuseTwice()
         {
@@ -220,7 +216,6 @@ namespace SolsaTec.Tests
             Assert.Equal(SaleChecks.ErrVoided, SaleChecks.CanReturn(fresh, book, one, out bad, out left));
         }
 
-        // SALE-14
         [Fact]
         public void SalesCsvAndJournalLines_AddUpAndReadBack()
         {
@@ -262,7 +257,6 @@ namespace SolsaTec.Tests
             Assert.Equal("e9", Tsv.StaffEntryOf(sh.TrimEnd().Split('\t')));
         }
 
-        // SALE-18
         [Fact]
         public void CheckerBook_AddPairAuthenticateRenewAndLimit()
         {
@@ -294,7 +288,6 @@ namespace SolsaTec.Tests
             Assert.True(lim.Take("other", now));
         }
 
-        // SALE-19
         [Fact]
         public void PriceCheck_LooksUpItemsFamiliesAndLabels()
         {
@@ -329,7 +322,7 @@ namespace SolsaTec.Tests
             Assert.DoesNotContain("<Shop>", html);
         }
 
-        // Listed fault (LinkHolds.cs): a till's own release kept its reason only until reload.
+        // A till's own release kept its reason only until reload.
         [Fact]
         public void LinkHolds_ReleaseReasonAndFreezeSurviveReload()
         {
@@ -379,7 +372,6 @@ namespace SolsaTec.Tests
             return d;
         }
 
-        // SALE-05
         [Fact]
         public void ReceiptModel_BuildsLinesTotalsAndReviewQr()
         {
@@ -419,7 +411,6 @@ namespace SolsaTec.Tests
             Assert.Equal("EGP", ReceiptCountryRules.For(null).Currency.Get(false));
         }
 
-        // SALE-06
         [Fact]
         public void ReceiptCopy_PolicyFromSettings()
         {
@@ -440,7 +431,6 @@ namespace SolsaTec.Tests
             Assert.Equal(ReceiptCopy.None, ReceiptCopy.Default(Host.Settings));
         }
 
-        // SALE-07
         [Fact]
         public void ReceiptNumbers_FollowTheirSeries()
         {
@@ -476,7 +466,6 @@ namespace SolsaTec.Tests
             finally { System.IO.Directory.Delete(dir, true); }
         }
 
-        // SALE-08
         [Fact]
         public void TillSequence_ReservesBlocksAndStampsRecords()
         {
@@ -505,7 +494,6 @@ namespace SolsaTec.Tests
             Assert.False(Stamp.Read(new[] { "K1", "-3", "" }, 0).IsSet);
         }
 
-        // SALE-09
         [Fact]
         public void ReceiptPlacement_CentresOnPaper()
         {
@@ -518,7 +506,6 @@ namespace SolsaTec.Tests
             Assert.Equal(42, ReceiptPlacement.UsualHeadMm(50));
         }
 
-        // SALE-10
         [Fact]
         public void ReceiptRequests_WindowSwitchesAndText()
         {
@@ -536,7 +523,6 @@ namespace SolsaTec.Tests
             Assert.Equal("a\nb c", ReceiptRequestRules.Clean(" a\r\nb\tc\u0007 ", 10));
         }
 
-        // SALE-12
         [Fact]
         public void Shift_XZRowsAndExpectedCash()
         {
@@ -581,7 +567,6 @@ namespace SolsaTec.Tests
             Assert.Equal((0L, 1L, -2766L), (v.Receipts, v.Voids, v.CashSales));
         }
 
-        // SALE-13
         [Fact]
         public void Rollup_DeltasAndProfit()
         {
@@ -606,7 +591,6 @@ namespace SolsaTec.Tests
             Assert.Equal(1m, ProfitMath.GoodsRatio(100, 0, 0, 0));
         }
 
-        // SALE-15
         [Fact]
         public void SellerWire_ToColumnAndBack()
         {
@@ -626,7 +610,6 @@ namespace SolsaTec.Tests
             Assert.Equal("u7", Voids.NegativeCopy(s, "m", DateTime.Now).Seller);
         }
 
-        // SALE-16
         [Fact]
         public void SameAgain_LinkRoundTripAndMatch()
         {
@@ -650,7 +633,6 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "B", "Z" }, r.Missing.ToArray());
         }
 
-        // SALE-17
         [Fact]
         public void TillFigures_PriceFitsAndChargesKey()
         {
@@ -672,7 +654,6 @@ namespace SolsaTec.Tests
             return new InsDeposit { Id = id, Kind = kind, Dep = kind == InsDeposit.Take ? id : dep, Customer = "c1", Name = "Mona", Amount = amt, Tender = tender, At = "2026-12-14T" + at + ":00+00:00" };
         }
 
-        // SALE-20
         [Fact]
         public void Deposits_BalancesLiabilityChecksAndShiftRows()
         {
@@ -712,7 +693,6 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "ins_z_dep_in_cash", "ins_z_dep_in_card", "ins_z_dep_out_cash", "ins_z_dep_used" }, z.Rows().Select(r => r.Key).ToArray());
         }
 
-        // SALE-21
         [Fact]
         public void DepositVat_PolicyMathMarkupNumbersAndStamp()
         {
@@ -774,7 +754,6 @@ namespace SolsaTec.Tests
             return plan;
         }
 
-        // SALE-22
         [Fact]
         public void Instalments_CheckMakeLedgerDueRescheduleCancel()
         {
@@ -816,7 +795,6 @@ namespace SolsaTec.Tests
             Assert.True(latest[0].IsVoid);
         }
 
-        // SALE-23
         [Fact]
         public void InstalmentSlips_PlanPaymentDepositAndStatement()
         {
@@ -862,7 +840,6 @@ namespace SolsaTec.Tests
             return s;
         }
 
-        // SALE-26
         [Fact]
         public void Ledgers_BalancesMissingChargesVoidsAndSuppliers()
         {
@@ -896,7 +873,6 @@ namespace SolsaTec.Tests
             Assert.Equal(250m, Ledgers.TotalOwedToSuppliers(payables));
         }
 
-        // SALE-28
         [Fact]
         public void LinkNumbers_BlocksCountersDuplicatesClockAndReconcile()
         {
@@ -933,7 +909,6 @@ namespace SolsaTec.Tests
             Assert.Single(c.Twice);                              // unstamped keys are only looked for
         }
 
-        // SALE-29
         [Fact]
         public void MktMath_ChannelPriceStockFeesAndPayout()
         {
@@ -960,7 +935,6 @@ namespace SolsaTec.Tests
             Assert.Equal((4L, 7291L, 2500L, ""), (total.Orders, total.Net, total.Average, total.Channel));
         }
 
-        // SALE-01
         [Fact]
         public void SaleTotals_AddUpThroughDiscountServiceAndVat()
         {

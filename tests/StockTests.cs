@@ -6,13 +6,13 @@ using ZalteRio;
 
 namespace SolsaTec.Tests
 {
-    // STOCK-01..19 (05, 06, 07 are in ShopLogicTests). Figures in the comments are worked by hand.
+    // Stock (cost rise, slow stock and moves between branches are in ShopLogicTests). Figures in the comments are worked by hand.
     [Collection("Host")]
     public class StockTests
     {
         static readonly TimeSpan Cairo = TimeSpan.FromHours(2);
 
-        // STOCK-01: moves -> TSV lines -> parsed back; sums, mismatches and the repair lines.
+        // Moves -> TSV lines -> parsed back; sums, mismatches and the repair lines.
         [Fact]
         public void Ledger_LinesParseBackAndRepairMismatches()
         {
@@ -54,7 +54,7 @@ namespace SolsaTec.Tests
             Assert.Equal(0m, open[0].Delta);
         }
 
-        // STOCK-02: a session of counts -> one batch of stock-take moves and the variance text.
+        // A session of counts -> one batch of stock-take moves and the variance text.
         [Fact]
         public void StockTake_CountsBecomeOneBatchOfMoves()
         {
@@ -118,7 +118,7 @@ namespace SolsaTec.Tests
             return ReorderMath.History(moves, now, new[] { "p1", "p2", "p3", "p4" }, new DateTime(2024, 3, 1), today);
         }
 
-        // STOCK-03: sales, stock and suppliers -> order lines grouped by supplier, PO lines, at-risk, dead.
+        // Sales, stock and suppliers -> order lines grouped by supplier, PO lines, at-risk, dead.
         [Fact]
         public void Reorder_PlanGroupsBySupplierWithPoLines()
         {
@@ -163,7 +163,7 @@ namespace SolsaTec.Tests
             Assert.Equal((30m, 5, 60m), (po.Qty, po.Packs, po.Total));
         }
 
-        // STOCK-03 rules: a budget trims the least urgent lines first; shelf and minimum caps.
+        // Reorder rules: a budget trims the least urgent lines first; shelf and minimum caps.
         [Fact]
         public void Reorder_BudgetTrimAndCaps()
         {
@@ -192,7 +192,7 @@ namespace SolsaTec.Tests
             Assert.Equal((17m, true), (l3.Qty, l3.CapLife));
         }
 
-        // STOCK-04: settings text -> parameters per product, category and supplier; refused values.
+        // Settings text -> parameters per product, category and supplier; refused values.
         [Fact]
         public void ReorderSettings_ReadWriteCheckAndResolve()
         {
@@ -230,7 +230,7 @@ namespace SolsaTec.Tests
             Assert.Equal("unknown key", RstSettings.Invalid("nope", "1"));
         }
 
-        // STOCK-06 branches ShopLogicTests leaves out: the cost blend's edges, the price that keeps a margin.
+        // Branches ShopLogicTests leaves out: the cost blend's edges, the price that keeps a margin.
         [Fact]
         public void CostAveraging_AndKeepMarginEdges()
         {
@@ -243,7 +243,7 @@ namespace SolsaTec.Tests
             Assert.Equal((0m, 0m), (CostRiseMath.KeepMargin(6m, 100m, 14m, false, 0.25m), CostRiseMath.KeepMargin(0m, 40m, 14m, false, 0.25m)));
         }
 
-        // STOCK-08: a supplier's sheet -> PO lines; deliveries checked and received; outstanding; GRN rules.
+        // A supplier's sheet -> PO lines; deliveries checked and received; outstanding; GRN rules.
         [Fact]
         public void PurchaseOrders_SheetReceiveOutstandingAndGrn()
         {
@@ -294,7 +294,7 @@ namespace SolsaTec.Tests
             Assert.Null(Packs.FindByPackBarcode(prods, "111", true));           // a piece barcode is never a carton
         }
 
-        // STOCK-09: the supplier's link and their adjusted answer applied to the order.
+        // The supplier's link and their adjusted answer applied to the order.
         [Fact]
         public void PoLink_TokenAndAdjustedReplyApplied()
         {
@@ -339,7 +339,7 @@ namespace SolsaTec.Tests
             Assert.Equal(0, PoLinkRules.Diff(done, "confirm", reply, new DateTime(2030, 1, 1)).Changed);
         }
 
-        // STOCK-10: a request goes through budgets, two approval steps, a return, a resend and an order.
+        // A request goes through budgets, two approval steps, a return, a resend and an order.
         [Fact]
         public void PurchaseRequest_SubmitDecideReturnOrder()
         {
@@ -394,7 +394,7 @@ namespace SolsaTec.Tests
             Assert.Equal("threshold", bad.Check());
         }
 
-        // STOCK-11: three suppliers' quotes compared; the RFQ link.
+        // Three suppliers' quotes compared; the RFQ link.
         [Fact]
         public void Rfq_CompareQuotesAndLink()
         {
@@ -421,7 +421,7 @@ namespace SolsaTec.Tests
             Assert.False(RfqToken.TryParse("sh/p1.12.3.nonce1234.SIG_abcdefghijklmn", out t, out no, out place, out n, out s));
         }
 
-        // STOCK-12: deliveries and invoices -> on-time, fill, price and damage ratios, late flags.
+        // Deliveries and invoices -> on-time, fill, price and damage ratios, late flags.
         [Fact]
         public void Scorecard_RatiosAndLateOrders()
         {
@@ -446,7 +446,7 @@ namespace SolsaTec.Tests
             Assert.Equal((-1L, -1L, 0L), (none.OnTimePct, none.FillPct, none.DamagedPct));
         }
 
-        // STOCK-13: PO, receipts and a VAT-inclusive invoice -> matched lines and the differences.
+        // PO, receipts and a VAT-inclusive invoice -> matched lines and the differences.
         [Fact]
         public void ThreeWayMatch_LinesTotalsAndKinds()
         {
@@ -477,7 +477,7 @@ namespace SolsaTec.Tests
             Assert.True(ThreeWayMatch.Outside(1, 0, 300));
         }
 
-        // STOCK-14: an invoice recorded against what came, disputed, accepted and posted; a return.
+        // An invoice recorded against what came, disputed, accepted and posted; a return.
         [Fact]
         public void InvoiceDesk_RecordDisputeAcceptPostAndReturn()
         {
@@ -535,7 +535,7 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { 15000L, 22800L }, DeskInvFlow.Unbilled(po, recs, new[] { part }, "")["rice"]);
         }
 
-        // STOCK-15: payables -> each supplier's balance spread over its newest invoices, by age.
+        // Payables -> each supplier's balance spread over its newest invoices, by age.
         [Fact]
         public void PayablesAgeing_BucketsPerSupplier()
         {
@@ -565,7 +565,7 @@ namespace SolsaTec.Tests
             Assert.Equal(0, Ageing.Of(new List<AgeItem>(), -500, DateTime.Today).Total);
         }
 
-        // STOCK-16: a batch of sauce: ingredients leave, jars arrive at the averaged cost.
+        // A batch of sauce: ingredients leave, jars arrive at the averaged cost.
         [Fact]
         public void PreparedBatch_CostAndMoves()
         {
@@ -600,7 +600,7 @@ namespace SolsaTec.Tests
             finally { Host.Reset(); }
         }
 
-        // STOCK-17: a shelf's value, the refill list from a back room, and what a count changed.
+        // A shelf's value, the refill list from a back room, and what a count changed.
         [Fact]
         public void WarehouseFigures_ValueRefillVariance()
         {
@@ -648,7 +648,7 @@ namespace SolsaTec.Tests
             Assert.Equal("short, damaged", WhText.Kinds(L.For("en"), "short,,damaged"));
         }
 
-        // STOCK-18: pick, send, count, receive with close, then settle every issue.
+        // Pick, send, count, receive with close, then settle every issue.
         [Fact]
         public void BranchTransfer_PickReceiveSettle()
         {
@@ -708,7 +708,7 @@ namespace SolsaTec.Tests
             Assert.Equal(3m, lots[0].Qty);                                        // copied, not changed
         }
 
-        // STOCK-19: warehouse settings read, written and checked; locations and pars checked.
+        // Warehouse settings read, written and checked; locations and pars checked.
         [Fact]
         public void WarehouseSettings_AndLocations()
         {

@@ -28,7 +28,7 @@ namespace SolsaTec.Tests
 
         static string Ean(string twelve) { return twelve + ScaleLayouts.Ean13Check(twelve); }
 
-        [Fact] // WEIGH-01
+        [Fact]
         public void WeighEntry_turns_cashier_words_into_quantities()
         {
             var coffee = Weighed("coffee", "kg", 400m);
@@ -63,7 +63,7 @@ namespace SolsaTec.Tests
             Assert.Equal(3m, WeighEntry.ForProduct(WeighEntry.Parse("3x"), cup, null, 5m, null, "en").Qty);
         }
 
-        [Fact] // WEIGH-02
+        [Fact]
         public void Shop_type_template_becomes_a_weighing_config()
         {
             var rows = WeighTemplates.ShopTypeProfile("roastery", "en");
@@ -115,7 +115,7 @@ namespace SolsaTec.Tests
             return WeighConfig.From(rows, true);
         }
 
-        [Fact] // WEIGH-03
+        [Fact]
         public void Weighing_screen_gets_config_line_and_blend_json()
         {
             List<Product> products;
@@ -145,7 +145,7 @@ namespace SolsaTec.Tests
             Assert.Equal("18 ml oud + 12 ml rose", json["recipe"]);
         }
 
-        [Fact] // WEIGH-04
+        [Fact]
         public void Blends_build_tagged_lines_fee_and_formulas()
         {
             List<Product> products;
@@ -186,7 +186,7 @@ namespace SolsaTec.Tests
             Assert.Equal(Blends.ErrUnit, Blends.Build(products, cfg, new BlendAsk { Parts = { new BlendPart { Pid = "fee", Amount = 1 } } }, "en").Error);
         }
 
-        [Fact] // WEIGH-05
+        [Fact]
         public void Yield_batch_shares_the_carcass_cost_and_moves_stock()
         {
             var products = new List<Product> {
@@ -228,7 +228,7 @@ namespace SolsaTec.Tests
             Assert.Equal((WeighBatches.ErrAlloc, "90%"), (WeighBatches.Plan(products, cfg, gain).Error, WeighBatches.Plan(products, cfg, gain).ErrorArg));
         }
 
-        [Fact] // WEIGH-06
+        [Fact]
         public void Weighed_stock_report_bulk_entry_and_refill_prices()
         {
             var cfg = WeighConfig.From(new Dictionary<string, string> {
@@ -263,7 +263,7 @@ namespace SolsaTec.Tests
                 refills.Select(r => r.Size + ":" + r.Fill + ":" + string.Join(",", r.WithContainer.Select(kv => kv.Key.Id + "=" + kv.Value))));
         }
 
-        [Fact] // WEIGH-07
+        [Fact]
         public void Packet_label_prints_net_price_and_a_code_that_scans_back()
         {
             var cheese = Weighed("cheese", "kg", 180m, "01234");
@@ -291,7 +291,7 @@ namespace SolsaTec.Tests
             Assert.Equal(WeighLabels.ErrNoPlu, WeighLabels.Build(Weighed("x", "kg", 2m), null, 1m, 2m, packed, weight, null, "en").Error);
         }
 
-        [Fact] // WEIGH-08
+        [Fact]
         public void Receipt_collapses_a_blend_and_shows_measured_lines()
         {
             var tag = Blends.Tag(2, "Night");
@@ -326,7 +326,7 @@ namespace SolsaTec.Tests
             Assert.Equal(5, odd.Count);
         }
 
-        [Fact] // WEIGH-09
+        [Fact]
         public void Scale_barcodes_encode_and_read_by_layout()
         {
             var products = new List<Product> { Weighed("cheese", "kg", 180m, "01234"), Weighed("saffron", "g", 30m, "555"),
@@ -365,7 +365,7 @@ namespace SolsaTec.Tests
             Assert.Null(ProductRules.ParseScaleBarcode(products, "2001234012500", "2", "weight", out qty));   // bad check digit
         }
 
-        [Fact] // WEIGH-10
+        [Fact]
         public void Barcodes_validate_vary_and_draw_as_bars()
         {
             Assert.True(BarcodeCheck.IsValidGs1("4006381333931"));
@@ -396,7 +396,7 @@ namespace SolsaTec.Tests
             Assert.Throws<ArgumentException>(() => Ean13.Bits("4006381333932"));
         }
 
-        [Fact] // WEIGH-11
+        [Fact]
         public void In_store_codes_avoid_scale_prefixes_and_taken_codes()
         {
             List<string> blocked;
@@ -437,7 +437,7 @@ namespace SolsaTec.Tests
             return string.Join(" ", plan.Select(t => (t.Lot == null ? "-" : t.Lot.Id) + ":" + Fmt.Qty(t.Qty) + (t.Expired ? "x" : "")));
         }
 
-        [Fact] // WEIGH-12
+        [Fact]
         public void Lots_go_first_expiry_first_out_through_the_lot_book()
         {
             var lots = new List<Lot> { NewLot("L1", "milk", 4, -1), NewLot("L2", "milk", 5, 3), NewLot("L3", "milk", 6, 1),
@@ -480,7 +480,7 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "R-2:gone:True", "R-1:2026-12-13:False" }, sold.Select(e => e.Receipt + ":" + e.Lot + ":" + e.Voided));
         }
 
-        [Fact] // WEIGH-13
+        [Fact]
         public void Expiry_board_marks_down_returns_and_writes_off()
         {
             var products = new List<Product> {
@@ -535,7 +535,7 @@ namespace SolsaTec.Tests
             Assert.Equal(new[] { "2026-11", "2026-12" }, rep.ByMonth.Select(g => g.Key));
         }
 
-        [Fact] // WEIGH-14
+        [Fact]
         public void Waste_write_off_is_checked_and_referenced()
         {
             Assert.Equal("", Waste.Validate(2m, "spoiled"));
