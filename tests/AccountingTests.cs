@@ -54,7 +54,7 @@ namespace SolsaTec.Tests
             .Select(g => (g.Key, n: g.Sum(l => l.Debit - l.Credit))).Where(x => x.n != 0).ToDictionary(x => x.Key, x => x.n);
 
         [Fact]
-        public void Acc01_period_journal_from_two_days_of_till_records()
+        public void Period_journal_from_two_days_of_till_records()
         {
             var j = TwoDays(new AccOptions());
             Assert.True(j.Balanced);
@@ -76,7 +76,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc02_account_map_from_settings()
+        public void Account_map_from_settings()
         {
             var set = new Dictionary<string, string> { { AccMap.KeySoftware, " XERO " }, { AccMap.KeyBy, "rate" }, { AccMap.KeyDiscounts, "enabled" },
                 { AccMap.KeyMap, "cash=Drawer%20A|090&vat%3A1400=&bogus" } };
@@ -100,7 +100,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc03_export_files_for_tally_zoho_quickbooks_xero_and_csv()
+        public void Export_files_for_tally_zoho_quickbooks_xero_and_csv()
         {
             var j = TwoDays(new AccOptions { SalesBy = AccOptions.BySingle });
             var map = AccMap.Load(k => null, "EG", "en");
@@ -173,7 +173,7 @@ namespace SolsaTec.Tests
         static string Code(Func<Task> a) => Assert.ThrowsAsync<BooksException>(a).Result.Code;
 
         [Fact]
-        public async Task Acc04_post_and_reverse_a_manual_entry()
+        public async Task Post_and_reverse_a_manual_entry()
         {
             var store = new MemLedger(Chart(D1));
             var ledger = new BooksLedger(store, () => "E" + store.Entries.Count, () => new DateTimeOffset(D2.AddHours(9), TimeSpan.Zero));
@@ -203,7 +203,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc13_pos_day_with_expenses_and_payroll_posts_to_the_chart()
+        public void Pos_day_with_expenses_and_payroll_posts_to_the_chart()
         {
             var snap = Chart(D2);
             var j = TwoDays(new AccOptions { SalesBy = AccOptions.BySingle });
@@ -249,7 +249,7 @@ namespace SolsaTec.Tests
             new BooksDocumentLine { Description = text, Quantity = qty, Price = price, TaxCode = tax, DiscountPercent = pct };
 
         [Fact]
-        public void Acc05_quote_to_invoice_and_credit_note()
+        public void Quote_to_invoice_and_credit_note()
         {
             var taxes = Taxes();
             var quote = new BooksDocument { Id = "Q1", Kind = "quote", Number = "QT-1", Customer = "c1", Day = "2026-12-14", Due = "2026-12-28", DocumentDiscount = 500,
@@ -287,7 +287,7 @@ namespace SolsaTec.Tests
         static (long, string) Pick(BooksSelectedPrice p) => (p.Price, p.Source);
 
         [Fact]
-        public void Acc06_bill_payment_and_egypt_withholding()
+        public void Bill_payment_and_egypt_withholding()
         {
             var bill = new BooksBill { Id = "B1", Supplier = "s1", Day = "2026-12-14", Due = "2027-01-13", Number = "BL-1",
                 Lines = { new BooksDocumentLine { Description = "Rent", Price = 300000, TaxCode = "EXEMPT", Account = "6100" },
@@ -319,7 +319,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc07_currencies_and_month_end_revaluation()
+        public void Currencies_and_month_end_revaluation()
         {
             Assert.Equal(485000, BooksFx.Convert(10000, "USD", "EGP", 48_500000));          // 100.00 USD at 48.5
             Assert.Equal(32000, BooksFx.Convert(1000, "JPY", "EGP", 320000));              // 1000 yen at 0.32
@@ -351,7 +351,7 @@ namespace SolsaTec.Tests
             + ":61:261215D2500,NCHGFEE\n:62F:C261215JPY110000,\n";
 
         [Fact]
-        public void Acc08_bank_statements_matching_and_postings()
+        public void Bank_statements_matching_and_postings()
         {
             // Amounts land in the currency's own minor units: fils for KWD, whole yen for JPY.
             var kwd = BooksStatementText.Ofx(KwdOfx);
@@ -403,7 +403,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc09_uae_return_by_emirate_and_egypt_pos_day()
+        public void Uae_return_by_emirate_and_egypt_pos_day()
         {
             var taxes = BooksPack.Of("AE").Taxes.ToDictionary(x => x.Code);
             foreach (var x in taxes.Values) { x.OutputAccount = "2100"; x.InputAccount = "1300"; }
@@ -441,7 +441,7 @@ namespace SolsaTec.Tests
             new BooksMonthBalance { Month = month, Account = account, Branch = branch, Debit = debit, Credit = credit };
 
         [Fact]
-        public void Acc10_statements_budget_forecast_and_owner_figures()
+        public void Statements_budget_forecast_and_owner_figures()
         {
             var accounts = Chart(D1).Accounts.Values.ToList();
             var balances = new[]
@@ -489,7 +489,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc11_fixed_asset_schedule_depreciation_and_disposal()
+        public void Fixed_asset_schedule_depreciation_and_disposal()
         {
             var oven = new BooksAsset { Id = "A1", Name = "Oven", Acquired = "2026-01-10", Start = "2026-01", Cost = 120000, LifeMonths = 12,
                 AssetAccount = "1600", AccumulatedAccount = "1610", ExpenseAccount = "5600" };
@@ -513,7 +513,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc12_year_end_closes_income_and_opens_balances()
+        public void Year_end_closes_income_and_opens_balances()
         {
             var chart = Chart(D1).Accounts;
             Assert.Equal(("2026-07", "2027-06"), BooksYearClosing.Period(2026, "07-01"));
@@ -543,7 +543,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc14_recurring_journal_and_journal_search()
+        public void Recurring_journal_and_journal_search()
         {
             var snap = Chart(D1);
             var rent = BooksRules.Prepare(new PostingRequest { Tenant = "t1", Source = "books.manual", SourceRef = "m1", Branch = "main", Memo = "December rent",
@@ -574,7 +574,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc16_books_csv_and_attachment_rules()
+        public void Books_csv_and_attachment_rules()
         {
             var csv = BooksExport.Csv(new List<object[]> { new object[] { "Code", "Name", "Amount" }, new object[] { "4010", "Sales \"dine-in\"", 1234.5m }, new object[] { 7L, "=SUM(A1)", -3m } });
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, csv.Take(3));
@@ -608,7 +608,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc17_vat_summary_by_rate_day_category_and_deposit()
+        public void Vat_summary_by_rate_day_category_and_deposit()
         {
             var sales = VatSales();
             var r = TaxReport.OfSales(D1, D2, sales, true, s => s.Kind == Sale.KindSale && s.ReceiptNo == 1 ? "Valid" : null);
@@ -645,7 +645,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc18_vat_settlements_gaps_changes_and_proposal()
+        public void Vat_settlements_gaps_changes_and_proposal()
         {
             var sales = VatSales();
             var r = TaxReport.OfSales(D1, D2, sales, false, null);
@@ -679,7 +679,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc19_vat_report_as_sections_csv_and_thermal_lines()
+        public void Vat_report_as_sections_csv_and_thermal_lines()
         {
             var r = TaxReport.OfSales(D1, D2, VatSales(), true, null);
             var settled = new TaxSettlement { Id = "S2", From = D1, To = D1, Amount = 1400 };
@@ -725,7 +725,7 @@ namespace SolsaTec.Tests
         static Dictionary<string, string> Rows(InsSlip s) => s.Rows.ToDictionary(r => r[0], r => Bare(r[1]));
 
         [Fact]
-        public void Acc20_advance_vat_documents_rows_and_tax_entries()
+        public void Advance_vat_documents_rows_and_tax_entries()
         {
             var st = Advance().Single();
             Assert.Equal((5700L, 700L, 2280L, 280L), (st.Applied, st.VatApplied, st.Refunded, st.VatRefunded));   // VAT follows the money pro rata
@@ -775,7 +775,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc21_eta_e_receipt_with_uuid_and_queue_check()
+        public void Eta_e_receipt_with_uuid_and_queue_check()
         {
             var st = EtaShop();
             var products = new List<Product> { new Product { Id = "p1", Name = "Latte", EtaCode = "6221234567890" } };
@@ -809,7 +809,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc22_eta_documents_for_an_advance_its_use_and_refund()
+        public void Eta_documents_for_an_advance_its_use_and_refund()
         {
             var docs = EtaAdvance.Of(Advance(), null, null);
             Assert.Equal(new[] { ("AV:D1", "sale", "AV1-000001", 11400L, 1400L, ""), ("AU:D2", "return", "AV1-000001-U1", 5700L, 700L, "AV:D1"), ("AC:D3", "return", "CN1-000001", 2280L, 280L, "AV:D1") },
@@ -833,7 +833,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc23_asset_depreciation_schedule_disposal_and_categories()
+        public void Asset_depreciation_schedule_disposal_and_categories()
         {
             // 1200.00 over 12 months, bought on 21 January: January is charged 11/31 of a month, the last month the rest.
             var oven = new FaBasis { Cost = 120000, Life = 12, Method = FaKeys.StraightLine, Start = new DateTime(2026, 1, 21) };
@@ -868,7 +868,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc24_asset_count_against_the_register()
+        public void Asset_count_against_the_register()
         {
             var scanned = new[] { "FA-000003", "fa 1", "FA-000001", "FA-000009", "not a tag", "FA-000000" }.Select(FaKeys.ParseTag);
             var r = FaCount.Compare(new long[] { 5, 1, 2, 3, 3 }, scanned);
@@ -880,7 +880,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc25_group_consolidation_in_one_currency()
+        public void Group_consolidation_in_one_currency()
         {
             var cairo = new EntityFigures { Tenant = "cai", Name = "Cairo", Currency = "EGP", Sales = 1140000, Revenue = 1000000, Cost = 600000, Profit = 400000,
                 Receivables = 200000, IcSales = 100000, IcSalesGross = 114000, IcReceivables = 50000, IcUnrealised = 10000, Receipts = 100 };
@@ -914,7 +914,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc26_group_master_data_push()
+        public void Group_master_data_push()
         {
             PushItem P(string id, string name, string barcode, params (string f, string v)[] fields)
             {
@@ -946,7 +946,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc01_refunded_service_keeps_its_share_of_tax()
+        public void Refunded_service_keeps_its_share_of_tax()
         {
             // 100.00 of goods with 10% service and 14% VAT inside: the service is 10.00, 8.77 of it before tax.
             var s = new Sale { Time = D1.AddHours(10), Tender = "CASH", VatPercent = 14, ServicePercent = 10, Number = "T1-1", Lines = { new SaleLine { Qty = 1, Price = 100 } } };
@@ -956,7 +956,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public async Task Acc04_account_merge_moves_cost_centre_balances()
+        public async Task Account_merge_moves_cost_centre_balances()
         {
             var store = new MemLedger(Chart(D1));
             store.Snap.Accounts["6110"] = new BooksAccount { Id = "6110", Code = "6110", Name = "Rent and rates", Kind = "expense" };
@@ -974,7 +974,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc05_refused_delivery_leaves_the_order_as_it_was()
+        public void Refused_delivery_leaves_the_order_as_it_was()
         {
             var order = new BooksDocument { Id = "O1", Kind = "order", Status = "sent", Customer = "c1", Day = "2026-12-14", Due = "2026-12-28",
                 Lines = { Item("Tables", 2000, 10000, "VAT14"), Item("Chairs", 4000, 5000, "VAT14") } };
@@ -988,7 +988,7 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void Acc20_use_undone_later_shows_in_the_report_and_on_the_credit_note()
+        public void Use_undone_later_shows_in_the_report_and_on_the_credit_note()
         {
             // 114.00 taken and 57.00 used on the 14th; the sale is undone on the 15th and 22.80 refunded.
             var st = Deposits.States(new[]
