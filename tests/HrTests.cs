@@ -14,7 +14,7 @@ namespace SolsaTec.Tests
 
         // Settings: key/values and country pack -> typed settings, back to keys; errors.
         [Fact]
-        public void Hr01_SettingsPackAccessRules()
+        public void SettingsPackAccessRules()
         {
             var ae = HrSettings.From(new Dictionary<string, string> { { "hr_ot1", "9" }, { "hr_day_basis", "26" },
                 { "hr_access", "{\"u1\":\"hr_payroll\",\"u2\":\"bogus\"}" } }, " ae ");
@@ -46,7 +46,7 @@ namespace SolsaTec.Tests
 
         // Employee file lines -> checked records; documents, checklists, assets.
         [Fact]
-        public void Hr02_EmployeeFileDocumentsChecklistsAssets()
+        public void EmployeeFileDocumentsChecklistsAssets()
         {
             var files = HrEmployee.ParseLines(new[] {
                 "# header",
@@ -84,7 +84,7 @@ namespace SolsaTec.Tests
 
         // Staff records, PIN and card.
         [Fact]
-        public void Hr03_StaffPinCard()
+        public void StaffPinCard()
         {
             var staff = StaffMember.ParseLines(new[] {
                 "{\"id\":\"s1\",\"name\":\"Mona\",\"salary\":-5,\"comm\":\"2.5\",\"sched\":[{\"d\":1,\"from\":\"09:00\",\"to\":\"17:00\"},{\"d\":1,\"from\":\"10:00\",\"to\":\"11:00\"}]}",
@@ -110,7 +110,7 @@ namespace SolsaTec.Tests
 
         // Leave (EG pack; the UAE count path is in DataFilesTests): check, balance, carry, unpaid.
         [Fact]
-        public void Hr04_LeaveCheckBalanceCarryUnpaid()
+        public void LeaveCheckBalanceCarryUnpaid()
         {
             var s = HrSettings.From(null, "EG");
             var m = Person("eg1", "Mona"); m.Start = "2025-07-01";
@@ -135,7 +135,7 @@ namespace SolsaTec.Tests
 
         // Raw clock punches -> applied, held, unmapped, duplicate; the card map.
         [Fact]
-        public void Hr05_PunchRules()
+        public void PunchRulesDecide()
         {
             var mona = Person("eg1", "Mona Adel"); var omar = Person("eg2", "Omar Said");
             var files = new List<HrEmployee> { new HrEmployee { StaffId = "eg1", DeviceCode = "0042" } };
@@ -183,7 +183,7 @@ namespace SolsaTec.Tests
 
         // A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
         [Fact]
-        public void Hr06_TimesheetAndEvaluation()
+        public void TimesheetAndEvaluation()
         {
             var m = Mona(); var punches = WeekPunches();
             var ts = Attendance.Build(m, punches, Nov1, new DateTime(2026, 11, 7), TimeZoneInfo.Utc, new DateTimeOffset(2026, 11, 10, 12, 0, 0, TimeSpan.Zero), new Attendance.Options());
@@ -210,7 +210,7 @@ namespace SolsaTec.Tests
 
         // Clock-in prompt at sign-in.
         [Fact]
-        public void Hr07_ShiftStartPrompt()
+        public void ShiftStartPrompt()
         {
             var now = new DateTimeOffset(2026, 11, 2, 12, 0, 0, TimeSpan.Zero);
             Assert.Equal(("require", "prompt"), (ShiftStart.Mode(" REQUIRE "), ShiftStart.Mode("sometimes")));
@@ -234,7 +234,7 @@ namespace SolsaTec.Tests
 
         // Geofence a punch.
         [Fact]
-        public void Hr08_Geofence()
+        public void Geofence()
         {
             string doc = "{\"main\":{\"lat\":30.0444,\"lon\":31.2357,\"r\":5},\"dubai\":{\"lat\":25.2048,\"lon\":55.2708}}";
             var p = GeoPoint.Of(doc, null);
@@ -251,7 +251,7 @@ namespace SolsaTec.Tests
 
         // Weekly roster from a pattern; the rules find double booking, leave, minors, weekly hours.
         [Fact]
-        public void Hr09_RosterWeek()
+        public void RosterWeekPlan()
         {
             var am = new ShiftTemplate { Id = "am", Name = "Morning", Start = 360, End = 840, BreakMin = 30 };
             var night = new ShiftTemplate { Id = "night", Name = "Night", Start = 1320, End = 360 };
@@ -300,7 +300,7 @@ namespace SolsaTec.Tests
 
         // EG pay run for November: the week above, leave, a manual bonus; edits, period, steps, variance, postings.
         [Fact]
-        public void Hr10_PayRun()
+        public void PayRun()
         {
             var l = EgLine();
             // Day rate 10,000/30; minute rate 333.33/8/60. OT 120 min x 1.25 = 104.17; Wed absent 333.33 (Thu is leave); late 40 min = 27.78.
@@ -334,7 +334,7 @@ namespace SolsaTec.Tests
 
         // A UAE day-rate line with an allowance and two retro items; the run to JSON lines and back.
         [Fact]
-        public void Hr11_RunRecords()
+        public void RunRecords()
         {
             var f = AeFile();
             Assert.Equal(("daily", 1), (f.PayBasis, f.Items.Count));
@@ -357,7 +357,7 @@ namespace SolsaTec.Tests
 
         // Social insurance and tax tables: EG monthly and cumulative, disabled exemption, uprating; UAE GPSSA.
         [Fact]
-        public void Hr12_TaxAndSocialInsurance()
+        public void TaxAndSocialInsurance()
         {
             var eg = RuleTables.Defaults("EG");
             var end = new DateTime(2026, 3, 31);
@@ -387,7 +387,7 @@ namespace SolsaTec.Tests
 
         // Payslip, summary, register, cash sheet, year to date, org list, export, timesheet sheet.
         [Fact]
-        public void Hr13_PayslipsAndPrintouts()
+        public void PayslipsAndPrintouts()
         {
             var eg = EgLine(); var ae = AeLine(AeFile());
             var run = new HrRun { Id = "r11", From = "2026-11-01", To = "2026-11-30", Status = HrRun.Final };
@@ -425,7 +425,7 @@ namespace SolsaTec.Tests
 
         // UAE gratuity: 21 days a year to five, 30 after, the pre-2022 resignation share; EG compensation; caps.
         [Fact]
-        public void Hr14_Gratuity()
+        public void GratuityAccrues()
         {
             var g = Gratuity.FromYears(900000, 7m);                                           // AED 9,000 basic: 300 a day
             Assert.Equal((3150000L, 1800000L, 4950000L, 21600000L), (g.FirstFive, g.AfterFive, g.Amount, g.Cap));
@@ -451,7 +451,7 @@ namespace SolsaTec.Tests
 
         // A UAE leaver's final settlement: salary, leave left, notice, gratuity, open advance, assets; edit; pay line.
         [Fact]
-        public void Hr15_FinalSettlement()
+        public void FinalSettlement()
         {
             var m = Person("ae2", "Sara");
             var f = new HrEmployee { StaffId = "ae2", Joined = "2020-01-01", Basic = 900000, Housing = 300000, Contract = "open" };
@@ -480,7 +480,7 @@ namespace SolsaTec.Tests
 
         // A loan on an advance repaid through the pay run, a second advance repaid whole; a Ramadan bonus preset.
         [Fact]
-        public void Hr16_LoansAndBonuses()
+        public void LoansAndBonuses()
         {
             var loan = HrLoan.FromJson(JsonText.Parse("{\"staff\":\"eg1\",\"advance\":\"a1\",\"amount\":300000,\"instalment\":100000,\"start\":\"2026-10-01\"}"));
             Assert.Equal(new[] { "2026-11:100000:100000", "2026-12:100000:0" }, loan.Schedule(200000, Nov1).Select(x => x.Month + ":" + x.Amount + ":" + x.Left).ToArray());
@@ -510,7 +510,7 @@ namespace SolsaTec.Tests
 
         // Salary bank files: WPS SIF for the UAE line, the Egyptian bank CSV, bulk transfer, bank sheet.
         [Fact]
-        public void Hr17_BankFiles()
+        public void BankFiles()
         {
             var f = AeFile(); f.Iban = "AE07 0331 2345 6789 0123 456"; f.WpsPersonId = "100123"; f.WpsRouting = "123456789";
             var ae = AeLine(f); var eg = EgLine();
@@ -538,7 +538,7 @@ namespace SolsaTec.Tests
 
         // Letters: the edited body, merged; numbering; letterhead; the record.
         [Fact]
-        public void Hr18_Letters()
+        public void Letters()
         {
             string tpl = "{\"salary\":{\"en\":\"To [to]: [name], [title], earns [salary] since [joined]. [unknown]\"}}";
             Assert.Null(LetterTemplates.Invalid(tpl));
@@ -564,7 +564,7 @@ namespace SolsaTec.Tests
 
         // Hiring: an applicant checked against the roles, moved along, kept for a while.
         [Fact]
-        public void Hr19_Hiring()
+        public void HiringPipeline()
         {
             var roles = Hiring.Roles("Cashier, Barista,,Cashier");
             Assert.Equal(new[] { "Cashier", "Barista" }, roles.ToArray());
@@ -586,7 +586,7 @@ namespace SolsaTec.Tests
 
         // Reviews: a cycle, an entry with goals, the employee's own view, the scale.
         [Fact]
-        public void Hr20_Reviews()
+        public void Reviews()
         {
             var c = ReviewCycle.FromJson(JsonText.Parse("{\"id\":\"c1\",\"name\":\"H2 2026\",\"kind\":\"probation\",\"status\":\"odd\"}"));
             Assert.Equal((ReviewCycle.Probation, true), (c.Kind, c.Live));
@@ -607,7 +607,7 @@ namespace SolsaTec.Tests
 
         // API keys and webhooks.
         [Fact]
-        public void Hr21_ApiKeysAndWebhooks()
+        public void ApiKeysAndWebhooks()
         {
             string secret = HrApiKey.NewSecret();
             string token = HrApiKey.Compose("k1", secret);
@@ -644,7 +644,7 @@ namespace SolsaTec.Tests
 
         // Commission over a month's receipts: product, category, personal and tier rates; the team bonus.
         [Fact]
-        public void Hr22_Commission()
+        public void CommissionPerSale()
         {
             var rules = CommissionRules.Parse("{\"pct\":2,\"cats\":[{\"cat\":\"Phones\",\"pct\":5},{\"cat\":\"Phones\",\"pct\":9}]," +
                 "\"products\":[{\"pid\":\"p9\",\"pct\":0}],\"tiers\":[{\"target\":100000,\"pct\":3},{\"target\":-5,\"pct\":9}]}");
@@ -679,7 +679,7 @@ namespace SolsaTec.Tests
 
         // Tip pool: equal, by hours, by role points.
         [Fact]
-        public void Hr23_TipPool()
+        public void TipPoolShares()
         {
             var points = TipPool.ParsePoints("{\"Waiter\":2,\"runner\":1}");
             Assert.Null(TipPool.ParsePoints("{\"waiter\":2000}"));
@@ -702,7 +702,7 @@ namespace SolsaTec.Tests
 
         // Staff money ledger: entries to a running balance; what may be posted.
         [Fact]
-        public void Hr24_StaffLedger()
+        public void StaffLedgerBalances()
         {
             var all = StaffEntry.ParseLines(new[] {
                 "{\"id\":\"e1\",\"staff\":\"eg1\",\"kind\":\"commission\",\"amount\":10000,\"period\":\"2026-10\",\"at\":\"2026-11-01T10:00:00+02:00\"}",
@@ -727,7 +727,7 @@ namespace SolsaTec.Tests
 
         // Turnover over 2026: a joiner, a leaver, an erased file with no leaving day.
         [Fact]
-        public void Hr26_Turnover()
+        public void TurnoverRates()
         {
             var people = new List<StaffMember> { Person("a", "A"), Person("b", "B"), Person("c", "C"), Person("d", "D") };
             people[2].Active = false;
@@ -744,7 +744,7 @@ namespace SolsaTec.Tests
 
         // Erase a leaver after the retention period: alias everywhere, report.
         [Fact]
-        public void Hr27_EraseLeaver()
+        public void EraseLeaver()
         {
             var s = HrSettings.From(null, "EG");                                                // EG pack keeps 1,826 days
             var m = Mona(); m.Phone = "+20100"; m.SetPin("1234");
@@ -772,7 +772,7 @@ namespace SolsaTec.Tests
 
         // Self-service links and requests, delegations, notices, warnings, the org chart.
         [Fact]
-        public void Hr28_SelfServiceAndNotices()
+        public void SelfServiceAndNotices()
         {
             string token = SelfLink.NewToken();
             Assert.True(SelfLink.LooksLikeToken(token)); Assert.False(SelfLink.LooksLikeToken("0" + token.Substring(1)));
@@ -812,7 +812,7 @@ namespace SolsaTec.Tests
 
         // Document expiry board and the reminders due today.
         [Fact]
-        public void Hr29_ExpiryReminders()
+        public void ExpiryReminders()
         {
             var today = new DateTime(2026, 11, 10);
             var docs = new List<HrDocument> {
@@ -839,7 +839,7 @@ namespace SolsaTec.Tests
 
         // Emiratisation: the share due now and next, and the gap; the exact-count band.
         [Fact]
-        public void Hr30_Emiratisation()
+        public void EmiratisationTargets()
         {
             var targets = Emiratisation.From("");
             Assert.Equal(8, targets.Count);
