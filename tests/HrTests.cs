@@ -6,15 +6,15 @@ using ZalteRio;
 
 namespace SolsaTec.Tests
 {
-    // HR (issue 17): one short test per job HR-01..HR-30, an Egyptian and a UAE employee.
+    // HR: one short test per feature, an Egyptian and a UAE employee.
     public class HrTests
     {
         static readonly DateTime Nov1 = new DateTime(2026, 11, 1), Nov30 = new DateTime(2026, 11, 30);
         static StaffMember Person(string id, string name) { return new StaffMember { Id = id, Name = name, Start = "2020-01-01" }; }
 
-        // HR-01. Settings: key/values and country pack -> typed settings, back to keys; errors.
+        // Settings: key/values and country pack -> typed settings, back to keys; errors.
         [Fact]
-        public void Hr01_SettingsPackAccessRules()
+        public void SettingsPackAccessRules()
         {
             var ae = HrSettings.From(new Dictionary<string, string> { { "hr_ot1", "9" }, { "hr_day_basis", "26" },
                 { "hr_access", "{\"u1\":\"hr_payroll\",\"u2\":\"bogus\"}" } }, " ae ");
@@ -44,9 +44,9 @@ namespace SolsaTec.Tests
             Assert.Equal("a JSON object", WorkRules.Invalid("[1]"));
         }
 
-        // HR-02. Employee file lines -> checked records; documents, checklists, assets.
+        // Employee file lines -> checked records; documents, checklists, assets.
         [Fact]
-        public void Hr02_EmployeeFileDocumentsChecklistsAssets()
+        public void EmployeeFileDocumentsChecklistsAssets()
         {
             var files = HrEmployee.ParseLines(new[] {
                 "# header",
@@ -82,9 +82,9 @@ namespace SolsaTec.Tests
             Assert.Equal("hr_err_asset_name", new HrAsset { Name = " " }.Check());
         }
 
-        // HR-03. Staff records, PIN and card.
+        // Staff records, PIN and card.
         [Fact]
-        public void Hr03_StaffPinCard()
+        public void StaffPinCard()
         {
             var staff = StaffMember.ParseLines(new[] {
                 "{\"id\":\"s1\",\"name\":\"Mona\",\"salary\":-5,\"comm\":\"2.5\",\"sched\":[{\"d\":1,\"from\":\"09:00\",\"to\":\"17:00\"},{\"d\":1,\"from\":\"10:00\",\"to\":\"11:00\"}]}",
@@ -108,9 +108,9 @@ namespace SolsaTec.Tests
             Assert.Equal("feat_staff", StaffKeys.Switch);
         }
 
-        // HR-04. Leave (EG pack; the UAE count path is in DataFilesTests): check, balance, carry, unpaid.
+        // Leave (EG pack; the UAE count path is in DataFilesTests): check, balance, carry, unpaid.
         [Fact]
-        public void Hr04_LeaveCheckBalanceCarryUnpaid()
+        public void LeaveCheckBalanceCarryUnpaid()
         {
             var s = HrSettings.From(null, "EG");
             var m = Person("eg1", "Mona"); m.Start = "2025-07-01";
@@ -133,9 +133,9 @@ namespace SolsaTec.Tests
             Assert.Equal(0.5m, HrLeave.UnpaidDays(all, m, s, Nov1, Nov30));                 // half an unpaid day
         }
 
-        // HR-05. Raw clock punches -> applied, held, unmapped, duplicate; the card map.
+        // Raw clock punches -> applied, held, unmapped, duplicate; the card map.
         [Fact]
-        public void Hr05_PunchRules()
+        public void PunchRulesDecide()
         {
             var mona = Person("eg1", "Mona Adel"); var omar = Person("eg2", "Omar Said");
             var files = new List<HrEmployee> { new HrEmployee { StaffId = "eg1", DeviceCode = "0042" } };
@@ -181,9 +181,9 @@ namespace SolsaTec.Tests
         static Timesheet WeekSheet(StaffMember m) { return Attendance.Build(m, WeekPunches(), Nov1, new DateTime(2026, 11, 7), TimeZoneInfo.Utc, new DateTimeOffset(2026, 11, 10, 12, 0, 0, TimeSpan.Zero), new Attendance.Options()); }
         static readonly List<LeaveRequest> Nov5Leave = new List<LeaveRequest> { new LeaveRequest { Staff = "eg1", Type = "annual", From = "2026-11-05", To = "2026-11-05", Status = "approved" } };
 
-        // HR-06. A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
+        // A week of punches with a late day, overtime, an absence and a leave day -> timesheet and its evaluation.
         [Fact]
-        public void Hr06_TimesheetAndEvaluation()
+        public void TimesheetAndEvaluation()
         {
             var m = Mona(); var punches = WeekPunches();
             var ts = Attendance.Build(m, punches, Nov1, new DateTime(2026, 11, 7), TimeZoneInfo.Utc, new DateTimeOffset(2026, 11, 10, 12, 0, 0, TimeSpan.Zero), new Attendance.Options());
@@ -208,9 +208,9 @@ namespace SolsaTec.Tests
             Assert.Equal(7, Attendance.Effective(punches.Concat(new[] { fix })).Count(p => p.Staff == "eg1"));
         }
 
-        // HR-07. Clock-in prompt at sign-in.
+        // Clock-in prompt at sign-in.
         [Fact]
-        public void Hr07_ShiftStartPrompt()
+        public void ShiftStartPrompt()
         {
             var now = new DateTimeOffset(2026, 11, 2, 12, 0, 0, TimeSpan.Zero);
             Assert.Equal(("require", "prompt"), (ShiftStart.Mode(" REQUIRE "), ShiftStart.Mode("sometimes")));
@@ -232,9 +232,9 @@ namespace SolsaTec.Tests
             Assert.False(ShiftStart.Blocks("prompt", true, null, "giza"));
         }
 
-        // HR-08. Geofence a punch.
+        // Geofence a punch.
         [Fact]
-        public void Hr08_Geofence()
+        public void Geofence()
         {
             string doc = "{\"main\":{\"lat\":30.0444,\"lon\":31.2357,\"r\":5},\"dubai\":{\"lat\":25.2048,\"lon\":55.2708}}";
             var p = GeoPoint.Of(doc, null);
@@ -249,9 +249,9 @@ namespace SolsaTec.Tests
             Assert.Equal("branch → {lat, lon, r}", GeoPoint.Invalid("{\"main\":{\"lat\":95,\"lon\":0}}"));
         }
 
-        // HR-09. Weekly roster from a pattern; the rules find double booking, leave, minors, weekly hours.
+        // Weekly roster from a pattern; the rules find double booking, leave, minors, weekly hours.
         [Fact]
-        public void Hr09_RosterWeek()
+        public void RosterWeekPlan()
         {
             var am = new ShiftTemplate { Id = "am", Name = "Morning", Start = 360, End = 840, BreakMin = 30 };
             var night = new ShiftTemplate { Id = "night", Name = "Night", Start = 1320, End = 360 };
@@ -298,9 +298,9 @@ namespace SolsaTec.Tests
         }
         static PayLine AeLine(HrEmployee f) { return HrPayroll.Compute(new PayInput { Staff = Person("ae1", "Sara"), File = f, Retro = AeRetro() }, HrSettings.From(null, "AE"), Nov1, Nov30, null, null); }
 
-        // HR-10. EG pay run for November: the week above, leave, a manual bonus; edits, period, steps, variance, postings.
+        // EG pay run for November: the week above, leave, a manual bonus; edits, period, steps, variance, postings.
         [Fact]
-        public void Hr10_PayRun()
+        public void PayRun()
         {
             var l = EgLine();
             // Day rate 10,000/30; minute rate 333.33/8/60. OT 120 min x 1.25 = 104.17; Wed absent 333.33 (Thu is leave); late 40 min = 27.78.
@@ -332,9 +332,9 @@ namespace SolsaTec.Tests
             Assert.Equal((run.Net, 0), (post.Expense, post.Entries.Count));              // no commission, no repayments
         }
 
-        // HR-11. A UAE day-rate line with an allowance and two retro items; the run to JSON lines and back.
+        // A UAE day-rate line with an allowance and two retro items; the run to JSON lines and back.
         [Fact]
-        public void Hr11_RunRecords()
+        public void RunRecords()
         {
             var f = AeFile();
             Assert.Equal(("daily", 1), (f.PayBasis, f.Items.Count));
@@ -355,9 +355,9 @@ namespace SolsaTec.Tests
             Assert.Equal((420000L, 30000L, 2), (back[0].Lines[0].DaysPay, back[0].Lines[0].ItemAllowances, back[0].Lines[0].Retros.Count));
         }
 
-        // HR-12. Social insurance and tax tables: EG monthly and cumulative, disabled exemption, uprating; UAE GPSSA.
+        // Social insurance and tax tables: EG monthly and cumulative, disabled exemption, uprating; UAE GPSSA.
         [Fact]
-        public void Hr12_TaxAndSocialInsurance()
+        public void TaxAndSocialInsurance()
         {
             var eg = RuleTables.Defaults("EG");
             var end = new DateTime(2026, 3, 31);
@@ -385,9 +385,9 @@ namespace SolsaTec.Tests
             Assert.Equal(2, RuleTables.From("[]", "", "EG").Si.Count);                     // empty tax list kept, SI defaults
         }
 
-        // HR-13. Payslip, summary, register, cash sheet, year to date, org list, export, timesheet sheet.
+        // Payslip, summary, register, cash sheet, year to date, org list, export, timesheet sheet.
         [Fact]
-        public void Hr13_PayslipsAndPrintouts()
+        public void PayslipsAndPrintouts()
         {
             var eg = EgLine(); var ae = AeLine(AeFile());
             var run = new HrRun { Id = "r11", From = "2026-11-01", To = "2026-11-30", Status = HrRun.Final };
@@ -423,9 +423,9 @@ namespace SolsaTec.Tests
             Assert.Equal((5, "25:20", "2:00"), (sheet[1].Rows.Count, (string)sheet[1].TotalRow[4], (string)sheet[1].TotalRow[5]));   // 1,520 min, 120 OT
         }
 
-        // HR-14. UAE gratuity: 21 days a year to five, 30 after, the pre-2022 resignation share; EG compensation; caps.
+        // UAE gratuity: 21 days a year to five, 30 after, the pre-2022 resignation share; EG compensation; caps.
         [Fact]
-        public void Hr14_Gratuity()
+        public void GratuityAccrues()
         {
             var g = Gratuity.FromYears(900000, 7m);                                           // AED 9,000 basic: 300 a day
             Assert.Equal((3150000L, 1800000L, 4950000L, 21600000L), (g.FirstFive, g.AfterFive, g.Amount, g.Cap));
@@ -449,9 +449,9 @@ namespace SolsaTec.Tests
             Assert.Equal("a JSON list of end-of-service tables", EosTable.Invalid("{}"));
         }
 
-        // HR-15. A UAE leaver's final settlement: salary, leave left, notice, gratuity, open advance, assets; edit; pay line.
+        // A UAE leaver's final settlement: salary, leave left, notice, gratuity, open advance, assets; edit; pay line.
         [Fact]
-        public void Hr15_FinalSettlement()
+        public void FinalSettlement()
         {
             var m = Person("ae2", "Sara");
             var f = new HrEmployee { StaffId = "ae2", Joined = "2020-01-01", Basic = 900000, Housing = 300000, Contract = "open" };
@@ -478,9 +478,9 @@ namespace SolsaTec.Tests
             Assert.Equal((261400L, 70000L, 10000m, 7200000L), (w.Line("encash").Amount, w.Line("notice").Amount, w.GratuityDetail.DailyWage, w.GratuityDetail.Cap));
         }
 
-        // HR-16. A loan on an advance repaid through the pay run, a second advance repaid whole; a Ramadan bonus preset.
+        // A loan on an advance repaid through the pay run, a second advance repaid whole; a Ramadan bonus preset.
         [Fact]
-        public void Hr16_LoansAndBonuses()
+        public void LoansAndBonuses()
         {
             var loan = HrLoan.FromJson(JsonText.Parse("{\"staff\":\"eg1\",\"advance\":\"a1\",\"amount\":300000,\"instalment\":100000,\"start\":\"2026-10-01\"}"));
             Assert.Equal(new[] { "2026-11:100000:100000", "2026-12:100000:0" }, loan.Schedule(200000, Nov1).Select(x => x.Month + ":" + x.Amount + ":" + x.Left).ToArray());
@@ -508,9 +508,9 @@ namespace SolsaTec.Tests
             Assert.False(item.Applies(new DateTime(2026, 12, 1), new DateTime(2026, 12, 31)));
         }
 
-        // HR-17. Salary bank files: WPS SIF for the UAE line, the Egyptian bank CSV, bulk transfer, bank sheet.
+        // Salary bank files: WPS SIF for the UAE line, the Egyptian bank CSV, bulk transfer, bank sheet.
         [Fact]
-        public void Hr17_BankFiles()
+        public void BankFiles()
         {
             var f = AeFile(); f.Iban = "AE07 0331 2345 6789 0123 456"; f.WpsPersonId = "100123"; f.WpsRouting = "123456789";
             var ae = AeLine(f); var eg = EgLine();
@@ -536,9 +536,9 @@ namespace SolsaTec.Tests
             Assert.Equal((eg.Net + ae.BankAmount) / 100m, (decimal)Wps.BankSheet(run, k => k, v => v / 100m).TotalRow[5]);
         }
 
-        // HR-18. Letters: the edited body, merged; numbering; letterhead; the record.
+        // Letters: the edited body, merged; numbering; letterhead; the record.
         [Fact]
-        public void Hr18_Letters()
+        public void Letters()
         {
             string tpl = "{\"salary\":{\"en\":\"To [to]: [name], [title], earns [salary] since [joined]. [unknown]\"}}";
             Assert.Null(LetterTemplates.Invalid(tpl));
@@ -562,9 +562,9 @@ namespace SolsaTec.Tests
             Assert.Equal(("L-2026-0007", merged, true), (rec.Number, rec.Body, rec.IsVoid));
         }
 
-        // HR-19. Hiring: an applicant checked against the roles, moved along, kept for a while.
+        // Hiring: an applicant checked against the roles, moved along, kept for a while.
         [Fact]
-        public void Hr19_Hiring()
+        public void HiringPipeline()
         {
             var roles = Hiring.Roles("Cashier, Barista,,Cashier");
             Assert.Equal(new[] { "Cashier", "Barista" }, roles.ToArray());
@@ -584,9 +584,9 @@ namespace SolsaTec.Tests
             Assert.True(Hiring.Expired(a, new DateTime(2026, 10, 28), 180));                  // 1 May + 180 days
         }
 
-        // HR-20. Reviews: a cycle, an entry with goals, the employee's own view, the scale.
+        // Reviews: a cycle, an entry with goals, the employee's own view, the scale.
         [Fact]
-        public void Hr20_Reviews()
+        public void Reviews()
         {
             var c = ReviewCycle.FromJson(JsonText.Parse("{\"id\":\"c1\",\"name\":\"H2 2026\",\"kind\":\"probation\",\"status\":\"odd\"}"));
             Assert.Equal((ReviewCycle.Probation, true), (c.Kind, c.Live));
@@ -605,9 +605,9 @@ namespace SolsaTec.Tests
             Assert.False(ReviewScale.Has("Poor,Good,Great", "4"));
         }
 
-        // HR-21. API keys and webhooks.
+        // API keys and webhooks.
         [Fact]
-        public void Hr21_ApiKeysAndWebhooks()
+        public void ApiKeysAndWebhooks()
         {
             string secret = HrApiKey.NewSecret();
             string token = HrApiKey.Compose("k1", secret);
@@ -642,9 +642,9 @@ namespace SolsaTec.Tests
             return s;
         }
 
-        // HR-22. Commission over a month's receipts: product, category, personal and tier rates; the team bonus.
+        // Commission over a month's receipts: product, category, personal and tier rates; the team bonus.
         [Fact]
-        public void Hr22_Commission()
+        public void CommissionPerSale()
         {
             var rules = CommissionRules.Parse("{\"pct\":2,\"cats\":[{\"cat\":\"Phones\",\"pct\":5},{\"cat\":\"Phones\",\"pct\":9}]," +
                 "\"products\":[{\"pid\":\"p9\",\"pct\":0}],\"tiers\":[{\"target\":100000,\"pct\":3},{\"target\":-5,\"pct\":9}]}");
@@ -677,9 +677,9 @@ namespace SolsaTec.Tests
             Assert.Equal("cairo|2026-11|eg1", CommApproval.IdOf("cairo", "2026-11", "eg1"));
         }
 
-        // HR-23. Tip pool: equal, by hours, by role points.
+        // Tip pool: equal, by hours, by role points.
         [Fact]
-        public void Hr23_TipPool()
+        public void TipPoolShares()
         {
             var points = TipPool.ParsePoints("{\"Waiter\":2,\"runner\":1}");
             Assert.Null(TipPool.ParsePoints("{\"waiter\":2000}"));
@@ -700,9 +700,9 @@ namespace SolsaTec.Tests
             Assert.Equal((TipPool.RulePoints, 3, 2500L), (back.Rule, back.Shares.Count, back.Of("c").Amount));
         }
 
-        // HR-24. Staff money ledger: entries to a running balance; what may be posted.
+        // Staff money ledger: entries to a running balance; what may be posted.
         [Fact]
-        public void Hr24_StaffLedger()
+        public void StaffLedgerBalances()
         {
             var all = StaffEntry.ParseLines(new[] {
                 "{\"id\":\"e1\",\"staff\":\"eg1\",\"kind\":\"commission\",\"amount\":10000,\"period\":\"2026-10\",\"at\":\"2026-11-01T10:00:00+02:00\"}",
@@ -725,9 +725,9 @@ namespace SolsaTec.Tests
             Assert.Equal("", StaffLedger.Check(new StaffEntry { Staff = "eg1", Kind = "advance", Amount = 5, Drawer = true }, all));
         }
 
-        // HR-26. Turnover over 2026: a joiner, a leaver, an erased file with no leaving day.
+        // Turnover over 2026: a joiner, a leaver, an erased file with no leaving day.
         [Fact]
-        public void Hr26_Turnover()
+        public void TurnoverRates()
         {
             var people = new List<StaffMember> { Person("a", "A"), Person("b", "B"), Person("c", "C"), Person("d", "D") };
             people[2].Active = false;
@@ -742,9 +742,9 @@ namespace SolsaTec.Tests
             Assert.Equal(0m, Turnover.Of(null, null, Nov1, Nov30).Rate);
         }
 
-        // HR-27. Erase a leaver after the retention period: alias everywhere, report.
+        // Erase a leaver after the retention period: alias everywhere, report.
         [Fact]
-        public void Hr27_EraseLeaver()
+        public void EraseLeaver()
         {
             var s = HrSettings.From(null, "EG");                                                // EG pack keeps 1,826 days
             var m = Mona(); m.Phone = "+20100"; m.SetPin("1234");
@@ -770,9 +770,9 @@ namespace SolsaTec.Tests
             Assert.Equal("hr_err_er_done", HrErase.Refusal(m, f, s, new DateTime(2026, 1, 1), alias));
         }
 
-        // HR-28. Self-service links and requests, delegations, notices, warnings, the org chart.
+        // Self-service links and requests, delegations, notices, warnings, the org chart.
         [Fact]
-        public void Hr28_SelfServiceAndNotices()
+        public void SelfServiceAndNotices()
         {
             string token = SelfLink.NewToken();
             Assert.True(SelfLink.LooksLikeToken(token)); Assert.False(SelfLink.LooksLikeToken("0" + token.Substring(1)));
@@ -810,9 +810,9 @@ namespace SolsaTec.Tests
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(svg, "<path").Count);          // boss-a, boss-b, a-c
         }
 
-        // HR-29. Document expiry board and the reminders due today.
+        // Document expiry board and the reminders due today.
         [Fact]
-        public void Hr29_ExpiryReminders()
+        public void ExpiryReminders()
         {
             var today = new DateTime(2026, 11, 10);
             var docs = new List<HrDocument> {
@@ -837,9 +837,9 @@ namespace SolsaTec.Tests
             Assert.Equal("hr-doc:d1:2026-11-22:30", due[3].Ref);
         }
 
-        // HR-30. Emiratisation: the share due now and next, and the gap; the exact-count band.
+        // Emiratisation: the share due now and next, and the gap; the exact-count band.
         [Fact]
-        public void Hr30_Emiratisation()
+        public void EmiratisationTargets()
         {
             var targets = Emiratisation.From("");
             Assert.Equal(8, targets.Count);
