@@ -336,8 +336,8 @@ namespace ZalteRio
             {
                 journal.Add(false, Fmt.Date(r.Voucher.Day), r.Voucher.Number, KindName(r.Voucher.Kind, locale),
                     r.Voucher.Reference, r.Account.Code, r.Ledger, r.Contact, Narration(r.Voucher, locale),
-                    r.Line.Debit == 0 ? null : (object)Money.FromMinor(r.Line.Debit),
-                    r.Line.Credit == 0 ? null : (object)Money.FromMinor(r.Line.Credit),
+                    r.Line.Debit == 0 ? null : Money.FromMinor(r.Line.Debit),
+                    r.Line.Credit == 0 ? null : Money.FromMinor(r.Line.Credit),
                     shop.Currency, r.Voucher.Branch);
                 debits += r.Line.Debit; credits += r.Line.Credit;
             }

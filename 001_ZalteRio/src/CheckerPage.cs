@@ -73,7 +73,7 @@ namespace ZalteRio
                 string t = second.Length > 0 ? (L.GetIn(k, second) ?? "") : "";
                 // A second text equal to the first is sent as empty, so the script shows a line
                 // once rather than twice.
-                labels.Set(k, new List<object> { (object)p, (object)(t == p ? "" : t) });
+                labels.Set(k, new List<object> { p, (t == p ? "" : t) });
             }
             bool rtl = L.IsRtlLocale(primary);
             string lang = L.LanguageOf(primary);

@@ -71,7 +71,7 @@ namespace ZalteRio
             var pr = new List<object>();
             foreach (var e in Products) pr.Add(JsonText.Obj().Set("pid", e.Key).Set("pct", e.Value.ToString("0.##", CultureInfo.InvariantCulture)));
             var tr = new List<object>();
-            foreach (var e in Tiers) tr.Add(JsonText.Obj().Set("target", (object)Money.ToMinor(e.Key)).Set("pct", e.Value.ToString("0.##", CultureInfo.InvariantCulture)));
+            foreach (var e in Tiers) tr.Add(JsonText.Obj().Set("target", Money.ToMinor(e.Key)).Set("pct", e.Value.ToString("0.##", CultureInfo.InvariantCulture)));
             if (cats.Count > 0) o.Set("cats", cats);
             if (pr.Count > 0) o.Set("products", pr);
             if (tr.Count > 0) o.Set("tiers", tr);

@@ -157,7 +157,7 @@ namespace ZalteRio
                 long amt = Money.ToMinor(e.Amount);
                 b += e.Reduces ? -amt : amt;
                 account.Rows.Add(new object[] { e.Time.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
-                    describe != null ? describe(e) : e.Type, e.Reduces ? "" : (object)Money.FromMinor(amt), e.Reduces ? (object)Money.FromMinor(amt) : "", Money.FromMinor(b) });
+                    describe != null ? describe(e) : e.Type, e.Reduces ? "" : Money.FromMinor(amt), e.Reduces ? Money.FromMinor(amt) : "", Money.FromMinor(b) });
             }
             account.TotalRow = new object[] { t("ins_balance"), "", "", "", Money.FromMinor(b) };
             sections.Add(account);

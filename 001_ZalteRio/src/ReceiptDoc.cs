@@ -322,9 +322,9 @@ namespace ZalteRio
             if (Type != ReceiptRow.Rule) o.Set("label", Label).Set("style", Style);
             if (Type == ReceiptRow.Pair) o.Set("value", Value);
             // Flags are written only when true, so a reader treats an absent flag as false.
-            if (Strong) o.Set("strong", (object)true);
-            if (Ltr) o.Set("ltr", (object)true);
-            if (NoGap) o.Set("no_gap", (object)true);
+            if (Strong) o.Set("strong", true);
+            if (Ltr) o.Set("ltr", true);
+            if (NoGap) o.Set("no_gap", true);
             return o;
         }
     }

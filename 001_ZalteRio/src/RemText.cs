@@ -239,7 +239,7 @@ namespace ZalteRio
                     M(r.A.Ageing[2]), M(r.A.Ageing[3]), D(r.A.LastPayment, date),
                     r.P == null ? "" : D(r.P.LastDate, date),
                     r.P == null || !r.P.HasPromise ? "" : D(Fmt.ParseDate(r.P.PromiseDay), date),
-                    r.Limit < 0 ? (object)"" : M(r.Limit) });
+                    r.Limit < 0 ? "" : M(r.Limit) });
             // Each total sits under its own column, so this row must keep the same 14 cells as the
             // header.
             s.TotalRow = new object[] { t("rem_total"), "", M(totals.Owed), M(totals.Overdue),
@@ -331,7 +331,7 @@ namespace ZalteRio
                     run += e.Reduces ? -v : v;
                     s.Rows.Add(new object[] { date(e.Time.Date),
                         Describe(e, t) + (e.ReceiptNo > 0 ? " #" + e.ReceiptNo.ToString(System.Globalization.CultureInfo.InvariantCulture) : ""),
-                        e.Reduces ? (object)"" : M(v), e.Reduces ? (object)M(v) : "", M(run) });
+                        e.Reduces ? "" : M(v), e.Reduces ? M(v) : "", M(run) });
                 }
             list.Add(s);
             return list;

@@ -124,9 +124,9 @@ namespace ZalteRio.Bookings
                     // A key with no availability entry leaves avail at zero, and Rate then reports
                     // zero utilisation.
                     input.Available.TryGetValue((dimension == "staff" ? "S:" : "R:") + key.Id, out var avail);
-                    s.Rows.Add(new object[] { key.Name, minutes, dimension == "service" ? "" : (object)avail,
-                        dimension == "service" ? "" : (object)Rate(minutes, avail),
-                        dimension == "resource" ? "" : (object)Money.FromMinor(done.SelectMany(a => a.Items).Where(match).Sum(i => i.Revenue)) });
+                    s.Rows.Add(new object[] { key.Name, minutes, dimension == "service" ? "" : avail,
+                        dimension == "service" ? "" : Rate(minutes, avail),
+                        dimension == "resource" ? "" : Money.FromMinor(done.SelectMany(a => a.Items).Where(match).Sum(i => i.Revenue)) });
                 }
             }
 
@@ -149,7 +149,7 @@ namespace ZalteRio.Bookings
 
             var prepaid = S("liability", new[] { "apt_name", "apt_sessions", "apt_amount" });
             foreach (var p in input.Purchases)
-                prepaid.Rows.Add(new object[] { p.Id, p.Unlimited ? l.T("apt_unlimited") : (object)p.Left,
+                prepaid.Rows.Add(new object[] { p.Id, p.Unlimited ? l.T("apt_unlimited") : p.Left,
                     Money.FromMinor(BookingMoney.Liability(p, null, p.FrozenAt ?? now)) });
 
             var reminders = S("reminders", new[] { "apt_status", "apt_visits", "apt_report_noshow_rate" });
