@@ -96,7 +96,7 @@ namespace ZalteRio
             // Prices are held in minor units and divided by the home country's MinorScale. With a
             // scale of 100, 49900 becomes 499 and 13250 becomes 132.50. A whole value prints with
             // no fraction.
-            decimal v = (decimal) minor / CountryPacks.Home.MinorScale;
+            decimal v = minor / CountryPacks.Home.MinorScale;
             return v == decimal.Truncate(v)
                 ? v.ToString("#,0", CultureInfo.InvariantCulture)
                 : v.ToString("#,0.00", CultureInfo.InvariantCulture);

@@ -221,7 +221,7 @@ namespace ZalteRio
                 if (left <= 0) continue;
                 // The cost is pro-rated by the share still unbilled. For example, 10.000 received
                 // for 50.00 with 4.000 left gives 20.00.
-                long gross = kv.Value == 0 ? 0 : Money.ToMinor(booked[kv.Key] * (decimal)left / kv.Value);
+                long gross = kv.Value == 0 ? 0 : Money.ToMinor(booked[kv.Key] * left / kv.Value);
                 unbilled[kv.Key] = new[] { left, gross };
             }
             // Null rather than an empty map, so callers can tell "nothing to bill" apart from a

@@ -113,7 +113,7 @@ namespace ZalteRio
                     // last row of the life closes the book down to salvage, so carrying +
                     // salvage = cost once the life is over.
                     long raw = last ? floor : Math.Min(floor, Math.Max(0,
-                        Round((decimal)(nbvNow * b.Rate) * f / 120000)));
+                        Round((nbvNow * b.Rate) * f / 120000)));
                     row.Charge = raw; accum += raw;
                 }
                 else
@@ -125,7 +125,7 @@ namespace ZalteRio
                     // balance's share of the months run since; the last month takes the
                     // whole balance.
                     long target = last || span <= 0 ? accumAtRate + balance
-                        : accumAtRate + Round((decimal)balance * (used - rateUsed) / span);
+                        : accumAtRate + Round(balance * (used - rateUsed) / span);
                     // Charges come from the cumulative target rather than per-month rounding, so
                     // rounding never accumulates drift; a falling target gives zero, never a
                     // credit.

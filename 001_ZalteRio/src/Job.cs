@@ -308,7 +308,7 @@ namespace ZalteRio
         /// becomes 500. The product is a long multiply, so very large values overflow before any
         /// rounding.
         /// </summary>
-        public long Total { get { return (long)Math.Round((decimal)(Qty * Price) / 1000m, 0, MidpointRounding.AwayFromZero); } }
+        public long Total { get { return (long)Math.Round((Qty * Price) / 1000m, 0, MidpointRounding.AwayFromZero); } }
         /// <summary>
         /// Only item and fabric lines count as physical pieces. A fractional quantity rounds up, so
         /// Qty 1500 counts as 2 pieces and Qty 0 counts as 0. The 0 floor stops a negative quantity

@@ -29,7 +29,7 @@ namespace ZalteRio
 		{
 			// Returns basis points. Example: part 1 of whole 3 gives 3333.33, rounded to 3333. A
 			// part larger than the whole gives more than 10000.
-			return whole > 0 ? Round((decimal)part * 10000m / (decimal)whole) : 0;
+			return whole > 0 ? Round(part * 10000m / whole) : 0;
 		}
 
 		/// <summary>

@@ -638,7 +638,7 @@ namespace ZalteRio
                 {
                     // Example: 7 units on a buy 2 get 1 deal give floor(7 / 3) = 2 sets, so the 2
                     // cheapest units are reduced.
-                    decimal sets = Math.Floor(have / (decimal)(p.BuyQty + p.GetQty));
+                    decimal sets = Math.Floor(have / (p.BuyQty + p.GetQty));
                     decimal reduce = sets * p.GetQty;
                     if (reduce <= 0m) return outMoney;
                     var taken = TakeUnits(s, need, reduce);
@@ -654,7 +654,7 @@ namespace ZalteRio
                 }
                 else
                 {
-                    decimal sets = Math.Floor(have / (decimal)p.BuyQty);
+                    decimal sets = Math.Floor(have / p.BuyQty);
                     var give = LinesOf(s, delegate(SaleLine l) {
                         return l.ProductId == p.GetProduct
                             || ParentOf(products, l.ProductId) == p.GetProduct; });

@@ -286,7 +286,7 @@ namespace ZalteRio
             if (prm.Life > 0)
             {
                 // A negative position is no extra life.
-                decimal held = Math.Max((decimal)l.Lead, Math.Max(0m, l.Position) / r.PerDay);
+                decimal held = Math.Max(l.Lead, Math.Max(0m, l.Position) / r.PerDay);
                 // For example, with a rate of 2, lead 2, life 10 and a position of 8 (held = 4),
                 // the cap is 2 * (2 + 10 - 4) = 16 units.
                 decimal ok = Math.Max(0m, r.PerDay * (l.Lead + prm.Life - held));

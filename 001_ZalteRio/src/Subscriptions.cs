@@ -415,7 +415,7 @@ namespace ZalteRio
         /* what part of a whole got, in basis points. */
         public static long Share(long part, long whole)
         {
-            return whole > 0 ? Round((decimal)part * 10000m / whole) : 0;
+            return whole > 0 ? Round(part * 10000m / whole) : 0;
         }
 
         /* the days between a day and a period's end, the day clamped into the

@@ -186,7 +186,7 @@ public sealed partial class Shop
             var pid = S(l, "pid");
             long gross = L(l, "label") != 0 ? L(l, "label") : Div((decimal)L(l, "qty") * L(l, "price"), 1000m);
             decimal lineNet = gross - L(l, "disc");
-            if (osub != 0) lineNet -= (decimal)L(orig, "discount") * lineNet / osub;
+            if (osub != 0) lineNet -= L(orig, "discount") * lineNet / osub;
             sold[pid] = sold.GetValueOrDefault(pid) + Math.Abs(L(l, "qty"));
             worth[pid] = worth.GetValueOrDefault(pid) + lineNet;
         }

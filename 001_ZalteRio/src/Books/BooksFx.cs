@@ -15,7 +15,7 @@ public static void Validate(string currency,string baseCurrency,long rate){if(st
 /// Rescales between minor units. For example, 1000 cents at rate 3670000 into a 3-decimal currency
 /// gives 1000*3.67*1000/100 = 36700.
 /// </summary>
-public static decimal Exact(long amount,string currency,string baseCurrency,long rate){if(rate<=0||rate>1000000000000L)throw new BooksException("bks_invalid_currency");return (decimal)amount*((decimal)rate/1000000m)*Scale(baseCurrency)/Scale(currency);}
+public static decimal Exact(long amount,string currency,string baseCurrency,long rate){if(rate<=0||rate>1000000000000L)throw new BooksException("bks_invalid_currency");return amount*(rate/1000000m)*Scale(baseCurrency)/Scale(currency);}
 public static long Convert(long amount,string currency,string baseCurrency,long rate){return BooksDocumentRules.Round(Exact(amount,currency,baseCurrency,rate));}
 /// <summary>
 /// Net is derived as total minus tax, so the three always reconcile. Line nets and taxes are
@@ -28,7 +28,7 @@ public static BooksFxAmounts Amounts(BooksBill b){return Amounts(b.Total,b.Tax,b
 /// Reverse-charge tax uses the allocated base nets and a rate in basis points, so 500 means 5%. The
 /// rounded sum is then spread across lines.
 /// </summary>
-public static List<long> ReverseTaxes(BooksBill b,BooksFxAmounts amounts){var exact=b.Lines.Select((l,i)=>l.TaxKind=="reverse_charge"?amounts.Nets[i]*((decimal)l.Rate/10000m):0m).ToList();return BooksDocumentRules.Allocate(exact,BooksDocumentRules.Round(exact.Sum()));}
+public static List<long> ReverseTaxes(BooksBill b,BooksFxAmounts amounts){var exact=b.Lines.Select((l,i)=>l.TaxKind=="reverse_charge"?amounts.Nets[i]*(l.Rate/10000m):0m).ToList();return BooksDocumentRules.Allocate(exact,BooksDocumentRules.Round(exact.Sum()));}
 public static void Prepare(BooksDocument d,string baseCurrency){Validate(d.Currency,baseCurrency,d.Fx);d.BaseCurrency=baseCurrency;var a=Amounts(d);d.BaseTotal=a.Total;d.BaseTax=a.Tax;d.BaseNet=a.Net;d.BaseBalance=a.Total;for(int i=0;i<d.Lines.Count;i++){d.Lines[i].BaseNet=a.Nets[i];d.Lines[i].BaseTax=a.Taxes[i];}}
 /// <summary>
 /// The base balance for a bill deducts amounts already paid.

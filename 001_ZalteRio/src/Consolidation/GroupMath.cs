@@ -18,7 +18,7 @@ namespace ZalteRio.Consolidation
         /// rather than a division error. Example: profit 1234, revenue 5000 gives 24.7.
         /// </summary>
         public decimal MarginPct =>
-            Revenue == 0 ? 0m : decimal.Round((decimal)Profit * 100m / Revenue, 1, MidpointRounding.AwayFromZero);
+            Revenue == 0 ? 0m : decimal.Round(Profit * 100m / Revenue, 1, MidpointRounding.AwayFromZero);
 
         public static GroupTotals Of(EntityFigures f) => new GroupTotals
         {
@@ -77,7 +77,7 @@ namespace ZalteRio.Consolidation
             // Skipping the decimal round-trip keeps same-currency figures exactly as recorded.
             if (rate == 1m) return minor;
             // Example: 1005 minor at rate 1.5 is 1507.5, which rounds to 1508.
-            return (long)Math.Round((decimal)minor * rate, 0, MidpointRounding.AwayFromZero);
+            return (long)Math.Round(minor * rate, 0, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>Settings form → decimal, invariant culture. Zero, out-of-range or garbage is
