@@ -101,7 +101,7 @@ namespace ZalteRio
             // The bonus is paid only when the branch base is at or above the target. At 5 percent,
             // a base of 40000 gives 2000.
             if (t == null || branchBase < t.Target || personBase <= 0) return 0;
-            return HrPayroll.Round((decimal)personBase * t.Pct / 100m);
+            return HrPayroll.Round(personBase * t.Pct / 100m);
         }
     }
 

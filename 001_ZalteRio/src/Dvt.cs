@@ -205,7 +205,7 @@ namespace ZalteRio {
             // A week counts as 7/365 of a year; any other value of every counts as months of 1/12.
             decimal years = every == "week" ? count * 7m / 365 : count * 1m / 12;
             // Example: 10000 at 2000 (20%) for 6 months gives 10000*0.2*0.5 = 1000.
-            return R(later * ((decimal)cbeRateH / 10000m) * years);
+            return R(later * (cbeRateH / 10000m) * years);
         }
     }
 

@@ -135,7 +135,7 @@ namespace ZalteRio
         {
             // A nonzero Count always wins over Pct. For example, 137 skilled staff at 6% gives
             // exact 8.22, which is floored to 8 required.
-            exact = t.Count > 0 ? t.Count : (decimal)skilled * t.Pct / 100m;
+            exact = t.Count > 0 ? t.Count : skilled * t.Pct / 100m;
             return t.Count > 0 ? t.Count : (int)Math.Floor(exact);
         }
 

@@ -35,7 +35,7 @@ namespace ZalteRio
             int paid = Math.Max(0, serviceDays - Math.Max(0, unpaidDays));
             // A year is 365 paid days, so 730 paid days give exactly 2 years, and 1,900 give about
             // 5.205.
-            GratuityResult r = FromYears(basicMonthly, (decimal)paid / 365m);
+            GratuityResult r = FromYears(basicMonthly, paid / 365m);
             // Overwrites the day count FromYears rebuilt from rounded years, keeping the exact
             // paid days.
             r.ServiceDays = paid;
@@ -175,7 +175,7 @@ namespace ZalteRio
             // Zero or negative days or basic give nothing. A fractional balance is kept, so 10.5
             // days on a basic of 9,000 gives 3,150.
             if (days <= 0 || basicMonthly <= 0) return 0;
-            return HrPayroll.Round(days * basicMonthly / (decimal)WageDivisor);
+            return HrPayroll.Round(days * basicMonthly / WageDivisor);
         }
     }
 

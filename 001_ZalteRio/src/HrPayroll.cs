@@ -199,7 +199,7 @@ namespace ZalteRio {
                                : div > 0 ? (decimal)f.Basic / div : 0;
             // For non-hourly staff the hour rate is a day of basic split by the overtime day
             // hours, e.g. 3000 / 30 / 8 = 12.5.
-            l.HourRate = l.Basis == "hourly" ? (decimal)f.HourlyRate
+            l.HourRate = l.Basis == "hourly" ? f.HourlyRate
                        : s.OtDayHours > 0 ? monthlyDay / s.OtDayHours : 0;
 
             // Leave marks decide, never guess (K6): an absence on a marked day or a holiday is not counted.
@@ -339,8 +339,8 @@ namespace ZalteRio {
             // Caps apply only with positive gross and never to a settlement line.
             if (cap != null && l.Gross > 0 && !l.Settlement) {
                 // Example: gross 10000 with LoanPct 25 allows a loan repayment of at most 2500.
-                long loanCap = Round((decimal)l.Gross * cap.LoanPct / 100);
-                long dedCap = Round((decimal)l.Gross * cap.DedPct / 100);
+                long loanCap = Round(l.Gross * cap.LoanPct / 100);
+                long dedCap = Round(l.Gross * cap.DedPct / 100);
                 if (l.Loan > loanCap) {
                     l.Loan = loanCap;
                     Mark(l, "hr_warn_floor");

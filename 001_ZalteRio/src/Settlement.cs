@@ -49,7 +49,7 @@ namespace ZalteRio
                 if (f.PayBasis == "monthly")
                     pay = HrPayroll.Round(HrPayroll.Prorate(f.Fixed, paid, i.LastDay, joined, DateTime.MinValue));
                 else if (f.PayBasis == "weekly")
-                    pay = HrPayroll.Round((decimal)f.Fixed / 7m
+                    pay = HrPayroll.Round(f.Fixed / 7m
                         * HrPayroll.EmployedDays(paid, i.LastDay, joined, DateTime.MinValue));
                 else if (f.PayBasis == "daily")
                 {
