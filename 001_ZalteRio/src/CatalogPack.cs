@@ -517,7 +517,7 @@ namespace ZalteRio
                     long left = length - 32;
                     while (left > 0)
                     {
-                        int n = fs.Read(buf, 0, (int)Math.Min((long)buf.Length, left));
+                        int n = fs.Read(buf, 0, (int)Math.Min(buf.Length, left));
                         if (n <= 0) throw new Refused("damaged", "the catalogue pack is truncated");
                         bm.TransformBlock(buf, 0, n, null, 0);
                         left -= n;

@@ -295,7 +295,7 @@ namespace ZalteRio
                 double[] b;
                 // A null key shares one bucket with "", and a new bucket starts full at Burst.
                 if (!_buckets.TryGetValue(key ?? "", out b)) _buckets[key ?? ""] = b = new[] { (double)Burst, (double)now.Ticks };
-                double secs = (now.Ticks - b[1]) / (double)TimeSpan.TicksPerSecond;
+                double secs = (now.Ticks - b[1]) / TimeSpan.TicksPerSecond;
                 // Refill is PerMinute/60 tokens per second, capped at Burst; with 30 per minute, 4
                 // seconds adds 2 tokens. A clock that goes backwards adds nothing and leaves the
                 // stamp as it was.

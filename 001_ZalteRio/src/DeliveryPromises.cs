@@ -256,7 +256,7 @@ namespace ZalteRio
             // A promise with no time has no instant; a Utc that won't parse also gives null, as if
             // date-only.
             if (p == null || p.DateOnly) return null;
-            return TryUtc(p.Utc, out at) ? (DateTimeOffset?)at : null;
+            return TryUtc(p.Utc, out at) ? at : null;
         }
 
         /// <summary>

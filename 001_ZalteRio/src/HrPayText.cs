@@ -146,7 +146,7 @@ namespace ZalteRio
                     // Integer step arguments are printed as money. A plain count passed as int
                     // would come out formatted as money too.
                     if (a is long) args[i] = money((long)a);
-                    else if (a is int) args[i] = money((long)(int)a);
+                    else if (a is int) args[i] = money((int)a);
                     else if (a is decimal) args[i] = ((decimal)a).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
                     else if (a is double) args[i] = ((double)a).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
                     else args[i] = Convert.ToString(a, System.Globalization.CultureInfo.InvariantCulture);

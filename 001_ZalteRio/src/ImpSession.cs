@@ -84,8 +84,8 @@ namespace ZalteRio
                 s.Options.Branch = JsonText.Str(op, "branch", "main");
                 // Anything other than "comma" or "point" reads back as null, which means not yet
                 // decided.
-                var dec = JsonText.Str(op, "decimal"); s.Options.Decimal = dec == "comma" ? (ImpDecimal?)ImpDecimal.Comma : (dec == "point" ? (ImpDecimal?)ImpDecimal.Point : (ImpDecimal?)null);
-                var dop = JsonText.Str(op, "date_order"); s.Options.DateOrder = dop == "mdy" ? (ImpDateOrder?)ImpDateOrder.MonthFirst : (dop == "dmy" ? (ImpDateOrder?)ImpDateOrder.DayFirst : (ImpDateOrder?)null);
+                var dec = JsonText.Str(op, "decimal"); s.Options.Decimal = dec == "comma" ? ImpDecimal.Comma : (dec == "point" ? ImpDecimal.Point : null);
+                var dop = JsonText.Str(op, "date_order"); s.Options.DateOrder = dop == "mdy" ? ImpDateOrder.MonthFirst : (dop == "dmy" ? ImpDateOrder.DayFirst : null);
             }
             return s;
         }

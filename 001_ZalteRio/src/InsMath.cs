@@ -31,7 +31,7 @@ namespace ZalteRio
             for (int k = 0; k < minorDigits; k++) major *= 10;
             // Whole major units are used only when every part can get at least one, so 250 minor
             // units over 3 parts falls back to minor units: 83, 83, 84.
-            if (major <= 1 || amount < major * (long)n) major = 1;
+            if (major <= 1 || amount < major * n) major = 1;
             long minors = amount / major;
             long cut = amount % major;
             // Example: 1005 over 3 with 2 minor digits gives major 100, minors 10, cut 5, part 3,

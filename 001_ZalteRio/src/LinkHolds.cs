@@ -642,7 +642,7 @@ namespace ZalteRio
             // 32,000,000. The double modulo keeps negative slots in range. The highest start, 2139
             // × 1,000,000, stays below int.MaxValue, so the cast holds.
             long slot = Math.Max(2, epoch) * 10L + till - FirstBlock;
-            return (int)(((slot % Blocks + Blocks) % Blocks + FirstBlock) * (long)BlockSize);
+            return (int)(((slot % Blocks + Blocks) % Blocks + FirstBlock) * BlockSize);
         }
 
         public static bool InBlock(int receiptNo, int blockStart)

@@ -48,7 +48,7 @@ namespace ZalteRio
 
         public static float Factor(int percent)
         {
-            return (float)Clamp(percent) / 100f;
+            return Clamp(percent) / 100f;
         }
 
         public static int Px(int design, int percent, int minPx)

@@ -66,7 +66,7 @@ namespace ZalteRio
             DateTime d;
             // Only an exact yyyy-MM-dd parses; anything else, including null or empty, gives null
             // and switches that reason off.
-            return DateTime.TryParseExact(yyyyMmDd ?? "", "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d) ? d : (DateTime?)null;
+            return DateTime.TryParseExact(yyyyMmDd ?? "", "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d) ? d : null;
         }
         public static string DayS(DateTime? d) { return d == null ? "" : d.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
 

@@ -10,7 +10,7 @@ public static class DeviceEnumerators
     /// <summary>
     /// Every non-Windows system, including macOS, is enumerated through CUPS tools and /dev.
     /// </summary>
-    public static IDeviceEnumerator ForThisOs() => Platform.IsWindows ? (IDeviceEnumerator)new WindowsDevices() : new CupsDevices();
+    public static IDeviceEnumerator ForThisOs() => Platform.IsWindows ? new WindowsDevices() : new CupsDevices();
 }
 
 public sealed class WindowsDevices : IDeviceEnumerator
