@@ -72,9 +72,9 @@ namespace ZalteRio.TableQr
             new QrSheet { Id = "a5-card", NameEn = "A5 card for an acrylic stand (one per page)", NameAr = "A5 لحامل أكريليك (واحد في الصفحة)", Shape = QrShape.Card,
                 PageW = 148, PageH = 210, W = 148, H = 210, Cols = 1, Rows = 1, Left = 0, Top = 0, PitchX = 148, PitchY = 210, Named = true, Source = "ISO 216" },
             new QrSheet { Id = "a4-2-a5", NameEn = "2 × A5 cards on A4 (cut in half)", NameAr = "A5 × 2 على ورقة A4 (القص إلى نصفين)", Shape = QrShape.Card,
-                PageW = 297, PageH = 210, W = 148, H = 210, Cols = 2, Rows = 1, Left = 0.5, Top = 0, PitchX = 148, PitchY = 210, Named = true, Source = "ISO 216" },
+                PageW = A4H, PageH = A4W, W = 148, H = 210, Cols = 2, Rows = 1, Left = 0.5, Top = 0, PitchX = 148, PitchY = 210, Named = true, Source = "ISO 216" },
             new QrSheet { Id = "a4-4-a6", NameEn = "4 × A6 cards on A4 (cut in four)", NameAr = "A6 × 4 على ورقة A4", Shape = QrShape.Card,
-                PageW = 210, PageH = 297, W = 105, H = 148, Cols = 2, Rows = 2, Left = 0, Top = 0.5, PitchX = 105, PitchY = 148, Named = true, Source = "ISO 216" }
+                PageW = A4W, PageH = A4H, W = 105, H = 148, Cols = 2, Rows = 2, Left = 0, Top = 0.5, PitchX = 105, PitchY = 148, Named = true, Source = "ISO 216" }
         };
     }
 }
