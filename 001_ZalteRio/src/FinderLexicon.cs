@@ -324,8 +324,7 @@ namespace ZalteRio {
             if (q.Length >= 4 && w.StartsWith(q, StringComparison.Ordinal)) return 1;
             // FinderText.Word may return other kinds, but only 2 is taken as a typo; anything else
             // counts as no match here.
-            int kind = FinderText.Word(q, w);
-            return kind == 2 ? 2 : -1;
+            return FinderText.Word(q, w) == 2 ? 2 : -1;
         }
 
         // Concepts the query talks about. A concept matched only by a

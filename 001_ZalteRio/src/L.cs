@@ -144,8 +144,7 @@ namespace ZalteRio
         /// <summary>The string for the active locale; the key itself if it exists nowhere.</summary>
         public static string T(string key)
         {
-            var hit = Find(key, Locale, true);
-            return hit ?? key;
+            return Find(key, Locale, true) ?? key;
         }
 
         public static string T(string key, params object[] args)

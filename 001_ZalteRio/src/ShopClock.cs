@@ -95,8 +95,7 @@ namespace ZalteRio
         /// </summary>
         public static DateTime Day(DateTimeOffset at, TimeZoneInfo zone)
         {
-            var local = In(at, zone);
-            return local.Date;
+            return In(at, zone).Date;
         }
 
         /// <summary>Where <see cref="UtcNow"/> reads the time from.</summary>
