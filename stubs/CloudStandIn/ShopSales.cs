@@ -186,7 +186,7 @@ public sealed partial class Shop
             var pid = Str(l, "pid");
             long gross = Long(l, "label") != 0 ? Long(l, "label") : Div((decimal)Long(l, "qty") * Long(l, "price"), 1000m);
             decimal lineNet = gross - Long(l, "disc");
-            if (osub != 0) lineNet -= (decimal)Long(orig, "discount") * lineNet / osub;
+            if (osub != 0) lineNet -= Long(orig, "discount") * lineNet / osub;
             sold[pid] = sold.GetValueOrDefault(pid) + Math.Abs(Long(l, "qty"));
             worth[pid] = worth.GetValueOrDefault(pid) + lineNet;
         }
