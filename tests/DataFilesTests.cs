@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SolsaTec.Tests
 {
-    // The data files embedded under 001_ZalteRio/resources.
+    // The data files embedded under ZalteRio/resources.
     [Collection("Host")]
     public class DataFilesTests
     {
