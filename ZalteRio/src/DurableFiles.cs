@@ -13,6 +13,9 @@ namespace ZalteRio
     public static class DurableFiles
     {
         public const string TmpSuffix = ".tmp";
+        // A first write has no document to lose. Its temporary file takes this suffix, which
+        // RecoverInterrupted never promotes, so a first write cut short is not installed.
+        private const string NewSuffix = ".new";
         private static readonly bool Windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
         private const int MoveReplaceExisting = 1;
         private const int MoveWriteThrough = 8;
@@ -23,8 +26,8 @@ namespace ZalteRio
         public static void Write(string path, byte[] bytes)
         {
             // The tmp name is fixed per target. RecoverInterrupted relies on this: it strips the
-            // suffix to find the target.
-            string tmp = path + TmpSuffix;
+            // suffix to find the target. A first write, with no target yet, uses NewSuffix.
+            string tmp = path + (File.Exists(path) ? TmpSuffix : NewSuffix);
             using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
             {
                 fs.Write(bytes, 0, bytes.Length);
