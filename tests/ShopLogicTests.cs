@@ -259,6 +259,9 @@ namespace SolsaTec.Tests
             Assert.Equal((-70L, "earned:" + Fmt.Date(new DateTime(2026, 1, 5))), (due.Points, due.Note));
             Assert.Equal(50, Loyalty.BalanceAt(history, new DateTime(2026, 8, 1), 6));
             Assert.Equal(70, Loyalty.ExpiringWithin(history, new DateTime(2026, 6, 20), 6, 30));
+            // An offline redemption of 80 on a balance of 50: the later earn clears the 30 owed first.
+            var owed = new List<PointsEntry> { Entry(PointsEntry.Earn, 2026, 1, 5, 50), Entry(PointsEntry.Redeem, 2026, 1, 6, -80), Entry(PointsEntry.Earn, 2026, 2, 5, 100) };
+            Assert.Equal((-70L, 0L), (Loyalty.Balance(Loyalty.DueExpiries(owed, new DateTime(2026, 9, 1), 6)), Loyalty.BalanceAt(owed, new DateTime(2026, 9, 1), 6)));
             var members = Loyalty.Members(history, new[] { new Customer { Id = "c2", Name = "Laila", Phone = "0100" }, new Customer { Id = "c9", Name = "Never" } });
             var m = Assert.Single(members);
             Assert.Equal(("Laila", 120L, 150L, 30L), (m.Name, m.Balance, m.Earned, m.Redeemed));

@@ -380,14 +380,16 @@ namespace ZalteRio
             // entry's id and the last non-blank name are used on every EXPIRE entry.
             if (history == null || months <= 0) return due;
             List<Lot> lots = new List<Lot>();
-            string cid = "", name = "";
+            string cid = "", name = ""; long owed = 0;
             foreach (PointsEntry e in history)
             {
                 cid = e.CustomerId;
                 if (!Fmt.IsBlank(e.CustomerName)) name = e.CustomerName;
                 if (e.Points > 0)
                 {
-                    lots.Add(new Lot { At = e.Time, Left = e.Points });
+                    // A credit first pays back what earlier debits took beyond the lots.
+                    long pay = Math.Min(owed, e.Points); owed -= pay;
+                    lots.Add(new Lot { At = e.Time, Left = e.Points - pay });
                     continue;
                 }
                 // Every non-positive entry, including earlier EXPIRE, ADJUST and reversal entries,
@@ -399,6 +401,7 @@ namespace ZalteRio
                     long take = Math.Min(spend, l.Left);
                     l.Left -= take; spend -= take;
                 }
+                owed += spend;
             }
             foreach (Lot l in lots)
             {
